@@ -1,0 +1,42 @@
+namespace Sylevik.Core {
+    /// <summary>
+    /// BrowserOnly is 0, so an unset mode reads as BrowserOnly.
+    /// </summary>
+    public enum ConnectionMode {
+        BrowserOnly,
+        FullTunnel
+    }
+    public enum CoreDialKind {
+        None,
+        Timeout,
+        Refused,
+        Reset,
+        Tls
+    }
+    public enum CoreFailKind {
+        Unknown,
+        PortBusy,
+        ConfigRejected,
+        NotElevated,
+        Crashed,
+        CoreBlocked
+    }
+    /// <summary>
+    /// Full is 0, so an unset log mode reads as Full.
+    /// </summary>
+    public enum CoreLogMode {
+        Full,
+        Redacted,
+        Stats,
+        Off
+    }
+    public enum CoreLogSource {
+        Xray,
+        Tun
+    }
+    public enum CoreStartBlockKind {
+        None,
+        CoreBlocked,
+        CoreMissing
+    }
+}

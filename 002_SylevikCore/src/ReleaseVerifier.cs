@@ -1,0 +1,148 @@
+using System;
+
+namespace Sylevik.Core
+{
+    /// <summary>
+    /// Everything the CLIENT knows about its own environment when it judges a release document.
+    /// </summary>
+    public sealed class ReleaseContext
+    {
+        /// <summary>
+        /// This overload treats the clock as trusted.
+        /// </summary>
+        public ReleaseContext(string build, string arch, string channel, string currentVersion, DateTime utcNow)
+            : this(build, arch, channel, currentVersion, utcNow, true)
+        {
+        }
+
+        public ReleaseContext(string build, string arch, string channel, string currentVersion, DateTime utcNow, bool clockTrusted)
+        {
+            Build = build;
+            Arch = arch;
+            Channel = channel;
+            CurrentVersion = currentVersion;
+            UtcNow = utcNow;
+            ClockTrusted = clockTrusted;
+        }
+
+        /// <summary>The build this device is put in.</summary>
+        public string Build { get; private set; }
+        /// <summary>The architecture this device runs.</summary>
+        public string Arch { get; private set; }
+
+        /// <summary>The channel this device is published to.</summary>
+        public string Channel { get; private set; }
+
+        /// <summary>The version this device is running.</summary>
+        public string CurrentVersion { get; private set; }
+
+        public DateTime UtcNow { get; private set; }
+
+        /// <summary>Whether `UtcNow` came from a clock this machine trusts. Defaults to trusted.</summary>
+        public bool ClockTrusted { get; private set; }
+    }
+
+    /// <summary>
+    /// The result of a signed release check: the verified release document together with the key certificate that
+    /// vouched for it.
+    /// </summary>
+    public sealed class SignedReleaseCheck
+    {
+        public SignedReleaseCheck(ReleaseDocument document, KeyCertificate keys)
+        {
+            Document = document;
+            Keys = keys;
+        }
+
+        /// <summary>The release, with `Expired` already set. Expiry does not make the document untrusted, so the two are
+        /// reported together rather than one being swallowed into the other.</summary>
+        public ReleaseDocument Document { get; private set; }
+
+        /// <summary>The certificate the release was verified against.</summary>
+        public KeyCertificate Keys { get; private set; }
+    }
+
+    /// <summary>
+    /// Fetches the key certificate and the signed release for this device, verifies both and keeps the saved update
+    /// state's floors moving forward.
+    /// </summary>
+    public sealed class SignedUpdateChannel
+    {
+        private readonly TrialApi _api;
+        private readonly ReleaseTrust _trust;
+        private readonly Action<string> _log;
+
+        public SignedUpdateChannel(TrialApi api, ReleaseTrust trust, Action<string> log)
+        {
+            if (api == null) throw new ArgumentNullException("api");
+            _api = api;
+            // A null trust falls back to the production roots, not to an unconfigured trust.
+            _trust = trust ?? ReleaseTrust.Production;
+            // A null log becomes a no-op, so the calls below need no null check.
+            _log = log ?? delegate { };
+        }
+
+        /// <summary>Whether this build has its root keys provisioned at all.</summary>
+        public bool Provisioned { get { return _trust.IsConfigured; } }
+
+        /// <summary>
+        /// Fetch and verify whatever release is published for this device.
+        ///
+        /// Null means no release this device should take; `error` says why when there is a reason to report.
+        /// </summary>
+        public SignedReleaseCheck Check(ReleaseContext context, out string error)
+        {
+            error = null;
+            if (context == null) throw new ArgumentNullException("context");
+
+            if (!Provisioned)
+            {
+                error = "корневые ключи не вшиты";
+                return null;
+            }
+
+            // The state is loaded before any network call. When it is not trusted, its floors
+            // cannot be relied on and the check stops.
+            UpdateState state = UpdateState.Load();
+            if (!state.IsTrusted) { error = "состояние обновлений повреждено"; return null; }
+
+            string blob = _api.GetUpdateKeyCertificate();
+            if (string.IsNullOrEmpty(blob)) { error = "сервер не отдал сертификат ключей"; return null; }
+
+            // The key epoch before the certificate is accepted, so an advance can be persisted.
+            int epochBefore = state.KeyEpoch;
+            // The verifier may raise state.KeyEpoch in place, which is why the earlier value was
+            // captured.
+            KeyCertificate keys = ReleaseVerifier.VerifyKeyCertificate(blob, _trust, state, out error);
+            if (keys == null) return null;
+            // The epoch advanced: persisted even when no release comes back below.
+            if (state.KeyEpoch > epochBefore) TrySave(state);
+
+            string blobDocument = _api.GetSignedRelease(context.Build, context.Arch, context.Channel, context.CurrentVersion);
+            if (string.IsNullOrEmpty(blobDocument))
+                // No release published for this device.
+                return null;
+
+            ReleaseDocument release = ReleaseVerifier.VerifyRelease(blobDocument, keys, context, state, out error);
+            if (release == null) return null;
+            // An expired release is only logged. It is still returned and may still raise the
+            // floor.
+            if (release.Expired) _log("signed update: документ релиза просрочен");
+
+            // Only an accepted release may move the release floor.
+            if (state.RaiseMinSeq(release.Seq)) TrySave(state);
+
+            // Both saves above only log their failures. A release can therefore be returned while
+            // its raised floor is not yet on disk.
+            return new SignedReleaseCheck(release, keys);
+        }
+
+        /// <summary>Persisting is best-effort: a failure is logged and the check goes on.</summary>
+        private void TrySave(UpdateState state)
+        {
+            // Every exception is caught, so a failed save never aborts the check.
+            try { state.Save(); }
+            catch (Exception ex) { _log("signed update: не удалось сохранить состояние: " + ex.Message); }
+        }
+    }
+}

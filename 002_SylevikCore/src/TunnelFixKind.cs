@@ -1,0 +1,20 @@
+namespace Sylevik.Core
+{
+    // What the visitor is offered to get the tunnel working.
+    public enum TunnelFixKind
+    {
+        /// <summary>
+        /// Zero value: an unset fix kind reads as Retry.
+        /// </summary>
+        Retry,
+        Elevate,
+        Download,
+        WindowsUpdate,
+        Reboot,
+        SwitchMode,
+        MainBuild,
+        WindowsUpdatePanel,
+        Recheck,
+        OpenExtensions
+    }
+}
