@@ -279,21 +279,6 @@ namespace Sylevik.App
         Added,
     }
 
-    internal enum ProfileDevicesState
-    {
-        Loading,
-        Failed,
-        Empty,
-        List,
-    }
-
-    internal enum ProfileLayout
-    {
-        SignedIn,
-        Guest,
-        Ended,
-    }
-
     internal static class PromoTexts
     {
         internal const string HideOnce = "Скрыть один раз";

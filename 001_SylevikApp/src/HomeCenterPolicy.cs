@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using Sylevik.App.Ui.LineIcons;
+using static Sylevik.App.Ui.LineIcons;
 using Sylevik.Core;
 
 namespace Sylevik.App

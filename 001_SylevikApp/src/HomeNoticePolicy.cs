@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Sylevik.App.Ui;
-using Sylevik.App.Ui.LineIcons;
+using static Sylevik.App.Ui.LineIcons;
 
 namespace Sylevik.App
 {

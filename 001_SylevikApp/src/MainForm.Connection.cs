@@ -8,9 +8,6 @@ namespace Sylevik.App
 {
     public sealed partial class MainForm : Form, IMessageFilter, ITrayHost
     {
-        private readonly System.Threading.ManualResetEventSlim _startupNetworkReady;
-
-        private readonly object _networkWakeSync = new object();
         private System.Threading.ManualResetEventSlim? _networkWake;
 
         // No-op when no one is waiting.

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using Sylevik.App.Ui;
-using Sylevik.App.Ui.LineIcons;
+using static Sylevik.App.Ui.LineIcons;
 using Sylevik.Core;
 
 namespace Sylevik.App

@@ -1,11 +1,4 @@
 namespace Sylevik.Core {
-    /// <summary>
-    /// BrowserOnly is 0, so an unset mode reads as BrowserOnly.
-    /// </summary>
-    public enum ConnectionMode {
-        BrowserOnly,
-        FullTunnel
-    }
     public enum CoreDialKind {
         None,
         Timeout,

@@ -4,14 +4,6 @@ namespace Sylevik.Core
 {
     // The "launch_by" derivation as a pure policy: update guard first, autostart
     // second, a fresh installer relaunch third, manual otherwise.
-    public enum LaunchByKind
-    {
-        UpdateGuard,
-        Logon,
-        Installer,
-        Manual,
-    }
-
     public static class LaunchByPolicy
     {
         /// <summary>

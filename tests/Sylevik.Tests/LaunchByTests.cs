@@ -1,0 +1,27 @@
+using Sylevik.Core;
+using Xunit;
+
+namespace Sylevik.Tests
+{
+    public class LaunchByTests
+    {
+        [Fact]
+        public void UnsetKindIsManualAndRendersManual()
+        {
+            Assert.Equal(LaunchByKind.Manual, default(LaunchByKind));
+            Assert.Equal("manual", LaunchByPolicy.Wire(default(LaunchByKind)));
+            Assert.Equal("update_guard", LaunchByPolicy.Wire(LaunchByKind.UpdateGuard));
+        }
+
+        [Theory]
+        [InlineData(true, true, true, "ok", LaunchByKind.UpdateGuard)]
+        [InlineData(false, true, true, "ok", LaunchByKind.Logon)]
+        [InlineData(false, false, true, "launching", LaunchByKind.Installer)]
+        [InlineData(false, false, true, "failed", LaunchByKind.Manual)]
+        [InlineData(false, false, false, "ok", LaunchByKind.Manual)]
+        public void ComputeRanksGuardThenLogonThenInstaller(bool guard, bool autostart, bool fresh, string relaunch, LaunchByKind expected)
+        {
+            Assert.Equal(expected, LaunchByPolicy.Compute(guard, autostart, fresh, relaunch));
+        }
+    }
+}
