@@ -1,0 +1,803 @@
+// Stand-in for Sylevik's own servers, which can't be had here: the backend (backend.example),
+// telemetry and locations (sylevik.example), promos and the retention offer (service.example),
+// support contacts (helpdesk.example), the subscription (subscription.example), IP ranges
+// (sylevik.ru), content (content.example), the payment page (pay.example, shop.example) and the
+// generate_204 probes (probe.service.example, check.example, cp.cloudflare.com). One server
+// dispatches on the path, whatever the host; state lives in memory. It serves HTTPS on
+// 127.0.0.1:443 (certificate from stubs/setup-machine) and HTTP on 127.0.0.1:80.
+// The wire formats are those of shared/API.md. Billing answers unpaid: a payment stays pending
+// unless a test's own call marks it paid (POST /stand-in/payments/{id}/succeed). E-mail codes
+// are written to the console, as the mail service would send them. It contacts nothing outside
+// this machine. The VPN nodes are in Nodes.cs.
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace SylevikBackendStandIn;
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        string pfx = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_PFX");
+        int httpPort = int.Parse(Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_HTTP_PORT") ?? "80");
+        int httpsPort = int.Parse(Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_HTTPS_PORT") ?? "443");
+        int nodeBase = int.Parse(Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_NODE_PORT") ?? "20441");
+
+        var state = new State();
+        var nodes = new Nodes(state);
+        for (int i = 0; i < State.Locations.Length; i++) nodes.Start(State.Locations[i], nodeBase + i);
+
+        var builder = WebApplication.CreateSlimBuilder(args);
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(k =>
+        {
+            k.Limits.MaxRequestBodySize = 32 * 1024 * 1024;
+            k.Listen(System.Net.IPAddress.Loopback, httpPort);
+            if (!string.IsNullOrEmpty(pfx) && File.Exists(pfx))
+                k.Listen(System.Net.IPAddress.Loopback, httpsPort, o => o.UseHttps(pfx, ""));
+        });
+        var app = builder.Build();
+        var api = new Api(state);
+        app.Run(api.Handle);
+        Console.WriteLine($"stand-in: http 127.0.0.1:{httpPort}" + (string.IsNullOrEmpty(pfx) ? "" : $", https 127.0.0.1:{httpsPort}") + $", nodes from {nodeBase}");
+        app.Run();
+    }
+}
+
+public sealed class Location
+{
+    public string Code, NameRu, CityRu;
+    public int Port;
+}
+
+public sealed class Account
+{
+    public string Id, SubToken, Email, PasswordHash, PendingEmail, Code, PlanCode, PlanTitle, SupportCode, ReferralCode, InvitedBy;
+    public Guid Uuid = Guid.NewGuid();
+    public string Status = "expired";
+    public DateTime? ExpireAt;
+    public bool IsTrial, AutoRenew, HasEmail, QuestStarted;
+    public int DeviceLimit = 1, SubRev = 1, CodeAttempts = 3;
+    public readonly HashSet<string> Devices = new HashSet<string>();
+    public readonly List<JsonObject> Chat = new List<JsonObject>();
+    public readonly List<string> Payments = new List<string>();
+    public readonly List<JsonObject> Cards = new List<JsonObject>();
+    public JsonObject QuestReport;
+    public string QuestState = "available";
+    public int QuestAttempt;
+
+    public bool Active => (Status == "active" || Status == "trial") && ExpireAt > DateTime.UtcNow;
+}
+
+public sealed class Payment
+{
+    public string Id, AccountId, PlanCode, PlanTitle, Kind = "subscription", Status = "pending";
+    public int AmountRub;
+    public bool AutoRenew;
+    public DateTime CreatedAt = DateTime.UtcNow;
+    public DateTime? PaidAt, OpenedAt;
+    public int OpenCount;
+}
+
+public sealed class State
+{
+    public static readonly Location[] Locations =
+    {
+        new Location { Code = "de", NameRu = "Германия", CityRu = "Франкфурт" },
+        new Location { Code = "nl", NameRu = "Нидерланды", CityRu = "Амстердам" },
+        new Location { Code = "fi", NameRu = "Финляндия", CityRu = "Хельсинки" },
+    };
+
+    public static readonly (string Code, string Title, string PlanCode, string Period, int Months, int Devices, int Price)[] Plans =
+    {
+        ("personal_1m", "Личная", "personal", "1m", 1, 3, 300),
+        ("personal_12m", "Личная", "personal", "12m", 12, 3, 2900),
+        ("family_1m", "Семейная", "family", "1m", 1, 5, 450),
+    };
+
+    public readonly object Lock = new object();
+    public readonly Dictionary<string, Account> ByToken = new Dictionary<string, Account>();
+    public readonly Dictionary<string, Account> ById = new Dictionary<string, Account>();
+    public readonly Dictionary<string, Account> ByEmail = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
+    public readonly Dictionary<string, Account> TrialByDevice = new Dictionary<string, Account>();
+    public readonly Dictionary<string, Payment> Payments = new Dictionary<string, Payment>();
+    public readonly Dictionary<string, (string Mime, string Name, byte[] Bytes)> Attachments = new Dictionary<string, (string, string, byte[])>();
+    public readonly ConcurrentDictionary<string, string> Attributed = new ConcurrentDictionary<string, string>();
+    public int NextId = 100, NextMessageId = 1;
+
+    public string NewId(string prefix) { lock (Lock) return prefix + (NextId++); }
+
+    public static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+
+    public Account NewAccount()
+    {
+        var a = new Account { Id = NewId(""), SubToken = NewToken(), SupportCode = NewToken().Substring(0, 6).ToUpperInvariant(), ReferralCode = NewToken().Substring(0, 6).ToUpperInvariant() };
+        ById[a.Id] = a;
+        return a;
+    }
+
+    public string IssueToken(Account a)
+    {
+        string token = NewToken();
+        ByToken[token] = a;
+        return token;
+    }
+
+    // True when the UUID belongs to an account whose subscription is active now.
+    public bool ActiveUuid(Guid id)
+    {
+        lock (Lock) return ById.Values.Any(a => a.Uuid == id && a.Active);
+    }
+}
+
+public sealed class Api
+{
+    private readonly State _s;
+    private static readonly JsonSerializerOptions Opts = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+    public Api(State s) { _s = s; }
+
+    public async Task Handle(HttpContext ctx)
+    {
+        var req = ctx.Request;
+        string path = req.Path.Value ?? "/";
+        string body = "";
+        if (!(req.ContentType ?? "").StartsWith("multipart/", StringComparison.OrdinalIgnoreCase))
+            using (var reader = new StreamReader(req.Body, Encoding.UTF8)) body = await reader.ReadToEndAsync();
+        Result r;
+        try { r = await Dispatch(ctx, req.Method, path, body); }
+        catch (Exception e) { r = Error(500, "internal", e.Message); }
+        Console.WriteLine($"{DateTime.Now:HH:mm:ss} {req.Method} {req.Host}{path}{req.QueryString} -> {r.Status}");
+        ctx.Response.StatusCode = r.Status;
+        ctx.Response.Headers["Date"] = DateTime.UtcNow.ToString("R");
+        foreach (var h in r.Headers) ctx.Response.Headers[h.Key] = h.Value;
+        if (r.Bytes != null)
+        {
+            ctx.Response.ContentType = r.ContentType;
+            ctx.Response.ContentLength = r.Bytes.Length;
+            await ctx.Response.Body.WriteAsync(r.Bytes);
+        }
+    }
+
+    private sealed class Result
+    {
+        public int Status = 200;
+        public string ContentType = "application/json; charset=utf-8";
+        public byte[] Bytes;
+        public Dictionary<string, string> Headers = new Dictionary<string, string>();
+    }
+
+    private static Result Json(JsonNode node, int status = 200) => new Result { Status = status, Bytes = Encoding.UTF8.GetBytes(node.ToJsonString(Opts)) };
+    private static Result Text(string text, string type = "text/plain; charset=utf-8", int status = 200) => new Result { Status = status, ContentType = type, Bytes = Encoding.UTF8.GetBytes(text) };
+    private static Result Empty(int status) => new Result { Status = status };
+
+    private static Result Error(int status, string code, string detail, JsonObject context = null)
+    {
+        var o = new JsonObject { ["code"] = code, ["detail"] = detail };
+        if (context != null) o["context"] = context;
+        return Json(o, status);
+    }
+
+    // A body with an ETag, or 304 when the client already holds it.
+    private static Result Tagged(HttpContext ctx, JsonNode node)
+    {
+        string text = node.ToJsonString(Opts);
+        string etag = "\"" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).Substring(0, 16).ToLowerInvariant() + "\"";
+        var r = ctx.Request.Headers["If-None-Match"].ToString() == etag ? Empty(304) : Text(text, "application/json; charset=utf-8");
+        r.Headers["ETag"] = etag;
+        return r;
+    }
+
+    private static JsonObject Body(string body)
+    {
+        try { return JsonNode.Parse(body) as JsonObject ?? new JsonObject(); }
+        catch (JsonException) { return new JsonObject(); }
+    }
+
+    private static string Str(JsonObject o, string key) => o.TryGetPropertyValue(key, out var v) && v is JsonValue jv && jv.TryGetValue(out string s) ? s : null;
+
+    private Account Bearer(HttpContext ctx)
+    {
+        string auth = ctx.Request.Headers["Authorization"].ToString();
+        if (!auth.StartsWith("Bearer ")) return null;
+        lock (_s.Lock) return _s.ByToken.TryGetValue(auth.Substring(7).Trim(), out var a) ? a : null;
+    }
+
+    private static Result Unauthorized() => Error(401, "invalid_token", "token is not known", new JsonObject { ["reason"] = "other" });
+
+    private static string Hwid(HttpContext ctx) => ctx.Request.Headers["x-hwid"].ToString();
+
+    private static string Iso(DateTime? t) => t?.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+
+    private static string Hash(string password) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("sylevik-standin:" + password)));
+
+    private JsonObject AccountJson(Account a, string token, JsonObject trial = null)
+    {
+        int daysLeft = a.ExpireAt.HasValue ? Math.Max(0, (int)Math.Ceiling((a.ExpireAt.Value - DateTime.UtcNow).TotalDays)) : 0;
+        string status = a.Active ? a.Status : "expired";
+        var o = new JsonObject
+        {
+            ["accountId"] = a.Id,
+            ["subUrl"] = "https://subscription.example/s/" + a.SubToken,
+            ["status"] = status,
+            ["expireAt"] = Iso(a.ExpireAt),
+            ["daysLeft"] = daysLeft,
+            ["deviceLimit"] = a.DeviceLimit,
+            ["devicesUsed"] = a.Devices.Count,
+            ["autoRenew"] = a.AutoRenew,
+            ["planTitle"] = a.PlanTitle,
+            ["planCode"] = a.PlanCode,
+            ["isTrial"] = a.IsTrial && a.Active,
+            ["supportCode"] = a.SupportCode,
+            ["hasEmail"] = a.HasEmail,
+            ["subRev"] = a.SubRev,
+        };
+        if (token != null) o["clientToken"] = token;
+        if (trial != null) o["trial"] = trial;
+        return o;
+    }
+
+    private async Task<Result> Dispatch(HttpContext ctx, string method, string path, string body)
+    {
+        var q = ctx.Request.Query;
+        string[] seg = path.Trim('/').Split('/');
+
+        if (path.EndsWith("/generate_204"))
+        {
+            var r = Empty(204);
+            r.Headers["X-Via-Tunnel"] = "1";
+            return r;
+        }
+        if (path == "/health") return Text("ok");
+        if (seg.Length == 2 && seg[0] == "s") return Subscription(ctx, seg[1]);
+        if (seg.Length >= 2 && seg[0] == "p") return PayPage(seg[1]);
+        if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "payments" && seg[3] == "succeed" && method == "POST") return MarkPaid(seg[2]);
+        if (seg.Length < 2 || seg[0] != "app" || seg[1] != "v1") return Error(404, "not_found", path);
+        string rest = string.Join("/", seg.Skip(2));
+        var json = Body(body);
+
+        switch (method + " " + rest)
+        {
+            case "POST trial": return Trial(ctx, json);
+            case "GET me": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) { a.Devices.Add(Hwid(ctx)); return Json(AccountJson(a, null)); } }
+            case "GET subscription":
+            {
+                var a = Bearer(ctx); if (a == null) return Unauthorized();
+                lock (_s.Lock) return Json(a.Active ? new JsonObject { ["allowed"] = true } : new JsonObject { ["allowed"] = false, ["reason"] = a.IsTrial ? "trial_ended" : (a.PlanCode == null ? "no_subscription" : "expired") });
+            }
+            case "POST reset-link": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) { a.SubToken = State.NewToken(); a.SubRev++; return Json(new JsonObject { ["subUrl"] = "https://subscription.example/s/" + a.SubToken }); } }
+            case "GET update/manifest":
+            {
+                // No release newer than the running build is published by this stand-in.
+                string version = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_VERSION");
+                if (string.IsNullOrEmpty(version)) return Empty(204);
+                return Json(new JsonObject { ["version"] = version, ["url"] = "https://backend.example/app/v1/update/blob/" + new string('0', 64), ["sha256"] = new string('0', 64), ["mandatory"] = false, ["notes"] = "", ["releasedAt"] = Iso(DateTime.UtcNow) });
+            }
+            case "GET update/keys": case "GET update/release": return Empty(204);
+            case "GET app-devices": return AppDevices(ctx);
+            case "GET payments": return PaymentsList(ctx);
+            case "GET vpn-devices":
+            {
+                var a = Bearer(ctx); if (a == null) return Unauthorized();
+                var list = new JsonArray();
+                lock (_s.Lock) foreach (var d in a.Devices) list.Add(new JsonObject { ["publicId"] = "v" + d.GetHashCode().ToString("x"), ["title"] = "Windows", ["name"] = d, ["lastSeenAt"] = Iso(DateTime.UtcNow), ["platform"] = "windows" });
+                return Json(new JsonObject { ["status"] = "ok", ["devices"] = list });
+            }
+            case "POST vpn-devices/unlink-all": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) { a.Devices.Clear(); a.Uuid = Guid.NewGuid(); a.SubRev++; } return Empty(204); }
+            case "GET plans": return Json(PlansJson());
+            case "POST pay": case "POST topup": return Pay(ctx, json, rest == "topup");
+            case "GET plan-change": return Json(new JsonObject { ["kind"] = "none" });
+            case "POST offer/retention": return Json(new JsonObject { ["available"] = false, ["reason"] = "no_offer", ["offer"] = null });
+            case "GET offer": { if (Bearer(ctx) == null) return Unauthorized(); return Json(new JsonObject { ["offer"] = null }); }
+            case "GET offer/public": return Tagged(ctx, new JsonObject { ["offer"] = null });
+            case "POST offer/claim": return Error(422, "claim_invalid", "no such claim");
+            case "POST autorenew": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) a.AutoRenew = json["enabled"]?.GetValue<bool>() ?? false; return Json(new JsonObject { ["autoRenew"] = a.AutoRenew }); }
+            case "GET topups": return Json(new JsonObject { ["topups"] = new JsonArray(new JsonObject { ["code"] = "traffic_10", ["title"] = "10 ГБ", ["gb"] = 10, ["priceRub"] = 150 }) });
+            case "GET billing":
+            {
+                var a = Bearer(ctx); if (a == null) return Unauthorized();
+                lock (_s.Lock) return Json(new JsonObject { ["recurrentsAvailable"] = true, ["methods"] = new JsonArray(a.Cards.Select(c => (JsonNode)c.DeepClone()).ToArray()), ["autoRenew"] = a.AutoRenew, ["nextChargeAt"] = a.AutoRenew ? Iso(a.ExpireAt) : null, ["planTitle"] = a.PlanTitle });
+            }
+            case "GET chat/messages": return ChatMessages(ctx);
+            case "POST chat/messages": return ChatSend(ctx, json);
+            case "POST chat/read": return Bearer(ctx) == null ? Unauthorized() : Empty(204);
+            case "POST chat/attachments": return await Upload(ctx);
+            case "GET promos": return Tagged(ctx, Promos());
+            case "POST promos/events": return Empty(204);
+            case "POST attribution/events":
+            {
+                string key = ctx.Request.Headers["Idempotency-Key"].ToString();
+                bool duplicate = !string.IsNullOrEmpty(key) && !_s.Attributed.TryAdd(key, Str(json, "event_name") ?? "");
+                return Json(new JsonObject { ["accepted"] = true, ["reason"] = "accepted", ["attributed"] = false, ["duplicate"] = duplicate });
+            }
+            case "POST attribution/bind": return Bearer(ctx) == null ? Error(401, "auth_rejected", "no session") : Empty(204);
+            case "GET content": return Tagged(ctx, Content());
+            case "GET bypass": return Tagged(ctx, Bypass());
+            case "GET bypass/ipranges": return Tagged(ctx, new JsonObject { ["version"] = "r-2026-12-01", ["country"] = "RU", ["updatedAt"] = "2026-12-01T00:00:00Z", ["ttlSeconds"] = 21600, ["v4"] = new JsonArray("5.8.0.0/16", "77.88.0.0/18", "87.250.224.0/19"), ["v6"] = new JsonArray("2a02:6b8::/32") });
+            case "POST heartbeat": return await Heartbeat(ctx, json);
+            case "POST telemetry":
+            {
+                int lines = body.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
+                return Json(new JsonObject { ["accepted"] = lines });
+            }
+            case "GET locations": return Json(LocationsJson());
+            case "POST locations/request": return Bearer(ctx) == null ? Unauthorized() : Json(new JsonObject { ["reply"] = "received" });
+            case "POST locations/pings": return Empty(204);
+            case "GET support/contacts":
+                return Json(new JsonObject
+                {
+                    ["telegram"] = new JsonObject { ["username"] = "sylevik_support", ["url"] = "https://t.me/sylevik_support", ["title"] = "Telegram" },
+                    ["email"] = new JsonObject { ["address"] = "support@sylevik.example", ["url"] = "mailto:support@sylevik.example", ["title"] = "Почта" },
+                    ["hours"] = "10:00–22:00", ["responseTime"] = "обычно в течение часа",
+                });
+            case "GET quest": return Quest(ctx);
+            case "GET referral":
+            {
+                var a = Bearer(ctx); if (a == null) return Unauthorized();
+                lock (_s.Lock)
+                {
+                    int invited = _s.ById.Values.Count(x => x.InvitedBy == a.Id);
+                    int qualified = _s.ById.Values.Count(x => x.InvitedBy == a.Id && x.PlanCode != null);
+                    return Json(new JsonObject { ["code"] = a.ReferralCode, ["url"] = "https://sylevik.example/r/" + a.ReferralCode, ["invited"] = invited, ["qualified"] = qualified, ["daysEarned"] = qualified * 7, ["inviterDays"] = 7, ["canBind"] = a.InvitedBy == null });
+                }
+            }
+            case "POST referral/claim": return ReferralClaim(ctx, json);
+        }
+
+        if (rest.StartsWith("auth/")) return Auth(ctx, rest.Substring(5), json);
+        if (method == "POST" && seg.Length == 5 && seg[2] == "vpn-devices" && seg[4] == "unlink")
+        {
+            var a = Bearer(ctx); if (a == null) return Unauthorized();
+            lock (_s.Lock) { a.Devices.RemoveWhere(d => "v" + d.GetHashCode().ToString("x") == seg[3]); a.SubRev++; }
+            return Empty(204);
+        }
+        if (method == "GET" && seg.Length == 4 && seg[2] == "pay") return PayStatus(ctx, seg[3]);
+        if (method == "DELETE" && seg.Length == 4 && seg[2] == "cards")
+        {
+            var a = Bearer(ctx); if (a == null) return Unauthorized();
+            lock (_s.Lock) a.Cards.RemoveAll(c => c["id"]?.ToString() == seg[3]);
+            return Empty(204);
+        }
+        if (method == "GET" && seg.Length == 5 && seg[2] == "chat" && seg[3] == "attachments")
+        {
+            if (Bearer(ctx) == null) return Unauthorized();
+            lock (_s.Lock)
+                if (_s.Attachments.TryGetValue(seg[4], out var f)) return new Result { ContentType = f.Mime, Bytes = f.Bytes };
+            return Error(404, "not_found", "no such attachment");
+        }
+        if (seg.Length == 5 && seg[2] == "quest") return QuestAction(ctx, seg[4], json);
+        return Error(404, "not_found", path);
+    }
+
+    private Result Trial(HttpContext ctx, JsonObject json)
+    {
+        string hwid = Hwid(ctx);
+        bool newAccount = json["newAccount"]?.GetValue<bool>() ?? false;
+        lock (_s.Lock)
+        {
+            // The server's rule: one trial per device id. A device that had it gets its account back.
+            if (!newAccount && !string.IsNullOrEmpty(hwid) && _s.TrialByDevice.TryGetValue(hwid, out var known))
+            {
+                known.Devices.Add(hwid);
+                return Json(AccountJson(known, _s.IssueToken(known), new JsonObject { ["granted"] = false, ["reason"] = "already_used" }));
+            }
+            var a = _s.NewAccount();
+            a.Devices.Add(hwid);
+            JsonObject trial;
+            if (!string.IsNullOrEmpty(hwid) && !_s.TrialByDevice.ContainsKey(hwid))
+            {
+                _s.TrialByDevice[hwid] = a;
+                a.Status = "trial"; a.IsTrial = true; a.ExpireAt = DateTime.UtcNow.AddDays(3);
+                a.PlanTitle = "Пробный период"; a.DeviceLimit = 1; a.SubRev++;
+                trial = new JsonObject { ["granted"] = true, ["reason"] = null };
+            }
+            else trial = new JsonObject { ["granted"] = false, ["reason"] = "already_used" };
+            return Json(AccountJson(a, _s.IssueToken(a), trial));
+        }
+    }
+
+    private Result Auth(HttpContext ctx, string op, JsonObject json)
+    {
+        string email = (Str(json, "email") ?? "").Trim().ToLowerInvariant();
+        string password = Str(json, "password");
+        lock (_s.Lock)
+        {
+            Account me = Bearer(ctx);
+            switch (op)
+            {
+                case "login":
+                {
+                    if (!_s.ByEmail.TryGetValue(email, out var a) || a.PasswordHash != Hash(password ?? ""))
+                        return Error(401, "invalid_credentials", "wrong e-mail or password");
+                    a.Devices.Add(Hwid(ctx));
+                    return Json(AccountJson(a, _s.IssueToken(a)));
+                }
+                case "register":
+                {
+                    if (me == null) return Unauthorized();
+                    if (!email.Contains('@') || email.EndsWith("@example.invalid")) return Error(422, "bad_email_domain", "the mail domain does not take mail");
+                    if (_s.ByEmail.TryGetValue(email, out var owner) && owner != me) return Error(409, "email_taken", "the e-mail belongs to another account");
+                    me.PendingEmail = email; me.PasswordHash = Hash(password ?? ""); me.CodeAttempts = 3;
+                    SendCode(me, email);
+                    return Json(new JsonObject { ["mailSent"] = true });
+                }
+                case "verify":
+                {
+                    if (me == null) return Unauthorized();
+                    if (me.PendingEmail == null || Str(json, "code") != me.Code)
+                    {
+                        me.CodeAttempts = Math.Max(0, me.CodeAttempts - 1);
+                        return Error(400, "bad_code", "the code does not fit", new JsonObject { ["attempts_left"] = me.CodeAttempts });
+                    }
+                    _s.ByEmail[me.PendingEmail] = me;
+                    me.Email = me.PendingEmail; me.PendingEmail = null; me.Code = null; me.HasEmail = true;
+                    return Json(AccountJson(me, _s.IssueToken(me)));
+                }
+                case "recover":
+                {
+                    // Always 204, so no one can learn which addresses have accounts.
+                    if (_s.ByEmail.TryGetValue(email, out var a)) SendCode(a, email);
+                    return Empty(204);
+                }
+                case "reset":
+                {
+                    if (!_s.ByEmail.TryGetValue(email, out var a) || a.Code == null || Str(json, "code") != a.Code)
+                        return Error(400, "bad_code", "the code does not fit", new JsonObject { ["attempts_left"] = 2 });
+                    a.PasswordHash = Hash(password ?? ""); a.Code = null;
+                    // Other sessions end; their next call learns why.
+                    foreach (var t in _s.ByToken.Where(p => p.Value == a).Select(p => p.Key).ToList()) _s.ByToken.Remove(t);
+                    return Json(AccountJson(a, _s.IssueToken(a)));
+                }
+                case "email/check":
+                {
+                    if (me == null) return Unauthorized();
+                    bool exists = _s.ByEmail.TryGetValue(email, out var owner);
+                    return Json(new JsonObject { ["deliverable"] = email.Contains('@'), ["exists"] = exists, ["mine"] = exists && owner == me, ["suggestion"] = null });
+                }
+                case "email/claim":
+                {
+                    if (me == null) return Unauthorized();
+                    if (_s.ByEmail.TryGetValue(email, out var owner) && owner != me) return Error(409, "email_taken", "the e-mail belongs to another account");
+                    me.PendingEmail = email;
+                    SendCode(me, email);
+                    return Json(new JsonObject { ["mailSent"] = true });
+                }
+            }
+        }
+        return Error(404, "not_found", "auth/" + op);
+    }
+
+    private static void SendCode(Account a, string email)
+    {
+        a.Code = RandomNumberGenerator.GetInt32(0, 1000000).ToString("D6");
+        Console.WriteLine($"[mail] to {email}: your Sylevik code is {a.Code}");
+    }
+
+    private Result Subscription(HttpContext ctx, string token)
+    {
+        lock (_s.Lock)
+        {
+            var a = _s.ById.Values.FirstOrDefault(x => x.SubToken == token);
+            if (a == null) return Text("", status: 404);
+            string hwid = Hwid(ctx);
+            if (!string.IsNullOrEmpty(hwid)) a.Devices.Add(hwid);
+            var r = Text("");
+            r.Headers["profile-title"] = "Sylevik";
+            r.Headers["subscription-userinfo"] = "upload=0; download=0; total=0; expire=" + (a.ExpireAt.HasValue ? new DateTimeOffset(a.ExpireAt.Value).ToUnixTimeSeconds() : 0);
+            if (!a.Active)
+            {
+                // A stub: 200 without links, and the state says why.
+                r.Headers["x-sub-state"] = "expired";
+                r.Headers["announce"] = "Подписка закончилась";
+                return r;
+            }
+            if (a.Devices.Count > a.DeviceLimit && a.Devices.Count > 1)
+            {
+                r.Headers["x-sub-state"] = "device_limit";
+                return r;
+            }
+            r.Headers["x-sub-state"] = "active";
+            string wanted = ctx.Request.Headers["X-Ion-Location"].ToString().Trim().ToLowerInvariant();
+            var served = State.Locations.FirstOrDefault(l => l.Code == wanted);
+            IEnumerable<Location> list = served != null ? new[] { served } : State.Locations;
+            if (served != null) r.Headers["X-Ion-Location-Served"] = served.Code;
+            else if (wanted.Length > 0 && wanted != "auto") r.Headers["X-Ion-Location-Fallback"] = "unknown";
+            var sb = new StringBuilder();
+            foreach (var l in list)
+                sb.Append("vless://").Append(a.Uuid.ToString("D")).Append("@127.0.0.1:").Append(l.Port)
+                  .Append("?type=tcp&security=none&encryption=none#").Append(Uri.EscapeDataString(l.NameRu)).Append('\n');
+            r.Bytes = Encoding.UTF8.GetBytes(sb.ToString());
+            return r;
+        }
+    }
+
+    private JsonObject LocationsJson()
+    {
+        var list = new JsonArray();
+        foreach (var l in State.Locations)
+            list.Add(new JsonObject { ["code"] = l.Code, ["nameRu"] = l.NameRu, ["cityRu"] = l.CityRu, ["status"] = "ok", ["load"] = "low", ["selectable"] = true, ["nodes"] = new JsonArray(new JsonObject { ["host"] = "127.0.0.1", ["port"] = l.Port }) });
+        return new JsonObject { ["requestEnabled"] = true, ["locations"] = list };
+    }
+
+    private static JsonArray PlansJson()
+    {
+        var list = new JsonArray();
+        foreach (var p in State.Plans)
+            list.Add(new JsonObject { ["code"] = p.Code, ["title"] = p.Title, ["planCode"] = p.PlanCode, ["periodCode"] = p.Period, ["subtitle"] = "", ["deviceLimit"] = p.Devices, ["trafficGb"] = null, ["months"] = p.Months, ["priceRub"] = p.Price, ["autoRenewAvailable"] = true });
+        return list;
+    }
+
+    private Result Pay(HttpContext ctx, JsonObject json, bool topup)
+    {
+        var a = Bearer(ctx); if (a == null) return Unauthorized();
+        string code = Str(json, topup ? "code" : "planCode");
+        int price; string title;
+        if (topup)
+        {
+            if (code != "traffic_10") return Error(400, "plan_not_found", "no such top-up");
+            price = 150; title = "10 ГБ";
+        }
+        else
+        {
+            var plan = State.Plans.FirstOrDefault(p => p.Code == code);
+            if (plan.Code == null) return Error(400, "plan_not_found", "no such plan");
+            price = plan.Price; title = plan.Title;
+        }
+        if (json["useSavedMethod"]?.GetValue<bool>() == true && a.Cards.Count == 0) return Error(409, "no_saved_method", "no saved card");
+        lock (_s.Lock)
+        {
+            // A pending payment for the same plan is handed out again rather than doubled.
+            var pending = _s.Payments.Values.FirstOrDefault(p => p.AccountId == a.Id && p.PlanCode == code && p.Status == "pending");
+            bool reused = pending != null;
+            var pay = pending ?? new Payment { Id = _s.NewId("p"), AccountId = a.Id, PlanCode = code, PlanTitle = title, AmountRub = price, Kind = topup ? "traffic_topup" : "subscription", AutoRenew = json["autoRenew"]?.GetValue<bool>() ?? false };
+            _s.Payments[pay.Id] = pay;
+            if (!reused) a.Payments.Add(pay.Id);
+            return Json(new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = price });
+        }
+    }
+
+    private Result PayPage(string id)
+    {
+        lock (_s.Lock)
+        {
+            if (!_s.Payments.TryGetValue(id, out var p)) return Text("no such payment", status: 404);
+            p.OpenedAt ??= DateTime.UtcNow; p.OpenCount++;
+            return Text($"<html><body><h1>Оплата {p.AmountRub} ₽</h1><p>{p.PlanTitle}: платёж {p.Id} ожидает оплаты.</p><p>Это стенд: платёжной службы здесь нет.</p></body></html>", "text/html; charset=utf-8");
+        }
+    }
+
+    // The test's own call: the payment service reports the payment paid.
+    private Result MarkPaid(string id)
+    {
+        lock (_s.Lock)
+        {
+            if (!_s.Payments.TryGetValue(id, out var p)) return Error(404, "not_found", "no such payment");
+            if (p.Status == "succeeded") return Json(new JsonObject { ["status"] = p.Status });
+            p.Status = "succeeded"; p.PaidAt = DateTime.UtcNow;
+            var a = _s.ById[p.AccountId];
+            var plan = State.Plans.FirstOrDefault(x => x.Code == p.PlanCode);
+            if (plan.Code != null)
+            {
+                DateTime from = a.Active && !a.IsTrial ? a.ExpireAt.Value : DateTime.UtcNow;
+                a.ExpireAt = from.AddMonths(plan.Months);
+                a.Status = "active"; a.IsTrial = false; a.PlanCode = plan.Code; a.PlanTitle = plan.Title; a.DeviceLimit = plan.Devices; a.AutoRenew = p.AutoRenew;
+            }
+            a.SubRev++;
+            return Json(new JsonObject { ["status"] = p.Status });
+        }
+    }
+
+    private Result PayStatus(HttpContext ctx, string id)
+    {
+        var a = Bearer(ctx); if (a == null) return Unauthorized();
+        lock (_s.Lock)
+        {
+            if (!_s.Payments.TryGetValue(id, out var p) || p.AccountId != a.Id) return Error(404, "not_found", "no such payment");
+            return Json(new JsonObject { ["status"] = p.Status, ["expireAt"] = Iso(a.ExpireAt), ["autoRenew"] = a.AutoRenew, ["amountRub"] = p.AmountRub, ["confirmationOpenedAt"] = Iso(p.OpenedAt), ["confirmationOpenCount"] = p.OpenCount, ["confirmationReturnedAt"] = null });
+        }
+    }
+
+    private Result PaymentsList(HttpContext ctx)
+    {
+        var a = Bearer(ctx); if (a == null) return Unauthorized();
+        var list = new JsonArray();
+        lock (_s.Lock)
+            foreach (var id in Enumerable.Reverse(a.Payments))
+            {
+                var p = _s.Payments[id];
+                list.Add(new JsonObject { ["id"] = p.Id, ["kind"] = p.Kind, ["status"] = p.Status, ["planTitle"] = p.PlanTitle, ["amountRub"] = p.AmountRub, ["discountRub"] = 0, ["refundedAmountRub"] = 0, ["refundPending"] = false, ["createdAt"] = Iso(p.CreatedAt), ["paidAt"] = Iso(p.PaidAt), ["periodCode"] = p.PlanCode?.Split('_').Last() });
+            }
+        return Json(new JsonObject { ["hasMore"] = false, ["nextCursor"] = null, ["payments"] = list });
+    }
+
+    private Result AppDevices(HttpContext ctx)
+    {
+        var a = Bearer(ctx); if (a == null) return Unauthorized();
+        string me = Hwid(ctx);
+        var list = new JsonArray();
+        lock (_s.Lock)
+            foreach (var d in a.Devices)
+                list.Add(new JsonObject { ["publicId"] = "d" + d.GetHashCode().ToString("x"), ["appBuild"] = "legacy", ["osName"] = "Windows", ["osVersion"] = "10.0", ["appOnline"] = d == me, ["lastSeenAt"] = Iso(DateTime.UtcNow), ["isCurrent"] = d == me, ["platform"] = "windows", ["deviceName"] = d == me ? "Этот компьютер" : "Компьютер", ["vpnDeviceId"] = "v" + d.GetHashCode().ToString("x"), ["firstSeenAt"] = Iso(DateTime.UtcNow) });
+        return Json(new JsonObject { ["truncated"] = false, ["onlineWindowS"] = 300, ["devices"] = list });
+    }
+
+    private Result ChatMessages(HttpContext ctx)
+    {
+        var a = Bearer(ctx); if (a == null) return Unauthorized();
+        int.TryParse(ctx.Request.Query["afterId"], out int after);
+        lock (_s.Lock)
+            return Json(new JsonObject
+            {
+                ["messages"] = new JsonArray(a.Chat.Where(m => (int)m["id"] > after).Select(m => (JsonNode)m.DeepClone()).ToArray()),
+                ["gate"] = new JsonObject { ["blocked"] = false, ["allowRead"] = true, ["rev"] = 1 },
+            });
+    }
+
+    private Result ChatSend(HttpContext ctx, JsonObject json)
+    {
+        var a = Bearer(ctx); if (a == null) return Unauthorized();
+        string text = Str(json, "text") ?? "";
+        if (text.Length > 2000) return Error(422, "validation", "text too long");
+        lock (_s.Lock)
+        {
+            int id = _s.NextMessageId++;
+            var attachments = new JsonArray();
+            var files = new JsonArray();
+            if (json["attachmentIds"] is JsonArray ids)
+                foreach (var node in ids)
+                {
+                    string att = node?.ToString();
+                    if (att == null || !_s.Attachments.TryGetValue(att, out var f)) return Error(400, "bad_file", "unknown attachment " + att);
+                    if (f.Mime.StartsWith("image/")) attachments.Add(new JsonObject { ["kind"] = "image", ["id"] = att, ["bytes"] = f.Bytes.Length, ["mime"] = f.Mime, ["width"] = 0, ["height"] = 0 });
+                    else files.Add(new JsonObject { ["kind"] = "file", ["id"] = att, ["name"] = f.Name, ["mime"] = f.Mime, ["bytes"] = f.Bytes.Length, ["available"] = true });
+                }
+            string ts = Iso(DateTime.UtcNow);
+            a.Chat.Add(new JsonObject { ["id"] = id, ["author"] = "user", ["text"] = text, ["ts"] = ts, ["attachments"] = attachments, ["files"] = files });
+            Console.WriteLine($"[support] account {a.Id} ({a.SupportCode}) wrote: {text}");
+            return Json(new JsonObject { ["id"] = id, ["ts"] = ts });
+        }
+    }
+
+    private async Task<Result> Upload(HttpContext ctx)
+    {
+        var a = Bearer(ctx); if (a == null) return Unauthorized();
+        if (ctx.Request.ContentLength > 20 * 1024 * 1024) return Error(413, "too_large", "file too large");
+        var form = await ctx.Request.ReadFormAsync();
+        var file = form.Files.FirstOrDefault();
+        if (file == null || file.Length == 0) return Error(400, "bad_file", "no file part");
+        var ms = new MemoryStream();
+        await file.CopyToAsync(ms);
+        string mime = string.IsNullOrEmpty(file.ContentType) ? "application/octet-stream" : file.ContentType;
+        string id = _s.NewId("att_");
+        lock (_s.Lock) _s.Attachments[id] = (mime, file.FileName, ms.ToArray());
+        return Json(new JsonObject { ["id"] = id, ["kind"] = mime.StartsWith("image/") ? "image" : "file", ["name"] = file.FileName, ["mime"] = mime, ["bytes"] = ms.Length, ["width"] = 0, ["height"] = 0 });
+    }
+
+    private async Task<Result> Heartbeat(HttpContext ctx, JsonObject json)
+    {
+        var a = Bearer(ctx);
+        int.TryParse(ctx.Request.Query["wait"], out int wait);
+        int seen;
+        lock (_s.Lock) seen = a?.SubRev ?? 0;
+        // A long poll: the answer comes early when the account changes.
+        for (int waited = 0; a != null && waited < Math.Min(wait, 25) * 1000; waited += 250)
+        {
+            lock (_s.Lock) if (a.SubRev != seen) break;
+            await Task.Delay(250);
+        }
+        int unread;
+        lock (_s.Lock) unread = a == null ? 0 : a.Chat.Count(m => (string)m["author"] == "support");
+        var o = new JsonObject
+        {
+            ["questRev"] = 1, ["bypassRev"] = "2026-12-01a", ["ipRangesRev"] = "r-2026-12-01", ["offerId"] = null,
+            ["trialOffer"] = false, ["debugLog"] = false,
+            ["notices"] = new JsonObject { ["supportUnread"] = unread, ["offerPending"] = false, ["offerCampaignId"] = null },
+            ["serviceNotices"] = new JsonArray(), ["broadcasts"] = new JsonArray(),
+            ["supportGate"] = new JsonObject { ["blocked"] = false, ["allowRead"] = true, ["title"] = null, ["message"] = null, ["until"] = null, ["rev"] = 1 },
+            ["nextS"] = 60,
+        };
+        if (a != null) lock (_s.Lock) o["subRev"] = a.SubRev;
+        return Json(o);
+    }
+
+    private Result Quest(HttpContext ctx)
+    {
+        var a = Bearer(ctx);
+        if (a == null) return Unauthorized();
+        lock (_s.Lock) return Json(QuestJson(a));
+    }
+
+    private static JsonObject QuestJson(Account a) => new JsonObject
+    {
+        ["quest"] = new JsonObject
+        {
+            ["id"] = "q_review", ["rev"] = 1, ["status"] = "active", ["tab"] = true, ["tabTitle"] = "Задание", ["endsAt"] = "2027-12-31T00:00:00Z", ["slotsLeft"] = 37,
+            ["title"] = "Отзыв о Sylevik", ["reward"] = "30 дней бесплатно", ["intro"] = "Расскажите о Sylevik и получите месяц.", ["task"] = "Опубликуйте отзыв и пришлите ссылку.",
+            ["links"] = new JsonArray(), ["form"] = new JsonObject { ["fields"] = new JsonArray(new JsonObject { ["key"] = "url", ["kind"] = "url", ["label"] = "Ссылка на отзыв", ["required"] = true, ["placeholder"] = "https://", ["maxLen"] = 500 }) },
+        },
+        ["participation"] = new JsonObject { ["state"] = a.QuestState, ["attempt"] = a.QuestAttempt, ["report"] = a.QuestReport?.DeepClone() },
+    };
+
+    private Result QuestAction(HttpContext ctx, string action, JsonObject json)
+    {
+        var a = Bearer(ctx); if (a == null) return Unauthorized();
+        lock (_s.Lock)
+        {
+            if (action == "start")
+            {
+                if (a.QuestState != "available") return Error(409, "state_changed", "already started");
+                a.QuestState = "started"; a.QuestAttempt = 1;
+            }
+            else if (action == "submit")
+            {
+                if (a.QuestState != "started") return Error(409, "state_changed", "not started");
+                string url = json["values"]?["url"]?.ToString();
+                if (string.IsNullOrEmpty(url) || !url.StartsWith("https://")) return Error(422, "validation", "bad report", new JsonObject { ["fields"] = new JsonObject { ["url"] = "Нужна ссылка https://" } });
+                a.QuestState = "submitted"; a.QuestReport = (JsonObject)json["values"].DeepClone();
+            }
+            else return Error(404, "quest_not_found", action);
+            return Json(QuestJson(a));
+        }
+    }
+
+    private Result ReferralClaim(HttpContext ctx, JsonObject json)
+    {
+        var a = Bearer(ctx); if (a == null) return Unauthorized();
+        string code = (Str(json, "code") ?? "").Trim().ToUpperInvariant();
+        lock (_s.Lock)
+        {
+            if (code.Length < 4) return Error(400, "bad_code", "bad code");
+            var inviter = _s.ById.Values.FirstOrDefault(x => x.ReferralCode == code);
+            if (inviter == null) return Error(404, "code_not_found", "no such code");
+            if (inviter == a) return Error(409, "self_invite", "own code");
+            if (a.InvitedBy != null) return Error(409, "already_bound", "already bound");
+            a.InvitedBy = inviter.Id;
+            return Json(new JsonObject { ["ok"] = true });
+        }
+    }
+
+    private static JsonObject Promos() => new JsonObject
+    {
+        ["rev"] = 1, ["ttlS"] = 3600, ["autoplayS"] = 0,
+        ["slides"] = new JsonArray(new JsonObject
+        {
+            ["id"] = "family", ["ver"] = 1, ["kind"] = "card", ["style"] = "gift", ["icon"] = "devices",
+            ["title"] = "Семейная подписка", ["text"] = "До пяти устройств в одной подписке.",
+            ["action"] = new JsonObject { ["type"] = "screen", ["screen"] = "plans" },
+        }),
+    };
+
+    private static JsonObject Doc(string id, string title, params JsonObject[] blocks) => new JsonObject { ["id"] = id, ["ver"] = 1, ["kind"] = "system", ["muteable"] = false, ["title"] = title, ["blocks"] = new JsonArray(blocks) };
+
+    private static JsonObject Content() => new JsonObject
+    {
+        ["rev"] = 1, ["ttlS"] = 21600,
+        ["docs"] = new JsonObject
+        {
+            ["tg"] = Doc("d:1", "Прокси для Telegram", new JsonObject { ["id"] = "lead", ["kind"] = "lead", ["text"] = "Telegram может ходить через Sylevik." }, new JsonObject { ["id"] = "steps", ["kind"] = "steps", ["items"] = new JsonArray("Откройте Telegram", "Нажмите «Добавить прокси»") }, new JsonObject { ["id"] = "add", ["kind"] = "button", ["style"] = "primary", ["label"] = "Добавить прокси", ["action"] = "tg_add_proxy" }),
+            ["device2"] = Doc("d:2", "Второе устройство", new JsonObject { ["id"] = "lead", ["kind"] = "lead", ["text"] = "Подключите телефон по ключу из профиля." }),
+            ["site"] = Doc("d:3", "Сайт", new JsonObject { ["id"] = "text", ["kind"] = "text", ["text"] = "Личный кабинет — на сайте." }, new JsonObject { ["id"] = "open", ["kind"] = "button", ["style"] = "secondary", ["label"] = "Открыть сайт", ["action"] = "open_url", ["url"] = "https://sylevik.example/" }),
+            ["legal_offer"] = Doc("d:4", "Публичная оферта", new JsonObject { ["id"] = "t", ["kind"] = "text", ["text"] = "Текст оферты." }),
+            ["legal_privacy"] = Doc("d:5", "Политика конфиденциальности", new JsonObject { ["id"] = "t", ["kind"] = "text", ["text"] = "Текст политики." }),
+        },
+        ["feed"] = new JsonArray(new JsonObject
+        {
+            ["id"] = "d:14", ["ver"] = 1, ["title"] = "Добро пожаловать", ["tone"] = "normal", ["createdAt"] = "2026-12-01T00:00:00Z", ["dismissible"] = true,
+            ["blocks"] = new JsonArray(new JsonObject { ["kind"] = "text", ["text"] = "Sylevik защищает соединение одним нажатием." }, new JsonObject { ["kind"] = "button", ["label"] = "Тарифы", ["style"] = "primary", ["action"] = "open_plans" }),
+        }),
+    };
+
+    private static JsonObject Bypass() => new JsonObject
+    {
+        ["listVersion"] = "2026-12-01a", ["ttlSeconds"] = 21600, ["updatedAt"] = "2026-12-01T00:00:00Z",
+        ["entries"] = new JsonArray(
+            new JsonObject { ["domain"] = "sberbank.ru", ["match"] = "suffix", ["category"] = "bank" },
+            new JsonObject { ["domain"] = "gosuslugi.ru", ["match"] = "suffix", ["category"] = "gov" },
+            new JsonObject { ["domain"] = "ozon.ru", ["match"] = "suffix", ["category"] = "shop" }),
+        ["apps"] = new JsonArray(),
+        ["keep"] = new JsonArray(),
+    };
+}
