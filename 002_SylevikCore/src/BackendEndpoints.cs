@@ -113,7 +113,7 @@ namespace Sylevik.Core
         }
 
         /// <summary>Records a probe of the primary; an answer switches back to it.</summary>
-        internal void NotePrimaryProbe(bool answered)
+        public void NotePrimaryProbe(bool answered)
         {
             int from;
             lock (_sync)

@@ -17,13 +17,11 @@ namespace Sylevik.Core
         private static DateTime _firstSeenUtc;
         private static bool _loaded;
 
-        internal static string PathOverride { get; set; }
-
         private static string FilePath
         {
             get
             {
-                return PathOverride ?? Path.Combine(
+                return Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Sylevik", "key-seen.txt");
             }
         }

@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using Sylevik.Core;
+using Xunit;
+
+namespace Sylevik.Tests
+{
+    public class HttpTests
+    {
+        private static ApiException NoAnswer(WebExceptionStatus status)
+        {
+            return new ApiException(0, "network_error", "x", new WebException("x", status));
+        }
+
+        [Fact]
+        public void GetIsRepeatedAfterAGatewayErrorButNotAfterARefusal()
+        {
+            var sleeps = new List<int>();
+            int calls = 0;
+            string answer = ApiRetry.Run(ApiRetry.Schedule("GET", "/app/v1/me"), () =>
+            {
+                if (++calls < 3) throw new ApiException(503, "http_503", "busy");
+                return "ok";
+            }, sleeps.Add, ApiRetry.IsRetryable);
+            Assert.Equal("ok", answer);
+            Assert.Equal(2, sleeps.Count);
+
+            calls = 0;
+            Assert.Throws<ApiException>(() => ApiRetry.Run<string>(ApiRetry.Schedule("GET", "/app/v1/me"),
+                () => { calls++; throw new ApiException(401, "invalid_token", "no"); }));
+            Assert.Equal(1, calls);
+        }
+
+        [Fact]
+        public void PostIsRepeatedOnlyWhenTheRequestNeverLeft()
+        {
+            var schedule = ApiRetry.Schedule("POST", "/app/v1/pay");
+            int calls = 0;
+            // A timeout may have reached the server: repeating could pay twice.
+            var timeout = Assert.Throws<ApiException>(() => ApiRetry.Run<string>(schedule, () => { calls++; throw NoAnswer(WebExceptionStatus.Timeout); }));
+            Assert.Equal(1, calls);
+            Assert.False(ApiRetry.IsPreSend(timeout));
+            Assert.True(ApiRetry.IsTransient(timeout));
+            Assert.Equal(WebExceptionStatus.Timeout, ApiRetry.WebStatusOf(timeout));
+
+            calls = 0;
+            Assert.Throws<ApiException>(() => ApiRetry.Run<string>(schedule, () => { calls++; throw NoAnswer(WebExceptionStatus.ConnectFailure); },
+                ms => { }, ApiRetry.IsPreSend));
+            Assert.Equal(3, calls);
+            Assert.True(ApiRetry.IsNameResolutionFailure(NoAnswer(WebExceptionStatus.NameResolutionFailure)));
+            Assert.False(ApiRetry.IsTransient(new ApiException(500, "http_500", "x")));
+        }
+
+        [Fact]
+        public void RepeatedFailuresMoveRequestsToTheFallbackHostAndAProbeBringsThemBack()
+        {
+            var endpoints = BackendEndpoints.Instance;
+            var saved = new List<string>();
+            var log = new List<string>();
+            endpoints.Persist = saved.Add;
+            endpoints.Log = log.Add;
+            try
+            {
+                endpoints.Restore("backend.example");
+                Assert.Equal("backend.example", ApiHttp.CreateRequest("https://backend.example/app/v1/me").RequestUri.Host);
+
+                endpoints.NoteFailure("backend.example", "dns");
+                Assert.Equal(0, endpoints.ActiveIndex);
+                // A failure of a host that is not active does not count.
+                endpoints.NoteFailure("sylevik.example", "dns");
+                endpoints.NoteFailure("backend.example", "connect");
+                Assert.Equal(1, endpoints.ActiveIndex);
+                Assert.Equal(new[] { "sylevik.example" }, saved.ToArray());
+
+                var moved = ApiHttp.CreateRequest("https://backend.example/app/v1/me?x=1");
+                Assert.Equal("https://sylevik.example/app/v1/me?x=1", moved.RequestUri.AbsoluteUri);
+                // Addresses on other hosts are used as given.
+                Assert.Equal("127.0.0.1", ApiHttp.CreateRequest("http://127.0.0.1:9/x").RequestUri.Host);
+                Assert.True(endpoints.ShouldProbePrimary());
+
+                endpoints.NotePrimaryProbe(true);
+                Assert.Equal(0, endpoints.ActiveIndex);
+                Assert.False(endpoints.ShouldProbePrimary());
+                Assert.Equal("backend.example", saved[saved.Count - 1]);
+                Assert.Equal("update from host#0", BackendEndpoints.RedactHosts("update from BACKEND.example"));
+            }
+            finally
+            {
+                endpoints.Persist = null;
+                endpoints.Log = null;
+                endpoints.Restore("backend.example");
+            }
+        }
+
+        [Fact]
+        public void UnknownSavedHostKeepsThePrimary()
+        {
+            var endpoints = BackendEndpoints.Instance;
+            endpoints.Restore("evil.example");
+            Assert.Equal("backend.example", endpoints.ActiveHost);
+        }
+
+        [Fact]
+        public void TlsFailureExplainsTheNextNetworkErrorText()
+        {
+            const string fallback = "no network";
+            SecureTransport.NoteFailure(WebExceptionStatus.ConnectFailure);
+            string before = SecureTransport.DescribeNetworkFailure(fallback);
+            SecureTransport.NoteFailure(WebExceptionStatus.TrustFailure);
+            Assert.Same(fallback, before);
+            Assert.Equal(SecureTransport.TlsFailureText, SecureTransport.DescribeNetworkFailure(fallback));
+        }
+    }
+}
