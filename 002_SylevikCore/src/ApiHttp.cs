@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Net;
+using System.Text;
 
 namespace Sylevik.Core
 {
@@ -89,6 +91,16 @@ namespace Sylevik.Core
                 answered = false;
             }
             BackendEndpoints.Instance.NotePrimaryProbe(answered);
+        }
+
+        /// <summary>The body of an answer as UTF-8 text; no stream reads as empty.</summary>
+        public static string ReadBody(HttpWebResponse response)
+        {
+            var stream = response.GetResponseStream();
+            if (stream == null) return string.Empty;
+            using (stream)
+            using (var reader = new StreamReader(stream, Encoding.UTF8))
+                return reader.ReadToEnd();
         }
 
         /// <summary>The failure word for a status that means the host itself is not reachable; null otherwise.</summary>

@@ -248,7 +248,7 @@ namespace Sylevik.Core
             {
                 using (var s = request.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
                 using (var response = ApiHttp.GetResponse(request))
-                    return ReadBody(response);
+                    return ApiHttp.ReadBody(response);
             }
             catch (WebException ex)
             {
@@ -257,20 +257,11 @@ namespace Sylevik.Core
                 using (response)
                 {
                     string body;
-                    try { body = ReadBody(response); }
+                    try { body = ApiHttp.ReadBody(response); }
                     catch (Exception) { body = response.StatusDescription; }
                     throw TrialApi.ParseError((int)response.StatusCode, body);
                 }
             }
-        }
-
-        private static string ReadBody(HttpWebResponse response)
-        {
-            var stream = response.GetResponseStream();
-            if (stream == null) return string.Empty;
-            using (stream)
-            using (var reader = new StreamReader(stream, Encoding.UTF8))
-                return reader.ReadToEnd();
         }
     }
 }

@@ -90,19 +90,11 @@ namespace Sylevik.Core
 
         private static bool TryParseTrojan(string raw, out VlessLink link)
         {
-            link = null;
-            string authority, remark;
+            string password;
             Dictionary<string, string> query;
-            VlessLink.SplitUrl(raw.Substring("trojan://".Length), out authority, out query, out remark);
-            string user, host;
-            int port;
-            if (!VlessLink.SplitAuthority(authority, out user, out host, out port)) return false;
-            string password = VlessLink.Unescape(user);
-            if (password.Length == 0) return false;
-            var parsed = new VlessLink { Protocol = "trojan", Password = password, Host = host, Port = port, Remark = remark, RawLink = raw };
             // Trojan runs over TLS unless the link says otherwise.
-            parsed.ApplyQuery(query, "tls");
-            link = parsed;
+            if (!VlessLink.TryParseUserLink(raw, "trojan", "tls", out link, out password, out query)) return false;
+            link.Password = password;
             return true;
         }
 

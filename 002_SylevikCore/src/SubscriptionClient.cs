@@ -57,7 +57,7 @@ namespace Sylevik.Core
             request.Headers[LocationHeader] = ServerLocations.HeaderValue(requested);
             using (var response = ApiHttp.GetResponse(request))
             {
-                string body = ReadBody(response);
+                string body = ApiHttp.ReadBody(response);
                 return Read((int)response.StatusCode, response.Headers, body, requested);
             }
         }
@@ -148,15 +148,6 @@ namespace Sylevik.Core
         private static string Lower(string value)
         {
             return value == null ? null : value.ToLowerInvariant();
-        }
-
-        private static string ReadBody(HttpWebResponse response)
-        {
-            var stream = response.GetResponseStream();
-            if (stream == null) return string.Empty;
-            using (stream)
-            using (var reader = new StreamReader(stream, Encoding.UTF8))
-                return reader.ReadToEnd();
         }
     }
 }

@@ -87,32 +87,37 @@ namespace Sylevik.Core
         public static bool TryParse(string text, out VlessLink link)
         {
             link = null;
-            if (text == null) return false;
-            string raw = text.Trim();
+            string raw = (text ?? string.Empty).Trim();
             if (!raw.StartsWith("vless://", StringComparison.OrdinalIgnoreCase)) return false;
-            string rest = raw.Substring("vless://".Length);
+            VlessLink parsed;
+            string user;
             Dictionary<string, string> query;
-            string remark, authority;
-            SplitUrl(rest, out authority, out query, out remark);
-            string user, host;
-            int port;
-            if (!SplitAuthority(authority, out user, out host, out port)) return false;
-            user = Unescape(user);
-            if (user.Length == 0) return false;
-            var parsed = new VlessLink
-            {
-                Protocol = "vless",
-                Uuid = user,
-                Host = host,
-                Port = port,
-                Remark = remark,
-                RawLink = raw,
-            };
+            if (!TryParseUserLink(raw, "vless", "none", out parsed, out user, out query)) return false;
             // A vless link may only ask for no encryption.
             string encryption = Get(query, "encryption");
             if (encryption.Length > 0 && !string.Equals(encryption, "none", StringComparison.OrdinalIgnoreCase)) return false;
-            parsed.ApplyQuery(query, "none");
+            parsed.Uuid = user;
             link = parsed;
+            return true;
+        }
+
+        /// <summary>
+        /// Parses <c>scheme://user@host:port?query#remark</c>, the form of vless and trojan links:
+        /// address, remark and the query keys; <paramref name="user"/> is the decoded user part,
+        /// which must not be empty.
+        /// </summary>
+        internal static bool TryParseUserLink(string raw, string protocol, string defaultSecurity,
+            out VlessLink link, out string user, out Dictionary<string, string> query)
+        {
+            link = null;
+            string remark, authority, host;
+            int port;
+            SplitUrl(raw.Substring(raw.IndexOf("://", StringComparison.Ordinal) + 3), out authority, out query, out remark);
+            if (!SplitAuthority(authority, out user, out host, out port)) return false;
+            user = Unescape(user);
+            if (user.Length == 0) return false;
+            link = new VlessLink { Protocol = protocol, Host = host, Port = port, Remark = remark, RawLink = raw };
+            link.ApplyQuery(query, defaultSecurity);
             return true;
         }
 
