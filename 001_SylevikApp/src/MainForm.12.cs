@@ -506,7 +506,7 @@ namespace Sylevik.App
                             try
                             {
                                 int stepNodeStart = Environment.TickCount;
-                                NodeAddressResult resolved;
+                                TunnelAddressResolution resolved;
                                 try
                                 {
                                     addresses.Resolve("probe.tunnel.example", probeHosts);
@@ -662,8 +662,10 @@ namespace Sylevik.App
                             AppLog.Write(coreIpRanges == null ? "bypass_ip.txt (pfsense): пусто"
                                 : "bypass_ip.txt (pfsense): в core-range добавлено IP-префиксов "
                                     + coreIpRanges.Count.ToString(CultureInfo.InvariantCulture));
-                            _core.Start(config, XrayProcess.Inbounds(_sessionPorts.Pair), EntryTemplateOf(epoch),
-                                _attemptDirectRules, RollbackHintPathOf(epoch));
+                            // The core is launched with ConfigPath, so the config is written first.
+                            File.WriteAllText(AppPaths.ConfigPath, config);
+                            PrepareCoreLogRun(active, plan == null ? null : plan.DialAddress, config);
+                            _core.Start(AppPaths.CoreExePath, AppPaths.ConfigPath, AppPaths.CoreLogPath, epoch);
                         }))
                         {
                             return;

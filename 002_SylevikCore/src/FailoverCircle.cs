@@ -42,6 +42,9 @@ namespace Sylevik.Core
 
         public FailoverPolicy Policy { get { return _policy; } }
 
+        /// <summary>Подписка в этой попытке уже обновлялась.</summary>
+        public bool RefreshUsed { get { return _policy.RefreshUsed; } }
+
         /// <summary>Общая вина источника: один экземпляр на весь круг.</summary>
         public SharedFailureDetector Shared { get { return _shared; } }
 

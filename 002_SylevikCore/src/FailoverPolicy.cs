@@ -195,10 +195,25 @@ namespace Sylevik.Core
             return null;
         }
 
-        public ICollection<string> TriedKeys
+        public List<string> TriedKeys
         {
-            // Returns a copy, so callers cannot change the tried set.
-            get { return new HashSet<string>(_tried, StringComparer.OrdinalIgnoreCase); }
+            // Returns a copy in first-tried order, so callers cannot change the tried set.
+            get { return new List<string>(_triedOrder); }
+        }
+
+        /// <summary>
+        /// Keys of a circle that stopped with nodes left untried, kept so the next attempt can
+        /// continue the circle from them; null when the circle ended with nothing to continue.
+        /// </summary>
+        public List<string> Remembered { get; private set; }
+
+        /// <summary>
+        /// Запоминает опробованные ключи для продолжения круга; null — продолжать нечего.
+        /// </summary>
+        public void Remember(ICollection<string> keys)
+        {
+            // A copy, so later changes to the caller's list do not reach the memory.
+            Remembered = keys == null ? null : new List<string>(keys);
         }
 
         /// <summary>
