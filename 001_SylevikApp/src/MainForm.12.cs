@@ -848,7 +848,18 @@ namespace Sylevik.App
                         ElapsedMs = delegate { return Environment.TickCount - circleStartTick; },
                         IsStale = delegate { return IsStale(epoch); },
                         RecheckNoInternet = delegate(VerifyResult failed) { return RecheckNoInternetVerdict(epoch, active, mode, failed, probeHosts); },
-                        AddressMoved = delegate(VerifyResult failed, bool credited) { return addresses.OnProbeFailure(failed, credited, _circleChecks, active); },
+                        AddressMoved = delegate(VerifyResult failed, bool credited)
+                        {
+                            // The stale-address check runs only when the budget allows a retry and
+                            // a full-tunnel step pinned a dial address; its time is kept out of the
+                            // circle clock.
+                            int staleTicks;
+                            bool retry = StaleAddressGuardRetries(epoch, active,
+                                mode == ConnectionMode.FullTunnel && plan != null && credited ? plan.DialAddress : null,
+                                staleGuard, addresses, out staleTicks);
+                            circleStartTick += staleTicks;
+                            return retry;
+                        },
                         CauseOf = delegate(VerifyResult failed) { return FairCauseOf(failed, mode); },
                         Burned = BurnAttempt,
                         Profiles = delegate { return _profiles; },
