@@ -9,7 +9,7 @@ namespace Sylevik.Core
     public class OwnedProcessStopResult
     {
         /// <summary>Processes that matched the image name and, when one was given, the expected path.</summary>
-        public int OwnedCount { get; set; }
+        public int FoundCount { get; set; }
         /// <summary>Owned processes that are gone after the sweep.</summary>
         public int StoppedCount { get; set; }
         /// <summary>The process list could not be read, so nothing is known about owned processes.</summary>
@@ -25,7 +25,7 @@ namespace Sylevik.Core
 
         public string Summary()
         {
-            return "owned=" + OwnedCount.ToString(CultureInfo.InvariantCulture)
+            return "found=" + FoundCount.ToString(CultureInfo.InvariantCulture)
                 + " stopped=" + StoppedCount.ToString(CultureInfo.InvariantCulture)
                 + " inventory=" + (InventoryFailed ? "failed" : "ok");
         }

@@ -38,7 +38,7 @@ namespace Sylevik.Core
                 try
                 {
                     if (p.Id == self || !IsOwned(p, expectedExecutablePath)) continue;
-                    result.OwnedCount++;
+                    result.FoundCount++;
                     if (Stop(p, gracefulStop, forceWaitMs)) result.StoppedCount++;
                 }
                 finally
