@@ -506,7 +506,7 @@ namespace Sylevik.App
                             try
                             {
                                 int stepNodeStart = Environment.TickCount;
-                                NodeAddressResult resolved;
+                                TunnelAddressResolution resolved;
                                 try
                                 {
                                     addresses.Resolve("probe.tunnel.example", probeHosts);
@@ -662,8 +662,10 @@ namespace Sylevik.App
                             AppLog.Write(coreIpRanges == null ? "bypass_ip.txt (pfsense): пусто"
                                 : "bypass_ip.txt (pfsense): в core-range добавлено IP-префиксов "
                                     + coreIpRanges.Count.ToString(CultureInfo.InvariantCulture));
-                            _core.Start(config, XrayProcess.Inbounds(_sessionPorts.Pair), EntryTemplateOf(epoch),
-                                _attemptDirectRules, RollbackHintPathOf(epoch));
+                            // The core is launched with ConfigPath, so the config is written first.
+                            File.WriteAllText(AppPaths.ConfigPath, config);
+                            PrepareCoreLogRun(active, plan == null ? null : plan.DialAddress, config);
+                            _core.Start(AppPaths.CoreExePath, AppPaths.ConfigPath, AppPaths.CoreLogPath, epoch);
                         }))
                         {
                             return;
@@ -846,7 +848,18 @@ namespace Sylevik.App
                         ElapsedMs = delegate { return Environment.TickCount - circleStartTick; },
                         IsStale = delegate { return IsStale(epoch); },
                         RecheckNoInternet = delegate(VerifyResult failed) { return RecheckNoInternetVerdict(epoch, active, mode, failed, probeHosts); },
-                        AddressMoved = delegate(VerifyResult failed, bool credited) { return addresses.OnProbeFailure(failed, credited, _circleChecks, active); },
+                        AddressMoved = delegate(VerifyResult failed, bool credited)
+                        {
+                            // The stale-address check runs only when the budget allows a retry and
+                            // a full-tunnel step pinned a dial address; its time is kept out of the
+                            // circle clock.
+                            int staleTicks;
+                            bool retry = StaleAddressGuardRetries(epoch, active,
+                                mode == ConnectionMode.FullTunnel && plan != null && credited ? plan.DialAddress : null,
+                                staleGuard, addresses, out staleTicks);
+                            circleStartTick += staleTicks;
+                            return retry;
+                        },
                         CauseOf = delegate(VerifyResult failed) { return FairCauseOf(failed, mode); },
                         Burned = BurnAttempt,
                         Profiles = delegate { return _profiles; },
