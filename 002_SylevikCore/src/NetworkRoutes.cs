@@ -7,7 +7,6 @@ using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace Sylevik.Core
@@ -18,7 +17,7 @@ namespace Sylevik.Core
     /// next start (or --restore-network) undoes. Changes run through route.exe and netsh; a
     /// missing or failing tool surfaces as <see cref="NetworkRoutesException"/>.
     /// </summary>
-    public sealed class NetworkRoutes
+    public sealed partial class NetworkRoutes
     {
         public const string SnapshotName = "route-backup.txt";
         public const int DefaultToolTimeoutMs = 5000;
@@ -37,12 +36,6 @@ namespace Sylevik.Core
         private static readonly object PlanSync = new object();
         private static TunnelPlan _prepared;
         private static int _epoch;
-        /// <summary>
-        /// Backend addresses worked out next to a node result, picked up by PrepareForDial.
-        /// </summary>
-        private static readonly ConditionalWeakTable<NodeAddressResult, IDictionary<string, IList<string>>> ApiBypassFor =
-            new ConditionalWeakTable<NodeAddressResult, IDictionary<string, IList<string>>>();
-
         private readonly string _snapshotPath;
         private readonly object _sync = new object();
         private readonly List<string> _warnings = new List<string>();
@@ -98,54 +91,6 @@ namespace Sylevik.Core
             NetRoute route = ReadDefaultRoute();
             if (route == null) throw new NetworkRoutesException("нет маршрута по умолчанию");
             return Publish(ips, null, route);
-        }
-
-        /// <summary>
-        /// The node's addresses as they will be dialled: IPv4 only, without repeats. The backend
-        /// hosts' addresses are remembered with the result so that PrepareForDial can keep them
-        /// outside the tunnel, except our own probe's addresses, which must cross it.
-        /// </summary>
-        public static NodeAddressResult PreparationAddresses(NodeAddressResult node, string[] serviceHosts,
-            List<string> ownedProbeIps, Func<string, IList<string>> serviceIpsOf)
-        {
-            if (node == null) throw new NetworkRoutesException("адрес сервера не определён");
-            var ips = new List<string>();
-            foreach (string ip in node.Ips)
-                if (IsIpv4Literal(ip) && !ips.Contains(ip)) ips.Add(ip);
-            if (ips.Count == 0) throw new NetworkRoutesException("у сервера нет адреса IPv4");
-            var result = new NodeAddressResult(ips, node.Source, node.SystemNote, node.ElapsedMs);
-            var byHost = new Dictionary<string, IList<string>>(StringComparer.OrdinalIgnoreCase);
-            if (serviceHosts != null && serviceIpsOf != null)
-            {
-                foreach (string host in serviceHosts)
-                {
-                    if (string.IsNullOrEmpty(host) || byHost.ContainsKey(host)) continue;
-                    IList<string> known;
-                    try { known = serviceIpsOf(host); }
-                    catch (NetworkRoutesException) { continue; }
-                    var keep = new List<string>();
-                    foreach (string ip in known ?? new List<string>())
-                        if (IsIpv4Literal(ip) && (ownedProbeIps == null || !ownedProbeIps.Contains(ip)))
-                            keep.Add(ip);
-                    if (keep.Count > 0) byHost[host] = keep;
-                }
-            }
-            ApiBypassFor.Add(result, byHost);
-            return result;
-        }
-
-        /// <summary>
-        /// The plan for dialling these addresses over the current physical default route.
-        /// </summary>
-        public static TunnelPlan PrepareForDial(NodeAddressResult resolved)
-        {
-            if (resolved == null || resolved.Ips.Count == 0)
-                throw new NetworkRoutesException("адрес сервера не определён");
-            NetRoute route = ReadDefaultRoute();
-            if (route == null) throw new NetworkRoutesException("нет маршрута по умолчанию");
-            IDictionary<string, IList<string>> byHost;
-            ApiBypassFor.TryGetValue(resolved, out byHost);
-            return Publish(resolved.Ips, byHost, route);
         }
 
         internal static TunnelPlan Publish(IList<string> serverIps, IDictionary<string, IList<string>> apiBypassByHost,
