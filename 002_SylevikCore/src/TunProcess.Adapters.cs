@@ -8,6 +8,8 @@ namespace Sylevik.Core
     // ours. Read through NetworkInterface, so it needs no native call.
     public sealed partial class TunProcess
     {
+        public const string Brand = "Sylevik";
+
         /// <summary>
         /// The adapter the helper creates is named after the brand, e.g. "SylevikTun".
         /// </summary>

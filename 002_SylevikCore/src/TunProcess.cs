@@ -19,7 +19,6 @@ namespace Sylevik.Core
     public sealed partial class TunProcess : IDisposable
     {
         public const string TunExeName = "sylevik-tun.exe";
-        public const string Brand = "Sylevik";
         public const int AdapterPollMs = 250;
         public const int OrphanForceWaitMs = 1500;
 
