@@ -79,6 +79,39 @@ namespace Sylevik.Tests
         }
 
         [Fact]
+        public void PingerTimesNodesAndTheRoundRanksThem()
+        {
+            var catalog = ServerLocations.ParseCatalog(
+                "{\"locations\":[" +
+                "{\"code\":\"de\",\"status\":\"ok\",\"nodes\":[{\"host\":\"de1\",\"port\":443},{\"host\":\"de2\",\"port\":443}]}," +
+                "{\"code\":\"nl\",\"status\":\"ok\",\"nodes\":[{\"host\":\"nl1\",\"port\":443}]}," +
+                "{\"code\":\"kz\",\"status\":\"ok\",\"nodes\":[{\"host\":\"kz1\",\"port\":443}]}," +
+                "{\"code\":\"us\",\"status\":\"down\",\"nodes\":[{\"host\":\"us1\",\"port\":443}]}]}");
+            var times = new Dictionary<string, int> { { "10.0.0.1", 70 }, { "10.0.0.2", 35 }, { "10.0.0.3", 50 } };
+            var hosts = new Dictionary<string, string> { { "de1", "10.0.0.1" }, { "de2", "10.0.0.2" }, { "nl1", "10.0.0.3" }, { "kz1", "10.0.0.4" } };
+            var timed = new List<string>();
+            var pinger = new LocationPinger(
+                (target, port, source, timeoutMs) =>
+                {
+                    lock (timed) timed.Add(target.ToString());
+                    int ms;
+                    if (times.TryGetValue(target.ToString(), out ms)) return ms;
+                    throw new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.ConnectionRefused);
+                },
+                host => System.Net.IPAddress.Parse(hosts[host]),
+                () => new List<System.Net.IPAddress>());
+
+            PingRound round = pinger.Measure(catalog.Locations, false, DateTime.UtcNow, null);
+
+            Assert.Equal(35, round.MsOf("de"));
+            Assert.Equal("de", round.FastestOf(new List<string> { "de", "nl", "kz" }));
+            Assert.Equal(PingError.Refused, round.Countries[2].Nodes[0].Error);
+            // The down location is not selectable and is never timed.
+            Assert.DoesNotContain(round.Countries, c => c.Code == "us");
+            Assert.Equal("path=card:0,direct:4", round.PathWire);
+        }
+
+        [Fact]
         public void PingReportCarriesEveryNodeWithItsError()
         {
             var round = new PingRound(new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc), true, new List<CountryPing>
