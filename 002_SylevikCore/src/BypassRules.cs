@@ -142,8 +142,10 @@ namespace Sylevik.Core
         }
 
         /// <summary>
-        /// Sites in force without the server sites that a kept site covers: own sites always stay,
-        /// as they go direct before the kept sites in the core's rules too.
+        /// Sites in force for host routes, without the server sites that overlap a kept site (the
+        /// kept site's domain or a parent of it): a route can't keep a subdomain on the VPN the
+        /// way the core's ordered rules do. Own sites always stay, as they go direct before the
+        /// kept sites in the core's rules too.
         /// </summary>
         public IList<string> ActiveSitesExceptKept
         {
@@ -156,7 +158,7 @@ namespace Sylevik.Core
                     bool kept = false;
                     foreach (string k in keep)
                     {
-                        if (RuleCovers(k, CoreDomain(site)))
+                        if (RuleCovers(k, CoreDomain(site)) || RuleCovers(site, CoreDomain(k)))
                         {
                             kept = true;
                             break;
