@@ -4,7 +4,8 @@ namespace Sylevik.Core
     /// One verdict about the connection mode, in words the windows show as they are: why the
     /// full tunnel (or the browser-only proxy, or the browser) does not work here and what helps.
     /// The code names the verdict for logs and telemetry; its prefix names the policy that made
-    /// it ("tunnel_", "proxy_", "browser_policy_", "browser_ext_", "core_").
+    /// it ("tunnel_", "proxy_", "browser_policy_", "browser_ext_", "core_"), and a code ending
+    /// in "_ok" says nothing blocks.
     /// </summary>
     public sealed class TunnelDiagnosis
     {
@@ -38,7 +39,7 @@ namespace Sylevik.Core
 
         public string Code { get; private set; }
 
-        public bool Available { get { return Code == AvailableCode; } }
+        public bool Available { get { return Code.EndsWith("_ok", System.StringComparison.Ordinal); } }
 
         /// <summary>
         /// The window title line.
