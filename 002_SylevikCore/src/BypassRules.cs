@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 
 namespace Sylevik.Core
@@ -492,18 +493,7 @@ namespace Sylevik.Core
 
         private static bool Same(IList<string> a, IList<string> b)
         {
-            if (a.Count != b.Count)
-            {
-                return false;
-            }
-            for (int i = 0; i < a.Count; i++)
-            {
-                if (!string.Equals(a[i], b[i], StringComparison.Ordinal))
-                {
-                    return false;
-                }
-            }
-            return true;
+            return a.SequenceEqual(b, StringComparer.Ordinal);
         }
 
         /// <summary>Normalised, each once, at most MaxSites; invalid sites are dropped.</summary>
