@@ -455,8 +455,8 @@ namespace Sylevik.Core
             if (action != null)
             {
                 if (!ChatActions.IsValidId(action.Id)) throw new ArgumentException("кривой id кнопки", "action");
-                // Unknown is never sent as a result.
-                if (action.Result == ChatActionResult.Unknown) throw new ArgumentException("итог кнопки не назван", "action");
+                // A report without a result (None) is never sent.
+                if (action.Result == ChatActionResult.None) throw new ArgumentException("итог кнопки не назван", "action");
                 if (!ChatActions.IsValidDetail(action.Detail)) throw new ArgumentException("кривой detail итога", "action");
                 b.Append(",\"action\":{\"id\":").Append(Json.Quote(action.Id))
                  .Append(",\"kind\":").Append(Json.Quote(ChatActions.KindSlug(action.Kind)))
