@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace Sylevik.Core
+{
+    /// <summary>
+    /// Client of the invitations ("days for friends"): <c>GET /app/v1/referral</c> and
+    /// <c>POST /app/v1/referral/claim</c> <c>{"code":"K7MPQ2"}</c>. Both need a session.
+    /// </summary>
+    public sealed class ReferralApi
+    {
+        public const string Path = "/app/v1/referral";
+
+        private readonly string _baseUrl;
+        private readonly string _appTag;
+        private readonly int _timeoutMs;
+        private string _deviceId;
+
+        static ReferralApi()
+        {
+            SecureTransport.Ensure();
+        }
+
+        public ReferralApi(string baseUrl, string deviceId, string appTag, int timeoutMs)
+        {
+            _baseUrl = (baseUrl ?? string.Empty).TrimEnd('/');
+            _deviceId = deviceId ?? string.Empty;
+            _appTag = appTag ?? string.Empty;
+            _timeoutMs = timeoutMs;
+        }
+
+        public string DeviceId
+        {
+            get { return _deviceId; }
+            set { _deviceId = value ?? string.Empty; }
+        }
+
+        /// <summary>This account's invitations. A refusal throws <see cref="ApiException"/> with the
+        /// service's code (401: the session ended); an unreadable answer throws as <c>bad_response</c>.</summary>
+        public ReferralState Fetch(string token)
+        {
+            ApiCall.Answer answer = ApiCall.Send(_baseUrl + Path, "GET", null, token, _deviceId, _appTag, _timeoutMs);
+            if (!answer.Ok) throw TrialApi.ParseError(answer.Status, answer.Body);
+            try
+            {
+                return ReferralState.Parse(answer.Body);
+            }
+            catch (FormatException ex)
+            {
+                throw new ApiException(answer.Status, "bad_response", ex.Message);
+            }
+        }
+
+        /// <summary>Binds this account to the inviter's code. A 4xx is the service's refusal; a 5xx
+        /// or no answer at all is "unavailable", and the code may be tried again.</summary>
+        public ReferralClaimResult Claim(string token, string code)
+        {
+            string body = Json.Serialize(new Dictionary<string, object> { { "code", code ?? string.Empty } });
+            ApiCall.Answer answer;
+            try
+            {
+                answer = ApiCall.Send(_baseUrl + Path + "/claim", "POST", body, token, _deviceId, _appTag, _timeoutMs);
+            }
+            catch (ApiException)
+            {
+                return ReferralClaimResult.Unavailable();
+            }
+            if (answer.Ok) return ReferralClaimResult.Ok(answer.Status);
+            if (answer.Status >= 500) return ReferralClaimResult.Unavailable();
+            string refusal = null;
+            try { refusal = Json.GetString(Json.ParseObject(answer.Body ?? string.Empty), "code"); }
+            catch (FormatException) { }
+            return ReferralClaimResult.Rejected(refusal ?? "http_" + answer.Status.ToString(CultureInfo.InvariantCulture), answer.Status);
+        }
+    }
+}
