@@ -119,7 +119,7 @@ namespace Sylevik.App
         {
             // Unlike the manual-press check, this one also needs auto-connect switched on.
             return !resumeAfterUpdate && disconnected && !hasUriCommand && autoConnectEnabled
-                && (launchBy == LaunchByKind.Installer || launchBy == LaunchByKind.Updater);
+                && (launchBy == LaunchByKind.Installer || launchBy == LaunchByKind.UpdateGuard);
         }
 
         public static bool InterruptedLogonFromLog(IList<string> lines, string currentVersion, DateTime nowUtc)
@@ -244,7 +244,7 @@ namespace Sylevik.App
         public static bool ShouldCheckInterruptedManualConnect(bool resumeAfterUpdate, LaunchByKind launchBy, bool hasUriCommand, bool disconnected)
         {
             return !resumeAfterUpdate && disconnected && !hasUriCommand
-                && (launchBy == LaunchByKind.Installer || launchBy == LaunchByKind.Updater);
+                && (launchBy == LaunchByKind.Installer || launchBy == LaunchByKind.UpdateGuard);
         }
 
         // Ручное нажатие «подключиться» в прошлом запуске, оборванное установкой этой версии
