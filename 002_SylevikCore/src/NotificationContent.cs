@@ -38,5 +38,7 @@ namespace Sylevik.Core
         /// </summary>
         SubscriptionExpiring,
         SubscriptionEnded,
+        // The trial is ending (heartbeat kind "trial").
+        Trial,
     }
 }
