@@ -99,6 +99,7 @@ namespace Sylevik.App
             {
                 MainForm.PreviewArea = previewArea;
                 MainForm.PreviewDpi = previewDpi;
+                Ui.Dpi.SimulatedDpi = previewDpi;
                 AppLog.Write("ui_preview area=" + previewArea.Value.Width.ToString(CultureInfo.InvariantCulture)
                     + "x" + previewArea.Value.Height.ToString(CultureInfo.InvariantCulture)
                     + "@" + previewDpi.ToString(CultureInfo.InvariantCulture));
