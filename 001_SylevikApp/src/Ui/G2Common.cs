@@ -348,7 +348,7 @@ namespace Sylevik.App.Ui
     }
 
     /// <summary>A tile with a glyph circle, a title, body text and an optional footer control.</summary>
-    internal sealed class G2StatusTile : Control
+    internal class G2StatusTile : Control
     {
         internal const int Circle = 40;
         internal const int CircleGap = 16;
@@ -371,6 +371,12 @@ namespace Sylevik.App.Ui
             Glyph = LineIcons.Glyph.Info;
             Tone = GlyphTone.Brand;
             Size = new Size(568, 88);
+        }
+
+        /// <summary>A tile that scales by its own handle (EmptyState), having no owner form.</summary>
+        protected G2StatusTile() : this(null)
+        {
+            _owner = this;
         }
 
         public LineIcons.Glyph Glyph { get; set; }
