@@ -4,9 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using Sylevik.App.Nav;
 using Sylevik.App.Ui;
-using Sylevik.App.Pages;
 using Sylevik.Core;
 
 namespace Sylevik.App

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Sylevik.App.Platform;
 using Sylevik.App.Ui;
 using Sylevik.Core;
 

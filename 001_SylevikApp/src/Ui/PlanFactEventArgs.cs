@@ -1,8 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Sylevik.Core.Domain;
-using Sylevik.Core.Linking;
-using Sylevik.Core.Presentation;
 
 namespace Sylevik.App.Ui
 {
