@@ -46,7 +46,7 @@ namespace Sylevik.App
             bool connected, ConnectionMode shownMode, bool modeWarning)
         {
             // Services count as working only on a connected Full tunnel with no mode warning.
-            return connected && shownMode == ConnectionMode.Full && !modeWarning;
+            return connected && shownMode == ConnectionMode.FullTunnel && !modeWarning;
         }
 
         internal static string GateLine(string gateTitle)

@@ -481,7 +481,7 @@ namespace Sylevik.App
                     // In full mode the first non-null blocker wins: session block, tunnel blocker,
                     // the circle's remembered adapter timeout, then its remembered spawn block.
                     // Any blocker moves this step to browser-only.
-                    if (mode == ConnectionMode.Full)
+                    if (mode == ConnectionMode.FullTunnel)
                     {
                         sessionBlock = DescribeSessionBlock(connectSource);
                         sessionBlocked = sessionBlock != null;
@@ -605,7 +605,7 @@ namespace Sylevik.App
                         }
                         // Torrent ports are collected only for full mode with a route plan. They
                         // count as covered only when the outbound rule has a send-through address.
-                        IList<int> apiTorrentPorts = mode == ConnectionMode.Full && plan != null
+                        IList<int> apiTorrentPorts = mode == ConnectionMode.FullTunnel && plan != null
                             ? CollectTorrentPorts() : null;
                         // Local ports are picked again on every step, avoiding the ones recorded
                         // as busy.
@@ -747,7 +747,7 @@ namespace Sylevik.App
                         // The TUN adapter starts only after the core listens. A throw drops this
                         // step to browser-only and restarts the core. A false return aborts the
                         // attempt.
-                        if (mode == ConnectionMode.Full)
+                        if (mode == ConnectionMode.FullTunnel)
                         {
                             bool tunSpawnBlocked = false;
                             try
@@ -804,9 +804,9 @@ namespace Sylevik.App
                         // In full mode the fast-check mark is taken for the actual dial address of
                         // the plan, not just the node.
                         hurriedWhy = _circle.HurriedWhy(fastCheck == null ? default(ReachMark) : fastCheck.MarkOfDial(active,
-                            mode == ConnectionMode.Full && plan != null ? plan.DialAddress : null));
+                            mode == ConnectionMode.FullTunnel && plan != null ? plan.DialAddress : null));
                         AppLog.Write("connect_phase seq=" + epoch.ToString(CultureInfo.InvariantCulture) + " phase=verify status=start"
-                            + " mode=" + (mode == ConnectionMode.Full ? "full" : "browser")
+                            + " mode=" + (mode == ConnectionMode.FullTunnel ? "full" : "browser")
                             + (hurriedWhy == null ? string.Empty : " hurried=1 why=" + hurriedWhy)
                             + (step2 ? " pass2=1" : string.Empty));
                         AppLog.Write("verify_p2_targets primary=probe.tunnel.example fallback=cp.cloudflare.com"
@@ -982,7 +982,7 @@ namespace Sylevik.App
                         string lcDirect = internetBy == "direct" ? "1" : "0";
                         // TUN is marked suspect only in full mode, and only when both the verdict
                         // tally and the cause tally point that way.
-                        if (mode == ConnectionMode.Full
+                        if (mode == ConnectionMode.FullTunnel
                             && TunSuspectPolicy.AllNodesFailedMakesSuspect(_tally, lcDirect)
                             && TunSuspectPolicy.AllNodesFailedMakesSuspect(_causes, lcDirect))
                         {
@@ -1132,7 +1132,7 @@ namespace Sylevik.App
 
                     ConnectionMode connectedMode = mode;
                     TunnelDiagnosis reason = sessionBlock; // почему сессия осталась в браузерном режиме (если так)
-                    string caveat = connectedMode == ConnectionMode.Full ? DescribeTunnelCaveat() : null;
+                    string caveat = connectedMode == ConnectionMode.FullTunnel ? DescribeTunnelCaveat() : null;
                     // All session state changes in one UI delegate. The reconnect, health and
                     // network counters reset so the new session inherits none of them.
                     OnUi(delegate
@@ -1168,8 +1168,8 @@ namespace Sylevik.App
                         {
                             DateTime? subExpires = _account != null ? _account.ExpiresParsed : null;
                             string caveatSuffix = caveat == null ? string.Empty : " · " + caveat;
-                            SetStatus(connectedMode == ConnectionMode.Full ? "Полный туннель" : "Браузерный режим",
-                                (connectedMode == ConnectionMode.Full ? "На этом ПК весь трафик идёт через подключку." : "В браузере трафик идёт через подключку."),
+                            SetStatus(connectedMode == ConnectionMode.FullTunnel ? "Полный туннель" : "Браузерный режим",
+                                (connectedMode == ConnectionMode.FullTunnel ? "На этом ПК весь трафик идёт через подключку." : "В браузере трафик идёт через подключку."),
                                 TrayState.Connected, subExpires, endedBy, caveat,
                                 connectVia: ConnectBanner.ViaLine(ConnectedLocation(), caveatSuffix, connectedMode));
                         }

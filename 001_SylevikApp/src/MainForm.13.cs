@@ -438,8 +438,8 @@ namespace Sylevik.App
             EnvironmentReport env = TunnelGate.Environment;
             // Without an environment report, the card is described without OS details.
             return env != null
-                ? TunnelCapability.Describe(TunnelBlockReason.PromptDeclined, env.OsArch, env.OsHeader)
-                : TunnelCapability.Describe(TunnelBlockReason.PromptDeclined);
+                ? TunnelCapability.Describe(TunnelBlockReason.DriverPromptDeclined, env.OsArch, env.OsHeader)
+                : TunnelCapability.Describe(TunnelBlockReason.DriverPromptDeclined);
         }
 
         // Причина и все хвосты — в журнал; пользователю — паспорт туннеля
@@ -476,7 +476,7 @@ namespace Sylevik.App
                 WriteTunnelFailureEvidence();
                 // A plain setup timeout may pass on retry, so it is not remembered. Other timeout
                 // classes stick for the session.
-                if (timedOut != TunnelBlockReason.SetupTimeout)
+                if (timedOut != TunnelBlockReason.AdapterTimeout)
                     TunnelGate.Remember(timedOut);
                 return timeoutEnv != null
                     ? TunnelCapability.Describe(timedOut, timeoutEnv.OsArch, timeoutEnv.OsHeader)
@@ -486,7 +486,7 @@ namespace Sylevik.App
             string tail = TunProcess.ReadLogTail(TunLogPath, 4096);
             TunnelBlockReason reason = TunnelGate.Explain(tail);
             AppLog.Write("tun_failure_classified " + reason.ToString());
-            if (reason == TunnelBlockReason.PromptDeclined)
+            if (reason == TunnelBlockReason.DriverPromptDeclined)
                 AppLog.Write(TunnelFailure.PromptDeclinedLine(EmailGateReasonConnect));
             string code = TunnelFailureCode.Extract(tail);
             string netDetail = NetworkFailureDetail.Describe(ex);

@@ -469,11 +469,11 @@ namespace Sylevik.App
             // The ranges are computed for SystemProxy with no tunnel. They are stored into
             // _coreIpRanges only inside the guarded operation.
             var restartIpRanges = IpRangesForCoreStart(
-                ConnectionMode.SystemProxy, bypass, null, 0, out restartIpRangesLine);
+                ConnectionMode.BrowserOnly, bypass, null, 0, out restartIpRangesLine);
             if (!RunConnectOperation(epoch, () =>
             {
                 string config = XrayConfigBuilder.BuildOnPorts(active, bypass,
-                    ConnectionMode.SystemProxy, _sessionPorts.Pair, restartIpRanges);
+                    ConnectionMode.BrowserOnly, _sessionPorts.Pair, restartIpRanges);
                 _coreIpRanges = restartIpRanges;
                 WriteIpRangesLine(restartIpRangesLine);
                 // The config is written before the old core stops, so the restarted core reads the
@@ -496,7 +496,7 @@ namespace Sylevik.App
             if (!_connectionOperations.PublishIfCurrent(epoch,
                 () => _connectPhaseForDiag = "restart_browser_only")) return;
             var report = new LocalPortWaitReport();
-            var portWait = WaitForCoreReady(ConnectionMode.SystemProxy, coreBudgetMs, epoch, report);
+            var portWait = WaitForCoreReady(ConnectionMode.BrowserOnly, coreBudgetMs, epoch, report);
             if (portWait != LocalPortWait.Ready)
             {
                 string summary = "core did not open its local port after restart "

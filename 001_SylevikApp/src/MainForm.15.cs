@@ -86,7 +86,7 @@ namespace Sylevik.App
             AppLog.Write("mode_fallback: " + diagnosis.Reason + " — " + diagnosis.Short);
             if (CoreFailureDiagnosis.IsAv360StartBlocked(diagnosis))
                 AppLog.Write(CoreFailureDiagnosis.Av360HintLine("core_blocked"));
-            if (diagnosis.Fix != TunnelFixKind.None || diagnosis.Reason == TunnelBlockReason.ServerResidue || CoreFailureDiagnosis.IsStartBlocked(diagnosis))
+            if (diagnosis.Fix != TunnelFixKind.None || diagnosis.Reason == TunnelBlockReason.PreviousRestoreFailed || CoreFailureDiagnosis.IsStartBlocked(diagnosis))
             {
                 ShowTunnelFix(diagnosis);
             }
@@ -141,7 +141,7 @@ namespace Sylevik.App
                 // Browser-only is offered only for a plain tunnel block, and not while the user is
                 // already connected in browser-safe mode.
                 if (!diagnosis.Available && !ProxyCapability.IsMine(diagnosis) && !BrowserProxyPolicy.IsMine(diagnosis) && !CoreFailureDiagnosis.IsMine(diagnosis) &&
-                    (_state != ConnectionState.Connected || _activeMode != ConnectionMode.BrowserSafe))
+                    (_state != ConnectionState.Connected || _activeMode != ConnectionMode.BrowserOnly))
                     fix.ContinueInBrowser = SwitchToBrowserOnly;
                 fix.ShowLogs = OpenLogsWindow;
                 fix.ShowDialog(this);
@@ -168,10 +168,10 @@ namespace Sylevik.App
             // When another VPN was the reason, the gate can report the tunnel as available while
             // that VPN's routes are still present. Keeping the coexistence diagnosis stops the
             // dialog from declaring the problem fixed too early.
-            if (previous != null && previous.Reason == TunnelBlockReason.VpnCoexistence &&
+            if (previous != null && previous.Reason == TunnelBlockReason.OtherVpnActive &&
                 (tunnel == null || tunnel.Available) && StillCoexisting())
             {
-                tunnel = TunnelCapability.Describe(TunnelBlockReason.VpnCoexistence);
+                tunnel = TunnelCapability.Describe(TunnelBlockReason.OtherVpnActive);
                 // If a fresh inspection finds no proxy reason, the reason from the previous
                 // diagnosis is kept.
                 if (proxy == ProxyBlockReason.None)
@@ -226,8 +226,8 @@ namespace Sylevik.App
         /// в «Только браузер», чтобы весь остальной трафик шёл напрямую.</summary>
         private string SwitchToBrowserOnly()
         {
-            WriteTrafficMode(ConnectionMode.BrowserSafe);
-            _selectedMode = ConnectionMode.BrowserSafe;
+            WriteTrafficMode(ConnectionMode.BrowserOnly);
+            _selectedMode = ConnectionMode.BrowserOnly;
             _errorFix = null;
             UpdateModeLine();
             AppLog.Write("mode_switched_to_browser_only: full tunnel is blocked on this machine");

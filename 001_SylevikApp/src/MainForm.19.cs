@@ -76,7 +76,7 @@ namespace Sylevik.App {
 
       var kind = CurrentSessionKind();
       // True for every non-TUN session, so only a TUN session can report a dead transport here.
-      var tunTransportAlive = _activeMode != ConnectionMode.Tun || _tun.IsRunning;
+      var tunTransportAlive = _activeMode != ConnectionMode.FullTunnel || _tun.IsRunning;
       var action = ResumePolicy.Decide(kind, trigger, _core.IsRunning, tunTransportAlive,
         UplinkAvailability.IsRealUplinkUp());
       if (action == ResumeAction.None) return;   // healthy system session - nothing to do
@@ -151,7 +151,7 @@ namespace Sylevik.App {
       // _proxyGuardSawCalm, including a stale, faulted or skipped one, drops it to 0. Example:
       // calm, calm, calm gives 3; one busy tick in between gives 0.
       _proxyGuardCalmTicks = _proxyGuardSawCalm ? _proxyGuardCalmTicks + 1 : 0;
-      var stillNeeded = _state == ConnectionState.Connected && _activeMode == ConnectionMode.SystemProxy;
+      var stillNeeded = _state == ConnectionState.Connected && _activeMode == ConnectionMode.BrowserOnly;
       // A stale trace on disk forces one more look, once the session is otherwise gone.
       bool traceOnDisk;
       // If the trace cannot be read, it counts as present, which keeps the guard watching rather
@@ -327,7 +327,7 @@ namespace Sylevik.App {
       if (_demo || _state != ConnectionState.Connected) return;
       // A dead core, or a dead TUN in TUN mode, is left to other paths, and these watches are
       // skipped.
-      if (!_core.IsRunning || (_activeMode == ConnectionMode.Tun && !_tun.IsRunning)) return;
+      if (!_core.IsRunning || (_activeMode == ConnectionMode.FullTunnel && !_tun.IsRunning)) return;
       // Browser bypass of the system proxy.
       StartBrowserWatch();
       // Browser extensions that hold the browser's proxy setting.
@@ -348,7 +348,7 @@ namespace Sylevik.App {
     private void StartUplinkWatch() {
       // An index of 0 or below means no uplink was recorded for the session, and the watch is
       // skipped.
-      if (_uplinkWatchBusy || _activeMode != ConnectionMode.Tun || _sessionUplinkIndex <= 0) return;
+      if (_uplinkWatchBusy || _activeMode != ConnectionMode.FullTunnel || _sessionUplinkIndex <= 0) return;
       _uplinkWatchBusy = true;
       // Index and address are captured together on the UI thread, so the worker judges one
       // consistent pair.
@@ -371,7 +371,7 @@ namespace Sylevik.App {
         // Cleared before any early return, so the next tick can start a new watch.
         _uplinkWatchBusy = false;
         // A result for an uplink the session no longer uses is ignored.
-        if (reason == null || _state != ConnectionState.Connected || _activeMode != ConnectionMode.Tun
+        if (reason == null || _state != ConnectionState.Connected || _activeMode != ConnectionMode.FullTunnel
           || _sessionUplinkIndex != index) return;
         // Throttles uplink reconnects to one per 60 s. TickCount subtraction stays correct across
         // the int wrap for gaps under about 24.8 days. Example: last reconnect at tick 1,000,000
@@ -607,7 +607,7 @@ namespace Sylevik.App {
     /// successive-tick requirement lives in BrowserProxyWatch, because a single snapshot can be a
     /// momentary burst.</summary>
     private void StartBrowserWatch() {
-      if (_browserWatchBusy || _activeMode != ConnectionMode.SystemProxy) return;
+      if (_browserWatchBusy || _activeMode != ConnectionMode.BrowserOnly) return;
       _browserWatchBusy = true;
       ThreadPool.QueueUserWorkItem(_ => BrowserWatchWorker());
     }
@@ -623,7 +623,7 @@ namespace Sylevik.App {
       }
       OnUi(delegate {
         _browserWatchBusy = false;
-        if (_state != ConnectionState.Connected || _activeMode != ConnectionMode.SystemProxy) return;
+        if (_state != ConnectionState.Connected || _activeMode != ConnectionMode.BrowserOnly) return;
         var next = _browserWatch.Observe(captured);
         if (next == BrowserProxyVerdict.BypassSuspected) {
           // Latched until a Healthy verdict clears it.
@@ -642,7 +642,7 @@ namespace Sylevik.App {
     /// <summary>The torrent port scan of the connected tick, for TUN sessions only, serialized by
     /// _torrentWatchBusy like the other watches.</summary>
     private void StartTorrentPortWatch() {
-      if (_torrentWatchBusy || _activeMode != ConnectionMode.Tun) return;
+      if (_torrentWatchBusy || _activeMode != ConnectionMode.FullTunnel) return;
       // Once reported, the session stops scanning for torrent ports.
       if (_torrentWatch.Announced) return; // already reported for the session: nothing left to watch
       _torrentWatchBusy = true;
@@ -653,7 +653,7 @@ namespace Sylevik.App {
       var ports = CollectTorrentPorts();
       OnUi(delegate {
         _torrentWatchBusy = false;
-        if (_state != ConnectionState.Connected || _activeMode != ConnectionMode.Tun) return;
+        if (_state != ConnectionState.Connected || _activeMode != ConnectionMode.FullTunnel) return;
         var fresh = _torrentWatch.Observe(ports);
         // Only fresh ports are reported, and TakeReport decides whether this session may still
         // report.
@@ -681,7 +681,7 @@ namespace Sylevik.App {
       if (prof == null) return;
       // Full Tunnel probes the resolved server address (see _sessionDialAddress) when there is
       // one; otherwise the profile's host is probed.
-      var fullTunnel = _activeMode == ConnectionMode.Tun;
+      var fullTunnel = _activeMode == ConnectionMode.FullTunnel;
       // Falls back to the profile host when no resolved dial address is recorded or the mode is
       // not TUN.
       var host = fullTunnel && !string.IsNullOrEmpty(_sessionDialAddress) ? _sessionDialAddress : prof.Host;
@@ -738,7 +738,7 @@ namespace Sylevik.App {
         // Reset before recovery, so the session that follows counts failures from zero.
         _healthFailures = 0;
         // A TUN connection whose tunnel layer itself fails counts toward marking the tunnel suspect.
-        if (verdict == HealthTickVerdict.TunnelHttpFailed && _activeMode == ConnectionMode.Tun) {
+        if (verdict == HealthTickVerdict.TunnelHttpFailed && _activeMode == ConnectionMode.FullTunnel) {
           // Counts threshold crossings, not single failed probes. A healthy verdict resets it.
           _tunTunnelHealthFails++;
           if (TunSuspectPolicy.HealthCheckMakesSuspect(verdict, _tunTunnelHealthFails))

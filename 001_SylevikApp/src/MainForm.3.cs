@@ -486,8 +486,8 @@ namespace Sylevik.App
         private readonly SelfHealBudget _selfHealBudget = new SelfHealBudget();
         private readonly AllNodesFailedGate _allNodesFailedGate = new AllNodesFailedGate();
         private List<VlessLink> _profiles = new List<VlessLink>();
-        private ConnectionMode _selectedMode = ConnectionMode.Filtered;
-        private ConnectionMode _activeMode = ConnectionMode.Filtered;
+        private ConnectionMode _selectedMode = ConnectionMode.BrowserOnly;
+        private ConnectionMode _activeMode = ConnectionMode.BrowserOnly;
         private readonly BrowserProxyWatch _browserWatch = new BrowserProxyWatch();
         private readonly TorrentPortWatch _torrentWatch = new TorrentPortWatch();
         private readonly AutoTrialGate _autoTrialGate = new AutoTrialGate();

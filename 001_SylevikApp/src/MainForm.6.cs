@@ -58,8 +58,8 @@ namespace Sylevik.App
                 Quiet = true,            // без кольца фокуса
                 BackColor = Brand.Bg
             };
-            _modeSwitch.SetOptions(AppSettings.ModeTitle(ConnectionMode.Split),
-                AppSettings.ModeTitle(ConnectionMode.Tunnel));
+            _modeSwitch.SetOptions(AppSettings.ModeTitle(ConnectionMode.FullTunnel),
+                AppSettings.ModeTitle(ConnectionMode.BrowserOnly));
             _modeSwitch.SelectedChanged += (a, b) => OnModeSwitchChanged();
             _heroCard.Controls.Add(_modeSwitch);
 
@@ -388,8 +388,8 @@ namespace Sylevik.App
                 return false;
             RectangleF[] segs = _modeSwitch.SegmentRects();
             string[] labels = {
-                AppSettings.ModeTitle(ConnectionMode.Split),
-                AppSettings.ModeTitle(ConnectionMode.Tunnel)
+                AppSettings.ModeTitle(ConnectionMode.FullTunnel),
+                AppSettings.ModeTitle(ConnectionMode.BrowserOnly)
             };
             using (Bitmap bmp = new Bitmap(1, 1))
             using (Graphics g = Graphics.FromImage(bmp))

@@ -43,7 +43,7 @@ namespace Sylevik.App
             _modeLineAction = null;
             _modeNoticeActions.Clear();
             // Warned only while connected with System mode shown.
-            if (_browserBypass && _state == ConnectionState.Connected && shown == ConnectionMode.System)
+            if (_browserBypass && _state == ConnectionState.Connected && shown == ConnectionMode.BrowserOnly)
             {
                 // Браузер под перехватом, а его трафик идёт мимо VPN.
                 note = "Похоже, браузер идёт мимо VPN";
@@ -322,10 +322,10 @@ namespace Sylevik.App
             {
                 return;
             }
-            // Index 1 means System and 0 means FullTunnel. This must match the mapping in
+            // Index 1 means BrowserOnly and 0 means FullTunnel. This must match the mapping in
             // OnModeSwitchChanged.
             int want = MainModeSwitchPolicy.ModeToShow(
-                _state == ConnectionState.Connected, _activeMode, _selectedMode) == ConnectionMode.System ? 1 : 0;
+                _state == ConnectionState.Connected, _activeMode, _selectedMode) == ConnectionMode.BrowserOnly ? 1 : 0;
             if (_modeSwitch.SelectedIndex == want)
             {
                 return;
@@ -347,7 +347,7 @@ namespace Sylevik.App
                 return;
             }
             ConnectionMode pressed = _modeSwitch.SelectedIndex == 1
-                ? ConnectionMode.System
+                ? ConnectionMode.BrowserOnly
                 : ConnectionMode.FullTunnel;
             MainModeSwitchAction act = MainModeSwitchPolicy.Decide(
                 _state == ConnectionState.Connecting || _state == ConnectionState.Disconnecting,
@@ -367,7 +367,7 @@ namespace Sylevik.App
             _fullTunnelRequested = pressed == ConnectionMode.FullTunnel;
             WriteTrafficMode(pressed);
             UpdateModeLine();
-            if (pressed == ConnectionMode.System) StopIdleTunnelForBrowserOnly();
+            if (pressed == ConnectionMode.BrowserOnly) StopIdleTunnelForBrowserOnly();
             // Only SaveAndReconnect starts a new connection. Other actions just store the choice
             // for the next connect.
             if (act == MainModeSwitchAction.SaveAndReconnect)
@@ -392,7 +392,7 @@ namespace Sylevik.App
         /// <summary>Подстрочная пометка выбранного режима.</summary>
         private static string ModeNoteText(ConnectionMode mode)
         {
-            return mode == ConnectionMode.System
+            return mode == ConnectionMode.BrowserOnly
                 ? "Остальные программы идут напрямую"
                 : "Через VPN идут все программы";
         }

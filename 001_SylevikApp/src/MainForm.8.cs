@@ -336,7 +336,7 @@ namespace Sylevik.App
                 if (_selectedMode == ConnectionMode.FullTunnel && modeBefore != ConnectionMode.FullTunnel)
                     _fullTunnelRequested = true;
                 UpdateModeLine();
-                if (_selectedMode == ConnectionMode.ProxyOnly)
+                if (_selectedMode == ConnectionMode.BrowserOnly)
                     StopIdleTunnelForBrowserOnly();
                 RefreshBroadcastViews();
                 UpdateBell();
@@ -580,7 +580,7 @@ namespace Sylevik.App
             // rules active.
             bool tunnel = connectedOrAttempt && mode == ConnectionMode.FullTunnel && _attemptDirectRules.Active;
             // Cut counts apply only to proxy-only mode; every other mode reports 0.
-            int cuts = mode == ConnectionMode.ProxyOnly ? SystemProxy.OverrideCutCount(rules) : 0;
+            int cuts = mode == ConnectionMode.BrowserOnly ? SystemProxy.OverrideCutCount(rules) : 0;
             return new BypassStateContext(tunnel, cuts);
         }
 

@@ -36,7 +36,7 @@ namespace Sylevik.App
             _profilesLocation = "auto";
             _activeProfile = null;
             _nodeName = null;
-            _selectedMode = ConnectionMode.Full;
+            _selectedMode = ConnectionMode.FullTunnel;
             _modeFallbackReason = null;
             _modeFallbackDiagnosis = null;
             _modeCaveat = null;
@@ -190,23 +190,23 @@ namespace Sylevik.App
                     break;
                 case "browser":
                     _sessionStartUtc = DateTime.UtcNow - TimeSpan.FromSeconds(767);
-                    _selectedMode = ConnectionMode.Browser;
+                    _selectedMode = ConnectionMode.BrowserOnly;
                     SetState(ConnectionState.Connected, "Подключено");
                     break;
                 case "full":
                     _sessionStartUtc = DateTime.UtcNow - TimeSpan.FromSeconds(767);
-                    _selectedMode = ConnectionMode.Full;
+                    _selectedMode = ConnectionMode.FullTunnel;
                     SetState(ConnectionState.Connected, "Подключено");
                     break;
                 case "leak":
                     _sessionStartUtc = DateTime.UtcNow - TimeSpan.FromSeconds(767);
-                    _selectedMode = ConnectionMode.Full;
+                    _selectedMode = ConnectionMode.FullTunnel;
                     _modeCaveat = "часть сайтов может открываться мимо VPN";
                     SetState(ConnectionState.Connected, "Подключено");
                     break;
                 case "fallback":
                     _sessionStartUtc = DateTime.UtcNow - TimeSpan.FromSeconds(767);
-                    _modeFallbackDiagnosis = TunnelCapability.Describe(TunnelBlockReason.DriverBlocked);
+                    _modeFallbackDiagnosis = TunnelCapability.Describe(TunnelBlockReason.DriverInstallFailed);
                     _modeFallbackReason = _modeFallbackDiagnosis.Short;
                     SetState(ConnectionState.Connected, "Подключено");
                     break;
@@ -310,7 +310,7 @@ namespace Sylevik.App
             }
             // A fallback reason forces Browser as the active mode even when Full is selected, as
             // in the "fallback" state.
-            _activeMode = _modeFallbackReason != null ? ConnectionMode.Browser : _selectedMode;
+            _activeMode = _modeFallbackReason != null ? ConnectionMode.BrowserOnly : _selectedMode;
             UpdatePlanStrip();
             UpdateCounters();
             UpdateModeLine();
@@ -979,7 +979,7 @@ namespace Sylevik.App
             {
                 return SessionKind.None;
             }
-            if (_activeMode != ConnectionMode.Full)
+            if (_activeMode != ConnectionMode.FullTunnel)
             {
                 return SessionKind.Browser;
             }

@@ -415,10 +415,10 @@ namespace Sylevik.App
             switch (request.Kind)
             {
                 case ChatActionKind.SwitchToFull:
-                    StartChatModeSwitch(request, ConnectionMode.Tun);
+                    StartChatModeSwitch(request, ConnectionMode.FullTunnel);
                     break;
                 case ChatActionKind.SwitchToPublic:
-                    StartChatModeSwitch(request, ConnectionMode.SystemProxy);
+                    StartChatModeSwitch(request, ConnectionMode.BrowserOnly);
                     break;
                 // Every kind other than the two mode switches sends logs.
                 default:
@@ -435,7 +435,7 @@ namespace Sylevik.App
                 FinishChatAction(request, ChatActionOutcome.Failed(kind, "busy", null));
                 return;
             }
-            if (target == ConnectionMode.Tun)
+            if (target == ConnectionMode.FullTunnel)
             {
                 TunnelSessionBlock block = TunnelGate.SessionBlock;
                 if (block.IsActive)
@@ -470,7 +470,7 @@ namespace Sylevik.App
             UpdateModeLine();
             UpdateModeSwitch();
             // Switching to browser-only stops a tunnel that is idle.
-            if (target == ConnectionMode.SystemProxy) StopIdleTunnelForBrowserOnly();
+            if (target == ConnectionMode.BrowserOnly) StopIdleTunnelForBrowserOnly();
             if (_state == ConnectionState.Connected && _activeMode == target)
             {
                 // Already in the requested mode: nothing to switch, and the chat must not start a dial.
@@ -515,7 +515,7 @@ namespace Sylevik.App
                 else
                 {
                     TunnelDiagnosis diagnosis = _modeFallbackDiagnosis;
-                    if (diagnosis != null && diagnosis.Reason == TunnelBlockReason.SessionDriverInstallFailed)
+                    if (diagnosis != null && diagnosis.Reason == TunnelBlockReason.DriverInstallFailed)
                     {
                         string codes = TunnelGate.SessionBlock.Codes;
                         outcome = ChatActionOutcome.Unavailable(kind, "driver_install_failed",

@@ -216,8 +216,8 @@ namespace Sylevik.App
                 Bounds = new Rectangle(TilePad, cy, innerWidth, 40),
                 BackColor = Brand.Surface,
             };
-            _modeChoice.SetOptions(AppSettings.ModeTitle(ConnectionMode.All), AppSettings.ModeTitle(ConnectionMode.Selective));
-            _modeChoice.SelectedIndex = ReadTrafficMode() == ConnectionMode.Selective ? 1 : 0;
+            _modeChoice.SetOptions(AppSettings.ModeTitle(ConnectionMode.FullTunnel), AppSettings.ModeTitle(ConnectionMode.BrowserOnly));
+            _modeChoice.SelectedIndex = ReadTrafficMode() == ConnectionMode.BrowserOnly ? 1 : 0;
             _modeChoice.SelectedChanged += (s, e) =>
             {
                 // The rejection check must come first. Otherwise a blocked «All» would be saved
@@ -231,7 +231,7 @@ namespace Sylevik.App
                 // Повторный клик по уже выбранному «Весь трафик» при закрытом пути —
                 // объяснить, иначе кнопка выглядит мёртвой.
                 if (_preview || _suspendApply) return;
-                if (SelectedMode() != ConnectionMode.All) return;
+                if (SelectedMode() != ConnectionMode.FullTunnel) return;
                 if (BlockedTunnel() == null) return;
                 ExplainBlockedTunnel();
             };
@@ -245,8 +245,8 @@ namespace Sylevik.App
             // typical blocked message as well as both mode descriptions.
             foreach (string sample in new[]
             {
-                AppSettings.ModeDescription(ConnectionMode.All),
-                AppSettings.ModeDescription(ConnectionMode.Selective),
+                AppSettings.ModeDescription(ConnectionMode.FullTunnel),
+                AppSettings.ModeDescription(ConnectionMode.BrowserOnly),
                 BlockedHintTemplate.Replace("{why}", "нет обновления Windows KB4474419"),
             })
             {
@@ -264,8 +264,8 @@ namespace Sylevik.App
 
         private ConnectionMode SelectedMode()
         {
-            // Index 1 is Selective. Any other index, or a control not yet built, counts as All.
-            return _modeChoice != null && _modeChoice.SelectedIndex == 1 ? ConnectionMode.Selective : ConnectionMode.All;
+            // Index 1 is BrowserOnly. Any other index, or a control not yet built, counts as FullTunnel.
+            return _modeChoice != null && _modeChoice.SelectedIndex == 1 ? ConnectionMode.BrowserOnly : ConnectionMode.FullTunnel;
         }
 
         private void UpdateModeHint()
@@ -273,7 +273,7 @@ namespace Sylevik.App
             if (_modeHint == null) return;
             TunnelDiagnosis blocked = BlockedTunnel();
             // Путь закрыт — говорим до нажатия, а не после провала.
-            if (blocked != null && SelectedMode() == ConnectionMode.All)
+            if (blocked != null && SelectedMode() == ConnectionMode.FullTunnel)
             {
                 _modeHint.Text = BlockedHintTemplate.Replace("{why}", blocked.Short);
                 _modeHint.ForeColor = Brand.Warn;
@@ -298,7 +298,7 @@ namespace Sylevik.App
         private bool RejectUnavailableMode()
         {
             if (_preview || _suspendApply) return false;
-            if (BlockedTunnel() == null || SelectedMode() != ConnectionMode.All) return false;
+            if (BlockedTunnel() == null || SelectedMode() != ConnectionMode.FullTunnel) return false;
             // The first attempt keeps «All» selected on screen but unsaved, and turns the hint
             // into a warning. Clicking «All» again, whether through SelectedChanged or Reselected,
             // leads to ExplainBlockedTunnel. Returning true makes the caller skip both the hint
@@ -333,11 +333,11 @@ namespace Sylevik.App
             // Closing the window then asks about reconnecting only for changes made after it.
             if (saved != savedBefore) _modeAtOpen = saved;
             // The control never shows «All» while the tunnel is blocked. For example, saved All
-            // with a blocked tunnel is shown as index 1 (Selective), while the saved value stays
+            // with a blocked tunnel is shown as index 1 (BrowserOnly), while the saved value stays
             // All.
-            ConnectionMode shown = saved == ConnectionMode.All && BlockedTunnel() != null ? ConnectionMode.Selective : saved;
+            ConnectionMode shown = saved == ConnectionMode.FullTunnel && BlockedTunnel() != null ? ConnectionMode.BrowserOnly : saved;
             _suspendApply = true;
-            _modeChoice.SelectedIndex = shown == ConnectionMode.Selective ? 1 : 0;
+            _modeChoice.SelectedIndex = shown == ConnectionMode.BrowserOnly ? 1 : 0;
             _suspendApply = false;
             UpdateModeHint();
         }
@@ -346,7 +346,7 @@ namespace Sylevik.App
         /// A failed read falls back to All. The other readers below fall back to false for
         /// auto-connect and true for error reports and promo notices.
         /// </summary>
-        private static ConnectionMode ReadTrafficMode() { try { return AppSettings.TrafficMode; } catch (Exception) { return ConnectionMode.All; } }
+        private static ConnectionMode ReadTrafficMode() { try { return AppSettings.TrafficMode; } catch (Exception) { return ConnectionMode.FullTunnel; } }
 
         private static bool SafeAutoConnectEnabled() { try { return AppSettings.AutoConnectEnabled; } catch (Exception) { return false; } }
         private static bool SafeTelemetryEnabled() { try { return AppSettings.TelemetryEnabled; } catch (Exception) { return true; } }

@@ -103,9 +103,9 @@ namespace Sylevik.App
 
         private TunnelFixForm(TunnelDiagnosis diagnosis, bool preview)
         {
-            // A null verdict falls back to the CoreUnhealthy description. From here on _diagnosis
+            // A null verdict falls back to the Unknown description. From here on _diagnosis
             // is never null, and every member dereferences it without checking.
-            _diagnosis = diagnosis ?? TunnelCapability.Describe(TunnelBlockReason.CoreUnhealthy);
+            _diagnosis = diagnosis ?? TunnelCapability.Describe(TunnelBlockReason.Unknown);
             _preview = preview;
             Build();
             // Scaling runs after Build, so every control it adjusts already exists.
@@ -141,11 +141,11 @@ namespace Sylevik.App
                 case "snapshot": proxy = ProxyBlockReason.Snapshot; break;
                 case "notapplied": proxy = ProxyBlockReason.NotApplied; break;
                 case "ok": proxy = ProxyBlockReason.None; break;
-                case "sha2": tunnel = TunnelBlockReason.BridgeIntegrity; break;
-                case "dll": tunnel = TunnelBlockReason.BridgeImports; break;
-                case "files": tunnel = TunnelBlockReason.Files; break;
-                case "admin": tunnel = TunnelBlockReason.NotElevated; break;
-                case "coexistence": proxy = ProxyBlockReason.NotApplied; tunnel = TunnelBlockReason.Coexistence; break;
+                case "sha2": tunnel = TunnelBlockReason.NoSha2Update; break;
+                case "dll": tunnel = TunnelBlockReason.NoDllSearchUpdate; break;
+                case "files": tunnel = TunnelBlockReason.MissingFiles; break;
+                case "admin": tunnel = TunnelBlockReason.NoAdminRights; break;
+                case "coexistence": proxy = ProxyBlockReason.NotApplied; tunnel = TunnelBlockReason.OtherVpnActive; break;
             }
             return new TunnelFixForm(ProxyCapability.Describe(proxy, TunnelCapability.Describe(tunnel)), true);
         }
@@ -167,7 +167,7 @@ namespace Sylevik.App
                     policy.ChromeManaged = true; policy.EdgeManaged = true; policy.FirefoxManaged = true;
                     break;
                 case "ok": ok = true; break;
-                case "sha2": tunnel = TunnelBlockReason.BridgeIntegrity; break;
+                case "sha2": tunnel = TunnelBlockReason.NoSha2Update; break;
             }
             return new TunnelFixForm(BrowserProxyPolicy.Describe(policy, TunnelCapability.Describe(tunnel), ok), true);
         }
@@ -228,25 +228,25 @@ namespace Sylevik.App
         {
             switch ((state ?? string.Empty).Trim().ToLowerInvariant())
             {
-                case "files": return TunnelBlockReason.Files;
-                case "outdated": return TunnelBlockReason.Outdated;
-                case "admin": return TunnelBlockReason.NotElevated;
-                case "crash": return TunnelBlockReason.CoreUnhealthy;
-                case "dll": return TunnelBlockReason.BridgeImports;
-                case "driver": return TunnelBlockReason.Driver;
-                case "wrongbuild": return TunnelBlockReason.WrongBuild;
-                case "timeout": return TunnelBlockReason.LaunchTimeout;
-                case "win8": return TunnelBlockReason.UnsupportedOs;
-                case "vpn": return TunnelBlockReason.Coexistence;
-                case "routes": return TunnelBlockReason.RoutesMissing;
-                case "busy": return TunnelBlockReason.AlreadyRunning;
+                case "files": return TunnelBlockReason.MissingFiles;
+                case "outdated": return TunnelBlockReason.OutdatedClient;
+                case "admin": return TunnelBlockReason.NoAdminRights;
+                case "crash": return TunnelBlockReason.Unknown;
+                case "dll": return TunnelBlockReason.NoDllSearchUpdate;
+                case "driver": return TunnelBlockReason.DriverInstallFailed;
+                case "wrongbuild": return TunnelBlockReason.WrongBuildForThisWindows;
+                case "timeout": return TunnelBlockReason.AdapterTimeout;
+                case "win8": return TunnelBlockReason.TunnelUnavailableOnThisWindows;
+                case "vpn": return TunnelBlockReason.OtherVpnActive;
+                case "routes": return TunnelBlockReason.RoutesFailed;
+                case "busy": return TunnelBlockReason.AdapterBusy;
                 // Preview-only reasons of the elevation stage: the user's own refusal and the
                 // teardown notice on the screen that follows it.
-                case "declined": return TunnelBlockReason.Declined;
-                case "restore": return TunnelBlockReason.Restore;
+                case "declined": return TunnelBlockReason.DriverPromptDeclined;
+                case "restore": return TunnelBlockReason.PreviousRestoreFailed;
                 case "ok": return TunnelBlockReason.None;
-                // Null, blank and unknown keys all preview BridgeIntegrity.
-                default: return TunnelBlockReason.BridgeIntegrity;
+                // Null, blank and unknown keys all preview NoSha2Update.
+                default: return TunnelBlockReason.NoSha2Update;
             }
         }
 
@@ -387,14 +387,14 @@ namespace Sylevik.App
                 tone = GlyphTone.Warn;
                 return;
             }
-            // Repair and CoreUnhealthy are danger only for verdicts outside the proxy and
+            // Repair and Unknown are danger only for verdicts outside the proxy and
             // browser-policy describers. A core failure is danger regardless.
             bool bystander = !ProxyCapability.IsMine(diagnosis)
                 && !BrowserProxyPolicy.IsMine(diagnosis);
             if (CoreFailureDiagnosis.IsMine(diagnosis)
                 || (bystander
                     && (diagnosis.Fix == TunnelFixKind.Repair
-                        || diagnosis.Reason == TunnelBlockReason.CoreUnhealthy)))
+                        || diagnosis.Reason == TunnelBlockReason.Unknown)))
             {
                 glyph = LineIcons.Glyph.X;
                 tone = GlyphTone.Danger;
@@ -1029,7 +1029,7 @@ namespace Sylevik.App
             // a plain retry verdict that turns available closes the window by itself
             bool retryPressed = !ProxyCapability.IsMine(_diagnosis)
                 && !BrowserProxyPolicy.IsMine(_diagnosis)
-                && (_diagnosis.Fix == TunnelFixKind.None || _diagnosis.Reason == TunnelBlockReason.UnsupportedOs);
+                && (_diagnosis.Fix == TunnelFixKind.None || _diagnosis.Reason == TunnelBlockReason.TunnelUnavailableOnThisWindows);
             ThreadPool.QueueUserWorkItem(delegate
             {
                 TunnelDiagnosis result;

@@ -94,7 +94,7 @@ namespace Sylevik.App
         {
             // A declined prompt goes only to its own hold and never counts towards the session
             // block.
-            if (reason == TunnelBlockReason.PromptDeclined) { PromptDeclined.Note(); return; }
+            if (reason == TunnelBlockReason.DriverPromptDeclined) { PromptDeclined.Note(); return; }
             // Logged only when Note reports that it recorded the failure.
             if (SessionBlock.Note(reason, codes, System.Environment.TickCount))
                 AppLog.Write("tun_session_block set reason=" + reason + " code=" + (string.IsNullOrEmpty(codes) ? "none" : codes) + " count=" + SessionBlock.Count);
