@@ -305,7 +305,7 @@ namespace Sylevik.App
                 }
                 OfferClaimResult result = _billing.ClaimOffer(clientToken, code);
                 AppLog.Write("offer claim: " + result + " (кампания " + campaignFromTicket + ")");
-                if (result == OfferClaimResult.Granted)
+                if (result == OfferClaimResult.Ok)
                 {
                     // The ticket is cleared before the session check: a granted code is spent
                     // whatever session is current now.
@@ -316,12 +316,12 @@ namespace Sylevik.App
                     DateTime before = DateTime.UtcNow;
                     RememberLiveOffer(_billing.GetOfferResponse(clientToken), before);
                 }
-                else if (result == OfferClaimResult.SchedulePassed || result == OfferClaimResult.OfferGone)
+                else if (result == OfferClaimResult.Expired || result == OfferClaimResult.Invalid)
                 {
                     // Окно прошло / кампанию сняли: повторять бессмысленно.
                     SafeWriteOfferClaimTicket(null);
                 }
-                else if (result == OfferClaimResult.Denied && !string.IsNullOrEmpty(accountId))
+                else if (result == OfferClaimResult.NotEligible && !string.IsNullOrEmpty(accountId))
                 {
                     // Отказ помечается в билете для этого аккаунта: в другом аккаунте запрос пойдёт.
                     SafeWriteOfferClaimTicket(OfferClaimTicketPolicy.MarkDenied(ticket, accountId, now));

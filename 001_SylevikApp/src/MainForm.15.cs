@@ -86,7 +86,7 @@ namespace Sylevik.App
             AppLog.Write("mode_fallback: " + diagnosis.Reason + " — " + diagnosis.Short);
             if (CoreFailureDiagnosis.IsAv360StartBlocked(diagnosis))
                 AppLog.Write(CoreFailureDiagnosis.Av360HintLine("core_blocked"));
-            if (diagnosis.Fix != TunnelFixKind.None || diagnosis.Reason == TunnelBlockReason.PreviousRestoreFailed || CoreFailureDiagnosis.IsStartBlocked(diagnosis))
+            if (diagnosis.Fix != TunnelFixKind.Retry || diagnosis.Reason == TunnelBlockReason.PreviousRestoreFailed || CoreFailureDiagnosis.IsStartBlocked(diagnosis))
             {
                 ShowTunnelFix(diagnosis);
             }

@@ -898,7 +898,7 @@ namespace Sylevik.App
             TunnelDiagnosis diagnosis = TunnelCapability.Describe(cause);
             // A restore happens only when there is no diagnosis or it names no fix.
             bool restore = CoreCrashRecoveryPolicy.ShouldRestoreTunSession(
-                exitWasConnected, rebuildHeld, diagnosis == null || diagnosis.Fix == TunnelFixKind.None);
+                exitWasConnected, rebuildHeld, diagnosis == null || diagnosis.Fix == TunnelFixKind.Retry);
             /* Closed for the same reason as OnCoreCrashOnUi's non-restore row */
             if (!restore)
             {

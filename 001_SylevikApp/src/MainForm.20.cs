@@ -153,7 +153,7 @@ namespace Sylevik.App
             // cancelled.
             if (_errorNeedsSubscription || _errorDeviceLimit || _errorSupport
                 || _errorManualKeyDead
-                || (_errorFix != null && _errorFix.Fix != TunnelFixKind.None)
+                || (_errorFix != null && _errorFix.Fix != TunnelFixKind.Retry)
                 || CoreFileMissing() || CoreFailureDiagnosis.StopsAutoReconnect(_errorFix))
             {
                 AppLog.Write("auto_reconnect_stop: error needs the user");

@@ -315,7 +315,7 @@ namespace Sylevik.App
         private bool LocationAutoWanted() {
             return _state == ConnectionState.Error && !_accountClosedHero && _loc.Choice != null && !_loc.Substituted
                 && !_errorNeedsSubscription && !_errorDeviceLimit && !_errorSupport && !_errorManualKeyDead && !_errorLocalCause
-                && (_errorFix == null || _errorFix.Fix == TunnelFixKind.None && !_errorFix.MachineCause);
+                && (_errorFix == null || _errorFix.Fix == TunnelFixKind.Retry && !_errorFix.MachineCause);
         }
 
         internal bool LocationAutoButtonWanted { get { return LocationAutoWanted(); } }

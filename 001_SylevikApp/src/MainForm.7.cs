@@ -67,7 +67,7 @@ namespace Sylevik.App
                 TunnelDiagnosis diag = _modeFallbackDiagnosis;
                 note = "Включить «" + AppSettings.ModeTitle(ConnectionMode.FullTunnel)
                        + "» не удалось"
-                       + ((diag != null && diag.Fix == TunnelFixKind.RebootRequired) ? " — перезагрузите компьютер" : String.Empty);
+                       + ((diag != null && diag.Fix == TunnelFixKind.Reboot) ? " — перезагрузите компьютер" : String.Empty);
                 noteDetails = "Включить «" + AppSettings.ModeTitle(ConnectionMode.FullTunnel)
                               + "» на этом компьютере не удалось: " + _modeFallbackReason + "."
                               + Environment.NewLine + "Через VPN идут браузеры; остальные программы — напрямую.";

@@ -283,7 +283,7 @@ namespace Sylevik.App
                         : PlansMode.Default);
                 return;
             }
-            if (_errorFix != null && _errorFix.Fix != TunnelFixKind.None)
+            if (_errorFix != null && _errorFix.Fix != TunnelFixKind.Retry)
             {
                 ShowTunnelFix(_errorFix, false);
                 return;

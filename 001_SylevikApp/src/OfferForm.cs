@@ -1076,7 +1076,7 @@ namespace Sylevik.App
                 var token = EnsureToken();
                 _billing.WarmUp();
                 var result = _billing.ClaimOffer(token, claimToken);
-                if (result != OfferClaimResult.Saved)
+                if (result != OfferClaimResult.Ok)
                 {
                     AppLog.Write("offer_claim_failed " + result);
                     ClaimFailedOnUi(result);
@@ -1102,19 +1102,19 @@ namespace Sylevik.App
             catch (Exception ex)
             {
                 AppLog.Write("offer_claim_fail " + ex.GetType().Name + ": " + ex.Message);
-                // Any exception is mapped to Unavailable. That result is not final, so the user
+                // Any exception is mapped to NetworkError. That result is not final, so the user
                 // gets a retry.
-                ClaimFailedOnUi(OfferClaimResult.Unavailable);
+                ClaimFailedOnUi(OfferClaimResult.NetworkError);
             }
         }
 
         internal static bool ClaimOutcomeIsFinal(OfferClaimResult result)
         {
-            // Only these results are final. Every other result, including Unavailable, lets the
+            // Only these results are final. Every other result, including NetworkError, lets the
             // user try again.
-            return result == OfferClaimResult.SessionInvalid
-                   || result == OfferClaimResult.NoEmail
-                   || result == OfferClaimResult.Conflict;
+            return result == OfferClaimResult.Invalid
+                   || result == OfferClaimResult.NotEligible
+                   || result == OfferClaimResult.Expired;
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace Sylevik.App
                             var claim = _billing.ClaimOffer(token, offerAtClick.ClaimToken);
                             // For a forbidden claim while the email step is deferred, the customer
                             // is sent to the email step rather than shown a failure text.
-                            if (claim == OfferClaimResult.Forbidden && _payEmailDeferred)
+                            if (claim == OfferClaimResult.NotEligible && _payEmailDeferred)
                             {
                                 AppLog.Write("offer_claim_failed " + claim + " email_step=1");
                                 OnUi(new MethodInvoker(ClaimNeedsEmailStep));
@@ -293,13 +293,13 @@ namespace Sylevik.App
         {
             switch (result)
             {
-                case OfferClaimResult.Stale:
+                case OfferClaimResult.Expired:
                     return "Акция уже закончилась — цены обычные.";
-                case OfferClaimResult.Forbidden:
+                case OfferClaimResult.NotEligible:
                     return "Эта акция вам не положена — цены обычные.";
                 case OfferClaimResult.Invalid:
                     return "Ссылка на акцию устарела — цены обычные.";
-                case OfferClaimResult.Transport:
+                case OfferClaimResult.NetworkError:
                     return "Не удалось связаться с сервером — попробуйте ещё раз.";
                 default:
                     return null;

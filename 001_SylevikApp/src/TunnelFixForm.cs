@@ -324,7 +324,7 @@ namespace Sylevik.App
             // Checked before the policy case, so a verdict that matches both gets the extension
             // headline.
             if (!diagnosis.Available
-                && diagnosis.Fix == TunnelFixKind.ManageExtension
+                && diagnosis.Fix == TunnelFixKind.OpenExtensions
                 && BrowserExtensionPolicy.IsMine(diagnosis))
             {
                 return ExtensionTitle;
@@ -342,7 +342,7 @@ namespace Sylevik.App
             get
             {
                 return !_diagnosis.Available
-                    && _diagnosis.Fix == TunnelFixKind.ManageExtension
+                    && _diagnosis.Fix == TunnelFixKind.OpenExtensions
                     && BrowserExtensionPolicy.IsMine(_diagnosis);
             }
         }
@@ -381,7 +381,7 @@ namespace Sylevik.App
             }
             // Either test alone gives the puzzle glyph, so a verdict owned by the extension policy
             // gets it even with another fix kind.
-            if (diagnosis.Fix == TunnelFixKind.ManageExtension || BrowserExtensionPolicy.IsMine(diagnosis))
+            if (diagnosis.Fix == TunnelFixKind.OpenExtensions || BrowserExtensionPolicy.IsMine(diagnosis))
             {
                 glyph = LineIcons.Glyph.Puzzle;
                 tone = GlyphTone.Warn;
@@ -444,7 +444,7 @@ namespace Sylevik.App
                 }
                 // Only an update turns into "recheck" after its link opens. A reinstall keeps its
                 // label because every press reopens the download.
-                if (_linkOpened && _diagnosis.Fix == TunnelFixKind.InstallUpdate)
+                if (_linkOpened && _diagnosis.Fix == TunnelFixKind.WindowsUpdate)
                 {
                     return RecheckLabel;
                 }
@@ -548,7 +548,7 @@ namespace Sylevik.App
             if (ShowCopyLink)
             {
                 // A reinstall copies the download link, an update its own.
-                _copyButton.Text = _diagnosis.Fix == TunnelFixKind.Reinstall
+                _copyButton.Text = _diagnosis.Fix == TunnelFixKind.Download
                     ? CopyDownloadLinkLabel : CopyLinkLabel;
                 shown.Add(_copyButton);
             }
@@ -621,7 +621,7 @@ namespace Sylevik.App
         {
             get
             {
-                return (_diagnosis.Fix == TunnelFixKind.InstallUpdate || _diagnosis.Fix == TunnelFixKind.Reinstall)
+                return (_diagnosis.Fix == TunnelFixKind.WindowsUpdate || _diagnosis.Fix == TunnelFixKind.Download)
                     && _diagnosis.Link.Length > 0;
             }
         }
@@ -676,11 +676,11 @@ namespace Sylevik.App
                 // The download always opens the exact file the verdict named. Repeated update
                 // presses alternate between the update and its servicing stack prerequisite
                 // (KB4490628).
-                if (!_linkOpened || _diagnosis.Fix == TunnelFixKind.Reinstall)
+                if (!_linkOpened || _diagnosis.Fix == TunnelFixKind.Download)
                 {
                     string target = _diagnosis.Link;
                     string result;
-                    if (_diagnosis.Fix == TunnelFixKind.InstallUpdate)
+                    if (_diagnosis.Fix == TunnelFixKind.WindowsUpdate)
                     {
                         _updatePresses++;
                         // The press count picks the link. The first press opens the update and
@@ -712,7 +712,7 @@ namespace Sylevik.App
             }
             // Once the page has been opened, the next press reaches the switch default and
             // rechecks.
-            if (_diagnosis.Fix == TunnelFixKind.WindowsUpdate && !_linkOpened)
+            if (_diagnosis.Fix == TunnelFixKind.WindowsUpdatePanel && !_linkOpened)
             {
                 if (!_preview)
                 {
@@ -725,7 +725,7 @@ namespace Sylevik.App
             }
             // "Выключить" copies the extension's page address and opens the browser there
             // when it can be opened directly
-            if (_diagnosis.Fix == TunnelFixKind.ManageExtension && !_linkOpened)
+            if (_diagnosis.Fix == TunnelFixKind.OpenExtensions && !_linkOpened)
             {
                 string address = _diagnosis.Link;
                 // A verdict without a browser slug takes it from the extension page address.
@@ -770,17 +770,17 @@ namespace Sylevik.App
             {
                 return;
             }
-            // Reinstall or InstallUpdate without a link, and any kind whose page is already open,
+            // Download or WindowsUpdate without a link, and any kind whose page is already open,
             // land in the default branch and recheck.
             switch (_diagnosis.Fix)
             {
-                case TunnelFixKind.RestartElevated:
+                case TunnelFixKind.Elevate:
                     RestartElevated();
                     break;
                 case TunnelFixKind.Repair:
                     BeginRepair();
                     break;
-                case TunnelFixKind.NextMode:
+                case TunnelFixKind.SwitchMode:
                     SwitchToOtherMode();
                     break;
                 default:
@@ -1029,7 +1029,7 @@ namespace Sylevik.App
             // a plain retry verdict that turns available closes the window by itself
             bool retryPressed = !ProxyCapability.IsMine(_diagnosis)
                 && !BrowserProxyPolicy.IsMine(_diagnosis)
-                && (_diagnosis.Fix == TunnelFixKind.None || _diagnosis.Reason == TunnelBlockReason.TunnelUnavailableOnThisWindows);
+                && (_diagnosis.Fix == TunnelFixKind.Retry || _diagnosis.Reason == TunnelBlockReason.TunnelUnavailableOnThisWindows);
             ThreadPool.QueueUserWorkItem(delegate
             {
                 TunnelDiagnosis result;
@@ -1075,7 +1075,7 @@ namespace Sylevik.App
                     // Still blocking, same verdict — say it, and say what a press means
                     // now. Otherwise the only button relabelled itself with no sentence
                     // to explain it.
-                    if (_diagnosis.Fix == TunnelFixKind.InstallUpdate)
+                    if (_diagnosis.Fix == TunnelFixKind.WindowsUpdate)
                     {
                         // Clearing the flag makes the next press download again with the
                         // incremented press count, which opens the prerequisite link.
@@ -1316,7 +1316,7 @@ namespace Sylevik.App
             }
             // The flag is cleared before acting, so a second Shown never repeats the press.
             PerformFixOnShown = false;
-            if (_diagnosis.Fix == TunnelFixKind.ManageExtension && !_linkOpened)
+            if (_diagnosis.Fix == TunnelFixKind.OpenExtensions && !_linkOpened)
             {
                 // Posted rather than called, so the press runs after Shown handling has returned
                 // and the window is on screen.

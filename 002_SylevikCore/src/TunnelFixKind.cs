@@ -15,6 +15,8 @@ namespace Sylevik.Core
         MainBuild,
         WindowsUpdatePanel,
         Recheck,
-        OpenExtensions
+        OpenExtensions,
+        // Network repair: stop the tunnel and core and restore the system proxy (TunnelFixForm.BeginRepair).
+        Repair
     }
 }
