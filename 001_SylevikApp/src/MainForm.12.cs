@@ -404,8 +404,8 @@ namespace Sylevik.App
                 circleStartTick += decideMs;
                 startLink = decided;
                 _circle = new FailoverCircle(_failover, _sharedFailure, startLink);
-                // Each pass is one node step. The loop ends only by return. The Moved and
-                // RepinToServedNode turns continue with the node the circle picks in BeginStep.
+                // Each pass is one node step. The loop ends only by return. The Next and
+                // RetryNewAddress turns continue with the node the circle picks in BeginStep.
                 while (true)
                 {
                     _circle.BeginStep();
@@ -868,18 +868,18 @@ namespace Sylevik.App
                     verify = turn.Verify;
                     // An abandoned step runs the stale cleanup. A superseded step returns without
                     // it.
-                    if (turn.Kind == CircleTurnKind.AttemptAbandoned)
+                    if (turn.Kind == CircleTurnKind.Cancelled)
                     {
                         AbortStaleAttempt(epoch);
                         return;
                     }
-                    if (turn.Kind == CircleTurnKind.Superseded)
+                    if (turn.Kind == CircleTurnKind.Ended)
                     {
                         return;
                     }
                     // A conclusive verify failure ends the whole attempt. The bypass rollback,
                     // tunnel stop and failed tray state run on the UI thread.
-                    if (turn.Kind == CircleTurnKind.Conclusion)
+                    if (turn.Kind == CircleTurnKind.NoInternet)
                     {
                         ReportVerifyFailure(active, mode, verify, epoch, nodeAttempt, false,
                             _failover, null, _keySeenS, subStale, subStaleReason, subStaleAge, null);
@@ -892,17 +892,17 @@ namespace Sylevik.App
                         FailUnlessStale(epoch, VerifyFailureText(verify.Verdict));
                         return;
                     }
-                    if (turn.Kind == CircleTurnKind.RepinToServedNode)
+                    if (turn.Kind == CircleTurnKind.RetryNewAddress)
                     {
                         NetworkTransition.Mark(30000);
                         continue;
                     }
-                    if (turn.Kind == CircleTurnKind.Moved)
+                    if (turn.Kind == CircleTurnKind.Next)
                     {
                         continue;
                     }
 
-                    if (turn.Kind == CircleTurnKind.Exhausted)
+                    if (turn.Kind == CircleTurnKind.Stop)
                     {
                         // Цикл выбора не нашёл рабочей ноды — подключаться не к чему.
                         CircleDecision circleDecision = turn.Decision;

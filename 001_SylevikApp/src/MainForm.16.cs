@@ -628,7 +628,7 @@ namespace Sylevik.App
             // Both flags are read before any SetState below changes the state.
             bool attemptHeld = _state == ConnectionState.Connecting;
             bool exitWasConnected = _state == ConnectionState.Connected;
-            string crashSite = crashKind == CoreFailKind.Panic ? CoreFailureClassifier.CrashSite(runTail) : null;
+            string crashSite = crashKind == CoreFailKind.Crashed ? CoreFailureClassifier.CrashSite(runTail) : null;
             bool otherVpnPresent = around.OtherVpn.Present;
             _telemetry.Track("core_crash", "error",
                 "core exited unexpectedly", CoreCrashData(crashKind, exitCode, attemptHeld, crashSite, runTail, otherVpnPresent),
@@ -716,7 +716,7 @@ namespace Sylevik.App
             bool restore = CoreCrashRecoveryPolicy.ShouldRestoreSession(exitWasConnected, attemptHeld, crashKind);
             /* Panic restarts are bounded within a time window */
             bool panicRestart = false;
-            if (restore && crashKind == CoreFailKind.Panic)
+            if (restore && crashKind == CoreFailKind.Crashed)
             {
                 DateTime now = DateTime.UtcNow;
                 // A panic restart is allowed only while the window count permits it; once refused,
@@ -885,7 +885,7 @@ namespace Sylevik.App
             if (rebuildHeld)
             {
                 _crashedDuringConnect = true;
-                _crashKind = CoreFailKind.None;   /* tun exits are not a core panic marker */
+                _crashKind = CoreFailKind.Unknown;   /* tun exits are not a core panic marker */
             }
             string tail = CoreLogTailRedactor.Redact(runTail);
             _telemetry.Track("core_crash", "error",

@@ -142,7 +142,7 @@ namespace Sylevik.App
 			// A restart without ranges is requested only for an Invariant crash during connect
 			// while ranges were applied. Clearing _coreIpRanges limits this to once per applied
 			// snapshot.
-			if (crashKind != CoreFailKind.Invariant || !duringConnect || ranges == null) {
+			if (crashKind != CoreFailKind.ConfigRejected || !duringConnect || ranges == null) {
 				return false;
 			}
 			_coreIpRanges = null;

@@ -286,7 +286,7 @@ namespace Sylevik.App
                 crashedDuringConnect = attempt.form._crashedDuringConnect;
                 crashKind = attempt.form._crashKind;
                 attempt.form._crashedDuringConnect = false;
-                attempt.form._crashKind = CoreFailKind.None;
+                attempt.form._crashKind = CoreFailKind.Unknown;
                 resumeCircle = attempt.form._resumeCircleFromNextNode;
                 attempt.form._resumeCircleFromNextNode = false;
                 resumeTriedKeys = attempt.form._resumeTriedKeys;
@@ -305,7 +305,7 @@ namespace Sylevik.App
             {
                 // With no subscription URL there is nothing to refetch, and the circle carries on
                 // unchanged.
-                if (string.IsNullOrEmpty(attempt.subUrl)) return CircleRefresh.None;
+                if (string.IsNullOrEmpty(attempt.subUrl)) return CircleRefresh.Unchanged;
                 AppLog.Write("failover_refresh: circle exhausted, refetching subscription");
                 SubscriptionResult fresh = null;
                 // A failed fetch is logged and then handled like an empty refresh. RegisterRefresh
@@ -319,16 +319,16 @@ namespace Sylevik.App
                     fresh = null;
                 }
                 // An attempt that went stale during the fetch aborts here.
-                if (attempt.form.IsStale(attempt.epoch)) return CircleRefresh.Abort;
+                if (attempt.form.IsStale(attempt.epoch)) return CircleRefresh.Ended;
                 // True means the unsupported reply has already been reported, so the circle stops.
                 if (fresh != null && attempt.form.ReportUnsupportedSubscription(attempt.epoch, fresh))
-                    return CircleRefresh.Abort;
+                    return CircleRefresh.Ended;
                 // A reply with no profiles fails the attempt instead of restarting the circle on
                 // nothing.
                 if (fresh != null && fresh.Profiles.Count == 0)
                 {
                     attempt.form.FailForStub(attempt.epoch, fresh);
-                    return CircleRefresh.Abort;
+                    return CircleRefresh.Ended;
                 }
                 // The cache and the key-seen time are updated even when RegisterRefresh then
                 // declines a restart.
@@ -353,9 +353,9 @@ namespace Sylevik.App
                     servedAuto = MainForm.ServedAutoInstead(fresh);
                     bodyProfiles = fresh.Profiles;
                     attempt.form.EnsureFastCheck(attempt.epoch, profiles, null);
-                    return CircleRefresh.Restart;
+                    return CircleRefresh.Changed;
                 }
-                return CircleRefresh.None;
+                return CircleRefresh.Unchanged;
             }
             /// <summary>
             /// Returns false to stop the circle. The ended-account check applies only when no

@@ -353,7 +353,7 @@ namespace Sylevik.App
             bool duringConnect, string crashSite, string runTail, bool otherVpn)
         {
             // A crash signature is built only for a core crash. Other kinds pass null.
-            string crashSignature = crashKind == CoreFailKind.CoreCrash
+            string crashSignature = crashKind == CoreFailKind.Crashed
                 ? CrashSignature.Build(runTail) : null;
             return CoreCrashEvent.CoreData(crashKind, exitCode, duringConnect, crashSite, crashSignature, otherVpn);
         }

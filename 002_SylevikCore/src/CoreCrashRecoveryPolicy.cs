@@ -10,7 +10,7 @@ namespace Sylevik.Core
             if (!wasConnected || duringConnect) return false;
             switch (kind)
             {
-                case CoreFailKind.SelfTestFailed:
+                case CoreFailKind.ConfigRejected:
                 case CoreFailKind.LoopbackNotReady:
                 case CoreFailKind.SocksNotReady:
                     // Повтор той же попытки с теми же входными упал бы так же —

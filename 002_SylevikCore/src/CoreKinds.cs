@@ -12,7 +12,10 @@ namespace Sylevik.Core {
         ConfigRejected,
         NotElevated,
         Crashed,
-        CoreBlocked
+        CoreBlocked,
+        // The core started, but its loopback listener or its SOCKS inbound never came up.
+        LoopbackNotReady,
+        SocksNotReady
     }
     /// <summary>
     /// Full is 0, so an unset log mode reads as Full.
