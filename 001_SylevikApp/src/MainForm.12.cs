@@ -506,7 +506,7 @@ namespace Sylevik.App
                             try
                             {
                                 int stepNodeStart = Environment.TickCount;
-                                TunnelAddressResolution resolved;
+                                NodeAddressResult resolved;
                                 try
                                 {
                                     addresses.Resolve("probe.tunnel.example", probeHosts);

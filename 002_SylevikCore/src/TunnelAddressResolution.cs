@@ -42,12 +42,34 @@ namespace Sylevik.Core
         public string ServerSystemNote { get; private set; }
 
         /// <summary>
-        /// A node lookup alone is a resolution with no API hosts to bypass and no warnings.
+        /// A node lookup alone is a resolution with no API hosts to bypass and no warnings. The
+        /// lookup itself is kept, so converting back gives that same result while the server
+        /// addresses are unchanged: the route planner keys what it learned on that instance.
         /// </summary>
         public static implicit operator TunnelAddressResolution(NodeAddressResult node)
         {
             if (node == null) return null;
-            return new TunnelAddressResolution(new List<string>(node.Ips), null, null, node.Source, node.SystemNote);
+            var resolution = new TunnelAddressResolution(new List<string>(node.Ips), null, null, node.Source, node.SystemNote);
+            resolution._node = node;
+            return resolution;
+        }
+
+        /// <summary>The server part of a resolution as a node lookup result.</summary>
+        public static implicit operator NodeAddressResult(TunnelAddressResolution resolution)
+        {
+            if (resolution == null) return null;
+            if (resolution._node != null && SameAddresses(resolution._node.Ips, resolution.ServerIps)) return resolution._node;
+            return new NodeAddressResult(resolution.ServerIps, resolution.ServerSource, resolution.ServerSystemNote, 0);
+        }
+
+        NodeAddressResult _node;
+
+        static bool SameAddresses(IList<string> a, IList<string> b)
+        {
+            if (a.Count != b.Count) return false;
+            for (int i = 0; i < a.Count; i++)
+                if (!string.Equals(a[i], b[i], StringComparison.OrdinalIgnoreCase)) return false;
+            return true;
         }
     }
 }
