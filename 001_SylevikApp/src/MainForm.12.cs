@@ -304,9 +304,12 @@ namespace Sylevik.App
                 {
                     crashedDuringConnect = _crashedDuringConnect;
                     crashKind = _crashKind;
-                    resumePending = _resumeCircle;
+                    // A circle the last attempt stopped on its time budget left its tried keys
+                    // with that attempt's failover policy; this attempt continues the circle.
+                    List<string> remembered = _failover == null ? null : _failover.Remembered;
+                    resumePending = _resumeCircle || remembered != null;
                     loopCircleNext = _loopCircleNext;
-                    resumeTriedKeys = _resumeTriedKeys;
+                    resumeTriedKeys = _resumeTriedKeys ?? remembered;
                     _trayState.SetConnecting();
                 }))
                 {
