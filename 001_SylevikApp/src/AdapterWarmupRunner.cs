@@ -138,7 +138,7 @@ namespace Sylevik.App
                 int ifIndex = 0;
                 // The 60 000 ms wait leaves 15 000 ms of the 75 000 ms limit for start,
                 // classification and stop.
-                bool ready = tp.WaitForAdapter(60000, ref ifIndex);
+                bool ready = tp.WaitForAdapter(60000, out ifIndex);
                 int waitElapsed = Environment.TickCount - waitStarted;
                 bool alive = tp.IsRunning;
 

@@ -26,7 +26,7 @@ namespace Sylevik.Core
             return KindOf(progId);
         }
 
-        internal static string KindOf(string progId)
+        private static string KindOf(string progId)
         {
             if (string.IsNullOrEmpty(progId)) return "none";
             string id = progId.ToLowerInvariant();

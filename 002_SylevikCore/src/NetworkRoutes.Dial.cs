@@ -54,8 +54,18 @@ namespace Sylevik.Core
         {
             if (resolved == null || resolved.Ips.Count == 0)
                 throw new NetworkRoutesException("адрес сервера не определён");
+            ThrowIfOtherVpn();
             NetRoute route = ReadDefaultRoute();
             if (route == null) throw new NetworkRoutesException("нет маршрута по умолчанию");
+            return PrepareForDialWith(resolved, route);
+        }
+
+        /// <summary>
+        /// The plan over a given physical default route, with the backend addresses remembered
+        /// for this result.
+        /// </summary>
+        internal static TunnelPlan PrepareForDialWith(NodeAddressResult resolved, NetRoute route)
+        {
             IDictionary<string, IList<string>> byHost;
             ApiBypassFor.TryGetValue(resolved, out byHost);
             return Publish(resolved.Ips, byHost, route);

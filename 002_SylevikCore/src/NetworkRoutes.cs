@@ -568,11 +568,30 @@ namespace Sylevik.Core
 
         // ---- snapshot file ----
 
+        /// <summary>
+        /// Puts back what a previous session left and refuses to plan next to another VPN's
+        /// split default routes.
+        /// </summary>
         private void RestorePendingOrThrow()
         {
-            if (!HasPendingSnapshot) return;
-            RestoreResult restore = RestoreFromBackupIfAny();
-            if (!restore.Success) throw PreviousRestoreFailedTexts.Exception(restore.ErrorSummary);
+            if (HasPendingSnapshot)
+            {
+                RestoreResult restore = RestoreFromBackupIfAny();
+                if (!restore.Success) throw PreviousRestoreFailedTexts.Exception(restore.ErrorSummary);
+            }
+            ThrowIfOtherVpn();
+        }
+
+        /// <summary>
+        /// A route table that cannot be read tells nothing about other VPNs, so only a found one
+        /// stops the plan.
+        /// </summary>
+        private static void ThrowIfOtherVpn()
+        {
+            string other;
+            try { other = InspectCoexistence(); }
+            catch (NetworkRoutesException) { return; }
+            if (other != null) throw new OtherVpnActiveException(other);
         }
 
         private int SnapshotTunIndex()
