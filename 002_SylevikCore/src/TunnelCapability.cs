@@ -26,10 +26,15 @@ namespace Sylevik.Core
             string header = env == null ? null : env.OsHeader;
             if (remembered != TunnelBlockReason.None) return Describe(remembered, arch, header);
             if (env == null) return Describe(TunnelBlockReason.None);
-            if ((env.Tun != null && !env.Tun.Exists) || (env.Wintun != null && !env.Wintun.Exists))
-                return Describe(TunnelBlockReason.MissingFiles, arch, header);
-            if (env.Sha2 == Sha2Support.Missing) return Describe(TunnelBlockReason.NoSha2Update, arch, header);
-            if (env.DllSearchFlags == false) return Describe(TunnelBlockReason.NoDllSearchUpdate, arch, header);
+            // Files and updates are read only by a complete collection; the quick one knows the
+            // elevation alone.
+            if (env.Complete)
+            {
+                if ((env.Tun != null && !env.Tun.Exists) || (env.Wintun != null && !env.Wintun.Exists))
+                    return Describe(TunnelBlockReason.MissingFiles, arch, header);
+                if (env.Sha2 == Sha2Support.Missing) return Describe(TunnelBlockReason.NoSha2Update, arch, header);
+                if (env.DllSearchFlags == false) return Describe(TunnelBlockReason.NoDllSearchUpdate, arch, header);
+            }
             if (!env.Elevated) return Describe(TunnelBlockReason.NoAdminRights, arch, header);
             return Describe(TunnelBlockReason.None, arch, header);
         }

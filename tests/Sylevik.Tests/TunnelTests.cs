@@ -264,5 +264,45 @@ namespace Sylevik.Tests
             Assert.True(watch.TakeReport());
             Assert.False(watch.TakeReport());
         }
+
+        [Fact]
+        public void DiagnosisSaysWhyTheTunnelIsUnavailable()
+        {
+            var env = new EnvironmentReport { Complete = true, Elevated = true, OsArch = "x64", OsHeader = "6.1.7601",
+                Sha2 = Sha2Support.Missing, DllSearchFlags = true };
+            env.Tun.Exists = true;
+            env.Wintun.Exists = true;
+            var quick = new EnvironmentReport { Elevated = true };
+
+            TunnelDiagnosis sha2 = TunnelCapability.Evaluate(env, TunnelBlockReason.None);
+            env.Wintun.Exists = false;
+            TunnelDiagnosis files = TunnelCapability.Evaluate(env, TunnelBlockReason.None);
+            TunnelDiagnosis remembered = TunnelCapability.Evaluate(env, TunnelBlockReason.DriverInstallFailed);
+
+            Assert.False(sha2.Available);
+            Assert.Equal(TunnelBlockReason.NoSha2Update, sha2.Reason);
+            Assert.Contains("KB4474419", sha2.Link);
+            Assert.Contains("x64", sha2.Link);
+            Assert.Contains("KB4490628", TunnelCapability.UpdateLinkForPress(sha2, 2, "x64"));
+            Assert.Equal(TunnelBlockReason.MissingFiles, files.Reason);
+            Assert.Equal(TunnelBlockReason.DriverInstallFailed, remembered.Reason);
+            // A quick collection has not read the files, so it cannot call them missing.
+            Assert.True(TunnelCapability.Evaluate(quick, TunnelBlockReason.None).Available);
+            Assert.False(TunnelCapability.Evaluate(new EnvironmentReport(), TunnelBlockReason.None).Available);
+        }
+
+        [Fact]
+        public void TunnelFailureLogNamesTheReason()
+        {
+            var win7 = new EnvironmentReport { Complete = true, Elevated = true, IsWindows7 = true };
+            var limited = new EnvironmentReport { Complete = true, Elevated = false };
+
+            Assert.Equal(TunnelBlockReason.NoSha2Update,
+                TunnelFailure.Classify("level=error msg=\"install driver: 0xE0000242\"", win7));
+            Assert.Equal(TunnelBlockReason.NoAdminRights, TunnelFailure.Classify("level=error msg=\"Access is denied.\"", limited));
+            Assert.Equal(TunnelBlockReason.DriverPromptDeclined,
+                TunnelFailure.Classify("The operation was canceled by the user. Access is denied.", limited));
+            Assert.Equal(TunnelBlockReason.Unknown, TunnelFailure.Classify("level=info msg=\"tun started\"", win7));
+        }
     }
 }
