@@ -55,7 +55,7 @@ namespace Sylevik.Core
             if (resolved == null || resolved.Ips.Count == 0)
                 throw new NetworkRoutesException("адрес сервера не определён");
             ThrowIfOtherVpn();
-            NetRoute route = ReadDefaultRoute();
+            NetRoute route = FindDefaultRoute();
             if (route == null) throw new NetworkRoutesException("нет маршрута по умолчанию");
             return PrepareForDialWith(resolved, route);
         }
@@ -86,7 +86,7 @@ namespace Sylevik.Core
                 foreach (string ip in resolved.ServerIps)
                     if (IsIpv4Literal(ip) && !ips.Contains(ip)) ips.Add(ip);
             if (ips.Count == 0) ips.AddRange(ResolveServerAddresses(serverHost));
-            NetRoute route = ReadDefaultRoute();
+            NetRoute route = FindDefaultRoute();
             if (route == null) throw new NetworkRoutesException("нет маршрута по умолчанию");
             var byHost = new Dictionary<string, IList<string>>(StringComparer.OrdinalIgnoreCase);
             if (resolved != null && resolved.ApiBypassByHost != null)

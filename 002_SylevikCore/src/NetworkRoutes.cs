@@ -88,7 +88,7 @@ namespace Sylevik.Core
             ClearWarnings();
             RestorePendingOrThrow();
             IList<string> ips = ResolveServerAddresses(serverHost);
-            NetRoute route = ReadDefaultRoute();
+            NetRoute route = FindDefaultRoute();
             if (route == null) throw new NetworkRoutesException("нет маршрута по умолчанию");
             return Publish(ips, null, route);
         }
@@ -307,7 +307,12 @@ namespace Sylevik.Core
         /// The physical default route: the first interface that is up, has an IPv4 gateway and is
         /// not our tunnel. Null when there is none.
         /// </summary>
-        public static NetRoute ReadDefaultRoute()
+        public NetRoute ReadDefaultRoute()
+        {
+            return FindDefaultRoute();
+        }
+
+        private static NetRoute FindDefaultRoute()
         {
             foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
             {
