@@ -1,5 +1,3 @@
-using System.Globalization;
-
 namespace Sylevik.Core
 {
     /// <summary>
@@ -9,9 +7,9 @@ namespace Sylevik.Core
     public sealed class TunOrphanStopResult : OwnedProcessStopResult
     {
         /// <summary>
-        /// Helper processes running before the sweep.
+        /// Helper processes of ours the sweep found.
         /// </summary>
-        public int OwnedCount { get; internal set; }
+        public int OwnedCount { get { return FoundCount; } }
 
         /// <summary>
         /// Null when the adapter cleanup could not run.
@@ -21,7 +19,6 @@ namespace Sylevik.Core
         public new string Summary()
         {
             return base.Summary()
-                + " owned=" + OwnedCount.ToString(CultureInfo.InvariantCulture)
                 + (AdapterCleanup == null ? " adapter=?" : " adapter={" + AdapterCleanup.Summary() + "}");
         }
     }

@@ -275,16 +275,17 @@ namespace Sylevik.Core
         }
 
         /// <summary>
-        /// Stops helpers of ours left by a crash, then removes the adapter they left when no
-        /// helper survives. An adapter cleanup that fails is reported, not thrown.
+        /// Stops helpers of ours left by a crash, each first asked to end within gracefulMs so it
+        /// can take its adapter down itself, then removes any adapter left when no helper
+        /// survives. An adapter cleanup that fails is reported, not thrown.
         /// </summary>
-        public static TunOrphanStopResult StopOwnedOrphans(string expectedExecutablePath, int forceWaitMs, int adapterWaitMs)
+        public static TunOrphanStopResult StopOwnedOrphans(string expectedExecutablePath, int forceWaitMs, int gracefulMs)
         {
             var result = new TunOrphanStopResult();
-            result.OwnedCount = CountByImageName(TunExeName);
-            OwnedProcessSweep.StopInto(result, TunExeName, expectedExecutablePath, null, forceWaitMs);
+            Action<Process> graceful = null;
+            if (gracefulMs > 0) graceful = p => { if (AskToEnd(p)) p.WaitForExit(gracefulMs); };
+            OwnedProcessSweep.StopInto(result, TunExeName, expectedExecutablePath, graceful, forceWaitMs);
             if (result.InventoryFailed) result.NameFallbackKilled = XrayProcess.KillByImageName(TunExeName);
-            if (adapterWaitMs > 0 && AnyTunProcessAlive()) Thread.Sleep(adapterWaitMs);
             try { result.AdapterCleanup = LegacyTunOwnership.CleanupOrphaned(AnyTunProcessAlive()); }
             catch (Exception) { result.AdapterCleanup = null; }
             return result;
