@@ -26,17 +26,13 @@ namespace Sylevik.Core
         /// </summary>
         public sealed class Connection
         {
-            public Connection(IPAddress localAddress, int localPort, IPAddress remoteAddress, int remotePort, int ownerPid)
+            public Connection(IPAddress remoteAddress, int remotePort, int ownerPid)
             {
-                LocalAddress = localAddress;
-                LocalPort = localPort;
                 RemoteAddress = remoteAddress;
                 RemotePort = remotePort;
                 OwnerPid = ownerPid;
             }
 
-            public IPAddress LocalAddress { get; private set; }
-            public int LocalPort { get; private set; }
             public IPAddress RemoteAddress { get; private set; }
             public int RemotePort { get; private set; }
             public int OwnerPid { get; private set; }
@@ -106,16 +102,14 @@ namespace Sylevik.Core
                 for (int i = 0; i + 5 < raw.Length; i += 6)
                 {
                     if (raw[i] != MibTcpStateEstablished) continue;
-                    rows.Add(new Connection(new IPAddress(raw[i + 1]), Port(raw[i + 2]),
-                        new IPAddress(raw[i + 3]), Port(raw[i + 4]), (int)raw[i + 5]));
+                    rows.Add(new Connection(new IPAddress(raw[i + 3]), Port(raw[i + 4]), (int)raw[i + 5]));
                 }
                 return rows;
             }
             foreach (TcpConnectionInformation c in IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections())
             {
                 if (c.State != TcpState.Established) continue;
-                rows.Add(new Connection(c.LocalEndPoint.Address, c.LocalEndPoint.Port,
-                    c.RemoteEndPoint.Address, c.RemoteEndPoint.Port, 0));
+                rows.Add(new Connection(c.RemoteEndPoint.Address, c.RemoteEndPoint.Port, 0));
             }
             return rows;
         }

@@ -16,7 +16,7 @@ namespace Sylevik.Tests
 
         private static TcpTable.Connection Conn(int pid, string remote, int port)
         {
-            return new TcpTable.Connection(IPAddress.Loopback, 50000, IPAddress.Parse(remote), port, pid);
+            return new TcpTable.Connection(IPAddress.Parse(remote), port, pid);
         }
 
         [Fact]
