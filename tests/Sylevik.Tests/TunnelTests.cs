@@ -17,12 +17,15 @@ namespace Sylevik.Tests
         }
 
         [Fact]
-        public void TunnelPlanKeepsServerAndBackendOutsideButOwnProbeInside()
+        public void TunnelPlanFromALinkKeepsServerAndBackendOutsideButOwnProbeInside()
         {
-            // The link's host resolved to two addresses (one repeated, one IPv6); the backend
-            // shares one address with the server and one with our own probe.
-            var node = new NodeAddressResult(new List<string> { "203.0.113.7", "203.0.113.8", "203.0.113.7", "2001:db8::1" },
-                "system", null, 12);
+            VlessLink link;
+            Assert.True(VlessLink.TryParse(
+                "vless://11111111-2222-3333-4444-555555555555@203.0.113.7:443?security=reality&sni=a.example#NL", out link));
+            // The link's host as resolved for the attempt: a repeat and an IPv6 address among the
+            // IPv4 ones. The backend shares one address with the server and one with our own probe.
+            var ips = new List<string>(NetworkRoutes.ResolveServerAddresses(link.Host)) { "203.0.113.8", "203.0.113.7", "2001:db8::1" };
+            var node = new NodeAddressResult(ips, "system", null, 12);
             var serviceIps = new Dictionary<string, IList<string>>
             {
                 { "backend.example", new List<string> { "198.51.100.1", "203.0.113.8", "198.51.100.9" } },
@@ -31,14 +34,13 @@ namespace Sylevik.Tests
                 new List<string> { "198.51.100.9" }, host => serviceIps[host]);
             var route = new NetRoute("0.0.0.0", 0, "192.168.1.1", 12, "192.168.1.20", 0);
 
-            TunnelPlan plan = NetworkRoutes.Publish(prepared.Ips, null, route);
-            TunnelPlan planWithBackend = NetworkRoutes.PrepareForDialWith(prepared, route);
+            TunnelPlan plan = NetworkRoutes.PrepareForDialWith(prepared, route);
 
             Assert.Equal(new[] { "203.0.113.7", "203.0.113.8" }, plan.ServerIps);
-            Assert.Equal("203.0.113.7", planWithBackend.DialAddress);
-            Assert.Equal(new[] { "198.51.100.1" }, planWithBackend.ApiBypassIps);
-            Assert.Equal(12, planWithBackend.PhysicalInterfaceIndex);
-            Assert.True(planWithBackend.Epoch > plan.Epoch);
+            Assert.Equal("203.0.113.7", plan.DialAddress);
+            Assert.Equal(new[] { "198.51.100.1" }, plan.ApiBypassIps);
+            Assert.Equal(12, plan.PhysicalInterfaceIndex);
+            Assert.Equal("192.168.1.1", plan.DefaultRoute.Gateway);
         }
 
         [Fact]
