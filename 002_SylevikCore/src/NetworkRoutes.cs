@@ -88,7 +88,7 @@ namespace Sylevik.Core
             ClearWarnings();
             RestorePendingOrThrow();
             IList<string> ips = ResolveServerAddresses(serverHost);
-            NetRoute route = ReadDefaultRoute();
+            NetRoute route = FindDefaultRoute();
             if (route == null) throw new NetworkRoutesException("нет маршрута по умолчанию");
             return Publish(ips, null, route);
         }
@@ -307,7 +307,12 @@ namespace Sylevik.Core
         /// The physical default route: the first interface that is up, has an IPv4 gateway and is
         /// not our tunnel. Null when there is none.
         /// </summary>
-        public static NetRoute ReadDefaultRoute()
+        public NetRoute ReadDefaultRoute()
+        {
+            return FindDefaultRoute();
+        }
+
+        private static NetRoute FindDefaultRoute()
         {
             foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
             {
@@ -568,11 +573,30 @@ namespace Sylevik.Core
 
         // ---- snapshot file ----
 
+        /// <summary>
+        /// Puts back what a previous session left and refuses to plan next to another VPN's
+        /// split default routes.
+        /// </summary>
         private void RestorePendingOrThrow()
         {
-            if (!HasPendingSnapshot) return;
-            RestoreResult restore = RestoreFromBackupIfAny();
-            if (!restore.Success) throw PreviousRestoreFailedTexts.Exception(restore.ErrorSummary);
+            if (HasPendingSnapshot)
+            {
+                RestoreResult restore = RestoreFromBackupIfAny();
+                if (!restore.Success) throw PreviousRestoreFailedTexts.Exception(restore.ErrorSummary);
+            }
+            ThrowIfOtherVpn();
+        }
+
+        /// <summary>
+        /// A route table that cannot be read tells nothing about other VPNs, so only a found one
+        /// stops the plan.
+        /// </summary>
+        private static void ThrowIfOtherVpn()
+        {
+            string other;
+            try { other = InspectCoexistence(); }
+            catch (NetworkRoutesException) { return; }
+            if (other != null) throw new OtherVpnActiveException(other);
         }
 
         private int SnapshotTunIndex()
