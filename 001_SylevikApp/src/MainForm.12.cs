@@ -404,8 +404,8 @@ namespace Sylevik.App
                 circleStartTick += decideMs;
                 startLink = decided;
                 _circle = new FailoverCircle(_failover, _sharedFailure, startLink);
-                // Each pass is one node step. The loop ends only by return. The Moved and
-                // RepinToServedNode turns continue with the node the circle picks in BeginStep.
+                // Each pass is one node step. The loop ends only by return. The Next and
+                // RetryNewAddress turns continue with the node the circle picks in BeginStep.
                 while (true)
                 {
                     _circle.BeginStep();
@@ -481,7 +481,7 @@ namespace Sylevik.App
                     // In full mode the first non-null blocker wins: session block, tunnel blocker,
                     // the circle's remembered adapter timeout, then its remembered spawn block.
                     // Any blocker moves this step to browser-only.
-                    if (mode == ConnectionMode.Full)
+                    if (mode == ConnectionMode.FullTunnel)
                     {
                         sessionBlock = DescribeSessionBlock(connectSource);
                         sessionBlocked = sessionBlock != null;
@@ -506,7 +506,7 @@ namespace Sylevik.App
                             try
                             {
                                 int stepNodeStart = Environment.TickCount;
-                                NodeAddressResult resolved;
+                                TunnelAddressResolution resolved;
                                 try
                                 {
                                     addresses.Resolve("probe.tunnel.example", probeHosts);
@@ -605,7 +605,7 @@ namespace Sylevik.App
                         }
                         // Torrent ports are collected only for full mode with a route plan. They
                         // count as covered only when the outbound rule has a send-through address.
-                        IList<int> apiTorrentPorts = mode == ConnectionMode.Full && plan != null
+                        IList<int> apiTorrentPorts = mode == ConnectionMode.FullTunnel && plan != null
                             ? CollectTorrentPorts() : null;
                         // Local ports are picked again on every step, avoiding the ones recorded
                         // as busy.
@@ -662,8 +662,10 @@ namespace Sylevik.App
                             AppLog.Write(coreIpRanges == null ? "bypass_ip.txt (pfsense): пусто"
                                 : "bypass_ip.txt (pfsense): в core-range добавлено IP-префиксов "
                                     + coreIpRanges.Count.ToString(CultureInfo.InvariantCulture));
-                            _core.Start(config, XrayProcess.Inbounds(_sessionPorts.Pair), EntryTemplateOf(epoch),
-                                _attemptDirectRules, RollbackHintPathOf(epoch));
+                            // The core is launched with ConfigPath, so the config is written first.
+                            File.WriteAllText(AppPaths.ConfigPath, config);
+                            PrepareCoreLogRun(active, plan == null ? null : plan.DialAddress, config);
+                            _core.Start(AppPaths.CoreExePath, AppPaths.ConfigPath, AppPaths.CoreLogPath, epoch);
                         }))
                         {
                             return;
@@ -747,7 +749,7 @@ namespace Sylevik.App
                         // The TUN adapter starts only after the core listens. A throw drops this
                         // step to browser-only and restarts the core. A false return aborts the
                         // attempt.
-                        if (mode == ConnectionMode.Full)
+                        if (mode == ConnectionMode.FullTunnel)
                         {
                             bool tunSpawnBlocked = false;
                             try
@@ -804,9 +806,9 @@ namespace Sylevik.App
                         // In full mode the fast-check mark is taken for the actual dial address of
                         // the plan, not just the node.
                         hurriedWhy = _circle.HurriedWhy(fastCheck == null ? default(ReachMark) : fastCheck.MarkOfDial(active,
-                            mode == ConnectionMode.Full && plan != null ? plan.DialAddress : null));
+                            mode == ConnectionMode.FullTunnel && plan != null ? plan.DialAddress : null));
                         AppLog.Write("connect_phase seq=" + epoch.ToString(CultureInfo.InvariantCulture) + " phase=verify status=start"
-                            + " mode=" + (mode == ConnectionMode.Full ? "full" : "browser")
+                            + " mode=" + (mode == ConnectionMode.FullTunnel ? "full" : "browser")
                             + (hurriedWhy == null ? string.Empty : " hurried=1 why=" + hurriedWhy)
                             + (step2 ? " pass2=1" : string.Empty));
                         AppLog.Write("verify_p2_targets primary=probe.tunnel.example fallback=cp.cloudflare.com"
@@ -846,7 +848,18 @@ namespace Sylevik.App
                         ElapsedMs = delegate { return Environment.TickCount - circleStartTick; },
                         IsStale = delegate { return IsStale(epoch); },
                         RecheckNoInternet = delegate(VerifyResult failed) { return RecheckNoInternetVerdict(epoch, active, mode, failed, probeHosts); },
-                        AddressMoved = delegate(VerifyResult failed, bool credited) { return addresses.OnProbeFailure(failed, credited, _circleChecks, active); },
+                        AddressMoved = delegate(VerifyResult failed, bool credited)
+                        {
+                            // The stale-address check runs only when the budget allows a retry and
+                            // a full-tunnel step pinned a dial address; its time is kept out of the
+                            // circle clock.
+                            int staleTicks;
+                            bool retry = StaleAddressGuardRetries(epoch, active,
+                                mode == ConnectionMode.FullTunnel && plan != null && credited ? plan.DialAddress : null,
+                                staleGuard, addresses, out staleTicks);
+                            circleStartTick += staleTicks;
+                            return retry;
+                        },
                         CauseOf = delegate(VerifyResult failed) { return FairCauseOf(failed, mode); },
                         Burned = BurnAttempt,
                         Profiles = delegate { return _profiles; },
@@ -868,18 +881,18 @@ namespace Sylevik.App
                     verify = turn.Verify;
                     // An abandoned step runs the stale cleanup. A superseded step returns without
                     // it.
-                    if (turn.Kind == CircleTurnKind.AttemptAbandoned)
+                    if (turn.Kind == CircleTurnKind.Cancelled)
                     {
                         AbortStaleAttempt(epoch);
                         return;
                     }
-                    if (turn.Kind == CircleTurnKind.Superseded)
+                    if (turn.Kind == CircleTurnKind.Ended)
                     {
                         return;
                     }
                     // A conclusive verify failure ends the whole attempt. The bypass rollback,
                     // tunnel stop and failed tray state run on the UI thread.
-                    if (turn.Kind == CircleTurnKind.Conclusion)
+                    if (turn.Kind == CircleTurnKind.NoInternet)
                     {
                         ReportVerifyFailure(active, mode, verify, epoch, nodeAttempt, false,
                             _failover, null, _keySeenS, subStale, subStaleReason, subStaleAge, null);
@@ -892,17 +905,17 @@ namespace Sylevik.App
                         FailUnlessStale(epoch, VerifyFailureText(verify.Verdict));
                         return;
                     }
-                    if (turn.Kind == CircleTurnKind.RepinToServedNode)
+                    if (turn.Kind == CircleTurnKind.RetryNewAddress)
                     {
                         NetworkTransition.Mark(30000);
                         continue;
                     }
-                    if (turn.Kind == CircleTurnKind.Moved)
+                    if (turn.Kind == CircleTurnKind.Next)
                     {
                         continue;
                     }
 
-                    if (turn.Kind == CircleTurnKind.Exhausted)
+                    if (turn.Kind == CircleTurnKind.Stop)
                     {
                         // Цикл выбора не нашёл рабочей ноды — подключаться не к чему.
                         CircleDecision circleDecision = turn.Decision;
@@ -982,7 +995,7 @@ namespace Sylevik.App
                         string lcDirect = internetBy == "direct" ? "1" : "0";
                         // TUN is marked suspect only in full mode, and only when both the verdict
                         // tally and the cause tally point that way.
-                        if (mode == ConnectionMode.Full
+                        if (mode == ConnectionMode.FullTunnel
                             && TunSuspectPolicy.AllNodesFailedMakesSuspect(_tally, lcDirect)
                             && TunSuspectPolicy.AllNodesFailedMakesSuspect(_causes, lcDirect))
                         {
@@ -1132,7 +1145,7 @@ namespace Sylevik.App
 
                     ConnectionMode connectedMode = mode;
                     TunnelDiagnosis reason = sessionBlock; // почему сессия осталась в браузерном режиме (если так)
-                    string caveat = connectedMode == ConnectionMode.Full ? DescribeTunnelCaveat() : null;
+                    string caveat = connectedMode == ConnectionMode.FullTunnel ? DescribeTunnelCaveat() : null;
                     // All session state changes in one UI delegate. The reconnect, health and
                     // network counters reset so the new session inherits none of them.
                     OnUi(delegate
@@ -1168,8 +1181,8 @@ namespace Sylevik.App
                         {
                             DateTime? subExpires = _account != null ? _account.ExpiresParsed : null;
                             string caveatSuffix = caveat == null ? string.Empty : " · " + caveat;
-                            SetStatus(connectedMode == ConnectionMode.Full ? "Полный туннель" : "Браузерный режим",
-                                (connectedMode == ConnectionMode.Full ? "На этом ПК весь трафик идёт через подключку." : "В браузере трафик идёт через подключку."),
+                            SetStatus(connectedMode == ConnectionMode.FullTunnel ? "Полный туннель" : "Браузерный режим",
+                                (connectedMode == ConnectionMode.FullTunnel ? "На этом ПК весь трафик идёт через подключку." : "В браузере трафик идёт через подключку."),
                                 TrayState.Connected, subExpires, endedBy, caveat,
                                 connectVia: ConnectBanner.ViaLine(ConnectedLocation(), caveatSuffix, connectedMode));
                         }

@@ -103,9 +103,9 @@ namespace Sylevik.App
 
         private TunnelFixForm(TunnelDiagnosis diagnosis, bool preview)
         {
-            // A null verdict falls back to the CoreUnhealthy description. From here on _diagnosis
+            // A null verdict falls back to the Unknown description. From here on _diagnosis
             // is never null, and every member dereferences it without checking.
-            _diagnosis = diagnosis ?? TunnelCapability.Describe(TunnelBlockReason.CoreUnhealthy);
+            _diagnosis = diagnosis ?? TunnelCapability.Describe(TunnelBlockReason.Unknown);
             _preview = preview;
             Build();
             // Scaling runs after Build, so every control it adjusts already exists.
@@ -141,11 +141,11 @@ namespace Sylevik.App
                 case "snapshot": proxy = ProxyBlockReason.Snapshot; break;
                 case "notapplied": proxy = ProxyBlockReason.NotApplied; break;
                 case "ok": proxy = ProxyBlockReason.None; break;
-                case "sha2": tunnel = TunnelBlockReason.BridgeIntegrity; break;
-                case "dll": tunnel = TunnelBlockReason.BridgeImports; break;
-                case "files": tunnel = TunnelBlockReason.Files; break;
-                case "admin": tunnel = TunnelBlockReason.NotElevated; break;
-                case "coexistence": proxy = ProxyBlockReason.NotApplied; tunnel = TunnelBlockReason.Coexistence; break;
+                case "sha2": tunnel = TunnelBlockReason.NoSha2Update; break;
+                case "dll": tunnel = TunnelBlockReason.NoDllSearchUpdate; break;
+                case "files": tunnel = TunnelBlockReason.MissingFiles; break;
+                case "admin": tunnel = TunnelBlockReason.NoAdminRights; break;
+                case "coexistence": proxy = ProxyBlockReason.NotApplied; tunnel = TunnelBlockReason.OtherVpnActive; break;
             }
             return new TunnelFixForm(ProxyCapability.Describe(proxy, TunnelCapability.Describe(tunnel)), true);
         }
@@ -167,7 +167,7 @@ namespace Sylevik.App
                     policy.ChromeManaged = true; policy.EdgeManaged = true; policy.FirefoxManaged = true;
                     break;
                 case "ok": ok = true; break;
-                case "sha2": tunnel = TunnelBlockReason.BridgeIntegrity; break;
+                case "sha2": tunnel = TunnelBlockReason.NoSha2Update; break;
             }
             return new TunnelFixForm(BrowserProxyPolicy.Describe(policy, TunnelCapability.Describe(tunnel), ok), true);
         }
@@ -228,25 +228,25 @@ namespace Sylevik.App
         {
             switch ((state ?? string.Empty).Trim().ToLowerInvariant())
             {
-                case "files": return TunnelBlockReason.Files;
-                case "outdated": return TunnelBlockReason.Outdated;
-                case "admin": return TunnelBlockReason.NotElevated;
-                case "crash": return TunnelBlockReason.CoreUnhealthy;
-                case "dll": return TunnelBlockReason.BridgeImports;
-                case "driver": return TunnelBlockReason.Driver;
-                case "wrongbuild": return TunnelBlockReason.WrongBuild;
-                case "timeout": return TunnelBlockReason.LaunchTimeout;
-                case "win8": return TunnelBlockReason.UnsupportedOs;
-                case "vpn": return TunnelBlockReason.Coexistence;
-                case "routes": return TunnelBlockReason.RoutesMissing;
-                case "busy": return TunnelBlockReason.AlreadyRunning;
+                case "files": return TunnelBlockReason.MissingFiles;
+                case "outdated": return TunnelBlockReason.OutdatedClient;
+                case "admin": return TunnelBlockReason.NoAdminRights;
+                case "crash": return TunnelBlockReason.Unknown;
+                case "dll": return TunnelBlockReason.NoDllSearchUpdate;
+                case "driver": return TunnelBlockReason.DriverInstallFailed;
+                case "wrongbuild": return TunnelBlockReason.WrongBuildForThisWindows;
+                case "timeout": return TunnelBlockReason.AdapterTimeout;
+                case "win8": return TunnelBlockReason.TunnelUnavailableOnThisWindows;
+                case "vpn": return TunnelBlockReason.OtherVpnActive;
+                case "routes": return TunnelBlockReason.RoutesFailed;
+                case "busy": return TunnelBlockReason.AdapterBusy;
                 // Preview-only reasons of the elevation stage: the user's own refusal and the
                 // teardown notice on the screen that follows it.
-                case "declined": return TunnelBlockReason.Declined;
-                case "restore": return TunnelBlockReason.Restore;
+                case "declined": return TunnelBlockReason.DriverPromptDeclined;
+                case "restore": return TunnelBlockReason.PreviousRestoreFailed;
                 case "ok": return TunnelBlockReason.None;
-                // Null, blank and unknown keys all preview BridgeIntegrity.
-                default: return TunnelBlockReason.BridgeIntegrity;
+                // Null, blank and unknown keys all preview NoSha2Update.
+                default: return TunnelBlockReason.NoSha2Update;
             }
         }
 
@@ -324,7 +324,7 @@ namespace Sylevik.App
             // Checked before the policy case, so a verdict that matches both gets the extension
             // headline.
             if (!diagnosis.Available
-                && diagnosis.Fix == TunnelFixKind.ManageExtension
+                && diagnosis.Fix == TunnelFixKind.OpenExtensions
                 && BrowserExtensionPolicy.IsMine(diagnosis))
             {
                 return ExtensionTitle;
@@ -342,7 +342,7 @@ namespace Sylevik.App
             get
             {
                 return !_diagnosis.Available
-                    && _diagnosis.Fix == TunnelFixKind.ManageExtension
+                    && _diagnosis.Fix == TunnelFixKind.OpenExtensions
                     && BrowserExtensionPolicy.IsMine(_diagnosis);
             }
         }
@@ -381,20 +381,20 @@ namespace Sylevik.App
             }
             // Either test alone gives the puzzle glyph, so a verdict owned by the extension policy
             // gets it even with another fix kind.
-            if (diagnosis.Fix == TunnelFixKind.ManageExtension || BrowserExtensionPolicy.IsMine(diagnosis))
+            if (diagnosis.Fix == TunnelFixKind.OpenExtensions || BrowserExtensionPolicy.IsMine(diagnosis))
             {
                 glyph = LineIcons.Glyph.Puzzle;
                 tone = GlyphTone.Warn;
                 return;
             }
-            // Repair and CoreUnhealthy are danger only for verdicts outside the proxy and
+            // Repair and Unknown are danger only for verdicts outside the proxy and
             // browser-policy describers. A core failure is danger regardless.
             bool bystander = !ProxyCapability.IsMine(diagnosis)
                 && !BrowserProxyPolicy.IsMine(diagnosis);
             if (CoreFailureDiagnosis.IsMine(diagnosis)
                 || (bystander
                     && (diagnosis.Fix == TunnelFixKind.Repair
-                        || diagnosis.Reason == TunnelBlockReason.CoreUnhealthy)))
+                        || diagnosis.Reason == TunnelBlockReason.Unknown)))
             {
                 glyph = LineIcons.Glyph.X;
                 tone = GlyphTone.Danger;
@@ -444,7 +444,7 @@ namespace Sylevik.App
                 }
                 // Only an update turns into "recheck" after its link opens. A reinstall keeps its
                 // label because every press reopens the download.
-                if (_linkOpened && _diagnosis.Fix == TunnelFixKind.InstallUpdate)
+                if (_linkOpened && _diagnosis.Fix == TunnelFixKind.WindowsUpdate)
                 {
                     return RecheckLabel;
                 }
@@ -548,7 +548,7 @@ namespace Sylevik.App
             if (ShowCopyLink)
             {
                 // A reinstall copies the download link, an update its own.
-                _copyButton.Text = _diagnosis.Fix == TunnelFixKind.Reinstall
+                _copyButton.Text = _diagnosis.Fix == TunnelFixKind.Download
                     ? CopyDownloadLinkLabel : CopyLinkLabel;
                 shown.Add(_copyButton);
             }
@@ -621,7 +621,7 @@ namespace Sylevik.App
         {
             get
             {
-                return (_diagnosis.Fix == TunnelFixKind.InstallUpdate || _diagnosis.Fix == TunnelFixKind.Reinstall)
+                return (_diagnosis.Fix == TunnelFixKind.WindowsUpdate || _diagnosis.Fix == TunnelFixKind.Download)
                     && _diagnosis.Link.Length > 0;
             }
         }
@@ -676,11 +676,11 @@ namespace Sylevik.App
                 // The download always opens the exact file the verdict named. Repeated update
                 // presses alternate between the update and its servicing stack prerequisite
                 // (KB4490628).
-                if (!_linkOpened || _diagnosis.Fix == TunnelFixKind.Reinstall)
+                if (!_linkOpened || _diagnosis.Fix == TunnelFixKind.Download)
                 {
                     string target = _diagnosis.Link;
                     string result;
-                    if (_diagnosis.Fix == TunnelFixKind.InstallUpdate)
+                    if (_diagnosis.Fix == TunnelFixKind.WindowsUpdate)
                     {
                         _updatePresses++;
                         // The press count picks the link. The first press opens the update and
@@ -712,7 +712,7 @@ namespace Sylevik.App
             }
             // Once the page has been opened, the next press reaches the switch default and
             // rechecks.
-            if (_diagnosis.Fix == TunnelFixKind.WindowsUpdate && !_linkOpened)
+            if (_diagnosis.Fix == TunnelFixKind.WindowsUpdatePanel && !_linkOpened)
             {
                 if (!_preview)
                 {
@@ -725,7 +725,7 @@ namespace Sylevik.App
             }
             // "Выключить" copies the extension's page address and opens the browser there
             // when it can be opened directly
-            if (_diagnosis.Fix == TunnelFixKind.ManageExtension && !_linkOpened)
+            if (_diagnosis.Fix == TunnelFixKind.OpenExtensions && !_linkOpened)
             {
                 string address = _diagnosis.Link;
                 // A verdict without a browser slug takes it from the extension page address.
@@ -770,17 +770,17 @@ namespace Sylevik.App
             {
                 return;
             }
-            // Reinstall or InstallUpdate without a link, and any kind whose page is already open,
+            // Download or WindowsUpdate without a link, and any kind whose page is already open,
             // land in the default branch and recheck.
             switch (_diagnosis.Fix)
             {
-                case TunnelFixKind.RestartElevated:
+                case TunnelFixKind.Elevate:
                     RestartElevated();
                     break;
                 case TunnelFixKind.Repair:
                     BeginRepair();
                     break;
-                case TunnelFixKind.NextMode:
+                case TunnelFixKind.SwitchMode:
                     SwitchToOtherMode();
                     break;
                 default:
@@ -1029,7 +1029,7 @@ namespace Sylevik.App
             // a plain retry verdict that turns available closes the window by itself
             bool retryPressed = !ProxyCapability.IsMine(_diagnosis)
                 && !BrowserProxyPolicy.IsMine(_diagnosis)
-                && (_diagnosis.Fix == TunnelFixKind.None || _diagnosis.Reason == TunnelBlockReason.UnsupportedOs);
+                && (_diagnosis.Fix == TunnelFixKind.Retry || _diagnosis.Reason == TunnelBlockReason.TunnelUnavailableOnThisWindows);
             ThreadPool.QueueUserWorkItem(delegate
             {
                 TunnelDiagnosis result;
@@ -1075,7 +1075,7 @@ namespace Sylevik.App
                     // Still blocking, same verdict — say it, and say what a press means
                     // now. Otherwise the only button relabelled itself with no sentence
                     // to explain it.
-                    if (_diagnosis.Fix == TunnelFixKind.InstallUpdate)
+                    if (_diagnosis.Fix == TunnelFixKind.WindowsUpdate)
                     {
                         // Clearing the flag makes the next press download again with the
                         // incremented press count, which opens the prerequisite link.
@@ -1316,7 +1316,7 @@ namespace Sylevik.App
             }
             // The flag is cleared before acting, so a second Shown never repeats the press.
             PerformFixOnShown = false;
-            if (_diagnosis.Fix == TunnelFixKind.ManageExtension && !_linkOpened)
+            if (_diagnosis.Fix == TunnelFixKind.OpenExtensions && !_linkOpened)
             {
                 // Posted rather than called, so the press runs after Shown handling has returned
                 // and the window is on screen.

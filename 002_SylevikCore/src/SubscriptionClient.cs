@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Net;
-using System.Text;
 
 namespace Sylevik.Core
 {
@@ -57,7 +55,7 @@ namespace Sylevik.Core
             request.Headers[LocationHeader] = ServerLocations.HeaderValue(requested);
             using (var response = ApiHttp.GetResponse(request))
             {
-                string body = ReadBody(response);
+                string body = ApiHttp.ReadBody(response);
                 return Read((int)response.StatusCode, response.Headers, body, requested);
             }
         }
@@ -148,15 +146,6 @@ namespace Sylevik.Core
         private static string Lower(string value)
         {
             return value == null ? null : value.ToLowerInvariant();
-        }
-
-        private static string ReadBody(HttpWebResponse response)
-        {
-            var stream = response.GetResponseStream();
-            if (stream == null) return string.Empty;
-            using (stream)
-            using (var reader = new StreamReader(stream, Encoding.UTF8))
-                return reader.ReadToEnd();
         }
     }
 }
