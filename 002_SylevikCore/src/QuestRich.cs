@@ -6,7 +6,7 @@ namespace Sylevik.Core
 {
     /// <summary>
     /// A quest paragraph with its light markup read into runs: <c>**bold**</c> and <c>==accent==</c>.
-    /// A marker without a partner later in the text, or around nothing, stays as it is written.
+    /// A marker without a partner later in the text, or not touching text, stays as it is written.
     /// </summary>
     public sealed class QuestRich : List<QuestSpan>
     {
@@ -53,14 +53,20 @@ namespace Sylevik.Core
             return sb.ToString();
         }
 
-        /// <summary>A marker closes an open run; it opens one only when its partner follows with
-        /// something in between.</summary>
+        /// <summary>A marker closes an open run when it follows text; it opens one only when text
+        /// follows it and a closing partner (after text) comes later, as emphasis reads in Markdown.</summary>
         private static bool Toggles(string text, int at, string mark, bool open)
         {
             if (string.CompareOrdinal(text, at, mark, 0, mark.Length) != 0) return false;
-            if (open) return true;
-            int close = text.IndexOf(mark, at + mark.Length, StringComparison.Ordinal);
-            return close > at + mark.Length;
+            if (open) return at > 0 && !char.IsWhiteSpace(text[at - 1]);
+            int after = at + mark.Length;
+            if (after >= text.Length || char.IsWhiteSpace(text[after])) return false;
+            for (int close = text.IndexOf(mark, after + 1, StringComparison.Ordinal); close > 0;
+                 close = text.IndexOf(mark, close + 1, StringComparison.Ordinal))
+            {
+                if (!char.IsWhiteSpace(text[close - 1])) return true;
+            }
+            return false;
         }
 
         private static void Flush(QuestRich spans, StringBuilder run, bool bold, bool accent)
