@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 using Sylevik.App.Ui;
+using Sylevik.Core;
 using static Sylevik.App.Ui.LineIcons;
 
 namespace Sylevik.App

@@ -67,9 +67,9 @@ namespace Sylevik.Tests
                 BoundedTelemetryOutbox outbox = new BoundedTelemetryOutbox(_dir);
                 client.AllowAnonymousAdoption();
                 client.Track("app_start", "info", null, new Dictionary<string, string> { { "build", "legacy" } });
+                client.Track("connect_fail", "error", "proxy blocked");
                 client.SetClientToken(null, "anonymous").Wait();
                 client.InitializeStorageAsync(outbox, "anonymous").Wait();
-                client.Track("connect_fail", "error", "proxy blocked");
                 client.FlushBlocking(10000);
 
                 Assert.Single(seen);
