@@ -25,7 +25,7 @@ namespace Sylevik.App.Content
         // The lines of a steps or list block.
         public List<string> Items { get; set; }
         // Rich text runs drawn instead of Text (broadcast cards).
-        public List<RichTextLayout.Run> Runs { get; set; }
+        internal List<RichTextLayout.Run> Runs { get; set; }
         // Marked-up text spans drawn instead of Text (quest paragraphs).
         public List<QuestSpan> Spans { get; set; }
         public Color AccentOverride { get; set; }
