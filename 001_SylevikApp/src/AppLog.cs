@@ -44,6 +44,12 @@ namespace Sylevik.App
             AppLogStream.Publish(wire);
         }
 
+        /// <summary>An info line tagged with the user-facing state it stands for (e.g. "connected").</summary>
+        public static void InfoWithUserHint(string hint, string message)
+        {
+            Write("info user_hint=" + (string.IsNullOrEmpty(hint) ? "-" : hint) + " " + (message ?? string.Empty));
+        }
+
         /// <summary>Drains the persistent log so a caller that needs "this line is on disk" may say so.</summary>
         public static bool Flush(int timeoutMs = 3000)
         {
