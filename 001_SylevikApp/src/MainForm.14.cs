@@ -9,8 +9,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Sylevik.App.Ui;
 using Sylevik.Core;
-using BrowserLinks = Sylevik.App.Browser.BrowserLinks;
-using BrowserPage = Sylevik.App.Browser.BrowserPage;
 
 namespace Sylevik.App
 {
