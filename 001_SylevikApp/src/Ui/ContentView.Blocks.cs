@@ -36,7 +36,7 @@ namespace Sylevik.App.Ui
                 case ContentBlockKind.Lead:
                     return Rich(b, b.FontOverride ?? Brand.FontBodyLarge, b.ColorOverride.IsEmpty ? Brand.TextMuted : ink);
                 case ContentBlockKind.Text:
-                    return Rich(b, b.FontOverride ?? Brand.FontBody, ink);
+                    return Rich(b, b.FontOverride ?? Brand.FontBody, b.ColorOverride.IsEmpty ? ToneInk(b.Tone) : ink);
                 case ContentBlockKind.Steps:
                 case ContentBlockKind.List:
                     if (b.Items == null || b.Items.Count == 0) return null;
@@ -63,6 +63,14 @@ namespace Sylevik.App.Ui
                 default:
                     return null;
             }
+        }
+
+        // A text block's colour by its tone: "muted", "warn", else the body ink.
+        private static Color ToneInk(string tone)
+        {
+            if (string.Equals(tone, "muted", StringComparison.OrdinalIgnoreCase)) return Brand.TextMuted;
+            if (string.Equals(tone, "warn", StringComparison.OrdinalIgnoreCase)) return Brand.Warn;
+            return Brand.Text;
         }
 
         private static Font TitleFont(int level)

@@ -10,7 +10,7 @@ namespace Sylevik.App.Ui
     /// Верстка отрезков текста (обычных, жирных, выделенных и цветных) по словам с переносом
     /// по ширине и их отрисовка через TextRenderer.
     /// </summary>
-    internal static class RichTextLayout
+    public static class RichTextLayout
     {
         /// <summary>
         /// Слово отрезка и его место внутри строки; ширина замеряется тем же шрифтом,
