@@ -28,8 +28,8 @@ namespace Sylevik.App
             using (var form = new OfferForm(_billing, _clientToken, EnsureClientToken, offer, _contentStore, TrackOfferEvent))
             {
                 var emailBeforePay = EmailAfterPay.BeforePay(!PaymentForm.EmailStepRequired(false, true, ReadAccountEmail(), false), !string.IsNullOrEmpty(_clientToken), IsSignedOutBarrierUp(), false, false);
-                form.EmailRequired = emailBeforePay == EmailBeforePay.Required;
-                form.EmailDeferred = emailBeforePay == EmailBeforePay.Deferred;
+                form.EmailRequired = emailBeforePay == EmailBeforePay.Ask;
+                form.EmailDeferred = emailBeforePay == EmailBeforePay.Defer;
                 var promoAccountBefore = _account;
                 var promoDeferredNoted = false;
                 // The deferred-email note can come from this callback or from the check after the

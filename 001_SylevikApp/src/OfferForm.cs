@@ -935,9 +935,9 @@ namespace Sylevik.App
             var step = PlanStepAtPay(period, code, lineBefore, chargesSavedCard: shownCard != null);
             // A null step means the plan-change answer is still pending. The period is parked and
             // StartPay runs again from ApplyPlanChangeAnswer.
-            if (step == null || step.Value == PlanChangeStep.Abandon) return;
+            if (step == null || step.Value == PlanChangeStep.ShowLine) return;
             if (!OverChild(() => PaymentForm.ConfirmRepeatPay(this, false, Account))) return;
-            var downgrade = step.Value == PlanChangeStep.ConfirmDowngrade;
+            var downgrade = step.Value == PlanChangeStep.Confirm;
             var family = PaymentForm.FamilyOf(code);
             if (downgrade && !OverChild(() => _planDoor.ConfirmDowngrade(this, family))) return;
             // This is true only if the user confirmed the downgrade in the dialog and the door
@@ -1022,7 +1022,7 @@ namespace Sylevik.App
         {
             if (_planDoor == null || !_planDoor.Worth || !HasSession())
             {
-                return PlanChangeStep.Proceed;
+                return PlanChangeStep.Pay;
             }
             var family = PaymentForm.FamilyOf(code);
             if (!_planDoor.Asked(family))
@@ -1045,7 +1045,7 @@ namespace Sylevik.App
             _planLineFamily = family;
             LayoutContent();
             var step = _planDoor.Step(family, lineBefore, chargesSavedCard);
-            if (step == PlanChangeStep.Abandon)
+            if (step == PlanChangeStep.ShowLine)
             {
                 AppLog.Write(PlanChangePolicy.LineFirstLogLine(_planDoor.Kind(family)));
             }

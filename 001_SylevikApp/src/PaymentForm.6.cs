@@ -454,7 +454,7 @@ namespace Sylevik.App
                 GoTo(Stage.Email);
                 return;
             }
-            if (gate == EmailBeforePay.Deferred)
+            if (gate == EmailBeforePay.Defer)
             {
                 AppLog.Write(EmailAfterPay.DeferredLine("topup"));
             }
@@ -952,7 +952,7 @@ namespace Sylevik.App
             PlanChangeKind kind = PlanChangeKindFor(family);
             // Returns false only when the policy asks for the line first; every other step lets
             // payment go on.
-            if (PlanChangePolicy.StepAtPay(kind, _planChangeShownText, lineBefore) != PlanChangeStep.LineFirst)
+            if (PlanChangePolicy.StepAtPay(kind, _planChangeShownText, lineBefore) != PlanChangeStep.ShowLine)
             {
                 return true;
             }

@@ -975,19 +975,19 @@ namespace Sylevik.App
             _repeatAskedThisPay = repeat;
 
             EmailBeforePay next = EmailBeforePayNow(false);
-            if (next == EmailBeforePay.OpenEmailStep)
+            if (next == EmailBeforePay.Ask)
             {
                 _emailForTopup = false;
                 GoTo(Stage.Email);
                 return;
             }
-            if (next == EmailBeforePay.FindOut)
+            if (next == EmailBeforePay.CheckTyped)
             {
                 StartTypedReceiptCheck(TypedReceiptEmail());
                 return;
             }
-            // With DeferToGate the email is asked for after payment, through the gate.
-            _payEmailDeferred = next == EmailBeforePay.DeferToGate;
+            // With Defer the email is asked for after payment, through the gate.
+            _payEmailDeferred = next == EmailBeforePay.Defer;
             if (_payEmailDeferred)
             {
                 AppLog.Write(EmailAfterPay.DeferredLine(_funnelSource));
@@ -999,7 +999,7 @@ namespace Sylevik.App
         {
             if (_demo || _auth == null)
             {
-                return EmailBeforePay.Nothing;
+                return EmailBeforePay.Skip;
             }
             return EmailAfterPay.BeforePay(!NeedsEmailStep(), !string.IsNullOrEmpty(_clientToken),
                 SignInRequired, serverAskedEmail, TypedReceiptEmail() != null);

@@ -455,11 +455,11 @@ namespace Sylevik.App
             // Шаг смены тарифа до платежа; null — ждём ответа сервера, оплата продолжится сама.
             PlanChangeStep? planStep = PlanStepAtPay(period, lineBeforePay);
             // Null means the answer is still pending, and ApplyPlanChangeAnswer will call Accept
-            // again. Fresh means the plan line changed since the user last saw it, so they must
+            // again. ShowLine means the plan line changed since the user last saw it, so they must
             // read it and press again.
-            if (!planStep.HasValue || planStep.Value == PlanChangeStep.Fresh) return; // ждём ответа или сначала показываем строку
+            if (!planStep.HasValue || planStep.Value == PlanChangeStep.ShowLine) return; // ждём ответа или сначала показываем строку
             if (!PaymentForm.ConfirmRepeatPay(this, false, null)) return;
-            bool downgradeConfirmed = planStep.Value == PlanChangeStep.Downgrade;
+            bool downgradeConfirmed = planStep.Value == PlanChangeStep.Confirm;
             // A downgrade confirmed here is passed on, so FinishPayment does not ask a second time
             // after the server replies.
             if (downgradeConfirmed && !_planDoor.ConfirmDowngrade(this, FamilyOfPeriod(period))) return;
@@ -627,7 +627,7 @@ namespace Sylevik.App
             {
                 // Without a server, token or known family, there is nothing to ask, and payment
                 // proceeds.
-                return PlanChangeStep.Proceed;
+                return PlanChangeStep.Pay;
             }
             if (!_planDoor.Asked(family))
             {
@@ -652,7 +652,7 @@ namespace Sylevik.App
             }
             RelayoutPlanLineIfChanged(); // строка под выбранный тариф, если обновилась
             PlanChangeStep step = _planDoor.Step(family, lineBefore);
-            if (step == PlanChangeStep.Fresh)
+            if (step == PlanChangeStep.ShowLine)
             {
                 AppLog.Write(PlanChangePolicy.LineFirstLogLine(_planDoor.Kind(family)));
             }
