@@ -239,21 +239,21 @@ internal static class AppSettings
         {
             bool cmdDone = ReadBool("AutostartArgsApplied", false);
             bool apiDone = ReadBool("AutostartApiApplied", false);
-            if (cmdDone && apiDone) return AutostartRefreshOutcome.Unchanged;
+            if (cmdDone && apiDone) return AutostartRefreshOutcome.Skipped;
             string exe = Application.ExecutablePath;
             // Only a copy with an uninstaller (unins*.exe) beside the executable gets its task
             // refreshed. Neither flag is set for other copies, so they are rechecked every call.
-            if (!IsInstalledCopy(exe)) return AutostartRefreshOutcome.Unchanged;
+            if (!IsInstalledCopy(exe)) return AutostartRefreshOutcome.Skipped;
             // The command line is rewritten only while its flag is still unset.
             AutostartRefreshOutcome result = AutostartTask.Refresh(exe, !cmdDone, out drift);
             if (!cmdDone && AutostartTask.SettlesCommand(result)) WriteBool("AutostartArgsApplied", true);
             if (!apiDone && AutostartTask.SettlesSettings(result)) WriteBool("AutostartApiApplied", true);
-            // The Run value is removed only after the task was actually written or enabled, never
+            // The Run value is removed only after the task was actually written, never
             // on Unchanged or a failed scan.
-            if (result == AutostartRefreshOutcome.Updated || result == AutostartRefreshOutcome.UpdatedSettings || result == AutostartRefreshOutcome.Enabled) ClearStaleRunValues();
+            if (result == AutostartRefreshOutcome.RewrittenViaSchtasks || result == AutostartRefreshOutcome.RewrittenViaApi) ClearStaleRunValues();
             return result;
         }
-        catch (Exception) { return AutostartRefreshOutcome.ScanFailed; }
+        catch (Exception) { return AutostartRefreshOutcome.Failed; }
     }
 
     private static bool IsInstalledCopy(string exePath)

@@ -262,6 +262,8 @@ namespace Sylevik.App
         X2, // expiring
         S1, // suspended
         R2, // restarting
+        V1,
+        V2, // traffic used up (V2 on a trial)
     }
 
     // Tiebreak after "larger price_month wins": "best_value" (max) vs

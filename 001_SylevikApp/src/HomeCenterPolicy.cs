@@ -24,7 +24,7 @@ namespace Sylevik.App
             }
 
             PlanStripKind k = kind.Value;
-            return k == PlanStripKind.N1 || k == PlanStripKind.T1 || k == PlanStripKind.T2
+            return k == PlanStripKind.N0 || k == PlanStripKind.T1 || k == PlanStripKind.T2
                 || k == PlanStripKind.T3 || k == PlanStripKind.X2;
         }
 

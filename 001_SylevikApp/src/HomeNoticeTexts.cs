@@ -100,7 +100,7 @@ namespace Sylevik.App
             {
                 Kind = HomeNoticeKind.Service,
                 Glyph = Glyph.Clock,
-                Tone = autoOn ? GlyphTone.Dim : GlyphTone.Warning,
+                Tone = autoOn ? GlyphTone.Neutral : GlyphTone.Warn,
                 Title = line,
                 DialogTitle = title,
                 Body = SubscriptionNoticePolicy.Body(notice),

@@ -99,7 +99,7 @@ namespace Sylevik.App
                 h.Title = ChoosePlan;
                 h.Paywall = true;
             }
-            else if (account == null || kind == PlanStripKind.Unknown || kind == PlanStripKind.N0)
+            else if (account == null || kind == PlanStripKind.None || kind == PlanStripKind.N0)
             {
                 h.Title = Plans;
             }

@@ -87,7 +87,7 @@ namespace Sylevik.App
             {
                 _extNoticeShown = true;
                 AddModeNotice(HomeNoticeKind.BrowserExt, LineIcons.Glyph.Puzzle,
-                    BrowserExtensionPolicy.NoticeWarns(_browserExt) ? GlyphTone.Warn : GlyphTone.Info,
+                    BrowserExtensionPolicy.NoticeWarns(_browserExt) ? GlyphTone.Warn : GlyphTone.Brand,
                     "Сайты в браузере идут мимо Sylevik",
                     null,
                     OnExtNoticeClick);

@@ -58,7 +58,7 @@ namespace Sylevik.App
 
         public bool Visible
         {
-            get { return Kind != PlanStripKind.Hidden; }
+            get { return Kind != PlanStripKind.None; }
         }
 
         public bool HasFacts

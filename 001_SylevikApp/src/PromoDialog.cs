@@ -45,7 +45,7 @@ namespace Sylevik.App
             ShellTitleAlign = Sylevik.App.Ui.DialogTitleAlign.Left;
             // A badge slide gets the accent tone; any other keeps the soft tile.
             ShellGlyph = Sylevik.App.Ui.SidebarPromo.GlyphOf(slide.Icon);
-            ShellTone = slide.Style == PromoTileStyle.Badge ? Sylevik.App.Ui.GlyphTone.Accent : Sylevik.App.Ui.GlyphTone.BlueSoft;
+            ShellTone = slide.Style == PromoTileStyle.Badge ? Sylevik.App.Ui.GlyphTone.Brand : Sylevik.App.Ui.GlyphTone.Container;
             // A non-empty modal title wins over the slide's title; the window caption always
             // carries the same title as the header.
             string title = modal != null && !string.IsNullOrEmpty(modal.Title) ? modal.Title : slide.Title;
