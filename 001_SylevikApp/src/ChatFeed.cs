@@ -470,7 +470,7 @@ namespace Sylevik.App
         private static string ActionLabel(Sylevik.Core.ChatAction action, ChatActionState state)
         {
             string label = action == null || string.IsNullOrEmpty(action.Label)
-                ? Sylevik.Core.ChatActions.DefaultLabel(action == null ? ChatActionKind.Message : action.Kind)
+                ? Sylevik.Core.ChatActions.DefaultLabel(action == null ? ChatActionKind.SendLogs : action.Kind)
                 : action.Label;
             return state == ChatActionState.Busy ? label + "…" : label;
         }

@@ -2733,8 +2733,8 @@ namespace Sylevik.App
                     TsUtc = DateTime.SpecifyKind(first, DateTimeKind.Utc),
                     Actions = new List<ChatAction>
                     {
-                        new ChatAction { Id = "ca_demo_full", Kind = ChatActionKind.RouteMode, Label = "Весь трафик" },
-                        new ChatAction { Id = "ca_demo_browser", Kind = ChatActionKind.RouteBrowser, Label = "Только браузер" },
+                        new ChatAction { Id = "ca_demo_full", Kind = ChatActionKind.ModeFull, Label = "Весь трафик" },
+                        new ChatAction { Id = "ca_demo_browser", Kind = ChatActionKind.ModeBrowser, Label = "Только браузер" },
                         new ChatAction { Id = "ca_demo_logs", Kind = ChatActionKind.SendLogs, Label = "Отправить логи", Done = ChatActionResult.Done }
                     }
                 });
@@ -2746,7 +2746,7 @@ namespace Sylevik.App
                     TsUtc = DateTime.SpecifyKind(first.AddMinutes(1), DateTimeKind.Utc),
                     Actions = new List<ChatAction>
                     {
-                        new ChatAction { Id = "ca_demo_full2", Kind = ChatActionKind.RouteMode, Label = "Весь трафик", Done = ChatActionResult.Unavailable }
+                        new ChatAction { Id = "ca_demo_full2", Kind = ChatActionKind.ModeFull, Label = "Весь трафик", Done = ChatActionResult.Unavailable }
                     }
                 });
                 AddLocalNote(TunnelSessionBlock.HonestText("0x0000048c,0"));
@@ -2754,7 +2754,7 @@ namespace Sylevik.App
                 {
                     Id = 11,
                     Author = "user",
-                    Text = ChatActions.UnavailableText(ChatActionKind.RouteMode, TunnelSessionBlock.ShortText("0x0000048c,0")),
+                    Text = ChatActions.UnavailableText(ChatActionKind.ModeFull, TunnelSessionBlock.ShortText("0x0000048c,0")),
                     TsUtc = DateTime.SpecifyKind(first.AddMinutes(2), DateTimeKind.Utc)
                 });
                 _input.Text = string.Empty;

@@ -414,10 +414,10 @@ namespace Sylevik.App
             }
             switch (request.Kind)
             {
-                case ChatActionKind.SwitchToFull:
+                case ChatActionKind.ModeFull:
                     StartChatModeSwitch(request, ConnectionMode.FullTunnel);
                     break;
-                case ChatActionKind.SwitchToPublic:
+                case ChatActionKind.ModeBrowser:
                     StartChatModeSwitch(request, ConnectionMode.BrowserOnly);
                     break;
                 // Every kind other than the two mode switches sends logs.

@@ -298,8 +298,8 @@ namespace Sylevik.App
         {
             switch (screen)
             {
-                case PromoScreen.Quest: return _questTab;
-                case PromoScreen.Telegram: return _tgTab;
+                case PromoScreen.Referral: return _questTab;
+                case PromoScreen.Tg: return _tgTab;
                 default: return true;
             }
         }
@@ -558,16 +558,16 @@ namespace Sylevik.App
                 case PromoScreen.Plans:
                     OpenAccountScreen(AccountScreen.Plans, false, true);
                     break;
-                case PromoScreen.Quest:
+                case PromoScreen.Referral:
                     OpenQuest();
                     break;
-                case PromoScreen.Profile:
+                case PromoScreen.Support:
                     OpenAccountScreen(AccountScreen.Support, false, false);
                     break;
-                case PromoScreen.Android:
+                case PromoScreen.Devices:
                     OnAndroidPromoClick(MenuScreenSlug());
                     break;
-                case PromoScreen.Telegram:
+                case PromoScreen.Tg:
                     OpenTelegram();
                     break;
                 case PromoScreen.Offer:
@@ -713,7 +713,7 @@ namespace Sylevik.App
                 case "dots":
                     preview.Add(PromoDialog.PreviewSlide());
                     preview.Add(PreviewPromoSlide("family", "Тариф «Семейная» — для всей семьи", "devices", true, "Новое", PromoScreen.Plans));
-                    preview.Add(PreviewPromoSlide("support", "Поддержка прямо в программе", "chat", false, null, PromoScreen.Profile));
+                    preview.Add(PreviewPromoSlide("support", "Поддержка прямо в программе", "chat", false, null, PromoScreen.Support));
                     break;
                 case "gift":
                     preview.Add(PreviewPromoSlide("family", "Тариф «Семейная» — для всей семьи", "devices", true, "Новое", PromoScreen.Plans)); break;

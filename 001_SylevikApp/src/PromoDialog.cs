@@ -197,7 +197,7 @@ namespace Sylevik.App
             modal.Blocks.Add(list);
             modal.Blocks.Add(new PromoBlock { Kind = PromoBlockKind.Prose, Spans = new List<PromoSpan>
                 { new PromoSpan { Text = "Условия — на " }, new PromoSpan { Text = "сайте", Link = new PromoLink { Url = "https://shop.example" }, N = 1 }, new PromoSpan { Text = ". Остались вопросы — " }, new PromoSpan { Text = "напишите нам", Link = new PromoLink { Screen = PromoScreen.Support }, N = 2 }, new PromoSpan { Text = "." } } });
-            modal.Buttons.Add(new PromoButton { Label = "Выбрать тариф", Index = 0, Primary = true, Action = new PromoAction { Go = new PromoLink { Screen = PromoScreen.Tariffs } } });
+            modal.Buttons.Add(new PromoButton { Label = "Выбрать тариф", Index = 0, Primary = true, Action = new PromoAction { Go = new PromoLink { Screen = PromoScreen.Plans } } });
             modal.Buttons.Add(new PromoButton { Label = "Подробнее на сайте", Index = 1, Action = new PromoAction { Go = new PromoLink { Url = "https://shop.example" } } });
 
             return new PromoSlide { Id = "year-plan", Ver = 1, Kind = PromoKind.Promo, Style = PromoTileStyle.Note,

@@ -1275,10 +1275,10 @@ public sealed class QuestForm : Form
         var family = baseFont;
         switch (style.Size)
         {
-            case QuestTextSize.Small: family = Brand.FontSmall; break;
-            case QuestTextSize.Body: family = Brand.FontBody; break;
-            case QuestTextSize.Heading: family = Brand.FontHeading; break;
-            case QuestTextSize.Title: family = Brand.FontTitle; break;
+            case QuestTextSize.Sm: family = Brand.FontSmall; break;
+            case QuestTextSize.Md: family = Brand.FontBody; break;
+            case QuestTextSize.Lg: family = Brand.FontHeading; break;
+            case QuestTextSize.Xl: family = Brand.FontTitle; break;
         }
 
         var bold = family.Bold;
@@ -1299,7 +1299,7 @@ public sealed class QuestForm : Form
         // Null means the style changes nothing in the font: normal size, no scale and the same
         // weight as the base. No Font is allocated in that case. Any other combination makes a new
         // Font owned by this pass.
-        if (style.Size == QuestTextSize.Normal && style.Scale <= 0 && bold == baseFont.Bold)
+        if (style.Size == QuestTextSize.None && style.Scale <= 0 && bold == baseFont.Bold)
             return null;
 
         var font = new Font(family.FontFamily, pt, bold ? FontStyle.Bold : FontStyle.Regular);
