@@ -598,7 +598,7 @@ namespace Sylevik.App
                     {
                         // A TUN session left from an earlier step is stopped before the
                         // browser-only core starts.
-                        if (mode == ConnectionMode.BrowserOnly && _tunState != TunSessionState.Idle)
+                        if (mode == ConnectionMode.BrowserOnly && _tunState != TunSessionState.None)
                         {
                             // Откат с полного на браузерный: поднятый TUN гасим до проверки.
                             StopTunnel(TunStopReasonBrowserOnly);
@@ -826,7 +826,7 @@ namespace Sylevik.App
                         ConnectVerifier verifier = ConnectVerifier.ForPlan(shared, delegate
                         {
                             return !IsStale(epoch)
-                                && (_tunState == TunSessionState.Running || _checkPageRunning > 0);
+                                && (_tunState == TunSessionState.Attached || _checkPageRunning > 0);
                         });
                         verifier.Hurried = hurriedWhy != null;
                         verify = verifier.Run();

@@ -38,7 +38,7 @@ namespace Sylevik.App
             _tunIdleTimer.Stop();
             // There is nothing to stop unless the tunnel session is online and the tunnel is
             // running.
-            if (_tunState != TunSessionState.Online || !_tun.IsRunning) return;
+            if (_tunState != TunSessionState.IdleProven || !_tun.IsRunning) return;
 
             int idle = Environment.TickCount - _tunDetachedTick;
             // A connecting or connected state counts as use, so the timer is only re-armed and the
@@ -56,7 +56,7 @@ namespace Sylevik.App
             {
                 // The cleanup runs later from the queue, so every condition is read again there. A
                 // connect that started or a tunnel that stopped in between cancels the idle stop.
-                if (_tunState == TunSessionState.Online && _tun.IsRunning &&
+                if (_tunState == TunSessionState.IdleProven && _tun.IsRunning &&
                     _state != ConnectionState.Connecting && _state != ConnectionState.Connected &&
                     TunIdlePolicy.ShouldStopIdle(Environment.TickCount - _tunDetachedTick))
                     StopTunnel(TunStopReasonIdle);

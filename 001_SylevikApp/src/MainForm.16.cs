@@ -932,7 +932,7 @@ namespace Sylevik.App
                 + (reused ? " reuse=1" : string.Empty) + (attaching ? " attaching=1" : string.Empty));
             // The tunnel state is reset before cleanup, so a cleanup failure still leaves it
             // marked not started.
-            _tunState = TunSessionState.NotStarted;
+            _tunState = TunSessionState.None;
             _tunReusedThisAttempt = false;
             // The idle timer belongs to the UI thread, so stopping it is posted there.
             OnUi(delegate { StopTunIdleTimer(); });

@@ -26,7 +26,7 @@ namespace Sylevik.App {
       // A connect is parked waiting for the internet: when a real uplink comes back, nudge its
       // re-check now instead of leaving it to its own timer. No uplink - keep waiting.
       if (_noInternetWaiting && _state == ConnectionState.Error
-        && trigger == ResumeTrigger.NetworkAvailability && UplinkAvailability.IsRealUplinkUp()) {
+        && trigger == ResumeTrigger.NetworkChanged && UplinkAvailability.IsRealUplinkUp()) {
         NudgeNoInternetWait();
         return;
       }
@@ -35,7 +35,7 @@ namespace Sylevik.App {
       // waiting out more retries. A nudge that cannot run yet (the wait's timer is not running)
       // is remembered (_reconnectNudgePending) instead of dropped.
       if (_reconnecting && _reconnectWaiting && _reconnectTimer != null
-        && trigger == ResumeTrigger.NetworkAvailability && UplinkAvailability.IsRealUplinkUp()) {
+        && trigger == ResumeTrigger.NetworkChanged && UplinkAvailability.IsRealUplinkUp()) {
         if (_reconnectTimer.Enabled) NudgeReconnectWait();
         else {
           _reconnectNudgePending = true;
@@ -44,19 +44,19 @@ namespace Sylevik.App {
         return;
       }
 
-      // On a system resume an idle TUN session is stopped, and a degraded one is marked suspect.
-      if (trigger == ResumeTrigger.SystemResume) {
+      // On a system resume an idle TUN session is stopped, and an attached one is marked suspect.
+      if (trigger == ResumeTrigger.PowerResume) {
         ResetFastCheck(false); // health resumes with a fresh fast run on wake
-        // The idle/degraded check runs later on the cleanup queue and reads the TUN state there,
+        // The idle/attached check runs later on the cleanup queue and reads the TUN state there,
         // not now.
         ObserveCleanup(QueueCleanup(() => {
           _tunResumedSinceDetach = true;
           // A TUN session being connected is left running even when idle.
-          if (_tunState == TunSessionState.Idle && _tun.IsRunning && _state != ConnectionState.Connecting) {
+          if (_tunState == TunSessionState.IdleProven && _tun.IsRunning && _state != ConnectionState.Connecting) {
             AppLog.Write("tun_resume_idle_stop");
             StopTunnel(TunStopReasonResume);
-          } else if (_tunState == TunSessionState.Degraded) {
-            MarkTunSuspectFrom(TunSuspectSource.Broadcast, "power_resume");
+          } else if (_tunState == TunSessionState.Attached) {
+            MarkTunSuspectFrom(TunSuspectSource.PowerResume, "power_resume");
           }
         }));
       }
@@ -64,7 +64,7 @@ namespace Sylevik.App {
       // A resume that lands mid-connect can leave the attempt stalled on the resumed network.
       // Cancel the stuck attempt now (epoch bump strands its in-flight continuation) and restart
       // it on the resumed network.
-      if (trigger == ResumeTrigger.SystemResume && _state == ConnectionState.Connecting) {
+      if (trigger == ResumeTrigger.PowerResume && _state == ConnectionState.Connecting) {
         AppLog.Write("resume_restart_connecting");
         AdvanceConnectEpoch(false);
         // Stopping the parked reconnect timer keeps it from firing alongside the fresh attempt.
@@ -87,10 +87,10 @@ namespace Sylevik.App {
         return;
       }
       // The flag passed is false only for a system resume.
-      BeginAutoReconnect(trigger != ResumeTrigger.SystemResume);
+      BeginAutoReconnect(trigger != ResumeTrigger.PowerResume);
       // The wait a dead session falls into is nudged right away once the uplink is back,
       // instead of waiting for the next poll.
-      if (trigger == ResumeTrigger.NetworkAvailability && _reconnectPersist && _reconnectWaiting
+      if (trigger == ResumeTrigger.NetworkChanged && _reconnectPersist && _reconnectWaiting
         && _reconnectTimer != null && _reconnectTimer.Enabled && UplinkAvailability.IsRealUplinkUp()) {
         NudgeReconnectWait();
       }
@@ -749,7 +749,7 @@ namespace Sylevik.App {
         NoteHealthEntryFailure();
         // Recovery goes through the same resume policy with the Health trigger, so it is never
         // treated as a system resume.
-        HandleResumeTrigger(ResumeTrigger.Health);
+        HandleResumeTrigger(ResumeTrigger.HealthCheckFailed);
       });
     }
   }

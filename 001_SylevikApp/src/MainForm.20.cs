@@ -421,7 +421,7 @@ namespace Sylevik.App
             // cleanup budget applies only while the tunnel is running; otherwise it is 0.
             await QueueSessionCleanup(TunStopReasonShutdown, true,
                 true,
-                _tunState == TunSessionState.Running ? 4500 : 0)
+                _tunState == TunSessionState.Attached ? 4500 : 0)
                 .ConfigureAwait(false);
             try { TunProcess.KillOrphans(); } catch (Exception) { }
             if (_pulse != null) _pulse.Stop();

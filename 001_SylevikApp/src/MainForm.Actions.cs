@@ -958,7 +958,7 @@ namespace Sylevik.App
                     WakeNetworkWait();
                     NudgeUpdateCheckOnUplink();
                     OnLocationNetworkChanged();
-                    HandleResumeTrigger(ResumeTrigger.NetworkChange);
+                    HandleResumeTrigger(ResumeTrigger.NetworkChanged);
                     RecheckNodeAddressAfterNetworkChange();
                 }));
             });

@@ -43,7 +43,7 @@ namespace Sylevik.Core
             {
                 // Under FullTunnel a resume reconnects even with the network down and the tunnel
                 // reported alive.
-                case ResumeTrigger.Resume:
+                case ResumeTrigger.PowerResume:
                     // На FullTunnel -> Reconnect; иначе без сети -> Nothing, с сетью -> Recheck.
                     if (session == SessionKind.FullTunnel) return ResumeAction.Reconnect;
                     if (!networkAvailable) return ResumeAction.Nothing;
