@@ -362,7 +362,7 @@ namespace Sylevik.App
             if (showed)
             {
                 _usedPill.Set(string.Format(UsedFormat, _used.Value, _limit.Value),
-                    _used.Value > _limit.Value ? PillTone.Warning : PillTone.Accent);
+                    _used.Value > _limit.Value ? PillTone.Warn : PillTone.Accent);
                 _usedPill.Height = S(28);
                 _usedPill.FitToText();
                 top += S(16);

@@ -560,7 +560,7 @@ namespace Sylevik.App
                     WriteSupportNoticeBaseline(TrayNoticePolicy.SupportBaselineAfterShow(notices.SupportUnread));
                     AppLog.Write("notices: балун поддержки показываю — счётчик вырос (" + NoticeNum(baseline) + " → " + NoticeNum(notices.SupportUnread) + ")");
                 }
-                ShowTrayNotice(TrayNoticeKind.SupportReply, SupportNoticeTitle, String.IsNullOrEmpty(notices.SupportPreview) ? SupportNoticeText : notices.SupportPreview);
+                ShowTrayNotice(TrayNoticeKind.Support, SupportNoticeTitle, String.IsNullOrEmpty(notices.SupportPreview) ? SupportNoticeText : notices.SupportPreview);
                 return;
             }
             else
@@ -618,7 +618,7 @@ namespace Sylevik.App
                         // ShowBalloonTip does not repeat it on every pulse.
                         WriteOfferNoticeCampaign(notices.OfferCampaignId);
                         AppLog.Write("notices: балун акции показываю (кампания " + NoticeText(notices.OfferCampaignId) + ", режим " + policy.ToastMode + ")");
-                        ShowTrayNotice(TrayNoticeKind.PromoOffer, OfferNoticeTitle, OfferNoticeText);
+                        ShowTrayNotice(TrayNoticeKind.Offer, OfferNoticeTitle, OfferNoticeText);
                         return;
                     }
                 }

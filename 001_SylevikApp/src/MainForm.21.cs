@@ -402,7 +402,7 @@ namespace Sylevik.App
                 if (n.Kind == ServiceNoticeKind.Trial) { _stripNotice = n; UpdatePlanStrip(); }
                 if (!TrialNoticesEnabled()) { TrackSubNotice(notKind, false, "preview", daysLeft); continue; }
                 balloonSent = true;
-                ShowTrayNotice(n.Kind == ServiceNoticeKind.Renew ? TrayNoticeKind.ServiceRenew : TrayNoticeKind.ServiceTrialEnding,
+                ShowTrayNotice(n.Kind == ServiceNoticeKind.Renew ? TrayNoticeKind.SubscriptionExpiring : TrayNoticeKind.TrialLastDay,
                     SubscriptionNoticePolicy.Title(n, now), SubscriptionNoticePolicy.Body(n));
                 // The balloon stays pending until a confirm, a displace or a 20-second timeout
                 // settles it. Each path clears it, so exactly one telemetry event is sent per

@@ -690,11 +690,11 @@ namespace Sylevik.App
             SignInBarrier barrier = CurrentSignInBarrier();
             switch (NewAccountPolicy.Decide(NewAccountStep.Register, barrier, IsOwnEmail(email)))
             {
-                case NewAccountDecision.Proceed:
-                    // Proceed with a server refusal rethrows the server's own error.
+                case NewAccountDecision.NoBarrier:
+                    // NoBarrier with a server refusal rethrows the server's own error.
                     if (serverRefusal != null) throw serverRefusal;
                     return null;
-                case NewAccountDecision.SendToSignIn:
+                case NewAccountDecision.OwnEmail:
                     AppLog.Write("new account: not created (register) — " + OwnEmailWire());
                     // Code 0 with "departed_email" sends the user to sign in instead of creating
                     // an account.
@@ -707,14 +707,14 @@ namespace Sylevik.App
         private string SessionForPaymentEmail(string email)
         {
             SignInBarrier barrier = CurrentSignInBarrier();
-            switch (NewAccountPolicy.Decide(NewAccountStep.PaymentEmail, barrier, IsOwnEmail(email)))
+            switch (NewAccountPolicy.Decide(NewAccountStep.EmailCheck, barrier, IsOwnEmail(email)))
             {
-                case NewAccountDecision.CreateNew:
-                    return CreateNewAccount(NewAccountStep.PaymentEmail);
-                case NewAccountDecision.SendToSignIn:
+                case NewAccountDecision.Create:
+                    return CreateNewAccount(NewAccountStep.EmailCheck);
+                case NewAccountDecision.OwnEmail:
                     AppLog.Write("new account: not needed (email_check) — " + OwnEmailWire() + ", password asked");
                     throw new ApiException(0, "departed_email", "this computer's account email");
-                case NewAccountDecision.ProceedIfPossible:
+                case NewAccountDecision.NotOffered:
                     // Same result as default; only this decision logs why no new account is
                     // offered.
                     AppLog.Write("new account: not offered (email_check) — barrier is not «sign out» (" + NewAccountPolicy.Wire(barrier) + ")");

@@ -865,7 +865,7 @@ public sealed partial class MainForm : Form, IMessageFilter, ITrayHost
         // Set before showing, so a failed balloon is not retried.
         _emailGateToastShown = true;
         try {
-            ShowTrayNotice(TrayNoticeKind.AccountBound, "Оплата прошла", body);
+            ShowTrayNotice(TrayNoticeKind.EmailGate, "Оплата прошла", body);
         }
         catch (Exception ex) {
             AppLog.Write("email_gate_toast_fail " + ex.GetType().Name);

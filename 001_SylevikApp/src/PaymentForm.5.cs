@@ -603,7 +603,7 @@ namespace Sylevik.App
                 Id = "devices", Glyph = Icons.Glyph.MonitorSmartphone,
                 Title = limit > 0 ? MyPlanTexts.DevicesTitle(limit) : "Устройства",
                 SubPrefix = verified && used.HasValue && limit > 0 ? MyPlanTexts.SeatsLine(used.Value, limit) : string.Empty,
-                Tone = over ? Ui.PillTone.Caution : Ui.PillTone.Neutral,
+                Tone = over ? Ui.PillTone.Warn : Ui.PillTone.Neutral,
                 Action = clickable ? (over ? "Отвязать лишние" : "Управлять") : string.Empty,
                 Capsule = over,
             });
@@ -625,8 +625,8 @@ namespace Sylevik.App
                 Title = total > 0 ? MyPlanTexts.TrafficTitle(total) : "Трафик",
                 TitleNote = MyPlanTexts.ToppedUp(plannedGb, included),
                 Bar = traffic,
-                // Nearly spent reads as CAUTION, and spent as STOP (17).
-                Tone = exhausted ? Ui.PillTone.Stop : low ? Ui.PillTone.Caution : Ui.PillTone.Neutral,
+                // Nearly spent reads as Warn, and spent as Danger (17).
+                Tone = exhausted ? Ui.PillTone.Danger : low ? Ui.PillTone.Warn : Ui.PillTone.Neutral,
                 Action = TopupsAvailable() ? (exhausted || low ? "Докупить трафик" : "Докупить") : string.Empty,
                 Capsule = exhausted || low,
             };

@@ -257,7 +257,7 @@ internal sealed class PlanFactRow : Control
         TextRenderer.DrawText(g, _model.SubPrefix, Brand.FontBody, new Rectangle(x, r.Y, preW + 2, lineH), colour, fill, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
         x += preW;
         int boldW = TextRenderer.MeasureText(g, _model.SubBold, SubBold, noClip, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width;
-        Color boldColour = _model.Tone == PillTone.Ok ? Brand.Text : colour;
+        Color boldColour = _model.Tone == PillTone.Neutral ? Brand.Text : colour;
         TextRenderer.DrawText(g, _model.SubBold, SubBold, new Rectangle(x, r.Y, boldW + 2, lineH), boldColour, fill, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
         x += boldW;
         // The suffix gets whatever width remains, clamped to 0 when the prefix and bold part
