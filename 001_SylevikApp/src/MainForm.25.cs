@@ -469,10 +469,10 @@ namespace Sylevik.App
         /// </summary>
         private void NoteSignOutReasonLocked()
         {
-            _signedOutReason = SignInBarrier.User;
+            _signedOutReason = SignInBarrier.SignOut;
             _serverSignIn = SignInBarrier.None;
             _revokeContext = null;
-            try { AppSettings.AccountSignedOutReason = NewAccountPolicy.Stored(SignInBarrier.User); }
+            try { AppSettings.AccountSignedOutReason = NewAccountPolicy.Stored(SignInBarrier.SignOut); }
             catch (Exception error) { AppLog.Write("sign_out_cleanup_fail reason " + error.GetType().Name); }
             try { AppSettings.AccountSignedOutContext = null; }
             catch (Exception error) { AppLog.Write("sign_out_cleanup_fail revoke context " + error.GetType().Name); }
@@ -587,8 +587,8 @@ namespace Sylevik.App
                 if (!string.IsNullOrEmpty(hint)) _serverEmailHint = hint;
                 if (_accountSignedOut) return;
                 // A token revoked earlier in this run makes the barrier Revoked; otherwise
-                // ClientToken. Only the first decision remembers the email and logs.
-                decided = _tokenRevokedInRun ? SignInBarrier.Revoked : SignInBarrier.ClientToken;
+                // AuthRequired. Only the first decision remembers the email and logs.
+                decided = _tokenRevokedInRun ? SignInBarrier.Revoked : SignInBarrier.AuthRequired;
                 decidedNow = _serverSignIn == SignInBarrier.None;
                 _serverSignIn = decided;
             }

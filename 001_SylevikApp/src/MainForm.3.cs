@@ -556,7 +556,7 @@ namespace Sylevik.App
 
         private readonly LocationSession _loc = new LocationSession();
         private readonly LocationCatalogSchedule _locCatalogSchedule = new LocationCatalogSchedule();
-        private SignInBarrier _signedOutReason = SignInBarrier.Startup;
+        private SignInBarrier _signedOutReason = SignInBarrier.None;
         private readonly List<LiveSection> _hiddenSections = new List<LiveSection>();
         private bool _windowOffScreen = true;
 

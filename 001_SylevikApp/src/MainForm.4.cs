@@ -590,7 +590,7 @@ public sealed partial class MainForm : Form, IMessageFilter, ITrayHost
                     if (startupEpoch != _accountEpoch || _accountSignOutInProgress)
                         return;
                     if (_accountSignedOut
-                            && _signedOutReason == SignInBarrier.Network)
+                            && _signedOutReason == SignInBarrier.AuthRequired)
                     {
                         // A safe signed-out page is not proof of token revocation.
                         BindTelemetry(null, "anonymous");

@@ -737,7 +737,7 @@ namespace Sylevik.App
             return new PromoSlide
             {
                 Id = id, Ver = 1, Kind = PromoKind.Promo,
-                Style = gift ? PromoTileStyle.Gift : PromoTileStyle.Normal,
+                Style = gift ? PromoTileStyle.Gift : PromoTileStyle.Surface,
                 Icon = icon, Title = title, Badge = badge,
                 Action = new PromoAction { Go = new PromoLink { Screen = screen } }
             };

@@ -314,13 +314,13 @@ namespace Sylevik.App
             }
             switch (rejection.Kind)
             {
-                case OfferFailureKind.Cancelled:
+                case OfferFailureKind.Revoked:
                     return "Акцию отключили — проверьте цену и нажмите ещё раз.";
                 case OfferFailureKind.NotYetActive:
                     return "Акция ещё не началась — проверьте цену и нажмите ещё раз.";
                 case OfferFailureKind.Expired:
                     return "Срок акции вышел — проверьте цену и нажмите ещё раз.";
-                case OfferFailureKind.Restricted:
+                case OfferFailureKind.Invalid:
                     return "Скидка больше не действует — проверьте цену и нажмите ещё раз.";
                 default:
                     return null;

@@ -123,7 +123,7 @@ namespace Sylevik.App
                         break;
                     }
                     case PromoBlockKind.List:
-                    case PromoBlockKind.Ordered:
+                    case PromoBlockKind.Steps:
                     {
                         if (!string.IsNullOrEmpty(b.Title))
                         {
@@ -136,7 +136,7 @@ namespace Sylevik.App
                             if (k2 > 0) y += s(ItemGap);
                             // Ordered items are numbered from 1 with invariant digits; other lists
                             // use a bullet.
-                            string mark = b.Kind == PromoBlockKind.Ordered ? (k2 + 1).ToString(CultureInfo.InvariantCulture) + "." : "•";
+                            string mark = b.Kind == PromoBlockKind.Steps ? (k2 + 1).ToString(CultureInfo.InvariantCulture) + "." : "•";
                             // the marker sits on the item's first line, in the indent before its text
                             _markers.Add(new KeyValuePair<Rectangle, string>(new Rectangle(0, y, s(Indent), Brand.FontBody.Height), mark));
                             y = Flow(g, b.Items[k2], Brand.FontBody, _bold, Brand.Text, s(Indent), y, width - s(Indent));
@@ -148,7 +148,7 @@ namespace Sylevik.App
                         _dividers.Add(new Rectangle(0, y, width, 1));
                         y += 1;
                         break;
-                    case PromoBlockKind.Link:
+                    case PromoBlockKind.LinkRow:
                     {
                         // a row of its own: the label and, to its right, a chevron on a link inside
                         // the application or the box-with-arrow on one that leaves it.

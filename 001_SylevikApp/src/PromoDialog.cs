@@ -43,9 +43,9 @@ namespace Sylevik.App
             // The title column (48 px header), the body, the footer.
             ShellWidth = 468;
             ShellTitleAlign = Sylevik.App.Ui.DialogTitleAlign.Left;
-            // A badge slide gets the accent tone; any other keeps the soft tile.
+            // A gift slide gets the accent tone; any other keeps the soft tile.
             ShellGlyph = Sylevik.App.Ui.SidebarPromo.GlyphOf(slide.Icon);
-            ShellTone = slide.Style == PromoTileStyle.Badge ? Sylevik.App.Ui.GlyphTone.Brand : Sylevik.App.Ui.GlyphTone.Container;
+            ShellTone = slide.Style == PromoTileStyle.Gift ? Sylevik.App.Ui.GlyphTone.Brand : Sylevik.App.Ui.GlyphTone.Container;
             // A non-empty modal title wins over the slide's title; the window caption always
             // carries the same title as the header.
             string title = modal != null && !string.IsNullOrEmpty(modal.Title) ? modal.Title : slide.Title;
@@ -188,19 +188,19 @@ namespace Sylevik.App
         internal static PromoSlide PreviewSlide()
         {
             var modal = new PromoModal { Title = "Год доступа одним платежом" };
-            modal.Blocks.Add(new PromoBlock { Kind = PromoBlockKind.Prose, Spans = new List<PromoSpan>
+            modal.Blocks.Add(new PromoBlock { Kind = PromoBlockKind.Paragraph, Spans = new List<PromoSpan>
                 { new PromoSpan { Text = "Годовой тариф оплачивается " }, new PromoSpan { Text = "один раз", Bold = true }, new PromoSpan { Text = " — сразу на весь год." } } });
             modal.Blocks.Add(new PromoBlock { Kind = PromoBlockKind.Heading, Text = "Что входит" });
             var list = new PromoBlock { Kind = PromoBlockKind.List };
             list.Items.Add(new List<PromoSpan> { new PromoSpan { Text = "Все возможности вашего тарифа — на " }, new PromoSpan { Text = "весь год", Bold = true } });
             list.Items.Add(new List<PromoSpan> { new PromoSpan { Text = "Поддержка в чате прямо в программе" } });
             modal.Blocks.Add(list);
-            modal.Blocks.Add(new PromoBlock { Kind = PromoBlockKind.Prose, Spans = new List<PromoSpan>
+            modal.Blocks.Add(new PromoBlock { Kind = PromoBlockKind.Paragraph, Spans = new List<PromoSpan>
                 { new PromoSpan { Text = "Условия — на " }, new PromoSpan { Text = "сайте", Link = new PromoLink { Url = "https://shop.example" }, N = 1 }, new PromoSpan { Text = ". Остались вопросы — " }, new PromoSpan { Text = "напишите нам", Link = new PromoLink { Screen = PromoScreen.Support }, N = 2 }, new PromoSpan { Text = "." } } });
             modal.Buttons.Add(new PromoButton { Label = "Выбрать тариф", Index = 0, Primary = true, Action = new PromoAction { Go = new PromoLink { Screen = PromoScreen.Plans } } });
             modal.Buttons.Add(new PromoButton { Label = "Подробнее на сайте", Index = 1, Action = new PromoAction { Go = new PromoLink { Url = "https://shop.example" } } });
 
-            return new PromoSlide { Id = "year-plan", Ver = 1, Kind = PromoKind.Promo, Style = PromoTileStyle.Note,
+            return new PromoSlide { Id = "year-plan", Ver = 1, Kind = PromoKind.Promo, Style = PromoTileStyle.Surface,
                 Icon = "gem", Title = "Год доступа одним платежом", Text = "Тариф на год", Badge = "Новое",
                 Action = new PromoAction { Modal = modal } };
         }

@@ -15,6 +15,9 @@ namespace Sylevik.Core
         Unavailable,
 
         Expired,
-        Invalid
+        Invalid,
+
+        // The campaign has not started yet.
+        NotYetActive
     }
 }

@@ -471,7 +471,7 @@ namespace Sylevik.Core
                 Id = id,
                 Ver = Json.GetNullableInt(map, "ver") ?? 0,
                 Kind = kind,
-                Style = "gift".Equals(Json.GetString(map, "style")) ? PromoTileStyle.Gift : PromoTileStyle.Default,
+                Style = "gift".Equals(Json.GetString(map, "style")) ? PromoTileStyle.Gift : PromoTileStyle.Surface,
                 // имя иконки — только из белого списка (PromoApi.Icons)
                 Icon = icon != null && Array.IndexOf(Icons, icon) >= 0 ? icon : null,
                 Title = title,
@@ -662,7 +662,7 @@ namespace Sylevik.Core
                         return null;
                     return new PromoBlock
                     {
-                        Kind = Json.GetString(map, "kind") == "list" ? PromoBlockKind.BulletList : PromoBlockKind.Steps,
+                        Kind = Json.GetString(map, "kind") == "list" ? PromoBlockKind.List : PromoBlockKind.Steps,
                         Items = items, Title = Line(Json.GetString(map, "title"), 80)
                     };
                 }
