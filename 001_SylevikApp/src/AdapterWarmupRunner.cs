@@ -123,7 +123,7 @@ namespace Sylevik.App
                 + " gate=" + gate
                 + " snapshot=" + (envOk ? "ok" : "partial"));
 
-            if (preflight != AdapterWarmupOutcome.Pass)
+            if (preflight != AdapterWarmupOutcome.Ok)
                 return Record(preflight, 0, null, detail);
 
             string log = AppPaths.TunLogPath;
@@ -145,7 +145,7 @@ namespace Sylevik.App
                 AdapterWarmupOutcome r = AdapterWarmup.ClassifyWait(ready, alive);
                 int? exitCode = null;
                 string code = null;
-                if (r == AdapterWarmupOutcome.MissingDependency)
+                if (r == AdapterWarmupOutcome.NoFiles)
                 {
                     exitCode = tp.LastExitCode;
                     // A log-read or extraction failure leaves code null, so the verdict is
@@ -212,7 +212,7 @@ namespace Sylevik.App
                 int remain = 75000 - (Environment.TickCount - startedAt);
                 if (remain > 0) Thread.Sleep(remain);
 
-                int code = Record(AdapterWarmupOutcome.HardLimit,
+                int code = Record(AdapterWarmupOutcome.Timeout,
                     Environment.TickCount - startedAt, null, "hard_limit");
 
                 try

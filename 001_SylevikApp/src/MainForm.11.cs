@@ -808,7 +808,7 @@ namespace Sylevik.App
             });
 
             // Only a dead node or a node that passes no traffic is reported as a probe failure.
-            if (verify.Verdict != VerifyVerdict.NodeDead && verify.Verdict != VerifyVerdict.NoTraffic)
+            if (verify.Verdict != VerifyVerdict.NodeUnreachable && verify.Verdict != VerifyVerdict.ExitDead)
             {
                 return;
             }
@@ -851,9 +851,9 @@ namespace Sylevik.App
         {
             switch (verdict)
             {
-                case VerifyVerdict.NodeDead:
+                case VerifyVerdict.NodeUnreachable:
                     return "Сервер не отвечает. Попробуйте ещё раз.";
-                case VerifyVerdict.NoTraffic:
+                case VerifyVerdict.ExitDead:
                     return "Сервер принял подключение, но не пропускает трафик. Попробуйте ещё раз.";
                 // Every other verdict reads as a lost connection and promises the automatic retry
                 // of the no-internet wait.

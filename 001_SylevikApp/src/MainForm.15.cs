@@ -720,9 +720,9 @@ namespace Sylevik.App
                         AppLog.Write("attribution bind outcome=" + bind);
                         // These outcomes keep the token marked, so it is not bound again. Any
                         // other outcome clears the mark so a later call can retry.
-                        remember = bind == AttributionBindOutcome.Success ||
-                            bind == AttributionBindOutcome.FailedTerminal ||
-                            bind == AttributionBindOutcome.NoOp;
+                        remember = bind == AttributionBindOutcome.Bound ||
+                            bind == AttributionBindOutcome.PermanentFailure ||
+                            bind == AttributionBindOutcome.Disabled;
                     }
                 }
                 catch (Exception) { remember = false; AppLog.Write("attribution bind outcome=worker_failed"); }

@@ -331,7 +331,7 @@ namespace Sylevik.App
                     if (hasAction)
                     {
                         bool trial = _stripNotice != null && _stripNotice.Trial;
-                        OnPlanAction(trial ? PlanCtaAction.TrialSubscribe : PlanCtaAction.Renew);
+                        OnPlanAction(trial ? PlanCtaAction.Plans : PlanCtaAction.Renew);
                     }
                     break;
             }
@@ -392,12 +392,12 @@ namespace Sylevik.App
             BroadcastModalDecision d = desk.DecideModal(DateTime.UtcNow, BroadcastPromoOn(), _startupOfferSettled);
             switch (d.Verdict)
             {
-                case BroadcastModalVerdict.Fire:
+                case BroadcastModalVerdict.Show:
                     return d.Notice;
-                case BroadcastModalVerdict.DeferredAfterOffer:
+                case BroadcastModalVerdict.AfterOfferScreen:
                     if (_broadcastAfterOfferLogged.Add(d.Notice.Id)) AppLog.Write("broadcast_modal придержано id=" + d.Notice.Id + " — экран акции " + d.Notice.OfferCampaignId + " в этом запуске уже был");
                     return null;
-                case BroadcastModalVerdict.DeferredAwaitOffer:
+                case BroadcastModalVerdict.AwaitsOffer:
                     if (!awaitsOffer) AppLog.Write("broadcast_modal ждёт /offer id=" + d.Notice.Id + " (кампания " + d.Notice.OfferCampaignId + ")");
                     return null;
                 default:

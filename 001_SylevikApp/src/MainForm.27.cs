@@ -467,7 +467,7 @@ namespace Sylevik.App
             {
                 coreRealityInvalid = false;
                 coreDial = CoreDialKind.None;
-                if (failed.Verdict == VerifyVerdict.TunnelHttpFail)
+                if (failed.Verdict == VerifyVerdict.ExitDead)
                 {
                     string coreRunTail = pass.attempt.form.ReadCoreRunTail();
                     coreDial = CoreDialDiagnosis.Classify(CoreFailureClassifier.FreshSegment(coreRunTail), ref coreRealityInvalid);
@@ -482,7 +482,7 @@ namespace Sylevik.App
                 pass.tally.Add(VerifyPolicy.VerdictName(failed.Verdict));
                 // Reality-invalid steps count only TunnelHttpFail verdicts whose core log was
                 // classified as reality-invalid.
-                if (failed.Verdict == VerifyVerdict.TunnelHttpFail && coreRealityInvalid) pass.realityInvalidSteps++;
+                if (failed.Verdict == VerifyVerdict.ExitDead && coreRealityInvalid) pass.realityInvalidSteps++;
                 // circleDnsOnly is only ever cleared here. It stays true only while every failure
                 // in the circle had error "dns".
                 if (!string.Equals(failed.Error, "dns", StringComparison.Ordinal)) pass.circleDnsOnly = false;
@@ -490,7 +490,7 @@ namespace Sylevik.App
                 pass.attempt.form.ReportVerifyFailure(active, mode, failed, pass.attempt.epoch, nodeAttempt,
                     pass.failover.HasUntried(pass.profiles), pass.failover, cause, pass.keySeenS, pass.attempt.subStale,
                     pass.attempt.subStaleReason, pass.attempt.subStaleAge,
-                    failed.Verdict == VerifyVerdict.TunnelHttpFail ? CoreDialDiagnosis.Name(coreDial) : null);
+                    failed.Verdict == VerifyVerdict.ExitDead ? CoreDialDiagnosis.Name(coreDial) : null);
                 // sharedReached only adds a log line here. The failure itself is already reported
                 // above.
                 if (sharedReached)

@@ -79,7 +79,7 @@ namespace Sylevik.App
                 {
                     AppLog.Write(NetworkReadyPolicy.DoneLine("timeout", elapsed, attempts));
                     OnUi(() => StartNoInternetWait());
-                    FailUnlessStale(epoch, VerifyFailureText(VerifyVerdict.Timeout));
+                    FailUnlessStale(epoch, VerifyFailureText(VerifyVerdict.NoInternet));
                     return false;
                 }
 

@@ -586,7 +586,7 @@ namespace Sylevik.App
             // first, with the plan action passed along.
             bool trial = kind == PlanStripKind.E2 || kind == PlanStripKind.E3
                          || kind == PlanStripKind.T3;
-            PlanCtaAction action = trial ? PlanCtaAction.Take : PlanCtaAction.Pay;
+            PlanCtaAction action = trial ? PlanCtaAction.Plans : PlanCtaAction.Renew;
             OfferInfo offer = PromoLiveOffer(DateTime.UtcNow);
             if (offer != null)
             {
