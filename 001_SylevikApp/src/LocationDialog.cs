@@ -38,7 +38,7 @@ namespace Sylevik.App
             if (preview)
             {
                 // In preview, submitting a request always reports Received.
-                _picker.RequestSender = delegate { return LocationRequestOutcome.Received; };
+                _picker.RequestSender = delegate { return LocationRequestOutcome.Ok; };
                 _picker.ApplyPreviewState(previewState);
             }
             // Closing the picker closes the dialog. The _closing flag stops a second Close call

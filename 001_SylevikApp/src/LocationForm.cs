@@ -193,7 +193,7 @@ namespace Sylevik.App
             // without a network call.
             var form = new LocationForm(model ?? PreviewModel(null), preview: true)
             {
-                RequestSender = _ => LocationRequestOutcome.Sent
+                RequestSender = _ => LocationRequestOutcome.Ok
             };
             form.ApplyPreviewState(state);
             return form;
@@ -339,7 +339,7 @@ namespace Sylevik.App
                 return;
             }
             var sender = RequestSender;
-            OnSent(sender == null ? LocationRequestOutcome.Failed : sender(request), request);
+            OnSent(sender == null ? LocationRequestOutcome.Unavailable : sender(request), request);
         }
 
         internal void UpdateModel(LocationPickerModel model)
@@ -1044,11 +1044,11 @@ namespace Sylevik.App
                 {
                     // Any exception from the sender becomes Failed, which OnSent shows as
                     // UnavailableText.
-                    outcome = sender == null ? LocationRequestOutcome.Failed : sender(request);
+                    outcome = sender == null ? LocationRequestOutcome.Unavailable : sender(request);
                 }
                 catch (Exception)
                 {
-                    outcome = LocationRequestOutcome.Failed;
+                    outcome = LocationRequestOutcome.Unavailable;
                 }
                 try
                 {
@@ -1074,8 +1074,8 @@ namespace Sylevik.App
             _busy = false;
             switch (outcome)
             {
-                case LocationRequestOutcome.Sent:
-                    // Only Sent leaves the request screen. It returns before RefreshRequestState
+                case LocationRequestOutcome.Ok:
+                    // Only Ok leaves the request screen. It returns before RefreshRequestState
                     // because ShowScreen already lays out the Done screen.
                     _doneName = request.CountryTrimmed;
                     ShowScreen(Screen.Done);
@@ -1086,7 +1086,7 @@ namespace Sylevik.App
                 case LocationRequestOutcome.Rejected:
                     _error = RejectedText;
                     break;
-                // Failed and any other outcome all show the same connection message.
+                // Unavailable and any other outcome all show the same connection message.
                 default:
                     _error = UnavailableText;
                     break;

@@ -43,7 +43,7 @@ namespace Sylevik.App
                 FailCoreFileMissing(epoch);
                 return true;
             }
-            ForeignSoftware.Snapshot av = ForeignSoftware.Capped(delegate { return ForeignSoftware.InspectAv(ForeignSoftware.LookReason.Preflight); }, 6000, null);
+            ForeignSoftware.Snapshot av = ForeignSoftware.Capped(delegate { return ForeignSoftware.InspectAv(ForeignSoftware.LookReason.CoreBlocked); }, 6000, null);
             // The line is logged even when the inspection returned null.
             AppLog.Write(CoreStartBlock.LogLine(hit.OsCode, ForeignSoftware.BlockAvValue(av)));
             bool quarantine = (av != null && av.Av360);
@@ -61,7 +61,7 @@ namespace Sylevik.App
 
         private static TunnelDiagnosis DescribeTunSpawnBlocked(CoreStartBlockHit hit)
         {
-            ForeignSoftware.Snapshot av = ForeignSoftware.Capped(delegate { return ForeignSoftware.InspectAv(ForeignSoftware.LookReason.Preflight); }, 6000, null);
+            ForeignSoftware.Snapshot av = ForeignSoftware.Capped(delegate { return ForeignSoftware.InspectAv(ForeignSoftware.LookReason.CoreBlocked); }, 6000, null);
             AppLog.Write(CoreStartBlock.LogLine(hit.OsCode, ForeignSoftware.BlockAvValue(av)));
             return av != null && av.Av360
                 ? CoreFailureDiagnosis.DescribeAntivirus360Blocked()

@@ -595,11 +595,11 @@ namespace Sylevik.App
                 _teardownActive,
                 _sessionEnding,
                 exit.ExitCode);
-            if (verdict != ProcessExitKind.UnexpectedChildExit)
+            if (verdict != ProcessExitKind.Crash)
             {
                 AppLog.Write("core_exit outcome=" + ProcessExitClassifier.Name(verdict)
                     + " code=" + FormatExitCode(exit.ExitCode));
-                if (verdict == ProcessExitKind.SessionEndFamily)
+                if (verdict == ProcessExitKind.SessionEnd)
                     LatchSessionEndFromChild("core", exit.ExitCode);
                 return;
             }
@@ -608,7 +608,7 @@ namespace Sylevik.App
             // the callback is tied to this crash.
             int exitConnectEpoch = AdvanceConnectEpoch(false);
             string exitTail = CoreLogTailRedactor.Redact(exit.Tail);
-            LookAroundCrashThen(exitConnectEpoch, ForeignSoftware.LookReason.ChildExit,
+            LookAroundCrashThen(exitConnectEpoch, ForeignSoftware.LookReason.CoreExit,
                 delegate(CrashSurroundings around) { OnCoreCrashOnUi(exit.ExitCode, exitTail, around); });
         }
 
@@ -854,11 +854,11 @@ namespace Sylevik.App
                     _teardownActive,
                     _sessionEnding,
                     tunExitCode);
-            if (verdict != ProcessExitKind.UnexpectedChildExit)
+            if (verdict != ProcessExitKind.Crash)
             {
                 AppLog.Write("tun_exit outcome=" + ProcessExitClassifier.Name(verdict)
                     + " code=" + FormatExitCode(tunExitCode));
-                if (verdict == ProcessExitKind.SessionEndFamily)
+                if (verdict == ProcessExitKind.SessionEnd)
                     LatchSessionEndFromChild("tun", tunExitCode);
                 return;
             }

@@ -374,7 +374,7 @@ namespace Sylevik.App {
                 AppLog.Write("silent_attempt_read_fail " + e.GetType().Name + ": " + e.Message);
                 // If the attempt record can't be read, the installer is started anyway rather than
                 // blocking a mandatory update.
-                return InstallerLaunch.Start;
+                return InstallerLaunch.Allow;
             }
         }
 
@@ -485,11 +485,11 @@ namespace Sylevik.App {
             bool mandatory = UpdateNoticePolicy.ShouldInstallMandatory(manifest.Mandatory, source, _state == ConnectionState.Connected);
             if (mandatory) {
                 InstallerLaunch decision = DecideInstallerLaunch(manifest.Version);
-                if (decision == InstallerLaunch.Abandon) {
+                if (decision == InstallerLaunch.SkipCooldown) {
                     AppLog.Write(UpdateRetryPolicy.DecisionLine(decision, manifest.Version, SilentAttemptCountSafe()));
                     return;
                 }
-                if (decision == InstallerLaunch.ShowQuestion) {
+                if (decision == InstallerLaunch.AskHuman) {
                     AppLog.Write(UpdateRetryPolicy.DecisionLine(decision, manifest.Version, SilentAttemptCountSafe()));
                     // Here the retry policy turns a silent install into an ordinary question. The
                     // mandatory flag on the manifest itself is left as it was.

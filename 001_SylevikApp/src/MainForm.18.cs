@@ -331,7 +331,7 @@ namespace Sylevik.App
             try
             {
                 header += ForeignSoftware.SupportLine(ForeignSoftware.Inspect(
-                    ForeignSoftware.ReadImageNames(ForeignSoftware.LookReason.Report),
+                    ForeignSoftware.ReadImageNames(ForeignSoftware.LookReason.SupportLetter),
                     TunProcess.CollectCandidates(), ForeignVpnPresence.SafeReadMarker())) + Environment.NewLine;
             }
             catch (Exception)

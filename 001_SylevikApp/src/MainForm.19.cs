@@ -428,9 +428,9 @@ namespace Sylevik.App {
       _browserExtFirstDone = true;
       // A tick that finds the app no longer connected is recorded as such.
       var considered = _state == ConnectionState.Connected
-        ? BrowserCheckSource.ExtensionScanTick
+        ? BrowserCheckSource.Session
         : BrowserCheckSource.TickWhileStopping;
-      BeginBrowserExtensionProbe(considered, false, BrowserRecheckSource.None);
+      BeginBrowserExtensionProbe(considered, false, BrowserRecheckSource.Auto);
     }
 
     /// <summary>One recheck while the watch window is open.</summary>
@@ -439,7 +439,7 @@ namespace Sylevik.App {
       // After the first probe, further rechecks are paced by BrowserRecheckPolicy.
       if (_browserExtProbed && !BrowserRecheckPolicy.ShouldProbe(
           source, Environment.TickCount - _browserExtProbeTick, _browserExtProbeMs, BrowserExtHurryOn())) return;
-      BeginBrowserExtensionProbe(BrowserCheckSource.ExtensionScanTick, true, source);
+      BeginBrowserExtensionProbe(BrowserCheckSource.Recheck, true, source);
     }
 
     /// <summary>The armed tick of an open window: hurries on a recent browser-side event, keeps
@@ -535,7 +535,7 @@ namespace Sylevik.App {
       } catch (Exception ex) {
         AppLog.Write("browser_ext_fail " + ex.GetType().Name);
         // A failed scan still produces a verdict, with an Unknown holder and a ProbeFailed reason.
-        verdict = new BrowserExtensionVerdict { Holder = BrowserProxyHolder.Unknown, Why = BrowserCheckWhy.ProbeFailed };
+        verdict = new BrowserExtensionVerdict { Holder = BrowserProxyHolder.Unknown, Why = BrowserCheckWhy.Crashed };
       }
       verdict.Source = source;
       var captured = verdict;
@@ -625,13 +625,13 @@ namespace Sylevik.App {
         _browserWatchBusy = false;
         if (_state != ConnectionState.Connected || _activeMode != ConnectionMode.BrowserOnly) return;
         var next = _browserWatch.Observe(captured);
-        if (next == BrowserProxyVerdict.BypassSuspected) {
+        if (next == BrowserProxyVerdict.Bypassing) {
           // Latched until a Healthy verdict clears it.
           if (_browserBypass) return;       // latched: one log line and one menu refresh per episode
           AppLog.Write("browser_bypass " + BrowserProxyWatch.Describe(captured, _browserWatch.Streak));
           _browserBypass = true;
           UpdateModeLine();
-        } else if (next == BrowserProxyVerdict.Healthy && _browserBypass) {
+        } else if (next == BrowserProxyVerdict.Fine && _browserBypass) {
           AppLog.Write("browser_bypass cleared");
           _browserBypass = false;
           UpdateModeLine();

@@ -27,7 +27,7 @@ namespace Sylevik.App
 			}
 			// An exit the policy does not confirm as a session end is only logged, and no cleanup
 			// is queued.
-			if (!SessionEndPolicy.ChildExitLatchesSessionEnd(ProcessExitKind.Unexpected, exitCode, SystemShuttingDown())) {
+			if (!SessionEndPolicy.ChildExitLatchesSessionEnd(ProcessExitKind.Crash, exitCode, SystemShuttingDown())) {
 				AppLog.Write(who + "_exit session_end_unconfirmed code=" + FormatExitCode(exitCode));
 				return;
 			}

@@ -751,7 +751,7 @@ namespace Sylevik.App
         protected override void OnActivated(EventArgs e)
         {
             base.OnActivated(e);
-            TryBrowserExtRecheck(BrowserRecheckSource.Activated);
+            TryBrowserExtRecheck(BrowserRecheckSource.Focus);
             MaybePromptBroadcast();
             MaybeShowEndedSessions();
             AskParkedUpdate();

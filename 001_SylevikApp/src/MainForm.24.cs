@@ -482,13 +482,13 @@ namespace Sylevik.App
             var result = _loc.Select(code, isConnectedNow, isConnectingNow);
             // Selecting the current choice again may just probe now, or end a substitution,
             // without persisting.
-            if (result == LocationSelectResult.Unchanged) return;
-            if (result == LocationSelectResult.ProbeOnly) {
+            if (result == LocationSelectResult.Ignored) return;
+            if (result == LocationSelectResult.RetryNow) {
                 AppLog.Write("location select " + _loc.ChoiceWire + " повторно — пробуем сейчас src=" + source);
                 LocationProbe("повтор");
                 return;
             }
-            if (result == LocationSelectResult.RetryOnly) { RetryChosenLocation(source); return; }
+            if (result == LocationSelectResult.RetryChoice) { RetryChosenLocation(source); return; }
 
             PersistLocationChoice();
             CancelLocationFallbackRetry();

@@ -258,7 +258,7 @@ namespace Sylevik.App
                 fresh = new BrowserExtensionVerdict
                 {
                     Holder = BrowserProxyHolder.Unknown,
-                    Why = BrowserCheckWhy.Unreadable
+                    Why = BrowserCheckWhy.ReadFailed
                 };
             }
             // The current verdict is captured once. The recheck and the returned description both
@@ -268,7 +268,7 @@ namespace Sylevik.App
             if (fresh != null)
             {
                 // The verdict is tagged as a fix-window snapshot before it is logged.
-                fresh.Source = BrowserCheckSource.FixSnapshot;
+                fresh.Source = BrowserCheckSource.Recheck;
                 LogBrowserExtVerdict(fresh);
                 BrowserExtensionVerdict answer = fresh;
                 bool keep = outcome.Keep;

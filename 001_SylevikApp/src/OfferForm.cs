@@ -1694,7 +1694,7 @@ namespace Sylevik.App
             var attempts = plan.Attempts;
             // With StaleDefault no launch is attempted at all. The link is copied and the user is
             // told to open it elsewhere.
-            if (plan.Kind == PaymentOpenPlanKind.StaleDefault)
+            if (plan.Kind == PaymentOpenPlanKind.NoUsableBrowser)
             {
                 AppLog.Write("offer_pay_open_skip browser=" + plan.DefaultBrowser + " alt=none");
                 PaymentStartedUtc = DateTime.UtcNow;

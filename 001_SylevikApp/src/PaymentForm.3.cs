@@ -612,7 +612,7 @@ namespace Sylevik.App
             _openedByShellOnly = false;
             _noUsableBrowser = false;
             _serverUnseen = false;
-            if (plan.Kind == PaymentOpenPlanKind.NoBrowser)
+            if (plan.Kind == PaymentOpenPlanKind.NoUsableBrowser)
             {
                 // Nothing to open the page in.
                 _openFailed = true;

@@ -710,7 +710,7 @@ namespace Sylevik.App
         private static void OpenBrowser(string url)
         {
             PaymentOpenPlan plan = PaymentPageOpen.PlanFor(url, DefaultBrowser.Kind(), BrowserExtensionsPage.ExecutablePath);
-            if (plan.Kind == PaymentOpenPlanKind.SkipNoBrowser)
+            if (plan.Kind == PaymentOpenPlanKind.NoUsableBrowser)
             {
                 AppLog.Write("retention_pay_open_skip browser=" + plan.DefaultBrowser + " alt=none");
                 return;

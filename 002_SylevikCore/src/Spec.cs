@@ -24,7 +24,9 @@ namespace Sylevik.Core {
     public enum BrowserCheckSource {
         Session,
         Recheck,
-        Startup
+        Startup,
+        // The first check found the app no longer connected.
+        TickWhileStopping
     }
     public enum BrowserRecheckSource {
         Auto,
