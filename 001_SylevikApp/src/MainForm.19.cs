@@ -534,7 +534,7 @@ namespace Sylevik.App {
           BrowserProxyPolicy.Read());
       } catch (Exception ex) {
         AppLog.Write("browser_ext_fail " + ex.GetType().Name);
-        // A failed scan still produces a verdict, with an Unknown holder and a ProbeFailed reason.
+        // A failed scan still produces a verdict, with an Unknown holder and a Crashed reason.
         verdict = new BrowserExtensionVerdict { Holder = BrowserProxyHolder.Unknown, Why = BrowserCheckWhy.Crashed };
       }
       verdict.Source = source;

@@ -317,7 +317,7 @@ namespace Sylevik.App
 		{
 			return link => {
 				var round = FastCheckFor(epoch);
-				return round != null ? round.MarkOf(link) : ReachMark.Untested;
+				return round != null ? round.MarkOf(link) : ReachMark.None;
 			};
 		}
 
@@ -385,7 +385,7 @@ namespace Sylevik.App
 					counts,
 					waitedMs,
 					FastCheckVerdict.PositionOf(body, node),
-					hasMap ? round.MarkOf(node) : ReachMark.Untested,
+					hasMap ? round.MarkOf(node) : ReachMark.None,
 					reordered,
 					hasMap && round.Reused,
 					FastCheckInPersist(epoch),
@@ -475,7 +475,7 @@ namespace Sylevik.App
 			return new FastCheckVerdict(
 				counts.Fc,
 				waitedMs,
-				round == null ? ReachMark.Untested : round.MarkOf(active),
+				round == null ? ReachMark.None : round.MarkOf(active),
 				FastCheckVerdict.PositionOf(body, active));
 		}
 
@@ -758,7 +758,7 @@ namespace Sylevik.App
 			}
 			// A carrier the runner skipped is still treated as reachable.
 			var step = FastCheckRound.IsSkipped(link) && reach.Tcp == ReachStep.NotReached
-				? ReachMark.Good
+				? ReachMark.Ok
 				: reach.Mark;
 			// A new address that fails the probe keeps the current connection, and the drift is
 			// only logged.

@@ -402,7 +402,7 @@ namespace Sylevik.App
                 if (n.Kind == ServiceNoticeKind.Trial) { _stripNotice = n; UpdatePlanStrip(); }
                 if (!TrialNoticesEnabled()) { TrackSubNotice(notKind, false, "preview", daysLeft); continue; }
                 balloonSent = true;
-                ShowTrayNotice(n.Kind == ServiceNoticeKind.Renew ? TrayNoticeKind.SubscriptionExpiring : TrayNoticeKind.TrialLastDay,
+                ShowTrayNotice(n.Kind == ServiceNoticeKind.SubscriptionExpiring ? TrayNoticeKind.SubscriptionExpiring : TrayNoticeKind.TrialLastDay,
                     SubscriptionNoticePolicy.Title(n, now), SubscriptionNoticePolicy.Body(n));
                 // The balloon stays pending until a confirm, a displace or a 20-second timeout
                 // settles it. Each path clears it, so exactly one telemetry event is sent per
@@ -464,7 +464,7 @@ namespace Sylevik.App
 
         private static ContentDoc BuildServiceNoticeCard(ServiceNotice notice, DateTime now)
         {
-            bool critical = notice.Kind == ServiceNoticeKind.Renew;
+            bool critical = notice.Kind == ServiceNoticeKind.SubscriptionExpiring;
         return new ContentDoc
             {
                 Id = "l:" + ServiceNotices.KindSlug(notice.Kind) + ":" + notice.Id, Ver = 1,

@@ -253,7 +253,7 @@ namespace Sylevik.App
             catch (Exception e)
             {
                 AppLog.Write("browser_ext_fail " + e.GetType().Name);
-                // An unreadable scan becomes an Unknown/Unreadable verdict, so the window still
+                // An unreadable scan becomes an Unknown/ReadFailed verdict, so the window still
                 // opens with a diagnosis.
                 fresh = new BrowserExtensionVerdict
                 {

@@ -90,7 +90,7 @@ namespace Sylevik.App
                     _stripNotice = new ServiceNotice
                     {
                         Id = "n_preview",
-                        Kind = ServiceNoticeKind.AccessEnding,
+                        Kind = ServiceNoticeKind.SubscriptionExpiring,
                         Category = "service",
                         CreatedAtUtc = DateTime.UtcNow.AddMinutes(-2),
                         AccessUntilUtc = ServiceNotices.ParseUtc(_account.ExpireAt),
@@ -236,7 +236,7 @@ namespace Sylevik.App
                     SetState(ConnectionState.Connected, "Подключено");
                     break;
                 case "proxy":
-                    TunnelDiagnosis proxyFix = ProxyCapability.Describe(ProxyBlockReason.ManualProxy, TunnelCapability.Describe(TunnelBlockReason.None));
+                    TunnelDiagnosis proxyFix = ProxyCapability.Describe(ProxyBlockReason.Denied, TunnelCapability.Describe(TunnelBlockReason.None));
                     _errorFix = proxyFix;
                     _errorHeadline = proxyFix.Headline;
                     SetState(ConnectionState.Error, Capitalize(proxyFix.Short) + ".");
@@ -977,13 +977,13 @@ namespace Sylevik.App
             // Browser.
             if (_state != ConnectionState.Connected)
             {
-                return SessionKind.None;
+                return SessionKind.NotConnected;
             }
             if (_activeMode != ConnectionMode.FullTunnel)
             {
-                return SessionKind.Browser;
+                return SessionKind.BrowserOnly;
             }
-            return SessionKind.Full;
+            return SessionKind.FullTunnel;
         }
     }
 }

@@ -666,24 +666,24 @@ namespace Sylevik.App
             {
                 PromoSendResult result;
                 try { result = api.SendEvents(batch, token); }
-                catch (Exception) { result = PromoSendResult.Retry; }
+                catch (Exception) { result = PromoSendResult.RetryLater; }
                 OnUi(delegate
                 {
                     switch (result)
                     {
-                        case PromoSendResult.Retry:
+                        case PromoSendResult.RetryLater:
                             // A retried batch goes back in front so the order is kept, then the
                             // oldest events are trimmed back to the cap.
                             _promoQueue.InsertRange(0, batch);
                             while (_promoQueue.Count > PromoQueueCap) _promoQueue.RemoveAt(0);
                             break;
-                        case PromoSendResult.Stop:
+                        case PromoSendResult.NoEndpoint:
                             // Once the events endpoint is missing, events stay off for the rest of
                             // the session. A rejected batch is simply dropped.
                             _promoEventsOff = true;
                             AppLog.Write("promo: ручки событий нет — события не шлём");
                             break;
-                        case PromoSendResult.Reject:
+                        case PromoSendResult.Rejected:
                             AppLog.Write("promo: пакет событий отклонён (" + batch.Count + ")");
                             break;
                     }

@@ -130,15 +130,15 @@ namespace Sylevik.App
 
         internal static TunnelFixForm CreateProxyPreview(string state)
         {
-            // Null or whitespace, and any unknown key, mean an Unpublished proxy with no tunnel
+            // Null or whitespace, and any unknown key, mean a Denied proxy with no tunnel
             // reason. "coexistence" sets both reasons.
             string key = (state ?? string.Empty).Trim().ToLowerInvariant();
-            ProxyBlockReason proxy = ProxyBlockReason.Unpublished;
+            ProxyBlockReason proxy = ProxyBlockReason.Denied;
             TunnelBlockReason tunnel = TunnelBlockReason.None;
             switch (key)
             {
                 case "policy": proxy = ProxyBlockReason.PolicyLocked; break;
-                case "snapshot": proxy = ProxyBlockReason.Snapshot; break;
+                case "snapshot": proxy = ProxyBlockReason.SnapshotFailed; break;
                 case "notapplied": proxy = ProxyBlockReason.NotApplied; break;
                 case "ok": proxy = ProxyBlockReason.None; break;
                 case "sha2": tunnel = TunnelBlockReason.NoSha2Update; break;

@@ -652,7 +652,7 @@ namespace Sylevik.Core
 					return ReachMark.None;
 				}
 				// Wait covers both queued and running units.
-				return unit.State == UnitState.Done ? unit.Mark : ReachMark.Wait;
+				return unit.State == UnitState.Done ? unit.Mark : ReachMark.Pend;
 			}
 		}
 

@@ -38,5 +38,7 @@ namespace Sylevik.Core
         /// </summary>
         SubscriptionExpiring,
         SubscriptionEnded,
+        // The trial is ending; this notice also drives the plan strip.
+        Trial,
     }
 }

@@ -28,7 +28,7 @@ namespace Sylevik.Core
         public static ResumeAction Decide(SessionKind session, ResumeTrigger trigger, bool coreAlive, bool tunnelAlive, bool networkAvailable)
         {
             // Прокси выключен осознанно -> resume ничего не трогает.
-            if (session == SessionKind.None) return ResumeAction.Nothing;
+            if (session == SessionKind.NotConnected) return ResumeAction.Nothing;
 
             // Core умер -> reconnect.
             if (!coreAlive) return ResumeAction.Reconnect;
