@@ -1039,7 +1039,7 @@ namespace Sylevik.App
             {
                 case AllNodesFailedCard.FreshKey:
                     return AllNodesFailedFreshKeyText;
-                case AllNodesFailedCard.ConnectBudget:
+                case AllNodesFailedCard.Budget:
                     return ConnectBudgetText;
                 case AllNodesFailedCard.Dns:
                     return AllNodesFailedDnsText;

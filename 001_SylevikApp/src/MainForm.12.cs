@@ -1057,7 +1057,7 @@ namespace Sylevik.App
                         {
                             return;
                         }
-                        bool localCause = failCard == AllNodesFailedCard.LocalCause;
+                        bool localCause = failCard == AllNodesFailedCard.Network;
                         OnCurrentUi(epoch, delegate { HandleAllNodesFailed(failText, localCause); });
                         return;
                     }

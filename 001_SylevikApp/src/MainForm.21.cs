@@ -142,7 +142,7 @@ namespace Sylevik.App
                         var triNotice = new TrialNoticeInput { Status = state, DaysLeft = _account?.DaysLeft ?? 0, ExpireAtUtc = expireAt, NowUtc = DateTime.UtcNow, ClockSkewS = _account?.ServerClockSkewS, Key = key, Marks = marks, Attempts = _trialEndedAttempts, ManualKey = manualKey, Preview = preview, Connecting = connecting, BlockSeen = _trialBlockSeen, MsSinceLastBalloon = MsSinceLastBalloon() };
                         var endedReason = TrialNoticePolicy.EndedReason(triNotice);
                         if (endedReason == null) ShowTrialBalloon(TrialNoticeKind.TrialEnded, key.Value);
-                        else if (endedReason == "attempts" && (marks & TrialNoticeMarks.EndedChecked) == 0)
+                        else if (endedReason == "attempts" && (marks & TrialNoticeMarks.Ended) == 0)
                             GiveUpTrialBalloon(TrialNoticeKind.TrialEnded, key.Value);
                         else
                         {
@@ -151,7 +151,7 @@ namespace Sylevik.App
                             triNotice.Attempts = _trialLastDayAttempts;
                             var lastDayReason = TrialNoticePolicy.LastDayReason(triNotice);
                             if (lastDayReason == null) ShowTrialBalloon(TrialNoticeKind.LastDay, key.Value);
-                            else if (lastDayReason == "attempts" && (marks & TrialNoticeMarks.LastDayChecked) == 0)
+                            else if (lastDayReason == "attempts" && (marks & TrialNoticeMarks.LastDay) == 0)
                                 GiveUpTrialBalloon(TrialNoticeKind.LastDay, key.Value);
                             else if (lastDayReason == "clock" && !_trialClockSkipLogged)
                             {
@@ -267,12 +267,12 @@ namespace Sylevik.App
         {
             var key = TrialNoticeKey();
             var keyText = key.HasValue ? TrialNoticePolicy.KeyText(key.Value) : "-";
-            WriteTrialMark(TrialNoticeMarks.PaywallShown);
+            WriteTrialMark(TrialNoticeMarks.Paywall);
             // Showing the paywall settles the trial-ended notice. It is recorded as not shown for
             // reason "paywall", only once per key.
-            if ((TrialMarks() & TrialNoticeMarks.EndedChecked) == 0)
+            if ((TrialMarks() & TrialNoticeMarks.Ended) == 0)
             {
-                WriteTrialMark(TrialNoticeMarks.EndedChecked);
+                WriteTrialMark(TrialNoticeMarks.Ended);
                 AppLog.Write("trial_notice kind=ended shown=0 reason=paywall key=" + keyText);
                 TrackSubNotice("trial_ended", false, "paywall", SubscriptionNoticePolicy.DaysLeft(AccountExpiresAtUtc(), DateTime.UtcNow));
             }

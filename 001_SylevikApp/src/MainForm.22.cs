@@ -117,11 +117,11 @@ namespace Sylevik.App
             if (n == null || n.Button == null) return false;
             // Only OpenScreen buttons with a screen can be unusable. Quest and Telegram follow
             // whether their tabs currently exist.
-            if (n.Button.Action != BroadcastAction.OpenScreen || !n.Button.Screen.HasValue) return true;
+            if (n.Button.Action != BroadcastAction.Open || !n.Button.Screen.HasValue) return true;
             switch (n.Button.Screen.Value)
             {
-                case BroadcastScreen.Quest: return _questTab;
-                case BroadcastScreen.Telegram: return _tgTab;
+                case BroadcastScreen.Friends: return _questTab;
+                case BroadcastScreen.Tg: return _tgTab;
                 default: return true;
             }
         }
@@ -496,7 +496,7 @@ namespace Sylevik.App
                     string copied = ContentLinkOpen.OpenOrCopy(button.Url);
                     if (copied.Length > 0) Toast.Show(this, copied);
                     break;
-                case BroadcastAction.RedeemCampaign:
+                case BroadcastAction.Offer:
                     if (!string.IsNullOrEmpty(button.CampaignId)) OpenBroadcastOffer(n, button.CampaignId, screen);
                     break;
                 default:
@@ -504,8 +504,8 @@ namespace Sylevik.App
                     switch (button.Screen.Value)
                     {
                         case BroadcastScreen.Plans: OpenAccountScreen(AccountScreen.Plans); break;
-                        case BroadcastScreen.Quest: OpenQuest(); break;
-                        case BroadcastScreen.Telegram: OpenTelegram(); break;
+                        case BroadcastScreen.Friends: OpenQuest(); break;
+                        case BroadcastScreen.Tg: OpenTelegram(); break;
                         case BroadcastScreen.Devices: OpenAddDevice(); break;
                         case BroadcastScreen.Support: OpenAccountScreen(AccountScreen.Support); break;
                     }

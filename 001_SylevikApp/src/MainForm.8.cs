@@ -353,8 +353,8 @@ namespace Sylevik.App
             UpdateMenuAction action = UpdateMenuPolicy.Resolve(
                 _updateNoticeVersion, UpdateCheckInFlight(), UpdateDownloading());
             // Clicks while a check is running or an install is in progress are ignored.
-            if (action == UpdateMenuAction.Busy || action == UpdateMenuAction.Installing) return;
-            if (action == UpdateMenuAction.Install)
+            if (action == UpdateMenuAction.Checking || action == UpdateMenuAction.Downloading) return;
+            if (action == UpdateMenuAction.Update)
             {
                 OnUpdateBadgeClicked();
                 return;

@@ -149,7 +149,7 @@ namespace Sylevik.App
             // primary to normal and reads as "open again".
             bool waitFollowUp = _openedInBrowser || _checking;
             _waitOpenButton.Kind = waitFollowUp
-                ? FlatButtonKind.Normal
+                ? FlatButtonKind.Secondary
                 : FlatButtonKind.Primary;
             _waitOpenButton.Font = Brand.FontButton;
             _waitOpenButton.Text = waitFollowUp ? WaitOpenAgainText : WaitOpenText;

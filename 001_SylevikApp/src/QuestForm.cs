@@ -2074,7 +2074,7 @@ public sealed class QuestForm : Form
         // Support is a ghost button, Retry a secondary one, and every other action primary, before
         // campaign styling.
         _actionButton.Kind = _action == QuestAction.Support
-            ? FlatButtonKind.Ghost
+            ? FlatButtonKind.Quiet
             : _action == QuestAction.Retry ? FlatButtonKind.Secondary : FlatButtonKind.Primary;
 
         // В резервном режиме кнопка кампании только подписывается её текстом, без оформления.

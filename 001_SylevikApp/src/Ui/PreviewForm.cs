@@ -115,7 +115,7 @@ namespace Sylevik.App.Ui
                 {
                     Kind = FlatButtonKind.Capsule,
                     Text = parts[0],
-                    Tone = parts[1] == "1" ? CapsuleTone.Danger : CapsuleTone.Normal,
+                    Tone = parts[1] == "1" ? CapsuleTone.Warn : CapsuleTone.Brand,
                 };
                 // Bounds are set after the object exists because CapsuleWidth measures the button
                 // itself. The height stays fixed at 24.

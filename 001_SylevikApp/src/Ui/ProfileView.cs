@@ -924,7 +924,7 @@ internal sealed class ProfileView : Control
             int h = S(string.IsNullOrEmpty(row.Subtitle) ? 64 : 72);
             row.Bounds = new Rectangle(0, y, width, h);
             row.Divider = i > 0;
-            row.Place = _rows.Count == 1 ? TileRowPlace.Solo
+            row.Place = _rows.Count == 1 ? TileRowPlace.Single
                 : i == 0 ? TileRowPlace.First
                 : i == _rows.Count - 1 ? TileRowPlace.Last : TileRowPlace.Middle;
             switch (row.Hit)

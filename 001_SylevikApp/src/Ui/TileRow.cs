@@ -154,7 +154,7 @@ namespace Sylevik.App.Ui
             bool hover = _hover && _clickable;
             Color fill = hover ? Brand.Inset : BackColor;
 
-            bool synthetic = _place != TileRowPlace.Default;
+            bool synthetic = _place != TileRowPlace.Middle;
             // Grouped rows clear to the parent's colour and fill only inside the path, so the
             // rounded corners show the parent behind them.
             g.Clear(synthetic && Parent != null ? Parent.BackColor : BackColor);
