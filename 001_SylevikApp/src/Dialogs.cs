@@ -331,7 +331,7 @@ namespace Sylevik.App
                 case "downgrade":
                     return new PayConfirmForm(Question.Downgrade, DowngradeTitle("Личная"),
                         PlanChangePolicy.DowngradeText(new PlanChangePreview {
-                            Kind = PlanChangeKind.PrepaidDowngrade,
+                            Kind = PlanChangeKind.Downgrade,
                             FromPlan = "family", ToPlan = "personal",
                             CurrentExpireAtUtc = DateTime.UtcNow.AddDays(23),
                             RemainingDays = 23, ConvertedDays = 46,

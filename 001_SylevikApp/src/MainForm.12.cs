@@ -689,7 +689,7 @@ namespace Sylevik.App
                         }
                         LocalPortWaitReport coreWait = new LocalPortWaitReport();
                         LocalPortWait wait = WaitForCoreReady(mode, coreReadyBudgetMs, epoch, coreWait);
-                        bool coreReady = wait == LocalPortWait.Ready;
+                        bool coreReady = wait == LocalPortWait.Open;
                         int coreWaitMs = Environment.TickCount - coreWaitStart;
                         AppLog.Write("connect_phase seq=" + epoch.ToString(CultureInfo.InvariantCulture)
                             + " phase=core_ready status=" + (coreReady ? "ok" : "fail")
@@ -712,7 +712,7 @@ namespace Sylevik.App
                                 AbortStaleAttempt(epoch);
                                 return;
                             }
-                            coreReady = wait == LocalPortWait.Ready;
+                            coreReady = wait == LocalPortWait.Open;
                         }
 
                         // A core that never became ready ends the whole attempt instead of moving
@@ -731,7 +731,7 @@ namespace Sylevik.App
                                 coreReadyBudgetMs, connectSource, coreWait));
                             _telemetry.Track("core_start_fail", "error", CoreReadyReport.Message(wait), null, coreLogTail);
                             WriteCoreTailLines(ReadCoreRunTailForWire());
-                            if (wait == LocalPortWait.LoopbackBlocked)
+                            if (wait == LocalPortWait.Blocked)
                             {
                                 FailUnlessStale(epoch, CoreFailureDiagnosis.DescribeLoopbackBlocked());
                                 return;

@@ -497,13 +497,13 @@ namespace Sylevik.App
                 () => _connectPhaseForDiag = "restart_browser_only")) return;
             var report = new LocalPortWaitReport();
             var portWait = WaitForCoreReady(ConnectionMode.BrowserOnly, coreBudgetMs, epoch, report);
-            if (portWait != LocalPortWait.Ready)
+            if (portWait != LocalPortWait.Open)
             {
                 string summary = "core did not open its local port after restart "
                     + CoreReadyReport.ProbeSummary(portWait, report);
                 // A blocked loopback gets its own exception type so callers can tell it from an
                 // ordinary readiness timeout.
-                if (portWait == LocalPortWait.LoopbackBlocked)
+                if (portWait == LocalPortWait.Blocked)
                     throw new CoreLoopbackBlockedException(summary);
                 throw new IOException(summary);
             }

@@ -710,7 +710,7 @@ namespace Sylevik.App {
         // Complete discards a result from an older epoch or one arriving after the session left
         // Connected.
         if (!_healthProbes.Complete(probe, _connectEpoch, _state == ConnectionState.Connected)) return;
-        if (verdict == HealthTickVerdict.Healthy) {
+        if (verdict == HealthTickVerdict.Ok) {
           // Back to the long cadence if the fast one was running.
           if (_healthFailures > 0 && _healthTimer != null) { _healthTimer.Stop(); _healthTimer.Interval = 30000; _healthTimer.Start(); }
           _healthFailures = 0;
@@ -726,7 +726,7 @@ namespace Sylevik.App {
         // How many failures in a row it takes before recovery depends on the verdict.
         var needed = ResumePolicy.FailuresBeforeReconnect(verdict);
         AppLog.Write("health_check_fail " + _healthFailures + "/" + needed + " stage="
-          + (verdict == HealthTickVerdict.TunnelHttpFailed ? "tunnel" : "tcp") + " node=" + host);
+          + (verdict == HealthTickVerdict.TunnelFail ? "tunnel" : "tcp") + " node=" + host);
         // Not enough failures yet: re-check on the fast cadence while the session looks broken.
         if (_healthFailures < needed) {
           // Fast 5 s cadence while failures are below the threshold. Example: with 3 needed,
@@ -738,7 +738,7 @@ namespace Sylevik.App {
         // Reset before recovery, so the session that follows counts failures from zero.
         _healthFailures = 0;
         // A TUN connection whose tunnel layer itself fails counts toward marking the tunnel suspect.
-        if (verdict == HealthTickVerdict.TunnelHttpFailed && _activeMode == ConnectionMode.FullTunnel) {
+        if (verdict == HealthTickVerdict.TunnelFail && _activeMode == ConnectionMode.FullTunnel) {
           // Counts threshold crossings, not single failed probes. A healthy verdict resets it.
           _tunTunnelHealthFails++;
           if (TunSuspectPolicy.HealthCheckMakesSuspect(verdict, _tunTunnelHealthFails))

@@ -658,7 +658,7 @@ namespace Sylevik.App
 				var resolved = ResolveNodeAddressSet(session.Link.Host);
 				IList<string> second = null;
 				var result = NodeAddressDrift.Judge(session.Live, resolved, null);
-				if (result == DriftResult.NeedsSecondOpinion) {
+				if (result == DriftResult.Suspect) {
 					second = SecondOpinionOf(session.Link.Host);
 					result = NodeAddressDrift.Judge(session.Live, resolved, second);
 				}
@@ -670,7 +670,7 @@ namespace Sylevik.App
 				}
 				WriteGatedHourly("node_addr_check",
 					NodeAddressDrift.CheckLine(session.Link.Host, result, session.Reason));
-				if (result == DriftResult.NeedsSecondOpinion) {
+				if (result == DriftResult.Suspect) {
 					chained = true;
 					ScheduleNodeAddressConfirm(session);
 				} else if (NodeAddressDrift.IsMoved(result)) {
@@ -762,7 +762,7 @@ namespace Sylevik.App
 				: reach.Mark;
 			// A new address that fails the probe keeps the current connection, and the drift is
 			// only logged.
-			if (NodeAddressDrift.AfterNewCheck(step) == DriftMove.Stay) {
+			if (NodeAddressDrift.AfterNewCheck(step) == DriftMove.Hold) {
 				AppLog.Write(NodeAddressDrift.NewUnreachableLine(
 					link.Host, reach.Tcp, reach.Tls));
 				return false;
@@ -818,7 +818,7 @@ namespace Sylevik.App
 						return;
 					}
 					int waited = Environment.TickCount - confirmTick;
-					bool quiet = decision == DriftMove.Suppress;
+					bool quiet = decision == DriftMove.MoveQuiet;
 					// Only the callback that wins this swap disposes the watch, releases the busy
 					// flag and posts the move, so a move is issued at most once per watch.
 					if (!ReferenceEquals(Interlocked.CompareExchange(

@@ -219,12 +219,12 @@ namespace Sylevik.App
             if (!string.IsNullOrEmpty(keyUrl))
             {
                 keyValue = keyUrl;
-                keySource = KeySource.ManualSub;
+                keySource = KeySource.Manual;
             }
             else if (!string.IsNullOrEmpty(accountSub))
             {
                 keyValue = accountSub;
-                keySource = KeySource.AccountSub;
+                keySource = KeySource.Server;
             }
             else
             {

@@ -338,7 +338,7 @@ namespace Sylevik.App
                 return null;
             // Financial slides exist only while a live offer is present and, when a campaign is
             // named, only for that campaign. Missing title and text are filled from the offer.
-            if (slide.Kind != PromoKind.Financial) return slide;
+            if (slide.Kind != PromoKind.Offer) return slide;
             OfferInfo offer = PromoLiveOffer(nowUtc);
             if (offer == null) return null;
             if (slide.OfferCampaign != null && slide.OfferCampaign != offer.CampaignId) return null;
@@ -736,7 +736,7 @@ namespace Sylevik.App
         {
             return new PromoSlide
             {
-                Id = id, Ver = 1, Kind = PromoKind.Promo,
+                Id = id, Ver = 1, Kind = PromoKind.Card,
                 Style = gift ? PromoTileStyle.Gift : PromoTileStyle.Surface,
                 Icon = icon, Title = title, Badge = badge,
                 Action = new PromoAction { Go = new PromoLink { Screen = screen } }

@@ -237,7 +237,7 @@ namespace Sylevik.App
             PlanChangeKind kind = LocalPlanChange(family);
             // No change, a renewal, or no account gives a preview of kind None carrying only the
             // target plan.
-            if (kind == PlanChangeKind.None || kind == PlanChangeKind.Renewal || _account == null)
+            if (kind == PlanChangeKind.None || kind == PlanChangeKind.Same || _account == null)
                 return new PlanChangePreview { Kind = PlanChangeKind.None, ToPlan = family };
             string cur = PlanScreenPolicy.CurrentFamily(_account, _plans);
             int days = Math.Max(0, _account.DaysLeft);

@@ -200,7 +200,7 @@ namespace Sylevik.App
             modal.Buttons.Add(new PromoButton { Label = "Выбрать тариф", Index = 0, Primary = true, Action = new PromoAction { Go = new PromoLink { Screen = PromoScreen.Plans } } });
             modal.Buttons.Add(new PromoButton { Label = "Подробнее на сайте", Index = 1, Action = new PromoAction { Go = new PromoLink { Url = "https://shop.example" } } });
 
-            return new PromoSlide { Id = "year-plan", Ver = 1, Kind = PromoKind.Promo, Style = PromoTileStyle.Surface,
+            return new PromoSlide { Id = "year-plan", Ver = 1, Kind = PromoKind.Card, Style = PromoTileStyle.Surface,
                 Icon = "gem", Title = "Год доступа одним платежом", Text = "Тариф на год", Badge = "Новое",
                 Action = new PromoAction { Modal = modal } };
         }

@@ -1284,9 +1284,9 @@ public sealed class QuestForm : Form
         var bold = family.Bold;
         switch (style.Weight)
         {
-            // There are only two FontStyle values here, so Semibold is drawn as Bold.
-            case QuestWeight.Regular: bold = false; break;
-            case QuestWeight.Semibold:
+            // There are only two FontStyle values here, so Medium is drawn as Bold.
+            case QuestWeight.Normal: bold = false; break;
+            case QuestWeight.Medium:
             case QuestWeight.Bold: bold = true; break;
         }
 
@@ -2136,7 +2136,7 @@ public sealed class QuestForm : Form
             case QuestCtaKind.Tonal:
                 _actionButton.Kind = FlatButtonKind.Tonal;
                 break;
-            case QuestCtaKind.Outline:
+            case QuestCtaKind.Outlined:
                 _actionButton.Kind = FlatButtonKind.Outline;
                 break;
             default:
@@ -2153,7 +2153,7 @@ public sealed class QuestForm : Form
                 _actionButton.AccentFill = fill;
                 // The text colour is set only for the Primary kind. Tonal and Outline buttons take
                 // the fill but keep their own text colour.
-                if (cta.Kind == QuestCtaKind.Primary)
+                if (cta.Kind == QuestCtaKind.Filled)
                     _actionButton.AccentText = text.Value;
             }
             else

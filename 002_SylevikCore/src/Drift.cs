@@ -13,6 +13,8 @@ namespace Sylevik.Core {
         Moved,
         Suspect,
         Silent,
-        Disagree
+        Disagree,
+        // A moved verdict that the move guard holds back.
+        Suppressed
     }
 }

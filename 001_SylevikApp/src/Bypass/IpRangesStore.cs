@@ -319,7 +319,7 @@ namespace Sylevik.App.Bypass
             }
             // A rejected list is a completed check, not a failure: the live list stays, and the
             // next try waits for staleness or a new pulse.
-            if (parse.Verdict == IpRangesVerdict.Rejected)
+            if (parse.Verdict == IpRangesVerdict.Reject)
             {
                 _log("ipranges rejected: reason=" + parse.Reason + " version=" + LogVersion(parse.Version));
                 lock (_sync)
@@ -427,7 +427,7 @@ namespace Sylevik.App.Bypass
             IpRangesParseResult parse = IpRanges.Parse(entry.Body);
             // A cached body that no longer parses as valid is deleted so it is not re-parsed on
             // every launch.
-            if (parse.Verdict != IpRangesVerdict.Valid)
+            if (parse.Verdict != IpRangesVerdict.Accept)
             {
                 _cache.Delete();
                 return;
