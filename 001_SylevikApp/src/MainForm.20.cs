@@ -421,7 +421,7 @@ namespace Sylevik.App
             // cleanup budget applies only while the tunnel is running; otherwise it is 0.
             await QueueSessionCleanup(TunStopReasonShutdown, true,
                 true,
-                _tunState == TunSessionState.Running ? 4500 : 0)
+                _tunState == TunSessionState.Attached ? 4500 : 0)
                 .ConfigureAwait(false);
             try { TunProcess.KillOrphans(); } catch (Exception) { }
             if (_pulse != null) _pulse.Stop();
@@ -751,7 +751,7 @@ namespace Sylevik.App
         protected override void OnActivated(EventArgs e)
         {
             base.OnActivated(e);
-            TryBrowserExtRecheck(BrowserRecheckSource.Activated);
+            TryBrowserExtRecheck(BrowserRecheckSource.Focus);
             MaybePromptBroadcast();
             MaybeShowEndedSessions();
             AskParkedUpdate();

@@ -1275,18 +1275,18 @@ public sealed class QuestForm : Form
         var family = baseFont;
         switch (style.Size)
         {
-            case QuestTextSize.Small: family = Brand.FontSmall; break;
-            case QuestTextSize.Body: family = Brand.FontBody; break;
-            case QuestTextSize.Heading: family = Brand.FontHeading; break;
-            case QuestTextSize.Title: family = Brand.FontTitle; break;
+            case QuestTextSize.Sm: family = Brand.FontSmall; break;
+            case QuestTextSize.Md: family = Brand.FontBody; break;
+            case QuestTextSize.Lg: family = Brand.FontHeading; break;
+            case QuestTextSize.Xl: family = Brand.FontTitle; break;
         }
 
         var bold = family.Bold;
         switch (style.Weight)
         {
-            // There are only two FontStyle values here, so Semibold is drawn as Bold.
-            case QuestWeight.Regular: bold = false; break;
-            case QuestWeight.Semibold:
+            // There are only two FontStyle values here, so Medium is drawn as Bold.
+            case QuestWeight.Normal: bold = false; break;
+            case QuestWeight.Medium:
             case QuestWeight.Bold: bold = true; break;
         }
 
@@ -1299,7 +1299,7 @@ public sealed class QuestForm : Form
         // Null means the style changes nothing in the font: normal size, no scale and the same
         // weight as the base. No Font is allocated in that case. Any other combination makes a new
         // Font owned by this pass.
-        if (style.Size == QuestTextSize.Normal && style.Scale <= 0 && bold == baseFont.Bold)
+        if (style.Size == QuestTextSize.None && style.Scale <= 0 && bold == baseFont.Bold)
             return null;
 
         var font = new Font(family.FontFamily, pt, bold ? FontStyle.Bold : FontStyle.Regular);
@@ -2074,7 +2074,7 @@ public sealed class QuestForm : Form
         // Support is a ghost button, Retry a secondary one, and every other action primary, before
         // campaign styling.
         _actionButton.Kind = _action == QuestAction.Support
-            ? FlatButtonKind.Ghost
+            ? FlatButtonKind.Quiet
             : _action == QuestAction.Retry ? FlatButtonKind.Secondary : FlatButtonKind.Primary;
 
         // В резервном режиме кнопка кампании только подписывается её текстом, без оформления.
@@ -2136,7 +2136,7 @@ public sealed class QuestForm : Form
             case QuestCtaKind.Tonal:
                 _actionButton.Kind = FlatButtonKind.Tonal;
                 break;
-            case QuestCtaKind.Outline:
+            case QuestCtaKind.Outlined:
                 _actionButton.Kind = FlatButtonKind.Outline;
                 break;
             default:
@@ -2153,7 +2153,7 @@ public sealed class QuestForm : Form
                 _actionButton.AccentFill = fill;
                 // The text colour is set only for the Primary kind. Tonal and Outline buttons take
                 // the fill but keep their own text colour.
-                if (cta.Kind == QuestCtaKind.Primary)
+                if (cta.Kind == QuestCtaKind.Filled)
                     _actionButton.AccentText = text.Value;
             }
             else

@@ -28,7 +28,7 @@ namespace Sylevik.Core
         public static ResumeAction Decide(SessionKind session, ResumeTrigger trigger, bool coreAlive, bool tunnelAlive, bool networkAvailable)
         {
             // Прокси выключен осознанно -> resume ничего не трогает.
-            if (session == SessionKind.None) return ResumeAction.Nothing;
+            if (session == SessionKind.NotConnected) return ResumeAction.Nothing;
 
             // Core умер -> reconnect.
             if (!coreAlive) return ResumeAction.Reconnect;
@@ -43,7 +43,7 @@ namespace Sylevik.Core
             {
                 // Under FullTunnel a resume reconnects even with the network down and the tunnel
                 // reported alive.
-                case ResumeTrigger.Resume:
+                case ResumeTrigger.PowerResume:
                     // На FullTunnel -> Reconnect; иначе без сети -> Nothing, с сетью -> Recheck.
                     if (session == SessionKind.FullTunnel) return ResumeAction.Reconnect;
                     if (!networkAvailable) return ResumeAction.Nothing;
