@@ -111,5 +111,39 @@ namespace Sylevik.Tests
             Assert.Same(fallback, before);
             Assert.Equal(SecureTransport.TlsFailureText, SecureTransport.DescribeNetworkFailure(fallback));
         }
+
+        [Fact]
+        public void PlansAnswerIsParsedAndAGatewayErrorIsTriedAgain()
+        {
+            int calls = 0;
+            using (var server = new ListenerServer(seen => ++calls == 1
+                ? ListenerServer.Json(503, "<html>busy</html>")
+                : ListenerServer.Json(200, "{\"plans\":[{\"code\":\"personal_1m\",\"title\":\"Личная\",\"priceRub\":199,\"months\":1,\"deviceLimit\":3},{\"code\":\"free\",\"priceRub\":0}]}")))
+            {
+                string raw;
+                List<BillingPlan> plans = new BillingApi(server.BaseUrl, "hwid-1234567890abcdef", "legacy/1.4.132", 5000).GetPlans(out raw);
+
+                Assert.Equal(2, calls);
+                // A plan without a price is not offered.
+                Assert.Single(plans);
+                Assert.Equal("personal_1m", plans[0].Code);
+                Assert.Equal("Личная", plans[0].Title);
+                Assert.Equal(199, plans[0].PriceRub);
+                Assert.Equal("legacy/1.4.132", server.Requests[1].Headers["X-Ion-App"]);
+            }
+        }
+
+        [Fact]
+        public void ErrorBodyThatIsNotJsonKeepsTheStatusCode()
+        {
+            using (var server = new ListenerServer(seen => ListenerServer.Json(404, "<html>nope</html>")))
+            {
+                string raw;
+                var ex = Assert.Throws<ApiException>(() => new BillingApi(server.BaseUrl, "", "t", 5000).GetPlans(out raw));
+                Assert.Equal(404, ex.StatusCode);
+                Assert.Equal("http_404", ex.Code);
+                Assert.Null(ex.ServerCode);
+            }
+        }
     }
 }

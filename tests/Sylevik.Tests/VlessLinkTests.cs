@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using Sylevik.Core;
 using Xunit;
@@ -92,6 +93,33 @@ namespace Sylevik.Tests
             Assert.True(VlessLink.TryParse("vless://id@h.example:443?type=ws&security=tls&flow=xtls-rprx-vision", out ws));
             Assert.Equal(string.Empty, XrayTransport.FlowFor(ws));
             Assert.Equal("ws/tls", ClientCaps.VariantLabel(ws));
+        }
+
+        [Fact]
+        public void LinkStringBecomesTheCoreOutbound()
+        {
+            VlessLink link;
+            Assert.True(ProxyLinks.TryParse("vless://33333333-3333-3333-3333-333333333333@n1.vpn-node.example:443?security=reality&sni=www.microsoft.com&pbk=KEY&sid=ab&fp=chrome&flow=xtls-rprx-vision#N", out link));
+            var config = Json.ParseObject(XrayConfigBuilder.Build(link));
+
+            var proxy = (Dictionary<string, object>)((List<object>)config["outbounds"])[0];
+            Assert.Equal("vless", Json.GetString(proxy, "protocol"));
+            var server = (Dictionary<string, object>)((List<object>)Json.GetObject(proxy, "settings")["vnext"])[0];
+            Assert.Equal("n1.vpn-node.example", Json.GetString(server, "address"));
+            Assert.Equal(443, Json.GetInt(server, "port", 0));
+            var user = (Dictionary<string, object>)((List<object>)server["users"])[0];
+            Assert.Equal(link.Uuid, Json.GetString(user, "id"));
+            Assert.Equal(XrayTransport.VisionFlow, Json.GetString(user, "flow"));
+            var stream = Json.GetObject(proxy, "streamSettings");
+            Assert.Equal("tcp", Json.GetString(stream, "network"));
+            Assert.Equal("reality", Json.GetString(stream, "security"));
+            var reality = Json.GetObject(stream, "realitySettings");
+            Assert.Equal("KEY", Json.GetString(reality, "publicKey"));
+            Assert.Equal("www.microsoft.com", Json.GetString(reality, "serverName"));
+
+            VlessLink unsupported;
+            Assert.True(VlessLink.TryParse("vless://id@h.example:443?type=xhttp", out unsupported));
+            Assert.Throws<UnsupportedTransportException>(() => XrayConfigBuilder.Build(unsupported));
         }
     }
 }
