@@ -586,7 +586,7 @@ namespace Sylevik.App
             }
 
             AuthApi.EmailProblem problem = AuthApi.CheckEmail(_emailBox.Text);
-            if (problem != AuthApi.EmailProblem.Ok)
+            if (problem != AuthApi.EmailProblem.None)
             {
                 // Every invalid input is logged, including an empty one, before the matching
                 // message is chosen.
@@ -597,7 +597,7 @@ namespace Sylevik.App
                 SetEmailMessage(_emailAfterPay ? "Укажите почту, чтобы продолжить" : EmailRequiredText, Brand.Danger);
                 return;
             }
-            if (problem != AuthApi.EmailProblem.Ok)
+            if (problem != AuthApi.EmailProblem.None)
             {
                 SetEmailMessage(AuthApi.EmailProblemText(problem), Brand.Danger);
                 return;

@@ -25,8 +25,6 @@ namespace Sylevik.Core
             /// <summary>Not of the form name@domain.tld.</summary>
             Format,
             TooLong,
-            /// <summary>The same as <see cref="None"/>; some forms name it so.</summary>
-            Ok = None,
         }
 
         public const int MinPasswordLength = 8;
