@@ -91,6 +91,76 @@ namespace Sylevik.Tests
             Assert.Equal("2", data[BypassStateEvent.KeyUserSites]);
         }
 
+        [Fact]
+        public void CoreConfigRoutesBypassedSitesDirect()
+        {
+            VlessLink link;
+            Assert.True(VlessLink.TryParse("vless://11111111-2222-3333-4444-555555555555@127.0.0.1:7001?type=tcp&security=none#de", out link));
+            BypassList list = BypassList.Parse(ServerBody);
+            BypassRules rules = new BypassRules(true, new List<string> { "vk.com" })
+                .WithServerList(list.Sites, list.Keep, list.Apps, list.AppsRejected);
+
+            List<Dictionary<string, object>> browser = RoutingRules(XrayConfigBuilder.Build(link, rules, ConnectionMode.BrowserOnly));
+
+            // Own sites go direct first, the kept site stays on the proxy before the server sites go direct.
+            Assert.Equal(new[] { "direct", "proxy", "direct" }, DomainRuleTargets(browser));
+            var domains = DomainRules(browser);
+            Assert.Equal(new[] { "domain:vk.com" }, domains[0]);
+            Assert.Equal(new[] { "domain:store.steampowered.com" }, domains[1]);
+            Assert.Contains("domain:sberbank.ru", domains[2]);
+            Assert.Contains("domain:su", domains[2]);
+
+            // Full tunnel without a physical interface to bind sends nothing direct.
+            List<Dictionary<string, object>> unbound = RoutingRules(XrayConfigBuilder.Build(link, rules, ConnectionMode.FullTunnel));
+            Assert.Empty(DomainRuleTargets(unbound));
+
+            // Bound to the physical interface, full tunnel sends them direct through it.
+            string bound = XrayConfigBuilder.Build(link, rules, ConnectionMode.FullTunnel, null, "192.168.1.10", null, null, 12);
+            Assert.Equal(new[] { "direct", "proxy", "direct" }, DomainRuleTargets(RoutingRules(bound)));
+            Assert.Contains("\"interface\": \"12\"", bound);
+
+            // With the own list and the server list off nothing is bypassed.
+            List<Dictionary<string, object>> off = RoutingRules(XrayConfigBuilder.Build(link,
+                rules.WithEnabled(false).WithServerEnabled(false), ConnectionMode.BrowserOnly));
+            Assert.Empty(DomainRuleTargets(off));
+        }
+
+        private static List<Dictionary<string, object>> RoutingRules(string config)
+        {
+            var root = Json.ParseObject(config);
+            var routing = Json.GetObject(root, "routing");
+            var rules = new List<Dictionary<string, object>>();
+            foreach (object rule in (List<object>)routing["rules"]) rules.Add((Dictionary<string, object>)rule);
+            return rules;
+        }
+
+        private static List<string> DomainRuleTargets(List<Dictionary<string, object>> rules)
+        {
+            var targets = new List<string>();
+            foreach (var rule in DomainRulesOf(rules)) targets.Add(Json.GetString(rule, "outboundTag"));
+            return targets;
+        }
+
+        private static List<List<string>> DomainRules(List<Dictionary<string, object>> rules)
+        {
+            var lists = new List<List<string>>();
+            foreach (var rule in DomainRulesOf(rules)) lists.Add(((List<object>)rule["domain"]).ConvertAll(d => (string)d));
+            return lists;
+        }
+
+        // Domain rules other than the probe-host rule, which always points at the proxy.
+        private static IEnumerable<Dictionary<string, object>> DomainRulesOf(List<Dictionary<string, object>> rules)
+        {
+            foreach (var rule in rules)
+            {
+                object domain;
+                if (!rule.TryGetValue("domain", out domain)) continue;
+                var items = (List<object>)domain;
+                if (items.Count > 0 && ((string)items[0]).StartsWith("full:")) continue;
+                yield return rule;
+            }
+        }
+
         [Theory]
         [InlineData("sberbank.ru", "online.sberbank.ru", true)]
         [InlineData("sberbank.ru", "sberbank.ru.", true)]
