@@ -11,8 +11,33 @@ namespace Sylevik.Core
     /// and body for the client to judge; only a request that got no answer throws, as an
     /// <see cref="ApiException"/> with status 0 and code <c>network_error</c>.
     /// </summary>
-    internal static class ApiCall
+    internal sealed class ApiCall
     {
+        private readonly string _baseUrl;
+        private readonly string _appTag;
+        private readonly int _timeoutMs;
+        private string _deviceId;
+
+        static ApiCall()
+        {
+            SecureTransport.Ensure();
+        }
+
+        internal ApiCall(string baseUrl, string deviceId, string appTag, int timeoutMs)
+        {
+            _baseUrl = (baseUrl ?? string.Empty).TrimEnd('/');
+            _deviceId = deviceId ?? string.Empty;
+            _appTag = appTag ?? string.Empty;
+            _timeoutMs = timeoutMs;
+        }
+
+        /// <summary>Sent as x-hwid; empty leaves the header out.</summary>
+        internal string DeviceId
+        {
+            get { return _deviceId; }
+            set { _deviceId = value ?? string.Empty; }
+        }
+
         internal struct Answer
         {
             public int Status;
@@ -21,17 +46,16 @@ namespace Sylevik.Core
             public bool Ok { get { return Status >= 200 && Status < 300; } }
         }
 
-        internal static Answer Send(string url, string method, string jsonBody, string token,
-            string deviceId, string appTag, int timeoutMs)
+        internal Answer Send(string method, string path, string jsonBody, string token)
         {
-            HttpWebRequest request = ApiHttp.CreateRequest(url);
+            HttpWebRequest request = ApiHttp.CreateRequest(_baseUrl + path);
             request.Method = method;
-            request.Timeout = timeoutMs;
-            request.ReadWriteTimeout = timeoutMs;
+            request.Timeout = _timeoutMs;
+            request.ReadWriteTimeout = _timeoutMs;
             request.Accept = "application/json";
-            request.UserAgent = appTag ?? string.Empty;
-            if (!string.IsNullOrEmpty(deviceId)) request.Headers["x-hwid"] = deviceId;
-            if (!string.IsNullOrEmpty(appTag)) request.Headers["X-Ion-App"] = appTag;
+            request.UserAgent = _appTag;
+            if (!string.IsNullOrEmpty(_deviceId)) request.Headers["x-hwid"] = _deviceId;
+            if (_appTag.Length > 0) request.Headers["X-Ion-App"] = _appTag;
             DeviceInfoHeaders.Apply(request);
             if (!string.IsNullOrEmpty(token)) request.Headers["Authorization"] = "Bearer " + token;
             try

@@ -18,28 +18,17 @@ namespace Sylevik.Core
 
         private static readonly Regex IdPattern = new Regex("^[A-Za-z0-9_-]{1,64}$", RegexOptions.CultureInvariant);
 
-        private readonly string _baseUrl;
-        private readonly string _appTag;
-        private readonly int _timeoutMs;
-        private string _deviceId;
-
-        static QuestApi()
-        {
-            SecureTransport.Ensure();
-        }
+        private readonly ApiCall _call;
 
         public QuestApi(string baseUrl, string deviceId, string appTag, int timeoutMs)
         {
-            _baseUrl = (baseUrl ?? string.Empty).TrimEnd('/');
-            _deviceId = deviceId ?? string.Empty;
-            _appTag = appTag ?? string.Empty;
-            _timeoutMs = timeoutMs;
+            _call = new ApiCall(baseUrl, deviceId, appTag, timeoutMs);
         }
 
         public string DeviceId
         {
-            get { return _deviceId; }
-            set { _deviceId = value ?? string.Empty; }
+            get { return _call.DeviceId; }
+            set { _call.DeviceId = value; }
         }
 
         public QuestSnapshot Fetch(string token)
@@ -68,7 +57,7 @@ namespace Sylevik.Core
 
         private QuestSnapshot Call(string method, string path, string body, string token)
         {
-            ApiCall.Answer answer = ApiCall.Send(_baseUrl + path, method, body, token, _deviceId, _appTag, _timeoutMs);
+            ApiCall.Answer answer = _call.Send(method, path, body, token);
             if (answer.Ok) return Parse(answer.Body);
             if (answer.Status == 401) throw TrialApi.ParseError(answer.Status, answer.Body);
             throw Refusal(answer.Status, answer.Body);

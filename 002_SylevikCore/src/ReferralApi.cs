@@ -12,35 +12,24 @@ namespace Sylevik.Core
     {
         public const string Path = "/app/v1/referral";
 
-        private readonly string _baseUrl;
-        private readonly string _appTag;
-        private readonly int _timeoutMs;
-        private string _deviceId;
-
-        static ReferralApi()
-        {
-            SecureTransport.Ensure();
-        }
+        private readonly ApiCall _call;
 
         public ReferralApi(string baseUrl, string deviceId, string appTag, int timeoutMs)
         {
-            _baseUrl = (baseUrl ?? string.Empty).TrimEnd('/');
-            _deviceId = deviceId ?? string.Empty;
-            _appTag = appTag ?? string.Empty;
-            _timeoutMs = timeoutMs;
+            _call = new ApiCall(baseUrl, deviceId, appTag, timeoutMs);
         }
 
         public string DeviceId
         {
-            get { return _deviceId; }
-            set { _deviceId = value ?? string.Empty; }
+            get { return _call.DeviceId; }
+            set { _call.DeviceId = value; }
         }
 
         /// <summary>This account's invitations. A refusal throws <see cref="ApiException"/> with the
         /// service's code (401: the session ended); an unreadable answer throws as <c>bad_response</c>.</summary>
         public ReferralState Fetch(string token)
         {
-            ApiCall.Answer answer = ApiCall.Send(_baseUrl + Path, "GET", null, token, _deviceId, _appTag, _timeoutMs);
+            ApiCall.Answer answer = _call.Send("GET", Path, null, token);
             if (!answer.Ok) throw TrialApi.ParseError(answer.Status, answer.Body);
             try
             {
@@ -60,7 +49,7 @@ namespace Sylevik.Core
             ApiCall.Answer answer;
             try
             {
-                answer = ApiCall.Send(_baseUrl + Path + "/claim", "POST", body, token, _deviceId, _appTag, _timeoutMs);
+                answer = _call.Send("POST", Path + "/claim", body, token);
             }
             catch (ApiException)
             {

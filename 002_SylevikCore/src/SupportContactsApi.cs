@@ -8,20 +8,12 @@ namespace Sylevik.Core
     {
         public const string Path = "/app/v1/support/contacts";
 
-        private readonly string _baseUrl;
-        private readonly string _appTag;
-        private readonly int _timeoutMs;
+        private readonly ApiCall _call;
 
-        static SupportContactsApi()
-        {
-            SecureTransport.Ensure();
-        }
-
+        /// <summary>No device id: the contacts are the same for everyone and need no sign-in.</summary>
         public SupportContactsApi(string baseUrl, string appTag, int timeoutMs)
         {
-            _baseUrl = (baseUrl ?? string.Empty).TrimEnd('/');
-            _appTag = appTag ?? string.Empty;
-            _timeoutMs = timeoutMs;
+            _call = new ApiCall(baseUrl, null, appTag, timeoutMs);
         }
 
         /// <summary>The body as the service sent it; null on any failure, with <paramref name="error"/>
@@ -31,7 +23,7 @@ namespace Sylevik.Core
             error = null;
             try
             {
-                ApiCall.Answer answer = ApiCall.Send(_baseUrl + Path, "GET", null, null, null, _appTag, _timeoutMs);
+                ApiCall.Answer answer = _call.Send("GET", Path, null, null);
                 if (!answer.Ok)
                 {
                     error = "http_" + answer.Status.ToString(CultureInfo.InvariantCulture);
