@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 using Sylevik.App.Ui;
+using Sylevik.Core;
 using static Sylevik.App.Ui.LineIcons;
 
 namespace Sylevik.App
@@ -101,7 +102,7 @@ namespace Sylevik.App
             {
                 Kind = HomeNoticeKind.Service,
                 Glyph = Glyph.Clock,
-                Tone = autoOn ? GlyphTone.Dim : GlyphTone.Warning,
+                Tone = autoOn ? GlyphTone.Neutral : GlyphTone.Warn,
                 Title = line,
                 DialogTitle = title,
                 Body = SubscriptionNoticePolicy.Body(notice),

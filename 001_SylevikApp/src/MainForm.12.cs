@@ -304,9 +304,12 @@ namespace Sylevik.App
                 {
                     crashedDuringConnect = _crashedDuringConnect;
                     crashKind = _crashKind;
-                    resumePending = _resumeCircle;
+                    // A circle the last attempt stopped on its time budget left its tried keys
+                    // with that attempt's failover policy; this attempt continues the circle.
+                    List<string> remembered = _failover == null ? null : _failover.Remembered;
+                    resumePending = _resumeCircle || remembered != null;
                     loopCircleNext = _loopCircleNext;
-                    resumeTriedKeys = _resumeTriedKeys;
+                    resumeTriedKeys = _resumeTriedKeys ?? remembered;
                     _trayState.SetConnecting();
                 }))
                 {
@@ -506,7 +509,7 @@ namespace Sylevik.App
                             try
                             {
                                 int stepNodeStart = Environment.TickCount;
-                                TunnelAddressResolution resolved;
+                                NodeAddressResult resolved;
                                 try
                                 {
                                     addresses.Resolve("probe.tunnel.example", probeHosts);
@@ -598,7 +601,7 @@ namespace Sylevik.App
                     {
                         // A TUN session left from an earlier step is stopped before the
                         // browser-only core starts.
-                        if (mode == ConnectionMode.BrowserOnly && _tunState != TunSessionState.Idle)
+                        if (mode == ConnectionMode.BrowserOnly && _tunState != TunSessionState.None)
                         {
                             // Откат с полного на браузерный: поднятый TUN гасим до проверки.
                             StopTunnel(TunStopReasonBrowserOnly);
@@ -689,7 +692,7 @@ namespace Sylevik.App
                         }
                         LocalPortWaitReport coreWait = new LocalPortWaitReport();
                         LocalPortWait wait = WaitForCoreReady(mode, coreReadyBudgetMs, epoch, coreWait);
-                        bool coreReady = wait == LocalPortWait.Ready;
+                        bool coreReady = wait == LocalPortWait.Open;
                         int coreWaitMs = Environment.TickCount - coreWaitStart;
                         AppLog.Write("connect_phase seq=" + epoch.ToString(CultureInfo.InvariantCulture)
                             + " phase=core_ready status=" + (coreReady ? "ok" : "fail")
@@ -712,7 +715,7 @@ namespace Sylevik.App
                                 AbortStaleAttempt(epoch);
                                 return;
                             }
-                            coreReady = wait == LocalPortWait.Ready;
+                            coreReady = wait == LocalPortWait.Open;
                         }
 
                         // A core that never became ready ends the whole attempt instead of moving
@@ -731,7 +734,7 @@ namespace Sylevik.App
                                 coreReadyBudgetMs, connectSource, coreWait));
                             _telemetry.Track("core_start_fail", "error", CoreReadyReport.Message(wait), null, coreLogTail);
                             WriteCoreTailLines(ReadCoreRunTailForWire());
-                            if (wait == LocalPortWait.LoopbackBlocked)
+                            if (wait == LocalPortWait.Blocked)
                             {
                                 FailUnlessStale(epoch, CoreFailureDiagnosis.DescribeLoopbackBlocked());
                                 return;
@@ -828,7 +831,7 @@ namespace Sylevik.App
                         ConnectVerifier verifier = ConnectVerifier.ForPlan(shared, delegate
                         {
                             return !IsStale(epoch)
-                                && (_tunState == TunSessionState.Running || _checkPageRunning > 0);
+                                && (_tunState == TunSessionState.Attached || _checkPageRunning > 0);
                         });
                         verifier.Hurried = hurriedWhy != null;
                         verify = verifier.Run();
@@ -1057,7 +1060,7 @@ namespace Sylevik.App
                         {
                             return;
                         }
-                        bool localCause = failCard == AllNodesFailedCard.LocalCause;
+                        bool localCause = failCard == AllNodesFailedCard.Network;
                         OnCurrentUi(epoch, delegate { HandleAllNodesFailed(failText, localCause); });
                         return;
                     }
