@@ -33,8 +33,9 @@ namespace Sylevik.Core
         private readonly object _sync = new object();
         private readonly object _beatSync = new object();
         private readonly AutoResetEvent _wake = new AutoResetEvent(false);
-        private Thread _worker;
         private volatile bool _running;
+        // Each Start begins a new generation; a loop of an older one ends at its next turn.
+        private int _generation;
         private string _token;
         private int _intervalS = DefaultIntervalS;
         private int _keyPollUntil;
@@ -113,8 +114,8 @@ namespace Sylevik.Core
             {
                 if (_running) { _wake.Set(); return; }
                 _running = true;
-                _worker = new Thread(Loop) { IsBackground = true, Name = "heartbeat" };
-                _worker.Start();
+                int generation = ++_generation;
+                new Thread(() => Loop(generation)) { IsBackground = true, Name = "heartbeat" }.Start();
             }
         }
 
@@ -149,9 +150,9 @@ namespace Sylevik.Core
             BeatOnce(wait);
         }
 
-        private void Loop()
+        private void Loop(int generation)
         {
-            while (_running)
+            while (_running && generation == Volatile.Read(ref _generation))
             {
                 Beat();
                 int delayMs;

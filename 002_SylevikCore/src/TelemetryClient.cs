@@ -22,8 +22,9 @@ namespace Sylevik.Core
         public const int BatchSize = 100;
         public const int MemoryLimit = 1000;
         public const int IntervalMs = 30000;
-        // This many events waiting counts as a backlog, so bulk senders (the core log) hold back.
+        // This much waiting counts as a backlog, so bulk senders (the core log) hold back.
         public const int BacklogEvents = 300;
+        public const long BacklogBytes = 262144;
         public const string AnonymousScope = "anonymous";
 
         private readonly string _baseUrl;
@@ -90,9 +91,14 @@ namespace Sylevik.Core
         {
             get
             {
-                if (PendingCount >= BacklogEvents) return true;
-                ITelemetryOutbox outbox = _outbox;
-                return outbox != null && outbox.PauseUntilUtc > Now();
+                ITelemetryOutbox outbox;
+                lock (_sync)
+                {
+                    if (_memory.Count >= BacklogEvents) return true;
+                    outbox = _suspended ? null : _outbox;
+                }
+                // Asked for every core log line, so only the outbox's cheap counters are read.
+                return outbox != null && (outbox.OccupiedBytes >= BacklogBytes || outbox.PauseUntilUtc > Now());
             }
         }
 
