@@ -74,7 +74,7 @@ namespace Sylevik.Core
                     {
                         TelemetryStoredEvent ev = _events[i].Event;
                         bool drop = invalidate || !enabled || consentChanged
-                            || (ev.IsDebugLog && !string.IsNullOrEmpty(ev.DebugEpoch)
+                            || (ev.UnderDebugGrant
                                 && (!debugAllowed || !string.Equals(ev.DebugEpoch, _debugEpoch, StringComparison.Ordinal)));
                         if (drop)
                         {
@@ -112,7 +112,7 @@ namespace Sylevik.Core
             lock (_sync)
             {
                 if (_dir == null || !_enabled || _disposed) return false;
-                if (record.IsDebugLog && !string.IsNullOrEmpty(record.DebugEpoch) && !_debugAllowed) return false;
+                if (record.UnderDebugGrant && !_debugAllowed) return false;
                 string line;
                 try { line = record.ToJson(); }
                 catch (Exception)

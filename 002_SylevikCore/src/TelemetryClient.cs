@@ -162,7 +162,7 @@ namespace Sylevik.Core
                     if (ev.IsDebugLog && !manual)
                     {
                         if (!DebugLogAllowed) return;
-                        ev.DebugEpoch = string.IsNullOrEmpty(_debugEpoch) ? "-" : _debugEpoch;
+                        ev.DebugEpoch = _debugEpoch ?? string.Empty;
                     }
                     if (string.IsNullOrEmpty(ev.Id)) ev.Id = Guid.NewGuid().ToString("D");
                     if (ev.TimestampUtc == default(DateTime)) ev.TimestampUtc = Now();
@@ -314,7 +314,7 @@ namespace Sylevik.Core
                     string next = epoch ?? string.Empty;
                     bool epochChanged = !string.Equals(_debugEpoch, next, StringComparison.Ordinal);
                     _debugEpoch = next;
-                    if (!allowed || epochChanged) _memory.RemoveAll(e => e.IsDebugLog && !string.IsNullOrEmpty(e.DebugEpoch));
+                    if (!allowed || epochChanged) _memory.RemoveAll(e => e.UnderDebugGrant);
                     Reconfigure(false);
                 }
             });

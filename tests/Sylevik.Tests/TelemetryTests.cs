@@ -116,6 +116,28 @@ namespace Sylevik.Tests
         }
 
         [Fact]
+        public void WithdrawnDebugGrantDropsStreamedLinesButKeepsTheUsersOwnLog()
+        {
+            using (TelemetryClient client = new TelemetryClient("http://127.0.0.1:9", "dev-1", "t"))
+            {
+                BoundedTelemetryOutbox outbox = new BoundedTelemetryOutbox(_dir);
+                client.SetClientToken("tok", "account:1").Wait();
+                client.InitializeStorageAsync(outbox, "account:1").Wait();
+                client.ApplyDebugPolicy(true, "e1").Wait();
+                client.Track("app_log", "info", "streamed");
+                client.TrackManualLog("asked for");
+                client.PersistPending(2000);
+                Assert.Equal(2, outbox.Load().Count);
+
+                client.ApplyDebugPolicy(false, "e1").Wait();
+                Assert.Equal(new[] { "asked for" }, outbox.Load().Select(e => e.Message));
+                client.Track("app_log", "info", "after");
+                client.PersistPending(2000);
+                Assert.Single(outbox.Load());
+            }
+        }
+
+        [Fact]
         public void OutboxDropsOldestOrdinaryEventWhenFull()
         {
             BoundedTelemetryOutbox outbox = new BoundedTelemetryOutbox(_dir);
