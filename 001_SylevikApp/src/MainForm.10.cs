@@ -28,8 +28,8 @@ namespace Sylevik.App
             using (var form = new OfferForm(_billing, _clientToken, EnsureClientToken, offer, _contentStore, TrackOfferEvent))
             {
                 var emailBeforePay = EmailAfterPay.BeforePay(!PaymentForm.EmailStepRequired(false, true, ReadAccountEmail(), false), !string.IsNullOrEmpty(_clientToken), IsSignedOutBarrierUp(), false, false);
-                form.EmailRequired = emailBeforePay == EmailBeforePay.Required;
-                form.EmailDeferred = emailBeforePay == EmailBeforePay.Deferred;
+                form.EmailRequired = emailBeforePay == EmailBeforePay.Ask;
+                form.EmailDeferred = emailBeforePay == EmailBeforePay.Defer;
                 var promoAccountBefore = _account;
                 var promoDeferredNoted = false;
                 // The deferred-email note can come from this callback or from the check after the
@@ -560,7 +560,7 @@ namespace Sylevik.App
                     WriteSupportNoticeBaseline(TrayNoticePolicy.SupportBaselineAfterShow(notices.SupportUnread));
                     AppLog.Write("notices: балун поддержки показываю — счётчик вырос (" + NoticeNum(baseline) + " → " + NoticeNum(notices.SupportUnread) + ")");
                 }
-                ShowTrayNotice(TrayNoticeKind.SupportReply, SupportNoticeTitle, String.IsNullOrEmpty(notices.SupportPreview) ? SupportNoticeText : notices.SupportPreview);
+                ShowTrayNotice(TrayNoticeKind.Support, SupportNoticeTitle, String.IsNullOrEmpty(notices.SupportPreview) ? SupportNoticeText : notices.SupportPreview);
                 return;
             }
             else
@@ -618,7 +618,7 @@ namespace Sylevik.App
                         // ShowBalloonTip does not repeat it on every pulse.
                         WriteOfferNoticeCampaign(notices.OfferCampaignId);
                         AppLog.Write("notices: балун акции показываю (кампания " + NoticeText(notices.OfferCampaignId) + ", режим " + policy.ToastMode + ")");
-                        ShowTrayNotice(TrayNoticeKind.PromoOffer, OfferNoticeTitle, OfferNoticeText);
+                        ShowTrayNotice(TrayNoticeKind.Offer, OfferNoticeTitle, OfferNoticeText);
                         return;
                     }
                 }

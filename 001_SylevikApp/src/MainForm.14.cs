@@ -9,8 +9,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Sylevik.App.Ui;
 using Sylevik.Core;
-using BrowserLinks = Sylevik.App.Browser.BrowserLinks;
-using BrowserPage = Sylevik.App.Browser.BrowserPage;
 
 namespace Sylevik.App
 {
@@ -497,13 +495,13 @@ namespace Sylevik.App
                 () => _connectPhaseForDiag = "restart_browser_only")) return;
             var report = new LocalPortWaitReport();
             var portWait = WaitForCoreReady(ConnectionMode.BrowserOnly, coreBudgetMs, epoch, report);
-            if (portWait != LocalPortWait.Ready)
+            if (portWait != LocalPortWait.Open)
             {
                 string summary = "core did not open its local port after restart "
                     + CoreReadyReport.ProbeSummary(portWait, report);
                 // A blocked loopback gets its own exception type so callers can tell it from an
                 // ordinary readiness timeout.
-                if (portWait == LocalPortWait.LoopbackBlocked)
+                if (portWait == LocalPortWait.Blocked)
                     throw new CoreLoopbackBlockedException(summary);
                 throw new IOException(summary);
             }

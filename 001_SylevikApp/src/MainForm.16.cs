@@ -595,11 +595,11 @@ namespace Sylevik.App
                 _teardownActive,
                 _sessionEnding,
                 exit.ExitCode);
-            if (verdict != ProcessExitKind.UnexpectedChildExit)
+            if (verdict != ProcessExitKind.Crash)
             {
                 AppLog.Write("core_exit outcome=" + ProcessExitClassifier.Name(verdict)
                     + " code=" + FormatExitCode(exit.ExitCode));
-                if (verdict == ProcessExitKind.SessionEndFamily)
+                if (verdict == ProcessExitKind.SessionEnd)
                     LatchSessionEndFromChild("core", exit.ExitCode);
                 return;
             }
@@ -608,7 +608,7 @@ namespace Sylevik.App
             // the callback is tied to this crash.
             int exitConnectEpoch = AdvanceConnectEpoch(false);
             string exitTail = CoreLogTailRedactor.Redact(exit.Tail);
-            LookAroundCrashThen(exitConnectEpoch, ForeignSoftware.LookReason.ChildExit,
+            LookAroundCrashThen(exitConnectEpoch, ForeignSoftware.LookReason.CoreExit,
                 delegate(CrashSurroundings around) { OnCoreCrashOnUi(exit.ExitCode, exitTail, around); });
         }
 
@@ -854,11 +854,11 @@ namespace Sylevik.App
                     _teardownActive,
                     _sessionEnding,
                     tunExitCode);
-            if (verdict != ProcessExitKind.UnexpectedChildExit)
+            if (verdict != ProcessExitKind.Crash)
             {
                 AppLog.Write("tun_exit outcome=" + ProcessExitClassifier.Name(verdict)
                     + " code=" + FormatExitCode(tunExitCode));
-                if (verdict == ProcessExitKind.SessionEndFamily)
+                if (verdict == ProcessExitKind.SessionEnd)
                     LatchSessionEndFromChild("tun", tunExitCode);
                 return;
             }
@@ -932,7 +932,7 @@ namespace Sylevik.App
                 + (reused ? " reuse=1" : string.Empty) + (attaching ? " attaching=1" : string.Empty));
             // The tunnel state is reset before cleanup, so a cleanup failure still leaves it
             // marked not started.
-            _tunState = TunSessionState.NotStarted;
+            _tunState = TunSessionState.None;
             _tunReusedThisAttempt = false;
             // The idle timer belongs to the UI thread, so stopping it is posted there.
             OnUi(delegate { StopTunIdleTimer(); });

@@ -26,7 +26,7 @@ namespace Sylevik.App {
       // A connect is parked waiting for the internet: when a real uplink comes back, nudge its
       // re-check now instead of leaving it to its own timer. No uplink - keep waiting.
       if (_noInternetWaiting && _state == ConnectionState.Error
-        && trigger == ResumeTrigger.NetworkAvailability && UplinkAvailability.IsRealUplinkUp()) {
+        && trigger == ResumeTrigger.NetworkChanged && UplinkAvailability.IsRealUplinkUp()) {
         NudgeNoInternetWait();
         return;
       }
@@ -35,7 +35,7 @@ namespace Sylevik.App {
       // waiting out more retries. A nudge that cannot run yet (the wait's timer is not running)
       // is remembered (_reconnectNudgePending) instead of dropped.
       if (_reconnecting && _reconnectWaiting && _reconnectTimer != null
-        && trigger == ResumeTrigger.NetworkAvailability && UplinkAvailability.IsRealUplinkUp()) {
+        && trigger == ResumeTrigger.NetworkChanged && UplinkAvailability.IsRealUplinkUp()) {
         if (_reconnectTimer.Enabled) NudgeReconnectWait();
         else {
           _reconnectNudgePending = true;
@@ -44,19 +44,19 @@ namespace Sylevik.App {
         return;
       }
 
-      // On a system resume an idle TUN session is stopped, and a degraded one is marked suspect.
-      if (trigger == ResumeTrigger.SystemResume) {
+      // On a system resume an idle TUN session is stopped, and an attached one is marked suspect.
+      if (trigger == ResumeTrigger.PowerResume) {
         ResetFastCheck(false); // health resumes with a fresh fast run on wake
-        // The idle/degraded check runs later on the cleanup queue and reads the TUN state there,
+        // The idle/attached check runs later on the cleanup queue and reads the TUN state there,
         // not now.
         ObserveCleanup(QueueCleanup(() => {
           _tunResumedSinceDetach = true;
           // A TUN session being connected is left running even when idle.
-          if (_tunState == TunSessionState.Idle && _tun.IsRunning && _state != ConnectionState.Connecting) {
+          if (_tunState == TunSessionState.IdleProven && _tun.IsRunning && _state != ConnectionState.Connecting) {
             AppLog.Write("tun_resume_idle_stop");
             StopTunnel(TunStopReasonResume);
-          } else if (_tunState == TunSessionState.Degraded) {
-            MarkTunSuspectFrom(TunSuspectSource.Broadcast, "power_resume");
+          } else if (_tunState == TunSessionState.Attached) {
+            MarkTunSuspectFrom(TunSuspectSource.PowerResume, "power_resume");
           }
         }));
       }
@@ -64,7 +64,7 @@ namespace Sylevik.App {
       // A resume that lands mid-connect can leave the attempt stalled on the resumed network.
       // Cancel the stuck attempt now (epoch bump strands its in-flight continuation) and restart
       // it on the resumed network.
-      if (trigger == ResumeTrigger.SystemResume && _state == ConnectionState.Connecting) {
+      if (trigger == ResumeTrigger.PowerResume && _state == ConnectionState.Connecting) {
         AppLog.Write("resume_restart_connecting");
         AdvanceConnectEpoch(false);
         // Stopping the parked reconnect timer keeps it from firing alongside the fresh attempt.
@@ -87,10 +87,10 @@ namespace Sylevik.App {
         return;
       }
       // The flag passed is false only for a system resume.
-      BeginAutoReconnect(trigger != ResumeTrigger.SystemResume);
+      BeginAutoReconnect(trigger != ResumeTrigger.PowerResume);
       // The wait a dead session falls into is nudged right away once the uplink is back,
       // instead of waiting for the next poll.
-      if (trigger == ResumeTrigger.NetworkAvailability && _reconnectPersist && _reconnectWaiting
+      if (trigger == ResumeTrigger.NetworkChanged && _reconnectPersist && _reconnectWaiting
         && _reconnectTimer != null && _reconnectTimer.Enabled && UplinkAvailability.IsRealUplinkUp()) {
         NudgeReconnectWait();
       }
@@ -428,9 +428,9 @@ namespace Sylevik.App {
       _browserExtFirstDone = true;
       // A tick that finds the app no longer connected is recorded as such.
       var considered = _state == ConnectionState.Connected
-        ? BrowserCheckSource.ExtensionScanTick
+        ? BrowserCheckSource.Session
         : BrowserCheckSource.TickWhileStopping;
-      BeginBrowserExtensionProbe(considered, false, BrowserRecheckSource.None);
+      BeginBrowserExtensionProbe(considered, false, BrowserRecheckSource.Auto);
     }
 
     /// <summary>One recheck while the watch window is open.</summary>
@@ -439,7 +439,7 @@ namespace Sylevik.App {
       // After the first probe, further rechecks are paced by BrowserRecheckPolicy.
       if (_browserExtProbed && !BrowserRecheckPolicy.ShouldProbe(
           source, Environment.TickCount - _browserExtProbeTick, _browserExtProbeMs, BrowserExtHurryOn())) return;
-      BeginBrowserExtensionProbe(BrowserCheckSource.ExtensionScanTick, true, source);
+      BeginBrowserExtensionProbe(BrowserCheckSource.Recheck, true, source);
     }
 
     /// <summary>The armed tick of an open window: hurries on a recent browser-side event, keeps
@@ -534,8 +534,8 @@ namespace Sylevik.App {
           BrowserProxyPolicy.Read());
       } catch (Exception ex) {
         AppLog.Write("browser_ext_fail " + ex.GetType().Name);
-        // A failed scan still produces a verdict, with an Unknown holder and a ProbeFailed reason.
-        verdict = new BrowserExtensionVerdict { Holder = BrowserProxyHolder.Unknown, Why = BrowserCheckWhy.ProbeFailed };
+        // A failed scan still produces a verdict, with an Unknown holder and a Crashed reason.
+        verdict = new BrowserExtensionVerdict { Holder = BrowserProxyHolder.Unknown, Why = BrowserCheckWhy.Crashed };
       }
       verdict.Source = source;
       var captured = verdict;
@@ -625,13 +625,13 @@ namespace Sylevik.App {
         _browserWatchBusy = false;
         if (_state != ConnectionState.Connected || _activeMode != ConnectionMode.BrowserOnly) return;
         var next = _browserWatch.Observe(captured);
-        if (next == BrowserProxyVerdict.BypassSuspected) {
+        if (next == BrowserProxyVerdict.Bypassing) {
           // Latched until a Healthy verdict clears it.
           if (_browserBypass) return;       // latched: one log line and one menu refresh per episode
           AppLog.Write("browser_bypass " + BrowserProxyWatch.Describe(captured, _browserWatch.Streak));
           _browserBypass = true;
           UpdateModeLine();
-        } else if (next == BrowserProxyVerdict.Healthy && _browserBypass) {
+        } else if (next == BrowserProxyVerdict.Fine && _browserBypass) {
           AppLog.Write("browser_bypass cleared");
           _browserBypass = false;
           UpdateModeLine();
@@ -710,7 +710,7 @@ namespace Sylevik.App {
         // Complete discards a result from an older epoch or one arriving after the session left
         // Connected.
         if (!_healthProbes.Complete(probe, _connectEpoch, _state == ConnectionState.Connected)) return;
-        if (verdict == HealthTickVerdict.Healthy) {
+        if (verdict == HealthTickVerdict.Ok) {
           // Back to the long cadence if the fast one was running.
           if (_healthFailures > 0 && _healthTimer != null) { _healthTimer.Stop(); _healthTimer.Interval = 30000; _healthTimer.Start(); }
           _healthFailures = 0;
@@ -726,7 +726,7 @@ namespace Sylevik.App {
         // How many failures in a row it takes before recovery depends on the verdict.
         var needed = ResumePolicy.FailuresBeforeReconnect(verdict);
         AppLog.Write("health_check_fail " + _healthFailures + "/" + needed + " stage="
-          + (verdict == HealthTickVerdict.TunnelHttpFailed ? "tunnel" : "tcp") + " node=" + host);
+          + (verdict == HealthTickVerdict.TunnelFail ? "tunnel" : "tcp") + " node=" + host);
         // Not enough failures yet: re-check on the fast cadence while the session looks broken.
         if (_healthFailures < needed) {
           // Fast 5 s cadence while failures are below the threshold. Example: with 3 needed,
@@ -738,7 +738,7 @@ namespace Sylevik.App {
         // Reset before recovery, so the session that follows counts failures from zero.
         _healthFailures = 0;
         // A TUN connection whose tunnel layer itself fails counts toward marking the tunnel suspect.
-        if (verdict == HealthTickVerdict.TunnelHttpFailed && _activeMode == ConnectionMode.FullTunnel) {
+        if (verdict == HealthTickVerdict.TunnelFail && _activeMode == ConnectionMode.FullTunnel) {
           // Counts threshold crossings, not single failed probes. A healthy verdict resets it.
           _tunTunnelHealthFails++;
           if (TunSuspectPolicy.HealthCheckMakesSuspect(verdict, _tunTunnelHealthFails))
@@ -749,7 +749,7 @@ namespace Sylevik.App {
         NoteHealthEntryFailure();
         // Recovery goes through the same resume policy with the Health trigger, so it is never
         // treated as a system resume.
-        HandleResumeTrigger(ResumeTrigger.Health);
+        HandleResumeTrigger(ResumeTrigger.HealthCheckFailed);
       });
     }
   }

@@ -314,13 +314,13 @@ namespace Sylevik.App
             }
             switch (rejection.Kind)
             {
-                case OfferFailureKind.Cancelled:
+                case OfferFailureKind.Revoked:
                     return "Акцию отключили — проверьте цену и нажмите ещё раз.";
                 case OfferFailureKind.NotYetActive:
                     return "Акция ещё не началась — проверьте цену и нажмите ещё раз.";
                 case OfferFailureKind.Expired:
                     return "Срок акции вышел — проверьте цену и нажмите ещё раз.";
-                case OfferFailureKind.Restricted:
+                case OfferFailureKind.Invalid:
                     return "Скидка больше не действует — проверьте цену и нажмите ещё раз.";
                 default:
                     return null;
@@ -612,7 +612,7 @@ namespace Sylevik.App
             _openedByShellOnly = false;
             _noUsableBrowser = false;
             _serverUnseen = false;
-            if (plan.Kind == PaymentOpenPlanKind.NoBrowser)
+            if (plan.Kind == PaymentOpenPlanKind.NoUsableBrowser)
             {
                 // Nothing to open the page in.
                 _openFailed = true;
