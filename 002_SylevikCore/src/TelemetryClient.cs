@@ -22,8 +22,9 @@ namespace Sylevik.Core
         public const int BatchSize = 100;
         public const int MemoryLimit = 1000;
         public const int IntervalMs = 30000;
-        // This many events waiting counts as a backlog, so bulk senders (the core log) hold back.
+        // This much waiting counts as a backlog, so bulk senders (the core log) hold back.
         public const int BacklogEvents = 300;
+        public const long BacklogBytes = 262144;
         public const string AnonymousScope = "anonymous";
 
         private readonly string _baseUrl;
@@ -90,9 +91,14 @@ namespace Sylevik.Core
         {
             get
             {
-                if (PendingCount >= BacklogEvents) return true;
-                ITelemetryOutbox outbox = _outbox;
-                return outbox != null && outbox.PauseUntilUtc > Now();
+                ITelemetryOutbox outbox;
+                lock (_sync)
+                {
+                    if (_memory.Count >= BacklogEvents) return true;
+                    outbox = _suspended ? null : _outbox;
+                }
+                // Asked for every core log line, so only the outbox's cheap counters are read.
+                return outbox != null && (outbox.OccupiedBytes >= BacklogBytes || outbox.PauseUntilUtc > Now());
             }
         }
 
@@ -156,7 +162,7 @@ namespace Sylevik.Core
                     if (ev.IsDebugLog && !manual)
                     {
                         if (!DebugLogAllowed) return;
-                        ev.DebugEpoch = string.IsNullOrEmpty(_debugEpoch) ? "-" : _debugEpoch;
+                        ev.DebugEpoch = _debugEpoch ?? string.Empty;
                     }
                     if (string.IsNullOrEmpty(ev.Id)) ev.Id = Guid.NewGuid().ToString("D");
                     if (ev.TimestampUtc == default(DateTime)) ev.TimestampUtc = Now();
@@ -308,7 +314,7 @@ namespace Sylevik.Core
                     string next = epoch ?? string.Empty;
                     bool epochChanged = !string.Equals(_debugEpoch, next, StringComparison.Ordinal);
                     _debugEpoch = next;
-                    if (!allowed || epochChanged) _memory.RemoveAll(e => e.IsDebugLog && !string.IsNullOrEmpty(e.DebugEpoch));
+                    if (!allowed || epochChanged) _memory.RemoveAll(e => e.UnderDebugGrant);
                     Reconfigure(false);
                 }
             });
