@@ -670,7 +670,7 @@ namespace Sylevik.App
             RestoreWindow();
             switch (target)
             {
-                case TrayNoticeTarget.Chat:
+                case TrayNoticeTarget.Support:
                     OpenChat();
                     break;
                 case TrayNoticeTarget.Offer:
@@ -680,7 +680,7 @@ namespace Sylevik.App
                 case TrayNoticeTarget.Plans:
                     OpenPlans(PlansModeForRenew(_account));
                     break;
-                case TrayNoticeTarget.TrialScreen:
+                case TrayNoticeTarget.TrialPaywall:
                     OpenTrialPaywall("toast");
                     break;
                 case TrayNoticeTarget.EmailGate:

@@ -440,7 +440,7 @@ namespace Sylevik.App
                     circleStartTick += entryPause;
                     // Не подключаться «сквозь» идущую установку обновления.
                     UpdateFilesWaitOutcome engineGate = WaitForInstallFilesIfSetupRunning(epoch);
-                    if (engineGate == UpdateFilesWaitOutcome.CancelConnect)
+                    if (engineGate == UpdateFilesWaitOutcome.Cancelled)
                     {
                         return;
                     }

@@ -314,7 +314,7 @@ namespace Sylevik.App
             SubUrlProblem problem = SubscriptionKey.Inspect(value, out canonical);
             if (problem == SubUrlProblem.None)
                 return canonical;
-            if (problem != SubUrlProblem.Missing)
+            if (problem != SubUrlProblem.Empty)
                 AppLog.Write(SubscriptionKey.LogLine(false, problem));
             return null;
         }
@@ -337,7 +337,7 @@ namespace Sylevik.App
                 SubUrlProblem problem = SubscriptionKey.Inspect(manualSubUrl, out canonical);
                 if (problem == SubUrlProblem.None)
                     return canonical;
-                if (problem != SubUrlProblem.Missing)
+                if (problem != SubUrlProblem.Empty)
                 {
                     // Ручной адрес не прошёл проверку — молча откатиться к аккаунтному
                     // URL нельзя, но и отдавать заведомо нерабочий адрес незачем.

@@ -500,7 +500,7 @@ namespace Sylevik.App
             var outcome = waiter.Begin();
             // The wait runs only when Begin reports a running installer. The hint is shown before
             // this thread blocks.
-            if (outcome == UpdateFilesWaitOutcome.SetupRunning)
+            if (outcome == UpdateFilesWaitOutcome.Pending)
             {
                 SetStatusHint("Ждём, пока завершится обновление");
                 outcome = waiter.Wait();

@@ -79,10 +79,10 @@ namespace Sylevik.App {
       var tunTransportAlive = _activeMode != ConnectionMode.FullTunnel || _tun.IsRunning;
       var action = ResumePolicy.Decide(kind, trigger, _core.IsRunning, tunTransportAlive,
         UplinkAvailability.IsRealUplinkUp());
-      if (action == ResumeAction.None) return;   // healthy system session - nothing to do
+      if (action == ResumeAction.Nothing) return;   // healthy system session - nothing to do
 
       AppLog.Write("resume_policy " + trigger + " -> " + action);
-      if (action == ResumeAction.Verify) {
+      if (action == ResumeAction.Recheck) {
         StartHealthProbe();
         return;
       }

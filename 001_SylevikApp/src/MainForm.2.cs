@@ -757,7 +757,7 @@ namespace Sylevik.App
 				return false;
 			}
 			// A carrier the runner skipped is still treated as reachable.
-			var step = FastCheckRound.IsSkipped(link) && reach.Tcp == ReachStep.NotReached
+			var step = FastCheckRound.IsSkipped(link) && reach.Tcp == ReachStep.Skipped
 				? ReachMark.Ok
 				: reach.Mark;
 			// A new address that fails the probe keeps the current connection, and the drift is

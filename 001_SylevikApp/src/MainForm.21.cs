@@ -115,7 +115,7 @@ namespace Sylevik.App
                 switch (decision.Verdict)
                 {
                     case TrialPaywallVerdict.Open:
-                        if (decision.Target == TrialPaywallTarget.Broadcast)
+                        if (decision.Target == TrialPaywallTarget.Offer)
                         {
                             var broadcastOffer = LiveOfferForPaywall();
                             var wallet = BroadcastCountsTrialPaywall(broadcastOffer?.CampaignId);
@@ -130,10 +130,10 @@ namespace Sylevik.App
                         }
                         else OpenTrialPaywallAuto(decision.Target);
                         break;
-                    case TrialPaywallVerdict.MarkOnly:
+                    case TrialPaywallVerdict.Counted:
                         MarkTrialPaywall(decision.Source, decision.Target);
                         break;
-                    case TrialPaywallVerdict.Defer:
+                    case TrialPaywallVerdict.Deferred:
                         break;
                     default:
                         // Trial-ended is tried first, and last-day is considered only when
@@ -251,7 +251,7 @@ namespace Sylevik.App
                 AppLog.Write("paywall_auto shown=0 source=" + source + " reason=broadcast");
                 return;
             }
-            var target = LiveOfferForPaywall() != null ? TrialPaywallTarget.Broadcast : TrialPaywallTarget.Tariffs;
+            var target = LiveOfferForPaywall() != null ? TrialPaywallTarget.Offer : TrialPaywallTarget.Plans;
             MarkTrialPaywall(source, target);
             // The mark is written before the form opens, so a check that re-enters while the form
             // opens already sees PaywallShown.
@@ -281,7 +281,7 @@ namespace Sylevik.App
 
         private void OpenTrialAddress(TrialPaywallTarget target)
         {
-            if (target == TrialPaywallTarget.Broadcast)
+            if (target == TrialPaywallTarget.Offer)
             {
                 var offer = LiveOfferForPaywall();
                 // The promotion opens only when no payment flow or offer form is active. Otherwise

@@ -752,7 +752,7 @@ namespace Sylevik.App
             SubUrlProblem problem = SubscriptionKey.Inspect(_subUrlBox.Text, out cleaned);
             // Cleared means the field was emptied, and the key is then stored as null. Any other
             // problem saves nothing and only shows the note.
-            if (problem != SubUrlProblem.None && problem != SubUrlProblem.Cleared)
+            if (problem != SubUrlProblem.None && problem != SubUrlProblem.Empty)
             {
                 // Не тот формат: подпись и одна строка в журнал на каждый новый ввод.
                 ShowFooterNote("Это не похоже на ключ — проверьте, что скопировали его целиком");
@@ -769,7 +769,7 @@ namespace Sylevik.App
             // entered later.
             _lastRejectedKeyInput = null;
             string before = SafeSubscriptionUrl();
-            string next = problem == SubUrlProblem.Cleared ? null : cleaned;
+            string next = problem == SubUrlProblem.Empty ? null : cleaned;
             bool saved = false;
             // saved stays false when ApplySetting skips the write (preview, suspended) or catches
             // a failure. In either case no key check starts.

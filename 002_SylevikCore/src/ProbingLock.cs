@@ -33,6 +33,8 @@ namespace Sylevik.Core
         Err,
         Skipped,
         Stub,
-        Cached
+        Cached,
+        // The name resolved to no IPv4 address at all.
+        Nxdomain
     }
 }

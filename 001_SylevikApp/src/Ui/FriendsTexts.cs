@@ -96,7 +96,7 @@ namespace Sylevik.App.Ui {
         internal static string ClaimText(ReferralClaimResult result) {
             // No answer and a still-loading answer are both reported as a connection failure, not
             // as a refusal.
-            if (result == null || result.Kind == ReferralClaimKind.StillLoading) {
+            if (result == null || result.Kind == ReferralClaimKind.Unavailable) {
                 return ErrNetwork;
             }
             // Success is checked before the error code is looked at.
@@ -120,7 +120,7 @@ namespace Sylevik.App.Ui {
         internal static bool IsFinalRefusal(ReferralClaimResult result) {
             // Only resolved answers with these two codes are final. Rate limits, network failures
             // and bad codes may be tried again.
-            return result != null && result.Kind == ReferralClaimKind.Resolved
+            return result != null && result.Kind == ReferralClaimKind.Rejected
                 && (result.Code == "already_bound" || result.Code == "bind_window_closed");
         }
 
