@@ -342,6 +342,7 @@ namespace Sylevik.App
         FullPrice,   // exact catalogue price
         WithOffer,   // offer repricing applies
         NeedsClaim,  // usable offer only: claim first, then pay
+        Refuse,      // the offer is gone or stale: no payment at this price
     }
 
     internal static class SideNavTexts

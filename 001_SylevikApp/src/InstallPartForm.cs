@@ -177,7 +177,7 @@ namespace Sylevik.App {
                 _scroll.Content.Controls.Add(_waitTile);
             } else {
                 bool mac = _part == Part.Mac;
-                _heading.Platform = mac ? DevicePlatform.Mac : DevicePlatform.Windows;
+                _heading.Platform = mac ? DevicePlatform.Apple : DevicePlatform.Windows;
                 _heading.Title = mac ? MacTitle : PcTitle;
                 _heading.Lead = mac ? MacLead : PcLead;
 

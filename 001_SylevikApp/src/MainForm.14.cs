@@ -263,7 +263,7 @@ namespace Sylevik.App
                     if (IsStale(epoch)) return;
                     if (AdapterWaitHintPolicy.HintAt(
                         Environment.TickCount - waitTick, firstTime)
-                        == AdapterWaitHint.Wizard)
+                        == AdapterWaitHint.LongWait)
                         OnCurrentUi(epoch, () => SetStatusHint(
                             "Windows создаёт сетевое подключение — иногда это занимает до минуты"));
                 }, null, ProxyGuardIntervalMs, System.Threading.Timeout.Infinite)

@@ -619,7 +619,7 @@ namespace Sylevik.App
 
 		private void RecheckNodeAddressAfterRefresh(SessionRefreshAction action)
 		{
-			if (action == SessionRefreshAction.None) {
+			if (action == SessionRefreshAction.KeepSession) {
 				RecheckNodeAddress(EmailGateReasonRefresh);
 			}
 		}

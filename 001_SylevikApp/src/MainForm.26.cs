@@ -221,7 +221,7 @@ namespace Sylevik.App
 
         internal void OnSessionLimitChoiceAfterSignIn(Form auth, SessionLimitChoice choice)
         {
-            if (IsDisposed || !IsHandleCreated || choice == SessionLimitChoice.None)
+            if (IsDisposed || !IsHandleCreated || choice == SessionLimitChoice.Ok)
             {
                 return;
             }

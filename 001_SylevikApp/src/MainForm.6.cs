@@ -790,7 +790,7 @@ namespace Sylevik.App
             // Only these four notice kinds count; any other notice leaves the services shown as
             // unaffected.
             foreach (HomeNotice notice in _modeNotices)
-                if (notice.Kind == HomeNoticeKind.DriverPedia || notice.Kind == HomeNoticeKind.Leak
+                if (notice.Kind == HomeNoticeKind.BrowserBypass || notice.Kind == HomeNoticeKind.Leak
                     || notice.Kind == HomeNoticeKind.ModeFallback
                     || notice.Kind == HomeNoticeKind.BrowserExt)
                     return true;

@@ -356,7 +356,7 @@ namespace Sylevik.App
                 pressed);
             // The policy refused the change, for example while connecting or disconnecting. The
             // switch is put back to the state-driven position.
-            if (act == MainModeSwitchAction.None)
+            if (act == MainModeSwitchAction.Ignore)
             {
                 UpdateModeSwitch();
                 return;

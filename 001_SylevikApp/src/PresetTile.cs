@@ -62,7 +62,7 @@ namespace Sylevik.App
             Sylevik.App.Ui.Brand.FillRounded(g, new System.Drawing.RectangleF(0, 0, Width, Height), S(10), fill);
 
             int x = S(12);
-            System.Drawing.Color ink = _state == PresetFill.Empty ? Sylevik.App.Ui.Brand.TextMuted : Sylevik.App.Ui.Brand.Accent;
+            System.Drawing.Color ink = _state == PresetFill.None ? Sylevik.App.Ui.Brand.TextMuted : Sylevik.App.Ui.Brand.Accent;
             Sylevik.App.Ui.LineIcons.Glyph glyph =
                 _state == PresetFill.Added ? Sylevik.App.Ui.LineIcons.Glyph.Check
                 : _state == PresetFill.Partial ? Sylevik.App.Ui.LineIcons.Glyph.Minus

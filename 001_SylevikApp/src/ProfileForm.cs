@@ -601,7 +601,7 @@ namespace Sylevik.App
         {
             if (_view == null || _bar == null) { return; }
             bool signedIn = _view.Model.Layout == ProfileLayout.SignedIn;
-            _bar.TitleMode = signedIn ? SectionTitleMode.Centered : SectionTitleMode.Start;
+            _bar.TitleMode = signedIn ? SectionTitleMode.Centered : SectionTitleMode.RowHeader;
             // Content is centered vertically only in the non-signed-in layouts. The property is
             // assigned only when it actually changes.
             if (_scroll.CenterContent == signedIn) { _scroll.CenterContent = !signedIn; }

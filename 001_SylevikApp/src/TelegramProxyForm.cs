@@ -615,7 +615,7 @@ namespace Sylevik.App
             }
             // Every result other than "opened" gets Danger, including null and unknown codes.
             // ResultText maps those to the open-failed text.
-            SetStatus(ResultText(result), IsOpened() ? TgOutcomeTone.Success : TgOutcomeTone.Danger);
+            SetStatus(ResultText(result), IsOpened() ? TgOutcomeTone.Success : TgOutcomeTone.Warn);
         }
 
         public void ShowAutostartFailed()

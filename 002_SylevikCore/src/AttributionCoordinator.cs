@@ -321,7 +321,7 @@ namespace Sylevik.Core
                         // The new slot is written before any send, so its event id and timestamp
                         // stay fixed across retries and launches and the server can deduplicate on
                         // them.
-                        slot = new AttributionAppEventSlot(_uuid(), _now(), rule == AttributionEventDedup.Once ? null : today, false);
+                        slot = new AttributionAppEventSlot(_uuid(), _now(), rule == AttributionEventDedup.OncePerInstall ? null : today, false);
                         slots[slotKey] = slot;
                         _store.WriteAppEventSlots(identity.InstallId, slots, today);
                     }

@@ -24,7 +24,7 @@ namespace Sylevik.App.Ui
             switch (tone)
             {
                 case BroadcastSpanTone.Accent: return Brand.Accent;
-                case BroadcastSpanTone.Ok: return Brand.Success;
+                case BroadcastSpanTone.Good: return Brand.Success;
                 case BroadcastSpanTone.Warn: return Brand.Warn;
                 case BroadcastSpanTone.Danger: return Brand.Danger;
                 case BroadcastSpanTone.Muted:
@@ -43,7 +43,7 @@ namespace Sylevik.App.Ui
             {
                 case BroadcastTone.Warn: fill = Brand.WarnSoft; fore = Brand.Warn; break;
                 case BroadcastTone.Danger: fill = Brand.DangerSoft; fore = Brand.Danger; break;
-                case BroadcastTone.Ok: fill = Brand.SuccessSoft; fore = Brand.Success; break;
+                case BroadcastTone.Good: fill = Brand.SuccessSoft; fore = Brand.Success; break;
                 // Info and any tone not listed fall back to the accent pair.
                 default: fill = Brand.AccentSoft; fore = Brand.Accent; break;
             }
@@ -65,7 +65,7 @@ namespace Sylevik.App.Ui
             return notice != null && buttonUsable
                 && notice.Button != null
                 && notice.Button.Action == BroadcastAction.Offer
-                && (notice.Tone == BroadcastTone.Info || notice.Tone == BroadcastTone.Ok);
+                && (notice.Tone == BroadcastTone.Info || notice.Tone == BroadcastTone.Good);
         }
 
         public static List<RichTextLayout.Run> Runs(BroadcastNotice notice, Color baseColor)
