@@ -65,7 +65,7 @@ namespace Sylevik.App
         private static readonly LocationReasonKind[] Reasons = new[]
         {
             LocationReasonKind.Games,
-            LocationReasonKind.SiteOrService,
+            LocationReasonKind.Service,
             LocationReasonKind.Speed,
             LocationReasonKind.Work,
             LocationReasonKind.Other,
@@ -143,7 +143,7 @@ namespace Sylevik.App
             {
                 case LocationReasonKind.Games:
                     return "Игры";
-                case LocationReasonKind.SiteOrService:
+                case LocationReasonKind.Service:
                     return "Сайт или сервис работает только оттуда";
                 case LocationReasonKind.Speed:
                     return "Скорость и пинг";
@@ -747,7 +747,7 @@ namespace Sylevik.App
             var down = !location.Selectable;
             // A busy country without a reported load is treated as high load for the subtitle,
             // bars and tooltip.
-            var load = location.Load == LocationLoad.Unknown && location.Status == LocationStatus.Busy
+            var load = location.Load == LocationLoad.None && location.Status == LocationStatus.Busy
                 ? LocationLoad.High
                 : location.Load;
             int? ms = ping == null ? (int?)null : ping.Ms;

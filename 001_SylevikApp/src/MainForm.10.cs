@@ -356,7 +356,7 @@ namespace Sylevik.App
         void RememberPublicOffer(PublicOfferResponse response)
         {
             if (response == null) return;
-            if (response.Status == PublicOfferStatus.Changed)
+            if (response.Status == PublicOfferStatus.Ok)
             {
                 // The offer, the policy and the ETag are replaced under one lock, so readers never
                 // pair a new offer with an old policy or ETag. A Changed response with no offer

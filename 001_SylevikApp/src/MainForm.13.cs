@@ -450,7 +450,7 @@ namespace Sylevik.App
             // through to the generic classification.
             CoreStartBlockHit spawnBlock = CoreStartBlock.Inspect(
                 null, ex, null, TunExePath, path => File.Exists(path));
-            if (spawnBlock != null && spawnBlock.Tun && spawnBlock.Kind == CoreStartBlockKind.StartBlocked)
+            if (spawnBlock != null && spawnBlock.Tun && spawnBlock.Kind == CoreStartBlockKind.CoreBlocked)
                 return DescribeTunSpawnBlocked(spawnBlock);
             // Не «недоступно»: чужой активный VPN — выбор, а не сбой железа, и репарейр
             // его не вылечит.

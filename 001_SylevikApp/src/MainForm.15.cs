@@ -538,16 +538,16 @@ namespace Sylevik.App
                 _account = null;
                 ClearAccountSnapshot();
                 NoteTokenRevokedLocked();
-                // Only Retire raises the revoked barrier and rebinds telemetry as anonymous; any
+                // Only SignIn raises the revoked barrier and rebinds telemetry as anonymous; any
                 // other action only suspends the telemetry owner.
-                if (action == RevokeAction.Retire)
+                if (action == RevokeAction.SignIn)
                     RaiseRevokedBarrierLocked(sessionEnd);
                 try { _tokenStore.Delete(); }
                 catch (Exception e) { AppLog.Write("client_token_delete_fail " + e.GetType().Name); }
                 if (_telemetry != null)
                 {
                     _telemetry.ForbidAnonymousAdoption();
-                    if (action == RevokeAction.Retire)
+                    if (action == RevokeAction.SignIn)
                         BindTelemetry(null, "anonymous");
                     else
                         SuspendTelemetryOwner();

@@ -56,11 +56,11 @@ namespace Sylevik.App {
                 // The effective source is computed before the first-check flag below changes, so
                 // the first successful check still sees itself as first.
                 string effectiveSource = UpdateCheckSchedule.EffectiveSource(source, _updateFirstCheckDone, userAsked);
-                if (outcome != UpdateCheckOutcome.Failed) {
+                if (outcome != UpdateCheckOutcome.NoManifest) {
                     // Результат показали — дальше проверка уже не «первая».
                     _updateFirstCheckDone = true;
                 }
-                if (outcome == UpdateCheckOutcome.Failed) {
+                if (outcome == UpdateCheckOutcome.NoManifest) {
                     AppLog.Write("update_check: no manifest (source=" + source + ")");
                     OnUi(delegate {
                         NoteStartupUpdateCheckFailed();
@@ -333,7 +333,7 @@ namespace Sylevik.App {
                 ReleaseDocument document = result.Document;
                 // Only a single-file classic setup is accepted. Any other release shape is treated
                 // the same as having no update.
-                if (document.Kind != ReleaseKind.ClassicSetup || document.Files.Count != 1) {
+                if (document.Kind != ReleaseKind.Installer || document.Files.Count != 1) {
                     AppLog.Write("signed update: релиз вида " + document.Kind + " с " + document.Files.Count + " файлами эта сборка ставить не умеет");
                     return null;
                 }

@@ -599,7 +599,7 @@ namespace Sylevik.App
                         MeRefresh refresh = _api.TryGetMe(token);
                         // A 401 ends the refresh and forgets the token for this epoch; retrying
                         // with the same token would fail again.
-                        if (refresh.Kind == MeRefreshKind.BadToken)
+                        if (refresh.Kind == MeRefreshKind.Unauthorized)
                         {
                             AppLog.Write("payment_refresh: /me 401, session dropped");
                             ForgetClientToken(token, accountEpoch,

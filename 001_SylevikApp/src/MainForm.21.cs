@@ -141,9 +141,9 @@ namespace Sylevik.App
                         // per check.
                         var triNotice = new TrialNoticeInput { Status = state, DaysLeft = _account?.DaysLeft ?? 0, ExpireAtUtc = expireAt, NowUtc = DateTime.UtcNow, ClockSkewS = _account?.ServerClockSkewS, Key = key, Marks = marks, Attempts = _trialEndedAttempts, ManualKey = manualKey, Preview = preview, Connecting = connecting, BlockSeen = _trialBlockSeen, MsSinceLastBalloon = MsSinceLastBalloon() };
                         var endedReason = TrialNoticePolicy.EndedReason(triNotice);
-                        if (endedReason == null) ShowTrialBalloon(TrialNoticeKind.TrialEnded, key.Value);
+                        if (endedReason == null) ShowTrialBalloon(TrialNoticeKind.Ended, key.Value);
                         else if (endedReason == "attempts" && (marks & TrialNoticeMarks.Ended) == 0)
-                            GiveUpTrialBalloon(TrialNoticeKind.TrialEnded, key.Value);
+                            GiveUpTrialBalloon(TrialNoticeKind.Ended, key.Value);
                         else
                         {
                             // The same input is reused, but with the last-day counter, because
@@ -192,7 +192,7 @@ namespace Sylevik.App
 
         private void NoteTrialBalloonShown(TrayNoticeKind trayKind)
         {
-            var kind = trayKind == TrayNoticeKind.TrialLastDay ? TrialNoticeKind.LastDay : TrialNoticeKind.TrialEnded;
+            var kind = trayKind == TrayNoticeKind.TrialLastDay ? TrialNoticeKind.LastDay : TrialNoticeKind.Ended;
             var key = TrialNoticeKey();
             // Idempotent. A null key or an existing mark means the shown event was already
             // recorded, or cannot be recorded.
@@ -213,7 +213,7 @@ namespace Sylevik.App
             // click.
             _trialBalloonPending = TrayNoticeKind.None;
             NoteTrialBalloonShown(trayKind);
-            var kind = trayKind == TrayNoticeKind.TrialLastDay ? TrialNoticeKind.LastDay : TrialNoticeKind.TrialEnded;
+            var kind = trayKind == TrayNoticeKind.TrialLastDay ? TrialNoticeKind.LastDay : TrialNoticeKind.Ended;
             AppLog.Write("trial_notice_click kind=" + TrialNoticePolicy.KindText(kind));
         }
 

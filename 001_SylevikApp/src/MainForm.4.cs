@@ -81,7 +81,7 @@ public sealed partial class MainForm : Form, IMessageFilter, ITrayHost
                     (long)(wall - innoLog.ModifiedUtc).TotalSeconds,
                     innoLog.Size, "1.4.132"));
                 // Tail lines are written only when the log was classified with an outcome.
-                if (outcome != InstallerLogOutcome.None) {
+                if (outcome != InstallerLogOutcome.Unknown) {
                     var tail = InstallerLog.Tail(innoLog.Lines);
                     for (var i = 0; i < tail.Count; i++) {
                         AppLog.Write(InstallerLog.TailLine(i + 1, tail.Count, tail[i]));

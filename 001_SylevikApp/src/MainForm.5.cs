@@ -206,7 +206,7 @@ namespace Sylevik.App
                 ? PulseState.Connected
                 : ((_state == ConnectionState.Connecting || _state == ConnectionState.Disconnecting)
                     ? PulseState.Connecting
-                    : PulseState.Offline);
+                    : PulseState.Idle);
             // The access key in use is the manual subscription URL when one
             // is set, otherwise the signed-in account's subscription. Only
             // its fingerprint is reported.

@@ -1072,7 +1072,7 @@ namespace Sylevik.App
             // snapshot is non-null here, because IsFriendsCampaign needs a non-null campaign and
             // campaign is null whenever snapshot is.
             QuestParticipation party = snapshot.Participation;
-            if (party == null || party.State != QuestState.Eligible)
+            if (party == null || party.State != QuestState.Available)
             {
                 return;
             }

@@ -112,7 +112,7 @@ namespace Sylevik.App
                     break;
                 // No promo endpoint: the feed, stored copy and all images are dropped, and the
                 // next try waits 6 hours. The slot is redrawn only if a feed was on screen.
-                case PromoFetchKind.NotFound:
+                case PromoFetchKind.NoEndpoint:
                 {
                     bool had = _promoFeed != null;
                     _promoFeed = null;

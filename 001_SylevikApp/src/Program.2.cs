@@ -168,7 +168,7 @@ namespace Sylevik.App
                 if (!InstallerPhasesFile.HasFreshEvidence(DateTime.UtcNow))
                 {
                     UpdateGuardRemoveResult removal = UpdateGuardTask.RemoveIfPresent();
-                    if (removal.Kind != UpdateGuardRemoveKind.NotPresent)
+                    if (removal.Kind != UpdateGuardRemoveKind.Absent)
                     {
                         AppLog.Write(UpdateGuardTask.ResultLine(removal, 0, "guard_start"), null);
                     }

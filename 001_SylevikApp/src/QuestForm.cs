@@ -2124,7 +2124,7 @@ public sealed class QuestForm : Form
         if (cta is null)
             return;
 
-        _ctaLarge = cta.Size == QuestCtaSize.Large;
+        _ctaLarge = cta.Size == QuestCtaSize.Lg;
         if (_ctaLarge)
             _actionButton.Font = Brand.FontTitleMedium;
 

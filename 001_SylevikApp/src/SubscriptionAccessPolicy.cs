@@ -24,7 +24,7 @@ namespace Sylevik.App
             {
                 case SubscriptionAccessReason.TrialEnded:
                     return SubscriptionDeniedCard.TrialEnded;
-                case SubscriptionAccessReason.Expired:
+                case SubscriptionAccessReason.SubscriptionEnded:
                     return SubscriptionDeniedCard.SubscriptionEnded;
                 case SubscriptionAccessReason.Suspended:
                     return SubscriptionDeniedCard.Suspended;

@@ -148,7 +148,7 @@ namespace Sylevik.Core
             VerifyVerdict finalVerdict = VerifyPolicy.Decide(true, false, directProof == null ? (bool?)null : directProof.Ok);
             // RespServer and RespHead are kept only when no 5xx origin was recorded for the last
             // attempt.
-            return new VerifyResult { Verdict = finalVerdict, P1Ok = true, P2Ok = false, DirectOk = DirectMark(directProof), DirectError = DirectErrorOf(directProof), Stage = "tunnel", Error = lastTunnel.Error ?? firstTunnel.Error, ProbeTcpMs = p1.ElapsedMs, ProbeTunnelMs = lastTunnel.ElapsedMs, P2Primary = lastTunnel.PrimaryError, P2Fallback = lastTunnel.FallbackError, HttpStatus = lastTunnel.StatusCode, RespServer = lastTunnel.Http5xxOrigin == Http5xxOrigin.None ? lastTunnel.RespServer : null, RespHead = lastTunnel.Http5xxOrigin == Http5xxOrigin.None ? lastTunnel.RespHead : null, ElapsedMs = Environment.TickCount - started };
+            return new VerifyResult { Verdict = finalVerdict, P1Ok = true, P2Ok = false, DirectOk = DirectMark(directProof), DirectError = DirectErrorOf(directProof), Stage = "tunnel", Error = lastTunnel.Error ?? firstTunnel.Error, ProbeTcpMs = p1.ElapsedMs, ProbeTunnelMs = lastTunnel.ElapsedMs, P2Primary = lastTunnel.PrimaryError, P2Fallback = lastTunnel.FallbackError, HttpStatus = lastTunnel.StatusCode, RespServer = lastTunnel.Http5xxOrigin == Http5xxOrigin.Remote ? lastTunnel.RespServer : null, RespHead = lastTunnel.Http5xxOrigin == Http5xxOrigin.Remote ? lastTunnel.RespHead : null, ElapsedMs = Environment.TickCount - started };
         }
 
         public static HealthTickVerdict HealthTick(Func<ProbeOutcome> nodeProbe, Func<int, ProbeOutcome> tunnelProbe, Action<int> pause = null)
