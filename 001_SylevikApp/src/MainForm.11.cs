@@ -660,7 +660,7 @@ namespace Sylevik.App
             // The window is restored first because the plans screen is checked against Visible
             // below. A window left in the tray would always end up logged as skipped.
             RestoreWindow();
-            OpenPlans(SubscriptionAccessPolicy.ChoosePlan(card) ? PlansMode.Choose : PlansMode.Paywall);
+            OpenPlans(SubscriptionAccessPolicy.ChoosePlan(card) ? PlansMode.Default : PlansMode.Renew);
             // OpenPlans gates on screen state; the paywall is set only when the plans screen is up.
             if (_paymentForm != null
                 && !_paymentForm.IsDisposed

@@ -128,9 +128,9 @@ namespace Sylevik.App
             while (Environment.TickCount - start < 60000)
             {
                 if (_state == ConnectionState.Connected) return true;
-                // Idle or Error means the connect this add started has ended without success, so
+                // Disconnected or Error means the connect this add started has ended without success, so
                 // the wait stops early instead of using the full minute.
-                if (_state == ConnectionState.Idle || _state == ConnectionState.Error) return false;
+                if (_state == ConnectionState.Disconnected || _state == ConnectionState.Error) return false;
                 // Shutdown, teardown or a disposed window ends the wait, so the pool thread does
                 // not keep polling a closing window.
                 if (_shutdownStarted || _teardownActive || IsDisposed) return false;

@@ -720,10 +720,10 @@ namespace Sylevik.App
             {
                 // Сначала домой, затем подключение
                 GoHome();
-                if (_state == ConnectionState.Off || _state == ConnectionState.Error)
+                if (_state == ConnectionState.Disconnected || _state == ConnectionState.Error)
                     ConnectByHand();
             };
-            form.VpnOff = () => _state == ConnectionState.Off || _state == ConnectionState.Error;
+            form.VpnOff = () => _state == ConnectionState.Disconnected || _state == ConnectionState.Error;
             form.PhoneRequested += (a, b) => OpenPhone();
             form.DevicesRequested += (a, b) => OpenAccountScreen(AccountScreen.Devices);
             form.PaymentSucceeded += (a, b) => OnScreenPaymentSucceeded();
