@@ -1444,7 +1444,7 @@ namespace Sylevik.App
             // never stays busy for good.
             if (outcome == null)
             {
-                outcome = ChatActionOutcome.Failed(action.Kind, "reconnect_failed");
+                outcome = ChatActionOutcome.Failed(action.Kind, "reconnect_failed", null);
             }
 
             if (string.Equals(_actionBusyId, action.Id, StringComparison.Ordinal))

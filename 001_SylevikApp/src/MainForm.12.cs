@@ -999,7 +999,7 @@ namespace Sylevik.App
                             && TunSuspectPolicy.AllNodesFailedMakesSuspect(_tally, lcDirect)
                             && TunSuspectPolicy.AllNodesFailedMakesSuspect(_causes, lcDirect))
                         {
-                            RunConnectOperation(epoch, delegate { MarkTunSuspect(); });
+                            RunConnectOperation(epoch, delegate { MarkTunSuspect("all_nodes_failed"); });
                         }
                         bool freshKeyFail = VerifyPolicy.LooksLikeFreshKey(_causes, _keySeenS);
                         // A key from a cached or stale body is not trusted when choosing the

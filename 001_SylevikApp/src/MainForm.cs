@@ -62,7 +62,7 @@ namespace Sylevik.App
             // saved address.
             _accountEmail = ReadAccountEmail();
             UpdateSignInLink();
-            RaiseEmailGate(EmailGateReasonRefresh);
+            RaiseEmailGate(EmailGateReasonRefresh, false, null);
             if (EmailGatePanel())
             {
                 StoreEmailGate(null, "cleared", "email_saved");
@@ -148,7 +148,7 @@ namespace Sylevik.App
         {
             AppLog.Write("tg_proxy_add_dropped reason=email connected_first=0 vpn_connected=0");
             _emailGateConnectAfter = true;
-            OnUi(delegate { RaiseEmailGate(EmailGateReasonConnect); });
+            OnUi(delegate { RaiseEmailGate(EmailGateReasonConnect, false, null); });
         }
         private bool EmailGateStopsSubRevRetry()
         {
@@ -194,14 +194,14 @@ namespace Sylevik.App
             if (byHand)
             {
                 if (hidden) RestoreWindow();
-                RaiseEmailGate(EmailGateReasonConnect);
+                RaiseEmailGate(EmailGateReasonConnect, false, null);
                 return true;
             }
             // Automatic: remember whether a live connection was cut, so that OnEmailGateDone
             // rebuilds it once the email is saved.
             _emailGateRebuildAfter = _state == ConnectionState.Connected;
             if (hidden) ShowEmailGateToast("Укажите почту, чтобы подключиться");
-            else RaiseEmailGate(EmailGateReasonConnect);
+            else RaiseEmailGate(EmailGateReasonConnect, false, null);
             return true;
         }
         internal static bool EmailGateBlocksAfterMe(

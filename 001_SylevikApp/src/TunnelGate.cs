@@ -34,7 +34,7 @@ namespace Sylevik.App
             EnvironmentReport env;
             try
             {
-                env = EnvironmentReport.Collect();
+                env = EnvironmentReport.Collect(null);
                 // Overlay the app's own session-seen bit; a read that fails leaves it unknown.
                 if (env != null)
                     try { env.TunAdapterSeen = AppSettings.TunAdapterSeen; } catch { env.TunAdapterSeen = null; }
