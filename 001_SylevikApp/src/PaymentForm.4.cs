@@ -370,8 +370,8 @@ namespace Sylevik.App
         private bool SignInOffered()
         {
             return SideNavPolicy.OffersSignIn(
-                PlanStripPolicy.For(_account, null, intentBack: false,
-                    remindersLeft: null, reminderDetails: false, wasTrial: WasTrial,
+                PlanStripPolicy.For(_account, null, signedOut: false,
+                    cheapestPerMonthRub: null, hasSession: false, wasTrial: WasTrial,
                     trialOffered: TrialOffer).Kind,
                 TrialOffer, Paywall);
         }

@@ -155,7 +155,7 @@ namespace Sylevik.App
         /// <summary>Подставить ответ о смене тарифа в превью (сервера там нет).</summary>
         internal void PreviewPlanChange(string family, PlanChangePreview answer)
         {
-            if (_planDoor == null) _planDoor = new PlanChangeDoor(accountState: null);
+            if (_planDoor == null) _planDoor = new PlanChangeDoor(account: null);
             // Learn must come before Put, so the door knows the offer's plan families before it is
             // given an answer.
             _planDoor.Learn(_retention.Offer);
@@ -554,7 +554,7 @@ namespace Sylevik.App
         private void LookUpPlanChange()
         {
             if (_billing == null || string.IsNullOrEmpty(_clientToken)) return; // превью, сервера нет
-            if (_planDoor == null) _planDoor = new PlanChangeDoor(accountState: null);
+            if (_planDoor == null) _planDoor = new PlanChangeDoor(account: null);
             var families = _planDoor.Learn(_retention.Offer);
             _planDoor.Ask(_billing, _clientToken, families,
                 (MethodInvoker action) => OnUi(delegate { action(); }),
@@ -668,7 +668,7 @@ namespace Sylevik.App
             {
                 // The door may not exist if the lookup on show never ran, so it is built here from
                 // the offer.
-                _planDoor = new PlanChangeDoor(accountState: null);
+                _planDoor = new PlanChangeDoor(account: null);
                 _planDoor.Learn(_retention.Offer);
             }
             if (_planDoor.ConfirmDowngradeAfterPay(this, family, fromPay)) return true;

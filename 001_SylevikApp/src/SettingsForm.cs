@@ -453,7 +453,7 @@ namespace Sylevik.App
 
             _updateRow = new SettingsRow("Sylevik 1.4.132",
                 "Проверяем сами раз в несколько часов",
-                tappable: false, divider: false)
+                chevron: false, divider: false)
             {
                 Location = new Point(0, y),
                 BackColor = Brand.Surface,
@@ -498,7 +498,7 @@ namespace Sylevik.App
         private static SettingsRow AddRow(Control card, ref int y, int cardWidth,
             string title, string description, EventHandler onClick, bool divider)
         {
-            var row = new SettingsRow(title, description, tappable: onClick != null, divider: divider)
+            var row = new SettingsRow(title, description, chevron: onClick != null, divider: divider)
             {
                 Location = new Point(0, y),
                 BackColor = Brand.Surface,
@@ -554,7 +554,7 @@ namespace Sylevik.App
 
         private static void AddActionRow(Control card, ref int y, int cardWidth, string title, string description, EventHandler onClick)
         {
-            var row = new SettingsRow(title, description, tappable: false, divider: true)
+            var row = new SettingsRow(title, description, chevron: false, divider: true)
             {
                 Location = new Point(0, y),
                 BackColor = Brand.Surface,
@@ -568,7 +568,7 @@ namespace Sylevik.App
         private static SettingsRow AddRow(Control card, ref int y, int cardWidth,
             string title, string description, EventHandler onClick, bool divider, bool twoLineHint)
         {
-            var row = new SettingsRow(title, description, tappable: onClick != null, divider: divider)
+            var row = new SettingsRow(title, description, chevron: onClick != null, divider: divider)
             {
                 Location = new Point(0, y),
                 BackColor = Brand.Surface,
@@ -627,7 +627,7 @@ namespace Sylevik.App
 
         private int AddSubscriptionRow(Control card, int top, int cardWidth)
         {
-            var subLabel = new SettingsRow("Ключ доступа", "Заполняйте, только если ключ прислала поддержка.", tappable: false, divider: true);
+            var subLabel = new SettingsRow("Ключ доступа", "Заполняйте, только если ключ прислала поддержка.", chevron: false, divider: true);
             subLabel.Location = new Point(0, top);
             subLabel.BackColor = Brand.Surface;
             card.Controls.Add(subLabel);
@@ -699,7 +699,7 @@ namespace Sylevik.App
         {
             var toggle = new ToggleSwitch { Checked = value, BackColor = Brand.Surface };
 
-            var row = new SettingsRow(title, description, tappable: false, divider: divider)
+            var row = new SettingsRow(title, description, chevron: false, divider: divider)
             {
                 Location = new Point(0, y),
                 BackColor = Brand.Surface,

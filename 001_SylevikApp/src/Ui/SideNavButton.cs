@@ -177,7 +177,7 @@ namespace Sylevik.App.Ui
         private int LabelWidth()
         {
             // A negative room from the owner becomes zero, leaving no space for the label or chip.
-            return Math.Max(0, _owner.LabelRoomPx(showRight: false));
+            return Math.Max(0, _owner.LabelRoomPx(support: false));
         }
 
         protected override AccessibleObject CreateAccessibilityInstance()
