@@ -356,7 +356,7 @@ namespace Sylevik.App
                 pressed);
             // The policy refused the change, for example while connecting or disconnecting. The
             // switch is put back to the state-driven position.
-            if (act == MainModeSwitchAction.None)
+            if (act == MainModeSwitchAction.Ignore)
             {
                 UpdateModeSwitch();
                 return;
@@ -1072,7 +1072,7 @@ namespace Sylevik.App
             // snapshot is non-null here, because IsFriendsCampaign needs a non-null campaign and
             // campaign is null whenever snapshot is.
             QuestParticipation party = snapshot.Participation;
-            if (party == null || party.State != QuestState.Eligible)
+            if (party == null || party.State != QuestState.Available)
             {
                 return;
             }
