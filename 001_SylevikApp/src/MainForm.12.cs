@@ -469,12 +469,12 @@ namespace Sylevik.App
                     bool sessionBlocked = false;
                     TunnelPlan plan = null;
                     bool ownedProbeAllowed = true;
-                    List<string> ownedProbeIps = new List<string>();
+                    IList<string> ownedProbeIps = new List<string>();
                     VerifyResult verify = null;
                     IList<int> coveredTorrentPorts = null;
                     bool tunPrepareFailed = false;          // ошибка подготовки маршрутов — к отдельной проверке
                     string hurriedWhy = null;
-                    List<ProbeTarget> stepP3Targets = null;
+                    IList<ProbeTarget> stepP3Targets = null;
                     // subUrl is null when the account call threw and a cached body was used, so
                     // the manual URL stands in for building probe hosts.
                     string[] probeHosts = ApiBypassGuard.Session.Filter(VerifyPolicy.BuildProbeHosts(
@@ -542,7 +542,7 @@ namespace Sylevik.App
                                 }
                                 // A null plan ends the attempt without a message.
                                 plan = RunConnectOperation(epoch,
-                                    delegate { return NetworkRoutes.PrepareForDial(resolved); });
+                                    delegate { return NetworkRoutes.PrepareForDial(resolved); }, null);
                                 if (plan == null)
                                 {
                                     return;
@@ -624,7 +624,7 @@ namespace Sylevik.App
                                     _attemptDirectRules.Active, bypass) ? "1" : "0"));
                         }
                         string coreIpRangesLine;
-                        IList<string> coreIpRanges = IpRangesForCoreStart(mode, bypass,
+                        IpRangesSnapshot coreIpRanges = IpRangesForCoreStart(mode, bypass,
                             plan == null ? null : plan.DefaultRoute.InterfaceAddress,
                             plan == null ? 0 : plan.PhysicalInterfaceIndex,
                             out coreIpRangesLine);
@@ -664,7 +664,7 @@ namespace Sylevik.App
                             }
                             AppLog.Write(coreIpRanges == null ? "bypass_ip.txt (pfsense): пусто"
                                 : "bypass_ip.txt (pfsense): в core-range добавлено IP-префиксов "
-                                    + coreIpRanges.Count.ToString(CultureInfo.InvariantCulture));
+                                    + coreIpRanges.V4.Count.ToString(CultureInfo.InvariantCulture));
                             // The core is launched with ConfigPath, so the config is written first.
                             File.WriteAllText(AppPaths.ConfigPath, config);
                             PrepareCoreLogRun(active, plan == null ? null : plan.DialAddress, config);
@@ -1025,7 +1025,7 @@ namespace Sylevik.App
                             Denied = deniedAccess != SubscriptionDeniedCard.None,
                             FreshKey = freshKeyFail,
                             TlsIntercept = tlsIntercept
-                        }, ref locStopLine);
+                        }, out locStopLine);
                         // The denial check runs after Decide, so a denial wins over the location
                         // fallback.
                         if (deniedAccess != SubscriptionDeniedCard.None)

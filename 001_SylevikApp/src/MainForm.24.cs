@@ -716,7 +716,8 @@ namespace Sylevik.App
             var api = NewLocationsApi();
             ThreadPool.QueueUserWorkItem(delegate {
                 LocationsCatalog catalog = null;
-                try { catalog = api.Fetch(); }
+                string body = null;
+                try { catalog = api.Fetch(token, ref body); }
                 catch (Exception ex) {
                     // The abort is rethrown before logging, so it is not recorded as a fetch
                     // failure. The runtime would re-raise it at the end of the catch anyway.
@@ -724,12 +725,13 @@ namespace Sylevik.App
                     AppLog.Write("locations_fetch_fail " + ex.GetType().Name + " src=" + source);
                 }
                 var fetched = catalog;
+                var fetchedBody = body;
                 OnUi(() => {
                     // Cleared on the UI thread before anything else, so a failed or late fetch
                     // never blocks the next refresh.
                     _locCatalogFetching = false;
                     if (_shutdownStarted) return;
-                    if (fetched != null) ApplyLocationCatalog(fetched, source);
+                    if (fetched != null) ApplyLocationsCatalog(fetched, fetchedBody, source);
                     else {
                         // The failure is recorded against the current token so the schedule can
                         // time the next attempt. The picker is refreshed to leave its loading

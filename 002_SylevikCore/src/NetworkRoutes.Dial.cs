@@ -19,7 +19,7 @@ namespace Sylevik.Core
         /// outside the tunnel, except our own probe's addresses, which must cross it.
         /// </summary>
         public static NodeAddressResult PreparationAddresses(NodeAddressResult node, string[] serviceHosts,
-            List<string> ownedProbeIps, Func<string, IList<string>> serviceIpsOf)
+            IList<string> ownedProbeIps, Func<string, IList<string>> serviceIpsOf)
         {
             if (node == null) throw new NetworkRoutesException("адрес сервера не определён");
             var ips = new List<string>();
