@@ -54,6 +54,62 @@ namespace Sylevik.Tests
             Assert.False(OfferClaimTicketPolicy.IsAlive("not a ticket", Now));
         }
 
+        private const string OfferBody =
+            "{\"campaignId\":\"oc_ret\",\"offerToken\":\"tok-private\",\"title\":\"Останьтесь\",\"discountPercent\":70," +
+            "\"target\":{\"planCode\":\"personal_1m\",\"planTitle\":\"Личная\"}," +
+            "\"targets\":[{\"periodCode\":\"1m\",\"code\":\"personal_1m\",\"planTitle\":\"Личная\",\"regularPriceRub\":600,\"priceRub\":180}," +
+            "{\"periodCode\":\"12m\",\"code\":\"personal_12m\",\"planTitle\":\"Личная\",\"regularPriceRub\":5400,\"priceRub\":1620}," +
+            "{\"periodCode\":\"1m\",\"code\":\"family_1m\",\"planTitle\":\"Семейная\",\"regularPriceRub\":900,\"priceRub\":270}]}";
+
+        [Fact]
+        public void RetentionOfferIsReadAsTheUninstallRunnerUsesIt()
+        {
+            string body = "{\"available\":true,\"reason\":null,\"acceptLabel\":\"Забрать\",\"autoRenew\":true,\"offer\":" + OfferBody + "}";
+            using (var server = new ListenerServer(seen => ListenerServer.Json(200, body)))
+            {
+                RetentionOffer offer = new BillingApi(server.BaseUrl, "hw1", "legacy/1.4.132", 5000)
+                    .GetRetentionOffer("tok", "legacy", "1.4.132");
+
+                Assert.True(offer.Available);
+                Assert.Equal("oc_ret", offer.Offer.CampaignId);
+                Assert.Equal("tok-private", offer.Offer.PayToken);
+                // Only the periods of the offer plan's family are offered.
+                Assert.Equal(new[] { "personal_1m", "personal_12m" }, offer.Offer.Periods.ConvertAll(p => p.PayCode));
+                Assert.Equal(180, offer.Offer.Periods[0].OfferRub);
+                Assert.Equal("Забрать", offer.AcceptLabel);
+                Assert.Equal(RetentionOffer.DefaultDeclineLabel, offer.DeclineLabel);
+                Assert.True(offer.AutoRenew);
+                Assert.Equal("/app/v1/offer/retention", server.Requests[0].PathAndQuery);
+                Assert.Equal("{\"build\":\"legacy\",\"version\":\"1.4.132\"}", server.Requests[0].Body);
+            }
+        }
+
+        [Theory]
+        [InlineData("{\"available\":false,\"reason\":\"already_used\"}", "already_used")]
+        [InlineData("{\"available\":true,\"offer\":null}", "no_offer")]
+        [InlineData("{\"available\":true,\"offer\":{\"campaignId\":\"oc\",\"title\":\"t\",\"target\":{\"planCode\":\"personal_1m\"}}}", "no_offer")]
+        [InlineData("not json", "bad_response")]
+        public void RetentionOfferWithoutAPayableOfferIsDeclined(string body, string reason)
+        {
+            RetentionOffer offer = RetentionOffer.Parse(body);
+
+            Assert.False(offer.Available);
+            Assert.Equal(reason, offer.Reason);
+        }
+
+        [Fact]
+        public void RetentionOfferServerFailureIsDeclined()
+        {
+            using (var server = new ListenerServer(seen => ListenerServer.Json(403, "{\"code\":\"user_banned\"}")))
+            {
+                RetentionOffer offer = new BillingApi(server.BaseUrl, "hw1", "legacy/1.4.132", 5000)
+                    .GetRetentionOffer("tok", "legacy", "1.4.132");
+
+                Assert.False(offer.Available);
+                Assert.Equal("server_error", offer.Reason);
+            }
+        }
+
         [Fact]
         public void PayFunnelReportsStepsAndSurvivesAFailingSender()
         {
