@@ -152,6 +152,29 @@ namespace Sylevik.Tests
         }
 
         [Fact]
+        public void SessionFallsBackToAutoWhenTheChosenLocationIsGone()
+        {
+            var session = new LocationSession();
+            session.Restore("fi", ServerLocations.ParseCatalog(
+                "{\"locations\":[{\"code\":\"fi\",\"nameRu\":\"Финляндия\"},{\"code\":\"de\",\"nameRu\":\"Германия\",\"nodes\":[{\"host\":\"de1\",\"port\":443}]}]}"));
+            Assert.Equal("fi", session.RequestWire);
+
+            // The server served another country: the choice stays, a retry is scheduled and the
+            // button names the country actually served.
+            LocationServedResult served = session.NoteServed(new ServedLocation("de", "down"), "fi");
+            Assert.Equal(LocationPolicy.FallbackRetryDelay(0), served.RetryIn);
+            Assert.Equal("Авто · Германия", session.Button(true, false, "de1", null).Label);
+
+            bool cameBack;
+            string dropped = session.ApplyCatalog(ServerLocations.ParseCatalog(
+                "{\"locations\":[{\"code\":\"de\",\"nameRu\":\"Германия\"}]}"), out cameBack);
+
+            Assert.Equal("fi", dropped);
+            Assert.Null(session.Choice);
+            Assert.Equal("auto", session.RequestWire);
+        }
+
+        [Fact]
         public void CatalogScheduleThrottlesRefetchesAndBacksOffAfterFailures()
         {
             var schedule = new LocationCatalogSchedule();
