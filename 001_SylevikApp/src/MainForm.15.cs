@@ -314,7 +314,7 @@ namespace Sylevik.App
             SubUrlProblem problem = SubscriptionKey.Inspect(value, out canonical);
             if (problem == SubUrlProblem.None)
                 return canonical;
-            if (problem != SubUrlProblem.Missing)
+            if (problem != SubUrlProblem.Empty)
                 AppLog.Write(SubscriptionKey.LogLine(false, problem));
             return null;
         }
@@ -337,7 +337,7 @@ namespace Sylevik.App
                 SubUrlProblem problem = SubscriptionKey.Inspect(manualSubUrl, out canonical);
                 if (problem == SubUrlProblem.None)
                     return canonical;
-                if (problem != SubUrlProblem.Missing)
+                if (problem != SubUrlProblem.Empty)
                 {
                     // Ручной адрес не прошёл проверку — молча откатиться к аккаунтному
                     // URL нельзя, но и отдавать заведомо нерабочий адрес незачем.
@@ -538,16 +538,16 @@ namespace Sylevik.App
                 _account = null;
                 ClearAccountSnapshot();
                 NoteTokenRevokedLocked();
-                // Only Retire raises the revoked barrier and rebinds telemetry as anonymous; any
+                // Only SignIn raises the revoked barrier and rebinds telemetry as anonymous; any
                 // other action only suspends the telemetry owner.
-                if (action == RevokeAction.Retire)
+                if (action == RevokeAction.SignIn)
                     RaiseRevokedBarrierLocked(sessionEnd);
                 try { _tokenStore.Delete(); }
                 catch (Exception e) { AppLog.Write("client_token_delete_fail " + e.GetType().Name); }
                 if (_telemetry != null)
                 {
                     _telemetry.ForbidAnonymousAdoption();
-                    if (action == RevokeAction.Retire)
+                    if (action == RevokeAction.SignIn)
                         BindTelemetry(null, "anonymous");
                     else
                         SuspendTelemetryOwner();
