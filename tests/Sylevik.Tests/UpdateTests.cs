@@ -171,5 +171,28 @@ namespace Sylevik.Tests
             Assert.False(UpdateChecker.VerifyFileSha256(path, ""));
             File.Delete(path);
         }
-    }
+    
+        [Fact]
+        public void ManifestBodyDecidesWhetherAnUpdateIsOffered()
+        {
+            string body = "{\"version\":\"1.4.140\",\"url\":\"https://backend.example/app/v1/update/blob/ab\",\"sha256\":\"ab\",\"mandatory\":true,\"notes\":\"\",\"releasedAt\":\"2026-12-01T00:00:00Z\"}";
+            using (var server = new ListenerServer(seen => seen.PathAndQuery.Contains("channel=stable")
+                ? ListenerServer.Json(200, body) : new ListenerServer.Reply { Status = 204 }))
+            {
+                var api = new TrialApi(server.BaseUrl, "hw1", "legacy/1.4.132");
+                UpdateManifest manifest = api.GetUpdateManifest("legacy", "x64", "stable");
+                Assert.Equal("/app/v1/update/manifest?build=legacy&arch=x64&channel=stable", server.Requests[0].PathAndQuery);
+                Assert.True(manifest.Mandatory);
+                Assert.Equal(UpdateCheckOutcome.Available, UpdateNoticePolicy.Classify("1.4.132", manifest.Version));
+                Assert.True(UpdateDownloadPolicy.IsTrustedDownloadUrl(manifest.Url, "https://backend.example", BackendEndpoints.Instance));
+                Assert.Equal("Обновить до 1.4.140", UpdateMenuPolicy.Title(manifest.Version, false, false));
+                Assert.Equal(UpdateMenuAction.Downloading, UpdateMenuPolicy.Resolve(manifest.Version, false, true));
+                Assert.Equal(UpdateCheckOutcome.UpToDate, UpdateNoticePolicy.Classify("1.4.140", manifest.Version));
+
+                // Nothing published for this channel: no manifest, nothing offered.
+                Assert.Null(api.GetUpdateManifest("legacy", "x64", "beta"));
+                Assert.Null(UpdateMenuPolicy.BadgeText(null, false));
+            }
+        }
+}
 }
