@@ -101,5 +101,66 @@ namespace Sylevik.Tests
             old.Restore(store.ToJson(), null, now.AddDays(31), false);
             Assert.True(old.IsEmpty);
         }
+        private static BroadcastNotice Element(string id, string created, string display, string repeat, string button)
+        {
+            return BroadcastNotice.ParseElement(Json.Parse("{\"id\":\"" + id + "\",\"kind\":\"broadcast\",\"category\":\"service\",\"createdAt\":\"" + created + "\","
+                + "\"data\":{\"title\":\"t\",\"display\":\"" + display + "\",\"repeat\":\"" + repeat + "\"" + (button == null ? "" : ",\"button\":" + button) + "}}"), null);
+        }
+
+        [Fact]
+        public void DeskShowsEachWindowOnceAndWaitsForTheOfferOfAnOfferWindow()
+        {
+            DateTime launch = new DateTime(2026, 10, 1, 8, 0, 0, DateTimeKind.Utc);
+            DateTime now = launch.AddMinutes(1);
+            List<BroadcastNotice> notices = new List<BroadcastNotice>
+            {
+                Element("m1", "2026-09-29T09:00:00Z", "modal", "once", null),
+                Element("o1", "2026-09-30T09:00:00Z", "modal", "daily", "{\"label\":\"Скидка\",\"action\":\"offer\",\"campaignId\":\"c1\"}"),
+                Element("b1", "2026-09-30T10:00:00Z", "banner", "once", null),
+            };
+            BroadcastDesk desk = new BroadcastDesk(launch);
+            BroadcastApplyResult applied = desk.Apply(notices, true, now, "owner1");
+            Assert.True(applied.Changed);
+            Assert.Equal(3, applied.Current.Count);
+
+            BroadcastModalDecision first = desk.DecideModal(now, true, true);
+            Assert.Equal(BroadcastModalVerdict.Show, first.Verdict);
+            Assert.Equal("m1", first.Notice.Id);
+            desk.NoteModalShown(first.Notice, now);
+
+            BroadcastModalDecision second = desk.DecideModal(now, true, true);
+            Assert.Equal(BroadcastModalVerdict.AwaitsOffer, second.Verdict);
+            Assert.True(desk.ModalAwaitsOffer);
+            Assert.Contains("c1", desk.OfferCampaignsHeld(now, true));
+
+            desk.LiveOffer = new OfferInfo { CampaignId = "c1", DiscountPercent = 50, ValidUntilUtc = now.AddDays(2) };
+            desk.LiveOfferAsOfUtc = now;
+            BroadcastModalDecision third = desk.DecideModal(now, true, true);
+            Assert.Equal(BroadcastModalVerdict.Show, third.Verdict);
+            desk.NoteModalShown(third.Notice, now);
+            Assert.Contains("c1", desk.OfferShownThisLaunch);
+            Assert.Equal(BroadcastModalVerdict.None, desk.DecideModal(now, true, true).Verdict);
+
+            Assert.Equal("b1", desk.HomeBanner(now, true).Id);
+            Assert.True(desk.NoteBannerShown(desk.HomeBanner(now, true)));
+            Assert.False(desk.NoteBannerShown(desk.HomeBanner(now, true)));
+
+            // The next launch: the once window stays shut; the offer ended, so its broadcast goes.
+            DateTime nextLaunch = now.AddDays(2);
+            BroadcastDesk next = new BroadcastDesk(nextLaunch);
+            next.Ledger.Restore(desk.Ledger.ToJson());
+            next.Store.Restore(desk.Store.ToJson(), null, nextLaunch, false);
+            next.LiveOffer = new OfferInfo { CampaignId = "c2", DiscountPercent = 30 };
+            next.LiveOfferAsOfUtc = nextLaunch;
+            List<StoredBroadcast> removed = next.JudgeOffers(nextLaunch);
+            Assert.Equal("o1", removed[0].Notice.Id);
+            Assert.Equal(BroadcastModalVerdict.None, next.DecideModal(nextLaunch, true, true).Verdict);
+
+            // An account boundary hides everything until the same owner is back.
+            Assert.True(next.Seal());
+            Assert.Empty(next.Current(nextLaunch));
+            Assert.True(next.Store.Adopt("owner1"));
+            Assert.NotEmpty(next.Current(nextLaunch));
+        }
     }
 }
