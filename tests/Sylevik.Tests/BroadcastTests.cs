@@ -101,6 +101,7 @@ namespace Sylevik.Tests
             old.Restore(store.ToJson(), null, now.AddDays(31), false);
             Assert.True(old.IsEmpty);
         }
+
         private static BroadcastNotice Element(string id, string created, string display, string repeat, string button)
         {
             return BroadcastNotice.ParseElement(Json.Parse("{\"id\":\"" + id + "\",\"kind\":\"broadcast\",\"category\":\"service\",\"createdAt\":\"" + created + "\","
