@@ -41,6 +41,15 @@ namespace Sylevik.App
             return form.Finish();
         }
 
+        // --ui-preview: "details" shows the details window of the service sample, anything else
+        // the launch window of the offer sample.
+        internal static BroadcastForm CreateForPreview(string mode)
+        {
+            return string.Equals(mode, "details", StringComparison.Ordinal)
+                ? Details(BroadcastView.PreviewService(), true)
+                : AtLaunch(BroadcastView.PreviewOffer(), true);
+        }
+
         internal static BroadcastForm Details(BroadcastNotice notice, bool actionable)
         {
             BroadcastForm form = new BroadcastForm(notice, actionable);
