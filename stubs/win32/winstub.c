@@ -56,3 +56,7 @@ HANDLE SelectObject(HANDLE hdc, HANDLE obj) { return obj; }
 int DeleteObject(HANDLE obj) { return 1; }
 int UpdateLayeredWindow(HANDLE hwnd, HANDLE hdc_dst, void *pt_dst, void *size, HANDLE hdc_src,
                         void *pt_src, uint32_t key, void *blend, uint32_t flags) { return 1; }
+
+/* Taskbar flash and system metrics: nothing flashes, every metric reads 0. */
+int FlashWindowEx(void *info) { return 1; }
+int GetSystemMetrics(int index) { return 0; }
