@@ -667,6 +667,8 @@ namespace Sylevik.App
                                     + coreIpRanges.V4.Count.ToString(CultureInfo.InvariantCulture));
                             // The core is launched with ConfigPath, so the config is written first.
                             File.WriteAllText(AppPaths.ConfigPath, config);
+                            // The previous failover step's core is stopped before this step's starts.
+                            if (_core.IsRunning) StopCore();
                             PrepareCoreLogRun(active, plan == null ? null : plan.DialAddress, config);
                             _core.Start(AppPaths.CoreExePath, AppPaths.ConfigPath, AppPaths.CoreLogPath, epoch);
                         }))
