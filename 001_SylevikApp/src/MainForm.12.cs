@@ -1170,6 +1170,15 @@ namespace Sylevik.App
                         _watchKillTick = 0;
                         _loopDetector.NodeSwitched();
                         _trayState.SetConnected(active);
+                        // The session's watches start from the verified step: torrent ports, the
+                        // uplink of a full tunnel, the node address and the owned probe.
+                        _torrentWatch.StartSession(connectedMode == ConnectionMode.FullTunnel ? coveredTorrentPorts : null);
+                        bool hasUplink = connectedMode == ConnectionMode.FullTunnel && plan != null
+                            && _attemptDirectRules.InterfaceIndex > 0;
+                        _sessionUplinkIndex = hasUplink ? plan.PhysicalInterfaceIndex : 0;
+                        _sessionUplinkAddress = hasUplink ? plan.DefaultRoute.InterfaceAddress : null;
+                        StartNodeAddressWatch(connectedMode, plan, active);
+                        _sessionOwnedProbeAllowed = connectedMode != ConnectionMode.FullTunnel || ownedProbeAllowed;
                         if (connectedMode == ConnectionMode.BrowserOnly)
                         {
                             StartProxyRechecks();

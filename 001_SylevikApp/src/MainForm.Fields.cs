@@ -724,7 +724,6 @@ namespace Sylevik.App
                 _modeFallbackReason = null;
                 _modeFallbackDiagnosis = null;
             }
-            _torrentWatch.StartSession(null);
             _loopDetector.OnVerifiedConnect(DateTime.UtcNow);
             _persistSeries.OnConnected(DateTime.UtcNow);
             SetState(ConnectionState.Connected, "Подключено");
