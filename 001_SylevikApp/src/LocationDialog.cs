@@ -127,6 +127,14 @@ namespace Sylevik.App
             HideShellScroll();
         }
 
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            // The picker is a form of its own; a modal loop that disables the other open forms
+            // (Mono's does) must leave the picker inside this dialog usable.
+            _picker.Enabled = true;
+        }
+
         /// <summary>
         /// Keeps the shell's own content area at zero height and hidden, so only the picker shows
         /// in the body. This is repeated after every screen change.
