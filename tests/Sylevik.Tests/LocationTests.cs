@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Windows.Forms;
+using Sylevik.App;
+using Sylevik.App.Ui;
 using Sylevik.Core;
 using Xunit;
 
@@ -219,6 +222,48 @@ namespace Sylevik.Tests
             Assert.Equal(LocationRequestProblem.None,
                 new LocationRequest { Country = "Чили", Kind = LocationReasonKind.Games }.Problem);
             Assert.Equal("cl", LocationCountryNames.CodeOf(" чили "));
+        }
+
+        [Fact]
+        public void CountryIsChosenInTheModalLocationDialog()
+        {
+            var model = new LocationPickerModel
+            {
+                Catalog = ServerLocations.ParseCatalog(
+                    "{\"locations\":[{\"code\":\"de\",\"nameRu\":\"Германия\"},{\"code\":\"nl\",\"nameRu\":\"Нидерланды\"}]}")
+            };
+            using (var dialog = new LocationDialog(model))
+            {
+                string chosen = null;
+                bool usable = false;
+                dialog.Picker.LocationChosen += (s, e) => chosen = e.Code;
+                dialog.Shown += delegate
+                {
+                    dialog.BeginInvoke((MethodInvoker)delegate
+                    {
+                        LocationTile tile = FindTile(dialog.Picker, "nl");
+                        usable = tile != null && tile.Enabled;
+                        if (usable) tile.PerformClickForTest();
+                        dialog.Close();
+                    });
+                };
+                dialog.ShowDialog();
+
+                Assert.True(usable);
+                Assert.Equal("nl", chosen);
+            }
+        }
+
+        private static LocationTile FindTile(Control parent, string code)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                var tile = child as LocationTile;
+                if (tile != null && (tile.Tag as string) == code) return tile;
+                tile = FindTile(child, code);
+                if (tile != null) return tile;
+            }
+            return null;
         }
     }
 }
