@@ -88,6 +88,7 @@ namespace Sylevik.App.Ui
             Wallet,
             Warning,
             Wrench,
+            X,
             Zap,
         }
 
