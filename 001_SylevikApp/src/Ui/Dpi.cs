@@ -87,10 +87,14 @@ namespace Sylevik.App.Ui
         }
 
         // A screen built in design units is scaled once to device pixels: bounds of the control
-        // and all its children. Fonts are in points and scale by themselves.
+        // and all its children. Fonts are in points and scale by themselves. A form's own
+        // automatic scaling is turned off, so the tree is not scaled a second time when its
+        // handle is made.
         public static void ApplyDesignScale(Control control)
         {
             if (control == null) return;
+            ContainerControl container = control as ContainerControl;
+            if (container != null) container.AutoScaleMode = AutoScaleMode.None;
             float f = Factor(control);
             if (f <= 1.0001f && f >= 0.9999f) return;
             control.Scale(new SizeF(f, f));
