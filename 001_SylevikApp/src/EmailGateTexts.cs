@@ -262,6 +262,8 @@ namespace Sylevik.App
         X2, // expiring
         S1, // suspended
         R2, // restarting
+        V1,
+        V2, // traffic used up (V2 on a trial)
     }
 
     // Tiebreak after "larger price_month wins": "best_value" (max) vs
@@ -340,6 +342,7 @@ namespace Sylevik.App
         FullPrice,   // exact catalogue price
         WithOffer,   // offer repricing applies
         NeedsClaim,  // usable offer only: claim first, then pay
+        Refuse,      // the offer is gone or stale: no payment at this price
     }
 
     internal static class SideNavTexts

@@ -304,9 +304,12 @@ namespace Sylevik.App
                 {
                     crashedDuringConnect = _crashedDuringConnect;
                     crashKind = _crashKind;
-                    resumePending = _resumeCircle;
+                    // A circle the last attempt stopped on its time budget left its tried keys
+                    // with that attempt's failover policy; this attempt continues the circle.
+                    List<string> remembered = _failover == null ? null : _failover.Remembered;
+                    resumePending = _resumeCircle || remembered != null;
                     loopCircleNext = _loopCircleNext;
-                    resumeTriedKeys = _resumeTriedKeys;
+                    resumeTriedKeys = _resumeTriedKeys ?? remembered;
                     _trayState.SetConnecting();
                 }))
                 {
@@ -440,7 +443,7 @@ namespace Sylevik.App
                     circleStartTick += entryPause;
                     // Не подключаться «сквозь» идущую установку обновления.
                     UpdateFilesWaitOutcome engineGate = WaitForInstallFilesIfSetupRunning(epoch);
-                    if (engineGate == UpdateFilesWaitOutcome.CancelConnect)
+                    if (engineGate == UpdateFilesWaitOutcome.Cancelled)
                     {
                         return;
                     }
@@ -466,12 +469,12 @@ namespace Sylevik.App
                     bool sessionBlocked = false;
                     TunnelPlan plan = null;
                     bool ownedProbeAllowed = true;
-                    List<string> ownedProbeIps = new List<string>();
+                    IList<string> ownedProbeIps = new List<string>();
                     VerifyResult verify = null;
                     IList<int> coveredTorrentPorts = null;
                     bool tunPrepareFailed = false;          // ошибка подготовки маршрутов — к отдельной проверке
                     string hurriedWhy = null;
-                    List<ProbeTarget> stepP3Targets = null;
+                    IList<ProbeTarget> stepP3Targets = null;
                     // subUrl is null when the account call threw and a cached body was used, so
                     // the manual URL stands in for building probe hosts.
                     string[] probeHosts = ApiBypassGuard.Session.Filter(VerifyPolicy.BuildProbeHosts(
@@ -506,7 +509,7 @@ namespace Sylevik.App
                             try
                             {
                                 int stepNodeStart = Environment.TickCount;
-                                TunnelAddressResolution resolved;
+                                NodeAddressResult resolved;
                                 try
                                 {
                                     addresses.Resolve("probe.tunnel.example", probeHosts);
@@ -539,7 +542,7 @@ namespace Sylevik.App
                                 }
                                 // A null plan ends the attempt without a message.
                                 plan = RunConnectOperation(epoch,
-                                    delegate { return NetworkRoutes.PrepareForDial(resolved); });
+                                    delegate { return NetworkRoutes.PrepareForDial(resolved); }, null);
                                 if (plan == null)
                                 {
                                     return;
@@ -598,7 +601,7 @@ namespace Sylevik.App
                     {
                         // A TUN session left from an earlier step is stopped before the
                         // browser-only core starts.
-                        if (mode == ConnectionMode.BrowserOnly && _tunState != TunSessionState.Idle)
+                        if (mode == ConnectionMode.BrowserOnly && _tunState != TunSessionState.None)
                         {
                             // Откат с полного на браузерный: поднятый TUN гасим до проверки.
                             StopTunnel(TunStopReasonBrowserOnly);
@@ -621,7 +624,7 @@ namespace Sylevik.App
                                     _attemptDirectRules.Active, bypass) ? "1" : "0"));
                         }
                         string coreIpRangesLine;
-                        IList<string> coreIpRanges = IpRangesForCoreStart(mode, bypass,
+                        IpRangesSnapshot coreIpRanges = IpRangesForCoreStart(mode, bypass,
                             plan == null ? null : plan.DefaultRoute.InterfaceAddress,
                             plan == null ? 0 : plan.PhysicalInterfaceIndex,
                             out coreIpRangesLine);
@@ -661,7 +664,7 @@ namespace Sylevik.App
                             }
                             AppLog.Write(coreIpRanges == null ? "bypass_ip.txt (pfsense): пусто"
                                 : "bypass_ip.txt (pfsense): в core-range добавлено IP-префиксов "
-                                    + coreIpRanges.Count.ToString(CultureInfo.InvariantCulture));
+                                    + coreIpRanges.V4.Count.ToString(CultureInfo.InvariantCulture));
                             // The core is launched with ConfigPath, so the config is written first.
                             File.WriteAllText(AppPaths.ConfigPath, config);
                             PrepareCoreLogRun(active, plan == null ? null : plan.DialAddress, config);
@@ -689,7 +692,7 @@ namespace Sylevik.App
                         }
                         LocalPortWaitReport coreWait = new LocalPortWaitReport();
                         LocalPortWait wait = WaitForCoreReady(mode, coreReadyBudgetMs, epoch, coreWait);
-                        bool coreReady = wait == LocalPortWait.Ready;
+                        bool coreReady = wait == LocalPortWait.Open;
                         int coreWaitMs = Environment.TickCount - coreWaitStart;
                         AppLog.Write("connect_phase seq=" + epoch.ToString(CultureInfo.InvariantCulture)
                             + " phase=core_ready status=" + (coreReady ? "ok" : "fail")
@@ -712,7 +715,7 @@ namespace Sylevik.App
                                 AbortStaleAttempt(epoch);
                                 return;
                             }
-                            coreReady = wait == LocalPortWait.Ready;
+                            coreReady = wait == LocalPortWait.Open;
                         }
 
                         // A core that never became ready ends the whole attempt instead of moving
@@ -731,7 +734,7 @@ namespace Sylevik.App
                                 coreReadyBudgetMs, connectSource, coreWait));
                             _telemetry.Track("core_start_fail", "error", CoreReadyReport.Message(wait), null, coreLogTail);
                             WriteCoreTailLines(ReadCoreRunTailForWire());
-                            if (wait == LocalPortWait.LoopbackBlocked)
+                            if (wait == LocalPortWait.Blocked)
                             {
                                 FailUnlessStale(epoch, CoreFailureDiagnosis.DescribeLoopbackBlocked());
                                 return;
@@ -828,7 +831,7 @@ namespace Sylevik.App
                         ConnectVerifier verifier = ConnectVerifier.ForPlan(shared, delegate
                         {
                             return !IsStale(epoch)
-                                && (_tunState == TunSessionState.Running || _checkPageRunning > 0);
+                                && (_tunState == TunSessionState.Attached || _checkPageRunning > 0);
                         });
                         verifier.Hurried = hurriedWhy != null;
                         verify = verifier.Run();
@@ -999,7 +1002,7 @@ namespace Sylevik.App
                             && TunSuspectPolicy.AllNodesFailedMakesSuspect(_tally, lcDirect)
                             && TunSuspectPolicy.AllNodesFailedMakesSuspect(_causes, lcDirect))
                         {
-                            RunConnectOperation(epoch, delegate { MarkTunSuspect(); });
+                            RunConnectOperation(epoch, delegate { MarkTunSuspect("all_nodes_failed"); });
                         }
                         bool freshKeyFail = VerifyPolicy.LooksLikeFreshKey(_causes, _keySeenS);
                         // A key from a cached or stale body is not trusted when choosing the
@@ -1022,7 +1025,7 @@ namespace Sylevik.App
                             Denied = deniedAccess != SubscriptionDeniedCard.None,
                             FreshKey = freshKeyFail,
                             TlsIntercept = tlsIntercept
-                        }, ref locStopLine);
+                        }, out locStopLine);
                         // The denial check runs after Decide, so a denial wins over the location
                         // fallback.
                         if (deniedAccess != SubscriptionDeniedCard.None)
@@ -1057,7 +1060,7 @@ namespace Sylevik.App
                         {
                             return;
                         }
-                        bool localCause = failCard == AllNodesFailedCard.LocalCause;
+                        bool localCause = failCard == AllNodesFailedCard.Network;
                         OnCurrentUi(epoch, delegate { HandleAllNodesFailed(failText, localCause); });
                         return;
                     }

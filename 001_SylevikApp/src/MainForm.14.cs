@@ -228,7 +228,7 @@ namespace Sylevik.App
             {
                 _tunState = TunSessionState.Starting;
                 return _tun.BeginStart(TunExePath, _sessionPorts.Socks, _attemptDirectRules);
-            });
+            }, null);
             // A null preparation means the attempt was superseded. PrepareStart also gets the
             // staleness check so it can stop early.
             if (preparation == null || !_tun.PrepareStart(preparation, () => IsStale(epoch)))
@@ -261,7 +261,7 @@ namespace Sylevik.App
                     if (IsStale(epoch)) return;
                     if (AdapterWaitHintPolicy.HintAt(
                         Environment.TickCount - waitTick, firstTime)
-                        == AdapterWaitHint.Wizard)
+                        == AdapterWaitHint.LongWait)
                         OnCurrentUi(epoch, () => SetStatusHint(
                             "Windows создаёт сетевое подключение — иногда это занимает до минуты"));
                 }, null, ProxyGuardIntervalMs, System.Threading.Timeout.Infinite)
@@ -495,13 +495,13 @@ namespace Sylevik.App
                 () => _connectPhaseForDiag = "restart_browser_only")) return;
             var report = new LocalPortWaitReport();
             var portWait = WaitForCoreReady(ConnectionMode.BrowserOnly, coreBudgetMs, epoch, report);
-            if (portWait != LocalPortWait.Ready)
+            if (portWait != LocalPortWait.Open)
             {
                 string summary = "core did not open its local port after restart "
                     + CoreReadyReport.ProbeSummary(portWait, report);
                 // A blocked loopback gets its own exception type so callers can tell it from an
                 // ordinary readiness timeout.
-                if (portWait == LocalPortWait.LoopbackBlocked)
+                if (portWait == LocalPortWait.Blocked)
                     throw new CoreLoopbackBlockedException(summary);
                 throw new IOException(summary);
             }

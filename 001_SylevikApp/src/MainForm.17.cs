@@ -56,11 +56,11 @@ namespace Sylevik.App {
                 // The effective source is computed before the first-check flag below changes, so
                 // the first successful check still sees itself as first.
                 string effectiveSource = UpdateCheckSchedule.EffectiveSource(source, _updateFirstCheckDone, userAsked);
-                if (outcome != UpdateCheckOutcome.Failed) {
+                if (outcome != UpdateCheckOutcome.NoManifest) {
                     // Результат показали — дальше проверка уже не «первая».
                     _updateFirstCheckDone = true;
                 }
-                if (outcome == UpdateCheckOutcome.Failed) {
+                if (outcome == UpdateCheckOutcome.NoManifest) {
                     AppLog.Write("update_check: no manifest (source=" + source + ")");
                     OnUi(delegate {
                         NoteStartupUpdateCheckFailed();
@@ -333,7 +333,7 @@ namespace Sylevik.App {
                 ReleaseDocument document = result.Document;
                 // Only a single-file classic setup is accepted. Any other release shape is treated
                 // the same as having no update.
-                if (document.Kind != ReleaseKind.ClassicSetup || document.Files.Count != 1) {
+                if (document.Kind != ReleaseKind.Installer || document.Files.Count != 1) {
                     AppLog.Write("signed update: релиз вида " + document.Kind + " с " + document.Files.Count + " файлами эта сборка ставить не умеет");
                     return null;
                 }
@@ -374,7 +374,7 @@ namespace Sylevik.App {
                 AppLog.Write("silent_attempt_read_fail " + e.GetType().Name + ": " + e.Message);
                 // If the attempt record can't be read, the installer is started anyway rather than
                 // blocking a mandatory update.
-                return InstallerLaunch.Start;
+                return InstallerLaunch.Allow;
             }
         }
 
@@ -485,11 +485,11 @@ namespace Sylevik.App {
             bool mandatory = UpdateNoticePolicy.ShouldInstallMandatory(manifest.Mandatory, source, _state == ConnectionState.Connected);
             if (mandatory) {
                 InstallerLaunch decision = DecideInstallerLaunch(manifest.Version);
-                if (decision == InstallerLaunch.Abandon) {
+                if (decision == InstallerLaunch.SkipCooldown) {
                     AppLog.Write(UpdateRetryPolicy.DecisionLine(decision, manifest.Version, SilentAttemptCountSafe()));
                     return;
                 }
-                if (decision == InstallerLaunch.ShowQuestion) {
+                if (decision == InstallerLaunch.AskHuman) {
                     AppLog.Write(UpdateRetryPolicy.DecisionLine(decision, manifest.Version, SilentAttemptCountSafe()));
                     // Here the retry policy turns a silent install into an ordinary question. The
                     // mandatory flag on the manifest itself is left as it was.

@@ -27,7 +27,7 @@ namespace Sylevik.App
 			}
 			// An exit the policy does not confirm as a session end is only logged, and no cleanup
 			// is queued.
-			if (!SessionEndPolicy.ChildExitLatchesSessionEnd(ProcessExitKind.Unexpected, exitCode, SystemShuttingDown())) {
+			if (!SessionEndPolicy.ChildExitLatchesSessionEnd(ProcessExitKind.Crash, exitCode, SystemShuttingDown())) {
 				AppLog.Write(who + "_exit session_end_unconfirmed code=" + FormatExitCode(exitCode));
 				return;
 			}
@@ -317,7 +317,7 @@ namespace Sylevik.App
 		{
 			return link => {
 				var round = FastCheckFor(epoch);
-				return round != null ? round.MarkOf(link) : ReachMark.Untested;
+				return round != null ? round.MarkOf(link) : ReachMark.None;
 			};
 		}
 
@@ -385,7 +385,7 @@ namespace Sylevik.App
 					counts,
 					waitedMs,
 					FastCheckVerdict.PositionOf(body, node),
-					hasMap ? round.MarkOf(node) : ReachMark.Untested,
+					hasMap ? round.MarkOf(node) : ReachMark.None,
 					reordered,
 					hasMap && round.Reused,
 					FastCheckInPersist(epoch),
@@ -475,7 +475,7 @@ namespace Sylevik.App
 			return new FastCheckVerdict(
 				counts.Fc,
 				waitedMs,
-				round == null ? ReachMark.Untested : round.MarkOf(active),
+				round == null ? ReachMark.None : round.MarkOf(active),
 				FastCheckVerdict.PositionOf(body, active));
 		}
 
@@ -619,7 +619,7 @@ namespace Sylevik.App
 
 		private void RecheckNodeAddressAfterRefresh(SessionRefreshAction action)
 		{
-			if (action == SessionRefreshAction.None) {
+			if (action == SessionRefreshAction.KeepSession) {
 				RecheckNodeAddress(EmailGateReasonRefresh);
 			}
 		}
@@ -658,7 +658,7 @@ namespace Sylevik.App
 				var resolved = ResolveNodeAddressSet(session.Link.Host);
 				IList<string> second = null;
 				var result = NodeAddressDrift.Judge(session.Live, resolved, null);
-				if (result == DriftResult.NeedsSecondOpinion) {
+				if (result == DriftResult.Suspect) {
 					second = SecondOpinionOf(session.Link.Host);
 					result = NodeAddressDrift.Judge(session.Live, resolved, second);
 				}
@@ -670,7 +670,7 @@ namespace Sylevik.App
 				}
 				WriteGatedHourly("node_addr_check",
 					NodeAddressDrift.CheckLine(session.Link.Host, result, session.Reason));
-				if (result == DriftResult.NeedsSecondOpinion) {
+				if (result == DriftResult.Suspect) {
 					chained = true;
 					ScheduleNodeAddressConfirm(session);
 				} else if (NodeAddressDrift.IsMoved(result)) {
@@ -757,12 +757,12 @@ namespace Sylevik.App
 				return false;
 			}
 			// A carrier the runner skipped is still treated as reachable.
-			var step = FastCheckRound.IsSkipped(link) && reach.Tcp == ReachStep.NotReached
-				? ReachMark.Good
+			var step = FastCheckRound.IsSkipped(link) && reach.Tcp == ReachStep.Skipped
+				? ReachMark.Ok
 				: reach.Mark;
 			// A new address that fails the probe keeps the current connection, and the drift is
 			// only logged.
-			if (NodeAddressDrift.AfterNewCheck(step) == DriftMove.Stay) {
+			if (NodeAddressDrift.AfterNewCheck(step) == DriftMove.Hold) {
 				AppLog.Write(NodeAddressDrift.NewUnreachableLine(
 					link.Host, reach.Tcp, reach.Tls));
 				return false;
@@ -818,7 +818,7 @@ namespace Sylevik.App
 						return;
 					}
 					int waited = Environment.TickCount - confirmTick;
-					bool quiet = decision == DriftMove.Suppress;
+					bool quiet = decision == DriftMove.MoveQuiet;
 					// Only the callback that wins this swap disposes the watch, releases the busy
 					// flag and posts the move, so a move is issued at most once per watch.
 					if (!ReferenceEquals(Interlocked.CompareExchange(

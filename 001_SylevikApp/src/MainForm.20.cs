@@ -421,7 +421,7 @@ namespace Sylevik.App
             // cleanup budget applies only while the tunnel is running; otherwise it is 0.
             await QueueSessionCleanup(TunStopReasonShutdown, true,
                 true,
-                _tunState == TunSessionState.Running ? 4500 : 0)
+                _tunState == TunSessionState.Attached ? 4500 : 0)
                 .ConfigureAwait(false);
             try { TunProcess.KillOrphans(); } catch (Exception) { }
             if (_pulse != null) _pulse.Stop();
@@ -599,7 +599,7 @@ namespace Sylevik.App
                         MeRefresh refresh = _api.TryGetMe(token);
                         // A 401 ends the refresh and forgets the token for this epoch; retrying
                         // with the same token would fail again.
-                        if (refresh.Kind == MeRefreshKind.BadToken)
+                        if (refresh.Kind == MeRefreshKind.Unauthorized)
                         {
                             AppLog.Write("payment_refresh: /me 401, session dropped");
                             ForgetClientToken(token, accountEpoch,
@@ -751,7 +751,7 @@ namespace Sylevik.App
         protected override void OnActivated(EventArgs e)
         {
             base.OnActivated(e);
-            TryBrowserExtRecheck(BrowserRecheckSource.Activated);
+            TryBrowserExtRecheck(BrowserRecheckSource.Focus);
             MaybePromptBroadcast();
             MaybeShowEndedSessions();
             AskParkedUpdate();

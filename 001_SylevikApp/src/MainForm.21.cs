@@ -115,7 +115,7 @@ namespace Sylevik.App
                 switch (decision.Verdict)
                 {
                     case TrialPaywallVerdict.Open:
-                        if (decision.Target == TrialPaywallTarget.Broadcast)
+                        if (decision.Target == TrialPaywallTarget.Offer)
                         {
                             var broadcastOffer = LiveOfferForPaywall();
                             var wallet = BroadcastCountsTrialPaywall(broadcastOffer?.CampaignId);
@@ -130,10 +130,10 @@ namespace Sylevik.App
                         }
                         else OpenTrialPaywallAuto(decision.Target);
                         break;
-                    case TrialPaywallVerdict.MarkOnly:
+                    case TrialPaywallVerdict.Counted:
                         MarkTrialPaywall(decision.Source, decision.Target);
                         break;
-                    case TrialPaywallVerdict.Defer:
+                    case TrialPaywallVerdict.Deferred:
                         break;
                     default:
                         // Trial-ended is tried first, and last-day is considered only when
@@ -141,9 +141,9 @@ namespace Sylevik.App
                         // per check.
                         var triNotice = new TrialNoticeInput { Status = state, DaysLeft = _account?.DaysLeft ?? 0, ExpireAtUtc = expireAt, NowUtc = DateTime.UtcNow, ClockSkewS = _account?.ServerClockSkewS, Key = key, Marks = marks, Attempts = _trialEndedAttempts, ManualKey = manualKey, Preview = preview, Connecting = connecting, BlockSeen = _trialBlockSeen, MsSinceLastBalloon = MsSinceLastBalloon() };
                         var endedReason = TrialNoticePolicy.EndedReason(triNotice);
-                        if (endedReason == null) ShowTrialBalloon(TrialNoticeKind.TrialEnded, key.Value);
-                        else if (endedReason == "attempts" && (marks & TrialNoticeMarks.EndedChecked) == 0)
-                            GiveUpTrialBalloon(TrialNoticeKind.TrialEnded, key.Value);
+                        if (endedReason == null) ShowTrialBalloon(TrialNoticeKind.Ended, key.Value);
+                        else if (endedReason == "attempts" && (marks & TrialNoticeMarks.Ended) == 0)
+                            GiveUpTrialBalloon(TrialNoticeKind.Ended, key.Value);
                         else
                         {
                             // The same input is reused, but with the last-day counter, because
@@ -151,7 +151,7 @@ namespace Sylevik.App
                             triNotice.Attempts = _trialLastDayAttempts;
                             var lastDayReason = TrialNoticePolicy.LastDayReason(triNotice);
                             if (lastDayReason == null) ShowTrialBalloon(TrialNoticeKind.LastDay, key.Value);
-                            else if (lastDayReason == "attempts" && (marks & TrialNoticeMarks.LastDayChecked) == 0)
+                            else if (lastDayReason == "attempts" && (marks & TrialNoticeMarks.LastDay) == 0)
                                 GiveUpTrialBalloon(TrialNoticeKind.LastDay, key.Value);
                             else if (lastDayReason == "clock" && !_trialClockSkipLogged)
                             {
@@ -192,7 +192,7 @@ namespace Sylevik.App
 
         private void NoteTrialBalloonShown(TrayNoticeKind trayKind)
         {
-            var kind = trayKind == TrayNoticeKind.TrialLastDay ? TrialNoticeKind.LastDay : TrialNoticeKind.TrialEnded;
+            var kind = trayKind == TrayNoticeKind.TrialLastDay ? TrialNoticeKind.LastDay : TrialNoticeKind.Ended;
             var key = TrialNoticeKey();
             // Idempotent. A null key or an existing mark means the shown event was already
             // recorded, or cannot be recorded.
@@ -213,7 +213,7 @@ namespace Sylevik.App
             // click.
             _trialBalloonPending = TrayNoticeKind.None;
             NoteTrialBalloonShown(trayKind);
-            var kind = trayKind == TrayNoticeKind.TrialLastDay ? TrialNoticeKind.LastDay : TrialNoticeKind.TrialEnded;
+            var kind = trayKind == TrayNoticeKind.TrialLastDay ? TrialNoticeKind.LastDay : TrialNoticeKind.Ended;
             AppLog.Write("trial_notice_click kind=" + TrialNoticePolicy.KindText(kind));
         }
 
@@ -251,7 +251,7 @@ namespace Sylevik.App
                 AppLog.Write("paywall_auto shown=0 source=" + source + " reason=broadcast");
                 return;
             }
-            var target = LiveOfferForPaywall() != null ? TrialPaywallTarget.Broadcast : TrialPaywallTarget.Tariffs;
+            var target = LiveOfferForPaywall() != null ? TrialPaywallTarget.Offer : TrialPaywallTarget.Plans;
             MarkTrialPaywall(source, target);
             // The mark is written before the form opens, so a check that re-enters while the form
             // opens already sees PaywallShown.
@@ -267,12 +267,12 @@ namespace Sylevik.App
         {
             var key = TrialNoticeKey();
             var keyText = key.HasValue ? TrialNoticePolicy.KeyText(key.Value) : "-";
-            WriteTrialMark(TrialNoticeMarks.PaywallShown);
+            WriteTrialMark(TrialNoticeMarks.Paywall);
             // Showing the paywall settles the trial-ended notice. It is recorded as not shown for
             // reason "paywall", only once per key.
-            if ((TrialMarks() & TrialNoticeMarks.EndedChecked) == 0)
+            if ((TrialMarks() & TrialNoticeMarks.Ended) == 0)
             {
-                WriteTrialMark(TrialNoticeMarks.EndedChecked);
+                WriteTrialMark(TrialNoticeMarks.Ended);
                 AppLog.Write("trial_notice kind=ended shown=0 reason=paywall key=" + keyText);
                 TrackSubNotice("trial_ended", false, "paywall", SubscriptionNoticePolicy.DaysLeft(AccountExpiresAtUtc(), DateTime.UtcNow));
             }
@@ -281,7 +281,7 @@ namespace Sylevik.App
 
         private void OpenTrialAddress(TrialPaywallTarget target)
         {
-            if (target == TrialPaywallTarget.Broadcast)
+            if (target == TrialPaywallTarget.Offer)
             {
                 var offer = LiveOfferForPaywall();
                 // The promotion opens only when no payment flow or offer form is active. Otherwise
@@ -402,7 +402,7 @@ namespace Sylevik.App
                 if (n.Kind == ServiceNoticeKind.Trial) { _stripNotice = n; UpdatePlanStrip(); }
                 if (!TrialNoticesEnabled()) { TrackSubNotice(notKind, false, "preview", daysLeft); continue; }
                 balloonSent = true;
-                ShowTrayNotice(n.Kind == ServiceNoticeKind.Renew ? TrayNoticeKind.ServiceRenew : TrayNoticeKind.ServiceTrialEnding,
+                ShowTrayNotice(n.Kind == ServiceNoticeKind.SubscriptionExpiring ? TrayNoticeKind.SubscriptionExpiring : TrayNoticeKind.TrialLastDay,
                     SubscriptionNoticePolicy.Title(n, now), SubscriptionNoticePolicy.Body(n));
                 // The balloon stays pending until a confirm, a displace or a 20-second timeout
                 // settles it. Each path clears it, so exactly one telemetry event is sent per
@@ -464,7 +464,7 @@ namespace Sylevik.App
 
         private static ContentDoc BuildServiceNoticeCard(ServiceNotice notice, DateTime now)
         {
-            bool critical = notice.Kind == ServiceNoticeKind.Renew;
+            bool critical = notice.Kind == ServiceNoticeKind.SubscriptionExpiring;
         return new ContentDoc
             {
                 Id = "l:" + ServiceNotices.KindSlug(notice.Kind) + ":" + notice.Id, Ver = 1,

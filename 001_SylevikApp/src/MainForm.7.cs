@@ -87,7 +87,7 @@ namespace Sylevik.App
             {
                 _extNoticeShown = true;
                 AddModeNotice(HomeNoticeKind.BrowserExt, LineIcons.Glyph.Puzzle,
-                    BrowserExtensionPolicy.NoticeWarns(_browserExt) ? GlyphTone.Warn : GlyphTone.Info,
+                    BrowserExtensionPolicy.NoticeWarns(_browserExt) ? GlyphTone.Warn : GlyphTone.Brand,
                     "Сайты в браузере идут мимо Sylevik",
                     null,
                     OnExtNoticeClick);
@@ -253,12 +253,12 @@ namespace Sylevik.App
             catch (Exception e)
             {
                 AppLog.Write("browser_ext_fail " + e.GetType().Name);
-                // An unreadable scan becomes an Unknown/Unreadable verdict, so the window still
+                // An unreadable scan becomes an Unknown/ReadFailed verdict, so the window still
                 // opens with a diagnosis.
                 fresh = new BrowserExtensionVerdict
                 {
                     Holder = BrowserProxyHolder.Unknown,
-                    Why = BrowserCheckWhy.Unreadable
+                    Why = BrowserCheckWhy.ReadFailed
                 };
             }
             // The current verdict is captured once. The recheck and the returned description both
@@ -268,7 +268,7 @@ namespace Sylevik.App
             if (fresh != null)
             {
                 // The verdict is tagged as a fix-window snapshot before it is logged.
-                fresh.Source = BrowserCheckSource.FixSnapshot;
+                fresh.Source = BrowserCheckSource.Recheck;
                 LogBrowserExtVerdict(fresh);
                 BrowserExtensionVerdict answer = fresh;
                 bool keep = outcome.Keep;
@@ -356,7 +356,7 @@ namespace Sylevik.App
                 pressed);
             // The policy refused the change, for example while connecting or disconnecting. The
             // switch is put back to the state-driven position.
-            if (act == MainModeSwitchAction.None)
+            if (act == MainModeSwitchAction.Ignore)
             {
                 UpdateModeSwitch();
                 return;
@@ -1072,7 +1072,7 @@ namespace Sylevik.App
             // snapshot is non-null here, because IsFriendsCampaign needs a non-null campaign and
             // campaign is null whenever snapshot is.
             QuestParticipation party = snapshot.Participation;
-            if (party == null || party.State != QuestState.Eligible)
+            if (party == null || party.State != QuestState.Available)
             {
                 return;
             }

@@ -112,7 +112,7 @@ namespace Sylevik.App
                     break;
                 // No promo endpoint: the feed, stored copy and all images are dropped, and the
                 // next try waits 6 hours. The slot is redrawn only if a feed was on screen.
-                case PromoFetchKind.NotFound:
+                case PromoFetchKind.NoEndpoint:
                 {
                     bool had = _promoFeed != null;
                     _promoFeed = null;
@@ -298,8 +298,8 @@ namespace Sylevik.App
         {
             switch (screen)
             {
-                case PromoScreen.Quest: return _questTab;
-                case PromoScreen.Telegram: return _tgTab;
+                case PromoScreen.Referral: return _questTab;
+                case PromoScreen.Tg: return _tgTab;
                 default: return true;
             }
         }
@@ -338,7 +338,7 @@ namespace Sylevik.App
                 return null;
             // Financial slides exist only while a live offer is present and, when a campaign is
             // named, only for that campaign. Missing title and text are filled from the offer.
-            if (slide.Kind != PromoKind.Financial) return slide;
+            if (slide.Kind != PromoKind.Offer) return slide;
             OfferInfo offer = PromoLiveOffer(nowUtc);
             if (offer == null) return null;
             if (slide.OfferCampaign != null && slide.OfferCampaign != offer.CampaignId) return null;
@@ -558,16 +558,16 @@ namespace Sylevik.App
                 case PromoScreen.Plans:
                     OpenAccountScreen(AccountScreen.Plans, false, true);
                     break;
-                case PromoScreen.Quest:
+                case PromoScreen.Referral:
                     OpenQuest();
                     break;
-                case PromoScreen.Profile:
+                case PromoScreen.Support:
                     OpenAccountScreen(AccountScreen.Support, false, false);
                     break;
-                case PromoScreen.Android:
+                case PromoScreen.Devices:
                     OnAndroidPromoClick(MenuScreenSlug());
                     break;
-                case PromoScreen.Telegram:
+                case PromoScreen.Tg:
                     OpenTelegram();
                     break;
                 case PromoScreen.Offer:
@@ -586,7 +586,7 @@ namespace Sylevik.App
             // first, with the plan action passed along.
             bool trial = kind == PlanStripKind.E2 || kind == PlanStripKind.E3
                          || kind == PlanStripKind.T3;
-            PlanCtaAction action = trial ? PlanCtaAction.Take : PlanCtaAction.Pay;
+            PlanCtaAction action = trial ? PlanCtaAction.Plans : PlanCtaAction.Renew;
             OfferInfo offer = PromoLiveOffer(DateTime.UtcNow);
             if (offer != null)
             {
@@ -666,24 +666,24 @@ namespace Sylevik.App
             {
                 PromoSendResult result;
                 try { result = api.SendEvents(batch, token); }
-                catch (Exception) { result = PromoSendResult.Retry; }
+                catch (Exception) { result = PromoSendResult.RetryLater; }
                 OnUi(delegate
                 {
                     switch (result)
                     {
-                        case PromoSendResult.Retry:
+                        case PromoSendResult.RetryLater:
                             // A retried batch goes back in front so the order is kept, then the
                             // oldest events are trimmed back to the cap.
                             _promoQueue.InsertRange(0, batch);
                             while (_promoQueue.Count > PromoQueueCap) _promoQueue.RemoveAt(0);
                             break;
-                        case PromoSendResult.Stop:
+                        case PromoSendResult.NoEndpoint:
                             // Once the events endpoint is missing, events stay off for the rest of
                             // the session. A rejected batch is simply dropped.
                             _promoEventsOff = true;
                             AppLog.Write("promo: ручки событий нет — события не шлём");
                             break;
-                        case PromoSendResult.Reject:
+                        case PromoSendResult.Rejected:
                             AppLog.Write("promo: пакет событий отклонён (" + batch.Count + ")");
                             break;
                     }
@@ -713,7 +713,7 @@ namespace Sylevik.App
                 case "dots":
                     preview.Add(PromoDialog.PreviewSlide());
                     preview.Add(PreviewPromoSlide("family", "Тариф «Семейная» — для всей семьи", "devices", true, "Новое", PromoScreen.Plans));
-                    preview.Add(PreviewPromoSlide("support", "Поддержка прямо в программе", "chat", false, null, PromoScreen.Profile));
+                    preview.Add(PreviewPromoSlide("support", "Поддержка прямо в программе", "chat", false, null, PromoScreen.Support));
                     break;
                 case "gift":
                     preview.Add(PreviewPromoSlide("family", "Тариф «Семейная» — для всей семьи", "devices", true, "Новое", PromoScreen.Plans)); break;
@@ -736,8 +736,8 @@ namespace Sylevik.App
         {
             return new PromoSlide
             {
-                Id = id, Ver = 1, Kind = PromoKind.Promo,
-                Style = gift ? PromoTileStyle.Gift : PromoTileStyle.Normal,
+                Id = id, Ver = 1, Kind = PromoKind.Card,
+                Style = gift ? PromoTileStyle.Gift : PromoTileStyle.Surface,
                 Icon = icon, Title = title, Badge = badge,
                 Action = new PromoAction { Go = new PromoLink { Screen = screen } }
             };

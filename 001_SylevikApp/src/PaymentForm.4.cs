@@ -149,7 +149,7 @@ namespace Sylevik.App
             // primary to normal and reads as "open again".
             bool waitFollowUp = _openedInBrowser || _checking;
             _waitOpenButton.Kind = waitFollowUp
-                ? FlatButtonKind.Normal
+                ? FlatButtonKind.Secondary
                 : FlatButtonKind.Primary;
             _waitOpenButton.Font = Brand.FontButton;
             _waitOpenButton.Text = waitFollowUp ? WaitOpenAgainText : WaitOpenText;
@@ -370,8 +370,8 @@ namespace Sylevik.App
         private bool SignInOffered()
         {
             return SideNavPolicy.OffersSignIn(
-                PlanStripPolicy.For(_account, null, intentBack: false,
-                    remindersLeft: null, reminderDetails: false, wasTrial: WasTrial,
+                PlanStripPolicy.For(_account, null, signedOut: false,
+                    cheapestPerMonthRub: null, hasSession: false, wasTrial: WasTrial,
                     trialOffered: TrialOffer).Kind,
                 TrialOffer, Paywall);
         }

@@ -155,7 +155,7 @@ namespace Sylevik.App
         /// <summary>Подставить ответ о смене тарифа в превью (сервера там нет).</summary>
         internal void PreviewPlanChange(string family, PlanChangePreview answer)
         {
-            if (_planDoor == null) _planDoor = new PlanChangeDoor(accountState: null);
+            if (_planDoor == null) _planDoor = new PlanChangeDoor(account: null);
             // Learn must come before Put, so the door knows the offer's plan families before it is
             // given an answer.
             _planDoor.Learn(_retention.Offer);
@@ -455,11 +455,11 @@ namespace Sylevik.App
             // Шаг смены тарифа до платежа; null — ждём ответа сервера, оплата продолжится сама.
             PlanChangeStep? planStep = PlanStepAtPay(period, lineBeforePay);
             // Null means the answer is still pending, and ApplyPlanChangeAnswer will call Accept
-            // again. Fresh means the plan line changed since the user last saw it, so they must
+            // again. ShowLine means the plan line changed since the user last saw it, so they must
             // read it and press again.
-            if (!planStep.HasValue || planStep.Value == PlanChangeStep.Fresh) return; // ждём ответа или сначала показываем строку
+            if (!planStep.HasValue || planStep.Value == PlanChangeStep.ShowLine) return; // ждём ответа или сначала показываем строку
             if (!PaymentForm.ConfirmRepeatPay(this, false, null)) return;
-            bool downgradeConfirmed = planStep.Value == PlanChangeStep.Downgrade;
+            bool downgradeConfirmed = planStep.Value == PlanChangeStep.Confirm;
             // A downgrade confirmed here is passed on, so FinishPayment does not ask a second time
             // after the server replies.
             if (downgradeConfirmed && !_planDoor.ConfirmDowngrade(this, FamilyOfPeriod(period))) return;
@@ -554,7 +554,7 @@ namespace Sylevik.App
         private void LookUpPlanChange()
         {
             if (_billing == null || string.IsNullOrEmpty(_clientToken)) return; // превью, сервера нет
-            if (_planDoor == null) _planDoor = new PlanChangeDoor(accountState: null);
+            if (_planDoor == null) _planDoor = new PlanChangeDoor(account: null);
             var families = _planDoor.Learn(_retention.Offer);
             _planDoor.Ask(_billing, _clientToken, families,
                 (MethodInvoker action) => OnUi(delegate { action(); }),
@@ -627,7 +627,7 @@ namespace Sylevik.App
             {
                 // Without a server, token or known family, there is nothing to ask, and payment
                 // proceeds.
-                return PlanChangeStep.Proceed;
+                return PlanChangeStep.Pay;
             }
             if (!_planDoor.Asked(family))
             {
@@ -652,7 +652,7 @@ namespace Sylevik.App
             }
             RelayoutPlanLineIfChanged(); // строка под выбранный тариф, если обновилась
             PlanChangeStep step = _planDoor.Step(family, lineBefore);
-            if (step == PlanChangeStep.Fresh)
+            if (step == PlanChangeStep.ShowLine)
             {
                 AppLog.Write(PlanChangePolicy.LineFirstLogLine(_planDoor.Kind(family)));
             }
@@ -668,7 +668,7 @@ namespace Sylevik.App
             {
                 // The door may not exist if the lookup on show never ran, so it is built here from
                 // the offer.
-                _planDoor = new PlanChangeDoor(accountState: null);
+                _planDoor = new PlanChangeDoor(account: null);
                 _planDoor.Learn(_retention.Offer);
             }
             if (_planDoor.ConfirmDowngradeAfterPay(this, family, fromPay)) return true;
@@ -710,7 +710,7 @@ namespace Sylevik.App
         private static void OpenBrowser(string url)
         {
             PaymentOpenPlan plan = PaymentPageOpen.PlanFor(url, DefaultBrowser.Kind(), BrowserExtensionsPage.ExecutablePath);
-            if (plan.Kind == PaymentOpenPlanKind.SkipNoBrowser)
+            if (plan.Kind == PaymentOpenPlanKind.NoUsableBrowser)
             {
                 AppLog.Write("retention_pay_open_skip browser=" + plan.DefaultBrowser + " alt=none");
                 return;

@@ -67,9 +67,9 @@ namespace Sylevik.Tests
                 BoundedTelemetryOutbox outbox = new BoundedTelemetryOutbox(_dir);
                 client.AllowAnonymousAdoption();
                 client.Track("app_start", "info", null, new Dictionary<string, string> { { "build", "legacy" } });
+                client.Track("connect_fail", "error", "proxy blocked");
                 client.SetClientToken(null, "anonymous").Wait();
                 client.InitializeStorageAsync(outbox, "anonymous").Wait();
-                client.Track("connect_fail", "error", "proxy blocked");
                 client.FlushBlocking(10000);
 
                 Assert.Single(seen);
@@ -112,6 +112,28 @@ namespace Sylevik.Tests
                 client.InitializeStorageAsync(outbox, "anonymous").Wait();
                 client.PersistPending(2000);
                 Assert.Empty(outbox.Load());
+            }
+        }
+
+        [Fact]
+        public void WithdrawnDebugGrantDropsStreamedLinesButKeepsTheUsersOwnLog()
+        {
+            using (TelemetryClient client = new TelemetryClient("http://127.0.0.1:9", "dev-1", "t"))
+            {
+                BoundedTelemetryOutbox outbox = new BoundedTelemetryOutbox(_dir);
+                client.SetClientToken("tok", "account:1").Wait();
+                client.InitializeStorageAsync(outbox, "account:1").Wait();
+                client.ApplyDebugPolicy(true, "e1").Wait();
+                client.Track("app_log", "info", "streamed");
+                client.TrackManualLog("asked for");
+                client.PersistPending(2000);
+                Assert.Equal(2, outbox.Load().Count);
+
+                client.ApplyDebugPolicy(false, "e1").Wait();
+                Assert.Equal(new[] { "asked for" }, outbox.Load().Select(e => e.Message));
+                client.Track("app_log", "info", "after");
+                client.PersistPending(2000);
+                Assert.Single(outbox.Load());
             }
         }
 
