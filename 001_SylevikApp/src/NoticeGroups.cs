@@ -6,6 +6,11 @@ namespace Sylevik.App
     // The notices screen's cards in its two groups: the unread ones first, then the read ones.
     internal sealed class NoticeGroups
     {
+        // No cards yet: the screen before its first build.
+        public NoticeGroups() : this(null, null)
+        {
+        }
+
         public NoticeGroups(List<NoticeCard> fresh, List<NoticeCard> read)
         {
             Fresh = fresh ?? new List<NoticeCard>();
