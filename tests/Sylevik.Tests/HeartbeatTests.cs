@@ -1,10 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
 using Sylevik.Core;
 using Xunit;
 
@@ -20,49 +15,18 @@ namespace Sylevik.Tests
             + "\"button\":{\"label\":\"Сайт\",\"action\":\"open_url\",\"url\":\"https://evil.example/\"}}}],"
             + "\"supportGate\":{\"blocked\":true,\"allowRead\":true,\"rev\":2},\"nextS\":60}";
 
-        private static HttpListener Listen(Queue<string> replies, List<string> bodies, out string baseUrl)
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            baseUrl = "http://127.0.0.1:" + port;
-            HttpListener listener = new HttpListener();
-            listener.Prefixes.Add(baseUrl + "/");
-            listener.Start();
-            Task.Run(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = listener.GetContext(); } catch (Exception) { return; }
-                    using (StreamReader reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
-                        lock (bodies) bodies.Add(ctx.Request.Url.PathAndQuery + " " + ctx.Request.Headers["Authorization"] + " " + reader.ReadToEnd());
-                    string reply;
-                    lock (replies) reply = replies.Count > 0 ? replies.Dequeue() : "{}";
-                    byte[] bytes = Encoding.UTF8.GetBytes(reply);
-                    ctx.Response.ContentType = "application/json";
-                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    ctx.Response.Close();
-                }
-            });
-            return listener;
-        }
-
         [Fact]
         public void ReplyReachesTheCallbacksMainFormSets()
         {
             Queue<string> replies = new Queue<string>(new[] { Reply.Replace("REV", "0"), Reply.Replace("REV", "7") });
-            List<string> bodies = new List<string>();
-            string baseUrl;
-            using (HttpListener listener = Listen(replies, bodies, out baseUrl))
+            using (ListenerServer server = new ListenerServer(req => ListenerServer.Json(200, replies.Dequeue())))
             {
                 List<string> heard = new List<string>();
                 IList<ServiceNotice> service = null;
                 IList<BroadcastNotice> broadcasts = null;
                 bool? fullSet = null;
                 SupportGate gate = null;
-                HeartbeatClient pulse = new HeartbeatClient(baseUrl, "legacy/1.4.132", () => new PulseSnapshot
+                HeartbeatClient pulse = new HeartbeatClient(server.BaseUrl, "legacy/1.4.132", () => new PulseSnapshot
                 {
                     State = PulseState.Connected, Node = "de1.node.example", KeyFingerprint = HeartbeatClient.AccessKeyFingerprint("https://subscription.example/s/x"),
                 })
@@ -103,29 +67,28 @@ namespace Sylevik.Tests
                 Assert.True(fullSet);
                 Assert.True(gate.Blocked);
 
-                Assert.StartsWith("/app/v1/heartbeat Bearer tok {\"state\":\"connected\"", bodies[0]);
-                Assert.Contains("\"node\":\"de1.node.example\"", bodies[0]);
+                Assert.Equal("/app/v1/heartbeat", server.Requests[0].PathAndQuery);
+                Assert.Equal("Bearer tok", server.Requests[0].Headers["Authorization"]);
+                Assert.StartsWith("{\"state\":\"connected\"", server.Requests[0].Body);
+                Assert.Contains("\"node\":\"de1.node.example\"", server.Requests[0].Body);
             }
         }
 
         [Fact]
         public void WithTelemetryOffTheBeatCarriesNoNodeOrKey()
         {
-            Queue<string> replies = new Queue<string>();
-            List<string> bodies = new List<string>();
-            string baseUrl;
-            using (HttpListener listener = Listen(replies, bodies, out baseUrl))
+            using (ListenerServer server = new ListenerServer(req => ListenerServer.Json(200, "{}")))
             {
-                HeartbeatClient pulse = new HeartbeatClient(baseUrl, "t", () => new PulseSnapshot { Node = "de1.node.example", KeyFingerprint = "abc" })
+                HeartbeatClient pulse = new HeartbeatClient(server.BaseUrl, "t", () => new PulseSnapshot { Node = "de1.node.example", KeyFingerprint = "abc" })
                 {
                     WaitWanted = () => true,
                 };
                 pulse.SetEnabled(false);
                 pulse.Beat();
-                Assert.Single(bodies);
-                Assert.StartsWith("/app/v1/heartbeat?wait=", bodies[0]);
-                Assert.DoesNotContain("de1.node.example", bodies[0]);
-                Assert.DoesNotContain("keyFp", bodies[0]);
+                Assert.Single(server.Requests);
+                Assert.StartsWith("/app/v1/heartbeat?wait=", server.Requests[0].PathAndQuery);
+                Assert.DoesNotContain("de1.node.example", server.Requests[0].Body);
+                Assert.DoesNotContain("keyFp", server.Requests[0].Body);
             }
         }
 

@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
 using Sylevik.Core;
 using Xunit;
 
@@ -20,49 +16,11 @@ namespace Sylevik.Tests
             try { Directory.Delete(_dir, true); } catch (Exception) { }
         }
 
-        private sealed class Received
-        {
-            public string Path;
-            public string Hwid;
-            public string Body;
-        }
-
-        // Answers every request with the given status and records what came in.
-        private static HttpListener Listen(int status, List<Received> seen, out string baseUrl)
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            baseUrl = "http://127.0.0.1:" + port;
-            HttpListener listener = new HttpListener();
-            listener.Prefixes.Add(baseUrl + "/");
-            listener.Start();
-            Task.Run(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = listener.GetContext(); } catch (Exception) { return; }
-                    using (StreamReader reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
-                    {
-                        lock (seen) seen.Add(new Received { Path = ctx.Request.Url.AbsolutePath, Hwid = ctx.Request.Headers["x-hwid"], Body = reader.ReadToEnd() });
-                    }
-                    ctx.Response.StatusCode = status;
-                    if (status == 429) ctx.Response.AddHeader("Retry-After", "120");
-                    ctx.Response.Close();
-                }
-            });
-            return listener;
-        }
-
         [Fact]
         public void TrackedEventsAreStoredAndSentInOneBatch()
         {
-            List<Received> seen = new List<Received>();
-            string baseUrl;
-            using (HttpListener listener = Listen(200, seen, out baseUrl))
-            using (TelemetryClient client = new TelemetryClient(baseUrl, "dev-1", "legacy/1.4.132"))
+            using (ListenerServer server = new ListenerServer(req => ListenerServer.Json(200, "{\"accepted\":2}")))
+            using (TelemetryClient client = new TelemetryClient(server.BaseUrl, "dev-1", "legacy/1.4.132"))
             {
                 BoundedTelemetryOutbox outbox = new BoundedTelemetryOutbox(_dir);
                 client.AllowAnonymousAdoption();
@@ -72,10 +30,10 @@ namespace Sylevik.Tests
                 client.InitializeStorageAsync(outbox, "anonymous").Wait();
                 client.FlushBlocking(10000);
 
-                Assert.Single(seen);
-                Assert.Equal("/app/v1/telemetry", seen[0].Path);
-                Assert.Equal("dev-1", seen[0].Hwid);
-                string[] lines = seen[0].Body.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Single(server.Requests);
+                Assert.Equal("/app/v1/telemetry", server.Requests[0].PathAndQuery);
+                Assert.Equal("dev-1", server.Requests[0].Headers["x-hwid"]);
+                string[] lines = server.Requests[0].Body.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 Assert.Equal(new[] { "app_start", "connect_fail" }, lines.Select(l => Json.GetString(Json.ParseObject(l), "type")));
                 Assert.Empty(outbox.Load());
             }
@@ -84,10 +42,10 @@ namespace Sylevik.Tests
         [Fact]
         public void RateLimitPausesAndKeepsTheEvents()
         {
-            List<Received> seen = new List<Received>();
-            string baseUrl;
-            using (HttpListener listener = Listen(429, seen, out baseUrl))
-            using (TelemetryClient client = new TelemetryClient(baseUrl, "dev-1", "legacy/1.4.132"))
+            ListenerServer.Reply busy = ListenerServer.Json(429, "{\"code\":\"rate_limited\"}");
+            busy.Headers["Retry-After"] = "120";
+            using (ListenerServer server = new ListenerServer(req => busy))
+            using (TelemetryClient client = new TelemetryClient(server.BaseUrl, "dev-1", "legacy/1.4.132"))
             {
                 BoundedTelemetryOutbox outbox = new BoundedTelemetryOutbox(_dir);
                 client.SetClientToken("tok", "account:7").Wait();
