@@ -228,7 +228,7 @@ namespace Sylevik.App
             {
                 _tunState = TunSessionState.Starting;
                 return _tun.BeginStart(TunExePath, _sessionPorts.Socks, _attemptDirectRules);
-            });
+            }, null);
             // A null preparation means the attempt was superseded. PrepareStart also gets the
             // staleness check so it can stop early.
             if (preparation == null || !_tun.PrepareStart(preparation, () => IsStale(epoch)))
@@ -261,7 +261,7 @@ namespace Sylevik.App
                     if (IsStale(epoch)) return;
                     if (AdapterWaitHintPolicy.HintAt(
                         Environment.TickCount - waitTick, firstTime)
-                        == AdapterWaitHint.Wizard)
+                        == AdapterWaitHint.LongWait)
                         OnCurrentUi(epoch, () => SetStatusHint(
                             "Windows создаёт сетевое подключение — иногда это занимает до минуты"));
                 }, null, ProxyGuardIntervalMs, System.Threading.Timeout.Infinite)
