@@ -59,15 +59,6 @@ namespace Sylevik.App
             return form.Finish();
         }
 
-        // The window with a sample notice: "offer" picks the offer sample, "details" the window of
-        // the home line; otherwise the service sample as shown at launch.
-        internal static BroadcastForm CreateForPreview(string demo)
-        {
-            string mode = (demo ?? string.Empty).Trim().ToLowerInvariant();
-            BroadcastNotice notice = mode.Contains("offer") ? BroadcastView.PreviewOffer() : BroadcastView.PreviewService();
-            return mode.Contains("details") ? Details(notice, true) : AtLaunch(notice, true);
-        }
-
         internal static GlyphTone ToneOf(BroadcastTone tone)
         {
             switch (tone)
