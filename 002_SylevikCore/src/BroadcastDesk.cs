@@ -63,7 +63,7 @@ namespace Sylevik.Core
             if (Store.Sealed) return list;
             foreach (StoredBroadcast s in Store.Items)
             {
-                if (nowUtc - s.ReceivedAtUtc > BroadcastStore.MaxAge) continue;
+                if (nowUtc - s.LastHeardUtc > BroadcastStore.MaxAge) continue;
                 if (Paid(s.Notice.OfferCampaignId)) continue;
                 list.Add(s.Notice);
             }

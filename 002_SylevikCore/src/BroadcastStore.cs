@@ -45,9 +45,10 @@ namespace Sylevik.Core
                 // The link check runs again: a rule tightened since the last start applies.
                 BroadcastNotice notice = BroadcastNotice.ParseElement(wire, urlAllowed);
                 DateTime? received = BroadcastNotice.ParseUtc(Json.GetString(item, "received"));
-                if (notice == null || !received.HasValue || nowUtc - received.Value > MaxAge) continue;
+                DateTime? heard = BroadcastNotice.ParseUtc(Json.GetString(item, "heard")) ?? received;
+                if (notice == null || !received.HasValue || nowUtc - heard.Value > MaxAge) continue;
                 if (Find(notice.Id) >= 0) continue;
-                _items.Add(new StoredBroadcast(notice, received.Value));
+                _items.Add(new StoredBroadcast(notice, received.Value) { LastHeardUtc = heard.Value });
             }
         }
 
@@ -59,6 +60,7 @@ namespace Sylevik.Core
                 items.Add(new Dictionary<string, object>(StringComparer.Ordinal)
                 {
                     { "received", s.ReceivedAtUtc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) },
+                    { "heard", s.LastHeardUtc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) },
                     { "notice", s.Notice.ToWire() },
                 });
             }
@@ -152,7 +154,7 @@ namespace Sylevik.Core
                     }
                     else
                     {
-                        s.ReceivedAtUtc = nowUtc;
+                        s.LastHeardUtc = nowUtc;
                     }
                     continue;
                 }
@@ -181,7 +183,7 @@ namespace Sylevik.Core
 
         private void Sort()
         {
-            // Newest creation first; a broadcast without a time sorts by when it was heard.
+            // Newest creation first; a broadcast without a time sorts by when it arrived.
             _items.Sort((a, b) => (b.Notice.CreatedAtUtc ?? b.ReceivedAtUtc).CompareTo(a.Notice.CreatedAtUtc ?? a.ReceivedAtUtc));
         }
     }
