@@ -283,8 +283,9 @@ namespace Sylevik.Core
                 Call(OnIpRangesRev, ipRangesRev);
             }
             bool? trialOffer = Json.GetNullableBool(obj, "trialOffer");
-            if (trialOffer.HasValue)
+            if (trialOffer.HasValue && trialOffer != TrialOffer)
             {
+                // The first word and each change go on; a repeat of the same word does not.
                 TrialOffer = trialOffer;
                 Call(OnTrialOffer, trialOffer.Value);
             }
