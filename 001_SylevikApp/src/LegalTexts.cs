@@ -12,7 +12,6 @@ namespace Sylevik.App
         {
             return Doc("l:legal_offer:0", "Оферта", new[]
             {
-                "Оферта",
                 "Этот документ — предложение заключить договор об оказании услуги Sylevik: защищённого подключения к интернету через серверы сервиса.",
                 "Предмет",
                 "Сервис даёт доступ к своим серверам на срок оплаченной подписки или пробного периода. Число устройств и условия тарифа указаны в разделе «Тарифы».",
@@ -29,7 +28,6 @@ namespace Sylevik.App
         {
             return Doc("l:legal_privacy:0", "Политика конфиденциальности", new[]
             {
-                "Политика конфиденциальности",
                 "Sylevik не записывает, какие сайты вы открываете, и не хранит содержимое трафика.",
                 "Какие данные мы храним",
                 "E-mail аккаунта, если вы его указали; идентификатор устройства; сведения о подписке и платежах.",
@@ -40,18 +38,19 @@ namespace Sylevik.App
             });
         }
 
-        // Pairs of lines: every even line a heading, every odd line its text.
+        // The first line is the lead paragraph (the screen shows the title above it); after it
+        // come pairs of lines: a heading, then its text.
         private static ContentDoc Doc(string id, string title, string[] lines)
         {
             List<ContentBlock> blocks = new List<ContentBlock>();
             for (int i = 0; i < lines.Length; i++)
             {
-                bool heading = i % 2 == 0;
+                bool heading = i % 2 == 1;
                 blocks.Add(new ContentBlock
                 {
                     Id = (heading ? "title#" : "text#") + i,
                     Kind = heading ? ContentBlockKind.Title : ContentBlockKind.Text,
-                    Level = i == 0 ? 1 : 2,
+                    Level = 2,
                     Text = lines[i],
                     Tone = "normal",
                 });
