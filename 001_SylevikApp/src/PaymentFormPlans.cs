@@ -71,19 +71,7 @@ namespace Sylevik.App
             _plansError = null;
             // With _plansLoading set, this rebuild shows the loading card.
             RebuildList();
-	            ThreadPool.QueueUserWorkItem(FetchPlansInBackground);
-	        }
-
-	        // Runs on a pool thread: the plans and their raw body (for the plans cache) go back to
-	        // the UI thread, and any failure goes with them instead of escaping here.
-	        private void FetchPlansInBackground(object state)
-	        {
-	            List<BillingPlan> plans = null;
-	            string rawBody = null;
-	            Exception error = null;
-	            try { plans = _billing.GetPlans(out rawBody); }
-	            catch (Exception ex) { error = ex; }
-	            OnUi(delegate { ApplyPlans(plans, error, rawBody); });
+	            ThreadPool.QueueUserWorkItem(LoadPlansWorker);
 	        }
 
 	        private void ApplyPlans(List<BillingPlan> plans, Exception error)

@@ -40,22 +40,28 @@ namespace Sylevik.Core
         /// <summary>Nodes timed again on a second DNS opinion.</summary>
         public int ReResolved { get; private set; }
 
+        /// <summary>The pings of a location, or null when it was not measured.</summary>
+        public CountryPing this[string code]
+        {
+            get
+            {
+                string wanted = ServerLocations.NormalizeCode(code);
+                foreach (CountryPing country in Countries)
+                {
+                    if (wanted != null && country.Code == wanted)
+                    {
+                        return country;
+                    }
+                }
+                return null;
+            }
+        }
+
         /// <summary>The location's ping, or null when it was not measured or did not answer.</summary>
         public int? MsOf(string code)
         {
-            string wanted = ServerLocations.NormalizeCode(code);
-            if (wanted == null)
-            {
-                return null;
-            }
-            foreach (CountryPing country in Countries)
-            {
-                if (country.Code == wanted)
-                {
-                    return country.Ms;
-                }
-            }
-            return null;
+            CountryPing country = this[code];
+            return country == null ? null : country.Ms;
         }
 
         /// <summary>
