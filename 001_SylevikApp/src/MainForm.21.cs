@@ -115,7 +115,7 @@ namespace Sylevik.App
                 switch (decision.Verdict)
                 {
                     case TrialPaywallVerdict.Open:
-                        if (decision.Target == TrialPaywallTarget.Broadcast)
+                        if (decision.Target == TrialPaywallTarget.Offer)
                         {
                             var broadcastOffer = LiveOfferForPaywall();
                             var wallet = BroadcastCountsTrialPaywall(broadcastOffer?.CampaignId);
@@ -130,10 +130,10 @@ namespace Sylevik.App
                         }
                         else OpenTrialPaywallAuto(decision.Target);
                         break;
-                    case TrialPaywallVerdict.MarkOnly:
+                    case TrialPaywallVerdict.Counted:
                         MarkTrialPaywall(decision.Source, decision.Target);
                         break;
-                    case TrialPaywallVerdict.Defer:
+                    case TrialPaywallVerdict.Deferred:
                         break;
                     default:
                         // Trial-ended is tried first, and last-day is considered only when
@@ -141,9 +141,9 @@ namespace Sylevik.App
                         // per check.
                         var triNotice = new TrialNoticeInput { Status = state, DaysLeft = _account?.DaysLeft ?? 0, ExpireAtUtc = expireAt, NowUtc = DateTime.UtcNow, ClockSkewS = _account?.ServerClockSkewS, Key = key, Marks = marks, Attempts = _trialEndedAttempts, ManualKey = manualKey, Preview = preview, Connecting = connecting, BlockSeen = _trialBlockSeen, MsSinceLastBalloon = MsSinceLastBalloon() };
                         var endedReason = TrialNoticePolicy.EndedReason(triNotice);
-                        if (endedReason == null) ShowTrialBalloon(TrialNoticeKind.TrialEnded, key.Value);
+                        if (endedReason == null) ShowTrialBalloon(TrialNoticeKind.Ended, key.Value);
                         else if (endedReason == "attempts" && (marks & TrialNoticeMarks.Ended) == 0)
-                            GiveUpTrialBalloon(TrialNoticeKind.TrialEnded, key.Value);
+                            GiveUpTrialBalloon(TrialNoticeKind.Ended, key.Value);
                         else
                         {
                             // The same input is reused, but with the last-day counter, because
@@ -192,7 +192,7 @@ namespace Sylevik.App
 
         private void NoteTrialBalloonShown(TrayNoticeKind trayKind)
         {
-            var kind = trayKind == TrayNoticeKind.TrialLastDay ? TrialNoticeKind.LastDay : TrialNoticeKind.TrialEnded;
+            var kind = trayKind == TrayNoticeKind.TrialLastDay ? TrialNoticeKind.LastDay : TrialNoticeKind.Ended;
             var key = TrialNoticeKey();
             // Idempotent. A null key or an existing mark means the shown event was already
             // recorded, or cannot be recorded.
@@ -213,7 +213,7 @@ namespace Sylevik.App
             // click.
             _trialBalloonPending = TrayNoticeKind.None;
             NoteTrialBalloonShown(trayKind);
-            var kind = trayKind == TrayNoticeKind.TrialLastDay ? TrialNoticeKind.LastDay : TrialNoticeKind.TrialEnded;
+            var kind = trayKind == TrayNoticeKind.TrialLastDay ? TrialNoticeKind.LastDay : TrialNoticeKind.Ended;
             AppLog.Write("trial_notice_click kind=" + TrialNoticePolicy.KindText(kind));
         }
 
@@ -251,7 +251,7 @@ namespace Sylevik.App
                 AppLog.Write("paywall_auto shown=0 source=" + source + " reason=broadcast");
                 return;
             }
-            var target = LiveOfferForPaywall() != null ? TrialPaywallTarget.Broadcast : TrialPaywallTarget.Tariffs;
+            var target = LiveOfferForPaywall() != null ? TrialPaywallTarget.Offer : TrialPaywallTarget.Plans;
             MarkTrialPaywall(source, target);
             // The mark is written before the form opens, so a check that re-enters while the form
             // opens already sees PaywallShown.
@@ -281,7 +281,7 @@ namespace Sylevik.App
 
         private void OpenTrialAddress(TrialPaywallTarget target)
         {
-            if (target == TrialPaywallTarget.Broadcast)
+            if (target == TrialPaywallTarget.Offer)
             {
                 var offer = LiveOfferForPaywall();
                 // The promotion opens only when no payment flow or offer form is active. Otherwise
