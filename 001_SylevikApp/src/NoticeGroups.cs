@@ -6,6 +6,7 @@ namespace Sylevik.App
     // The notices screen's cards in its two groups: the unread ones first, then the read ones.
     internal sealed class NoticeGroups
     {
+        // No cards yet: the screen before its first build.
         public NoticeGroups() : this(null, null)
         {
         }
