@@ -394,6 +394,7 @@ namespace Sylevik.App
                 _causes = new VerdictTally();
                 // Свежесть ключа — с его получения.
                 _keySeenS = KeySeenStore.SecondsSince(subUrl, DateTime.UtcNow);
+                _circleSubUrl = subUrl;
                 WaitForFirstBypassList(connectSource);
                 SetStatusHint(StageCoreText);
                 // The fast-check decision may replace the start node. A null result ends the
@@ -474,7 +475,7 @@ namespace Sylevik.App
                     IList<int> coveredTorrentPorts = null;
                     bool tunPrepareFailed = false;          // ошибка подготовки маршрутов — к отдельной проверке
                     string hurriedWhy = null;
-                    List<ProbeTarget> stepP3Targets = null;
+                    IList<ProbeTarget> stepP3Targets = null;
                     // subUrl is null when the account call threw and a cached body was used, so
                     // the manual URL stands in for building probe hosts.
                     string[] probeHosts = ApiBypassGuard.Session.Filter(VerifyPolicy.BuildProbeHosts(
@@ -513,7 +514,7 @@ namespace Sylevik.App
                                 try
                                 {
                                     addresses.Resolve("probe.tunnel.example", probeHosts);
-                                    ownedProbeIps = addresses.ProbeHostIps;
+                                    ownedProbeIps = new List<string>(addresses.ProbeHostIps);
                                     if (addresses.ProbeHostFailure != null)
                                     {
                                         AppLog.Write("verify_primary_preflight_skip " + addresses.ProbeHostFailure);
@@ -542,7 +543,7 @@ namespace Sylevik.App
                                 }
                                 // A null plan ends the attempt without a message.
                                 plan = RunConnectOperation(epoch,
-                                    delegate { return NetworkRoutes.PrepareForDial(resolved); });
+                                    delegate { return NetworkRoutes.PrepareForDial(resolved); }, null);
                                 if (plan == null)
                                 {
                                     return;
@@ -624,7 +625,7 @@ namespace Sylevik.App
                                     _attemptDirectRules.Active, bypass) ? "1" : "0"));
                         }
                         string coreIpRangesLine;
-                        IList<string> coreIpRanges = IpRangesForCoreStart(mode, bypass,
+                        IpRangesSnapshot coreIpRanges = IpRangesForCoreStart(mode, bypass,
                             plan == null ? null : plan.DefaultRoute.InterfaceAddress,
                             plan == null ? 0 : plan.PhysicalInterfaceIndex,
                             out coreIpRangesLine);
@@ -664,7 +665,7 @@ namespace Sylevik.App
                             }
                             AppLog.Write(coreIpRanges == null ? "bypass_ip.txt (pfsense): пусто"
                                 : "bypass_ip.txt (pfsense): в core-range добавлено IP-префиксов "
-                                    + coreIpRanges.Count.ToString(CultureInfo.InvariantCulture));
+                                    + coreIpRanges.V4.Count.ToString(CultureInfo.InvariantCulture));
                             // The core is launched with ConfigPath, so the config is written first.
                             File.WriteAllText(AppPaths.ConfigPath, config);
                             PrepareCoreLogRun(active, plan == null ? null : plan.DialAddress, config);
@@ -1025,7 +1026,7 @@ namespace Sylevik.App
                             Denied = deniedAccess != SubscriptionDeniedCard.None,
                             FreshKey = freshKeyFail,
                             TlsIntercept = tlsIntercept
-                        }, ref locStopLine);
+                        }, out locStopLine);
                         // The denial check runs after Decide, so a denial wins over the location
                         // fallback.
                         if (deniedAccess != SubscriptionDeniedCard.None)

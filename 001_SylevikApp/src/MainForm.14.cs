@@ -228,7 +228,7 @@ namespace Sylevik.App
             {
                 _tunState = TunSessionState.Starting;
                 return _tun.BeginStart(TunExePath, _sessionPorts.Socks, _attemptDirectRules);
-            });
+            }, null);
             // A null preparation means the attempt was superseded. PrepareStart also gets the
             // staleness check so it can stop early.
             if (preparation == null || !_tun.PrepareStart(preparation, () => IsStale(epoch)))

@@ -470,7 +470,7 @@ namespace Sylevik.App
                 if (failed.Verdict == VerifyVerdict.ExitDead)
                 {
                     string coreRunTail = pass.attempt.form.ReadCoreRunTail();
-                    coreDial = CoreDialDiagnosis.Classify(CoreFailureClassifier.FreshSegment(coreRunTail), ref coreRealityInvalid);
+                    coreDial = CoreDialDiagnosis.Classify(CoreFailureClassifier.FreshSegment(coreRunTail), out coreRealityInvalid);
                 }
                 return VerifyPolicy.TunnelCause(mode, failed.Stage, failed.Error, failed.Verdict, coreDial);
             }

@@ -269,7 +269,7 @@ namespace Sylevik.App
             Exception error = null;
             // An exception from GetPlans is handed to ApplyPlans on the UI thread together with
             // the source as it stood, instead of being thrown on this thread.
-            try { plans = _billing.GetPlans(ref source); }
+            try { plans = _billing.GetPlans(out source); }
             catch (Exception ex) { error = ex; }
             string captured = source;
             OnUi(new MethodInvoker(() => ApplyPlans(plans, error, captured)));
