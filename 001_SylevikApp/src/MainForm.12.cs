@@ -394,7 +394,6 @@ namespace Sylevik.App
                 _causes = new VerdictTally();
                 // Свежесть ключа — с его получения.
                 _keySeenS = KeySeenStore.SecondsSince(subUrl, DateTime.UtcNow);
-                _circleSubUrl = subUrl;
                 WaitForFirstBypassList(connectSource);
                 SetStatusHint(StageCoreText);
                 // The fast-check decision may replace the start node. A null result ends the
@@ -470,7 +469,7 @@ namespace Sylevik.App
                     bool sessionBlocked = false;
                     TunnelPlan plan = null;
                     bool ownedProbeAllowed = true;
-                    List<string> ownedProbeIps = new List<string>();
+                    IList<string> ownedProbeIps = new List<string>();
                     VerifyResult verify = null;
                     IList<int> coveredTorrentPorts = null;
                     bool tunPrepareFailed = false;          // ошибка подготовки маршрутов — к отдельной проверке
@@ -514,7 +513,7 @@ namespace Sylevik.App
                                 try
                                 {
                                     addresses.Resolve("probe.tunnel.example", probeHosts);
-                                    ownedProbeIps = new List<string>(addresses.ProbeHostIps);
+                                    ownedProbeIps = addresses.ProbeHostIps;
                                     if (addresses.ProbeHostFailure != null)
                                     {
                                         AppLog.Write("verify_primary_preflight_skip " + addresses.ProbeHostFailure);

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
-using System.Net;
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Timer = System.Windows.Forms.Timer;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Sylevik.App.Bypass;
@@ -16,14 +13,135 @@ using Sylevik.Core;
 
 namespace Sylevik.App
 {
-    // The part of MainForm that declares its state: the fields the other parts share, the
-    // constants and texts they name, and the few connect-flow helpers they call.
-    partial class MainForm
+    // The part of MainForm that declares its state: fields, constants, the tray state of a
+    // connect attempt, and the few members that the connect flow of MainForm.12.cs calls.
+    public sealed partial class MainForm : Form, IMessageFilter, ITrayHost
     {
-        // ---------------------------------------------------------------
-        // Fields
-        // ---------------------------------------------------------------
+        // ---- texts ----
+        private const string AuthRequiredCode = "auth_required";
+        private const string BadSubUrlCode = "bad_sub_url";
+        private const string AccountSnapshotNoTokenLine = "account_snapshot skip reason=no_token";
+        private const string ConnectDeniedEndedByMeLine = "connect_denied: /me says the subscription has ended";
+        private const string AllNodesFailedText = "Не удалось подключиться ни к одному серверу. Попробуйте ещё раз или напишите в поддержку.";
+        private const string AllNodesFailedDnsText = "Не удалось найти адреса серверов. Проверьте интернет или DNS и попробуйте ещё раз.";
+        private const string AllNodesFailedFreshKeyText = "Ключ только что выдан, и серверы его ещё не приняли. Подождите минуту и повторите.";
+        private const string AllNodesFailedNetworkText = "Похоже, интернет сейчас недоступен. Проверьте подключение и повторите.";
+        private const string AllNodesFailedTlsInterceptText = "Защищённое соединение подменяется — так делают антивирусы и фильтры. Отключите проверку HTTPS и повторите.";
+        private const string ConnectBudgetText = "Подключение заняло слишком много времени. Нажмите «Повторить» — продолжим с других серверов.";
+        private const string EmailGateReasonBanner = "banner";
+        private const string EmailGateReasonConnect = "connect";
+        private const string EmailGateReasonLaunch = "launch";
+        private const string EmailGateReasonLoginDoor = "login_door";
+        private const string EmailGateReasonPaidBg = "paid_bg";
+        private const string EmailGateReasonPaidNow = "paid_now";
+        private const string EmailGateReasonRefresh = "refresh";
+        private const string InstallAlreadyRunningText = "Установка уже идёт — дождитесь её окончания.";
+        private const string LocationAutoPrefix = "Авто · ";
+        private const string LocationButtonTip = "Выбрать страну подключения";
+        private const string LocationConnectAuto = "Подключить авто";
+        private const string LocationDroppedTitleFormat = "{0} больше недоступна.";
+        private const string LocationDroppedHint = "Подключаемся к ближайшей стране автоматически.";
+        private const string LocationDroppedHintSecond = "Выбрать другую страну можно в списке локаций.";
+        private const string LocationFallbackTitleFormat = "{0} сейчас не отвечает.";
+        private const string LocationFallbackHint = "Временно подключили другую страну.";
+        private const string LocationFallbackHintSecond = "Вернём выбранную, как только она заработает.";
+        private const string LocationNotAnsweringFormat = "{0} не отвечает";
+        private const string ManualInstallerArg = "/MANUAL";
+        private const string ModeCaveatDetails = "Часть трафика может идти мимо VPN. Подробности — в журнале.";
+        private const string OfferNoticeTitle = "Для вас есть скидка";
+        private const string OfferNoticeText = "Откройте Sylevik, чтобы посмотреть предложение.";
+        private const string PersistHintNoInternet = "Ждём, когда появится интернет";
+        private const string PersistHintNoNetwork = "Ждём подключения к сети";
+        private const string PersistHintRetry = "Пробуем снова";
+        private const string PersistStatusText = "Восстанавливаем подключение";
+        private const string RestoreStatusText = "Восстановление…";
+        private const string SignedOutConnectText = "Чтобы подключиться, войдите в аккаунт.";
+        private const string SignedOutSignInText = "Войдите в аккаунт, чтобы продолжить.";
+        private const string StageAccountText = "Проверяем аккаунт…";
+        private const string StageActivatingText = "Подписка активируется…";
+        private const string StageCoreText = "Запускаем соединение…";
+        private const string StageFailoverText = "Пробуем другой сервер…";
+        private const string StageFirstTimeText = "Готовим сетевой адаптер — в первый раз это дольше";
+        private const string StageProfilesText = "Получаем список серверов…";
+        private const string StageTunnelText = "Поднимаем туннель…";
+        private const string StageVerifyText = "Проверяем соединение…";
+        private const string SubscriptionEndedByServer = "server";
+        private const string SubscriptionNotReadyText = "Подписка ещё не готова. Попробуйте через минуту.";
+        private const string SupportNoticeTitle = "Ответ поддержки";
+        private const string SupportNoticeText = "Поддержка ответила — откройте чат.";
+        private const string TrialEndedNoticeTitle = "Пробный период закончился";
+        private const string TrialEndedNoticeBody = "Выберите тариф — доступ вернётся сразу.";
+        private const string TrialLastDayNoticeTitle = "Последний день пробного доступа";
+        private const string TrialLastDayNoticeBody = "Завтра пробный доступ закончится. Выберите тариф, чтобы не прерываться.";
+        private const string UnsupportedTransportText = "Сервер выдал ключи, которые эта версия не поддерживает. Обновите Sylevik.";
+        private const string TunStopReasonBrowserOnly = "browser-only";
+        private const string TunStopReasonCancelStarting = "cancel-starting";
+        private const string TunStopReasonCrash = "crash";
+        private const string TunStopReasonCreateFail = "create-fail";
+        private const string TunStopReasonDetachUnclean = "detach-unclean";
+        private const string TunStopReasonIdle = "idle";
+        private const string TunStopReasonRecreate = "recreate";
+        private const string TunStopReasonRepair = "repair";
+        private const string TunStopReasonResume = "resume";
+        private const string TunStopReasonShutdown = "shutdown";
+        private const string TunStopReasonSuspect = "suspect";
+        private const string TunStopReasonUpdate = "update";
+        private const string TunStopReasonVerifyFailed = "verify-failed";
 
+        // ---- times and sizes ----
+        private const int AppLogTailCap = 4096;
+        private const int CoreCircleMaxChars = 4096;
+        private const int CoreRunTailScanChars = 16384;
+        private const int ChatActionWatchdogMs = 60000;
+        private const int EndpointProbeTickMs = 300000;
+        private const int EvidenceIntervalMs = TunIdlePolicy.IdleStopMs;
+        private const int FastCheckSleepSliceMs = 200;
+        private const int InstallerReportRetryMs = 30000;
+        private const int NetworkDebounceMs = 2000;
+        private const int PromoQueueCap = 100;
+        private const int PromoShownAfterMs = 2000;
+        private const int ProxyGuardIntervalMs = 10000;
+        private const int QuestMenuTitleMaxChars = 24;
+        private const int QuestRefreshIntervalMs = 1800000;
+        private const int StartupRestoreNoticeMs = 1000;
+        private const int SubRevWaitForFetchMs = 8000;
+        private const int BaseAir = 45;
+        private const int BaseDialSize = 200;
+        private const int BaseSurfaceHeight = 594;
+        private const int BaseTextRegion = 280;
+        private const int DeepShrinkMax = 40;
+        private const int DefaultClientWidth = 960;
+        private const int ErrorLinkHeight = 24;
+        private const int HeaderSwitchWidth = 300;
+        private const int HeroDialTop = 40;
+        private const int LocationDialMin = 150;
+        private const int MainShrinkCeiling = 165;
+        private const int MinClientWidth = 760;
+        private const int PlanStripHeight = PlanStrip.RowHeight;
+        private const int RetryButtonWidth = 160;
+        private const int StageMaxWidth = 640;
+        private const int StageMinWidth = 500;
+        private const int TallestHeroText = 120;
+        private const int SmShuttingDown = 0x2000;
+        private const int WmMouseWheel = 0x020A;
+        private const int WmPowerBroadcast = 0x0218;
+
+        // Set by the --ui-preview gallery before a preview form is built.
+        internal static Size? PreviewArea;
+        private static int? PreviewShrink;
+        // The opener of checked server-doc links; null uses DefaultLinkOpener.
+        internal static Func<string, string> LinkOpener;
+
+        [DllImport("user32.dll")]
+        private static extern bool FlashWindowEx(ref FlashInfo info);
+
+        [DllImport("user32.dll")]
+        private static extern int GetSystemMetrics(int index);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool SetProcessShutdownParameters(uint level, uint flags);
+
+        // ---- state ----
         private bool _acceptanceMarked;
         private AccountState _account;
         private bool _accountClosedHero;
@@ -58,7 +176,7 @@ namespace Sylevik.App
         private bool _browserBypass;
         private BrowserExtensionVerdict _browserExt;
         private bool _browserExtBusy;
-        private Timer _browserExtDoneTimer;
+        private System.Windows.Forms.Timer _browserExtDoneTimer;
         private bool _browserExtFirstDone;
         private bool _browserExtFixedShown;
         private bool _browserExtHurry;
@@ -67,7 +185,7 @@ namespace Sylevik.App
         private int _browserExtProbeTick;
         private bool _browserExtProbed;
         private int _browserExtShownTick;
-        private Timer _browserExtTimer;
+        private System.Windows.Forms.Timer _browserExtTimer;
         private bool _browserExtWatching;
         private bool _browserFixBusy;
         private bool _browserWatchBusy;
@@ -76,13 +194,14 @@ namespace Sylevik.App
         private string _bypassReapplyVersion;
         private Action<string> _bypassRolledBack;
         private string _bypassStateSignature;
-        private Timer _bypassTimer;
+        private System.Windows.Forms.Timer _bypassTimer;
         private VerdictTally _causes;
         private SupportChatApi _chat;
         private MainForm.ChatActionPending _chatActionPending;
         private ChatForm _chatForm;
         private int _checkPageRunning;
         private FailoverCircle _circle;
+        private int _circleChecks;
         private bool _circleDnsOnly;
         private string _clientToken;
         private bool _connectByHand;
@@ -90,7 +209,7 @@ namespace Sylevik.App
         private bool _connected;
         private BufferedPanel _content;
         private ContentStore _contentStore;
-        private Timer _contentTimer;
+        private System.Windows.Forms.Timer _contentTimer;
         private CoreDialKind _coreDial;
         private IpRangesSnapshot _coreIpRanges;
         private CoreLogPipeline _coreLog;
@@ -115,7 +234,7 @@ namespace Sylevik.App
         private bool _emailGateToastShown;
         private EndedSessions _endedSessionsDeferLogged;
         private bool _endpointProbing;
-        private Timer _endpointTimer;
+        private System.Windows.Forms.Timer _endpointTimer;
         private FlatButton _errorCancelLink;
         private int _errorCardRevision;
         private string _errorCardText;
@@ -153,7 +272,7 @@ namespace Sylevik.App
         private int _healthFailures;
         private int _healthProbeStartedTick;
         private int _healthTicks;
-        private Timer _healthTimer;
+        private System.Windows.Forms.Timer _healthTimer;
         private Card _heroCard;
         private int _homeClientHeight;
         private int _homeClientWidth;
@@ -182,7 +301,7 @@ namespace Sylevik.App
         private string _locCatalogAfterHwid;
         private bool _locCatalogFetching;
         private Label _locErrorLine;
-        private Timer _locFallbackTimer;
+        private System.Windows.Forms.Timer _locFallbackTimer;
         private int _locNetworkGen;
         private HeroNotice _locNotice;
         private HomeNotice _locNoticeCandidate;
@@ -194,7 +313,7 @@ namespace Sylevik.App
         private bool _locPingPendingForce;
         private string _locPingPendingSource;
         private string _locPingSettleSource;
-        private Timer _locPingSettleTimer;
+        private System.Windows.Forms.Timer _locPingSettleTimer;
         private DateTime? _locPingTriedUtc;
         private PingRound _locPings;
         private int _locPingsNetworkGen;
@@ -219,8 +338,8 @@ namespace Sylevik.App
         private Action _modeLineAction;
         private ToolTip _modeLineTip;
         private SegmentedChoice _modeSwitch;
-        private NetworkAddressChangedEventHandler _networkChangedHandler;
-        private Timer _networkDebounceTimer;
+        private System.Net.NetworkInformation.NetworkAddressChangedEventHandler _networkChangedHandler;
+        private System.Windows.Forms.Timer _networkDebounceTimer;
         private int _networkDownTicks;
         private int _networkGraceTicks;
         private bool _networkRestoreFailed;
@@ -230,14 +349,14 @@ namespace Sylevik.App
         private string _noInternetGateWord;
         private int? _noInternetNudgeTick;
         private bool _noInternetProbeBusy;
-        private Timer _noInternetRetryTimer;
+        private System.Windows.Forms.Timer _noInternetRetryTimer;
         private int _noInternetTickDueTick;
         private bool _noInternetWaiting;
         private int _nodeAddressBusy;
         private System.Threading.Timer _nodeAddressConfirmTimer;
         private int _nodeAddressGen;
         private System.Threading.Timer _nodeAddressMoveTimer;
-        private Timer _nodeAddressTimer;
+        private System.Windows.Forms.Timer _nodeAddressTimer;
         private string _nodeName;
         private NoticeLine _noticeLine;
         private string _noticeLineTip;
@@ -293,17 +412,17 @@ namespace Sylevik.App
         private string _promoPreviewAction;
         private bool _promoPreviewHover;
         private DateTime? _promoRetryAtUtc;
-        private Timer _promoRotate;
+        private System.Windows.Forms.Timer _promoRotate;
         private bool _promoServiceShown;
-        private Timer _promoShown;
+        private System.Windows.Forms.Timer _promoShown;
         private string _promoShownKey;
         private PromoStore _promoStore;
-        private Timer _promoTick;
+        private System.Windows.Forms.Timer _promoTick;
         private string _promoTrigger;
         private bool _proxyGuardBusy;
         private bool _proxyGuardSawCalm;
         private int _proxyGuardStuck;
-        private Timer _proxyGuardTimer;
+        private System.Windows.Forms.Timer _proxyGuardTimer;
         private bool _proxyGuardWarned;
         private bool _proxyStuckWarned;
         private string _publicOfferEtag;
@@ -318,7 +437,7 @@ namespace Sylevik.App
         private QuestSnapshot _questSnapshot;
         private bool _questTab;
         private string _questTabTitle;
-        private Timer _questTimer;
+        private System.Windows.Forms.Timer _questTimer;
         private int _realityInvalidSteps;
         private int _reconnectAttempt;
         private int? _reconnectAttemptTick;
@@ -327,7 +446,7 @@ namespace Sylevik.App
         private bool _reconnectPersist;
         private int _reconnectTickDueTick;
         private int _reconnectTicks;
-        private Timer _reconnectTimer;
+        private System.Windows.Forms.Timer _reconnectTimer;
         private bool _reconnectWaiting;
         private bool _reconnecting;
         private ReferralApi _referral;
@@ -341,7 +460,7 @@ namespace Sylevik.App
         private string _referralStartToken;
         private string _referralToken;
         private bool _refreshBusy;
-        private Timer _refreshTimer;
+        private System.Windows.Forms.Timer _refreshTimer;
         private string _reopenId;
         private int? _resourceAttempt;
         private bool _resourceRetired;
@@ -449,7 +568,7 @@ namespace Sylevik.App
         private bool _trialWasTrialSnapshot;
         private int _tunAttachSeq;
         private int _tunDetachedTick;
-        private Timer _tunIdleTimer;
+        private System.Windows.Forms.Timer _tunIdleTimer;
         private bool _tunResumedSinceDetach;
         private bool _tunReusedThisAttempt;
         private TunSessionState _tunState;
@@ -458,14 +577,14 @@ namespace Sylevik.App
         private string _tunSuspectReason;
         private int _tunTunnelHealthFails;
         private bool _tunnelUp;
-        private Timer _uiTimer;
+        private System.Windows.Forms.Timer _uiTimer;
         private int _updateCheckBusy;
         private string _updateDownloadingVersion;
         private bool _updateFirstCheckDone;
         private string _updateNoticeVersion;
         private string _updateShownReportedFor;
         private int _updateStartupRetries;
-        private Timer _updateTimer;
+        private System.Windows.Forms.Timer _updateTimer;
         private bool _updateUplinkNudgeArmed;
         private int? _updateUplinkNudgeTick;
         private bool _uplinkBaselineRequested;
@@ -481,250 +600,89 @@ namespace Sylevik.App
         private bool _windowShown;
         private bool _windowsShutdownClosing;
 
+        // The tray's view of a connect attempt. MainForm.12.cs publishes each step through it;
+        // Connected and Failed are the two end states that SetStatus takes.
+        private sealed class TrayState
+        {
+            internal static readonly TrayState Connected = new TrayState(null);
+            internal static readonly TrayState Failed = new TrayState(null);
 
-        // ---------------------------------------------------------------
-        // Layout (design pixels at 96 dpi)
-        // ---------------------------------------------------------------
+            private readonly MainForm _form;
 
-        private const int DefaultClientWidth = 960;
-        private const int MinClientWidth = 800;
-        private const int StageMinWidth = 500;
-        private const int StageMaxWidth = 640;
-        private const int HeaderSwitchWidth = 300;
-        private const int HeroDialTop = 50;
-        private const int BaseDialSize = 200;
-        private const int LocationDialMin = 140;
-        // The single-row plan strip (PlanStrip.RowHeight).
-        private const int PlanStripHeight = 52;
-        private const int BaseAir = 40;
-        // Chosen so that GridFor(0) leaves exactly BaseAir above a single-row strip.
-        private const int BaseSurfaceHeight = 600;
-        private const int DeepShrinkMax = 120;
-        private const int MainShrinkCeiling = BaseAir + 80 + DeepShrinkMax;
-        private const int ErrorLinkHeight = 24;
-        private const int BaseTextRegion = 360;
-        private const int TallestHeroText = 96;
-        private const int RetryButtonWidth = 200;
+            internal TrayState(MainForm form)
+            {
+                _form = form;
+            }
 
-        // Preview sizing, set by the preview entry point before the form is created.
-        internal static Size? PreviewArea;
-        internal static int? PreviewShrink;
+            // The node, mode and dial address of the step under way; null between steps.
+            internal VlessLink Node { get; private set; }
+            internal ConnectionMode Mode { get; private set; }
+            internal string DialAddress { get; private set; }
 
-        // ---------------------------------------------------------------
-        // Timings and caps
-        // ---------------------------------------------------------------
+            internal void SetConnecting() { Show("подключение…"); }
+            internal void SetChecking() { Show("проверка сервера…"); }
+            internal void SetWaitingForCore() { Show("запуск соединения…"); }
+            internal void SetTunnelCounterChecking() { Show("проверка соединения…"); }
+            internal void SetProxying() { Show("настройка прокси…"); }
+            internal void SetFailed() { Show("нет подключения"); }
 
-        private const int StartupRestoreNoticeMs = 1000;
-        private const int FastCheckSleepSliceMs = 250;
-        private const int NetworkDebounceMs = 1500;
-        private const int PromoShownAfterMs = 2000;
-        private const int SubRevWaitForFetchMs = 5000;
-        private const int ProxyGuardIntervalMs = 8000;
-        private const int InstallerReportRetryMs = 30000;
-        private const int ChatActionWatchdogMs = 90000;
-        // Five minutes: the spare tunnel idle limit (TunIdlePolicy.IdleStopMs) and the evidence
-        // pace.
-        private const int EvidenceIntervalMs = 5 * 60 * 1000;
-        private const int EndpointProbeTickMs = 5 * 60 * 1000;
-        private const int QuestRefreshIntervalMs = 3 * 60 * 60 * 1000;
-        private const int PromoQueueCap = 100;
-        private const int QuestMenuTitleMaxChars = 30;
-        private const int AppLogTailCap = 64 * 1024;
-        private const int CoreCircleMaxChars = 16384;
-        private const int CoreRunTailScanChars = 8192;
+            internal void ResetForNextNode()
+            {
+                Node = null;
+                DialAddress = null;
+            }
 
-        // ---------------------------------------------------------------
-        // Window messages and system metrics
-        // ---------------------------------------------------------------
+            internal void SetConnectedAt(VlessLink node, ConnectionMode mode, string dialAddress)
+            {
+                Node = node;
+                Mode = mode;
+                DialAddress = dialAddress;
+            }
 
-        private const int WmMouseWheel = 0x020A;
-        private const int WmPowerBroadcast = 0x0218;
-        private const int SmShuttingDown = 0x2000;
+            // The verified node becomes the session's node.
+            internal void SetConnected(VlessLink node)
+            {
+                _form._activeProfile = node;
+                _form._nodeName = NodeDisplayName(node);
+                _form._sessionStartUtc = DateTime.UtcNow;
+                _form._sessionDialAddress = Mode == ConnectionMode.FullTunnel ? DialAddress : null;
+            }
 
-        [DllImport("user32.dll")]
-        private static extern bool FlashWindowEx(ref FlashInfo info);
+            private void Show(string text)
+            {
+                _form.OnUi(delegate
+                {
+                    if (_form._trayIcon == null) return;
+                    string line = "Sylevik — " + text;
+                    _form._trayIcon.Text = line.Length <= 63 ? line : line.Substring(0, 60) + "…";
+                });
+            }
+        }
 
-        [DllImport("user32.dll")]
-        private static extern int GetSystemMetrics(int index);
+        private TrayState _trayStateValue;
 
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool SetProcessShutdownParameters(uint level, uint flags);
+        private TrayState _trayState
+        {
+            get { return _trayStateValue ?? (_trayStateValue = new TrayState(this)); }
+        }
 
-        // ---------------------------------------------------------------
-        // Words: error codes, reasons, stop reasons
-        // ---------------------------------------------------------------
-
-        private const string AuthRequiredCode = "auth_required";
-        private const string BadSubUrlCode = "bad_sub_url";
-        private const string ManualInstallerArg = " /MANUAL";
-
-        internal const string EmailGateReasonLaunch = "launch";
-        internal const string EmailGateReasonConnect = "connect";
-        internal const string EmailGateReasonRefresh = "refresh";
-        internal const string EmailGateReasonPaidNow = "paid_now";
-        internal const string EmailGateReasonPaidBg = "paid_bg";
-        internal const string EmailGateReasonLoginDoor = "login_door";
-        internal const string EmailGateReasonBanner = "banner";
-
-        private const string TunStopReasonBrowserOnly = "browser_only";
-        private const string TunStopReasonCancelStarting = "cancel_starting";
-        private const string TunStopReasonCrash = "crash";
-        private const string TunStopReasonCreateFail = "create_fail";
-        private const string TunStopReasonDetachUnclean = "detach_unclean";
-        private const string TunStopReasonIdle = "idle";
-        private const string TunStopReasonRecreate = "recreate";
-        private const string TunStopReasonRepair = "repair";
-        private const string TunStopReasonResume = "resume";
-        private const string TunStopReasonShutdown = "shutdown";
-        private const string TunStopReasonSuspect = "suspect";
-        // Also the name of the download folder and the log word of an update.
-        private const string TunStopReasonUpdate = "update";
-        private const string TunStopReasonVerifyFailed = "verify_failed";
-
-        private const string SubscriptionEndedByServer = "server";
-        private const string AccountSnapshotNoTokenLine = "account_snapshot skip reason=no_token";
-        private const string ConnectDeniedEndedByMeLine = "connect_denied: subscription ended (me)";
-
-        // ---------------------------------------------------------------
-        // Texts
-        // ---------------------------------------------------------------
-
-        private const string StageAccountText = "Проверяем доступ…";
-        private const string StageProfilesText = "Получаем список серверов…";
-        private const string StageActivatingText = "Подписка активируется…";
-        private const string StageCoreText = "Запускаем подключение…";
-        private const string StageFailoverText = "Пробуем другой сервер…";
-        private const string StageTunnelText = "Настраиваем туннель…";
-        private const string StageFirstTimeText = "Первая настройка туннеля — Windows может спросить разрешение…";
-        private const string StageVerifyText = "Проверяем соединение…";
-
-        private const string PersistStatusText = "Восстанавливаем подключение";
-        private const string RestoreStatusText = "Переподключаемся…";
-        private const string PersistHintRetry = "Попробуем ещё раз через несколько минут";
-        private const string PersistHintNoNetwork = "Нет сети — подключимся, когда она появится";
-        private const string PersistHintNoInternet = "Нет интернета — подключимся, когда он появится";
-
-        private const string AllNodesFailedText =
-            "Серверы не ответили. Попробуйте ещё раз или выберите другую локацию.";
-        private const string AllNodesFailedFreshKeyText =
-            "Ключ доступа только что выпущен и ещё не дошёл до серверов. Подождите минуту и нажмите «Повторить».";
-        private const string AllNodesFailedDnsText =
-            "Не удаётся найти адреса серверов — похоже, не работает DNS. Проверьте сеть и попробуйте ещё раз.";
-        private const string AllNodesFailedNetworkText =
-            "Сеть этого компьютера не пропускает подключение к серверам. Проверьте интернет, антивирус и другие VPN.";
-        private const string AllNodesFailedTlsInterceptText =
-            "Защищённое соединение перехватывает программа на компьютере или в сети (антивирус, фильтр). Отключите проверку HTTPS и попробуйте ещё раз.";
-        private const string ConnectBudgetText =
-            "Подключение заняло слишком много времени. Нажмите «Повторить» — продолжим с непроверенных серверов.";
-        private const string SubscriptionNotReadyText =
-            "Подписка ещё не готова. Попробуйте через минуту.";
-        private const string UnsupportedTransportText =
-            "Ключ использует подключение, которое эта версия не поддерживает. Обновите Sylevik или напишите в поддержку.";
-        private const string SignedOutConnectText = "Чтобы подключиться, войдите в аккаунт.";
-        private const string SignedOutSignInText = "Войдите в аккаунт, чтобы продолжить.";
-        private const string InstallAlreadyRunningText = "Установка уже идёт — дождитесь её окончания.";
-        private const string ModeCaveatDetails =
-            "Часть трафика может идти мимо VPN. Переподключитесь; если не поможет — напишите в поддержку.";
-
-        private const string SupportNoticeTitle = "Ответ поддержки";
-        private const string SupportNoticeText = "Поддержка ответила — откройте чат.";
-        private const string OfferNoticeTitle = "Акция";
-        private const string OfferNoticeText = "Для вас есть предложение — откройте Sylevik.";
-        private const string TrialLastDayNoticeTitle = "Последний день пробного доступа";
-        private const string TrialLastDayNoticeBody = "Завтра пробный доступ закончится — выберите тариф, чтобы остаться с VPN.";
-        private const string TrialEndedNoticeTitle = "Пробный доступ закончился";
-        private const string TrialEndedNoticeBody = "Выберите тариф, чтобы снова подключиться.";
-
-        private const string LocationButtonTip = "Выбрать локацию";
-        // The label prefix LocationSession gives an automatic choice.
-        private const string LocationAutoPrefix = "Авто · ";
-        private const string LocationConnectAuto = "Подключиться через «Авто»";
-        private const string LocationNotAnsweringFormat = "{0} не отвечает";
-        private const string LocationDroppedTitleFormat = "{0} больше недоступна.";
-        private const string LocationDroppedHint = "Подключились через «Авто».";
-        private const string LocationDroppedHintSecond = "Выберите другую локацию, если нужна конкретная страна.";
-        private const string LocationFallbackTitleFormat = "{0} сейчас не отвечает.";
-        private const string LocationFallbackHint = "Временно подключились через «Авто».";
-        private const string LocationFallbackHintSecond = "Вернёмся к выбранной стране, когда она заработает.";
-
-        // A test or preview may replace the link opener.
-        internal static Func<string, string> LinkOpener;
-
-        // The connect circle's subscription URL and the mode of its current step, for the
-        // circle callbacks below.
-        private string _circleSubUrl;
-        private ConnectionMode _circleMode;
-
-        // The connect button of the hero card: the dial.
+        // The hero's main button; its caption follows the connection.
         private Control ToggleButton
         {
             get { return _dial; }
         }
 
-        // Tray state the connect worker reports when a session is up.
-        private enum TrayState
-        {
-            Connected,
-            Failed
-        }
-
-        private TrayProgress _trayProgress;
-
-        private TrayProgress _trayState
-        {
-            get { return _trayProgress ?? (_trayProgress = new TrayProgress(this)); }
-        }
-
-        /// <summary>The tray icon's text while a connect attempt runs.</summary>
-        private sealed class TrayProgress
-        {
-            private readonly MainForm _owner;
-
-            internal TrayProgress(MainForm owner)
-            {
-                _owner = owner;
-            }
-
-            internal void SetConnecting() { Show("подключение…"); }
-            internal void SetChecking() { Show("запуск…"); }
-            internal void SetWaitingForCore() { Show("ждём ядро…"); }
-            internal void SetTunnelCounterChecking() { Show("проверка…"); }
-            internal void SetProxying() { Show("включаем прокси…"); }
-            internal void ResetForNextNode() { Show("подключение…"); }
-            internal void SetFailed() { Show("ошибка"); }
-
-            internal void SetConnectedAt(VlessLink node, ConnectionMode mode, string dialAddress)
-            {
-                Show((node == null ? "сервер" : node.Host) + (mode == ConnectionMode.FullTunnel ? ", весь трафик" : ", браузер"));
-            }
-
-            internal void SetConnected(VlessLink node)
-            {
-                Show("подключено" + (node == null ? string.Empty : " · " + node.Host));
-            }
-
-            private void Show(string text)
-            {
-                NotifyIcon icon = _owner._trayIcon;
-                if (icon == null) return;
-                // NotifyIcon text is limited to 63 characters.
-                string line = "Sylevik — " + text;
-                _owner.OnUi(delegate { if (!_owner.IsDisposed) icon.Text = line.Length <= 63 ? line : line.Substring(0, 60) + "…"; });
-            }
-        }
-
-        /// <summary>The via-line of a connected session: the mode and where it goes.</summary>
+        // The "via" line of a connected session: the country and the mode.
         private static class ConnectBanner
         {
             internal static string ViaLine(string location, string suffix, ConnectionMode mode)
             {
-                string line = AppSettings.ModeTitle(mode);
-                if (!string.IsNullOrEmpty(location)) line += " · " + location;
-                return line + (suffix ?? string.Empty);
+                string via = string.IsNullOrEmpty(location) ? string.Empty : "Через " + location;
+                string modeText = mode == ConnectionMode.FullTunnel ? "весь трафик" : "браузеры";
+                return (via.Length > 0 ? via + " · " : string.Empty) + modeText + (suffix ?? string.Empty);
             }
         }
 
-        // The state of a background update install (see MainForm.AutoReconnect.FailBack.cs).
         private sealed partial class bg
         {
             internal MainForm aon;
@@ -732,66 +690,81 @@ namespace Sylevik.App
             internal MethodInvoker aoo;
         }
 
-        // ---------------------------------------------------------------
-        // Connect flow
-        // ---------------------------------------------------------------
-
-        /// <summary>
-        /// The connect worker's success report. A Failed tray state is a session that came up
-        /// browser-only for the reason in title and text.
-        /// </summary>
-        private void SetStatus(string title, string text, TrayState tray, DateTime? expires = null,
-            string endedBy = null, string caveat = null, string connectVia = null)
+        private int ProcessAliveSeconds()
         {
-            _sessionStartUtc = DateTime.UtcNow;
-            _nodeName = NodeDisplayName(_activeProfile);
+            return (int)Math.Max(0, (DateTime.UtcNow - _startedAt).TotalSeconds);
+        }
+
+        // The country the session is served from: the served location, else the choice.
+        private string ConnectedLocation()
+        {
+            ServedLocation served = _loc.Served;
+            string code = served != null && !string.IsNullOrEmpty(served.Code) ? served.Code : _loc.Choice;
+            return string.IsNullOrEmpty(code) ? null : LocationName(code);
+        }
+
+        // The end state of a verified connect: the session goes Connected, and a browser-only
+        // fallback reason keeps its notice.
+        private void SetStatus(string title, string text, TrayState tray)
+        {
+            SetStatus(title, text, tray, null, null, null, null);
+        }
+
+        private void SetStatus(string title, string text, TrayState tray, DateTime? subExpires, string endedBy,
+            string caveat, string connectVia)
+        {
             _activeMode = _mode;
-            _modeFallbackReason = tray == TrayState.Failed ? text : null;
             _modeCaveat = caveat;
-            _browserWatch.Reset();
-            _browserBypass = false;
-            _browserExt = null;
-            _browserExtFirstDone = false;
-            ResetBrowserExtSchedule();
+            if (tray == TrayState.Failed)
+            {
+                _modeFallbackReason = title;
+            }
+            else
+            {
+                _modeFallbackReason = null;
+                _modeFallbackDiagnosis = null;
+            }
+            _torrentWatch.StartSession(null);
             _loopDetector.OnVerifiedConnect(DateTime.UtcNow);
             _persistSeries.OnConnected(DateTime.UtcNow);
             SetState(ConnectionState.Connected, "Подключено");
             UpdateCounters();
             UpdateModeLine();
-            AppLog.Write("connect_success node=" + (_activeProfile == null ? "?" : _activeProfile.Host)
-                + " mode=" + _mode + " status=" + title
-                + (endedBy == null ? string.Empty : " sub_ended_by=" + endedBy)
-                + (connectVia == null ? string.Empty : " via=" + connectVia));
+            if (_trayIcon != null && !string.IsNullOrEmpty(connectVia))
+            {
+                string line = "Sylevik — " + connectVia;
+                _trayIcon.Text = line.Length <= 63 ? line : line.Substring(0, 60) + "…";
+            }
+            AppLog.Write("connect_success node=" + (_activeProfile == null ? "-" : _activeProfile.Host)
+                + " mode=" + _activeMode + (endedBy == null ? string.Empty : " sub_ended_by=" + endedBy)
+                + (subExpires.HasValue ? " sub_expires=" + subExpires.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : string.Empty)
+                + (text == null ? string.Empty : " text=" + text));
             _startupAutoconnectPending = false;
             RecheckTelegramPresence();
             OnTelegramVpnConnected();
-            QueueAttributionAppEvent("connection_success");
-            if (tray == TrayState.Connected)
-            {
-                TunnelGate.Forget();
-                if (_mode == ConnectionMode.FullTunnel) TunnelGate.ClearSessionBlock("tunnel_up");
-            }
+            _telemetry.Flush();
         }
 
         private void SendAppLaunch(string reason)
         {
-            if (_telemetry == null) return;
-            _telemetry.Track("connect_success", "info", reason, new Dictionary<string, string>
-            {
-                { "node", _activeProfile == null ? string.Empty : _activeProfile.Host },
-                { "arch", AppSettings.Arch },
-                { "mode", _mode == ConnectionMode.BrowserOnly ? "browser" : "full" },
-                { "modeLeak", _modeCaveat == null ? "false" : "true" }
-            }, null);
-            _telemetry.Flush();
+            QueueAttributionAppEvent(reason == "connected" ? "connection_success" : "app_active");
         }
 
-        /// <summary>The display name of the location the session is served from.</summary>
-        private string ConnectedLocation()
+        // Browser-only sessions start the browser and extension checks afresh.
+        private void StartProxyRechecks()
         {
-            ServedLocation served = _loc.Served;
-            string code = served == null ? null : served.Code;
-            return string.IsNullOrEmpty(code) ? null : LocationName(code);
+            _browserWatch.Reset();
+            _browserBypass = false;
+            _browserExt = null;
+            _browserExtFirstDone = false;
+            ResetBrowserExtSchedule();
+        }
+
+        // A connect attempt runs no watchdog timer of its own: staleness ends it. Nothing is left
+        // to stop once it has connected.
+        private void StopConnectWatchdog()
+        {
+            _watchKillTick = 0;
         }
 
         private void ApplySystemProxy()
@@ -800,121 +773,96 @@ namespace Sylevik.App
             _systemProxy.Enable(LoadBypassRules());
         }
 
-        // Browser-only sessions get the proxy guard from the start.
-        private void StartProxyRechecks()
-        {
-            ArmProxyGuard("browser");
-        }
-
-        // The connect watchdog is the kill tick: clearing it ends the watch.
-        private void StopConnectWatchdog()
-        {
-            _watchKillTick = 0;
-        }
-
-        private void HandleAllNodesFailed(string failText, bool localCause)
-        {
-            FailOnUi(failText, false, null, false, null, false, SubscriptionDeniedCard.None, false, localCause);
-        }
-
-        private void StartLocationFallback(string source, string reason)
-        {
-            SubstituteLocationOrFail(_connectEpoch, _loc.ChoiceWire, reason, source, AllNodesFailedText, null);
-        }
-
         private NodeAddressResult ResolveNodeAddress(string host, int epoch)
         {
             return NodeAddressLookup.ResolveCapped(host, 5000);
         }
 
-        private VerifyResult RecheckNoInternetVerdict(int epoch, VlessLink active, ConnectionMode mode,
-            VerifyResult noInternet, string[] probeHosts)
-        {
-            // A "no internet" verdict is re-measured before it stands.
-            // In full tunnel the direct targets are bound to the physical interface again.
-            int physical = _attemptDirectRules.InterfaceIndex;
-            var recheck = VerifyPolicy.NoInternetRecheckTargets(
-                VerifyPolicy.DirectProbeTargets(probeHosts, ApiBypassGuard.Session.AnyRolledBack),
-                mode == ConnectionMode.FullTunnel && physical > 0, physical);
-            if (recheck.Count == 0) return noInternet;
-            int recheckTicks;
-            var recheckP = ConnectVerifier.RecheckInternet(recheck, ConnectVerifier.LiveTcp, out recheckTicks);
-            AppLog.Write(VerifyPolicy.NoInternetRecheckLine(VerifyPolicy.RecheckProvesInternet(recheckP), recheckTicks));
-            return VerifyPolicy.AfterNoInternetRecheck(noInternet, recheckP);
-        }
-
-        /// <summary>
-        /// Both core-log outputs are reset on every call, so an earlier failure never carries
-        /// over. The core log is read only for an exit that passed no traffic.
-        /// </summary>
+        // The cause of a failed step, for the circle's fair tally. The core log is read only for
+        // a tunnel HTTP failure.
         private string FairCauseOf(VerifyResult failed, ConnectionMode mode)
         {
-            _circleMode = mode;
             _coreRealityInvalid = false;
             _coreDial = CoreDialKind.None;
             if (failed.Verdict == VerifyVerdict.ExitDead)
             {
-                bool realityInvalid;
+                bool realityInvalid = false;
                 _coreDial = CoreDialDiagnosis.Classify(CoreFailureClassifier.FreshSegment(ReadCoreRunTail()), out realityInvalid);
                 _coreRealityInvalid = realityInvalid;
             }
             return VerifyPolicy.TunnelCause(mode, failed.Stage, failed.Error, failed.Verdict, _coreDial);
         }
 
-        // The circle burned the active node: record and report the failure.
-        private void BurnAttempt(VerifyResult failed, string cause, bool scale)
+        // A failed step burns its entry: the failure is noted, tallied and reported.
+        private void BurnAttempt(VerifyResult failed, string cause, bool sharedReached)
         {
-            VlessLink active = _circle == null ? null : _circle.Active;
             int epoch = _connectEpoch;
+            VlessLink active = _trayState.Node ?? _circle.Active;
+            ConnectionMode mode = _trayState.Node != null ? _trayState.Mode : _selectedMode;
             NoteEntryFailure(active, EntryKeyOf(active, null, FastCheckFor(epoch)), "verify");
             _tally.Add(VerifyPolicy.VerdictName(failed.Verdict));
             if (failed.Verdict == VerifyVerdict.ExitDead && _coreRealityInvalid) _realityInvalidSteps++;
-            // _circleDnsOnly stays true only while every failure in the circle was "dns".
             if (!string.Equals(failed.Error, "dns", StringComparison.Ordinal)) _circleDnsOnly = false;
             if (cause != null) _causes.Add(cause);
-            ReportVerifyFailure(active, _circleMode, failed, epoch, _circle == null ? 0 : _circle.EntryNumber,
-                _failover.HasUntried(_profiles), _failover, cause, _keySeenS, false, null, -1,
+            ReportVerifyFailure(active, mode, failed, epoch, _circle.EntryNumber, _failover.HasUntried(_profiles),
+                _failover, cause, _keySeenS, false, null, -1,
                 failed.Verdict == VerifyVerdict.ExitDead ? CoreDialDiagnosis.Name(_coreDial) : null);
-            if (scale) AppLog.Write("failover: " + _sharedFailure.Streak.ToString(CultureInfo.InvariantCulture)
-                + " одинаковых отказа подряд (" + _sharedFailure.Signature + ") — остаток круга идёт поспешной серией P2");
+            if (sharedReached)
+                AppLog.Write("failover: " + _sharedFailure.Streak.ToString(CultureInfo.InvariantCulture)
+                    + " одинаковых отказа подряд (" + _sharedFailure.Signature
+                    + ") — остаток круга идёт поспешной серией P2");
         }
 
-        private void ExplainExhaustedCircle(ICollection<string> refreshBurnedNodes)
+        // A "no internet" verdict is measured again, directly, before it stands.
+        private VerifyResult RecheckNoInternetVerdict(int epoch, VlessLink active, ConnectionMode mode,
+            VerifyResult noInternet, string[] probeHosts)
         {
-            AppLog.Write("failover: круг пройден tried=" + _failover.TriedCount.ToString(CultureInfo.InvariantCulture)
-                + " refreshed=" + (_failover.RefreshUsed ? "1" : "0")
-                + (refreshBurnedNodes == null ? string.Empty
-                    : " refresh_burned=" + refreshBurnedNodes.Count.ToString(CultureInfo.InvariantCulture)));
+            bool bound = mode == ConnectionMode.FullTunnel && _attemptDirectRules.InterfaceIndex > 0;
+            var recheck = VerifyPolicy.NoInternetRecheckTargets(
+                VerifyPolicy.DirectProbeTargets(probeHosts, ApiBypassGuard.Session.AnyRolledBack),
+                bound, bound ? _attemptDirectRules.InterfaceIndex : 0);
+            if (recheck.Count == 0) return noInternet;
+            int recheckTicks;
+            ProbeOutcome recheckP = ConnectVerifier.RecheckInternet(recheck, ConnectVerifier.LiveTcp, out recheckTicks);
+            AppLog.Write(VerifyPolicy.NoInternetRecheckLine(VerifyPolicy.RecheckProvesInternet(recheckP), recheckTicks));
+            return VerifyPolicy.AfterNoInternetRecheck(noInternet, recheckP);
         }
 
-        private void ExplainBudgetStop(int epoch, CircleDecision decided, Func<VlessLink, int> entryPauseMs)
+        // Before the circle moves on: the hint, the network transition mark and the log line.
+        private void ExplainBudgetStop(int epoch, CircleDecision decision, Func<VlessLink, int> entryPauseMs)
         {
-            // Switching the entry shows the failover text. Otherwise the core text is shown.
-            SetStatusHint(decided.SwitchesEntry ? StageFailoverText : StageCoreText);
+            SetStatusHint(decision.SwitchesEntry ? StageFailoverText : StageCoreText);
             NetworkTransition.Mark(30000);
-            int pause = entryPauseMs == null || decided.Next == null ? 0 : entryPauseMs(decided.Next);
-            AppLog.Write("failover_next node=" + (decided.Next == null ? "?" : decided.Next.Host)
-                + " attempt=" + (_circle == null ? 0 : _circle.EntryNumberOf(decided.Next)).ToString(CultureInfo.InvariantCulture)
-                + " elapsed_ms=" + decided.ElapsedMs.ToString(CultureInfo.InvariantCulture)
-                + (pause > 0 ? " pause_ms=" + pause.ToString(CultureInfo.InvariantCulture) : string.Empty));
+            AppLog.Write("failover_next node=" + decision.Next.Host
+                + " attempt=" + _circle.EntryNumberOf(decision.Next).ToString(CultureInfo.InvariantCulture)
+                + " pause_ms=" + entryPauseMs(decision.Next).ToString(CultureInfo.InvariantCulture)
+                + " elapsed_ms=" + decision.ElapsedMs.ToString(CultureInfo.InvariantCulture));
         }
 
-        /// <summary>
-        /// The circle ran out of nodes: refetch the subscription once and restart the circle on
-        /// a changed list.
-        /// </summary>
-        private CircleRefresh TryRefreshProfiles(int epoch, bool refreshUsed, BypassRules bypass, string connectSource,
-            ref ICollection<string> refreshBurnedNodes)
+        private void ExplainExhaustedCircle(ICollection<string> burnedNodes)
         {
-            string subUrl = _circleSubUrl;
-            // With no subscription URL there is nothing to refetch.
-            if (string.IsNullOrEmpty(subUrl) || refreshUsed) return CircleRefresh.Unchanged;
-            AppLog.Write("failover_refresh: circle exhausted, refetching subscription src=" + (connectSource ?? "manual"));
+            AppLog.Write("failover: circle exhausted tried=" + _failover.TriedCount.ToString(CultureInfo.InvariantCulture)
+                + " refreshed=" + (_failover.RefreshUsed ? "1" : "0")
+                + " old_key_nodes=" + (burnedNodes == null ? 0 : burnedNodes.Count).ToString(CultureInfo.InvariantCulture));
+        }
+
+        // The exhausted circle refetches the subscription once; a changed list restarts it,
+        // with the old key's nodes kept out.
+        private CircleRefresh TryRefreshProfiles(int epoch, bool refreshUsed, BypassRuleLoader.Loaded bypass,
+            string connectSource, ref ICollection<string> burnedNodes)
+        {
+            string subUrl = !string.IsNullOrEmpty(AppSettings.SubscriptionUrl) ? AppSettings.SubscriptionUrl
+                : (_account != null ? _account.SubUrl : null);
+            if (refreshUsed || string.IsNullOrEmpty(subUrl)) return CircleRefresh.Unchanged;
+            AppLog.Write("failover_refresh: circle exhausted, refetching subscription src=" + connectSource);
             SubscriptionResult fresh = null;
             try { fresh = _subscription.Fetch(subUrl); }
             catch (Exception ex) { AppLog.Write("failover_refresh_fail " + ex.GetType().Name + ": " + ex.Message); }
-            // An activating reply is never a catalogue to refresh from.
-            if (fresh != null && fresh.Activating) fresh = null;
+            if (fresh != null && fresh.Activating)
+            {
+                AppLog.Write("failover_refresh_fail activating " + SubscriptionActivation.OutcomeWord(fresh.HttpStatus));
+                fresh = null;
+            }
             if (IsStale(epoch)) return CircleRefresh.Ended;
             if (fresh != null && ReportUnsupportedSubscription(epoch, fresh)) return CircleRefresh.Ended;
             if (fresh != null && fresh.Profiles.Count == 0)
@@ -929,10 +877,10 @@ namespace Sylevik.App
                 KeySeenStore.Note(subUrl, DateTime.UtcNow);
                 _keySeenS = KeySeenStore.SecondsSince(subUrl, DateTime.UtcNow);
             }
-            // The nodes already burned before the refresh are remembered for the log.
-            refreshBurnedNodes = _failover.TriedKeys;
+            List<string> oldKeyNodes = _failover.TriedKeys;
             if (_failover.RegisterRefresh(fresh == null ? null : fresh.Profiles))
             {
+                burnedNodes = oldKeyNodes;
                 _profiles = new List<VlessLink>(XrayTransport.SelectBuildable(fresh.Profiles).Links);
                 _profilesLocation = LinksLocationOf(fresh);
                 EnsureFastCheck(epoch, _profiles, null);
@@ -941,16 +889,31 @@ namespace Sylevik.App
             return CircleRefresh.Unchanged;
         }
 
-        // Seconds since this window was created.
-        private int ProcessAliveSeconds()
+        // Every node failed: the failure card, with the local-cause flag for its wording.
+        private void HandleAllNodesFailed(string failText, bool localCause)
         {
-            return (int)Math.Max(0, (DateTime.UtcNow - _startedAt).TotalSeconds);
+            FailOnUi(failText, false, null, false, null, false, SubscriptionDeniedCard.None, false, localCause);
         }
 
-        /// <summary>The location catalogue fetched for the picker.</summary>
-        private void ApplyLocationCatalog(LocationsCatalog catalog, string source)
+        // The chosen country failed as a whole: the session moves to auto and connects again.
+        private void StartLocationFallback(string source, string reason)
         {
-            ApplyLocationsCatalog(catalog, null, source);
+            string from = _loc.ChoiceWire;
+            if (!_loc.BeginSubstitution(reason))
+            {
+                AppLog.Write("location_fallback skip=refused from=" + from);
+                FailOnUi(AllNodesFailedText, false, null, false);
+                return;
+            }
+            ApplyLocationRequest();
+            CancelLocationFallbackRetry();
+            _locButtonSignature = null;
+            AppLog.Write("location_fallback start from=" + from + " to=auto reason=" + reason
+                + " src=" + (source ?? "manual"));
+            int begun = _connectEpoch;
+            BeginConnect(source, _connectByHand, true);
+            if (_connectEpoch == begun && _state == ConnectionState.Connecting)
+                SetState(ConnectionState.Disconnected, "Отключено");
         }
     }
 }
