@@ -102,7 +102,8 @@ namespace Sylevik.App
         private const int PromoShownAfterMs = 2000;
         private const int ProxyGuardIntervalMs = 10000;
         private const int QuestMenuTitleMaxChars = 24;
-        private const int QuestRefreshIntervalMs = 1800000;
+        // Also the regular update-check pace, which Settings describes as "every few hours".
+        private const int QuestRefreshIntervalMs = 3 * 60 * 60 * 1000;
         private const int StartupRestoreNoticeMs = 1000;
         private const int SubRevWaitForFetchMs = 8000;
         private const int BaseAir = 45;
