@@ -108,6 +108,36 @@ namespace Sylevik.Tests
         }
 
         [Fact]
+        public void CorePipelineHoldsOrdinaryLinesInBacklogAndSendsOnlyCountsInStatsMode()
+        {
+            CoreLogLevers.Reset();
+            List<string> sent = new List<string>();
+            bool backlog = true;
+            CoreLogPipeline pipeline = new CoreLogPipeline(sent.Add, () => true, () => backlog, () => 1000);
+            pipeline.OnXrayLine(1, "2026/01/01 10:00:00 [Info] started");
+            pipeline.OnXrayLine(1, "2026/01/01 10:00:01 [Error] failed");
+            Assert.Single(sent);
+            Assert.Contains("ERROR failed", sent[0]);
+            pipeline.EndRun(1);
+            Assert.Contains(sent, line => line.StartsWith("core_log_dropped n=1", StringComparison.Ordinal) && line.Contains("backlog=1"));
+
+            try
+            {
+                CoreLogLevers.Apply(CoreLogMode.Stats, null);
+                sent.Clear();
+                backlog = false;
+                pipeline.OnXrayLine(2, "2026/01/01 10:01:00 [Warning] slow");
+                Assert.Empty(sent);
+                pipeline.EndRun(2);
+                Assert.Equal(new[] { "core_log_stats lines=1 warn=1 sent=0 mode=stats" }, sent);
+            }
+            finally
+            {
+                CoreLogLevers.Reset();
+            }
+        }
+
+        [Fact]
         public void CrashSignatureIgnoresAddressesAndNeedsAPanic()
         {
             string a = "panic: runtime error: invalid memory address 0xc000123\ngoroutine 17 [running]:\n"
