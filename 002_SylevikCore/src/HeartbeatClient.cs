@@ -40,6 +40,8 @@ namespace Sylevik.Core
         private int _intervalS = DefaultIntervalS;
         private int _keyPollUntil;
         private bool _keyPolling;
+        // The subscription revision when the key poll began; a different non-zero one ends it.
+        private int? _keyPollFrom;
         private int? _questRev;
         private string _bypassRev;
         private string _ipRangesRev;
@@ -136,6 +138,7 @@ namespace Sylevik.Core
             {
                 _keyPolling = true;
                 _keyPollUntil = unchecked(Environment.TickCount + KeyPollDurationMs);
+                _keyPollFrom = SubRev;
             }
             CoreLog.Write("heartbeat key_poll reason=" + (reason ?? "-"));
             _wake.Set();
@@ -255,13 +258,13 @@ namespace Sylevik.Core
             {
                 int? before = SubRev;
                 SubRev = subRev;
+                // The key the poll waits for is out once a non-zero revision other than the one
+                // at its start is heard.
+                lock (_sync)
+                    if (_keyPolling && subRev.Value != 0 && subRev != _keyPollFrom) _keyPolling = false;
                 // The first number is the baseline; a change (the key issued, a payment settled)
                 // is what the program acts on.
-                if (before.HasValue && before.Value != subRev.Value)
-                {
-                    lock (_sync) _keyPolling = false;
-                    Call(OnSubscriptionRevision, subRev.Value);
-                }
+                if (before.HasValue && before.Value != subRev.Value) Call(OnSubscriptionRevision, subRev.Value);
             }
             int? questRev = Json.GetNullableInt(obj, "questRev");
             if (questRev.HasValue)
