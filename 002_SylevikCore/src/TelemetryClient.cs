@@ -34,6 +34,7 @@ namespace Sylevik.Core
         private readonly AutoResetEvent _wake = new AutoResetEvent(false);
         private readonly Thread _worker;
         private volatile bool _disposed;
+        private volatile bool _enabled;
         private ITelemetryOutbox _outbox;
         private string _scope;
         private string _token;
@@ -63,7 +64,24 @@ namespace Sylevik.Core
         internal TelemetrySend Send;
         internal Func<DateTime> Now = () => DateTime.UtcNow;
 
-        public bool Enabled { get; set; }
+        /// <summary>Off: nothing is kept or sent, and what the outbox held is dropped.</summary>
+        public bool Enabled
+        {
+            get { return _enabled; }
+            set
+            {
+                lock (_sync)
+                {
+                    if (_enabled == value) return;
+                    _enabled = value;
+                    if (!value) _memory.Clear();
+                    // The bound outbox follows at once, so turning reports back on is not lost
+                    // until its next configuration.
+                    Reconfigure(false);
+                }
+            }
+        }
+
         public string DeviceId { get; set; }
 
         /// <summary>Debug log lines (app_log) are kept and sent only while this is true.</summary>

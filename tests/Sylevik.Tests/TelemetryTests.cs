@@ -96,6 +96,30 @@ namespace Sylevik.Tests
         }
 
         [Fact]
+        public void TurningReportsOffDropsTheStoredEventsAndOnStoresAgain()
+        {
+            using (TelemetryClient client = new TelemetryClient("http://127.0.0.1:9", "dev-1", "t"))
+            {
+                BoundedTelemetryOutbox outbox = new BoundedTelemetryOutbox(_dir);
+                client.SetClientToken("tok", "account:1").Wait();
+                client.InitializeStorageAsync(outbox, "account:1").Wait();
+                client.Track("disconnect", "info");
+                client.PersistPending(2000);
+                Assert.Single(outbox.Load());
+
+                client.Enabled = false;
+                client.Track("disconnect", "info");
+                client.PersistPending(2000);
+                Assert.Empty(outbox.Load());
+
+                client.Enabled = true;
+                client.Track("connect_attempt", "info");
+                client.PersistPending(2000);
+                Assert.Single(outbox.Load());
+            }
+        }
+
+        [Fact]
         public void OutboxDropsOldestOrdinaryEventWhenFull()
         {
             BoundedTelemetryOutbox outbox = new BoundedTelemetryOutbox(_dir);
