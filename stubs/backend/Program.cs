@@ -103,6 +103,9 @@ public sealed class State
     public readonly Dictionary<string, Account> ById = new Dictionary<string, Account>();
     public readonly Dictionary<string, Account> ByEmail = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, Account> TrialByDevice = new Dictionary<string, Account>();
+    // Which device (hwid, name) holds each session, and why a session that ended was ended.
+    public readonly Dictionary<string, (string Hwid, string Name)> TokenDevice = new Dictionary<string, (string, string)>();
+    public readonly Dictionary<string, JsonObject> EndedTokens = new Dictionary<string, JsonObject>();
     public readonly Dictionary<string, Payment> Payments = new Dictionary<string, Payment>();
     public readonly Dictionary<string, (string Mime, string Name, byte[] Bytes)> Attachments = new Dictionary<string, (string, string, byte[])>();
     public readonly ConcurrentDictionary<string, string> Attributed = new ConcurrentDictionary<string, string>();
@@ -119,11 +122,22 @@ public sealed class State
         return a;
     }
 
-    public string IssueToken(Account a)
+    public string IssueToken(Account a, string hwid = null, string name = null)
     {
         string token = NewToken();
         ByToken[token] = a;
+        if (!string.IsNullOrEmpty(hwid)) TokenDevice[token] = (hwid, name);
         return token;
+    }
+
+    // Ends the account's sessions that the filter picks; their next call gets 401 with the context.
+    public void EndSessions(Account a, Func<string, bool> pick, JsonObject context)
+    {
+        foreach (var t in ByToken.Where(p => p.Value == a && pick(p.Key)).Select(p => p.Key).ToList())
+        {
+            ByToken.Remove(t);
+            EndedTokens[t] = (JsonObject)context.DeepClone();
+        }
     }
 
     // True when the UUID belongs to an account whose subscription is active now.
@@ -256,6 +270,10 @@ public sealed class Api
         if (seg.Length >= 2 && seg[0] == "p") return PayPage(seg[1]);
         if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "payments" && seg[3] == "succeed" && method == "POST") return MarkPaid(seg[2]);
         if (seg.Length < 2 || seg[0] != "app" || seg[1] != "v1") return Error(404, "not_found", path);
+        string bearer = ctx.Request.Headers["Authorization"].ToString();
+        lock (_s.Lock)
+            if (bearer.StartsWith("Bearer ") && _s.EndedTokens.TryGetValue(bearer.Substring(7).Trim(), out var ended))
+                return Error(401, "invalid_token", "the session has ended", (JsonObject)ended.DeepClone());
         string rest = string.Join("/", seg.Skip(2));
         var json = Body(body);
 
@@ -382,7 +400,7 @@ public sealed class Api
             if (!newAccount && !string.IsNullOrEmpty(hwid) && _s.TrialByDevice.TryGetValue(hwid, out var known))
             {
                 known.Devices.Add(hwid);
-                return Json(AccountJson(known, _s.IssueToken(known), new JsonObject { ["granted"] = false, ["reason"] = "already_used" }));
+                return Json(AccountJson(known, _s.IssueToken(known, hwid, Str(json, "deviceName")), new JsonObject { ["granted"] = false, ["reason"] = "already_used" }));
             }
             var a = _s.NewAccount();
             a.Devices.Add(hwid);
@@ -395,7 +413,7 @@ public sealed class Api
                 trial = new JsonObject { ["granted"] = true, ["reason"] = null };
             }
             else trial = new JsonObject { ["granted"] = false, ["reason"] = "already_used" };
-            return Json(AccountJson(a, _s.IssueToken(a), trial));
+            return Json(AccountJson(a, _s.IssueToken(a, hwid, Str(json, "deviceName")), trial));
         }
     }
 
@@ -412,8 +430,23 @@ public sealed class Api
                 {
                     if (!_s.ByEmail.TryGetValue(email, out var a) || a.PasswordHash != Hash(password ?? ""))
                         return Error(401, "invalid_credentials", "wrong e-mail or password");
-                    a.Devices.Add(Hwid(ctx));
-                    return Json(AccountJson(a, _s.IssueToken(a)));
+                    string hwid = Hwid(ctx), name = Str(json, "deviceName") ?? "Компьютер";
+                    // Over the device limit the sessions of the other devices end, oldest first,
+                    // and the answer names them.
+                    var others = _s.ByToken.Where(p => p.Value == a && _s.TokenDevice.TryGetValue(p.Key, out var d) && d.Hwid != hwid)
+                        .Select(p => _s.TokenDevice[p.Key]).GroupBy(d => d.Hwid).Select(g => g.First()).ToList();
+                    var endedList = new JsonArray();
+                    foreach (var d in others.Take(Math.Max(0, others.Count + 1 - a.DeviceLimit)))
+                    {
+                        _s.EndSessions(a, t => _s.TokenDevice.TryGetValue(t, out var x) && x.Hwid == d.Hwid,
+                            new JsonObject { ["reason"] = "session_limit", ["by"] = new JsonObject { ["deviceName"] = name, ["platform"] = "windows" }, ["deviceLimit"] = a.DeviceLimit });
+                        a.Devices.Remove(d.Hwid);
+                        endedList.Add(new JsonObject { ["deviceName"] = d.Name ?? "Компьютер", ["platform"] = "windows", ["os"] = "Windows", ["lastSeenAt"] = Iso(DateTime.UtcNow) });
+                    }
+                    a.Devices.Add(hwid);
+                    var answer = AccountJson(a, _s.IssueToken(a, hwid, name));
+                    if (endedList.Count > 0) answer["endedSessions"] = new JsonObject { ["reason"] = "session_limit", ["deviceLimit"] = a.DeviceLimit, ["devices"] = endedList };
+                    return Json(answer);
                 }
                 case "register":
                 {
@@ -434,7 +467,7 @@ public sealed class Api
                     }
                     _s.ByEmail[me.PendingEmail] = me;
                     me.Email = me.PendingEmail; me.PendingEmail = null; me.Code = null; me.HasEmail = true;
-                    return Json(AccountJson(me, _s.IssueToken(me)));
+                    return Json(AccountJson(me, _s.IssueToken(me, Hwid(ctx), null)));
                 }
                 case "recover":
                 {
@@ -448,8 +481,8 @@ public sealed class Api
                         return Error(400, "bad_code", "the code does not fit", new JsonObject { ["attempts_left"] = 2 });
                     a.PasswordHash = Hash(password ?? ""); a.Code = null;
                     // Other sessions end; their next call learns why.
-                    foreach (var t in _s.ByToken.Where(p => p.Value == a).Select(p => p.Key).ToList()) _s.ByToken.Remove(t);
-                    return Json(AccountJson(a, _s.IssueToken(a)));
+                    _s.EndSessions(a, t => true, new JsonObject { ["reason"] = "password_reset" });
+                    return Json(AccountJson(a, _s.IssueToken(a, Hwid(ctx), Str(json, "deviceName"))));
                 }
                 case "email/check":
                 {
