@@ -29,12 +29,6 @@ namespace Sylevik.Core
 
         public DateTime MeasuredUtc { get; private set; }
 
-        /// <summary>The country's pings in this round; null when the round did not measure it.</summary>
-        public CountryPing this[string code]
-        {
-            get { return Countries.Find(c => string.Equals(c.Code, code, StringComparison.OrdinalIgnoreCase)); }
-        }
-
         public bool BypassTunnel { get; private set; }
 
         public List<CountryPing> Countries { get; private set; }

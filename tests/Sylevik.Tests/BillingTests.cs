@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Sylevik.App;
 using Sylevik.Core;
 using Xunit;
 
@@ -108,6 +109,56 @@ namespace Sylevik.Tests
                 Assert.False(offer.Available);
                 Assert.Equal("server_error", offer.Reason);
             }
+        }
+
+        private const string PlansBody =
+            "{\"plans\":[{\"code\":\"personal_1m\",\"planCode\":\"personal\",\"periodCode\":\"1m\",\"months\":1,\"priceRub\":300}," +
+            "{\"code\":\"personal_12m\",\"planCode\":\"personal\",\"periodCode\":\"12m\",\"months\":12,\"priceRub\":3000}," +
+            "{\"code\":\"family_1m\",\"planCode\":\"family\",\"periodCode\":\"1m\",\"months\":1,\"priceRub\":500}]}";
+
+        private const string ShowcaseOfferBody =
+            "{\"offer\":{\"campaignId\":\"oc_1\",\"offerToken\":\"tok\",\"title\":\"-30%\",\"validUntil\":\"2026-03-05T00:00:00Z\"," +
+            "\"target\":{\"planCode\":\"personal_1m\",\"periods\":[" +
+            "{\"periodCode\":\"1m\",\"fullRub\":300,\"offerRub\":210},{\"periodCode\":\"12m\",\"fullRub\":3000,\"offerRub\":2100}]}}}";
+
+        [Fact]
+        public void PlansAndAnOfferGiveThePricesShown()
+        {
+            List<BillingPlan> plans = BillingApi.ParsePlans(PlansBody);
+            OfferInfo offer = BillingApi.ParseOffer(ShowcaseOfferBody);
+            bool live = OfferPricePolicy.IsLive(offer, Now);
+
+            var shown = plans.ConvertAll(p => OfferPricePolicy.PriceFor(offer, live, p.Code, p.PeriodCode, p.PriceRub));
+
+            Assert.Equal(new[] { 210, 2100, 500 }, shown);
+            Assert.Equal(ShowcasePayAction.WithOffer, OfferPricePolicy.PlanPayAction(offer, live, "personal_12m", "12m", 3000, out _));
+            Assert.Equal(ShowcasePayAction.FullPrice, OfferPricePolicy.PlanPayAction(offer, live, "family_1m", "1m", 500, out _));
+
+            // After the offer ended every plan shows its list price and paying with it is refused.
+            bool ended = OfferPricePolicy.IsLive(offer, Now.AddDays(5));
+            Assert.Equal(300, OfferPricePolicy.PriceFor(offer, ended, "personal_1m", "1m", 300));
+            Assert.Equal(ShowcasePayAction.Refuse, OfferPricePolicy.PlanPayAction(offer, ended, "personal_1m", "1m", 300, out _));
+        }
+
+        [Fact]
+        public void RejectionTakesTheServersFullPrice()
+        {
+            Assert.Equal(350, OfferPricePolicy.FullPriceAfterRejection(new OfferPayRejection { FullRub = 350 }, 300));
+            Assert.Equal(300, OfferPricePolicy.FullPriceAfterRejection(new OfferPayRejection(), 300));
+        }
+
+        [Fact]
+        public void ShowcaseTakesOfferPricesOnlyWhenThePolicyAllows()
+        {
+            OfferInfo offer = BillingApi.ParseOffer(ShowcaseOfferBody);
+            var policy = OfferPolicy.Defaults();
+
+            Assert.NotNull(OfferPricePolicy.ShowcaseBlockReason(offer, policy, true, Now));
+            policy.ApplyPricesToShowcase = true;
+            Assert.Null(OfferPricePolicy.ShowcaseBlockReason(offer, policy, true, Now));
+            Assert.NotNull(OfferPricePolicy.ShowcaseBlockReason(offer, policy, true, Now.AddDays(5)));
+            offer.UsesLeft = 0;
+            Assert.NotNull(OfferPricePolicy.ShowcaseBlockReason(offer, policy, true, Now));
         }
 
         [Fact]
