@@ -163,7 +163,7 @@ namespace Sylevik.Core
                 }
                 using (HttpWebResponse response = ApiHttp.GetResponse(request))
                 {
-                    return new Response { Status = (int)response.StatusCode, Body = ReadBody(response) };
+                    return new Response { Status = (int)response.StatusCode, Body = ApiHttp.ReadBody(response) };
                 }
             }
             catch (WebException ex)
@@ -179,7 +179,7 @@ namespace Sylevik.Core
                     string body;
                     try
                     {
-                        body = ReadBody(response);
+                        body = ApiHttp.ReadBody(response);
                     }
                     catch (Exception)
                     {
@@ -196,20 +196,6 @@ namespace Sylevik.Core
                     }
                     throw error;
                 }
-            }
-        }
-
-        private static string ReadBody(HttpWebResponse response)
-        {
-            Stream stream = response.GetResponseStream();
-            if (stream == null)
-            {
-                return string.Empty;
-            }
-            using (stream)
-            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
-            {
-                return reader.ReadToEnd();
             }
         }
     }
