@@ -569,7 +569,7 @@ namespace Sylevik.App
                 SetLabelTip(SideNavItem.Site, siteTitle);
             }
 
-            if (accountMode == SideNavAccountMode.Profile)
+            if (accountMode == SideNavAccountMode.Email)
             {
                 // The label uses the trimmed email, while the monogram receives the email as
                 // stored.
