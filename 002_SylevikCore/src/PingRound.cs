@@ -29,12 +29,6 @@ namespace Sylevik.Core
 
         public DateTime MeasuredUtc { get; private set; }
 
-        /// <summary>The country's pings in this round; null when the round did not measure it.</summary>
-        public CountryPing this[string code]
-        {
-            get { return Countries.Find(c => string.Equals(c.Code, code, StringComparison.OrdinalIgnoreCase)); }
-        }
-
         public bool BypassTunnel { get; private set; }
 
         public List<CountryPing> Countries { get; private set; }
@@ -46,22 +40,28 @@ namespace Sylevik.Core
         /// <summary>Nodes timed again on a second DNS opinion.</summary>
         public int ReResolved { get; private set; }
 
+        /// <summary>The pings of a location, or null when it was not measured.</summary>
+        public CountryPing this[string code]
+        {
+            get
+            {
+                string wanted = ServerLocations.NormalizeCode(code);
+                foreach (CountryPing country in Countries)
+                {
+                    if (wanted != null && country.Code == wanted)
+                    {
+                        return country;
+                    }
+                }
+                return null;
+            }
+        }
+
         /// <summary>The location's ping, or null when it was not measured or did not answer.</summary>
         public int? MsOf(string code)
         {
-            string wanted = ServerLocations.NormalizeCode(code);
-            if (wanted == null)
-            {
-                return null;
-            }
-            foreach (CountryPing country in Countries)
-            {
-                if (country.Code == wanted)
-                {
-                    return country.Ms;
-                }
-            }
-            return null;
+            CountryPing country = this[code];
+            return country == null ? null : country.Ms;
         }
 
         /// <summary>
