@@ -1,3 +1,4 @@
+using Sylevik.App;
 using Sylevik.Core;
 using Xunit;
 
@@ -43,6 +44,19 @@ namespace Sylevik.Tests
             Assert.False(CoreCrashRecoveryPolicy.ShouldRestoreSession(true, false, CoreFailKind.ConfigRejected));
             Assert.False(CoreCrashRecoveryPolicy.ShouldRestoreSession(true, false, CoreFailKind.SocksNotReady));
             Assert.True(CoreCrashRecoveryPolicy.ShouldRestoreSession(true, false, CoreFailKind.Crashed));
+        }
+
+        [Theory]
+        [InlineData("claim_expired", true)]
+        [InlineData("claim_not_eligible", true)]
+        [InlineData("claim_invalid", true)]
+        [InlineData("internal_error", false)]
+        public void OnlyAClaimRefusedForGoodIsFinal(string code, bool final)
+        {
+            // A refused claim takes the button away; a network failure leaves a retry.
+            OfferClaimResult result = BillingApi.ClassifyClaim(new ApiException(400, code, "refused"));
+            Assert.Equal(final, OfferForm.ClaimOutcomeIsFinal(result));
+            Assert.False(string.IsNullOrEmpty(PaymentForm.ClaimFailureText(result)));
         }
     }
 }

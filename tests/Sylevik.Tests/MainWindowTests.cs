@@ -45,7 +45,7 @@ namespace Sylevik.Tests
                         Thread.Sleep(250);
                         if (program.HasExited)
                         {
-                            lock (errors) Assert.True(false, "the program exited " + program.ExitCode + ": " + text + errors);
+                            lock (errors) Assert.Fail("the program exited " + program.ExitCode + ": " + text + errors);
                         }
                         try { text = File.ReadAllText(log); } catch (IOException) { }
                     }
