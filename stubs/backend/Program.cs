@@ -6,7 +6,8 @@
 // dispatches on the path, whatever the host; state lives in memory. It serves HTTPS on
 // 127.0.0.1:443 (certificate from stubs/setup-machine) and HTTP on 127.0.0.1:80.
 // The wire formats are those of shared/API.md. Billing answers unpaid: a payment stays pending
-// unless a test's own call marks it paid (POST /stand-in/payments/{id}/succeed). E-mail codes
+// unless a test's own call marks it paid (POST /stand-in/payments/{id}/succeed); support answers
+// only on a test's own call (POST /stand-in/chat/{accountId}/reply). E-mail codes
 // are written to the console, as the mail service would send them. It contacts nothing outside
 // this machine. The VPN nodes are in Nodes.cs.
 using System.Collections.Concurrent;
@@ -255,6 +256,7 @@ public sealed class Api
         if (seg.Length == 2 && seg[0] == "s") return Subscription(ctx, seg[1]);
         if (seg.Length >= 2 && seg[0] == "p") return PayPage(seg[1]);
         if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "payments" && seg[3] == "succeed" && method == "POST") return MarkPaid(seg[2]);
+        if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "chat" && seg[3] == "reply" && method == "POST") return SupportReply(seg[2], Body(body));
         if (seg.Length < 2 || seg[0] != "app" || seg[1] != "v1") return Error(404, "not_found", path);
         string rest = string.Join("/", seg.Skip(2));
         var json = Body(body);
@@ -657,6 +659,19 @@ public sealed class Api
             string ts = Iso(DateTime.UtcNow);
             a.Chat.Add(new JsonObject { ["id"] = id, ["author"] = "user", ["text"] = text, ["ts"] = ts, ["attachments"] = attachments, ["files"] = files });
             Console.WriteLine($"[support] account {a.Id} ({a.SupportCode}) wrote: {text}");
+            return Json(new JsonObject { ["id"] = id, ["ts"] = ts });
+        }
+    }
+
+    // The test's own call: a support agent answers in the account's chat (text, up to 3 actions).
+    private Result SupportReply(string accountId, JsonObject json)
+    {
+        lock (_s.Lock)
+        {
+            if (!_s.ById.TryGetValue(accountId, out var a)) return Error(404, "not_found", "no such account");
+            int id = _s.NextMessageId++;
+            string ts = Iso(DateTime.UtcNow);
+            a.Chat.Add(new JsonObject { ["id"] = id, ["author"] = "support", ["text"] = Str(json, "text") ?? "", ["ts"] = ts, ["attachments"] = new JsonArray(), ["files"] = new JsonArray(), ["actions"] = json["actions"]?.DeepClone() ?? new JsonArray() });
             return Json(new JsonObject { ["id"] = id, ["ts"] = ts });
         }
     }
