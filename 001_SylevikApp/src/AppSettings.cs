@@ -217,7 +217,7 @@ internal static class AppSettings
     /// The setter writes the scheduled task, then removes the old Run value, then records the
     /// choice. The recorded choice makes ApplyAutostartDefault leave it alone from then on.
     /// </summary>
-    public static bool AutoStartEnabled { get { return AutostartTask.IsEnabled(); } set { AutostartTask.SetEnabled(value, Application.ExecutablePath); ClearStaleRunValues(); AutoStartDecided = true; } }
+    public static bool AutoStartEnabled { get { return AutostartTask.IsEnabled(); } set { if (!AutostartTask.SetEnabled(value, Application.ExecutablePath)) throw new InvalidOperationException("задача автозапуска не записана"); ClearStaleRunValues(); AutoStartDecided = true; } }
 
     public static bool AutoStartDecided { get { return ReadBool("AutostartDecided", false); }  set { WriteBool("AutostartDecided", value); } }
 
