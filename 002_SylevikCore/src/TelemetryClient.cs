@@ -234,7 +234,8 @@ namespace Sylevik.Core
         /// <summary>Writes the memory queue into the bound outbox, waiting at most timeoutMs.</summary>
         public void PersistPending(int timeoutMs)
         {
-            try { Task.Run(() => Persist()).Wait(Math.Max(0, timeoutMs)); }
+            // On the calling thread: at exit the thread pool may be too busy to run it in time.
+            try { Persist(Math.Max(0, timeoutMs)); }
             catch (Exception) { }
         }
 
@@ -398,7 +399,13 @@ namespace Sylevik.Core
         // before the lane was known needs the explicit allowance.
         private void Persist()
         {
-            lock (_sync)
+            Persist(Timeout.Infinite);
+        }
+
+        private void Persist(int waitMs)
+        {
+            if (!Monitor.TryEnter(_sync, waitMs)) return;
+            try
             {
                 ITelemetryOutbox outbox = _outbox;
                 if (outbox == null || _suspended || _memory.Count == 0) return;
@@ -415,6 +422,10 @@ namespace Sylevik.Core
                     catch (Exception) { }
                 }
                 _memory.Clear();
+            }
+            finally
+            {
+                Monitor.Exit(_sync);
             }
         }
 
