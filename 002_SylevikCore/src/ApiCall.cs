@@ -73,7 +73,7 @@ namespace Sylevik.Core
                 }
                 using (HttpWebResponse response = ApiHttp.GetResponse(request))
                 {
-                    return new Answer { Status = (int)response.StatusCode, Body = Read(response) };
+                    return new Answer { Status = (int)response.StatusCode, Body = ApiHttp.ReadBody(response) };
                 }
             }
             catch (WebException ex)
@@ -83,18 +83,11 @@ namespace Sylevik.Core
                 using (response)
                 {
                     string body;
-                    try { body = Read(response); }
+                    try { body = ApiHttp.ReadBody(response); }
                     catch (Exception) { body = string.Empty; }
                     return new Answer { Status = (int)response.StatusCode, Body = body };
                 }
             }
-        }
-
-        private static string Read(HttpWebResponse response)
-        {
-            Stream stream = response.GetResponseStream();
-            if (stream == null) return string.Empty;
-            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8)) return reader.ReadToEnd();
         }
     }
 }
