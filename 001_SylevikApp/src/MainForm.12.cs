@@ -1180,7 +1180,9 @@ namespace Sylevik.App
                         {
                             // A browser-only fallback reason is shown with the failed tray state
                             // even though traffic flows.
+                            _modeFallbackDiagnosis = reason;
                             SetStatus(reason.Title, reason.Text, TrayState.Failed);
+                            ShowFallbackNoticeOnce(reason);
                         }
                         else
                         {

@@ -718,12 +718,18 @@ namespace Sylevik.App
             _modeCaveat = caveat;
             if (tray == TrayState.Failed)
             {
-                _modeFallbackReason = title;
+                // The reason line reads the diagnosis the worker left, as the mode notice does.
+                _modeFallbackReason = _modeFallbackDiagnosis != null ? _modeFallbackDiagnosis.Short : title;
             }
             else
             {
                 _modeFallbackReason = null;
                 _modeFallbackDiagnosis = null;
+                // A session without a fallback reason lifts the remembered verdict, and a full
+                // tunnel that came up lifts the session block and the remembered notice.
+                TunnelGate.Forget();
+                if (_mode == ConnectionMode.FullTunnel) TunnelGate.ClearSessionBlock("tunnel_up");
+                if (_fallbackNoticeReason != null) { _fallbackNoticeReason = null; WriteFallbackNoticeShownFor(null); }
             }
             _torrentWatch.StartSession(null);
             _loopDetector.OnVerifiedConnect(DateTime.UtcNow);
