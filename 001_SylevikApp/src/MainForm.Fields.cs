@@ -46,7 +46,9 @@ namespace Sylevik.App
         private const string LocationFallbackHint = "Временно подключили другую страну.";
         private const string LocationFallbackHintSecond = "Вернём выбранную, как только она заработает.";
         private const string LocationNotAnsweringFormat = "{0} не отвечает";
-        private const string ManualInstallerArg = "/MANUAL";
+        // Appended straight onto the installer arguments, like BuildSetupLogArg, so it starts
+        // with a space.
+        private const string ManualInstallerArg = " /MANUAL";
         private const string ModeCaveatDetails = "Часть трафика может идти мимо VPN. Подробности — в журнале.";
         private const string OfferNoticeTitle = "Для вас есть скидка";
         private const string OfferNoticeText = "Откройте Sylevik, чтобы посмотреть предложение.";
@@ -718,12 +720,18 @@ namespace Sylevik.App
             _modeCaveat = caveat;
             if (tray == TrayState.Failed)
             {
-                _modeFallbackReason = title;
+                // The reason line reads the diagnosis the worker left, as the mode notice does.
+                _modeFallbackReason = _modeFallbackDiagnosis != null ? _modeFallbackDiagnosis.Short : title;
             }
             else
             {
                 _modeFallbackReason = null;
                 _modeFallbackDiagnosis = null;
+                // A session without a fallback reason lifts the remembered verdict, and a full
+                // tunnel that came up lifts the session block and the remembered notice.
+                TunnelGate.Forget();
+                if (_mode == ConnectionMode.FullTunnel) TunnelGate.ClearSessionBlock("tunnel_up");
+                if (_fallbackNoticeReason != null) { _fallbackNoticeReason = null; WriteFallbackNoticeShownFor(null); }
             }
             _torrentWatch.StartSession(null);
             _loopDetector.OnVerifiedConnect(DateTime.UtcNow);
