@@ -526,8 +526,8 @@ namespace Sylevik.App
 	                }
 		            BillingPlan chosen = SelectedPlan();
 		            // Pay needs shown plans, a selection, no payment running, no hold, and a
-		            // client token unless in demo mode.
-		            bool can = _plansFromServer && chosen != null && !_payInProgress && !PayHeld() && (_demo || !string.IsNullOrEmpty(_clientToken));
+		            // client token or a way to get one (EnsureToken) unless in demo mode.
+		            bool can = _plansFromServer && chosen != null && !_payInProgress && !PayHeld() && (_demo || !string.IsNullOrEmpty(_clientToken) || _acquireToken != null);
 		            _payButton.Enabled = can;
 		            _payButton.Busy = _payInProgress;
 		            _payButton.Text = _payInProgress ? "Создаём платёж…" : (chosen == null ? "Оплатить" : PayButtonLabel(chosen));
