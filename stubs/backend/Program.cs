@@ -307,7 +307,7 @@ public sealed class Api
             case "POST vpn-devices/unlink-all": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) { a.Devices.Clear(); a.Uuid = Guid.NewGuid(); a.SubRev++; } return Empty(204); }
             case "GET plans": return Json(PlansJson());
             case "POST pay": case "POST topup": return Pay(ctx, json, rest == "topup");
-            case "GET plan-change": return Json(new JsonObject { ["kind"] = "none" });
+            case "GET plan-change": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) return Json(PlanChange(a, q["plan"])); }
             case "POST offer/retention": return Json(new JsonObject { ["available"] = false, ["reason"] = "no_offer", ["offer"] = null });
             case "GET offer": { if (Bearer(ctx) == null) return Unauthorized(); return Json(new JsonObject { ["offer"] = null }); }
             case "GET offer/public": return Tagged(ctx, new JsonObject { ["offer"] = null });
@@ -317,7 +317,7 @@ public sealed class Api
             case "GET billing":
             {
                 var a = Bearer(ctx); if (a == null) return Unauthorized();
-                lock (_s.Lock) return Json(new JsonObject { ["recurrentsAvailable"] = true, ["methods"] = new JsonArray(a.Cards.Select(c => (JsonNode)c.DeepClone()).ToArray()), ["autoRenew"] = a.AutoRenew, ["nextChargeAt"] = a.AutoRenew ? Iso(a.ExpireAt) : null, ["planTitle"] = a.PlanTitle });
+                lock (_s.Lock) return Json(new JsonObject { ["recurrentsAvailable"] = true, ["methods"] = new JsonArray(a.Cards.Select(c => (JsonNode)c.DeepClone()).ToArray()), ["autoRenew"] = a.AutoRenew, ["nextChargeAt"] = a.AutoRenew ? Iso(a.ExpireAt) : null, ["nextChargeRub"] = a.AutoRenew ? State.Plans.FirstOrDefault(x => x.Code == a.PlanCode).Price : null, ["planTitle"] = a.PlanTitle });
             }
             case "GET chat/messages": return ChatMessages(ctx);
             case "POST chat/messages": return ChatSend(ctx, json);
@@ -494,8 +494,12 @@ public sealed class Api
                 {
                     if (me == null) return Unauthorized();
                     if (_s.ByEmail.TryGetValue(email, out var owner) && owner != me) return Error(409, "email_taken", "the e-mail belongs to another account");
-                    me.PendingEmail = email;
-                    SendCode(me, email);
+                    // The address is bound at once and the password comes by mail, as the app
+                    // tells the user; signing in elsewhere then works with it.
+                    string sent = State.NewToken().Substring(0, 10);
+                    _s.ByEmail[email] = me;
+                    me.Email = email; me.HasEmail = true; me.PasswordHash = Hash(sent);
+                    Console.WriteLine($"[mail] to {email}: your Sylevik password is {sent}");
                     return Json(new JsonObject { ["mailSent"] = true });
                 }
             }
@@ -555,6 +559,19 @@ public sealed class Api
         return new JsonObject { ["requestEnabled"] = true, ["locations"] = list };
     }
 
+    // What paying for another plan family does to the paid days: they are converted at the
+    // monthly price of each plan. "none" without a paid subscription or for an unknown family.
+    private static JsonObject PlanChange(Account a, string family)
+    {
+        var from = State.Plans.FirstOrDefault(x => x.Code == a.PlanCode);
+        var to = State.Plans.Where(x => x.PlanCode == family).OrderBy(x => x.Months).FirstOrDefault();
+        if (!a.Active || a.IsTrial || from.Code == null || to.Code == null) return new JsonObject { ["kind"] = "none" };
+        int remaining = (int)Math.Ceiling((a.ExpireAt.Value - DateTime.UtcNow).TotalDays);
+        int converted = from.PlanCode == to.PlanCode ? remaining : remaining * from.Price * to.Months / (to.Price * from.Months);
+        string kind = from.PlanCode == to.PlanCode ? "same" : to.Devices > from.Devices ? "upgrade" : "downgrade";
+        return new JsonObject { ["kind"] = kind, ["fromPlan"] = from.PlanCode, ["toPlan"] = to.PlanCode, ["fromDeviceLimit"] = from.Devices, ["toDeviceLimit"] = to.Devices, ["remainingDays"] = remaining, ["convertedDays"] = converted, ["currentExpireAt"] = Iso(a.ExpireAt) };
+    }
+
     private static JsonArray PlansJson()
     {
         var list = new JsonArray();
@@ -588,7 +605,10 @@ public sealed class Api
             var pay = pending ?? new Payment { Id = _s.NewId("p"), AccountId = a.Id, PlanCode = code, PlanTitle = title, AmountRub = price, Kind = topup ? "traffic_topup" : "subscription", AutoRenew = json["autoRenew"]?.GetValue<bool>() ?? false };
             _s.Payments[pay.Id] = pay;
             if (!reused) a.Payments.Add(pay.Id);
-            return Json(new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = price });
+            var answer = new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = price };
+            var change = topup ? null : PlanChange(a, State.Plans.First(x => x.Code == code).PlanCode);
+            if (change != null && ((string)change["kind"] == "upgrade" || (string)change["kind"] == "downgrade")) answer["planChange"] = change;
+            return Json(answer);
         }
     }
 
@@ -614,7 +634,11 @@ public sealed class Api
             var plan = State.Plans.FirstOrDefault(x => x.Code == p.PlanCode);
             if (plan.Code != null)
             {
+                var change = PlanChange(a, plan.PlanCode);
                 DateTime from = a.Active && !a.IsTrial ? a.ExpireAt.Value : DateTime.UtcNow;
+                if ((string)change["kind"] is "upgrade" or "downgrade") from = DateTime.UtcNow.AddDays((int)change["convertedDays"]);
+                if (p.AutoRenew && a.Cards.Count == 0)
+                    a.Cards.Add(new JsonObject { ["id"] = a.Cards.Count + 1, ["kind"] = "card", ["isDefault"] = true, ["brand"] = "VISA", ["last4"] = "4242", ["expMonth"] = 12, ["expYear"] = DateTime.UtcNow.Year + 3 });
                 a.ExpireAt = from.AddMonths(plan.Months);
                 a.Status = "active"; a.IsTrial = false; a.PlanCode = plan.Code; a.PlanTitle = plan.Title; a.DeviceLimit = plan.Devices; a.AutoRenew = p.AutoRenew;
             }
@@ -637,13 +661,20 @@ public sealed class Api
     {
         var a = Bearer(ctx); if (a == null) return Unauthorized();
         var list = new JsonArray();
+        // Pages of ten, newest first; the cursor is where the next page starts.
+        int.TryParse(ctx.Request.Query["cursor"], out int start);
+        int total;
         lock (_s.Lock)
-            foreach (var id in Enumerable.Reverse(a.Payments))
+        {
+            total = a.Payments.Count;
+            foreach (var id in Enumerable.Reverse(a.Payments).Skip(start).Take(10))
             {
                 var p = _s.Payments[id];
                 list.Add(new JsonObject { ["id"] = p.Id, ["kind"] = p.Kind, ["status"] = p.Status, ["planTitle"] = p.PlanTitle, ["amountRub"] = p.AmountRub, ["discountRub"] = 0, ["refundedAmountRub"] = 0, ["refundPending"] = false, ["createdAt"] = Iso(p.CreatedAt), ["paidAt"] = Iso(p.PaidAt), ["periodCode"] = p.PlanCode?.Split('_').Last() });
             }
-        return Json(new JsonObject { ["hasMore"] = false, ["nextCursor"] = null, ["payments"] = list });
+        }
+        bool more = start + 10 < total;
+        return Json(new JsonObject { ["hasMore"] = more, ["nextCursor"] = more ? (start + 10).ToString() : null, ["payments"] = list });
     }
 
     private Result AppDevices(HttpContext ctx)
