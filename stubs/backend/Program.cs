@@ -243,7 +243,8 @@ public sealed class Api
             ["devicesUsed"] = a.Devices.Count,
             ["autoRenew"] = a.AutoRenew,
             ["planTitle"] = a.PlanTitle,
-            ["planCode"] = a.PlanCode,
+            // The account names its plan family ("personal", "family"), as /plans does in planCode.
+            ["planCode"] = State.Plans.FirstOrDefault(x => x.Code == a.PlanCode).PlanCode,
             ["isTrial"] = a.IsTrial && a.Active,
             ["supportCode"] = a.SupportCode,
             ["hasEmail"] = a.HasEmail,
