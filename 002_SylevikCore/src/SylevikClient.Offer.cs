@@ -138,12 +138,12 @@ namespace Sylevik.Core
     public sealed class OfferPayRejection
     {
         /// <summary>
-        /// Every kind except Unavailable counts as an offer problem.
+        /// Every kind except None (no offer failure) and Unavailable counts as an offer problem.
         /// </summary>
         public OfferFailureKind Kind;
         public string Code;
         public int? FullRub;
         /// <summary>Проблема с офером, а не сбой сети или прокси.</summary>
-        public bool IsOfferProblem => Kind != OfferFailureKind.Unavailable;
+        public bool IsOfferProblem => Kind != OfferFailureKind.None && Kind != OfferFailureKind.Unavailable;
     }
 }

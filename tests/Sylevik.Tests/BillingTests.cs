@@ -136,5 +136,22 @@ namespace Sylevik.Tests
                 PayFunnel.Sender = null;
             }
         }
+
+        [Fact]
+        public void OnlyAnOfferRefusalOfPayIsAnOfferProblem()
+        {
+            using (var server = new ListenerServer(seen => seen.Body.Contains("offerToken")
+                ? ListenerServer.Json(409, "{\"code\":\"offer_expired\",\"detail\":\"gone\"}")
+                : ListenerServer.Json(401, "{\"code\":\"invalid_token\",\"detail\":\"no\"}")))
+            {
+                var billing = new BillingApi(server.BaseUrl, "hwid-1", "legacy/1.4.132", 5000);
+                var expired = Assert.Throws<ApiException>(() => billing.Pay("tok", "personal_1m", true, "offer-tok", false));
+                var session = Assert.Throws<ApiException>(() => billing.Pay("tok", "personal_1m", true));
+
+                Assert.True(BillingApi.ClassifyPayFailure(expired).IsOfferProblem);
+                // A lost session is shown as a pay failure, not swallowed as a gone offer.
+                Assert.False(BillingApi.ClassifyPayFailure(session).IsOfferProblem);
+            }
+        }
     }
 }
