@@ -326,8 +326,10 @@ public sealed class Api
             case "POST heartbeat": return await Heartbeat(ctx, json);
             case "POST telemetry":
             {
-                int lines = body.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
-                return Json(new JsonObject { ["accepted"] = lines });
+                string[] lines = body.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+                // The intake's own log: which events arrived, in order.
+                Console.WriteLine("[telemetry] " + string.Join(" ", lines.Select(l => Str(Body(l), "type") ?? "?")));
+                return Json(new JsonObject { ["accepted"] = lines.Length });
             }
             case "GET locations": return Json(LocationsJson());
             case "POST locations/request": return Bearer(ctx) == null ? Unauthorized() : Json(new JsonObject { ["reply"] = "received" });
