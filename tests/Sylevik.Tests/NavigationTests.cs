@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Windows.Forms;
 using Sylevik.App;
 using Sylevik.App.Ui;
 using Xunit;
