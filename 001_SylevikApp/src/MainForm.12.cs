@@ -1180,6 +1180,7 @@ namespace Sylevik.App
                         {
                             // A browser-only fallback reason is shown with the failed tray state
                             // even though traffic flows.
+                            _modeFallbackDiagnosis = reason;
                             SetStatus(reason.Title, reason.Text, TrayState.Failed);
                         }
                         else
@@ -1193,6 +1194,8 @@ namespace Sylevik.App
                         }
                         AppLog.InfoWithUserHint("connected", "Tunnel connected through " + active.Host);
                         SendAppLaunch("connected");
+                        // Last, since the fix dialog it may open is modal.
+                        if (reason != null) ShowFallbackNotice(reason, FallbackNoticePolicy.ShouldForce(sessionBlocked, source == "manual", fullTunnelRequested));
                     });
                     return;
                 }
