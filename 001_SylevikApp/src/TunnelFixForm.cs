@@ -697,16 +697,17 @@ namespace Sylevik.App
                     {
                         result = "Страница загрузки открыта. Скачайте Sylevik и установите поверх — входить заново не нужно. Если страница не открылась, нажмите «Скопировать ссылку на загрузку» и откройте ссылку в другом браузере.";
                     }
-                    // Preview skips the launch but still updates the state, so it shows the label
-                    // and text that come after a press.
-                    if (!_preview)
-                    {
-                        OpenLink(target);
-                    }
                     _lastOpenedLink = target;
                     _linkOpened = true;
                     _fixButton.Text = CurrentFixLabel;
                     ShowResult(result, Brand.TextMuted);
+                    // Preview skips the launch but still updates the state, so it shows the label
+                    // and text that come after a press. The launch comes after the text, so its
+                    // own failure line (link copied instead) is the one left on screen.
+                    if (!_preview)
+                    {
+                        OpenLink(target);
+                    }
                     return;
                 }
             }
@@ -714,13 +715,14 @@ namespace Sylevik.App
             // rechecks.
             if (_diagnosis.Fix == TunnelFixKind.WindowsUpdatePanel && !_linkOpened)
             {
+                _linkOpened = true;
+                _fixButton.Text = CurrentFixLabel;
+                ShowResult("Центр обновления Windows открыт. Установите все предложенные обновления, перезагрузите компьютер и нажмите «Проверить ещё раз».", Brand.TextMuted);
+                // After the text, so a failed launch leaves its own line on screen.
                 if (!_preview)
                 {
                     OpenWindowsUpdate();
                 }
-                _linkOpened = true;
-                _fixButton.Text = CurrentFixLabel;
-                ShowResult("Центр обновления Windows открыт. Установите все предложенные обновления, перезагрузите компьютер и нажмите «Проверить ещё раз».", Brand.TextMuted);
                 return;
             }
             // "Выключить" copies the extension's page address and opens the browser there
