@@ -1204,6 +1204,8 @@ namespace Sylevik.App
                         }
                         AppLog.InfoWithUserHint("connected", "Tunnel connected through " + active.Host);
                         SendAppLaunch("connected");
+                        // Last, since the fix dialog it may open is modal.
+                        if (reason != null) ShowFallbackNotice(reason, FallbackNoticePolicy.ShouldForce(sessionBlocked, source == "manual", fullTunnelRequested));
                     });
                     return;
                 }
