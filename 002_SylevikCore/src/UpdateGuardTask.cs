@@ -111,6 +111,13 @@ namespace Sylevik.Core
             object service;
             try
             {
+                // The Task Scheduler coclass exists only on Windows; elsewhere activating it
+                // aborts the runtime instead of throwing, so the step fails here first.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    throw new PlatformNotSupportedException();
+                }
+
                 Type type = Type.GetTypeFromCLSID(TaskSchedulerClsid, throwOnError: true);
                 service = Activator.CreateInstance(type);
             }

@@ -194,5 +194,15 @@ namespace Sylevik.Tests
                 Assert.Null(UpdateMenuPolicy.BadgeText(null, false));
             }
         }
-}
+
+        [Fact]
+        public void GuardTaskRemovalOffWindowsFailsItsFirstStepInsteadOfActivatingCom()
+        {
+            // On Windows this would delete the machine's real task.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) return;
+            // Activating the Task Scheduler coclass off Windows aborts the whole process.
+            UpdateGuardRemoveResult result = UpdateGuardTask.RemoveIfPresent();
+            Assert.Equal("update_guard delete_fail PlatformNotSupportedException", UpdateGuardTask.ResultLine(result, 0, "guard_start"));
+        }
+    }
 }
