@@ -204,7 +204,6 @@ namespace Sylevik.App
         private ChatForm _chatForm;
         private int _checkPageRunning;
         private FailoverCircle _circle;
-        private int _circleChecks;
         private bool _circleDnsOnly;
         private string _clientToken;
         private bool _connectByHand;
