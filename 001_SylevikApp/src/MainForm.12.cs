@@ -1189,7 +1189,9 @@ namespace Sylevik.App
                         {
                             // A browser-only fallback reason is shown with the failed tray state
                             // even though traffic flows.
+                            _modeFallbackDiagnosis = reason;
                             SetStatus(reason.Title, reason.Text, TrayState.Failed);
+                            ShowFallbackNoticeOnce(reason);
                         }
                         else
                         {
@@ -1202,6 +1204,8 @@ namespace Sylevik.App
                         }
                         AppLog.InfoWithUserHint("connected", "Tunnel connected through " + active.Host);
                         SendAppLaunch("connected");
+                        // Last, since the fix dialog it may open is modal.
+                        if (reason != null) ShowFallbackNotice(reason, FallbackNoticePolicy.ShouldForce(sessionBlocked, source == "manual", fullTunnelRequested));
                     });
                     return;
                 }

@@ -71,19 +71,7 @@ namespace Sylevik.App
             _plansError = null;
             // With _plansLoading set, this rebuild shows the loading card.
             RebuildList();
-	            ThreadPool.QueueUserWorkItem(FetchPlansInBackground);
-	        }
-
-	        // Runs on a pool thread: the plans and their raw body (for the plans cache) go back to
-	        // the UI thread, and any failure goes with them instead of escaping here.
-	        private void FetchPlansInBackground(object state)
-	        {
-	            List<BillingPlan> plans = null;
-	            string rawBody = null;
-	            Exception error = null;
-	            try { plans = _billing.GetPlans(out rawBody); }
-	            catch (Exception ex) { error = ex; }
-	            OnUi(delegate { ApplyPlans(plans, error, rawBody); });
+	            ThreadPool.QueueUserWorkItem(LoadPlansWorker);
 	        }
 
 	        private void ApplyPlans(List<BillingPlan> plans, Exception error)
@@ -538,8 +526,8 @@ namespace Sylevik.App
 	                }
 		            BillingPlan chosen = SelectedPlan();
 		            // Pay needs shown plans, a selection, no payment running, no hold, and a
-		            // client token unless in demo mode.
-		            bool can = _plansFromServer && chosen != null && !_payInProgress && !PayHeld() && (_demo || !string.IsNullOrEmpty(_clientToken));
+		            // client token or a way to get one (EnsureToken) unless in demo mode.
+		            bool can = _plansFromServer && chosen != null && !_payInProgress && !PayHeld() && (_demo || !string.IsNullOrEmpty(_clientToken) || _acquireToken != null);
 		            _payButton.Enabled = can;
 		            _payButton.Busy = _payInProgress;
 		            _payButton.Text = _payInProgress ? "Создаём платёж…" : (chosen == null ? "Оплатить" : PayButtonLabel(chosen));

@@ -34,6 +34,7 @@ namespace Sylevik.Core
         private readonly AutoResetEvent _wake = new AutoResetEvent(false);
         private readonly Thread _worker;
         private volatile bool _disposed;
+        private volatile bool _enabled;
         private ITelemetryOutbox _outbox;
         private string _scope;
         private string _token;
@@ -63,7 +64,24 @@ namespace Sylevik.Core
         internal TelemetrySend Send;
         internal Func<DateTime> Now = () => DateTime.UtcNow;
 
-        public bool Enabled { get; set; }
+        /// <summary>Off: nothing is kept or sent, and what the outbox held is dropped.</summary>
+        public bool Enabled
+        {
+            get { return _enabled; }
+            set
+            {
+                lock (_sync)
+                {
+                    if (_enabled == value) return;
+                    _enabled = value;
+                    if (!value) _memory.Clear();
+                    // The bound outbox follows at once, so turning reports back on is not lost
+                    // until its next configuration.
+                    Reconfigure(false);
+                }
+            }
+        }
+
         public string DeviceId { get; set; }
 
         /// <summary>Debug log lines (app_log) are kept and sent only while this is true.</summary>
@@ -216,7 +234,8 @@ namespace Sylevik.Core
         /// <summary>Writes the memory queue into the bound outbox, waiting at most timeoutMs.</summary>
         public void PersistPending(int timeoutMs)
         {
-            try { Task.Run(() => Persist()).Wait(Math.Max(0, timeoutMs)); }
+            // On the calling thread: at exit the thread pool may be too busy to run it in time.
+            try { Persist(Math.Max(0, timeoutMs)); }
             catch (Exception) { }
         }
 
@@ -380,7 +399,13 @@ namespace Sylevik.Core
         // before the lane was known needs the explicit allowance.
         private void Persist()
         {
-            lock (_sync)
+            Persist(Timeout.Infinite);
+        }
+
+        private void Persist(int waitMs)
+        {
+            if (!Monitor.TryEnter(_sync, waitMs)) return;
+            try
             {
                 ITelemetryOutbox outbox = _outbox;
                 if (outbox == null || _suspended || _memory.Count == 0) return;
@@ -397,6 +422,10 @@ namespace Sylevik.Core
                     catch (Exception) { }
                 }
                 _memory.Clear();
+            }
+            finally
+            {
+                Monitor.Exit(_sync);
             }
         }
 

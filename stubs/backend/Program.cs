@@ -6,7 +6,9 @@
 // dispatches on the path, whatever the host; state lives in memory. It serves HTTPS on
 // 127.0.0.1:443 (certificate from stubs/setup-machine) and HTTP on 127.0.0.1:80.
 // The wire formats are those of shared/API.md. Billing answers unpaid: a payment stays pending
-// unless a test's own call marks it paid (POST /stand-in/payments/{id}/succeed). E-mail codes
+// unless a test's own call marks it paid (POST /stand-in/payments/{id}/succeed); support answers
+// only on a test's own call (POST /stand-in/chat/{accountId}/reply), and so does a broadcast
+// (POST /stand-in/broadcasts, one heartbeat element). E-mail codes
 // are written to the console, as the mail service would send them. It contacts nothing outside
 // this machine. The VPN nodes are in Nodes.cs.
 using System.Collections.Concurrent;
@@ -103,10 +105,15 @@ public sealed class State
     public readonly Dictionary<string, Account> ById = new Dictionary<string, Account>();
     public readonly Dictionary<string, Account> ByEmail = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, Account> TrialByDevice = new Dictionary<string, Account>();
+    // Which device (hwid, name) holds each session, and why a session that ended was ended.
+    public readonly Dictionary<string, (string Hwid, string Name)> TokenDevice = new Dictionary<string, (string, string)>();
+    public readonly Dictionary<string, JsonObject> EndedTokens = new Dictionary<string, JsonObject>();
     public readonly Dictionary<string, Payment> Payments = new Dictionary<string, Payment>();
     public readonly Dictionary<string, (string Mime, string Name, byte[] Bytes)> Attachments = new Dictionary<string, (string, string, byte[])>();
     public readonly ConcurrentDictionary<string, string> Attributed = new ConcurrentDictionary<string, string>();
     public int NextId = 100, NextMessageId = 1;
+    // Broadcasts published by a test's own call; every heartbeat carries them.
+    public readonly JsonArray Broadcasts = new JsonArray();
 
     public string NewId(string prefix) { lock (Lock) return prefix + (NextId++); }
 
@@ -119,11 +126,22 @@ public sealed class State
         return a;
     }
 
-    public string IssueToken(Account a)
+    public string IssueToken(Account a, string hwid = null, string name = null)
     {
         string token = NewToken();
         ByToken[token] = a;
+        if (!string.IsNullOrEmpty(hwid)) TokenDevice[token] = (hwid, name);
         return token;
+    }
+
+    // Ends the account's sessions that the filter picks; their next call gets 401 with the context.
+    public void EndSessions(Account a, Func<string, bool> pick, JsonObject context)
+    {
+        foreach (var t in ByToken.Where(p => p.Value == a && pick(p.Key)).Select(p => p.Key).ToList())
+        {
+            ByToken.Remove(t);
+            EndedTokens[t] = (JsonObject)context.DeepClone();
+        }
     }
 
     // True when the UUID belongs to an account whose subscription is active now.
@@ -229,7 +247,8 @@ public sealed class Api
             ["devicesUsed"] = a.Devices.Count,
             ["autoRenew"] = a.AutoRenew,
             ["planTitle"] = a.PlanTitle,
-            ["planCode"] = a.PlanCode,
+            // The account names its plan family ("personal", "family"), as /plans does in planCode.
+            ["planCode"] = State.Plans.FirstOrDefault(x => x.Code == a.PlanCode).PlanCode,
             ["isTrial"] = a.IsTrial && a.Active,
             ["supportCode"] = a.SupportCode,
             ["hasEmail"] = a.HasEmail,
@@ -255,7 +274,13 @@ public sealed class Api
         if (seg.Length == 2 && seg[0] == "s") return Subscription(ctx, seg[1]);
         if (seg.Length >= 2 && seg[0] == "p") return PayPage(seg[1]);
         if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "payments" && seg[3] == "succeed" && method == "POST") return MarkPaid(seg[2]);
+        if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "chat" && seg[3] == "reply" && method == "POST") return SupportReply(seg[2], Body(body));
+        if (seg.Length == 2 && seg[0] == "stand-in" && seg[1] == "broadcasts" && method == "POST") { lock (_s.Lock) _s.Broadcasts.Add(Body(body)); return Empty(204); }
         if (seg.Length < 2 || seg[0] != "app" || seg[1] != "v1") return Error(404, "not_found", path);
+        string bearer = ctx.Request.Headers["Authorization"].ToString();
+        lock (_s.Lock)
+            if (bearer.StartsWith("Bearer ") && _s.EndedTokens.TryGetValue(bearer.Substring(7).Trim(), out var ended))
+                return Error(401, "invalid_token", "the session has ended", (JsonObject)ended.DeepClone());
         string rest = string.Join("/", seg.Skip(2));
         var json = Body(body);
 
@@ -289,7 +314,7 @@ public sealed class Api
             case "POST vpn-devices/unlink-all": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) { a.Devices.Clear(); a.Uuid = Guid.NewGuid(); a.SubRev++; } return Empty(204); }
             case "GET plans": return Json(PlansJson());
             case "POST pay": case "POST topup": return Pay(ctx, json, rest == "topup");
-            case "GET plan-change": return Json(new JsonObject { ["kind"] = "none" });
+            case "GET plan-change": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) return Json(PlanChange(a, q["plan"])); }
             case "POST offer/retention": return Json(new JsonObject { ["available"] = false, ["reason"] = "no_offer", ["offer"] = null });
             case "GET offer": { if (Bearer(ctx) == null) return Unauthorized(); return Json(new JsonObject { ["offer"] = null }); }
             case "GET offer/public": return Tagged(ctx, new JsonObject { ["offer"] = null });
@@ -299,7 +324,7 @@ public sealed class Api
             case "GET billing":
             {
                 var a = Bearer(ctx); if (a == null) return Unauthorized();
-                lock (_s.Lock) return Json(new JsonObject { ["recurrentsAvailable"] = true, ["methods"] = new JsonArray(a.Cards.Select(c => (JsonNode)c.DeepClone()).ToArray()), ["autoRenew"] = a.AutoRenew, ["nextChargeAt"] = a.AutoRenew ? Iso(a.ExpireAt) : null, ["planTitle"] = a.PlanTitle });
+                lock (_s.Lock) return Json(new JsonObject { ["recurrentsAvailable"] = true, ["methods"] = new JsonArray(a.Cards.Select(c => (JsonNode)c.DeepClone()).ToArray()), ["autoRenew"] = a.AutoRenew, ["nextChargeAt"] = a.AutoRenew ? Iso(a.ExpireAt) : null, ["nextChargeRub"] = a.AutoRenew ? State.Plans.FirstOrDefault(x => x.Code == a.PlanCode).Price : null, ["planTitle"] = a.PlanTitle });
             }
             case "GET chat/messages": return ChatMessages(ctx);
             case "POST chat/messages": return ChatSend(ctx, json);
@@ -320,8 +345,10 @@ public sealed class Api
             case "POST heartbeat": return await Heartbeat(ctx, json);
             case "POST telemetry":
             {
-                int lines = body.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
-                return Json(new JsonObject { ["accepted"] = lines });
+                string[] lines = body.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+                // The intake's own log: which events arrived, in order.
+                Console.WriteLine("[telemetry] " + string.Join(" ", lines.Select(l => Str(Body(l), "type") ?? "?")));
+                return Json(new JsonObject { ["accepted"] = lines.Length });
             }
             case "GET locations": return Json(LocationsJson());
             case "POST locations/request": return Bearer(ctx) == null ? Unauthorized() : Json(new JsonObject { ["reply"] = "received" });
@@ -382,7 +409,7 @@ public sealed class Api
             if (!newAccount && !string.IsNullOrEmpty(hwid) && _s.TrialByDevice.TryGetValue(hwid, out var known))
             {
                 known.Devices.Add(hwid);
-                return Json(AccountJson(known, _s.IssueToken(known), new JsonObject { ["granted"] = false, ["reason"] = "already_used" }));
+                return Json(AccountJson(known, _s.IssueToken(known, hwid, Str(json, "deviceName")), new JsonObject { ["granted"] = false, ["reason"] = "already_used" }));
             }
             var a = _s.NewAccount();
             a.Devices.Add(hwid);
@@ -395,7 +422,7 @@ public sealed class Api
                 trial = new JsonObject { ["granted"] = true, ["reason"] = null };
             }
             else trial = new JsonObject { ["granted"] = false, ["reason"] = "already_used" };
-            return Json(AccountJson(a, _s.IssueToken(a), trial));
+            return Json(AccountJson(a, _s.IssueToken(a, hwid, Str(json, "deviceName")), trial));
         }
     }
 
@@ -412,8 +439,23 @@ public sealed class Api
                 {
                     if (!_s.ByEmail.TryGetValue(email, out var a) || a.PasswordHash != Hash(password ?? ""))
                         return Error(401, "invalid_credentials", "wrong e-mail or password");
-                    a.Devices.Add(Hwid(ctx));
-                    return Json(AccountJson(a, _s.IssueToken(a)));
+                    string hwid = Hwid(ctx), name = Str(json, "deviceName") ?? "Компьютер";
+                    // Over the device limit the sessions of the other devices end, oldest first,
+                    // and the answer names them.
+                    var others = _s.ByToken.Where(p => p.Value == a && _s.TokenDevice.TryGetValue(p.Key, out var d) && d.Hwid != hwid)
+                        .Select(p => _s.TokenDevice[p.Key]).GroupBy(d => d.Hwid).Select(g => g.First()).ToList();
+                    var endedList = new JsonArray();
+                    foreach (var d in others.Take(Math.Max(0, others.Count + 1 - a.DeviceLimit)))
+                    {
+                        _s.EndSessions(a, t => _s.TokenDevice.TryGetValue(t, out var x) && x.Hwid == d.Hwid,
+                            new JsonObject { ["reason"] = "session_limit", ["by"] = new JsonObject { ["deviceName"] = name, ["platform"] = "windows" }, ["deviceLimit"] = a.DeviceLimit });
+                        a.Devices.Remove(d.Hwid);
+                        endedList.Add(new JsonObject { ["deviceName"] = d.Name ?? "Компьютер", ["platform"] = "windows", ["os"] = "Windows", ["lastSeenAt"] = Iso(DateTime.UtcNow) });
+                    }
+                    a.Devices.Add(hwid);
+                    var answer = AccountJson(a, _s.IssueToken(a, hwid, name));
+                    if (endedList.Count > 0) answer["endedSessions"] = new JsonObject { ["reason"] = "session_limit", ["deviceLimit"] = a.DeviceLimit, ["devices"] = endedList };
+                    return Json(answer);
                 }
                 case "register":
                 {
@@ -434,7 +476,7 @@ public sealed class Api
                     }
                     _s.ByEmail[me.PendingEmail] = me;
                     me.Email = me.PendingEmail; me.PendingEmail = null; me.Code = null; me.HasEmail = true;
-                    return Json(AccountJson(me, _s.IssueToken(me)));
+                    return Json(AccountJson(me, _s.IssueToken(me, Hwid(ctx), null)));
                 }
                 case "recover":
                 {
@@ -448,8 +490,8 @@ public sealed class Api
                         return Error(400, "bad_code", "the code does not fit", new JsonObject { ["attempts_left"] = 2 });
                     a.PasswordHash = Hash(password ?? ""); a.Code = null;
                     // Other sessions end; their next call learns why.
-                    foreach (var t in _s.ByToken.Where(p => p.Value == a).Select(p => p.Key).ToList()) _s.ByToken.Remove(t);
-                    return Json(AccountJson(a, _s.IssueToken(a)));
+                    _s.EndSessions(a, t => true, new JsonObject { ["reason"] = "password_reset" });
+                    return Json(AccountJson(a, _s.IssueToken(a, Hwid(ctx), Str(json, "deviceName"))));
                 }
                 case "email/check":
                 {
@@ -461,8 +503,12 @@ public sealed class Api
                 {
                     if (me == null) return Unauthorized();
                     if (_s.ByEmail.TryGetValue(email, out var owner) && owner != me) return Error(409, "email_taken", "the e-mail belongs to another account");
-                    me.PendingEmail = email;
-                    SendCode(me, email);
+                    // The address is bound at once and the password comes by mail, as the app
+                    // tells the user; signing in elsewhere then works with it.
+                    string sent = State.NewToken().Substring(0, 10);
+                    _s.ByEmail[email] = me;
+                    me.Email = email; me.HasEmail = true; me.PasswordHash = Hash(sent);
+                    Console.WriteLine($"[mail] to {email}: your Sylevik password is {sent}");
                     return Json(new JsonObject { ["mailSent"] = true });
                 }
             }
@@ -522,6 +568,19 @@ public sealed class Api
         return new JsonObject { ["requestEnabled"] = true, ["locations"] = list };
     }
 
+    // What paying for another plan family does to the paid days: they are converted at the
+    // monthly price of each plan. "none" without a paid subscription or for an unknown family.
+    private static JsonObject PlanChange(Account a, string family)
+    {
+        var from = State.Plans.FirstOrDefault(x => x.Code == a.PlanCode);
+        var to = State.Plans.Where(x => x.PlanCode == family).OrderBy(x => x.Months).FirstOrDefault();
+        if (!a.Active || a.IsTrial || from.Code == null || to.Code == null) return new JsonObject { ["kind"] = "none" };
+        int remaining = (int)Math.Ceiling((a.ExpireAt.Value - DateTime.UtcNow).TotalDays);
+        int converted = from.PlanCode == to.PlanCode ? remaining : remaining * from.Price * to.Months / (to.Price * from.Months);
+        string kind = from.PlanCode == to.PlanCode ? "same" : to.Devices > from.Devices ? "upgrade" : "downgrade";
+        return new JsonObject { ["kind"] = kind, ["fromPlan"] = from.PlanCode, ["toPlan"] = to.PlanCode, ["fromDeviceLimit"] = from.Devices, ["toDeviceLimit"] = to.Devices, ["remainingDays"] = remaining, ["convertedDays"] = converted, ["currentExpireAt"] = Iso(a.ExpireAt) };
+    }
+
     private static JsonArray PlansJson()
     {
         var list = new JsonArray();
@@ -555,7 +614,10 @@ public sealed class Api
             var pay = pending ?? new Payment { Id = _s.NewId("p"), AccountId = a.Id, PlanCode = code, PlanTitle = title, AmountRub = price, Kind = topup ? "traffic_topup" : "subscription", AutoRenew = json["autoRenew"]?.GetValue<bool>() ?? false };
             _s.Payments[pay.Id] = pay;
             if (!reused) a.Payments.Add(pay.Id);
-            return Json(new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = price });
+            var answer = new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = price };
+            var change = topup ? null : PlanChange(a, State.Plans.First(x => x.Code == code).PlanCode);
+            if (change != null && ((string)change["kind"] == "upgrade" || (string)change["kind"] == "downgrade")) answer["planChange"] = change;
+            return Json(answer);
         }
     }
 
@@ -581,7 +643,11 @@ public sealed class Api
             var plan = State.Plans.FirstOrDefault(x => x.Code == p.PlanCode);
             if (plan.Code != null)
             {
+                var change = PlanChange(a, plan.PlanCode);
                 DateTime from = a.Active && !a.IsTrial ? a.ExpireAt.Value : DateTime.UtcNow;
+                if ((string)change["kind"] is "upgrade" or "downgrade") from = DateTime.UtcNow.AddDays((int)change["convertedDays"]);
+                if (p.AutoRenew && a.Cards.Count == 0)
+                    a.Cards.Add(new JsonObject { ["id"] = a.Cards.Count + 1, ["kind"] = "card", ["isDefault"] = true, ["brand"] = "VISA", ["last4"] = "4242", ["expMonth"] = 12, ["expYear"] = DateTime.UtcNow.Year + 3 });
                 a.ExpireAt = from.AddMonths(plan.Months);
                 a.Status = "active"; a.IsTrial = false; a.PlanCode = plan.Code; a.PlanTitle = plan.Title; a.DeviceLimit = plan.Devices; a.AutoRenew = p.AutoRenew;
             }
@@ -604,13 +670,20 @@ public sealed class Api
     {
         var a = Bearer(ctx); if (a == null) return Unauthorized();
         var list = new JsonArray();
+        // Pages of ten, newest first; the cursor is where the next page starts.
+        int.TryParse(ctx.Request.Query["cursor"], out int start);
+        int total;
         lock (_s.Lock)
-            foreach (var id in Enumerable.Reverse(a.Payments))
+        {
+            total = a.Payments.Count;
+            foreach (var id in Enumerable.Reverse(a.Payments).Skip(start).Take(10))
             {
                 var p = _s.Payments[id];
                 list.Add(new JsonObject { ["id"] = p.Id, ["kind"] = p.Kind, ["status"] = p.Status, ["planTitle"] = p.PlanTitle, ["amountRub"] = p.AmountRub, ["discountRub"] = 0, ["refundedAmountRub"] = 0, ["refundPending"] = false, ["createdAt"] = Iso(p.CreatedAt), ["paidAt"] = Iso(p.PaidAt), ["periodCode"] = p.PlanCode?.Split('_').Last() });
             }
-        return Json(new JsonObject { ["hasMore"] = false, ["nextCursor"] = null, ["payments"] = list });
+        }
+        bool more = start + 10 < total;
+        return Json(new JsonObject { ["hasMore"] = more, ["nextCursor"] = more ? (start + 10).ToString() : null, ["payments"] = list });
     }
 
     private Result AppDevices(HttpContext ctx)
@@ -661,6 +734,19 @@ public sealed class Api
         }
     }
 
+    // The test's own call: a support agent answers in the account's chat (text, up to 3 actions).
+    private Result SupportReply(string accountId, JsonObject json)
+    {
+        lock (_s.Lock)
+        {
+            if (!_s.ById.TryGetValue(accountId, out var a)) return Error(404, "not_found", "no such account");
+            int id = _s.NextMessageId++;
+            string ts = Iso(DateTime.UtcNow);
+            a.Chat.Add(new JsonObject { ["id"] = id, ["author"] = "support", ["text"] = Str(json, "text") ?? "", ["ts"] = ts, ["attachments"] = new JsonArray(), ["files"] = new JsonArray(), ["actions"] = json["actions"]?.DeepClone() ?? new JsonArray() });
+            return Json(new JsonObject { ["id"] = id, ["ts"] = ts });
+        }
+    }
+
     private async Task<Result> Upload(HttpContext ctx)
     {
         var a = Bearer(ctx); if (a == null) return Unauthorized();
@@ -689,13 +775,14 @@ public sealed class Api
             await Task.Delay(250);
         }
         int unread;
-        lock (_s.Lock) unread = a == null ? 0 : a.Chat.Count(m => (string)m["author"] == "support");
+        JsonNode broadcasts;
+        lock (_s.Lock) { unread = a == null ? 0 : a.Chat.Count(m => (string)m["author"] == "support"); broadcasts = _s.Broadcasts.DeepClone(); }
         var o = new JsonObject
         {
             ["questRev"] = 1, ["bypassRev"] = "2026-12-01a", ["ipRangesRev"] = "r-2026-12-01", ["offerId"] = null,
             ["trialOffer"] = false, ["debugLog"] = false,
             ["notices"] = new JsonObject { ["supportUnread"] = unread, ["offerPending"] = false, ["offerCampaignId"] = null },
-            ["serviceNotices"] = new JsonArray(), ["broadcasts"] = new JsonArray(),
+            ["serviceNotices"] = new JsonArray(), ["broadcasts"] = broadcasts,
             ["supportGate"] = new JsonObject { ["blocked"] = false, ["allowRead"] = true, ["title"] = null, ["message"] = null, ["until"] = null, ["rev"] = 1 },
             ["nextS"] = 60,
         };
