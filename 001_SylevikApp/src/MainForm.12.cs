@@ -1191,7 +1191,6 @@ namespace Sylevik.App
                             // even though traffic flows.
                             _modeFallbackDiagnosis = reason;
                             SetStatus(reason.Title, reason.Text, TrayState.Failed);
-                            ShowFallbackNoticeOnce(reason);
                         }
                         else
                         {
