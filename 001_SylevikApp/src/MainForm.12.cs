@@ -1182,6 +1182,7 @@ namespace Sylevik.App
                         if (connectedMode == ConnectionMode.BrowserOnly)
                         {
                             StartProxyRechecks();
+                            ArmProxyGuard("browser");
                         }
                         ToggleButton.Text = "Отключить";
                         string endedBy = subStale ? SubscriptionEndedByServer : null;
