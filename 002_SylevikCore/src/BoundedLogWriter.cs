@@ -113,6 +113,9 @@ namespace Sylevik.Core
                     _workerStarted = true;
                     Thread worker = new Thread(Run) { IsBackground = true, Name = "log " + System.IO.Path.GetFileName(_path) };
                     worker.Start();
+                    // The worker is a background thread: what is still queued when the process
+                    // ends (a hidden mode returning from Main) is written out first.
+                    AppDomain.CurrentDomain.ProcessExit += delegate { Flush(1000); };
                 }
                 Monitor.PulseAll(_sync);
                 return true;
