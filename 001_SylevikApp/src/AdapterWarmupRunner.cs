@@ -72,13 +72,13 @@ namespace Sylevik.App
                 // Deliberately the legacy mutex: a warmup that coexisted with a live instance
                 // would hand back a false proof.
                 bool acquired;
-                // Only a non-null handle marks the mutex as not free. A probe that throws leaves
-                // mutexFree true, so preflight goes on.
+                // A null handle (not acquired in time) marks the mutex as not free. A probe that
+                // throws leaves mutexFree true, so preflight goes on.
                 using (Mutex busy = Program.TryAcquireNamedMutex("Global\\Sylevik.Legacy.SingleInstance", MutexProbeMs, out acquired))
                 {
-                    if (busy != null)
+                    if (busy == null) mutexFree = false;
+                    else
                     {
-                        mutexFree = false;
                         // ApplicationException means this thread does not own the mutex; the
                         // verdict is already settled, so it is ignored.
                         try { busy.ReleaseMutex(); } catch (ApplicationException) { }
@@ -115,7 +115,7 @@ namespace Sylevik.App
                 gate, ref detail);
 
             AppLog.Write(
-                "adapter_warmup preflight busy=" + (mutexFree ? "yes" : "no")
+                "adapter_warmup preflight busy=" + (mutexFree ? "no" : "yes")
                 + " tun=" + (tunPresent ? "yes" : "no")
                 + " wintun=" + (wintunPresent ? "yes" : "no")
                 + " driver=" + (envOk ? Tri(env.DriverInstalled) : "?")
@@ -227,6 +227,8 @@ namespace Sylevik.App
                 // Ends the whole process even if the main thread is still inside RunCore.
                 Environment.Exit(code);
             }
+            // The runtime aborts this background thread when Run has returned; that is no failure.
+            catch (ThreadAbortException) { }
             catch (Exception) { Environment.Exit(2); }
         }
 
