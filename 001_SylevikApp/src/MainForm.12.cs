@@ -1170,6 +1170,14 @@ namespace Sylevik.App
                         _watchKillTick = 0;
                         _loopDetector.NodeSwitched();
                         _trayState.SetConnected(active);
+                        // The session's watches start from this step's plan: torrent ports, the uplink, owned
+                        // probes and the node address.
+                        _torrentWatch.StartSession(connectedMode == ConnectionMode.FullTunnel ? coveredTorrentPorts : null);
+                        bool hasUplink = connectedMode == ConnectionMode.FullTunnel && plan != null && _attemptDirectRules.InterfaceIndex > 0;
+                        _sessionUplinkIndex = hasUplink ? plan.PhysicalInterfaceIndex : 0;
+                        _sessionUplinkAddress = hasUplink ? plan.DefaultRoute.InterfaceAddress : null;
+                        _sessionOwnedProbeAllowed = connectedMode != ConnectionMode.FullTunnel || ownedProbeAllowed;
+                        StartNodeAddressWatch(connectedMode, plan, active);
                         if (connectedMode == ConnectionMode.BrowserOnly)
                         {
                             StartProxyRechecks();
@@ -1193,6 +1201,21 @@ namespace Sylevik.App
                                 TrayState.Connected, subExpires, endedBy, caveat,
                                 connectVia: ConnectBanner.ViaLine(ConnectedLocation(), caveatSuffix, connectedMode));
                         }
+                        ReportBypassState(bypass, "core_start", BypassStateContextFor(bypass, connectedMode, true));
+                        _telemetry.Enqueue(ConnectivityEvents.ConnectVerified(WithLocation(new ConnectContext
+                        {
+                            LaunchSeq = _launchSeq,
+                            ConnectSeq = epoch,
+                            Attempt = nodeAttempt,
+                            Mode = connectedMode == ConnectionMode.BrowserOnly ? "browser" : "full",
+                            ApiBypassOff = ApiBypassGuard.Session.AnyRolledBack
+                        }),
+                            active.Host, _circle.EntryNumber, verify.ProbeTcpMs, verify.ProbeTunnelMs,
+                            Environment.TickCount - attemptTick, wasAutoReconnect, connectSource,
+                            _loopDetector.CountInWindow(DateTime.UtcNow), verify.P2Non204,
+                            ClientCaps.VariantLabel(active), _fastCheckVerdict));
+                        // A connect made from the cached list refreshes the session's subscription.
+                        if (fromCache) BeginSessionRefresh();
                         AppLog.InfoWithUserHint("connected", "Tunnel connected through " + active.Host);
                         SendAppLaunch("connected");
                     });

@@ -733,7 +733,6 @@ namespace Sylevik.App
                 if (_mode == ConnectionMode.FullTunnel) TunnelGate.ClearSessionBlock("tunnel_up");
                 if (_fallbackNoticeReason != null) { _fallbackNoticeReason = null; WriteFallbackNoticeShownFor(null); }
             }
-            _torrentWatch.StartSession(null);
             _loopDetector.OnVerifiedConnect(DateTime.UtcNow);
             _persistSeries.OnConnected(DateTime.UtcNow);
             SetState(ConnectionState.Connected, "Подключено");
