@@ -1170,14 +1170,15 @@ namespace Sylevik.App
                         _watchKillTick = 0;
                         _loopDetector.NodeSwitched();
                         _trayState.SetConnected(active);
-                        // The session's watches start from this step's plan: torrent ports, the uplink, owned
-                        // probes and the node address.
+                        // The session's watches start from the verified step: torrent ports, the
+                        // uplink of a full tunnel, the node address and the owned probe.
                         _torrentWatch.StartSession(connectedMode == ConnectionMode.FullTunnel ? coveredTorrentPorts : null);
-                        bool hasUplink = connectedMode == ConnectionMode.FullTunnel && plan != null && _attemptDirectRules.InterfaceIndex > 0;
+                        bool hasUplink = connectedMode == ConnectionMode.FullTunnel && plan != null
+                            && _attemptDirectRules.InterfaceIndex > 0;
                         _sessionUplinkIndex = hasUplink ? plan.PhysicalInterfaceIndex : 0;
                         _sessionUplinkAddress = hasUplink ? plan.DefaultRoute.InterfaceAddress : null;
-                        _sessionOwnedProbeAllowed = connectedMode != ConnectionMode.FullTunnel || ownedProbeAllowed;
                         StartNodeAddressWatch(connectedMode, plan, active);
+                        _sessionOwnedProbeAllowed = connectedMode != ConnectionMode.FullTunnel || ownedProbeAllowed;
                         if (connectedMode == ConnectionMode.BrowserOnly)
                         {
                             StartProxyRechecks();
@@ -1190,7 +1191,6 @@ namespace Sylevik.App
                             // even though traffic flows.
                             _modeFallbackDiagnosis = reason;
                             SetStatus(reason.Title, reason.Text, TrayState.Failed);
-                            ShowFallbackNoticeOnce(reason);
                         }
                         else
                         {
@@ -1218,6 +1218,8 @@ namespace Sylevik.App
                         if (fromCache) BeginSessionRefresh();
                         AppLog.InfoWithUserHint("connected", "Tunnel connected through " + active.Host);
                         SendAppLaunch("connected");
+                        // Last, since the fix dialog it may open is modal.
+                        if (reason != null) ShowFallbackNotice(reason, FallbackNoticePolicy.ShouldForce(sessionBlocked, source == "manual", fullTunnelRequested));
                     });
                     return;
                 }
