@@ -977,14 +977,7 @@ namespace Sylevik.App
                             WriteCoreTailLines(accessLog);
                             if (_allNodesFailedGate.MayEmit(wasAutoReconnect, DateTime.UtcNow))
                             {
-                                _telemetry.Enqueue(ConnectivityEvents.AllNodesFailed(WithLocation(new ConnectContext
-                                {
-                                    LaunchSeq = _launchSeq,
-                                    ConnectSeq = epoch,
-                                    Attempt = nodeAttempt,
-                                    Mode = mode == ConnectionMode.BrowserOnly ? "browser" : "full",
-                                    ApiBypassOff = ApiBypassGuard.Session.AnyRolledBack
-                                }), internetSeen,
+                                _telemetry.Enqueue(ConnectivityEvents.AllNodesFailed(AttemptContext(epoch, nodeAttempt, mode), internetSeen,
                                     _failover.TriedCount, _failover.RefreshUsed, _tally,
                                     Environment.TickCount - attemptTick,
                                     wasAutoReconnect ? "reconnect" : EmailGateReasonConnect,
@@ -1082,14 +1075,7 @@ namespace Sylevik.App
                         AppLog.Write("probe_unavailable err=probe_5xx status="
                             + verify.HttpStatus.ToString(CultureInfo.InvariantCulture) + " node=" + active.Host);
                         _telemetry.Enqueue(ConnectivityEvents.ProbeUnavailable(
-                            WithLocation(new ConnectContext
-                            {
-                                LaunchSeq = _launchSeq,
-                                ConnectSeq = epoch,
-                                Attempt = nodeAttempt,
-                                Mode = mode == ConnectionMode.BrowserOnly ? "browser" : "full",
-                                ApiBypassOff = ApiBypassGuard.Session.AnyRolledBack
-                            }),
+                            AttemptContext(epoch, nodeAttempt, mode),
                             active.Host, "probe_5xx", verify.HttpStatus));
                     }
                     NetworkTransition.Mark(8000);
@@ -1202,14 +1188,7 @@ namespace Sylevik.App
                                 connectVia: ConnectBanner.ViaLine(ConnectedLocation(), caveatSuffix, connectedMode));
                         }
                         ReportBypassState(bypass, "core_start", BypassStateContextFor(bypass, connectedMode, true));
-                        _telemetry.Enqueue(ConnectivityEvents.ConnectVerified(WithLocation(new ConnectContext
-                        {
-                            LaunchSeq = _launchSeq,
-                            ConnectSeq = epoch,
-                            Attempt = nodeAttempt,
-                            Mode = connectedMode == ConnectionMode.BrowserOnly ? "browser" : "full",
-                            ApiBypassOff = ApiBypassGuard.Session.AnyRolledBack
-                        }),
+                        _telemetry.Enqueue(ConnectivityEvents.ConnectVerified(AttemptContext(epoch, nodeAttempt, connectedMode),
                             active.Host, _circle.EntryNumber, verify.ProbeTcpMs, verify.ProbeTunnelMs,
                             Environment.TickCount - attemptTick, wasAutoReconnect, connectSource,
                             _loopDetector.CountInWindow(DateTime.UtcNow), verify.P2Non204,

@@ -204,7 +204,6 @@ namespace Sylevik.App
         private ChatForm _chatForm;
         private int _checkPageRunning;
         private FailoverCircle _circle;
-        private int _circleChecks;
         private bool _circleDnsOnly;
         private string _clientToken;
         private bool _connectByHand;
@@ -895,6 +894,19 @@ namespace Sylevik.App
                 return CircleRefresh.Changed;
             }
             return CircleRefresh.Unchanged;
+        }
+
+        // The telemetry context of one node step of a connect attempt.
+        private ConnectContext AttemptContext(int epoch, int attempt, ConnectionMode mode)
+        {
+            return WithLocation(new ConnectContext
+            {
+                LaunchSeq = _launchSeq,
+                ConnectSeq = epoch,
+                Attempt = attempt,
+                Mode = mode == ConnectionMode.BrowserOnly ? "browser" : "full",
+                ApiBypassOff = ApiBypassGuard.Session.AnyRolledBack
+            });
         }
 
         // Every node failed: the failure card, with the local-cause flag for its wording.
