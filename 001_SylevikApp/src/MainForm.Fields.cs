@@ -757,7 +757,8 @@ namespace Sylevik.App
             QueueAttributionAppEvent(reason == "connected" ? "connection_success" : "app_active");
         }
 
-        // Browser-only sessions start the browser and extension checks afresh.
+        // Browser-only sessions start the browser and extension checks afresh, and the proxy
+        // guard watches the system proxy they rest on from the start.
         private void StartProxyRechecks()
         {
             _browserWatch.Reset();
@@ -765,6 +766,7 @@ namespace Sylevik.App
             _browserExt = null;
             _browserExtFirstDone = false;
             ResetBrowserExtSchedule();
+            ArmProxyGuard("browser");
         }
 
         // A connect attempt runs no watchdog timer of its own: staleness ends it. Nothing is left
