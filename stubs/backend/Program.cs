@@ -474,7 +474,8 @@ public sealed class Api
                     }
                     _s.ByEmail[me.PendingEmail] = me;
                     me.Email = me.PendingEmail; me.PendingEmail = null; me.Code = null; me.HasEmail = true;
-                    return Json(AccountJson(me, _s.IssueToken(me, Hwid(ctx), null)));
+                    // The session that confirmed the address goes on; no new token.
+                    return Json(AccountJson(me, ctx.Request.Headers["Authorization"].ToString().Substring(7).Trim()));
                 }
                 case "recover":
                 {
