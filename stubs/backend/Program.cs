@@ -7,10 +7,10 @@
 // 127.0.0.1:443 (certificate from stubs/setup-machine) and HTTP on 127.0.0.1:80.
 // The wire formats are those of shared/API.md. Billing answers unpaid: a payment stays pending
 // unless a test's own call marks it paid (POST /stand-in/payments/{id}/succeed); support answers
-// only on a test's own call (POST /stand-in/chat/{accountId}/reply), and so does a broadcast
-// (POST /stand-in/broadcasts, one heartbeat element). E-mail codes
-// are written to the console, as the mail service would send them. It contacts nothing outside
-// this machine. The VPN nodes are in Nodes.cs.
+// only on a test's own call (POST /stand-in/chat/{accountId}/reply), and so do a broadcast and a
+// service notice (POST /stand-in/broadcasts, /stand-in/service-notices: one heartbeat element).
+// E-mail codes are written to the console, as the mail service would send them. It contacts
+// nothing outside this machine. The VPN nodes are in Nodes.cs.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -112,8 +112,8 @@ public sealed class State
     public readonly Dictionary<string, (string Mime, string Name, byte[] Bytes)> Attachments = new Dictionary<string, (string, string, byte[])>();
     public readonly ConcurrentDictionary<string, string> Attributed = new ConcurrentDictionary<string, string>();
     public int NextId = 100, NextMessageId = 1;
-    // Broadcasts published by a test's own call; every heartbeat carries them.
-    public readonly JsonArray Broadcasts = new JsonArray();
+    // Broadcasts and service notices published by a test's own call; every heartbeat carries them.
+    public readonly JsonArray Broadcasts = new JsonArray(), ServiceNotices = new JsonArray();
 
     public string NewId(string prefix) { lock (Lock) return prefix + (NextId++); }
 
@@ -275,6 +275,7 @@ public sealed class Api
         if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "payments" && seg[3] == "succeed" && method == "POST") return MarkPaid(seg[2]);
         if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "chat" && seg[3] == "reply" && method == "POST") return SupportReply(seg[2], Body(body));
         if (seg.Length == 2 && seg[0] == "stand-in" && seg[1] == "broadcasts" && method == "POST") { lock (_s.Lock) _s.Broadcasts.Add(Body(body)); return Empty(204); }
+        if (seg.Length == 2 && seg[0] == "stand-in" && seg[1] == "service-notices" && method == "POST") { lock (_s.Lock) _s.ServiceNotices.Add(Body(body)); return Empty(204); }
         if (seg.Length < 2 || seg[0] != "app" || seg[1] != "v1") return Error(404, "not_found", path);
         string bearer = ctx.Request.Headers["Authorization"].ToString();
         lock (_s.Lock)
@@ -743,14 +744,14 @@ public sealed class Api
             await Task.Delay(250);
         }
         int unread;
-        JsonNode broadcasts;
-        lock (_s.Lock) { unread = a == null ? 0 : a.Chat.Count(m => (string)m["author"] == "support"); broadcasts = _s.Broadcasts.DeepClone(); }
+        JsonNode broadcasts, serviceNotices;
+        lock (_s.Lock) { unread = a == null ? 0 : a.Chat.Count(m => (string)m["author"] == "support"); broadcasts = _s.Broadcasts.DeepClone(); serviceNotices = _s.ServiceNotices.DeepClone(); }
         var o = new JsonObject
         {
             ["questRev"] = 1, ["bypassRev"] = "2026-12-01a", ["ipRangesRev"] = "r-2026-12-01", ["offerId"] = null,
             ["trialOffer"] = false, ["debugLog"] = false,
             ["notices"] = new JsonObject { ["supportUnread"] = unread, ["offerPending"] = false, ["offerCampaignId"] = null },
-            ["serviceNotices"] = new JsonArray(), ["broadcasts"] = broadcasts,
+            ["serviceNotices"] = serviceNotices, ["broadcasts"] = broadcasts,
             ["supportGate"] = new JsonObject { ["blocked"] = false, ["allowRead"] = true, ["title"] = null, ["message"] = null, ["until"] = null, ["rev"] = 1 },
             ["nextS"] = 60,
         };
