@@ -530,7 +530,7 @@ public sealed class Api
             {
                 // A stub: 200 without links, and the state says why.
                 r.Headers["x-sub-state"] = "expired";
-                r.Headers["announce"] = "Подписка закончилась";
+                r.Headers["announce"] = "base64:" + Convert.ToBase64String(Encoding.UTF8.GetBytes("Подписка закончилась")); // header values are ASCII
                 return r;
             }
             if (a.Devices.Count > a.DeviceLimit && a.Devices.Count > 1)
