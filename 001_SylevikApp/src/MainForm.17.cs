@@ -509,9 +509,9 @@ namespace Sylevik.App {
                 handedOff = true;
                 _installGuard.MarkWorking();
                 SetUpdateDownloading(mandatoryManifest.Version);
-                ThreadPool.QueueUserWorkItem(delegate {
-                    DownloadAndRunUpdate(mandatoryManifest, preAttempt, false);
-                });
+                bg update = new bg { aon = this, manifest = mandatoryManifest };
+                update.aoo = update.ClearDownloading;
+                ThreadPool.QueueUserWorkItem(new SnapshotInstall { preAttempt = preAttempt, update = update }.Run);
                 return;
             }
             if (!Visible || WindowState == FormWindowState.Minimized) {
@@ -557,9 +557,7 @@ namespace Sylevik.App {
             handedOff = true;
             _installGuard.MarkWorking();
             SetUpdateDownloading(manifest.Version);
-            ThreadPool.QueueUserWorkItem(delegate {
-                DownloadAndRunUpdate(manifest, default(SilentAttemptSnapshot), false);
-            });
+            ThreadPool.QueueUserWorkItem(new bg { aon = this, manifest = manifest }.RunInstall);
         }
 
         internal static string UpdateQuestionText(string version, bool mandatory, string notes, bool connected) {
