@@ -295,10 +295,14 @@ public sealed class Api
             case "POST reset-link": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) { a.SubToken = State.NewToken(); a.SubRev++; return Json(new JsonObject { ["subUrl"] = "https://subscription.example/s/" + a.SubToken }); } }
             case "GET update/manifest":
             {
-                // No release newer than the running build is published by this stand-in.
+                // A release is published only when SYLEVIK_STANDIN_UPDATE_VERSION names one; its one
+                // blob is the installer stand-in (stubs/installer), or SYLEVIK_STANDIN_UPDATE_FILE.
                 string version = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_VERSION");
-                if (string.IsNullOrEmpty(version)) return Empty(204);
-                return Json(new JsonObject { ["version"] = version, ["url"] = "https://backend.example/app/v1/update/blob/" + new string('0', 64), ["sha256"] = new string('0', 64), ["mandatory"] = false, ["notes"] = "", ["releasedAt"] = Iso(DateTime.UtcNow) });
+                byte[] blob = UpdateBlob();
+                if (string.IsNullOrEmpty(version) || blob == null) return Empty(204);
+                string sha = Convert.ToHexString(SHA256.HashData(blob)).ToLowerInvariant();
+                bool mandatory = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_MANDATORY") == "1";
+                return Json(new JsonObject { ["version"] = version, ["url"] = "https://backend.example/app/v1/update/blob/" + sha, ["sha256"] = sha, ["mandatory"] = mandatory, ["notes"] = "", ["releasedAt"] = Iso(DateTime.UtcNow) });
             }
             case "GET update/keys": case "GET update/release": return Empty(204);
             case "GET app-devices": return AppDevices(ctx);
@@ -307,7 +311,7 @@ public sealed class Api
             {
                 var a = Bearer(ctx); if (a == null) return Unauthorized();
                 var list = new JsonArray();
-                lock (_s.Lock) foreach (var d in a.Devices) list.Add(new JsonObject { ["publicId"] = "v" + d.GetHashCode().ToString("x"), ["title"] = "Windows", ["name"] = d, ["lastSeenAt"] = Iso(DateTime.UtcNow), ["platform"] = "windows" });
+                lock (_s.Lock) foreach (var d in a.Devices) list.Add(new JsonObject { ["publicId"] = "v" + d.GetHashCode().ToString("x"), ["title"] = "Windows", ["name"] = DeviceName(d), ["lastSeenAt"] = Iso(DateTime.UtcNow), ["platform"] = "windows" });
                 return Json(new JsonObject { ["status"] = "ok", ["devices"] = list });
             }
             case "POST vpn-devices/unlink-all": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) { a.Devices.Clear(); a.Uuid = Guid.NewGuid(); a.SubRev++; } return Empty(204); }
@@ -393,7 +397,39 @@ public sealed class Api
             return Error(404, "not_found", "no such attachment");
         }
         if (seg.Length == 5 && seg[2] == "quest") return QuestAction(ctx, seg[4], json);
+        if (method == "GET" && seg.Length == 5 && seg[2] == "update" && seg[3] == "blob") return UpdateBlobRange(ctx, seg[4]);
         return Error(404, "not_found", path);
+    }
+
+    // The name a device gave when it signed in (call under _s.Lock).
+    private string DeviceName(string hwid) =>
+        _s.TokenDevice.Values.Where(x => x.Hwid == hwid && !string.IsNullOrEmpty(x.Name)).Select(x => x.Name).LastOrDefault() ?? "Компьютер";
+
+    private static byte[] UpdateBlob()
+    {
+        string file = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_FILE")
+            ?? Path.Combine(AppContext.BaseDirectory, "../../../../installer/bin/Debug/net48/SylevikLegacySetup.exe");
+        return File.Exists(file) ? File.ReadAllBytes(file) : null;
+    }
+
+    // The blob whose SHA-256 is asked for, whole or from the offset of "Range: bytes=N-".
+    private static Result UpdateBlobRange(HttpContext ctx, string sha)
+    {
+        byte[] blob = UpdateBlob();
+        if (blob == null || !string.Equals(Convert.ToHexString(SHA256.HashData(blob)), sha, StringComparison.OrdinalIgnoreCase))
+            return Error(404, "not_found", "no such blob");
+        string range = ctx.Request.Headers["Range"].ToString();
+        if (!range.StartsWith("bytes=") || !long.TryParse(range.Substring(6).TrimEnd('-'), out long from))
+            return new Result { ContentType = "application/octet-stream", Bytes = blob };
+        if (from >= blob.Length)
+        {
+            var gone = Empty(416);
+            gone.Headers["Content-Range"] = "bytes */" + blob.Length;
+            return gone;
+        }
+        var part = new Result { Status = 206, ContentType = "application/octet-stream", Bytes = blob.Skip((int)from).ToArray() };
+        part.Headers["Content-Range"] = "bytes " + from + "-" + (blob.Length - 1) + "/" + blob.Length;
+        return part;
     }
 
     private Result Trial(HttpContext ctx, JsonObject json)
@@ -659,7 +695,7 @@ public sealed class Api
         var list = new JsonArray();
         lock (_s.Lock)
             foreach (var d in a.Devices)
-                list.Add(new JsonObject { ["publicId"] = "d" + d.GetHashCode().ToString("x"), ["appBuild"] = "legacy", ["osName"] = "Windows", ["osVersion"] = "10.0", ["appOnline"] = d == me, ["lastSeenAt"] = Iso(DateTime.UtcNow), ["isCurrent"] = d == me, ["platform"] = "windows", ["deviceName"] = d == me ? "Этот компьютер" : "Компьютер", ["vpnDeviceId"] = "v" + d.GetHashCode().ToString("x"), ["firstSeenAt"] = Iso(DateTime.UtcNow) });
+                list.Add(new JsonObject { ["publicId"] = "d" + d.GetHashCode().ToString("x"), ["appBuild"] = "legacy", ["osName"] = "Windows", ["osVersion"] = "10.0", ["appOnline"] = d == me, ["lastSeenAt"] = Iso(DateTime.UtcNow), ["isCurrent"] = d == me, ["platform"] = "windows", ["deviceName"] = DeviceName(d), ["vpnDeviceId"] = "v" + d.GetHashCode().ToString("x"), ["firstSeenAt"] = Iso(DateTime.UtcNow) });
         return Json(new JsonObject { ["truncated"] = false, ["onlineWindowS"] = 300, ["devices"] = list });
     }
 
@@ -758,20 +794,27 @@ public sealed class Api
 
     private Result Quest(HttpContext ctx)
     {
+        // Bearer optional (API.md): a signed-out user sees the campaign, open to join once signed in.
         var a = Bearer(ctx);
-        if (a == null) return Unauthorized();
         lock (_s.Lock) return Json(QuestJson(a));
     }
 
+    // The campaign that runs: the review quest, or "days for friends" when
+    // SYLEVIK_STANDIN_QUEST=q_friends.
     private static JsonObject QuestJson(Account a) => new JsonObject
     {
-        ["quest"] = new JsonObject
+        ["quest"] = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_QUEST") == "q_friends" ? new JsonObject
+        {
+            ["id"] = "q_friends", ["rev"] = 1, ["status"] = "active", ["tab"] = true, ["tabTitle"] = "Дни за друзей", ["title"] = "Дни за друзей",
+            ["reward"] = "7 дней за каждого друга", ["intro"] = "Приглашайте друзей в Sylevik: за каждого друга, который подключится, вы получите дни подписки.",
+            ["cta"] = new JsonObject { ["start"] = new JsonObject { ["text"] = "Показать мою ссылку" } },
+        } : new JsonObject
         {
             ["id"] = "q_review", ["rev"] = 1, ["status"] = "active", ["tab"] = true, ["tabTitle"] = "Задание", ["endsAt"] = "2027-12-31T00:00:00Z", ["slotsLeft"] = 37,
             ["title"] = "Отзыв о Sylevik", ["reward"] = "30 дней бесплатно", ["intro"] = "Расскажите о Sylevik и получите месяц.", ["task"] = "Опубликуйте отзыв и пришлите ссылку.",
             ["links"] = new JsonArray(), ["form"] = new JsonObject { ["fields"] = new JsonArray(new JsonObject { ["key"] = "url", ["kind"] = "url", ["label"] = "Ссылка на отзыв", ["required"] = true, ["placeholder"] = "https://", ["maxLen"] = 500 }) },
         },
-        ["participation"] = new JsonObject { ["state"] = a.QuestState, ["attempt"] = a.QuestAttempt, ["report"] = a.QuestReport?.DeepClone() },
+        ["participation"] = a == null ? new JsonObject { ["state"] = "available", ["attempt"] = 1 } : new JsonObject { ["state"] = a.QuestState, ["attempt"] = a.QuestAttempt, ["report"] = a.QuestReport?.DeepClone() },
     };
 
     private Result QuestAction(HttpContext ctx, string action, JsonObject json)
