@@ -46,7 +46,8 @@ namespace Sylevik.App
         private const string LocationFallbackHint = "Временно подключили другую страну.";
         private const string LocationFallbackHintSecond = "Вернём выбранную, как только она заработает.";
         private const string LocationNotAnsweringFormat = "{0} не отвечает";
-        private const string ManualInstallerArg = "/MANUAL";
+        // Appended straight onto the installer arguments, so it carries its own leading space.
+        private const string ManualInstallerArg = " /MANUAL";
         private const string ModeCaveatDetails = "Часть трафика может идти мимо VPN. Подробности — в журнале.";
         private const string OfferNoticeTitle = "Для вас есть скидка";
         private const string OfferNoticeText = "Откройте Sylevik, чтобы посмотреть предложение.";
