@@ -46,7 +46,9 @@ namespace Sylevik.App
         private const string LocationFallbackHint = "Временно подключили другую страну.";
         private const string LocationFallbackHintSecond = "Вернём выбранную, как только она заработает.";
         private const string LocationNotAnsweringFormat = "{0} не отвечает";
-        private const string ManualInstallerArg = "/MANUAL";
+        // Appended straight onto the installer arguments, like BuildSetupLogArg, so it starts
+        // with a space.
+        private const string ManualInstallerArg = " /MANUAL";
         private const string ModeCaveatDetails = "Часть трафика может идти мимо VPN. Подробности — в журнале.";
         private const string OfferNoticeTitle = "Для вас есть скидка";
         private const string OfferNoticeText = "Откройте Sylevik, чтобы посмотреть предложение.";
@@ -102,7 +104,8 @@ namespace Sylevik.App
         private const int PromoShownAfterMs = 2000;
         private const int ProxyGuardIntervalMs = 10000;
         private const int QuestMenuTitleMaxChars = 24;
-        private const int QuestRefreshIntervalMs = 1800000;
+        // Also the regular update-check pace, which Settings describes as "every few hours".
+        private const int QuestRefreshIntervalMs = 3 * 60 * 60 * 1000;
         private const int StartupRestoreNoticeMs = 1000;
         private const int SubRevWaitForFetchMs = 8000;
         private const int BaseAir = 45;
@@ -201,7 +204,6 @@ namespace Sylevik.App
         private ChatForm _chatForm;
         private int _checkPageRunning;
         private FailoverCircle _circle;
-        private int _circleChecks;
         private bool _circleDnsOnly;
         private string _clientToken;
         private bool _connectByHand;
@@ -717,14 +719,19 @@ namespace Sylevik.App
             _modeCaveat = caveat;
             if (tray == TrayState.Failed)
             {
-                _modeFallbackReason = title;
+                // The reason line reads the diagnosis the worker left, as the mode notice does.
+                _modeFallbackReason = _modeFallbackDiagnosis != null ? _modeFallbackDiagnosis.Short : title;
             }
             else
             {
                 _modeFallbackReason = null;
                 _modeFallbackDiagnosis = null;
+                // A session without a fallback reason lifts the remembered verdict, and a full
+                // tunnel that came up lifts the session block and the remembered notice.
+                TunnelGate.Forget();
+                if (_mode == ConnectionMode.FullTunnel) TunnelGate.ClearSessionBlock("tunnel_up");
+                if (_fallbackNoticeReason != null) { _fallbackNoticeReason = null; WriteFallbackNoticeShownFor(null); }
             }
-            _torrentWatch.StartSession(null);
             _loopDetector.OnVerifiedConnect(DateTime.UtcNow);
             _persistSeries.OnConnected(DateTime.UtcNow);
             SetState(ConnectionState.Connected, "Подключено");
@@ -750,7 +757,8 @@ namespace Sylevik.App
             QueueAttributionAppEvent(reason == "connected" ? "connection_success" : "app_active");
         }
 
-        // Browser-only sessions start the browser and extension checks afresh.
+        // Browser-only sessions start the browser and extension checks afresh, and the proxy
+        // guard watches the system proxy they rest on from the start.
         private void StartProxyRechecks()
         {
             _browserWatch.Reset();
@@ -758,6 +766,7 @@ namespace Sylevik.App
             _browserExt = null;
             _browserExtFirstDone = false;
             ResetBrowserExtSchedule();
+            ArmProxyGuard("browser");
         }
 
         // A connect attempt runs no watchdog timer of its own: staleness ends it. Nothing is left
@@ -887,6 +896,19 @@ namespace Sylevik.App
                 return CircleRefresh.Changed;
             }
             return CircleRefresh.Unchanged;
+        }
+
+        // The telemetry context of one node step of a connect attempt.
+        private ConnectContext AttemptContext(int epoch, int attempt, ConnectionMode mode)
+        {
+            return WithLocation(new ConnectContext
+            {
+                LaunchSeq = _launchSeq,
+                ConnectSeq = epoch,
+                Attempt = attempt,
+                Mode = mode == ConnectionMode.BrowserOnly ? "browser" : "full",
+                ApiBypassOff = ApiBypassGuard.Session.AnyRolledBack
+            });
         }
 
         // Every node failed: the failure card, with the local-cause flag for its wording.

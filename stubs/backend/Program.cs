@@ -6,9 +6,11 @@
 // dispatches on the path, whatever the host; state lives in memory. It serves HTTPS on
 // 127.0.0.1:443 (certificate from stubs/setup-machine) and HTTP on 127.0.0.1:80.
 // The wire formats are those of shared/API.md. Billing answers unpaid: a payment stays pending
-// unless a test's own call marks it paid (POST /stand-in/payments/{id}/succeed). E-mail codes
-// are written to the console, as the mail service would send them. It contacts nothing outside
-// this machine. The VPN nodes are in Nodes.cs.
+// unless a test's own call marks it paid (POST /stand-in/payments/{id}/succeed); support answers
+// only on a test's own call (POST /stand-in/chat/{accountId}/reply), and so do a broadcast and a
+// service notice (POST /stand-in/broadcasts, /stand-in/service-notices: one heartbeat element).
+// E-mail codes are written to the console, as the mail service would send them. It contacts
+// nothing outside this machine. The VPN nodes are in Nodes.cs.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -103,10 +105,15 @@ public sealed class State
     public readonly Dictionary<string, Account> ById = new Dictionary<string, Account>();
     public readonly Dictionary<string, Account> ByEmail = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, Account> TrialByDevice = new Dictionary<string, Account>();
+    // Which device (hwid, name) holds each session, and why a session that ended was ended.
+    public readonly Dictionary<string, (string Hwid, string Name)> TokenDevice = new Dictionary<string, (string, string)>();
+    public readonly Dictionary<string, JsonObject> EndedTokens = new Dictionary<string, JsonObject>();
     public readonly Dictionary<string, Payment> Payments = new Dictionary<string, Payment>();
     public readonly Dictionary<string, (string Mime, string Name, byte[] Bytes)> Attachments = new Dictionary<string, (string, string, byte[])>();
     public readonly ConcurrentDictionary<string, string> Attributed = new ConcurrentDictionary<string, string>();
     public int NextId = 100, NextMessageId = 1;
+    // Broadcasts and service notices published by a test's own call; every heartbeat carries them.
+    public readonly JsonArray Broadcasts = new JsonArray(), ServiceNotices = new JsonArray();
 
     public string NewId(string prefix) { lock (Lock) return prefix + (NextId++); }
 
@@ -119,11 +126,22 @@ public sealed class State
         return a;
     }
 
-    public string IssueToken(Account a)
+    public string IssueToken(Account a, string hwid = null, string name = null)
     {
         string token = NewToken();
         ByToken[token] = a;
+        if (!string.IsNullOrEmpty(hwid)) TokenDevice[token] = (hwid, name);
         return token;
+    }
+
+    // Ends the account's sessions that the filter picks; their next call gets 401 with the context.
+    public void EndSessions(Account a, Func<string, bool> pick, JsonObject context)
+    {
+        foreach (var t in ByToken.Where(p => p.Value == a && pick(p.Key)).Select(p => p.Key).ToList())
+        {
+            ByToken.Remove(t);
+            EndedTokens[t] = (JsonObject)context.DeepClone();
+        }
     }
 
     // True when the UUID belongs to an account whose subscription is active now.
@@ -229,7 +247,8 @@ public sealed class Api
             ["devicesUsed"] = a.Devices.Count,
             ["autoRenew"] = a.AutoRenew,
             ["planTitle"] = a.PlanTitle,
-            ["planCode"] = a.PlanCode,
+            // The account names its plan family ("personal", "family"), as /plans does in planCode.
+            ["planCode"] = State.Plans.FirstOrDefault(x => x.Code == a.PlanCode).PlanCode,
             ["isTrial"] = a.IsTrial && a.Active,
             ["supportCode"] = a.SupportCode,
             ["hasEmail"] = a.HasEmail,
@@ -255,7 +274,14 @@ public sealed class Api
         if (seg.Length == 2 && seg[0] == "s") return Subscription(ctx, seg[1]);
         if (seg.Length >= 2 && seg[0] == "p") return PayPage(seg[1]);
         if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "payments" && seg[3] == "succeed" && method == "POST") return MarkPaid(seg[2]);
+        if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "chat" && seg[3] == "reply" && method == "POST") return SupportReply(seg[2], Body(body));
+        if (seg.Length == 2 && seg[0] == "stand-in" && seg[1] == "broadcasts" && method == "POST") { lock (_s.Lock) _s.Broadcasts.Add(Body(body)); return Empty(204); }
+        if (seg.Length == 2 && seg[0] == "stand-in" && seg[1] == "service-notices" && method == "POST") { lock (_s.Lock) _s.ServiceNotices.Add(Body(body)); return Empty(204); }
         if (seg.Length < 2 || seg[0] != "app" || seg[1] != "v1") return Error(404, "not_found", path);
+        string bearer = ctx.Request.Headers["Authorization"].ToString();
+        lock (_s.Lock)
+            if (bearer.StartsWith("Bearer ") && _s.EndedTokens.TryGetValue(bearer.Substring(7).Trim(), out var ended))
+                return Error(401, "invalid_token", "the session has ended", (JsonObject)ended.DeepClone());
         string rest = string.Join("/", seg.Skip(2));
         var json = Body(body);
 
@@ -271,10 +297,14 @@ public sealed class Api
             case "POST reset-link": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) { a.SubToken = State.NewToken(); a.SubRev++; return Json(new JsonObject { ["subUrl"] = "https://subscription.example/s/" + a.SubToken }); } }
             case "GET update/manifest":
             {
-                // No release newer than the running build is published by this stand-in.
+                // A release is published only when SYLEVIK_STANDIN_UPDATE_VERSION names one; its one
+                // blob is the installer stand-in (stubs/installer), or SYLEVIK_STANDIN_UPDATE_FILE.
                 string version = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_VERSION");
-                if (string.IsNullOrEmpty(version)) return Empty(204);
-                return Json(new JsonObject { ["version"] = version, ["url"] = "https://backend.example/app/v1/update/blob/" + new string('0', 64), ["sha256"] = new string('0', 64), ["mandatory"] = false, ["notes"] = "", ["releasedAt"] = Iso(DateTime.UtcNow) });
+                byte[] blob = UpdateBlob();
+                if (string.IsNullOrEmpty(version) || blob == null) return Empty(204);
+                string sha = Convert.ToHexString(SHA256.HashData(blob)).ToLowerInvariant();
+                bool mandatory = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_MANDATORY") == "1";
+                return Json(new JsonObject { ["version"] = version, ["url"] = "https://backend.example/app/v1/update/blob/" + sha, ["sha256"] = sha, ["mandatory"] = mandatory, ["notes"] = "", ["releasedAt"] = Iso(DateTime.UtcNow) });
             }
             case "GET update/keys": case "GET update/release": return Empty(204);
             case "GET app-devices": return AppDevices(ctx);
@@ -283,13 +313,13 @@ public sealed class Api
             {
                 var a = Bearer(ctx); if (a == null) return Unauthorized();
                 var list = new JsonArray();
-                lock (_s.Lock) foreach (var d in a.Devices) list.Add(new JsonObject { ["publicId"] = "v" + d.GetHashCode().ToString("x"), ["title"] = "Windows", ["name"] = d, ["lastSeenAt"] = Iso(DateTime.UtcNow), ["platform"] = "windows" });
+                lock (_s.Lock) foreach (var d in a.Devices) list.Add(new JsonObject { ["publicId"] = "v" + d.GetHashCode().ToString("x"), ["title"] = "Windows", ["name"] = DeviceName(d), ["lastSeenAt"] = Iso(DateTime.UtcNow), ["platform"] = "windows" });
                 return Json(new JsonObject { ["status"] = "ok", ["devices"] = list });
             }
             case "POST vpn-devices/unlink-all": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) { a.Devices.Clear(); a.Uuid = Guid.NewGuid(); a.SubRev++; } return Empty(204); }
             case "GET plans": return Json(PlansJson());
             case "POST pay": case "POST topup": return Pay(ctx, json, rest == "topup");
-            case "GET plan-change": return Json(new JsonObject { ["kind"] = "none" });
+            case "GET plan-change": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) return Json(PlanChange(a, q["plan"])); }
             case "POST offer/retention": return Json(new JsonObject { ["available"] = false, ["reason"] = "no_offer", ["offer"] = null });
             case "GET offer": { if (Bearer(ctx) == null) return Unauthorized(); return Json(new JsonObject { ["offer"] = null }); }
             case "GET offer/public": return Tagged(ctx, new JsonObject { ["offer"] = null });
@@ -299,7 +329,7 @@ public sealed class Api
             case "GET billing":
             {
                 var a = Bearer(ctx); if (a == null) return Unauthorized();
-                lock (_s.Lock) return Json(new JsonObject { ["recurrentsAvailable"] = true, ["methods"] = new JsonArray(a.Cards.Select(c => (JsonNode)c.DeepClone()).ToArray()), ["autoRenew"] = a.AutoRenew, ["nextChargeAt"] = a.AutoRenew ? Iso(a.ExpireAt) : null, ["planTitle"] = a.PlanTitle });
+                lock (_s.Lock) return Json(new JsonObject { ["recurrentsAvailable"] = true, ["methods"] = new JsonArray(a.Cards.Select(c => (JsonNode)c.DeepClone()).ToArray()), ["autoRenew"] = a.AutoRenew, ["nextChargeAt"] = a.AutoRenew ? Iso(a.ExpireAt) : null, ["nextChargeRub"] = a.AutoRenew ? State.Plans.FirstOrDefault(x => x.Code == a.PlanCode).Price : null, ["planTitle"] = a.PlanTitle });
             }
             case "GET chat/messages": return ChatMessages(ctx);
             case "POST chat/messages": return ChatSend(ctx, json);
@@ -320,8 +350,10 @@ public sealed class Api
             case "POST heartbeat": return await Heartbeat(ctx, json);
             case "POST telemetry":
             {
-                int lines = body.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
-                return Json(new JsonObject { ["accepted"] = lines });
+                string[] lines = body.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+                // The intake's own log: which events arrived, in order.
+                Console.WriteLine("[telemetry] " + string.Join(" ", lines.Select(l => Str(Body(l), "type") ?? "?")));
+                return Json(new JsonObject { ["accepted"] = lines.Length });
             }
             case "GET locations": return Json(LocationsJson());
             case "POST locations/request": return Bearer(ctx) == null ? Unauthorized() : Json(new JsonObject { ["reply"] = "received" });
@@ -369,7 +401,39 @@ public sealed class Api
             return Error(404, "not_found", "no such attachment");
         }
         if (seg.Length == 5 && seg[2] == "quest") return QuestAction(ctx, seg[4], json);
+        if (method == "GET" && seg.Length == 5 && seg[2] == "update" && seg[3] == "blob") return UpdateBlobRange(ctx, seg[4]);
         return Error(404, "not_found", path);
+    }
+
+    // The name a device gave when it signed in (call under _s.Lock).
+    private string DeviceName(string hwid) =>
+        _s.TokenDevice.Values.Where(x => x.Hwid == hwid && !string.IsNullOrEmpty(x.Name)).Select(x => x.Name).LastOrDefault() ?? "Компьютер";
+
+    private static byte[] UpdateBlob()
+    {
+        string file = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_FILE")
+            ?? Path.Combine(AppContext.BaseDirectory, "../../../../installer/bin/Debug/net48/SylevikLegacySetup.exe");
+        return File.Exists(file) ? File.ReadAllBytes(file) : null;
+    }
+
+    // The blob whose SHA-256 is asked for, whole or from the offset of "Range: bytes=N-".
+    private static Result UpdateBlobRange(HttpContext ctx, string sha)
+    {
+        byte[] blob = UpdateBlob();
+        if (blob == null || !string.Equals(Convert.ToHexString(SHA256.HashData(blob)), sha, StringComparison.OrdinalIgnoreCase))
+            return Error(404, "not_found", "no such blob");
+        string range = ctx.Request.Headers["Range"].ToString();
+        if (!range.StartsWith("bytes=") || !long.TryParse(range.Substring(6).TrimEnd('-'), out long from))
+            return new Result { ContentType = "application/octet-stream", Bytes = blob };
+        if (from >= blob.Length)
+        {
+            var gone = Empty(416);
+            gone.Headers["Content-Range"] = "bytes */" + blob.Length;
+            return gone;
+        }
+        var part = new Result { Status = 206, ContentType = "application/octet-stream", Bytes = blob.Skip((int)from).ToArray() };
+        part.Headers["Content-Range"] = "bytes " + from + "-" + (blob.Length - 1) + "/" + blob.Length;
+        return part;
     }
 
     private Result Trial(HttpContext ctx, JsonObject json)
@@ -382,7 +446,7 @@ public sealed class Api
             if (!newAccount && !string.IsNullOrEmpty(hwid) && _s.TrialByDevice.TryGetValue(hwid, out var known))
             {
                 known.Devices.Add(hwid);
-                return Json(AccountJson(known, _s.IssueToken(known), new JsonObject { ["granted"] = false, ["reason"] = "already_used" }));
+                return Json(AccountJson(known, _s.IssueToken(known, hwid, Str(json, "deviceName")), new JsonObject { ["granted"] = false, ["reason"] = "already_used" }));
             }
             var a = _s.NewAccount();
             a.Devices.Add(hwid);
@@ -395,7 +459,7 @@ public sealed class Api
                 trial = new JsonObject { ["granted"] = true, ["reason"] = null };
             }
             else trial = new JsonObject { ["granted"] = false, ["reason"] = "already_used" };
-            return Json(AccountJson(a, _s.IssueToken(a), trial));
+            return Json(AccountJson(a, _s.IssueToken(a, hwid, Str(json, "deviceName")), trial));
         }
     }
 
@@ -412,8 +476,23 @@ public sealed class Api
                 {
                     if (!_s.ByEmail.TryGetValue(email, out var a) || a.PasswordHash != Hash(password ?? ""))
                         return Error(401, "invalid_credentials", "wrong e-mail or password");
-                    a.Devices.Add(Hwid(ctx));
-                    return Json(AccountJson(a, _s.IssueToken(a)));
+                    string hwid = Hwid(ctx), name = Str(json, "deviceName") ?? "Компьютер";
+                    // Over the device limit the sessions of the other devices end, oldest first,
+                    // and the answer names them.
+                    var others = _s.ByToken.Where(p => p.Value == a && _s.TokenDevice.TryGetValue(p.Key, out var d) && d.Hwid != hwid)
+                        .Select(p => _s.TokenDevice[p.Key]).GroupBy(d => d.Hwid).Select(g => g.First()).ToList();
+                    var endedList = new JsonArray();
+                    foreach (var d in others.Take(Math.Max(0, others.Count + 1 - a.DeviceLimit)))
+                    {
+                        _s.EndSessions(a, t => _s.TokenDevice.TryGetValue(t, out var x) && x.Hwid == d.Hwid,
+                            new JsonObject { ["reason"] = "session_limit", ["by"] = new JsonObject { ["deviceName"] = name, ["platform"] = "windows" }, ["deviceLimit"] = a.DeviceLimit });
+                        a.Devices.Remove(d.Hwid);
+                        endedList.Add(new JsonObject { ["deviceName"] = d.Name ?? "Компьютер", ["platform"] = "windows", ["os"] = "Windows", ["lastSeenAt"] = Iso(DateTime.UtcNow) });
+                    }
+                    a.Devices.Add(hwid);
+                    var answer = AccountJson(a, _s.IssueToken(a, hwid, name));
+                    if (endedList.Count > 0) answer["endedSessions"] = new JsonObject { ["reason"] = "session_limit", ["deviceLimit"] = a.DeviceLimit, ["devices"] = endedList };
+                    return Json(answer);
                 }
                 case "register":
                 {
@@ -434,7 +513,8 @@ public sealed class Api
                     }
                     _s.ByEmail[me.PendingEmail] = me;
                     me.Email = me.PendingEmail; me.PendingEmail = null; me.Code = null; me.HasEmail = true;
-                    return Json(AccountJson(me, _s.IssueToken(me)));
+                    // The session that confirmed the address goes on; no new token.
+                    return Json(AccountJson(me, ctx.Request.Headers["Authorization"].ToString().Substring(7).Trim()));
                 }
                 case "recover":
                 {
@@ -448,8 +528,8 @@ public sealed class Api
                         return Error(400, "bad_code", "the code does not fit", new JsonObject { ["attempts_left"] = 2 });
                     a.PasswordHash = Hash(password ?? ""); a.Code = null;
                     // Other sessions end; their next call learns why.
-                    foreach (var t in _s.ByToken.Where(p => p.Value == a).Select(p => p.Key).ToList()) _s.ByToken.Remove(t);
-                    return Json(AccountJson(a, _s.IssueToken(a)));
+                    _s.EndSessions(a, t => true, new JsonObject { ["reason"] = "password_reset" });
+                    return Json(AccountJson(a, _s.IssueToken(a, Hwid(ctx), Str(json, "deviceName"))));
                 }
                 case "email/check":
                 {
@@ -461,8 +541,12 @@ public sealed class Api
                 {
                     if (me == null) return Unauthorized();
                     if (_s.ByEmail.TryGetValue(email, out var owner) && owner != me) return Error(409, "email_taken", "the e-mail belongs to another account");
-                    me.PendingEmail = email;
-                    SendCode(me, email);
+                    // The address is bound at once and the password comes by mail, as the app
+                    // tells the user; signing in elsewhere then works with it.
+                    string sent = State.NewToken().Substring(0, 10);
+                    _s.ByEmail[email] = me;
+                    me.Email = email; me.HasEmail = true; me.PasswordHash = Hash(sent);
+                    Console.WriteLine($"[mail] to {email}: your Sylevik password is {sent}");
                     return Json(new JsonObject { ["mailSent"] = true });
                 }
             }
@@ -491,7 +575,7 @@ public sealed class Api
             {
                 // A stub: 200 without links, and the state says why.
                 r.Headers["x-sub-state"] = "expired";
-                r.Headers["announce"] = "Подписка закончилась";
+                r.Headers["announce"] = "base64:" + Convert.ToBase64String(Encoding.UTF8.GetBytes("Подписка закончилась")); // header values are ASCII
                 return r;
             }
             if (a.Devices.Count > a.DeviceLimit && a.Devices.Count > 1)
@@ -520,6 +604,19 @@ public sealed class Api
         foreach (var l in State.Locations)
             list.Add(new JsonObject { ["code"] = l.Code, ["nameRu"] = l.NameRu, ["cityRu"] = l.CityRu, ["status"] = "ok", ["load"] = "low", ["selectable"] = true, ["nodes"] = new JsonArray(new JsonObject { ["host"] = "127.0.0.1", ["port"] = l.Port }) });
         return new JsonObject { ["requestEnabled"] = true, ["locations"] = list };
+    }
+
+    // What paying for another plan family does to the paid days: they are converted at the
+    // monthly price of each plan. "none" without a paid subscription or for an unknown family.
+    private static JsonObject PlanChange(Account a, string family)
+    {
+        var from = State.Plans.FirstOrDefault(x => x.Code == a.PlanCode);
+        var to = State.Plans.Where(x => x.PlanCode == family).OrderBy(x => x.Months).FirstOrDefault();
+        if (!a.Active || a.IsTrial || from.Code == null || to.Code == null) return new JsonObject { ["kind"] = "none" };
+        int remaining = (int)Math.Ceiling((a.ExpireAt.Value - DateTime.UtcNow).TotalDays);
+        int converted = from.PlanCode == to.PlanCode ? remaining : remaining * from.Price * to.Months / (to.Price * from.Months);
+        string kind = from.PlanCode == to.PlanCode ? "same" : to.Devices > from.Devices ? "upgrade" : "downgrade";
+        return new JsonObject { ["kind"] = kind, ["fromPlan"] = from.PlanCode, ["toPlan"] = to.PlanCode, ["fromDeviceLimit"] = from.Devices, ["toDeviceLimit"] = to.Devices, ["remainingDays"] = remaining, ["convertedDays"] = converted, ["currentExpireAt"] = Iso(a.ExpireAt) };
     }
 
     private static JsonArray PlansJson()
@@ -555,7 +652,10 @@ public sealed class Api
             var pay = pending ?? new Payment { Id = _s.NewId("p"), AccountId = a.Id, PlanCode = code, PlanTitle = title, AmountRub = price, Kind = topup ? "traffic_topup" : "subscription", AutoRenew = json["autoRenew"]?.GetValue<bool>() ?? false };
             _s.Payments[pay.Id] = pay;
             if (!reused) a.Payments.Add(pay.Id);
-            return Json(new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = price });
+            var answer = new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = price };
+            var change = topup ? null : PlanChange(a, State.Plans.First(x => x.Code == code).PlanCode);
+            if (change != null && ((string)change["kind"] == "upgrade" || (string)change["kind"] == "downgrade")) answer["planChange"] = change;
+            return Json(answer);
         }
     }
 
@@ -581,7 +681,11 @@ public sealed class Api
             var plan = State.Plans.FirstOrDefault(x => x.Code == p.PlanCode);
             if (plan.Code != null)
             {
+                var change = PlanChange(a, plan.PlanCode);
                 DateTime from = a.Active && !a.IsTrial ? a.ExpireAt.Value : DateTime.UtcNow;
+                if ((string)change["kind"] is "upgrade" or "downgrade") from = DateTime.UtcNow.AddDays((int)change["convertedDays"]);
+                if (p.AutoRenew && a.Cards.Count == 0)
+                    a.Cards.Add(new JsonObject { ["id"] = a.Cards.Count + 1, ["kind"] = "card", ["isDefault"] = true, ["brand"] = "VISA", ["last4"] = "4242", ["expMonth"] = 12, ["expYear"] = DateTime.UtcNow.Year + 3 });
                 a.ExpireAt = from.AddMonths(plan.Months);
                 a.Status = "active"; a.IsTrial = false; a.PlanCode = plan.Code; a.PlanTitle = plan.Title; a.DeviceLimit = plan.Devices; a.AutoRenew = p.AutoRenew;
             }
@@ -604,13 +708,20 @@ public sealed class Api
     {
         var a = Bearer(ctx); if (a == null) return Unauthorized();
         var list = new JsonArray();
+        // Pages of ten, newest first; the cursor is where the next page starts.
+        int.TryParse(ctx.Request.Query["cursor"], out int start);
+        int total;
         lock (_s.Lock)
-            foreach (var id in Enumerable.Reverse(a.Payments))
+        {
+            total = a.Payments.Count;
+            foreach (var id in Enumerable.Reverse(a.Payments).Skip(start).Take(10))
             {
                 var p = _s.Payments[id];
                 list.Add(new JsonObject { ["id"] = p.Id, ["kind"] = p.Kind, ["status"] = p.Status, ["planTitle"] = p.PlanTitle, ["amountRub"] = p.AmountRub, ["discountRub"] = 0, ["refundedAmountRub"] = 0, ["refundPending"] = false, ["createdAt"] = Iso(p.CreatedAt), ["paidAt"] = Iso(p.PaidAt), ["periodCode"] = p.PlanCode?.Split('_').Last() });
             }
-        return Json(new JsonObject { ["hasMore"] = false, ["nextCursor"] = null, ["payments"] = list });
+        }
+        bool more = start + 10 < total;
+        return Json(new JsonObject { ["hasMore"] = more, ["nextCursor"] = more ? (start + 10).ToString() : null, ["payments"] = list });
     }
 
     private Result AppDevices(HttpContext ctx)
@@ -620,7 +731,7 @@ public sealed class Api
         var list = new JsonArray();
         lock (_s.Lock)
             foreach (var d in a.Devices)
-                list.Add(new JsonObject { ["publicId"] = "d" + d.GetHashCode().ToString("x"), ["appBuild"] = "legacy", ["osName"] = "Windows", ["osVersion"] = "10.0", ["appOnline"] = d == me, ["lastSeenAt"] = Iso(DateTime.UtcNow), ["isCurrent"] = d == me, ["platform"] = "windows", ["deviceName"] = d == me ? "Этот компьютер" : "Компьютер", ["vpnDeviceId"] = "v" + d.GetHashCode().ToString("x"), ["firstSeenAt"] = Iso(DateTime.UtcNow) });
+                list.Add(new JsonObject { ["publicId"] = "d" + d.GetHashCode().ToString("x"), ["appBuild"] = "legacy", ["osName"] = "Windows", ["osVersion"] = "10.0", ["appOnline"] = d == me, ["lastSeenAt"] = Iso(DateTime.UtcNow), ["isCurrent"] = d == me, ["platform"] = "windows", ["deviceName"] = DeviceName(d), ["vpnDeviceId"] = "v" + d.GetHashCode().ToString("x"), ["firstSeenAt"] = Iso(DateTime.UtcNow) });
         return Json(new JsonObject { ["truncated"] = false, ["onlineWindowS"] = 300, ["devices"] = list });
     }
 
@@ -661,6 +772,19 @@ public sealed class Api
         }
     }
 
+    // The test's own call: a support agent answers in the account's chat (text, up to 3 actions).
+    private Result SupportReply(string accountId, JsonObject json)
+    {
+        lock (_s.Lock)
+        {
+            if (!_s.ById.TryGetValue(accountId, out var a)) return Error(404, "not_found", "no such account");
+            int id = _s.NextMessageId++;
+            string ts = Iso(DateTime.UtcNow);
+            a.Chat.Add(new JsonObject { ["id"] = id, ["author"] = "support", ["text"] = Str(json, "text") ?? "", ["ts"] = ts, ["attachments"] = new JsonArray(), ["files"] = new JsonArray(), ["actions"] = json["actions"]?.DeepClone() ?? new JsonArray() });
+            return Json(new JsonObject { ["id"] = id, ["ts"] = ts });
+        }
+    }
+
     private async Task<Result> Upload(HttpContext ctx)
     {
         var a = Bearer(ctx); if (a == null) return Unauthorized();
@@ -689,13 +813,14 @@ public sealed class Api
             await Task.Delay(250);
         }
         int unread;
-        lock (_s.Lock) unread = a == null ? 0 : a.Chat.Count(m => (string)m["author"] == "support");
+        JsonNode broadcasts, serviceNotices;
+        lock (_s.Lock) { unread = a == null ? 0 : a.Chat.Count(m => (string)m["author"] == "support"); broadcasts = _s.Broadcasts.DeepClone(); serviceNotices = _s.ServiceNotices.DeepClone(); }
         var o = new JsonObject
         {
             ["questRev"] = 1, ["bypassRev"] = "2026-12-01a", ["ipRangesRev"] = "r-2026-12-01", ["offerId"] = null,
             ["trialOffer"] = false, ["debugLog"] = false,
             ["notices"] = new JsonObject { ["supportUnread"] = unread, ["offerPending"] = false, ["offerCampaignId"] = null },
-            ["serviceNotices"] = new JsonArray(), ["broadcasts"] = new JsonArray(),
+            ["serviceNotices"] = serviceNotices, ["broadcasts"] = broadcasts,
             ["supportGate"] = new JsonObject { ["blocked"] = false, ["allowRead"] = true, ["title"] = null, ["message"] = null, ["until"] = null, ["rev"] = 1 },
             ["nextS"] = 60,
         };
@@ -705,20 +830,27 @@ public sealed class Api
 
     private Result Quest(HttpContext ctx)
     {
+        // Bearer optional (API.md): a signed-out user sees the campaign, open to join once signed in.
         var a = Bearer(ctx);
-        if (a == null) return Unauthorized();
         lock (_s.Lock) return Json(QuestJson(a));
     }
 
+    // The campaign that runs: the review quest, or "days for friends" when
+    // SYLEVIK_STANDIN_QUEST=q_friends.
     private static JsonObject QuestJson(Account a) => new JsonObject
     {
-        ["quest"] = new JsonObject
+        ["quest"] = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_QUEST") == "q_friends" ? new JsonObject
+        {
+            ["id"] = "q_friends", ["rev"] = 1, ["status"] = "active", ["tab"] = true, ["tabTitle"] = "Дни за друзей", ["title"] = "Дни за друзей",
+            ["reward"] = "7 дней за каждого друга", ["intro"] = "Приглашайте друзей в Sylevik: за каждого друга, который подключится, вы получите дни подписки.",
+            ["cta"] = new JsonObject { ["start"] = new JsonObject { ["text"] = "Показать мою ссылку" } },
+        } : new JsonObject
         {
             ["id"] = "q_review", ["rev"] = 1, ["status"] = "active", ["tab"] = true, ["tabTitle"] = "Задание", ["endsAt"] = "2027-12-31T00:00:00Z", ["slotsLeft"] = 37,
             ["title"] = "Отзыв о Sylevik", ["reward"] = "30 дней бесплатно", ["intro"] = "Расскажите о Sylevik и получите месяц.", ["task"] = "Опубликуйте отзыв и пришлите ссылку.",
             ["links"] = new JsonArray(), ["form"] = new JsonObject { ["fields"] = new JsonArray(new JsonObject { ["key"] = "url", ["kind"] = "url", ["label"] = "Ссылка на отзыв", ["required"] = true, ["placeholder"] = "https://", ["maxLen"] = 500 }) },
         },
-        ["participation"] = new JsonObject { ["state"] = a.QuestState, ["attempt"] = a.QuestAttempt, ["report"] = a.QuestReport?.DeepClone() },
+        ["participation"] = a == null ? new JsonObject { ["state"] = "available", ["attempt"] = 1 } : new JsonObject { ["state"] = a.QuestState, ["attempt"] = a.QuestAttempt, ["report"] = a.QuestReport?.DeepClone() },
     };
 
     private Result QuestAction(HttpContext ctx, string action, JsonObject json)
