@@ -180,13 +180,16 @@ namespace Sylevik.Core
         public static string ErrorMessage(Exception error)
         {
             var api = error as ApiException;
+            // The new-account refusals, some raised on this computer with status 0, have texts
+            // of their own.
+            string own = NewAccountPolicy.TextFor(api == null ? null : api.Code);
+            if (own != null) return own;
             if (api == null || api.StatusCode == 0)
                 return SecureTransport.DescribeNetworkFailure("Нет соединения с сервером. Проверьте интернет.");
             switch (api.Code)
             {
                 case "invalid_credentials": return "Неверная почта или пароль.";
                 case "email_taken": return "Эта почта уже привязана к другому аккаунту. Войдите в него.";
-                case "departed_email": return "Эта почта принадлежала аккаунту, который удалён. Укажите другую почту.";
                 case "bad_email_domain":
                     return string.IsNullOrEmpty(api.Suggestion)
                         ? "На этот адрес не доходит почта. Проверьте его."

@@ -131,6 +131,13 @@ namespace Sylevik.Tests
         }
 
         [Fact]
+        public void OwnEmailRefusalAsksToSignInInsteadOfBlamingTheNetwork()
+        {
+            Assert.Equal(NewAccountPolicy.OwnEmailText, AuthApi.ErrorMessage(new ApiException(0, "departed_email", "own")));
+            Assert.Contains("Нет соединения", AuthApi.ErrorMessage(new ApiException(0, "network_error", "down")));
+        }
+
+        [Fact]
         public void RateLimitBecomesAnApiExceptionWithItsRetryAfter()
         {
             using (var server = new ListenerServer(seen =>
