@@ -62,7 +62,7 @@ public sealed class Account
     public string Status = "expired";
     public DateTime? ExpireAt;
     public bool IsTrial, AutoRenew, HasEmail, QuestStarted;
-    public int DeviceLimit = 1, SubRev = 1, CodeAttempts = 3;
+    public int DeviceLimit = 1, SubRev = 1, CodeAttempts = 3, ChatReadId;
     public readonly HashSet<string> Devices = new HashSet<string>();
     public readonly List<JsonObject> Chat = new List<JsonObject>();
     public readonly List<string> Payments = new List<string>();
@@ -333,7 +333,7 @@ public sealed class Api
             }
             case "GET chat/messages": return ChatMessages(ctx);
             case "POST chat/messages": return ChatSend(ctx, json);
-            case "POST chat/read": return Bearer(ctx) == null ? Unauthorized() : Empty(204);
+            case "POST chat/read": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) a.ChatReadId = Math.Max(a.ChatReadId, json["lastReadId"]?.GetValue<int>() ?? 0); return Empty(204); }
             case "POST chat/attachments": return await Upload(ctx);
             case "GET promos": return Tagged(ctx, Promos());
             case "POST promos/events": return Empty(204);
@@ -813,13 +813,20 @@ public sealed class Api
             await Task.Delay(250);
         }
         int unread;
+        int? lastSupportId;
         JsonNode broadcasts, serviceNotices;
-        lock (_s.Lock) { unread = a == null ? 0 : a.Chat.Count(m => (string)m["author"] == "support"); broadcasts = _s.Broadcasts.DeepClone(); serviceNotices = _s.ServiceNotices.DeepClone(); }
+        lock (_s.Lock)
+        {
+            var answers = a == null ? new List<int>() : a.Chat.Where(m => (string)m["author"] == "support").Select(m => (int)m["id"]).ToList();
+            unread = answers.Count(id => id > a.ChatReadId);
+            lastSupportId = answers.Count == 0 ? null : answers.Max();
+            broadcasts = _s.Broadcasts.DeepClone(); serviceNotices = _s.ServiceNotices.DeepClone();
+        }
         var o = new JsonObject
         {
             ["questRev"] = 1, ["bypassRev"] = "2026-12-01a", ["ipRangesRev"] = "r-2026-12-01", ["offerId"] = null,
             ["trialOffer"] = false, ["debugLog"] = false,
-            ["notices"] = new JsonObject { ["supportUnread"] = unread, ["offerPending"] = false, ["offerCampaignId"] = null },
+            ["notices"] = new JsonObject { ["supportUnread"] = unread, ["supportLastMessageId"] = lastSupportId, ["offerPending"] = false, ["offerCampaignId"] = null },
             ["serviceNotices"] = serviceNotices, ["broadcasts"] = broadcasts,
             ["supportGate"] = new JsonObject { ["blocked"] = false, ["allowRead"] = true, ["title"] = null, ["message"] = null, ["until"] = null, ["rev"] = 1 },
             ["nextS"] = 60,
