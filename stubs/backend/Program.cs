@@ -509,7 +509,9 @@ public sealed class Api
                     }
                     _s.ByEmail[me.PendingEmail] = me;
                     me.Email = me.PendingEmail; me.PendingEmail = null; me.Code = null; me.HasEmail = true;
-                    return Json(AccountJson(me, _s.IssueToken(me, Hwid(ctx), null)));
+                    // The session that registered goes on: an invite given at registration is
+                    // claimed with it after the confirmation (AuthForm.ClaimPendingInvite).
+                    return Json(AccountJson(me, null));
                 }
                 case "recover":
                 {
