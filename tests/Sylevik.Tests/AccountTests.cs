@@ -229,5 +229,27 @@ namespace Sylevik.Tests
         {
             Assert.Equal(expected, AuthApi.CheckEmail(email));
         }
+
+        [Fact]
+        public void VpnDevicesAreListedAndUnlinkedOneByOneOrAll()
+        {
+            string list = "{\"status\":\"ok\",\"devices\":[{\"publicId\":\"v1\",\"title\":\"iPhone\",\"lastSeenAt\":\"2026-12-01T10:00:00Z\",\"platform\":\"ios\"},"
+                + "{\"title\":\"no id, cannot be unlinked\"}]}";
+            using (var server = new ListenerServer(seen => seen.Method == "GET"
+                ? ListenerServer.Json(200, list) : new ListenerServer.Reply { Status = 204 }))
+            {
+                var api = new TrialApi(server.BaseUrl, "hw1", "legacy/1.4.132");
+                VpnDevicesResult devices = api.GetVpnDevices("tok");
+                VpnDeviceInfo only = Assert.Single(devices.Devices);
+                Assert.Equal("iPhone", only.Title);
+                Assert.False(devices.Disabled);
+
+                api.UnlinkVpnDevice("tok", only.PublicId);
+                api.UnlinkAllVpnDevices("tok");
+                Assert.Equal("/app/v1/vpn-devices/v1/unlink", server.Requests[1].PathAndQuery);
+                Assert.Equal("/app/v1/vpn-devices/unlink-all", server.Requests[2].PathAndQuery);
+                Assert.All(server.Requests, r => Assert.Equal("Bearer tok", r.Headers["Authorization"]));
+            }
+        }
     }
 }
