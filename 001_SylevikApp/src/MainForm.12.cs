@@ -977,14 +977,7 @@ namespace Sylevik.App
                             WriteCoreTailLines(accessLog);
                             if (_allNodesFailedGate.MayEmit(wasAutoReconnect, DateTime.UtcNow))
                             {
-                                _telemetry.Enqueue(ConnectivityEvents.AllNodesFailed(WithLocation(new ConnectContext
-                                {
-                                    LaunchSeq = _launchSeq,
-                                    ConnectSeq = epoch,
-                                    Attempt = nodeAttempt,
-                                    Mode = mode == ConnectionMode.BrowserOnly ? "browser" : "full",
-                                    ApiBypassOff = ApiBypassGuard.Session.AnyRolledBack
-                                }), internetSeen,
+                                _telemetry.Enqueue(ConnectivityEvents.AllNodesFailed(AttemptContext(epoch, nodeAttempt, mode), internetSeen,
                                     _failover.TriedCount, _failover.RefreshUsed, _tally,
                                     Environment.TickCount - attemptTick,
                                     wasAutoReconnect ? "reconnect" : EmailGateReasonConnect,
@@ -1082,14 +1075,7 @@ namespace Sylevik.App
                         AppLog.Write("probe_unavailable err=probe_5xx status="
                             + verify.HttpStatus.ToString(CultureInfo.InvariantCulture) + " node=" + active.Host);
                         _telemetry.Enqueue(ConnectivityEvents.ProbeUnavailable(
-                            WithLocation(new ConnectContext
-                            {
-                                LaunchSeq = _launchSeq,
-                                ConnectSeq = epoch,
-                                Attempt = nodeAttempt,
-                                Mode = mode == ConnectionMode.BrowserOnly ? "browser" : "full",
-                                ApiBypassOff = ApiBypassGuard.Session.AnyRolledBack
-                            }),
+                            AttemptContext(epoch, nodeAttempt, mode),
                             active.Host, "probe_5xx", verify.HttpStatus));
                     }
                     NetworkTransition.Mark(8000);
@@ -1170,6 +1156,15 @@ namespace Sylevik.App
                         _watchKillTick = 0;
                         _loopDetector.NodeSwitched();
                         _trayState.SetConnected(active);
+                        // The session's watches start from the verified step: torrent ports, the
+                        // uplink of a full tunnel, the node address and the owned probe.
+                        _torrentWatch.StartSession(connectedMode == ConnectionMode.FullTunnel ? coveredTorrentPorts : null);
+                        bool hasUplink = connectedMode == ConnectionMode.FullTunnel && plan != null
+                            && _attemptDirectRules.InterfaceIndex > 0;
+                        _sessionUplinkIndex = hasUplink ? plan.PhysicalInterfaceIndex : 0;
+                        _sessionUplinkAddress = hasUplink ? plan.DefaultRoute.InterfaceAddress : null;
+                        StartNodeAddressWatch(connectedMode, plan, active);
+                        _sessionOwnedProbeAllowed = connectedMode != ConnectionMode.FullTunnel || ownedProbeAllowed;
                         if (connectedMode == ConnectionMode.BrowserOnly)
                         {
                             StartProxyRechecks();
@@ -1180,6 +1175,7 @@ namespace Sylevik.App
                         {
                             // A browser-only fallback reason is shown with the failed tray state
                             // even though traffic flows.
+                            _modeFallbackDiagnosis = reason;
                             SetStatus(reason.Title, reason.Text, TrayState.Failed);
                         }
                         else
@@ -1191,8 +1187,18 @@ namespace Sylevik.App
                                 TrayState.Connected, subExpires, endedBy, caveat,
                                 connectVia: ConnectBanner.ViaLine(ConnectedLocation(), caveatSuffix, connectedMode));
                         }
+                        ReportBypassState(bypass, "core_start", BypassStateContextFor(bypass, connectedMode, true));
+                        _telemetry.Enqueue(ConnectivityEvents.ConnectVerified(AttemptContext(epoch, nodeAttempt, connectedMode),
+                            active.Host, _circle.EntryNumber, verify.ProbeTcpMs, verify.ProbeTunnelMs,
+                            Environment.TickCount - attemptTick, wasAutoReconnect, connectSource,
+                            _loopDetector.CountInWindow(DateTime.UtcNow), verify.P2Non204,
+                            ClientCaps.VariantLabel(active), _fastCheckVerdict));
+                        // A connect made from the cached list refreshes the session's subscription.
+                        if (fromCache) BeginSessionRefresh();
                         AppLog.InfoWithUserHint("connected", "Tunnel connected through " + active.Host);
                         SendAppLaunch("connected");
+                        // Last, since the fix dialog it may open is modal.
+                        if (reason != null) ShowFallbackNotice(reason, FallbackNoticePolicy.ShouldForce(sessionBlocked, source == "manual", fullTunnelRequested));
                     });
                     return;
                 }

@@ -7,10 +7,10 @@
 // 127.0.0.1:443 (certificate from stubs/setup-machine) and HTTP on 127.0.0.1:80.
 // The wire formats are those of shared/API.md. Billing answers unpaid: a payment stays pending
 // unless a test's own call marks it paid (POST /stand-in/payments/{id}/succeed); support answers
-// only on a test's own call (POST /stand-in/chat/{accountId}/reply), and so does a broadcast
-// (POST /stand-in/broadcasts, one heartbeat element). E-mail codes
-// are written to the console, as the mail service would send them. It contacts nothing outside
-// this machine. The VPN nodes are in Nodes.cs.
+// only on a test's own call (POST /stand-in/chat/{accountId}/reply), and so do a broadcast and a
+// service notice (POST /stand-in/broadcasts, /stand-in/service-notices: one heartbeat element).
+// E-mail codes are written to the console, as the mail service would send them. It contacts
+// nothing outside this machine. The VPN nodes are in Nodes.cs.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -112,8 +112,8 @@ public sealed class State
     public readonly Dictionary<string, (string Mime, string Name, byte[] Bytes)> Attachments = new Dictionary<string, (string, string, byte[])>();
     public readonly ConcurrentDictionary<string, string> Attributed = new ConcurrentDictionary<string, string>();
     public int NextId = 100, NextMessageId = 1;
-    // Broadcasts published by a test's own call; every heartbeat carries them.
-    public readonly JsonArray Broadcasts = new JsonArray();
+    // Broadcasts and service notices published by a test's own call; every heartbeat carries them.
+    public readonly JsonArray Broadcasts = new JsonArray(), ServiceNotices = new JsonArray();
 
     public string NewId(string prefix) { lock (Lock) return prefix + (NextId++); }
 
@@ -247,7 +247,8 @@ public sealed class Api
             ["devicesUsed"] = a.Devices.Count,
             ["autoRenew"] = a.AutoRenew,
             ["planTitle"] = a.PlanTitle,
-            ["planCode"] = a.PlanCode,
+            // The account names its plan family ("personal", "family"), as /plans does in planCode.
+            ["planCode"] = State.Plans.FirstOrDefault(x => x.Code == a.PlanCode).PlanCode,
             ["isTrial"] = a.IsTrial && a.Active,
             ["supportCode"] = a.SupportCode,
             ["hasEmail"] = a.HasEmail,
@@ -275,6 +276,7 @@ public sealed class Api
         if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "payments" && seg[3] == "succeed" && method == "POST") return MarkPaid(seg[2]);
         if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "chat" && seg[3] == "reply" && method == "POST") return SupportReply(seg[2], Body(body));
         if (seg.Length == 2 && seg[0] == "stand-in" && seg[1] == "broadcasts" && method == "POST") { lock (_s.Lock) _s.Broadcasts.Add(Body(body)); return Empty(204); }
+        if (seg.Length == 2 && seg[0] == "stand-in" && seg[1] == "service-notices" && method == "POST") { lock (_s.Lock) _s.ServiceNotices.Add(Body(body)); return Empty(204); }
         if (seg.Length < 2 || seg[0] != "app" || seg[1] != "v1") return Error(404, "not_found", path);
         string bearer = ctx.Request.Headers["Authorization"].ToString();
         lock (_s.Lock)
@@ -317,7 +319,7 @@ public sealed class Api
             case "POST vpn-devices/unlink-all": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) { a.Devices.Clear(); a.Uuid = Guid.NewGuid(); a.SubRev++; } return Empty(204); }
             case "GET plans": return Json(PlansJson());
             case "POST pay": case "POST topup": return Pay(ctx, json, rest == "topup");
-            case "GET plan-change": return Json(new JsonObject { ["kind"] = "none" });
+            case "GET plan-change": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) return Json(PlanChange(a, q["plan"])); }
             case "POST offer/retention": return Json(new JsonObject { ["available"] = false, ["reason"] = "no_offer", ["offer"] = null });
             case "GET offer": { if (Bearer(ctx) == null) return Unauthorized(); return Json(new JsonObject { ["offer"] = null }); }
             case "GET offer/public": return Tagged(ctx, new JsonObject { ["offer"] = null });
@@ -327,7 +329,7 @@ public sealed class Api
             case "GET billing":
             {
                 var a = Bearer(ctx); if (a == null) return Unauthorized();
-                lock (_s.Lock) return Json(new JsonObject { ["recurrentsAvailable"] = true, ["methods"] = new JsonArray(a.Cards.Select(c => (JsonNode)c.DeepClone()).ToArray()), ["autoRenew"] = a.AutoRenew, ["nextChargeAt"] = a.AutoRenew ? Iso(a.ExpireAt) : null, ["planTitle"] = a.PlanTitle });
+                lock (_s.Lock) return Json(new JsonObject { ["recurrentsAvailable"] = true, ["methods"] = new JsonArray(a.Cards.Select(c => (JsonNode)c.DeepClone()).ToArray()), ["autoRenew"] = a.AutoRenew, ["nextChargeAt"] = a.AutoRenew ? Iso(a.ExpireAt) : null, ["nextChargeRub"] = a.AutoRenew ? State.Plans.FirstOrDefault(x => x.Code == a.PlanCode).Price : null, ["planTitle"] = a.PlanTitle });
             }
             case "GET chat/messages": return ChatMessages(ctx);
             case "POST chat/messages": return ChatSend(ctx, json);
@@ -348,8 +350,10 @@ public sealed class Api
             case "POST heartbeat": return await Heartbeat(ctx, json);
             case "POST telemetry":
             {
-                int lines = body.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
-                return Json(new JsonObject { ["accepted"] = lines });
+                string[] lines = body.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+                // The intake's own log: which events arrived, in order.
+                Console.WriteLine("[telemetry] " + string.Join(" ", lines.Select(l => Str(Body(l), "type") ?? "?")));
+                return Json(new JsonObject { ["accepted"] = lines.Length });
             }
             case "GET locations": return Json(LocationsJson());
             case "POST locations/request": return Bearer(ctx) == null ? Unauthorized() : Json(new JsonObject { ["reply"] = "received" });
@@ -509,9 +513,8 @@ public sealed class Api
                     }
                     _s.ByEmail[me.PendingEmail] = me;
                     me.Email = me.PendingEmail; me.PendingEmail = null; me.Code = null; me.HasEmail = true;
-                    // The session that registered goes on: an invite given at registration is
-                    // claimed with it after the confirmation (AuthForm.ClaimPendingInvite).
-                    return Json(AccountJson(me, null));
+                    // The session that confirmed the address goes on; no new token.
+                    return Json(AccountJson(me, ctx.Request.Headers["Authorization"].ToString().Substring(7).Trim()));
                 }
                 case "recover":
                 {
@@ -538,8 +541,12 @@ public sealed class Api
                 {
                     if (me == null) return Unauthorized();
                     if (_s.ByEmail.TryGetValue(email, out var owner) && owner != me) return Error(409, "email_taken", "the e-mail belongs to another account");
-                    me.PendingEmail = email;
-                    SendCode(me, email);
+                    // The address is bound at once and the password comes by mail, as the app
+                    // tells the user; signing in elsewhere then works with it.
+                    string sent = State.NewToken().Substring(0, 10);
+                    _s.ByEmail[email] = me;
+                    me.Email = email; me.HasEmail = true; me.PasswordHash = Hash(sent);
+                    Console.WriteLine($"[mail] to {email}: your Sylevik password is {sent}");
                     return Json(new JsonObject { ["mailSent"] = true });
                 }
             }
@@ -568,7 +575,7 @@ public sealed class Api
             {
                 // A stub: 200 without links, and the state says why.
                 r.Headers["x-sub-state"] = "expired";
-                r.Headers["announce"] = "Подписка закончилась";
+                r.Headers["announce"] = "base64:" + Convert.ToBase64String(Encoding.UTF8.GetBytes("Подписка закончилась")); // header values are ASCII
                 return r;
             }
             if (a.Devices.Count > a.DeviceLimit && a.Devices.Count > 1)
@@ -597,6 +604,19 @@ public sealed class Api
         foreach (var l in State.Locations)
             list.Add(new JsonObject { ["code"] = l.Code, ["nameRu"] = l.NameRu, ["cityRu"] = l.CityRu, ["status"] = "ok", ["load"] = "low", ["selectable"] = true, ["nodes"] = new JsonArray(new JsonObject { ["host"] = "127.0.0.1", ["port"] = l.Port }) });
         return new JsonObject { ["requestEnabled"] = true, ["locations"] = list };
+    }
+
+    // What paying for another plan family does to the paid days: they are converted at the
+    // monthly price of each plan. "none" without a paid subscription or for an unknown family.
+    private static JsonObject PlanChange(Account a, string family)
+    {
+        var from = State.Plans.FirstOrDefault(x => x.Code == a.PlanCode);
+        var to = State.Plans.Where(x => x.PlanCode == family).OrderBy(x => x.Months).FirstOrDefault();
+        if (!a.Active || a.IsTrial || from.Code == null || to.Code == null) return new JsonObject { ["kind"] = "none" };
+        int remaining = (int)Math.Ceiling((a.ExpireAt.Value - DateTime.UtcNow).TotalDays);
+        int converted = from.PlanCode == to.PlanCode ? remaining : remaining * from.Price * to.Months / (to.Price * from.Months);
+        string kind = from.PlanCode == to.PlanCode ? "same" : to.Devices > from.Devices ? "upgrade" : "downgrade";
+        return new JsonObject { ["kind"] = kind, ["fromPlan"] = from.PlanCode, ["toPlan"] = to.PlanCode, ["fromDeviceLimit"] = from.Devices, ["toDeviceLimit"] = to.Devices, ["remainingDays"] = remaining, ["convertedDays"] = converted, ["currentExpireAt"] = Iso(a.ExpireAt) };
     }
 
     private static JsonArray PlansJson()
@@ -632,7 +652,10 @@ public sealed class Api
             var pay = pending ?? new Payment { Id = _s.NewId("p"), AccountId = a.Id, PlanCode = code, PlanTitle = title, AmountRub = price, Kind = topup ? "traffic_topup" : "subscription", AutoRenew = json["autoRenew"]?.GetValue<bool>() ?? false };
             _s.Payments[pay.Id] = pay;
             if (!reused) a.Payments.Add(pay.Id);
-            return Json(new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = price });
+            var answer = new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = price };
+            var change = topup ? null : PlanChange(a, State.Plans.First(x => x.Code == code).PlanCode);
+            if (change != null && ((string)change["kind"] == "upgrade" || (string)change["kind"] == "downgrade")) answer["planChange"] = change;
+            return Json(answer);
         }
     }
 
@@ -658,7 +681,11 @@ public sealed class Api
             var plan = State.Plans.FirstOrDefault(x => x.Code == p.PlanCode);
             if (plan.Code != null)
             {
+                var change = PlanChange(a, plan.PlanCode);
                 DateTime from = a.Active && !a.IsTrial ? a.ExpireAt.Value : DateTime.UtcNow;
+                if ((string)change["kind"] is "upgrade" or "downgrade") from = DateTime.UtcNow.AddDays((int)change["convertedDays"]);
+                if (p.AutoRenew && a.Cards.Count == 0)
+                    a.Cards.Add(new JsonObject { ["id"] = a.Cards.Count + 1, ["kind"] = "card", ["isDefault"] = true, ["brand"] = "VISA", ["last4"] = "4242", ["expMonth"] = 12, ["expYear"] = DateTime.UtcNow.Year + 3 });
                 a.ExpireAt = from.AddMonths(plan.Months);
                 a.Status = "active"; a.IsTrial = false; a.PlanCode = plan.Code; a.PlanTitle = plan.Title; a.DeviceLimit = plan.Devices; a.AutoRenew = p.AutoRenew;
             }
@@ -681,13 +708,20 @@ public sealed class Api
     {
         var a = Bearer(ctx); if (a == null) return Unauthorized();
         var list = new JsonArray();
+        // Pages of ten, newest first; the cursor is where the next page starts.
+        int.TryParse(ctx.Request.Query["cursor"], out int start);
+        int total;
         lock (_s.Lock)
-            foreach (var id in Enumerable.Reverse(a.Payments))
+        {
+            total = a.Payments.Count;
+            foreach (var id in Enumerable.Reverse(a.Payments).Skip(start).Take(10))
             {
                 var p = _s.Payments[id];
                 list.Add(new JsonObject { ["id"] = p.Id, ["kind"] = p.Kind, ["status"] = p.Status, ["planTitle"] = p.PlanTitle, ["amountRub"] = p.AmountRub, ["discountRub"] = 0, ["refundedAmountRub"] = 0, ["refundPending"] = false, ["createdAt"] = Iso(p.CreatedAt), ["paidAt"] = Iso(p.PaidAt), ["periodCode"] = p.PlanCode?.Split('_').Last() });
             }
-        return Json(new JsonObject { ["hasMore"] = false, ["nextCursor"] = null, ["payments"] = list });
+        }
+        bool more = start + 10 < total;
+        return Json(new JsonObject { ["hasMore"] = more, ["nextCursor"] = more ? (start + 10).ToString() : null, ["payments"] = list });
     }
 
     private Result AppDevices(HttpContext ctx)
@@ -779,14 +813,14 @@ public sealed class Api
             await Task.Delay(250);
         }
         int unread;
-        JsonNode broadcasts;
-        lock (_s.Lock) { unread = a == null ? 0 : a.Chat.Count(m => (string)m["author"] == "support"); broadcasts = _s.Broadcasts.DeepClone(); }
+        JsonNode broadcasts, serviceNotices;
+        lock (_s.Lock) { unread = a == null ? 0 : a.Chat.Count(m => (string)m["author"] == "support"); broadcasts = _s.Broadcasts.DeepClone(); serviceNotices = _s.ServiceNotices.DeepClone(); }
         var o = new JsonObject
         {
             ["questRev"] = 1, ["bypassRev"] = "2026-12-01a", ["ipRangesRev"] = "r-2026-12-01", ["offerId"] = null,
             ["trialOffer"] = false, ["debugLog"] = false,
             ["notices"] = new JsonObject { ["supportUnread"] = unread, ["offerPending"] = false, ["offerCampaignId"] = null },
-            ["serviceNotices"] = new JsonArray(), ["broadcasts"] = broadcasts,
+            ["serviceNotices"] = serviceNotices, ["broadcasts"] = broadcasts,
             ["supportGate"] = new JsonObject { ["blocked"] = false, ["allowRead"] = true, ["title"] = null, ["message"] = null, ["until"] = null, ["rev"] = 1 },
             ["nextS"] = 60,
         };
