@@ -42,6 +42,8 @@ namespace Sylevik.Core
         {
             public int Status;
             public string Body;
+            /// <summary>The Retry-After header of a refusal; null where there was none.</summary>
+            public string RetryAfter;
 
             public bool Ok { get { return Status >= 200 && Status < 300; } }
         }
@@ -83,9 +85,11 @@ namespace Sylevik.Core
                 using (response)
                 {
                     string body;
+                    // An error body that cannot be read gives StatusDescription, as in TrialApi,
+                    // so the caller still gets some text for detail.
                     try { body = ApiHttp.ReadBody(response); }
-                    catch (Exception) { body = string.Empty; }
-                    return new Answer { Status = (int)response.StatusCode, Body = body };
+                    catch (Exception) { body = response.StatusDescription; }
+                    return new Answer { Status = (int)response.StatusCode, Body = body, RetryAfter = response.Headers["Retry-After"] };
                 }
             }
         }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Net;
-using System.Text;
 
 namespace Sylevik.Core
 {
@@ -31,28 +29,17 @@ namespace Sylevik.Core
         public const int MaxEmailLength = 254;
         public const int CodeLength = 6;
 
-        public string DeviceId { get => _deviceId; set => _deviceId = value ?? string.Empty; }
+        public string DeviceId { get => _call.DeviceId; set => _call.DeviceId = value; }
 
-        private readonly string _baseUrl;
-        private readonly string _appTag;
-        private readonly int _timeoutMs;
-        private string _deviceId;
+        private readonly ApiCall _call;
         // The token of the last Register, for VerifyEmail, and the address of the last Recover,
         // for ResetPassword: the form asks for the code on a later screen.
         private string _registerToken;
         private string _recoverEmail;
 
-        static AuthApi()
-        {
-            SecureTransport.Ensure();
-        }
-
         public AuthApi(string baseUrl, string deviceId, string appTag, int timeoutMs = 20000)
         {
-            _baseUrl = (baseUrl ?? TrialApi.DefaultBaseUrl).TrimEnd('/');
-            _deviceId = deviceId ?? string.Empty;
-            _appTag = appTag ?? string.Empty;
-            _timeoutMs = timeoutMs;
+            _call = new ApiCall(baseUrl ?? TrialApi.DefaultBaseUrl, deviceId, appTag, timeoutMs);
         }
 
         /// <summary>Sign-in; the answer carries the new <c>clientToken</c> and the ended sessions.</summary>
@@ -227,38 +214,9 @@ namespace Sylevik.Core
 
         private string ExecuteOnce(string path, string jsonBody, string bearerToken)
         {
-            var request = ApiHttp.CreateRequest(_baseUrl + path);
-            request.Method = "POST";
-            request.Timeout = _timeoutMs;
-            request.ReadWriteTimeout = _timeoutMs;
-            request.Accept = "application/json";
-            request.UserAgent = _appTag;
-            if (!string.IsNullOrEmpty(_deviceId)) request.Headers["x-hwid"] = _deviceId;
-            if (!string.IsNullOrEmpty(_appTag)) request.Headers["X-Ion-App"] = _appTag;
-            DeviceInfoHeaders.Apply(request);
-            if (!string.IsNullOrEmpty(bearerToken))
-                request.Headers[HttpRequestHeader.Authorization] = "Bearer " + bearerToken;
-            byte[] bytes = Encoding.UTF8.GetBytes(jsonBody);
-            request.ContentType = "application/json";
-            request.ContentLength = bytes.Length;
-            try
-            {
-                using (var s = request.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
-                using (var response = ApiHttp.GetResponse(request))
-                    return ApiHttp.ReadBody(response);
-            }
-            catch (WebException ex)
-            {
-                var response = ex.Response as HttpWebResponse;
-                if (response == null) throw new ApiException(0, "network_error", ex.Message, ex);
-                using (response)
-                {
-                    string body;
-                    try { body = ApiHttp.ReadBody(response); }
-                    catch (Exception) { body = response.StatusDescription; }
-                    throw TrialApi.ParseError((int)response.StatusCode, body);
-                }
-            }
+            ApiCall.Answer answer = _call.Send("POST", path, jsonBody, bearerToken);
+            if (!answer.Ok) throw TrialApi.ParseError(answer.Status, answer.Body);
+            return answer.Body;
         }
     }
 }

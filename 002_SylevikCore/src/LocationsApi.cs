@@ -1,8 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO;
-using System.Net;
-using System.Text;
 
 namespace Sylevik.Core
 {
@@ -12,28 +9,17 @@ namespace Sylevik.Core
     /// </summary>
     public sealed class LocationsApi
     {
-        static LocationsApi()
-        {
-            SecureTransport.Ensure();
-        }
-
-        private readonly string _baseUrl;
-        private readonly string _appTag;
-        private readonly int _timeoutMs;
-        private string _deviceId;
+        private readonly ApiCall _call;
 
         public LocationsApi(string baseUrl, string deviceId, string appTag, int timeoutMs = 20000)
         {
-            _baseUrl = (baseUrl ?? string.Empty).TrimEnd('/');
-            _deviceId = deviceId ?? string.Empty;
-            _appTag = appTag ?? string.Empty;
-            _timeoutMs = timeoutMs;
+            _call = new ApiCall(baseUrl, deviceId, appTag, timeoutMs);
         }
 
         public string DeviceId
         {
-            get { return _deviceId; }
-            set { _deviceId = value ?? string.Empty; }
+            get { return _call.DeviceId; }
+            set { _call.DeviceId = value; }
         }
 
         /// <summary>The catalog for this device without a session.</summary>
@@ -105,8 +91,8 @@ namespace Sylevik.Core
         {
             try
             {
-                Response response = Send("POST", "/app/v1/locations/pings", json ?? "{}", token);
-                return new LocationPingReportResult(true, response.Status, null, null);
+                ApiCall.Answer answer = Send("POST", "/app/v1/locations/pings", json ?? "{}", token);
+                return new LocationPingReportResult(true, answer.Status, null, null);
             }
             catch (ApiException ex)
             {
@@ -119,84 +105,26 @@ namespace Sylevik.Core
             }
         }
 
-        private struct Response
+        /// <summary>
+        /// One request through <see cref="ApiCall"/>; a refusal throws the server's ApiException,
+        /// with the Retry-After header counting when the body names no retry time.
+        /// </summary>
+        private ApiCall.Answer Send(string method, string path, string jsonBody, string token)
         {
-            public int Status;
-            public string Body;
-        }
-
-        private Response Send(string method, string path, string jsonBody, string token)
-        {
-            HttpWebRequest request = ApiHttp.CreateRequest(_baseUrl + path);
-            request.Method = method;
-            request.Timeout = _timeoutMs;
-            request.ReadWriteTimeout = _timeoutMs;
-            request.Accept = "application/json";
-            request.UserAgent = _appTag;
-            if (!string.IsNullOrEmpty(_deviceId))
+            ApiCall.Answer answer = _call.Send(method, path, jsonBody, token);
+            if (answer.Ok)
             {
-                request.Headers["x-hwid"] = _deviceId;
+                return answer;
             }
-            if (!string.IsNullOrEmpty(_appTag))
+            ApiException error = TrialApi.ParseError(answer.Status, answer.Body);
+            int seconds;
+            if (error.RetryAfterSeconds <= 0
+                && int.TryParse(answer.RetryAfter, NumberStyles.None, CultureInfo.InvariantCulture, out seconds)
+                && seconds > 0)
             {
-                request.Headers["X-Ion-App"] = _appTag;
+                error = new ApiException(error.StatusCode, error.Code, error.Message, seconds);
             }
-            DeviceInfoHeaders.Apply(request);
-            if (!string.IsNullOrEmpty(token))
-            {
-                request.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
-            }
-            byte[] bytes = jsonBody == null ? null : Encoding.UTF8.GetBytes(jsonBody);
-            if (bytes != null)
-            {
-                request.ContentType = "application/json";
-                request.ContentLength = bytes.Length;
-            }
-            try
-            {
-                if (bytes != null)
-                {
-                    using (Stream stream = request.GetRequestStream())
-                    {
-                        stream.Write(bytes, 0, bytes.Length);
-                    }
-                }
-                using (HttpWebResponse response = ApiHttp.GetResponse(request))
-                {
-                    return new Response { Status = (int)response.StatusCode, Body = ApiHttp.ReadBody(response) };
-                }
-            }
-            catch (WebException ex)
-            {
-                HttpWebResponse response = ex.Response as HttpWebResponse;
-                if (response == null)
-                {
-                    // No HTTP answer at all: DNS, connect, TLS or timeout.
-                    throw new ApiException(0, "network_error", ex.Message, ex, 0);
-                }
-                using (response)
-                {
-                    string body;
-                    try
-                    {
-                        body = ApiHttp.ReadBody(response);
-                    }
-                    catch (Exception)
-                    {
-                        body = response.StatusDescription;
-                    }
-                    ApiException error = TrialApi.ParseError((int)response.StatusCode, body);
-                    // A Retry-After header counts when the body names no retry time.
-                    int seconds;
-                    if (error.RetryAfterSeconds <= 0
-                        && int.TryParse(response.Headers["Retry-After"], NumberStyles.None, CultureInfo.InvariantCulture, out seconds)
-                        && seconds > 0)
-                    {
-                        error = new ApiException(error.StatusCode, error.Code, error.Message, seconds);
-                    }
-                    throw error;
-                }
-            }
+            throw error;
         }
     }
 }
