@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Text;
 
 namespace Sylevik.Core
 {
@@ -52,27 +51,9 @@ namespace Sylevik.Core
             ReadResult result = new ReadResult();
             try
             {
-                using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                {
-                    long start = Math.Max(0, stream.Length - Math.Max(0, maxBytes));
-                    stream.Seek(start, SeekOrigin.Begin);
-                    byte[] buffer = new byte[stream.Length - start];
-                    int read = 0;
-                    while (read < buffer.Length)
-                    {
-                        int n = stream.Read(buffer, read, buffer.Length - read);
-                        if (n <= 0) break;
-                        read += n;
-                    }
-                    result.Bytes = read;
-                    string text = Encoding.UTF8.GetString(buffer, 0, read);
-                    if (start > 0)
-                    {
-                        int newline = text.IndexOf('\n');
-                        text = newline < 0 ? string.Empty : text.Substring(newline + 1);
-                    }
-                    result.Text = text;
-                }
+                int read;
+                result.Text = LogTail.ReadTailText(path, Math.Max(0, maxBytes), out read);
+                result.Bytes = read;
             }
             catch (Exception ex)
             {
