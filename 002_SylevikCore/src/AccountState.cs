@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 
 namespace Sylevik.Core
 {
@@ -42,14 +41,7 @@ namespace Sylevik.Core
         /// <summary><see cref="ExpireAt"/> as UTC; null when absent or unreadable.</summary>
         public DateTime? ExpiresParsed
         {
-            get
-            {
-                if (string.IsNullOrEmpty(ExpireAt)) return null;
-                DateTime parsed;
-                return DateTime.TryParse(ExpireAt, CultureInfo.InvariantCulture,
-                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out parsed)
-                    ? parsed : (DateTime?)null;
-            }
+            get { return TrialApi.ParseServerDate(ExpireAt); }
         }
     }
 }

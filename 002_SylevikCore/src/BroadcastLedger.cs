@@ -111,10 +111,10 @@ namespace Sylevik.Core
                 _entries[pair.Key] = new Entry
                 {
                     Shown = Json.GetInt(item, "shown", 0),
-                    LastShownUtc = BroadcastNotice.ParseUtc(Json.GetString(item, "last")),
+                    LastShownUtc = TrialApi.ParseServerDate(Json.GetString(item, "last")),
                     NeverAgain = Json.GetBool(item, "never", false),
                     BannerHidden = Json.GetBool(item, "hidden", false),
-                    BannerSeenUtc = BroadcastNotice.ParseUtc(Json.GetString(item, "banner")),
+                    BannerSeenUtc = TrialApi.ParseServerDate(Json.GetString(item, "banner")),
                 };
             }
         }

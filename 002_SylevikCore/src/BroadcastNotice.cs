@@ -64,7 +64,7 @@ namespace Sylevik.Core
             {
                 Id = id,
                 Category = Json.GetString(obj, "category") ?? "service",
-                CreatedAtUtc = ParseUtc(Json.GetString(obj, "createdAt")),
+                CreatedAtUtc = TrialApi.ParseServerDate(Json.GetString(obj, "createdAt")),
                 Title = (Json.GetString(data, "title") ?? string.Empty).Trim(),
                 Tone = BroadcastWire.ParseTone(Json.GetString(data, "tone")) ?? BroadcastTone.Info,
                 Display = BroadcastWire.ParseDisplay(Json.GetString(data, "display")) ?? BroadcastDisplay.Banner,
@@ -165,14 +165,6 @@ namespace Sylevik.Core
         public override string ToString()
         {
             return Id + " " + BroadcastWire.Of(Display) + "/" + BroadcastWire.Of(Repeat);
-        }
-
-        internal static DateTime? ParseUtc(string text)
-        {
-            DateTime value;
-            if (string.IsNullOrEmpty(text)) return null;
-            return DateTime.TryParse(text, CultureInfo.InvariantCulture,
-                DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out value) ? value : (DateTime?)null;
         }
     }
 }

@@ -44,8 +44,8 @@ namespace Sylevik.Core
                 if (item == null || !item.TryGetValue("notice", out wire)) continue;
                 // The link check runs again: a rule tightened since the last start applies.
                 BroadcastNotice notice = BroadcastNotice.ParseElement(wire, urlAllowed);
-                DateTime? received = BroadcastNotice.ParseUtc(Json.GetString(item, "received"));
-                DateTime? heard = BroadcastNotice.ParseUtc(Json.GetString(item, "heard")) ?? received;
+                DateTime? received = TrialApi.ParseServerDate(Json.GetString(item, "received"));
+                DateTime? heard = TrialApi.ParseServerDate(Json.GetString(item, "heard")) ?? received;
                 if (notice == null || !received.HasValue || nowUtc - heard.Value > MaxAge) continue;
                 if (Find(notice.Id) >= 0) continue;
                 _items.Add(new StoredBroadcast(notice, received.Value) { LastHeardUtc = heard.Value });

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace Sylevik.Core
 {
@@ -83,7 +82,7 @@ namespace Sylevik.Core
                 Status = StatusOf(Json.GetString(obj, "status")),
                 Tab = Json.GetBool(obj, "tab", false),
                 TabTitle = Text(Json.GetString(obj, "tabTitle")),
-                EndsAtUtc = ParseUtc(Json.GetString(obj, "endsAt")),
+                EndsAtUtc = TrialApi.ParseServerDate(Json.GetString(obj, "endsAt")),
                 SlotsLeft = Math.Max(-1, Json.GetInt(obj, "slotsLeft", -1)),
                 Title = Text(Json.GetString(obj, "title")),
                 Reward = Text(Json.GetString(obj, "reward")),
@@ -168,15 +167,6 @@ namespace Sylevik.Core
         internal static string Text(string value)
         {
             return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-        }
-
-        internal static DateTime? ParseUtc(string value)
-        {
-            DateTime parsed;
-            if (string.IsNullOrEmpty(value) || !DateTime.TryParse(value, CultureInfo.InvariantCulture,
-                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out parsed))
-                return null;
-            return DateTime.SpecifyKind(parsed, DateTimeKind.Utc);
         }
     }
 }

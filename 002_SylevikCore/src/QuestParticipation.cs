@@ -49,7 +49,7 @@ namespace Sylevik.Core
             }
             Dictionary<string, object> reward = Json.GetObject(obj, "reward");
             p.RewardDays = Math.Max(0, Json.GetInt(reward, "days", 0));
-            p.RewardUntilUtc = QuestCampaign.ParseUtc(Json.GetString(reward, "until"));
+            p.RewardUntilUtc = TrialApi.ParseServerDate(Json.GetString(reward, "until"));
             return p;
         }
 

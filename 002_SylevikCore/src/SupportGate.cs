@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace Sylevik.Core
 {
@@ -60,7 +59,7 @@ namespace Sylevik.Core
                 AllowRead = Json.GetBool(obj, "allowRead", true),
                 Title = Blank(Json.GetString(obj, "title")),
                 Message = Blank(Json.GetString(obj, "message")),
-                UntilUtc = ParseUtc(Json.GetString(obj, "until")),
+                UntilUtc = TrialApi.ParseServerDate(Json.GetString(obj, "until")),
                 Rev = Json.GetInt(obj, "rev", 0)
             };
         }
@@ -80,16 +79,6 @@ namespace Sylevik.Core
         private static string Blank(string value)
         {
             return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-        }
-
-        private static DateTime? ParseUtc(string value)
-        {
-            DateTime parsed;
-            if (string.IsNullOrEmpty(value)
-                || !DateTime.TryParse(value, CultureInfo.InvariantCulture,
-                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out parsed))
-                return null;
-            return DateTime.SpecifyKind(parsed, DateTimeKind.Utc);
         }
     }
 }

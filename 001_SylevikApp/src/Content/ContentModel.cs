@@ -63,8 +63,8 @@ namespace Sylevik.App.Content
                 Ver = Json.GetInt(obj, "ver", 1),
                 Title = Json.GetString(obj, "title"),
                 Tone = Json.GetString(obj, "tone") ?? "normal",
-                CreatedAtUtc = ParseUtc(Json.GetString(obj, "createdAt")) ?? DateTime.MinValue,
-                EffectiveFromUtc = ParseUtc(Json.GetString(obj, "effectiveFrom")),
+                CreatedAtUtc = TrialApi.ParseServerDate(Json.GetString(obj, "createdAt")) ?? DateTime.MinValue,
+                EffectiveFromUtc = TrialApi.ParseServerDate(Json.GetString(obj, "effectiveFrom")),
                 Dismissible = Json.GetBool(obj, "dismissible", false),
             };
             object rawBlocks;
@@ -132,14 +132,6 @@ namespace Sylevik.App.Content
                 case "list": return ContentBlockKind.List;
                 default: return null;
             }
-        }
-
-        private static DateTime? ParseUtc(string text)
-        {
-            DateTime value;
-            if (string.IsNullOrEmpty(text)) return null;
-            return DateTime.TryParse(text, CultureInfo.InvariantCulture,
-                DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out value) ? value : (DateTime?)null;
         }
     }
 }
