@@ -322,7 +322,7 @@ namespace Sylevik.Core
                   .Append(socksPort.ToString(CultureInfo.InvariantCulture)).Append("},");
             sb.Append("{\"type\":\"direct\",\"tag\":\"direct\"");
             string bind = direct.Active ? InterfaceNameOf(direct.InterfaceIndex) : null;
-            if (bind != null) sb.Append(",\"bind_interface\":\"").Append(JsonText(bind)).Append('"');
+            if (bind != null) sb.Append(",\"bind_interface\":").Append(Json.Quote(bind));
             sb.Append("}],\"route\":{\"rules\":[");
             if (direct.Active && direct.ProcessNames.Count > 0)
             {
@@ -330,17 +330,12 @@ namespace Sylevik.Core
                 for (int i = 0; i < direct.ProcessNames.Count; i++)
                 {
                     if (i > 0) sb.Append(',');
-                    sb.Append('"').Append(JsonText(direct.ProcessNames[i])).Append('"');
+                    sb.Append(Json.Quote(direct.ProcessNames[i]));
                 }
                 sb.Append("],\"outbound\":\"direct\"}");
             }
             sb.Append("],\"final\":\"").Append(socksPort > 0 ? "proxy" : "direct").Append("\"}}");
             return sb.ToString();
-        }
-
-        private static string JsonText(string value)
-        {
-            return value.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
 
         private static string InterfaceNameOf(int index)
