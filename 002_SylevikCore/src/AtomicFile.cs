@@ -10,6 +10,18 @@ namespace Sylevik.Core
         {
             string temp = path + ".tmp";
             File.WriteAllText(temp, text ?? string.Empty, encoding);
+            MoveOver(temp, path);
+        }
+
+        public static void WriteAllBytes(string path, byte[] bytes)
+        {
+            string temp = path + ".tmp";
+            File.WriteAllBytes(temp, bytes);
+            MoveOver(temp, path);
+        }
+
+        private static void MoveOver(string temp, string path)
+        {
             if (File.Exists(path))
             {
                 File.Replace(temp, path, null);

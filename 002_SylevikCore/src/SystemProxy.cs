@@ -280,10 +280,7 @@ namespace Sylevik.Core
             sb.Append("connections=").Append(blob == null ? string.Empty : Convert.ToBase64String(blob)).Append('\n');
             string dir = Path.GetDirectoryName(_backupPath);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            string temp = _backupPath + ".tmp";
-            File.WriteAllText(temp, sb.ToString(), Encoding.UTF8);
-            if (File.Exists(_backupPath)) File.Delete(_backupPath);
-            File.Move(temp, _backupPath);
+            AtomicFile.WriteAllText(_backupPath, sb.ToString(), Encoding.UTF8);
         }
 
         private Dictionary<string, string> ReadBackup()
