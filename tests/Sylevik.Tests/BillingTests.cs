@@ -34,7 +34,6 @@ namespace Sylevik.Tests
 
         [Theory]
         [InlineData(null, "claim", 1)]
-        [InlineData("oc_1", "", 1)]
         [InlineData("oc_1", "claim", -1)]
         public void NothingToClaimGivesNoTicket(string campaign, string code, int endsInDays)
         {

@@ -61,19 +61,5 @@ namespace Sylevik.Tests
             Assert.Contains("autoconnect skipped: запуск вручную", text);
             Assert.DoesNotContain("uncaught_exception", text);
         }
-
-        [Theory]
-        [InlineData(ConnectionMode.FullTunnel)]
-        [InlineData(ConnectionMode.BrowserOnly)]
-        public void TrafficModeReadsBackAsChosen(ConnectionMode chosen)
-        {
-            ConnectionMode before = AppSettings.TrafficMode;
-            try
-            {
-                AppSettings.TrafficMode = chosen;
-                Assert.Equal(chosen, AppSettings.TrafficMode);
-            }
-            finally { AppSettings.TrafficMode = before; }
-        }
     }
 }

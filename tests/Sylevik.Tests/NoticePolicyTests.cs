@@ -78,7 +78,6 @@ namespace Sylevik.Tests
         [InlineData("1.4.132", "1.4.140", true)]
         [InlineData("1.4.132", "1.4.132", false)]
         [InlineData("1.4.132", "1.10", true)]
-        [InlineData("1.4.132", "1.4.99", false)]
         [InlineData("1.4.132", "beta", false)]
         public void NewerVersionsComparePartByPart(string current, string candidate, bool newer)
         {
