@@ -229,5 +229,31 @@ namespace Sylevik.Tests
         {
             Assert.Equal(expected, AuthApi.CheckEmail(email));
         }
+
+        // H2: the account's VPN devices are listed, one is unlinked by its id, then all.
+        [Fact]
+        public void VpnDevicesAreListedAndUnlinked()
+        {
+            using (var server = new ListenerServer(seen => seen.Method == "GET"
+                ? ListenerServer.Json(200, "{\"devices\":[{\"publicId\":\"vd1\",\"title\":\"Телефон\",\"platform\":\"android\"},"
+                    + "{\"publicId\":\"\",\"title\":\"без id\"},{\"publicId\":\"vd2\",\"name\":\"ПК\"}]}")
+                : new ListenerServer.Reply { Status = 204 }))
+            {
+                var api = new TrialApi(server.BaseUrl, Hwid, "t", null, 5000);
+                VpnDevicesResult devices = api.GetVpnDevices("tok");
+                Assert.Equal(new[] { "vd1", "vd2" }, devices.Devices.ConvertAll(d => d.PublicId));
+                Assert.Equal("ПК", devices.Devices[1].Title);
+                Assert.False(devices.Disabled);
+
+                api.UnlinkVpnDevice("tok", devices.Devices[0].PublicId);
+                api.UnlinkAllVpnDevices("tok");
+
+                Assert.Equal("/app/v1/vpn-devices", server.Requests[0].PathAndQuery);
+                Assert.Equal("POST", server.Requests[1].Method);
+                Assert.Equal("/app/v1/vpn-devices/vd1/unlink", server.Requests[1].PathAndQuery);
+                Assert.Equal("Bearer tok", server.Requests[1].Headers["Authorization"]);
+                Assert.Equal("/app/v1/vpn-devices/unlink-all", server.Requests[2].PathAndQuery);
+            }
+        }
     }
 }

@@ -203,5 +203,58 @@ namespace Sylevik.Tests
                 Assert.False(BillingApi.ClassifyPayFailure(session).IsOfferProblem);
             }
         }
+
+        // F5: the saved card is read from /billing, auto-renew is switched and the card detached.
+        [Fact]
+        public void SavedCardIsShownAndAutoRenewAndDetachGoToTheServer()
+        {
+            using (var server = new ListenerServer(seen => seen.Method == "GET"
+                ? ListenerServer.Json(200, "{\"recurrentsAvailable\":true,\"autoRenew\":true,\"nextChargeRub\":300,\"methods\":["
+                    + "{\"id\":0,\"kind\":\"card\"},{\"id\":7,\"kind\":\"sbp\"},"
+                    + "{\"id\":9,\"brand\":\"visa\",\"last4\":\" 4242 \",\"expMonth\":13,\"expYear\":2030}]}")
+                : ListenerServer.Json(200, "{}")))
+            {
+                var billing = new BillingApi(server.BaseUrl, "hw1", "legacy/1.4.132", 5000);
+                BillingInfo info = billing.GetBilling("tok");
+                Assert.True(info.HasSavedMethod);
+                Assert.Equal("4242", info.SavedCardLast4);
+                Assert.Equal(new long[] { 7, 9 }, info.Methods.ConvertAll(m => m.Id));
+                Assert.Equal("card", info.Methods[1].Kind);
+                Assert.Null(info.Methods[1].ExpMonth);
+                Assert.Equal(true, info.AutoRenew);
+
+                billing.SetAutoRenew("tok", false);
+                billing.DetachCard("tok", info.Methods[1].Id);
+
+                Assert.Equal("/app/v1/autorenew", server.Requests[1].PathAndQuery);
+                Assert.Equal("{\"enabled\":false}", server.Requests[1].Body);
+                Assert.Equal("DELETE", server.Requests[2].Method);
+                Assert.Equal("/app/v1/cards/9", server.Requests[2].PathAndQuery);
+                Assert.Equal("Bearer tok", server.Requests[2].Headers["Authorization"]);
+            }
+        }
+
+        // F6: the history comes in pages; the next page is asked for with the escaped cursor.
+        [Fact]
+        public void PaymentHistoryIsPagedByItsCursor()
+        {
+            using (var server = new ListenerServer(seen => seen.PathAndQuery == "/app/v1/payments"
+                ? ListenerServer.Json(200, "{\"hasMore\":true,\"nextCursor\":\"c=2&x\",\"payments\":[{\"id\":101,\"status\":\"succeeded\","
+                    + "\"planTitle\":\"Личная\",\"amountRub\":300,\"createdAt\":\"2026-03-01T10:00:00Z\"}]}")
+                : ListenerServer.Json(200, "{\"hasMore\":false,\"payments\":[{\"id\":\"p-100\",\"status\":\"canceled\"}]}")))
+            {
+                var api = new TrialApi(server.BaseUrl, "hw1", "t", null, 5000);
+                PaymentsHistoryPage first = api.GetPayments("tok", null);
+                Assert.True(first.HasMore);
+                Assert.Equal("101", first.Payments[0].Id);
+                Assert.Equal(300, first.Payments[0].AmountRub);
+                Assert.Equal(new DateTime(2026, 3, 1, 10, 0, 0, DateTimeKind.Utc), first.Payments[0].CreatedAtUtc);
+
+                PaymentsHistoryPage second = api.GetPayments("tok", first.NextCursor);
+                Assert.Equal("/app/v1/payments?cursor=c%3D2%26x", server.Requests[1].PathAndQuery);
+                Assert.False(second.HasMore);
+                Assert.Equal("p-100", second.Payments[0].Id);
+            }
+        }
     }
 }
