@@ -649,7 +649,7 @@ public sealed class Api
             // A pending payment for the same plan is handed out again rather than doubled.
             var pending = _s.Payments.Values.FirstOrDefault(p => p.AccountId == a.Id && p.PlanCode == code && p.Status == "pending");
             bool reused = pending != null;
-            var pay = pending ?? new Payment { Id = _s.NewId("p"), AccountId = a.Id, PlanCode = code, PlanTitle = title, AmountRub = price, Kind = topup ? "traffic_topup" : "subscription", AutoRenew = json["autoRenew"]?.GetValue<bool>() ?? false };
+            var pay = pending ?? new Payment { Id = _s.NewId("p"), AccountId = a.Id, PlanCode = code, PlanTitle = title, AmountRub = price, Kind = topup ? "traffic_topup" : (string)PlanChange(a, State.Plans.First(x => x.Code == code).PlanCode)["kind"] == "same" ? "manual_renewal" : "subscription", AutoRenew = json["autoRenew"]?.GetValue<bool>() ?? false };
             _s.Payments[pay.Id] = pay;
             if (!reused) a.Payments.Add(pay.Id);
             var answer = new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = price };
