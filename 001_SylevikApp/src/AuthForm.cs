@@ -1324,6 +1324,9 @@ namespace Sylevik.App
                             if (_passwordBox != null && !_passwordBox.IsDisposed) _passwordBox.Focus();
                         }
                         ShowError(message);
+                        // A refused code is wiped, so the next one can be typed into the boxes.
+                        if (error is ApiException refused && (refused.Code == "bad_code" || refused.Code == "code_expired")
+                            && _codeBox != null && !_codeBox.IsDisposed) _codeBox.Clear();
                         // Added after the message so the link sits under the wrapped text.
                         if (NewAccountPolicy.WantsSupport(error)) ShowSupportLink();
                     });
