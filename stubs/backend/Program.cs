@@ -819,6 +819,12 @@ public sealed class Api
         {
             ["questRev"] = 1, ["bypassRev"] = "2026-12-01a", ["ipRangesRev"] = "r-2026-12-01", ["offerId"] = null,
             ["trialOffer"] = false, ["debugLog"] = false,
+            // The release the manifest publishes, if any (SYLEVIK_STANDIN_UPDATE_VERSION).
+            ["update"] = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_VERSION")) ? null : new JsonObject
+            {
+                ["version"] = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_VERSION"),
+                ["mandatory"] = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_MANDATORY") == "1",
+            },
             ["notices"] = new JsonObject { ["supportUnread"] = unread, ["offerPending"] = false, ["offerCampaignId"] = null },
             ["serviceNotices"] = serviceNotices, ["broadcasts"] = broadcasts,
             ["supportGate"] = new JsonObject { ["blocked"] = false, ["allowRead"] = true, ["title"] = null, ["message"] = null, ["until"] = null, ["rev"] = 1 },
