@@ -131,6 +131,13 @@ namespace Sylevik.Tests
         }
 
         [Fact]
+        public void OwnEmailRefusalAsksToSignInInsteadOfBlamingTheNetwork()
+        {
+            Assert.Equal(NewAccountPolicy.OwnEmailText, AuthApi.ErrorMessage(new ApiException(0, "departed_email", "own")));
+            Assert.Contains("Нет соединения", AuthApi.ErrorMessage(new ApiException(0, "network_error", "down")));
+        }
+
+        [Fact]
         public void RateLimitBecomesAnApiExceptionWithItsRetryAfter()
         {
             using (var server = new ListenerServer(seen =>
@@ -230,25 +237,29 @@ namespace Sylevik.Tests
             Assert.Equal(expected, AuthApi.CheckEmail(email));
         }
 
+        // H2: the account's VPN devices are listed, one is unlinked by its id, then all.
         [Fact]
-        public void VpnDevicesAreListedAndUnlinkedOneByOneOrAll()
+        public void VpnDevicesAreListedAndUnlinked()
         {
-            string list = "{\"status\":\"ok\",\"devices\":[{\"publicId\":\"v1\",\"title\":\"iPhone\",\"lastSeenAt\":\"2026-12-01T10:00:00Z\",\"platform\":\"ios\"},"
-                + "{\"title\":\"no id, cannot be unlinked\"}]}";
             using (var server = new ListenerServer(seen => seen.Method == "GET"
-                ? ListenerServer.Json(200, list) : new ListenerServer.Reply { Status = 204 }))
+                ? ListenerServer.Json(200, "{\"devices\":[{\"publicId\":\"vd1\",\"title\":\"Телефон\",\"platform\":\"android\"},"
+                    + "{\"publicId\":\"\",\"title\":\"без id\"},{\"publicId\":\"vd2\",\"name\":\"ПК\"}]}")
+                : new ListenerServer.Reply { Status = 204 }))
             {
-                var api = new TrialApi(server.BaseUrl, "hw1", "legacy/1.4.132");
+                var api = new TrialApi(server.BaseUrl, Hwid, "t", null, 5000);
                 VpnDevicesResult devices = api.GetVpnDevices("tok");
-                VpnDeviceInfo only = Assert.Single(devices.Devices);
-                Assert.Equal("iPhone", only.Title);
+                Assert.Equal(new[] { "vd1", "vd2" }, devices.Devices.ConvertAll(d => d.PublicId));
+                Assert.Equal("ПК", devices.Devices[1].Title);
                 Assert.False(devices.Disabled);
 
-                api.UnlinkVpnDevice("tok", only.PublicId);
+                api.UnlinkVpnDevice("tok", devices.Devices[0].PublicId);
                 api.UnlinkAllVpnDevices("tok");
-                Assert.Equal("/app/v1/vpn-devices/v1/unlink", server.Requests[1].PathAndQuery);
+
+                Assert.Equal("/app/v1/vpn-devices", server.Requests[0].PathAndQuery);
+                Assert.Equal("POST", server.Requests[1].Method);
+                Assert.Equal("/app/v1/vpn-devices/vd1/unlink", server.Requests[1].PathAndQuery);
+                Assert.Equal("Bearer tok", server.Requests[1].Headers["Authorization"]);
                 Assert.Equal("/app/v1/vpn-devices/unlink-all", server.Requests[2].PathAndQuery);
-                Assert.All(server.Requests, r => Assert.Equal("Bearer tok", r.Headers["Authorization"]));
             }
         }
     }
