@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace Sylevik.Core
@@ -201,13 +200,7 @@ namespace Sylevik.Core
         // Scope names may hold account ids; the folder gets a hash instead.
         internal static string ScopeFolder(string scope)
         {
-            using (SHA256 sha = SHA256.Create())
-            {
-                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(scope));
-                StringBuilder sb = new StringBuilder("o");
-                for (int i = 0; i < 8; i++) sb.Append(hash[i].ToString("x2", CultureInfo.InvariantCulture));
-                return sb.ToString();
-            }
+            return "o" + DeviceId.Hash(scope).Substring(0, 16);
         }
 
         private bool Remove(IList<string> ids, TelemetryDropReason? reason)

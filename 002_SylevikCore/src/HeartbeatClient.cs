@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -91,13 +90,7 @@ namespace Sylevik.Core
         public static string AccessKeyFingerprint(string key)
         {
             if (string.IsNullOrEmpty(key)) return string.Empty;
-            using (SHA256 sha = SHA256.Create())
-            {
-                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(key.Trim()));
-                StringBuilder sb = new StringBuilder(16);
-                for (int i = 0; i < 8; i++) sb.Append(hash[i].ToString("x2", CultureInfo.InvariantCulture));
-                return sb.ToString();
-            }
+            return Sylevik.Core.DeviceId.Hash(key.Trim()).Substring(0, 16);
         }
 
         public void SetEnabled(bool enabled)

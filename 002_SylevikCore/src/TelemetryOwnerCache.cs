@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace Sylevik.Core
@@ -38,7 +36,7 @@ namespace Sylevik.Core
                 if (!File.Exists(_path)) return null;
                 Dictionary<string, object> obj = Json.ParseObject(File.ReadAllText(_path, Encoding.UTF8));
                 if (Json.GetInt(obj, "schema", 0) != 1) return null;
-                if (!string.Equals(Json.GetString(obj, "token"), Fingerprint(token), StringComparison.Ordinal)) return null;
+                if (!string.Equals(Json.GetString(obj, "token"), DeviceId.Hash(token), StringComparison.Ordinal)) return null;
                 string scope = Json.GetString(obj, "owner");
                 return scope != null && scope.StartsWith(AccountPrefix, StringComparison.Ordinal) ? scope : null;
             }
@@ -55,7 +53,7 @@ namespace Sylevik.Core
             {
                 string dir = Path.GetDirectoryName(_path);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                string text = "{\"schema\":1,\"token\":" + Json.Quote(Fingerprint(token))
+                string text = "{\"schema\":1,\"token\":" + Json.Quote(DeviceId.Hash(token))
                     + ",\"owner\":" + Json.Quote(ownerScope) + "}";
                 AtomicFile.WriteAllText(_path, text, new UTF8Encoding(false));
                 return true;
@@ -63,17 +61,6 @@ namespace Sylevik.Core
             catch (Exception)
             {
                 return false;
-            }
-        }
-
-        private static string Fingerprint(string token)
-        {
-            using (SHA256 sha = SHA256.Create())
-            {
-                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(token));
-                StringBuilder sb = new StringBuilder(64);
-                foreach (byte b in hash) sb.Append(b.ToString("x2", CultureInfo.InvariantCulture));
-                return sb.ToString();
             }
         }
     }
