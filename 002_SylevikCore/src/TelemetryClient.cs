@@ -47,7 +47,6 @@ namespace Sylevik.Core
         private int _sendRound;
         private int _doneRound;
         private string _lastSend = "none";
-        private string _lastTrackedDevice;
 
         public TelemetryClient(string baseUrl, string deviceId, string appTag)
         {
