@@ -17,7 +17,6 @@ namespace Sylevik.Core
         public const int MaxIdLength = 64;
         public const int MaxNameLength = 120;
 
-        internal const string TooManyText = "К одному сообщению можно приложить не больше трёх файлов";
         internal const string EmptyText = "Файл пуст — выберите другой";
         internal const string ImageTooLargeText = "Фото больше 8 МБ — уменьшите его или выберите другое";
         internal const string BadTypeText = "Можно прислать фото (PNG, JPEG, WebP), PDF, DOCX, XLSX, TXT или MP4";
