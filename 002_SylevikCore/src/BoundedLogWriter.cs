@@ -72,15 +72,6 @@ namespace Sylevik.Core
             return Enqueue(record);
         }
 
-        /// <summary>Raw output bytes (a child process's stdout or stderr), written as they come.</summary>
-        public bool TryWrite(byte[] buffer, int count)
-        {
-            if (buffer == null || count <= 0) return true;
-            byte[] copy = new byte[Math.Min(count, buffer.Length)];
-            Buffer.BlockCopy(buffer, 0, copy, 0, copy.Length);
-            return Enqueue(copy);
-        }
-
         /// <summary>Waits until everything queued so far is on disk; false when the time ran out.</summary>
         public bool Flush(int timeoutMs)
         {

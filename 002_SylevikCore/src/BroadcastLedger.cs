@@ -49,12 +49,6 @@ namespace Sylevik.Core
             }
         }
 
-        public bool ShownSince(string id, DateTime sinceUtc)
-        {
-            Entry e;
-            return _entries.TryGetValue(id ?? string.Empty, out e) && e.LastShownUtc.HasValue && e.LastShownUtc.Value >= sinceUtc;
-        }
-
         public void NoteShown(string id, DateTime nowUtc)
         {
             Entry e = Get(id);
