@@ -28,10 +28,10 @@ namespace Sylevik.Core
         public static string When(int hoursLeft)
         {
             if (hoursLeft <= 1) return "сегодня";
-            if (hoursLeft < 24) return "через " + hoursLeft.ToString(CultureInfo.InvariantCulture) + " " + Plural(hoursLeft, "час", "часа", "часов");
+            if (hoursLeft < 24) return "через " + hoursLeft.ToString(CultureInfo.InvariantCulture) + " " + SessionDeviceWords.Plural(hoursLeft, "час", "часа", "часов");
             int days = (hoursLeft + 23) / 24;
             if (days == 1) return "завтра";
-            return "через " + days.ToString(CultureInfo.InvariantCulture) + " " + Plural(days, "день", "дня", "дней");
+            return "через " + days.ToString(CultureInfo.InvariantCulture) + " " + SessionDeviceWords.Plural(days, "день", "дня", "дней");
         }
 
         /// <summary>The home strip line; null once the access end has passed.</summary>
@@ -78,16 +78,6 @@ namespace Sylevik.Core
             };
             if (!string.IsNullOrEmpty(reason)) data["reason"] = reason;
             return data;
-        }
-
-        private static string Plural(int n, string one, string few, string many)
-        {
-            int mod100 = n % 100;
-            int mod10 = n % 10;
-            if (mod100 >= 11 && mod100 <= 14) return many;
-            if (mod10 == 1) return one;
-            if (mod10 >= 2 && mod10 <= 4) return few;
-            return many;
         }
     }
 }
