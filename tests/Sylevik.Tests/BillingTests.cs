@@ -256,5 +256,28 @@ namespace Sylevik.Tests
                 Assert.Equal("p-100", second.Payments[0].Id);
             }
         }
+
+        // F1: paying for a plan creates a payment whose page is opened, and its status is polled.
+        [Fact]
+        public void PayingCreatesAPaymentWhosePageOpensAndWhoseStatusIsPolled()
+        {
+            using (var server = new ListenerServer(seen => seen.Method == "POST"
+                ? ListenerServer.Json(200, "{\"paymentId\":\"p1\",\"confirmationUrl\":\"https://pay.example/pay/preview?id=p1\",\"status\":\"pending\"}")
+                : ListenerServer.Json(200, "{\"status\":\"succeeded\",\"expireAt\":\"2026-04-01T12:00:00Z\",\"amountRub\":300}")))
+            {
+                var billing = new BillingApi(server.BaseUrl, "hw1", "legacy/1.4.132", 5000);
+                PayResponse pay = billing.Pay("tok", "personal_1m", true);
+                Assert.Equal("p1", pay.PaymentId);
+                Assert.True(PaymentPageOpen.IsSafeUrl(pay.ConfirmationUrl));
+                Assert.Equal("/app/v1/pay", server.Requests[0].PathAndQuery);
+                Assert.Equal("{\"planCode\":\"personal_1m\",\"autoRenew\":true}", server.Requests[0].Body);
+
+                PaymentStatus status = billing.GetPaymentStatus("tok", pay.PaymentId);
+                Assert.Equal("succeeded", status.Status);
+                Assert.Equal(new DateTime(2026, 4, 1, 12, 0, 0, DateTimeKind.Utc), status.ExpireAtUtc);
+                Assert.Equal("/app/v1/pay/p1", server.Requests[1].PathAndQuery);
+                Assert.Equal("Bearer tok", server.Requests[1].Headers["Authorization"]);
+            }
+        }
     }
 }

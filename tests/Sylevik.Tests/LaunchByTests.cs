@@ -1,3 +1,4 @@
+using Sylevik.App;
 using Sylevik.Core;
 using Xunit;
 
@@ -22,6 +23,17 @@ namespace Sylevik.Tests
         public void ComputeRanksGuardThenLogonThenInstaller(bool guard, bool autostart, bool fresh, string relaunch, LaunchByKind expected)
         {
             Assert.Equal(expected, LaunchByPolicy.Compute(guard, autostart, fresh, relaunch));
+        }
+
+        // A3: the first sylevik:// argument decides; only "paid"/"pay" (any case, cut at / ? #)
+        // is the return from the payment page, any other link just shows the window.
+        [Fact]
+        public void LinkArgumentIsReadAsItsCommand()
+        {
+            Assert.Equal(UriCommand.PayReturn, UriScheme.ParseCommand(new[] { "--autostart", " SYLEVIK://Paid/?id=p1", "sylevik://open" }));
+            Assert.Equal(UriCommand.Show, UriScheme.ParseCommand(new[] { "sylevik://payment", "sylevik://pay" }));
+            Assert.Equal(UriCommand.None, UriScheme.ParseCommand(new[] { "--autostart", "https://pay.example/" }));
+            Assert.Equal(UriCommand.None, UriScheme.ParseCommand(null));
         }
     }
 }
