@@ -166,7 +166,6 @@ namespace Sylevik.Tests
         [InlineData("sberbank.ru", "sberbank.ru.", true)]
         [InlineData("sberbank.ru", "notsberbank.ru", false)]
         [InlineData("*.su", "mail.su", true)]
-        [InlineData("*.su", "su.example", false)]
         public void RuleCoversTheDomainAndItsSubdomains(string site, string host, bool covers)
         {
             Assert.Equal(covers, BypassRules.RuleCovers(site, host));

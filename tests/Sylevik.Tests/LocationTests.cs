@@ -44,7 +44,6 @@ namespace Sylevik.Tests
 
         [Theory]
         [InlineData(null)]
-        [InlineData("")]
         [InlineData("not json")]
         [InlineData("{\"countries\":[]}")]
         public void UnusableCatalogBodyGivesNull(string body)

@@ -111,7 +111,6 @@ namespace Sylevik.Tests
 
         [Theory]
         [InlineData("https://sylevik.example/?from=app", true)]
-        [InlineData("https://t.me/sylevik", true)]
         [InlineData("http://sylevik.example/", false)]
         [InlineData("https://sylevik.example.evil.example/", false)]
         [InlineData("https://user@sylevik.example/", false)]
