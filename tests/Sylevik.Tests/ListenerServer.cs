@@ -29,7 +29,7 @@ namespace Sylevik.Tests
             public WebHeaderCollection Headers;
         }
 
-        private readonly HttpListener _listener = new HttpListener();
+        private HttpListener _listener;
         private readonly Func<Seen, Reply> _handler;
         private readonly Thread _thread;
         public readonly List<Seen> Requests = new List<Seen>();
@@ -37,15 +37,28 @@ namespace Sylevik.Tests
         public ListenerServer(Func<Seen, Reply> handler)
         {
             _handler = handler;
-            int port = FreePort();
-            BaseUrl = "http://127.0.0.1:" + port;
-            _listener.Prefixes.Add(BaseUrl + "/");
-            _listener.Start();
+            // The free port is released before the listener takes it, so a parallel test's
+            // connection may grab it in between: then another free port is taken.
+            for (int attempt = 1; ; attempt++)
+            {
+                BaseUrl = "http://127.0.0.1:" + FreePort();
+                _listener = new HttpListener();
+                _listener.Prefixes.Add(BaseUrl + "/");
+                try
+                {
+                    _listener.Start();
+                    break;
+                }
+                catch (Exception) when (attempt < 5)
+                {
+                    _listener.Close();
+                }
+            }
             _thread = new Thread(Loop) { IsBackground = true };
             _thread.Start();
         }
 
-        public string BaseUrl { get; }
+        public string BaseUrl { get; private set; }
 
         public static Reply Json(int status, string body)
         {
