@@ -134,7 +134,10 @@ namespace Sylevik.Tests
         public void OwnEmailRefusalAsksToSignInInsteadOfBlamingTheNetwork()
         {
             Assert.Equal(NewAccountPolicy.OwnEmailText, AuthApi.ErrorMessage(new ApiException(0, "departed_email", "own")));
-            Assert.Contains("Нет соединения", AuthApi.ErrorMessage(new ApiException(0, "network_error", "down")));
+            // A plain network failure still gets the network text (or the TLS explanation when a
+            // TLS failure was seen lately: that memory is process-wide, so other tests may set it).
+            Assert.Equal(SecureTransport.DescribeNetworkFailure("Нет соединения с сервером. Проверьте интернет."),
+                AuthApi.ErrorMessage(new ApiException(0, "network_error", "down")));
         }
 
         [Fact]
