@@ -90,7 +90,7 @@ namespace Sylevik.Core
                     locations.Add(location);
                 }
             }
-            Dictionary<string, object> request = Child(root, "request");
+            Dictionary<string, object> request = Json.GetObject(root, "request");
             bool requestEnabled = request != null
                 ? Json.GetBool(request, "enabled", false)
                 : Json.GetBool(root, "requestEnabled", false);
@@ -141,21 +141,14 @@ namespace Sylevik.Core
         /// </summary>
         private static string Localized(Dictionary<string, object> row, string key, string flatKey)
         {
-            Dictionary<string, object> texts = Child(row, key);
+            Dictionary<string, object> texts = Json.GetObject(row, key);
             string text = texts != null ? Json.GetString(texts, "ru") : Json.GetString(row, flatKey);
             if (text == null && texts == null)
             {
-                object plain;
-                text = row.TryGetValue(key, out plain) ? plain as string : null;
+                text = Json.GetString(row, key);
             }
             text = text == null ? null : text.Trim();
             return string.IsNullOrEmpty(text) ? null : text;
-        }
-
-        private static Dictionary<string, object> Child(Dictionary<string, object> obj, string key)
-        {
-            object node;
-            return obj != null && obj.TryGetValue(key, out node) ? node as Dictionary<string, object> : null;
         }
 
         private static LocationStatus ParseStatus(string status)
