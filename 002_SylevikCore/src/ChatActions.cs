@@ -248,15 +248,7 @@ namespace Sylevik.Core
         /// (NoAdminRights gives no_admin_rights).</summary>
         public static string DetailFor(TunnelBlockReason reason)
         {
-            string name = reason.ToString();
-            StringBuilder sb = new StringBuilder(name.Length + 8);
-            for (int i = 0; i < name.Length; i++)
-            {
-                char c = name[i];
-                if (char.IsUpper(c) && i > 0) sb.Append('_');
-                sb.Append(char.ToLowerInvariant(c));
-            }
-            return sb.ToString();
+            return CoreCrashEvent.Slug(reason.ToString());
         }
 
         public static Dictionary<string, string> TelemetryData(ChatActionKind kind, ChatActionResult result, string detail)

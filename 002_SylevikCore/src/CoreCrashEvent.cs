@@ -34,8 +34,8 @@ namespace Sylevik.Core
             };
         }
 
-        // PortBusy → port_busy.
-        private static string Slug(string name)
+        // An enum name in snake case: PortBusy → port_busy.
+        internal static string Slug(string name)
         {
             StringBuilder sb = new StringBuilder(name.Length + 4);
             for (int i = 0; i < name.Length; i++)
