@@ -102,17 +102,6 @@ namespace Sylevik.Tests
         }
 
         [Fact]
-        public void TlsFailureExplainsTheNextNetworkErrorText()
-        {
-            const string fallback = "no network";
-            SecureTransport.NoteFailure(WebExceptionStatus.ConnectFailure);
-            string before = SecureTransport.DescribeNetworkFailure(fallback);
-            SecureTransport.NoteFailure(WebExceptionStatus.TrustFailure);
-            Assert.Same(fallback, before);
-            Assert.Equal(SecureTransport.TlsFailureText, SecureTransport.DescribeNetworkFailure(fallback));
-        }
-
-        [Fact]
         public void PlansAnswerIsParsedAndAGatewayErrorIsTriedAgain()
         {
             int calls = 0;
@@ -144,6 +133,29 @@ namespace Sylevik.Tests
                 Assert.Equal("http_404", ex.Code);
                 Assert.Null(ex.ServerCode);
             }
+        }
+    }
+
+    // A noted TLS failure is process-wide and explains every network error text for a while after
+    // the test: it runs alone, after the parallel tests, so none of them reads a text in its window.
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public class TlsNoteCollection
+    {
+        public const string Name = "process-wide TLS note";
+    }
+
+    [Collection(TlsNoteCollection.Name)]
+    public class TlsNoteTests
+    {
+        [Fact]
+        public void TlsFailureExplainsTheNextNetworkErrorText()
+        {
+            const string fallback = "no network";
+            SecureTransport.NoteFailure(WebExceptionStatus.ConnectFailure);
+            string before = SecureTransport.DescribeNetworkFailure(fallback);
+            SecureTransport.NoteFailure(WebExceptionStatus.TrustFailure);
+            Assert.Same(fallback, before);
+            Assert.Equal(SecureTransport.TlsFailureText, SecureTransport.DescribeNetworkFailure(fallback));
         }
     }
 }
