@@ -279,5 +279,33 @@ namespace Sylevik.Tests
                 Assert.Equal("Bearer tok", server.Requests[1].Headers["Authorization"]);
             }
         }
+
+        // F2: the top-up screen lists the server's traffic packages and buys the chosen one.
+        [Fact]
+        public void TopupPackagesComeFromTheServerAndTheChosenOneIsBought()
+        {
+            using (var server = new ListenerServer(seen =>
+                seen.PathAndQuery == "/app/v1/topups"
+                    ? ListenerServer.Json(200, "{\"topups\":[{\"code\":\"traffic_10\",\"title\":\"10 ГБ\",\"gb\":10,\"priceRub\":150}," +
+                        "{\"code\":\"traffic_0\",\"gb\":0,\"priceRub\":50}]}")
+                    : seen.PathAndQuery == "/app/v1/topup"
+                        ? ListenerServer.Json(200, "{\"paymentId\":\"p7\",\"confirmationUrl\":\"https://pay.example/pay/preview?id=p7\",\"status\":\"pending\"}")
+                        : ListenerServer.Json(200, "{}")))
+            {
+                var billing = new BillingApi(server.BaseUrl, "hw1", "legacy/1.4.132", 5000);
+                List<TopupPackage> topups = billing.GetTopups();
+                // A package without traffic is not offered.
+                Assert.Single(topups);
+                Assert.True(PaymentForm.IsTopupCode(topups[0].Code));
+
+                billing.WarmUp();
+                PayResponse pay = billing.Topup("tok", topups[0].Code);
+                Assert.Equal("p7", pay.PaymentId);
+                ListenerServer.Seen buy = server.Requests.Find(r => r.PathAndQuery == "/app/v1/topup");
+                Assert.Equal("POST", buy.Method);
+                Assert.Equal("{\"code\":\"traffic_10\"}", buy.Body);
+                Assert.Equal("Bearer tok", buy.Headers["Authorization"]);
+            }
+        }
     }
 }
