@@ -307,5 +307,31 @@ namespace Sylevik.Tests
                 Assert.Equal("Bearer tok", buy.Headers["Authorization"]);
             }
         }
+
+        // F3: the plan door asks the server what a change costs; its downgrade overrides the local
+        // guess and fills the confirm text.
+        [Fact]
+        public void PlanChangeDoorTakesTheServersDowngradeForTheConfirmText()
+        {
+            string body = "{\"kind\":\"downgrade\",\"fromPlan\":\"family\",\"toPlan\":\"personal\",\"fromDeviceLimit\":5," +
+                "\"toDeviceLimit\":3,\"remainingDays\":10,\"convertedDays\":15,\"currentExpireAt\":\"2026-04-01T00:00:00Z\"}";
+            using (var server = new ListenerServer(seen => ListenerServer.Json(200, body)))
+            using (var answered = new System.Threading.ManualResetEventSlim())
+            {
+                var account = new AccountState { Status = "active", PlanCode = "family_1m", PlanTitle = "Семейная" };
+                var door = new PlanChangeDoor(account);
+                door.Ask(new BillingApi(server.BaseUrl, "hw1", "legacy/1.4.132", 5000), "tok", new[] { "personal" },
+                    ui => ui(), family => answered.Set());
+
+                Assert.True(answered.Wait(20000));
+                Assert.Equal("/app/v1/plan-change?plan=personal", server.Requests[0].PathAndQuery);
+                Assert.Equal("Bearer tok", server.Requests[0].Headers["Authorization"]);
+                // Without ranks the local guess is only "other"; the server's answer decides.
+                Assert.Equal(PlanChangeKind.Downgrade, door.Kind("personal"));
+                string text = door.DowngradeTextFor("personal");
+                Assert.Contains("Сейчас тариф «Семейная»", text);
+                Assert.Contains("устройств станет 3 вместо 5", text);
+            }
+        }
     }
 }
