@@ -110,5 +110,31 @@ namespace Sylevik.Tests
             List<string> kept = ContentMarks.Prune(new List<string>(marks), store.LiveMarkKeys());
             Assert.Equal(new[] { ContentMarks.HiddenKey("d:14#1") }, kept);
         }
+
+        // I5: the legal pages show the server's document when the content has one, else the
+        // built-in text.
+        [Fact]
+        public void LegalPageShowsTheServersDocumentElseTheBuiltInText()
+        {
+            string body = "{\"rev\":7,\"ttlS\":21600,\"docs\":{\"legal_offer\":{\"id\":\"d:30\",\"ver\":2,\"kind\":\"system\","
+                + "\"title\":\"Оферта 2026\",\"blocks\":[{\"kind\":\"text\",\"text\":\"Новые условия\"}]}},\"feed\":[]}";
+            using (ListenerServer server = new ListenerServer(req => ListenerServer.Json(200, body)))
+            using (ManualResetEventSlim changed = new ManualResetEventSlim(false))
+            {
+                ContentStore store = new ContentStore(new ContentApi(server.BaseUrl, "dev-1", "legacy/1.4.132"), false);
+                store.Changed += (s, e) => changed.Set();
+                store.RefreshAsync(null, true);
+                Assert.True(changed.Wait(20000));
+
+                bool fromServer;
+                ContentDoc offer = Sylevik.App.LegalForm.DocFor(store, Sylevik.App.LegalKind.Offer, out fromServer);
+                Assert.True(fromServer);
+                Assert.Equal("Новые условия", offer.Blocks[0].Text);
+
+                ContentDoc privacy = Sylevik.App.LegalForm.DocFor(store, Sylevik.App.LegalKind.Privacy, out fromServer);
+                Assert.False(fromServer);
+                Assert.Equal("Политика конфиденциальности", privacy.Title);
+            }
+        }
     }
 }
