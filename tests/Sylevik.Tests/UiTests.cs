@@ -132,5 +132,26 @@ namespace Sylevik.Tests
             TextFormatFlags longWord = ContentView.FlagsFor("https://example.com/" + new string('a', 200), font, 200);
             Assert.Equal(TextFormatFlags.TextBoxControl, longWord & TextFormatFlags.TextBoxControl);
         }
+
+        // H1: the iPhone page of "add a device" shows a QR code of the account page and, without
+        // an e-mail on the account, asks for one in the profile first.
+        [Fact]
+        public void IphonePageShowsTheAccountPageQrAndAsksForTheEmailFirst()
+        {
+            using (PhoneForm form = new PhoneForm(PhoneForm.PhonePart.Iphone, null))
+            {
+                Assert.True(form.Qr.HasCode);
+                Assert.Equal("https://sylevik.example/lk", form.QrData);
+                Assert.Contains("«Профиль»", form.ShownSteps[0]);
+                bool profile = false;
+                form.ProfileRequested += (s, e) => profile = true;
+                form.PressProfile();
+                Assert.True(profile);
+            }
+            using (PhoneForm form = new PhoneForm(PhoneForm.PhonePart.Iphone, "me@example.com"))
+            {
+                Assert.DoesNotContain(form.ShownSteps, step => step.Contains("«Профиль»"));
+            }
+        }
     }
 }
