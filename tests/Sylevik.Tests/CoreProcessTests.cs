@@ -17,11 +17,8 @@ namespace Sylevik.Tests
             try
             {
                 // A stand-in core that fails the way xray does when its inbound port is taken.
-                string exe = Path.Combine(dir, "fake-core");
-                File.WriteAllText(exe, "#!/bin/sh\necho \"Xray 1.8.4 (Xray, Penetrates Everything.)\"\n"
+                string exe = FakeCore(dir, "echo \"Xray 1.8.4 (Xray, Penetrates Everything.)\"\n"
                     + "echo \"Failed to start: app/proxyman/inbound: failed to listen TCP on 10808 > listen tcp 127.0.0.1:10808: bind: address already in use\" >&2\nexit 23\n");
-                File.SetAttributes(exe, FileAttributes.Normal);
-                System.Diagnostics.Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
                 string log = Path.Combine(dir, "core.log");
                 ProcessExitSnapshot exit = null;
                 var exited = new ManualResetEvent(false);
@@ -44,6 +41,46 @@ namespace Sylevik.Tests
             {
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
+        }
+
+        // B2: a disconnect stops the running core; its exit is the program's own stop, not a crash.
+        [Fact]
+        public void ADisconnectStopsTheCoreAndItsExitIsPlanned()
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Unix) return;
+            string dir = Path.Combine(Path.GetTempPath(), "sylevik-core-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string exe = FakeCore(dir, "echo \"Xray 1.8.4 started\"\nexec sleep 60\n");
+                ProcessExitSnapshot exit = null;
+                var exited = new ManualResetEvent(false);
+                using (var core = new XrayProcess())
+                {
+                    core.ExitedDetailed += snapshot => { exit = snapshot; exited.Set(); };
+                    core.Start(exe, Path.Combine(dir, "config.json"), Path.Combine(dir, "core.log"), 3);
+                    Assert.False(exited.WaitOne(300));
+                    // As the disconnect's session cleanup does: mark, then stop.
+                    core.MarkStopping();
+                    core.Stop(5000);
+                    Assert.True(exited.WaitOne(10000));
+                }
+                Assert.True(exit.Requested);
+                Assert.Equal(ProcessExitKind.Planned, ProcessExitClassifier.Classify(exit.Requested, false, false, exit.ExitCode));
+            }
+            finally
+            {
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
+
+        // A shell script that plays the core.
+        private static string FakeCore(string dir, string script)
+        {
+            string exe = Path.Combine(dir, "fake-core");
+            File.WriteAllText(exe, "#!/bin/sh\n" + script);
+            System.Diagnostics.Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+            return exe;
         }
     }
 }
