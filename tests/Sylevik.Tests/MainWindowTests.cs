@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Sylevik.App;
 using Sylevik.Core;
@@ -60,6 +61,43 @@ namespace Sylevik.Tests
             Assert.Contains("app_start Sylevik", text);
             Assert.Contains("autoconnect skipped: запуск вручную", text);
             Assert.DoesNotContain("uncaught_exception", text);
+        }
+
+        // A second start while a copy holds the single-instance mutex hands its link to that copy
+        // and ends, before telemetry or a window. (Mono keeps named mutexes per process, so two
+        // processes never meet here; the running copy is this test's own hold.)
+        [Fact]
+        public void SecondStartHandsItsLinkToTheRunningCopy()
+        {
+            const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static;
+            Action<string> stepSink = DeviceId.StepSink;
+            Exception fault = null;
+            try
+            {
+                using (var running = new Mutex(true, Program.SingleInstanceMutexName))
+                {
+                    var second = new Thread(() =>
+                    {
+                        try { typeof(Program).GetMethod("Main", Hidden).Invoke(null, new object[] { new[] { "sylevik://paid" } }); }
+                        catch (Exception e) { fault = e; }
+                    }) { IsBackground = true };
+                    second.SetApartmentState(ApartmentState.STA);
+                    second.Start();
+                    Assert.True(second.Join(30000), "the second start went on to open the program");
+                }
+                Assert.Null(fault);
+                Assert.Null(typeof(Program).GetField("_telemetry", Hidden).GetValue(null));
+            }
+            finally
+            {
+                // Main hooked the program's crash handlers and log sinks into this process.
+                AppDomain.CurrentDomain.UnhandledException -= (UnhandledExceptionEventHandler)Delegate.CreateDelegate(
+                    typeof(UnhandledExceptionEventHandler), typeof(Program).GetMethod("OnUnhandledException", Hidden));
+                System.Windows.Forms.Application.ThreadException -= (ThreadExceptionEventHandler)Delegate.CreateDelegate(
+                    typeof(ThreadExceptionEventHandler), typeof(Program).GetMethod("OnThreadException", Hidden));
+                CoreLog.SetSink(null, null);
+                DeviceId.StepSink = stepSink;
+            }
         }
 
         [Theory]
