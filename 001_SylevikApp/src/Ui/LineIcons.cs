@@ -176,19 +176,11 @@ namespace Sylevik.App.Ui
                             cur = Line(path, cur, new PointF(cur.X, by + rd.Num()), ref open);
                             break;
                         case 'C':
-                        {
-                            PointF c1 = new PointF(bx + rd.Num(), by + rd.Num());
-                            PointF c2 = new PointF(bx + rd.Num(), by + rd.Num());
-                            PointF p = new PointF(bx + rd.Num(), by + rd.Num());
-                            path.AddBezier(cur, c1, c2, p);
-                            open = true;
-                            ctrl = c2;
-                            cur = p;
-                            break;
-                        }
                         case 'S':
                         {
-                            PointF c1 = "CcSs".IndexOf(last) >= 0 ? Reflect(ctrl, cur) : cur;
+                            // S takes its first control point from the one before, mirrored.
+                            PointF c1 = cmd == 'C' || cmd == 'c' ? new PointF(bx + rd.Num(), by + rd.Num())
+                                : "CcSs".IndexOf(last) >= 0 ? Reflect(ctrl, cur) : cur;
                             PointF c2 = new PointF(bx + rd.Num(), by + rd.Num());
                             PointF p = new PointF(bx + rd.Num(), by + rd.Num());
                             path.AddBezier(cur, c1, c2, p);
@@ -198,18 +190,11 @@ namespace Sylevik.App.Ui
                             break;
                         }
                         case 'Q':
-                        {
-                            PointF q = new PointF(bx + rd.Num(), by + rd.Num());
-                            PointF p = new PointF(bx + rd.Num(), by + rd.Num());
-                            Quad(path, cur, q, p);
-                            open = true;
-                            ctrl = q;
-                            cur = p;
-                            break;
-                        }
                         case 'T':
                         {
-                            PointF q = "QqTt".IndexOf(last) >= 0 ? Reflect(ctrl, cur) : cur;
+                            // T takes its control point from the one before, mirrored.
+                            PointF q = cmd == 'Q' || cmd == 'q' ? new PointF(bx + rd.Num(), by + rd.Num())
+                                : "QqTt".IndexOf(last) >= 0 ? Reflect(ctrl, cur) : cur;
                             PointF p = new PointF(bx + rd.Num(), by + rd.Num());
                             Quad(path, cur, q, p);
                             open = true;
