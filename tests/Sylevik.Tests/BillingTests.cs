@@ -256,5 +256,82 @@ namespace Sylevik.Tests
                 Assert.Equal("p-100", second.Payments[0].Id);
             }
         }
+
+        // F1: paying for a plan creates a payment whose page is opened, and its status is polled.
+        [Fact]
+        public void PayingCreatesAPaymentWhosePageOpensAndWhoseStatusIsPolled()
+        {
+            using (var server = new ListenerServer(seen => seen.Method == "POST"
+                ? ListenerServer.Json(200, "{\"paymentId\":\"p1\",\"confirmationUrl\":\"https://pay.example/pay/preview?id=p1\",\"status\":\"pending\"}")
+                : ListenerServer.Json(200, "{\"status\":\"succeeded\",\"expireAt\":\"2026-04-01T12:00:00Z\",\"amountRub\":300}")))
+            {
+                var billing = new BillingApi(server.BaseUrl, "hw1", "legacy/1.4.132", 5000);
+                PayResponse pay = billing.Pay("tok", "personal_1m", true);
+                Assert.Equal("p1", pay.PaymentId);
+                Assert.True(PaymentPageOpen.IsSafeUrl(pay.ConfirmationUrl));
+                Assert.Equal("/app/v1/pay", server.Requests[0].PathAndQuery);
+                Assert.Equal("{\"planCode\":\"personal_1m\",\"autoRenew\":true}", server.Requests[0].Body);
+
+                PaymentStatus status = billing.GetPaymentStatus("tok", pay.PaymentId);
+                Assert.Equal("succeeded", status.Status);
+                Assert.Equal(new DateTime(2026, 4, 1, 12, 0, 0, DateTimeKind.Utc), status.ExpireAtUtc);
+                Assert.Equal("/app/v1/pay/p1", server.Requests[1].PathAndQuery);
+                Assert.Equal("Bearer tok", server.Requests[1].Headers["Authorization"]);
+            }
+        }
+
+        // F2: the top-up screen lists the server's traffic packages and buys the chosen one.
+        [Fact]
+        public void TopupPackagesComeFromTheServerAndTheChosenOneIsBought()
+        {
+            using (var server = new ListenerServer(seen =>
+                seen.PathAndQuery == "/app/v1/topups"
+                    ? ListenerServer.Json(200, "{\"topups\":[{\"code\":\"traffic_10\",\"title\":\"10 ГБ\",\"gb\":10,\"priceRub\":150}," +
+                        "{\"code\":\"traffic_0\",\"gb\":0,\"priceRub\":50}]}")
+                    : seen.PathAndQuery == "/app/v1/topup"
+                        ? ListenerServer.Json(200, "{\"paymentId\":\"p7\",\"confirmationUrl\":\"https://pay.example/pay/preview?id=p7\",\"status\":\"pending\"}")
+                        : ListenerServer.Json(200, "{}")))
+            {
+                var billing = new BillingApi(server.BaseUrl, "hw1", "legacy/1.4.132", 5000);
+                List<TopupPackage> topups = billing.GetTopups();
+                // A package without traffic is not offered.
+                Assert.Single(topups);
+                Assert.True(PaymentForm.IsTopupCode(topups[0].Code));
+
+                billing.WarmUp();
+                PayResponse pay = billing.Topup("tok", topups[0].Code);
+                Assert.Equal("p7", pay.PaymentId);
+                ListenerServer.Seen buy = server.Requests.Find(r => r.PathAndQuery == "/app/v1/topup");
+                Assert.Equal("POST", buy.Method);
+                Assert.Equal("{\"code\":\"traffic_10\"}", buy.Body);
+                Assert.Equal("Bearer tok", buy.Headers["Authorization"]);
+            }
+        }
+
+        // F3: the plan door asks the server what a change costs; its downgrade overrides the local
+        // guess and fills the confirm text.
+        [Fact]
+        public void PlanChangeDoorTakesTheServersDowngradeForTheConfirmText()
+        {
+            string body = "{\"kind\":\"downgrade\",\"fromPlan\":\"family\",\"toPlan\":\"personal\",\"fromDeviceLimit\":5," +
+                "\"toDeviceLimit\":3,\"remainingDays\":10,\"convertedDays\":15,\"currentExpireAt\":\"2026-04-01T00:00:00Z\"}";
+            using (var server = new ListenerServer(seen => ListenerServer.Json(200, body)))
+            using (var answered = new System.Threading.ManualResetEventSlim())
+            {
+                var account = new AccountState { Status = "active", PlanCode = "family_1m", PlanTitle = "Семейная" };
+                var door = new PlanChangeDoor(account);
+                door.Ask(new BillingApi(server.BaseUrl, "hw1", "legacy/1.4.132", 5000), "tok", new[] { "personal" },
+                    ui => ui(), family => answered.Set());
+
+                Assert.True(answered.Wait(20000));
+                Assert.Equal("/app/v1/plan-change?plan=personal", server.Requests[0].PathAndQuery);
+                Assert.Equal("Bearer tok", server.Requests[0].Headers["Authorization"]);
+                // Without ranks the local guess is only "other"; the server's answer decides.
+                Assert.Equal(PlanChangeKind.Downgrade, door.Kind("personal"));
+                string text = door.DowngradeTextFor("personal");
+                Assert.Contains("Сейчас тариф «Семейная»", text);
+                Assert.Contains("устройств станет 3 вместо 5", text);
+            }
+        }
     }
 }
