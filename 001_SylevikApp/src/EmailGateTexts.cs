@@ -259,11 +259,9 @@ namespace Sylevik.App
         E2,
         E3, // expired
         X1,
-        X2, // expiring
+        X2, // traffic used up (X2 on a trial)
         S1, // suspended
         R2, // restarting
-        V1,
-        V2, // traffic used up (V2 on a trial)
     }
 
     // Tiebreak after "larger price_month wins": "best_value" (max) vs

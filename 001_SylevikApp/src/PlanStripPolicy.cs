@@ -54,8 +54,8 @@ namespace Sylevik.App
                 case PlanStripKind.A1:
                 case PlanStripKind.A2:
                 case PlanStripKind.A3:
-                case PlanStripKind.V1:
-                case PlanStripKind.V2:
+                case PlanStripKind.X1:
+                case PlanStripKind.X2:
                     break;
                 default:
                     return;
@@ -112,7 +112,7 @@ namespace Sylevik.App
             switch (kind)
             {
                 case PlanStripKind.E1: case PlanStripKind.E2: case PlanStripKind.E3:
-                case PlanStripKind.V1: case PlanStripKind.V2:
+                case PlanStripKind.X1: case PlanStripKind.X2:
                 case PlanStripKind.S1:
                 case PlanStripKind.R2:
                     return true;
@@ -320,7 +320,7 @@ namespace Sylevik.App
             if (fraction.HasValue && fraction.Value <= 0.0)
             {
                 var resetAt = LocalDate(account.TrafficResetAt);
-                model.Kind = trial ? PlanStripKind.V2 : PlanStripKind.V1;
+                model.Kind = trial ? PlanStripKind.X2 : PlanStripKind.X1;
                 model.Title = title;
                 model.Subtitle = trial ? PlanStripTexts.TrialTrafficOut(resetAt) : PlanStripTexts.TrafficOut(resetAt);
                 model.Fraction = 0.0;

@@ -31,14 +31,14 @@ namespace Sylevik.Core
         }
 
         /// <summary>
-        /// Sources that say something about the tunnel itself. A resume or a network change is
-        /// tracked on its own, and a TCP failure of the health check is the node's.
+        /// Sources that say something about the tunnel itself, a resume with the session attached
+        /// among them. A network change is tracked on its own, and a TCP failure of the health
+        /// check is the node's.
         /// </summary>
         public static bool IsSuspect(TunSuspectSource source)
         {
             switch (source)
             {
-                case TunSuspectSource.PowerResume:
                 case TunSuspectSource.NetworkChanged:
                 case TunSuspectSource.HealthCheckTcp:
                     return false;
