@@ -39,7 +39,7 @@ namespace Sylevik.App
                         int sent = AppLogStream.PublishManual(tail, new global::System.Action<string>(telemetry.TrackManualLog));
                         // Flush right after publishing so the lines are sent before the job
                         // reports success.
-                        telemetry.Flush();
+                        telemetry.FlushBlocking(3000);
                         AppLog.Write("manual_logs_sent lines=" + sent.ToString(CultureInfo.InvariantCulture) +
                             " of=" + tail.Count.ToString(CultureInfo.InvariantCulture));
                         outcome = ChatActionOutcome.Done(kind, "app_logs");

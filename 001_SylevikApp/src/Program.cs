@@ -185,7 +185,7 @@ namespace Sylevik.App
             {
                 // The flush runs on the thread pool and is awaited for at most FlushWaitMs (4 s).
                 // Unsent events are left behind when the process exits.
-                System.Threading.Tasks.Task.Run(delegate { _telemetry.Flush(); })
+                System.Threading.Tasks.Task.Run(delegate { _telemetry.FlushBlocking(FlushWaitMs); })
                     .Wait(FlushWaitMs);
             }
             catch (Exception) { }
