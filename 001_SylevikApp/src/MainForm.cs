@@ -560,19 +560,8 @@ namespace Sylevik.App
                     + "Включите их и нажмите кнопку снова."));
                 return;
             }
-            // Sending runs on the thread pool. The chat is always answered Done, with the text
-            // telling success from failure, and an exception counts as not queued.
-            ThreadPool.QueueUserWorkItem(delegate
-            {
-                bool queued;
-                try { queued = telemetry.SendDiagnostics("chat_" + ChatActions.KindSlug(kind)); }
-                catch (Exception) { queued = false; }
-                string body = queued
-                    ? "Сообщение отправили. Напишем сюда, если в нём понадобятся подробности."
-                    : "Не получилось сохранить сообщение. Попробуйте ещё раз чуть позже.";
-                OnUi(delegate { FinishChatAction(request,
-                    ChatActionOutcome.Done(kind, body)); });
-            });
+            // The job reads the log tail and publishes it on the thread pool, then answers the chat.
+            ThreadPool.QueueUserWorkItem(new LogPublishJob { request = request, kind = kind, telemetry = telemetry, owner = this }.Run);
         }
         private void FinishChatAction(ChatActionRequest request, ChatActionOutcome outcome)
         {

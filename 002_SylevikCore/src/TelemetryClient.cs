@@ -338,35 +338,6 @@ namespace Sylevik.Core
             });
         }
 
-        /// <summary>
-        /// Queues a diagnostics report the user asked for and pushes it out; true when it is
-        /// stored in the outbox (so it survives a failed upload).
-        /// </summary>
-        public bool SendDiagnostics(string reason)
-        {
-            if (!Enabled || _disposed) return false;
-            TelemetryStoredEvent ev = new TelemetryStoredEvent(TelemetryEventTypes.AppLog, "info",
-                "diagnostics " + (reason ?? "manual"),
-                new Dictionary<string, string> { { "manual", "1" }, { "reason", reason ?? "manual" }, { "status", DiagnosticsStatus } })
-            {
-                DropClass = TelemetryDropClass.Critical,
-            };
-            Enqueue(ev, true);
-            Persist();
-            bool stored;
-            lock (_sync)
-            {
-                stored = false;
-                if (_outbox != null && !_suspended)
-                {
-                    try { stored = _outbox.Load().Any(e => e.Id == ev.Id); }
-                    catch (Exception) { stored = false; }
-                }
-            }
-            Flush();
-            return stored;
-        }
-
         public void Dispose()
         {
             if (_disposed) return;
