@@ -21,7 +21,10 @@ namespace Sylevik.App
         private readonly TextBox _text;
         private readonly FlatButton _copy;
         private readonly FlatButton _refresh;
+        private readonly FlatButton _send;
         private readonly Panel _actions;
+
+        public event EventHandler SendLogRequested;
 
         public LogsForm()
         {
@@ -50,9 +53,12 @@ namespace Sylevik.App
             _actions = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = Brand.Bg, Padding = new Padding(16, 10, 16, 10) };
             _refresh = new FlatButton { Kind = FlatButtonKind.Tonal, Text = "Обновить", Dock = DockStyle.Right, Width = 120 };
             _copy = new FlatButton { Kind = FlatButtonKind.Primary, Text = "Скопировать", Dock = DockStyle.Left, Width = 160 };
+            _send = new FlatButton { Kind = FlatButtonKind.Tonal, Text = "Отправить в поддержку", Dock = DockStyle.Right, Width = 200 };
             _refresh.Click += delegate { LoadLog(); };
             _copy.Click += delegate { CopyLog(); };
+            _send.Click += delegate { if (SendLogRequested != null) SendLogRequested(this, EventArgs.Empty); };
             _actions.Controls.Add(_copy);
+            _actions.Controls.Add(_send);
             _actions.Controls.Add(_refresh);
 
             TitleBar title = new TitleBar { Text = "Журнал", ShowMinimize = false, TitleMode = SectionTitleMode.Centered };

@@ -233,6 +233,7 @@ namespace Sylevik.App
             }
             LogsForm form = new LogsForm();
             _logsForm = form;
+            form.SendLogRequested += delegate { SendLogFromLogsSection(); };
             // Leaving the screen releases the single reference to the form.
             AttachSection(form, delegate
             {
@@ -292,6 +293,7 @@ namespace Sylevik.App
             }
             LogsForm form = new LogsForm();
             _logsForm = form;
+            form.SendLogRequested += delegate { SendLogFromLogsSection(); };
             form.FormClosed += delegate
             {
                 if (ReferenceEquals(_logsForm, form))
