@@ -1,8 +1,8 @@
 // Stand-in for Sylevik's VPN nodes: one TCP listener on 127.0.0.1 per served location, speaking
 // plain VLESS over TCP. The TLS/REALITY layer of the real nodes is not emulated. A node accepts
-// only the UUID of an active subscription, then connects the requested destination only where it
-// is on this machine (127.0.0.0/8, localhost or one of the stand-in's host names); anything else
-// is refused.
+// only the UUID of an active subscription within its traffic limit, then connects the requested
+// destination only where it is on this machine (127.0.0.0/8, localhost or one of the stand-in's
+// host names); anything else is refused. It counts the bytes it relays for the account.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -54,9 +54,10 @@ public sealed class Nodes
                 string host = type == 1 ? new IPAddress(ReadExact(s, 4)).ToString()
                     : type == 3 ? new IPAddress(ReadExact(s, 16)).ToString()
                     : Encoding.ASCII.GetString(ReadExact(s, s.ReadByte()));
-                if (!_state.ActiveUuid(uuid))
+                var account = _state.ActiveUuid(uuid);
+                if (account == null)
                 {
-                    Console.WriteLine($"[node {location.Code}] refused: {uuid} has no active subscription");
+                    Console.WriteLine($"[node {location.Code}] refused: {uuid} has no active subscription or no traffic left");
                     return;
                 }
                 if (command != 1 || !IsLocal(host))
@@ -67,9 +68,9 @@ public sealed class Nodes
                 var upstream = new TcpClient(IsLocalName(host) ? "127.0.0.1" : host, port).Client;
                 Console.WriteLine($"[node {location.Code}] {uuid} -> {host}:{port}");
                 s.Write(new byte[] { 0, 0 }, 0, 2);
-                var back = new Thread(() => Copy(upstream, client)) { IsBackground = true };
+                var back = new Thread(() => Copy(upstream, client, n => _state.Count(account, n, false))) { IsBackground = true };
                 back.Start();
-                Copy(client, upstream);
+                Copy(client, upstream, n => _state.Count(account, n, true));
                 back.Join();
                 upstream.Close();
             }
@@ -85,13 +86,17 @@ public sealed class Nodes
         return IPAddress.TryParse(host, out var ip) && (IPAddress.IsLoopback(ip) || ip.GetAddressBytes()[0] == 127);
     }
 
-    private static void Copy(Socket from, Socket to)
+    private static void Copy(Socket from, Socket to, Action<int> count)
     {
         var buffer = new byte[16384];
         try
         {
             int n;
-            while ((n = from.Receive(buffer)) > 0) to.Send(buffer, 0, n, SocketFlags.None);
+            while ((n = from.Receive(buffer)) > 0)
+            {
+                to.Send(buffer, 0, n, SocketFlags.None);
+                count(n);
+            }
             to.Shutdown(SocketShutdown.Send);
         }
         catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException) { }

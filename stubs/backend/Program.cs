@@ -9,9 +9,15 @@
 // unless a test's own call marks it paid (POST /stand-in/payments/{id}/succeed); support answers
 // only on a test's own call (POST /stand-in/chat/{accountId}/reply), and so do a broadcast and a
 // service notice (POST /stand-in/broadcasts, /stand-in/service-notices: one heartbeat element).
+// What only the operator decides is also set by a test's own call: an offer (POST /stand-in/offer,
+// /stand-in/offer/retention), a promo slide (POST /stand-in/promos) and an account's traffic limit
+// (POST /stand-in/accounts/{accountId}/traffic). The nodes count each account's traffic.
 // E-mail codes are written to the console, as the mail service would send them. It contacts
 // nothing outside this machine. The VPN nodes are in Nodes.cs.
 using System.Collections.Concurrent;
+using System.Globalization;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -63,6 +69,15 @@ public sealed class Account
     public DateTime? ExpireAt;
     public bool IsTrial, AutoRenew, HasEmail, QuestStarted;
     public int DeviceLimit = 1, SubRev = 1, CodeAttempts = 3, ChatReadId;
+    // Traffic of the current period: the plan's gigabytes (decimal, 10^9 bytes) plus top-ups.
+    public long UpBytes, DownBytes;
+    public int? TrafficGb;
+    public int TopupGb;
+    public DateTime? TrafficResetAt;
+    // Offers: this account's pay token per campaign, the public campaigns it claimed, paid uses.
+    public readonly Dictionary<string, string> OfferTokens = new Dictionary<string, string>();
+    public readonly HashSet<string> ClaimedOffers = new HashSet<string>();
+    public readonly Dictionary<string, int> OfferUses = new Dictionary<string, int>();
     public readonly HashSet<string> Devices = new HashSet<string>();
     public readonly List<JsonObject> Chat = new List<JsonObject>();
     public readonly List<string> Payments = new List<string>();
@@ -72,12 +87,41 @@ public sealed class Account
     public int QuestAttempt;
 
     public bool Active => (Status == "active" || Status == "trial") && ExpireAt > DateTime.UtcNow;
+
+    public int? LimitGb => TrafficGb.HasValue ? TrafficGb + TopupGb : null;
+
+    public bool OverLimit => LimitGb.HasValue && UpBytes + DownBytes >= LimitGb.Value * 1000000000L;
+
+    // A new period starts at the reset date: the count and the top-ups start again.
+    public void RollTraffic()
+    {
+        while (TrafficResetAt <= DateTime.UtcNow)
+        {
+            UpBytes = DownBytes = 0; TopupGb = 0;
+            TrafficResetAt = TrafficResetAt.Value.AddMonths(1);
+        }
+    }
+
+    public void StartTraffic(int? gb, DateTime resetAt)
+    {
+        UpBytes = DownBytes = 0; TopupGb = 0; TrafficGb = gb; TrafficResetAt = resetAt;
+    }
+}
+
+// An offer published by a test's own call: the body as given ("offer" in the shape of API.md
+// without tokens and prices, "policy", and "accountId" to address one account only; a retention
+// offer has "acceptLabel", "declineLabel", "autoRenew"). Its public claim token is made here.
+public sealed class Campaign
+{
+    public JsonObject Body;
+    public string ClaimToken = State.NewToken();
+    public string Id => Body["offer"]?["campaignId"]?.ToString();
 }
 
 public sealed class Payment
 {
-    public string Id, AccountId, PlanCode, PlanTitle, Kind = "subscription", Status = "pending";
-    public int AmountRub;
+    public string Id, AccountId, PlanCode, PlanTitle, Kind = "subscription", Status = "pending", OfferCampaign;
+    public int AmountRub, DiscountRub;
     public bool AutoRenew;
     public DateTime CreatedAt = DateTime.UtcNow;
     public DateTime? PaidAt, OpenedAt;
@@ -93,12 +137,17 @@ public sealed class State
         new Location { Code = "fi", NameRu = "Финляндия", CityRu = "Хельсинки" },
     };
 
-    public static readonly (string Code, string Title, string PlanCode, string Period, int Months, int Devices, int Price)[] Plans =
+    public static readonly (string Code, string Title, string PlanCode, string Period, int Months, int Devices, int Price, int Gb)[] Plans =
     {
-        ("personal_1m", "Личная", "personal", "1m", 1, 3, 300),
-        ("personal_12m", "Личная", "personal", "12m", 12, 3, 2900),
-        ("family_1m", "Семейная", "family", "1m", 1, 5, 450),
+        ("personal_1m", "Личная", "personal", "1m", 1, 3, 300, 500),
+        ("personal_12m", "Личная", "personal", "12m", 12, 3, 2900, 500),
+        ("family_1m", "Семейная", "family", "1m", 1, 5, 450, 1000),
     };
+
+    public static readonly (string Code, string Title, int Gb, int Price)[] Topups = { ("traffic_10", "10 ГБ", 10, 150) };
+
+    // The trial's gigabytes, for the whole trial.
+    public const int TrialGb = 10;
 
     public readonly object Lock = new object();
     public readonly Dictionary<string, Account> ByToken = new Dictionary<string, Account>();
@@ -114,6 +163,10 @@ public sealed class State
     public int NextId = 100, NextMessageId = 1;
     // Broadcasts and service notices published by a test's own call; every heartbeat carries them.
     public readonly JsonArray Broadcasts = new JsonArray(), ServiceNotices = new JsonArray();
+    // Offers and promo slides published by a test's own call.
+    public Campaign Offer, RetentionOffer;
+    public readonly JsonArray PromoSlides = new JsonArray();
+    public int PromoRev = 1;
 
     public string NewId(string prefix) { lock (Lock) return prefix + (NextId++); }
 
@@ -144,10 +197,30 @@ public sealed class State
         }
     }
 
-    // True when the UUID belongs to an account whose subscription is active now.
-    public bool ActiveUuid(Guid id)
+    // The account of the UUID when its subscription is active now and within its traffic.
+    public Account ActiveUuid(Guid id)
     {
-        lock (Lock) return ById.Values.Any(a => a.Uuid == id && a.Active);
+        lock (Lock)
+        {
+            var a = ById.Values.FirstOrDefault(x => x.Uuid == id && x.Active);
+            a?.RollTraffic();
+            return a == null || a.OverLimit ? null : a;
+        }
+    }
+
+    // Bytes a node relayed for the account; crossing the limit changes the account.
+    public void Count(Account a, int bytes, bool up)
+    {
+        lock (Lock)
+        {
+            bool over = a.OverLimit;
+            if (up) a.UpBytes += bytes; else a.DownBytes += bytes;
+            if (!over && a.OverLimit)
+            {
+                a.SubRev++;
+                Console.WriteLine($"[traffic] account {a.Id} used its {a.LimitGb} GB");
+            }
+        }
     }
 }
 
@@ -235,6 +308,7 @@ public sealed class Api
     private JsonObject AccountJson(Account a, string token, JsonObject trial = null)
     {
         int daysLeft = a.ExpireAt.HasValue ? Math.Max(0, (int)Math.Ceiling((a.ExpireAt.Value - DateTime.UtcNow).TotalDays)) : 0;
+        a.RollTraffic();
         string status = a.Active ? a.Status : "expired";
         var o = new JsonObject
         {
@@ -250,6 +324,9 @@ public sealed class Api
             // The account names its plan family ("personal", "family"), as /plans does in planCode.
             ["planCode"] = State.Plans.FirstOrDefault(x => x.Code == a.PlanCode).PlanCode,
             ["isTrial"] = a.IsTrial && a.Active,
+            ["trafficUsedBytes"] = a.UpBytes + a.DownBytes,
+            ["trafficLimitGb"] = a.LimitGb,
+            ["trafficResetAt"] = Iso(a.TrafficResetAt),
             ["supportCode"] = a.SupportCode,
             ["hasEmail"] = a.HasEmail,
             ["subRev"] = a.SubRev,
@@ -277,6 +354,9 @@ public sealed class Api
         if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "chat" && seg[3] == "reply" && method == "POST") return SupportReply(seg[2], Body(body));
         if (seg.Length == 2 && seg[0] == "stand-in" && seg[1] == "broadcasts" && method == "POST") { lock (_s.Lock) _s.Broadcasts.Add(Body(body)); return Empty(204); }
         if (seg.Length == 2 && seg[0] == "stand-in" && seg[1] == "service-notices" && method == "POST") { lock (_s.Lock) _s.ServiceNotices.Add(Body(body)); return Empty(204); }
+        if (seg.Length >= 2 && seg[0] == "stand-in" && seg[1] == "offer" && method == "POST") return PublishOffer(Body(body), seg.Length == 3 && seg[2] == "retention");
+        if (seg.Length == 2 && seg[0] == "stand-in" && seg[1] == "promos" && method == "POST") { lock (_s.Lock) { _s.PromoSlides.Add(Body(body)); _s.PromoRev++; } return Empty(204); }
+        if (seg.Length == 4 && seg[0] == "stand-in" && seg[1] == "accounts" && seg[3] == "traffic" && method == "POST") return SetTraffic(seg[2], Body(body));
         if (seg.Length < 2 || seg[0] != "app" || seg[1] != "v1") return Error(404, "not_found", path);
         string bearer = ctx.Request.Headers["Authorization"].ToString();
         lock (_s.Lock)
@@ -297,9 +377,9 @@ public sealed class Api
             case "POST reset-link": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) { a.SubToken = State.NewToken(); a.SubRev++; return Json(new JsonObject { ["subUrl"] = "https://subscription.example/s/" + a.SubToken }); } }
             case "GET update/manifest":
             {
-                // A release is published only when SYLEVIK_STANDIN_UPDATE_VERSION names one; its one
-                // blob is the installer stand-in (stubs/installer), or SYLEVIK_STANDIN_UPDATE_FILE.
-                string version = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_VERSION");
+                // The published release (ReleaseVersion); its one blob is the installer stand-in
+                // (stubs/installer), or SYLEVIK_STANDIN_UPDATE_FILE.
+                string version = ReleaseVersion();
                 byte[] blob = UpdateBlob();
                 if (string.IsNullOrEmpty(version) || blob == null) return Empty(204);
                 string sha = Convert.ToHexString(SHA256.HashData(blob)).ToLowerInvariant();
@@ -320,12 +400,12 @@ public sealed class Api
             case "GET plans": return Json(PlansJson());
             case "POST pay": case "POST topup": return Pay(ctx, json, rest == "topup");
             case "GET plan-change": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) return Json(PlanChange(a, q["plan"])); }
-            case "POST offer/retention": return Json(new JsonObject { ["available"] = false, ["reason"] = "no_offer", ["offer"] = null });
-            case "GET offer": { if (Bearer(ctx) == null) return Unauthorized(); return Json(new JsonObject { ["offer"] = null }); }
-            case "GET offer/public": return Tagged(ctx, new JsonObject { ["offer"] = null });
-            case "POST offer/claim": return Error(422, "claim_invalid", "no such claim");
+            case "POST offer/retention": return Retention(ctx);
+            case "GET offer": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) return Json(new JsonObject { ["offer"] = OfferFor(_s.Offer, a), ["policy"] = _s.Offer?.Body["policy"]?.DeepClone() }); }
+            case "GET offer/public": lock (_s.Lock) return Tagged(ctx, new JsonObject { ["offer"] = OfferFor(_s.Offer, null), ["policy"] = _s.Offer?.Body["policy"]?.DeepClone() });
+            case "POST offer/claim": return Claim(ctx, json);
             case "POST autorenew": { var a = Bearer(ctx); if (a == null) return Unauthorized(); lock (_s.Lock) a.AutoRenew = json["enabled"]?.GetValue<bool>() ?? false; return Json(new JsonObject { ["autoRenew"] = a.AutoRenew }); }
-            case "GET topups": return Json(new JsonObject { ["topups"] = new JsonArray(new JsonObject { ["code"] = "traffic_10", ["title"] = "10 ГБ", ["gb"] = 10, ["priceRub"] = 150 }) });
+            case "GET topups": return Json(new JsonObject { ["topups"] = new JsonArray(State.Topups.Select(t => (JsonNode)new JsonObject { ["code"] = t.Code, ["title"] = t.Title, ["gb"] = t.Gb, ["priceRub"] = t.Price }).ToArray()) });
             case "GET billing":
             {
                 var a = Bearer(ctx); if (a == null) return Unauthorized();
@@ -409,6 +489,25 @@ public sealed class Api
     private string DeviceName(string hwid) =>
         _s.TokenDevice.Values.Where(x => x.Hwid == hwid && !string.IsNullOrEmpty(x.Name)).Select(x => x.Name).LastOrDefault() ?? "Компьютер";
 
+    // The published release: SYLEVIK_STANDIN_UPDATE_VERSION, else the version of the Sylevik.exe
+    // built beside this stand-in (its AppSettings.AppVersion), so that a check finds it current.
+    private static string ReleaseVersion()
+    {
+        string version = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_VERSION");
+        string exe = Path.Combine(AppContext.BaseDirectory, "../../../../../001_SylevikApp/bin/Debug/net48/Sylevik.exe");
+        if (!string.IsNullOrEmpty(version) || !File.Exists(exe)) return string.IsNullOrEmpty(version) ? null : version;
+        using var pe = new PEReader(File.OpenRead(exe));
+        var md = pe.GetMetadataReader();
+        foreach (var handle in md.FieldDefinitions)
+        {
+            var field = md.GetFieldDefinition(handle);
+            if (md.GetString(field.Name) != "AppVersion" || md.GetString(md.GetTypeDefinition(field.GetDeclaringType()).Name) != "AppSettings") continue;
+            var blob = md.GetBlobReader(md.GetConstant(field.GetDefaultValue()).Value);
+            return blob.ReadUTF16(blob.Length);
+        }
+        return null;
+    }
+
     private static byte[] UpdateBlob()
     {
         string file = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_FILE")
@@ -456,6 +555,7 @@ public sealed class Api
                 _s.TrialByDevice[hwid] = a;
                 a.Status = "trial"; a.IsTrial = true; a.ExpireAt = DateTime.UtcNow.AddDays(3);
                 a.PlanTitle = "Пробный период"; a.DeviceLimit = 1; a.SubRev++;
+                a.StartTraffic(State.TrialGb, a.ExpireAt.Value);
                 trial = new JsonObject { ["granted"] = true, ["reason"] = null };
             }
             else trial = new JsonObject { ["granted"] = false, ["reason"] = "already_used" };
@@ -570,12 +670,14 @@ public sealed class Api
             if (!string.IsNullOrEmpty(hwid)) a.Devices.Add(hwid);
             var r = Text("");
             r.Headers["profile-title"] = "Sylevik";
-            r.Headers["subscription-userinfo"] = "upload=0; download=0; total=0; expire=" + (a.ExpireAt.HasValue ? new DateTimeOffset(a.ExpireAt.Value).ToUnixTimeSeconds() : 0);
-            if (!a.Active)
+            a.RollTraffic();
+            // total=0 is no limit.
+            r.Headers["subscription-userinfo"] = $"upload={a.UpBytes}; download={a.DownBytes}; total={(a.LimitGb ?? 0) * 1000000000L}; expire=" + (a.ExpireAt.HasValue ? new DateTimeOffset(a.ExpireAt.Value).ToUnixTimeSeconds() : 0);
+            if (!a.Active || a.OverLimit)
             {
                 // A stub: 200 without links, and the state says why.
-                r.Headers["x-sub-state"] = "expired";
-                r.Headers["announce"] = "base64:" + Convert.ToBase64String(Encoding.UTF8.GetBytes("Подписка закончилась")); // header values are ASCII
+                r.Headers["x-sub-state"] = a.Active ? "limited" : "expired";
+                r.Headers["announce"] = "base64:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(a.Active ? "Трафик закончился" : "Подписка закончилась")); // header values are ASCII
                 return r;
             }
             if (a.Devices.Count > a.DeviceLimit && a.Devices.Count > 1)
@@ -623,7 +725,7 @@ public sealed class Api
     {
         var list = new JsonArray();
         foreach (var p in State.Plans)
-            list.Add(new JsonObject { ["code"] = p.Code, ["title"] = p.Title, ["planCode"] = p.PlanCode, ["periodCode"] = p.Period, ["subtitle"] = "", ["deviceLimit"] = p.Devices, ["trafficGb"] = null, ["months"] = p.Months, ["priceRub"] = p.Price, ["autoRenewAvailable"] = true });
+            list.Add(new JsonObject { ["code"] = p.Code, ["title"] = p.Title, ["planCode"] = p.PlanCode, ["periodCode"] = p.Period, ["subtitle"] = "", ["deviceLimit"] = p.Devices, ["trafficGb"] = p.Gb, ["months"] = p.Months, ["priceRub"] = p.Price, ["autoRenewAvailable"] = true });
         return list;
     }
 
@@ -634,8 +736,9 @@ public sealed class Api
         int price; string title;
         if (topup)
         {
-            if (code != "traffic_10") return Error(400, "plan_not_found", "no such top-up");
-            price = 150; title = "10 ГБ";
+            var pack = State.Topups.FirstOrDefault(t => t.Code == code);
+            if (pack.Code == null) return Error(400, "plan_not_found", "no such top-up");
+            price = pack.Price; title = pack.Title;
         }
         else
         {
@@ -646,16 +749,115 @@ public sealed class Api
         if (json["useSavedMethod"]?.GetValue<bool>() == true && a.Cards.Count == 0) return Error(409, "no_saved_method", "no saved card");
         lock (_s.Lock)
         {
-            // A pending payment for the same plan is handed out again rather than doubled.
-            var pending = _s.Payments.Values.FirstOrDefault(p => p.AccountId == a.Id && p.PlanCode == code && p.Status == "pending");
+            // With an offer's pay token the price is the offer's, while the offer is this account's.
+            string offerToken = Str(json, "offerToken");
+            Campaign campaign = null;
+            int full = price;
+            if (offerToken != null && !topup)
+            {
+                campaign = new[] { _s.Offer, _s.RetentionOffer }.FirstOrDefault(c => c != null && a.OfferTokens.GetValueOrDefault(c.Id) == offerToken);
+                var row = OfferFor(campaign, a)?["target"]["periods"].AsArray().FirstOrDefault(x => (string)x["planCode"] == code);
+                string refusal = campaign == null ? (a.OfferTokens.ContainsValue(offerToken) ? "offer_revoked" : "offer_invalid") : OfferRefusal(campaign, a) ?? (row == null ? "offer_invalid" : null);
+                if (refusal != null) return Error(422, refusal, "the offer does not give this price", new JsonObject { ["fullRub"] = full });
+                price = (int)row["offerRub"];
+            }
+            // A pending payment for the same plan and price is handed out again rather than doubled.
+            var pending = _s.Payments.Values.FirstOrDefault(p => p.AccountId == a.Id && p.PlanCode == code && p.OfferCampaign == campaign?.Id && p.Status == "pending");
             bool reused = pending != null;
-            var pay = pending ?? new Payment { Id = _s.NewId("p"), AccountId = a.Id, PlanCode = code, PlanTitle = title, AmountRub = price, Kind = topup ? "traffic_topup" : (string)PlanChange(a, State.Plans.First(x => x.Code == code).PlanCode)["kind"] == "same" ? "manual_renewal" : "subscription", AutoRenew = json["autoRenew"]?.GetValue<bool>() ?? false };
+            var pay = pending ?? new Payment { Id = _s.NewId("p"), AccountId = a.Id, PlanCode = code, PlanTitle = title, AmountRub = price, DiscountRub = full - price, OfferCampaign = campaign?.Id, Kind = topup ? "traffic_topup" : (string)PlanChange(a, State.Plans.First(x => x.Code == code).PlanCode)["kind"] == "same" ? "manual_renewal" : "subscription", AutoRenew = json["autoRenew"]?.GetValue<bool>() ?? false };
             _s.Payments[pay.Id] = pay;
             if (!reused) a.Payments.Add(pay.Id);
-            var answer = new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = price };
+            var answer = new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = full };
             var change = topup ? null : PlanChange(a, State.Plans.First(x => x.Code == code).PlanCode);
             if (change != null && ((string)change["kind"] == "upgrade" || (string)change["kind"] == "downgrade")) answer["planChange"] = change;
             return Json(answer);
+        }
+    }
+
+    // The test's own call: the operator publishes an offer, or withdraws it with "offer":null.
+    private Result PublishOffer(JsonObject json, bool retention)
+    {
+        var c = json["offer"] is JsonObject ? new Campaign { Body = json } : null;
+        if (c != null && (c.Id == null || Str((JsonObject)json["offer"], "title") == null || OfferRefusal(c, null) == "offer_invalid"))
+            return Error(400, "bad_offer", "an offer needs campaignId, title and a target.planCode of /plans");
+        lock (_s.Lock)
+            if (retention) _s.RetentionOffer = c;
+            else _s.Offer = c;
+        return Empty(204);
+    }
+
+    // Why the campaign gives the account (null: the public showcase) no price now, as /pay names
+    // it; null when it does. A campaign for one account also reaches an account that claimed it.
+    private static string OfferRefusal(Campaign c, Account a)
+    {
+        var offer = c.Body["offer"];
+        if (!State.Plans.Any(p => p.Code == offer["target"]?["planCode"]?.ToString())) return "offer_invalid";
+        if (DateTime.TryParse(offer["validUntil"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var until) && until <= DateTime.UtcNow) return "offer_expired";
+        string only = c.Body["accountId"]?.ToString();
+        if (only != null && (a == null || (a.Id != only && !a.ClaimedOffers.Contains(c.Id)))) return "offer_unavailable";
+        if (a != null && a.OfferUses.GetValueOrDefault(c.Id) >= ((int?)offer["usesAllowed"] ?? 1)) return "offer_unavailable";
+        return null;
+    }
+
+    // The offer as the account (null: the public showcase, with its claim token) sees it, priced
+    // for every period of the target's plan family; null when there is none (call under _s.Lock).
+    private static JsonObject OfferFor(Campaign c, Account a)
+    {
+        if (c == null || OfferRefusal(c, a) != null) return null;
+        var o = (JsonObject)c.Body["offer"].DeepClone();
+        var target = State.Plans.First(p => p.Code == o["target"]["planCode"].ToString());
+        int discount = (int?)o["discountPercent"] ?? 0, allowed = (int?)o["usesAllowed"] ?? 1;
+        var periods = new JsonArray();
+        foreach (var p in State.Plans.Where(p => p.PlanCode == target.PlanCode))
+            periods.Add(new JsonObject { ["periodCode"] = p.Period, ["planCode"] = p.Code, ["planTitle"] = p.Title, ["fullRub"] = p.Price, ["offerRub"] = p.Price * (100 - discount) / 100 });
+        o["target"] = new JsonObject { ["planCode"] = target.Code, ["planTitle"] = target.Title, ["periods"] = periods };
+        o["usesAllowed"] = allowed;
+        o["usesLeft"] = allowed - (a == null ? 0 : a.OfferUses.GetValueOrDefault(c.Id));
+        if (a == null) o["claimToken"] = c.ClaimToken;
+        else o["offerToken"] = a.OfferTokens.TryGetValue(c.Id, out var token) ? token : a.OfferTokens[c.Id] = State.NewToken();
+        return o;
+    }
+
+    // A public offer's claim token binds the campaign to the session's account.
+    private Result Claim(HttpContext ctx, JsonObject json)
+    {
+        var a = Bearer(ctx); if (a == null) return Unauthorized();
+        lock (_s.Lock)
+        {
+            var c = _s.Offer;
+            if (c == null || c.ClaimToken != Str(json, "claimToken")) return Error(422, "claim_invalid", "no such claim");
+            string refusal = OfferRefusal(c, null);
+            if (refusal == "offer_expired") return Error(410, "claim_expired", "the offer has ended");
+            if (refusal != null || OfferRefusal(c, a) != null) return Error(409, "claim_not_eligible", "the offer is not for this account");
+            a.ClaimedOffers.Add(c.Id);
+            return Json(new JsonObject { ["campaignId"] = c.Id });
+        }
+    }
+
+    private Result Retention(HttpContext ctx)
+    {
+        var a = Bearer(ctx);
+        lock (_s.Lock)
+        {
+            var offer = a == null ? null : OfferFor(_s.RetentionOffer, a);
+            if (offer == null) return Json(new JsonObject { ["available"] = false, ["reason"] = a == null ? "no_account" : "no_offer", ["offer"] = null });
+            var b = _s.RetentionOffer.Body;
+            return Json(new JsonObject { ["available"] = true, ["reason"] = null, ["acceptLabel"] = b["acceptLabel"]?.DeepClone(), ["declineLabel"] = b["declineLabel"]?.DeepClone(), ["autoRenew"] = b["autoRenew"]?.DeepClone() ?? false, ["offer"] = offer });
+        }
+    }
+
+    // The test's own call: the operator sets the account's gigabytes for this period (top-ups
+    // start again; "limitGb":null is no limit).
+    private Result SetTraffic(string accountId, JsonObject json)
+    {
+        lock (_s.Lock)
+        {
+            if (!_s.ById.TryGetValue(accountId, out var a)) return Error(404, "not_found", "no such account");
+            a.RollTraffic();
+            a.TrafficGb = (int?)json["limitGb"]; a.TopupGb = 0;
+            a.TrafficResetAt ??= DateTime.UtcNow.AddMonths(1);
+            a.SubRev++;
+            return Json(new JsonObject { ["trafficUsedBytes"] = a.UpBytes + a.DownBytes, ["trafficLimitGb"] = a.LimitGb, ["trafficResetAt"] = Iso(a.TrafficResetAt) });
         }
     }
 
@@ -679,9 +881,14 @@ public sealed class Api
             p.Status = "succeeded"; p.PaidAt = DateTime.UtcNow;
             var a = _s.ById[p.AccountId];
             var plan = State.Plans.FirstOrDefault(x => x.Code == p.PlanCode);
+            if (p.OfferCampaign != null) a.OfferUses[p.OfferCampaign] = a.OfferUses.GetValueOrDefault(p.OfferCampaign) + 1;
+            a.TopupGb += State.Topups.FirstOrDefault(t => t.Code == p.PlanCode).Gb;
             if (plan.Code != null)
             {
                 var change = PlanChange(a, plan.PlanCode);
+                // A renewal keeps the traffic period; a new plan starts one with its gigabytes.
+                if ((string)change["kind"] == "same") a.TrafficGb = plan.Gb;
+                else a.StartTraffic(plan.Gb, DateTime.UtcNow.AddMonths(1));
                 DateTime from = a.Active && !a.IsTrial ? a.ExpireAt.Value : DateTime.UtcNow;
                 if ((string)change["kind"] is "upgrade" or "downgrade") from = DateTime.UtcNow.AddDays((int)change["convertedDays"]);
                 if (p.AutoRenew && a.Cards.Count == 0)
@@ -717,7 +924,7 @@ public sealed class Api
             foreach (var id in Enumerable.Reverse(a.Payments).Skip(start).Take(10))
             {
                 var p = _s.Payments[id];
-                list.Add(new JsonObject { ["id"] = p.Id, ["kind"] = p.Kind, ["status"] = p.Status, ["planTitle"] = p.PlanTitle, ["amountRub"] = p.AmountRub, ["discountRub"] = 0, ["refundedAmountRub"] = 0, ["refundPending"] = false, ["createdAt"] = Iso(p.CreatedAt), ["paidAt"] = Iso(p.PaidAt), ["periodCode"] = p.PlanCode?.Split('_').Last() });
+                list.Add(new JsonObject { ["id"] = p.Id, ["kind"] = p.Kind, ["status"] = p.Status, ["planTitle"] = p.PlanTitle, ["amountRub"] = p.AmountRub, ["discountRub"] = p.DiscountRub, ["refundedAmountRub"] = 0, ["refundPending"] = false, ["createdAt"] = Iso(p.CreatedAt), ["paidAt"] = Iso(p.PaidAt), ["periodCode"] = p.PlanCode?.Split('_').Last() });
             }
         }
         bool more = start + 10 < total;
@@ -814,9 +1021,14 @@ public sealed class Api
         }
         int unread;
         int? lastSupportId;
-        JsonNode broadcasts, serviceNotices;
+        JsonNode broadcasts, serviceNotices, offerId;
+        bool trialOffer;
+        string hwid = Hwid(ctx), version = ReleaseVersion();
         lock (_s.Lock)
         {
+            offerId = a == null ? null : OfferFor(_s.Offer, a)?["campaignId"]?.DeepClone();
+            // The trial is on offer while this device has not had it.
+            trialOffer = hwid.Length > 0 && !_s.TrialByDevice.ContainsKey(hwid);
             var answers = a == null ? new List<int>() : a.Chat.Where(m => (string)m["author"] == "support").Select(m => (int)m["id"]).ToList();
             unread = answers.Count(id => id > a.ChatReadId);
             lastSupportId = answers.Count == 0 ? null : answers.Max();
@@ -824,15 +1036,15 @@ public sealed class Api
         }
         var o = new JsonObject
         {
-            ["questRev"] = 1, ["bypassRev"] = "2026-12-01a", ["ipRangesRev"] = "r-2026-12-01", ["offerId"] = null,
-            ["trialOffer"] = false, ["debugLog"] = false,
-            // The release the manifest publishes, if any (SYLEVIK_STANDIN_UPDATE_VERSION).
-            ["update"] = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_VERSION")) ? null : new JsonObject
+            ["questRev"] = 1, ["bypassRev"] = "2026-12-01a", ["ipRangesRev"] = "r-2026-12-01", ["offerId"] = offerId,
+            ["trialOffer"] = trialOffer, ["debugLog"] = false,
+            // The release the manifest publishes.
+            ["update"] = version == null ? null : new JsonObject
             {
-                ["version"] = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_VERSION"),
+                ["version"] = version,
                 ["mandatory"] = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_MANDATORY") == "1",
             },
-            ["notices"] = new JsonObject { ["supportUnread"] = unread, ["supportLastMessageId"] = lastSupportId, ["offerPending"] = false, ["offerCampaignId"] = null },
+            ["notices"] = new JsonObject { ["supportUnread"] = unread, ["supportLastMessageId"] = lastSupportId, ["offerPending"] = offerId != null, ["offerCampaignId"] = offerId?.DeepClone() },
             ["serviceNotices"] = serviceNotices, ["broadcasts"] = broadcasts,
             ["supportGate"] = new JsonObject { ["blocked"] = false, ["allowRead"] = true, ["title"] = null, ["message"] = null, ["until"] = null, ["rev"] = 1 },
             ["nextS"] = 60,
@@ -904,16 +1116,21 @@ public sealed class Api
         }
     }
 
-    private static JsonObject Promos() => new JsonObject
+    // The feed: its own slide, then the slides a test's own call published.
+    private JsonObject Promos()
     {
-        ["rev"] = 1, ["ttlS"] = 3600, ["autoplayS"] = 0,
-        ["slides"] = new JsonArray(new JsonObject
+        var slides = new JsonArray(new JsonObject
         {
             ["id"] = "family", ["ver"] = 1, ["kind"] = "card", ["style"] = "gift", ["icon"] = "devices",
             ["title"] = "Семейная подписка", ["text"] = "До пяти устройств в одной подписке.",
             ["action"] = new JsonObject { ["type"] = "screen", ["screen"] = "plans" },
-        }),
-    };
+        });
+        lock (_s.Lock)
+        {
+            foreach (var slide in _s.PromoSlides) slides.Add(slide.DeepClone());
+            return new JsonObject { ["rev"] = _s.PromoRev, ["ttlS"] = 3600, ["autoplayS"] = 0, ["slides"] = slides };
+        }
+    }
 
     private static JsonObject Doc(string id, string title, params JsonObject[] blocks) => new JsonObject { ["id"] = id, ["ver"] = 1, ["kind"] = "system", ["muteable"] = false, ["title"] = title, ["blocks"] = new JsonArray(blocks) };
 
