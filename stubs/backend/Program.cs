@@ -494,8 +494,9 @@ public sealed class Api
     private static string ReleaseVersion()
     {
         string version = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_VERSION");
+        if (!string.IsNullOrEmpty(version)) return version;
         string exe = Path.Combine(AppContext.BaseDirectory, "../../../../../001_SylevikApp/bin/Debug/net48/Sylevik.exe");
-        if (!string.IsNullOrEmpty(version) || !File.Exists(exe)) return string.IsNullOrEmpty(version) ? null : version;
+        if (!File.Exists(exe)) return null;
         using var pe = new PEReader(File.OpenRead(exe));
         var md = pe.GetMetadataReader();
         foreach (var handle in md.FieldDefinitions)
