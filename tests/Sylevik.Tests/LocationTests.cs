@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Sylevik.Tests
 {
+    [Collection(FormsCollection.Name)]
     public class LocationTests
     {
         private const string CatalogBody =

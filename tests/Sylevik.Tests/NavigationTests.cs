@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Sylevik.Tests
 {
+    [Collection(FormsCollection.Name)]
     public class NavigationTests
     {
         // An account without an e-mail (a trial session, or the preview's paywall state) shows

@@ -7,6 +7,16 @@ using Xunit;
 
 namespace Sylevik.Tests
 {
+    // Under Mono every Form's constructor measures text through libgdiplus and pango, which are
+    // not safe from several threads at once: two forms built at once crashed the test host. The
+    // classes that build forms or draw run alone, after the parallel tests.
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public class FormsCollection
+    {
+        public const string Name = "forms and drawing";
+    }
+
+    [Collection(FormsCollection.Name)]
     public class UiTests
     {
         [Fact]
