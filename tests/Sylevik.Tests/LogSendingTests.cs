@@ -12,6 +12,7 @@ using Xunit;
 namespace Sylevik.Tests
 {
     // The three ways the program sends its log, each against a listener of the test's own.
+    [Collection(FormsCollection.Name)]
     public class LogSendingTests : IDisposable
     {
         private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
