@@ -490,11 +490,16 @@ public sealed class Api
         _s.TokenDevice.Values.Where(x => x.Hwid == hwid && !string.IsNullOrEmpty(x.Name)).Select(x => x.Name).LastOrDefault() ?? "Компьютер";
 
     // The published release: SYLEVIK_STANDIN_UPDATE_VERSION, else the version of the Sylevik.exe
-    // built beside this stand-in (its AppSettings.AppVersion), so that a check finds it current.
+    // built beside this stand-in (its AppSettings.AppVersion, read once), so that a check finds it
+    // current.
     private static string ReleaseVersion()
     {
         string version = Environment.GetEnvironmentVariable("SYLEVIK_STANDIN_UPDATE_VERSION");
-        if (!string.IsNullOrEmpty(version)) return version;
+        return string.IsNullOrEmpty(version) ? BuiltVersion.Value : version;
+    }
+
+    private static readonly Lazy<string> BuiltVersion = new Lazy<string>(() =>
+    {
         string exe = Path.Combine(AppContext.BaseDirectory, "../../../../../001_SylevikApp/bin/Debug/net48/Sylevik.exe");
         if (!File.Exists(exe)) return null;
         using var pe = new PEReader(File.OpenRead(exe));
@@ -507,7 +512,7 @@ public sealed class Api
             return blob.ReadUTF16(blob.Length);
         }
         return null;
-    }
+    });
 
     private static byte[] UpdateBlob()
     {
