@@ -744,13 +744,14 @@ namespace Sylevik.App
         // its renewal. As a flag, applied once the plans (and the account) have
         // arrived.
         // `Upgrade` is not a catalogue question — it opens the Full family screen whether
-        // the shelf has an answer or not — so it does not wait (12).
+        // the shelf has an answer or not — so it waits for the window only, not the plans:
+        // its top-ups come back through OnUi, which needs the handle (12).
         /// <summary>Open on the renewal once the account is known (My Proxy's button).
         /// As a flag, because the plans may not be in yet — see ApplyPendingOpen (07).</summary>
         public void OpenRenew() { _pendingOpen = PendingOpen.Renew; _funnelSource = "renew"; ApplyPendingOpen(_demo); }
         /// <summary>Open on the upgrade, declared rather than left to the range's own
         /// assumption: a fixed-family product has no alternative to show (07).</summary>
-        public void OpenUpgrade() { _pendingOpen = PendingOpen.Upgrade; ApplyPendingOpen(_demo); }
+        public void OpenUpgrade() { _pendingOpen = PendingOpen.Upgrade; if (_demo || IsHandleCreated) ApplyPendingOpen(_demo); }
 
         // Pending, applied once — and after a return from the payment page.
         private void ApplyPendingOpen(bool plansSettled)

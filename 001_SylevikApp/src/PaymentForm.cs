@@ -867,6 +867,7 @@ namespace Sylevik.App
             {
                 Load += delegate
                 {
+                    ApplyPendingOpen(false);
                     LoadPlans();
                     LoadAccountLine();
                 };
