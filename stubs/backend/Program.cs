@@ -774,6 +774,8 @@ public sealed class Api
             _s.Payments[pay.Id] = pay;
             if (!reused) a.Payments.Add(pay.Id);
             var answer = new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = full };
+            // A saved card is charged without the buyer: no payment page.
+            if (json["useSavedMethod"]?.GetValue<bool>() == true) { answer.Remove("confirmationUrl"); answer.Remove("confirmationOpenUrl"); }
             var change = topup ? null : PlanChange(a, State.Plans.First(x => x.Code == code).PlanCode);
             if (change != null && ((string)change["kind"] == "upgrade" || (string)change["kind"] == "downgrade")) answer["planChange"] = change;
             return Json(answer);
@@ -853,9 +855,10 @@ public sealed class Api
     }
 
     // The test's own call: the operator sets the account's gigabytes for this period (top-ups
-    // start again; "limitGb":null is no limit).
+    // start again; "limitGb":null is no limit, and 0 or less is refused as no usable limit).
     private Result SetTraffic(string accountId, JsonObject json)
     {
+        if ((int?)json["limitGb"] <= 0) return Error(400, "bad_limit", "limitGb must be above 0, or null for no limit");
         lock (_s.Lock)
         {
             if (!_s.ById.TryGetValue(accountId, out var a)) return Error(404, "not_found", "no such account");
