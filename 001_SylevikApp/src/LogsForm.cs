@@ -1,9 +1,9 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Text;
 using System.Windows.Forms;
 using Sylevik.App.Ui;
+using Sylevik.Core;
 
 namespace Sylevik.App
 {
@@ -115,26 +115,8 @@ namespace Sylevik.App
         {
             try
             {
-                using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                {
-                    long start = Math.Max(0, stream.Length - maxBytes);
-                    stream.Seek(start, SeekOrigin.Begin);
-                    byte[] buffer = new byte[stream.Length - start];
-                    int read = 0;
-                    while (read < buffer.Length)
-                    {
-                        int n = stream.Read(buffer, read, buffer.Length - read);
-                        if (n <= 0) break;
-                        read += n;
-                    }
-                    string text = Encoding.UTF8.GetString(buffer, 0, read);
-                    if (start > 0)
-                    {
-                        int nl = text.IndexOf('\n');
-                        if (nl >= 0) text = text.Substring(nl + 1);
-                    }
-                    return text.Replace("\r\n", "\n").Replace("\n", "\r\n");
-                }
+                int read;
+                return LogTail.ReadTailText(path, maxBytes, out read).Replace("\r\n", "\n").Replace("\n", "\r\n");
             }
             catch (FileNotFoundException)
             {

@@ -752,7 +752,8 @@ public sealed class Api
             if (plan.Code == null) return Error(400, "plan_not_found", "no such plan");
             price = plan.Price; title = plan.Title;
         }
-        if (json["useSavedMethod"]?.GetValue<bool>() == true && a.Cards.Count == 0) return Error(409, "no_saved_method", "no saved card");
+        bool savedCard = json["useSavedMethod"]?.GetValue<bool>() == true;
+        if (savedCard && a.Cards.Count == 0) return Error(409, "no_saved_method", "no saved card");
         lock (_s.Lock)
         {
             // With an offer's pay token the price is the offer's, while the offer is this account's.
@@ -775,7 +776,7 @@ public sealed class Api
             if (!reused) a.Payments.Add(pay.Id);
             var answer = new JsonObject { ["paymentId"] = pay.Id, ["confirmationUrl"] = "https://pay.example/p/" + pay.Id, ["confirmationOpenUrl"] = "https://pay.example/p/" + pay.Id + "/open", ["reused"] = reused, ["status"] = pay.Status, ["renewalAmountRub"] = full };
             // A saved card is charged without the buyer: no payment page.
-            if (json["useSavedMethod"]?.GetValue<bool>() == true) { answer.Remove("confirmationUrl"); answer.Remove("confirmationOpenUrl"); }
+            if (savedCard) { answer.Remove("confirmationUrl"); answer.Remove("confirmationOpenUrl"); }
             var change = topup ? null : PlanChange(a, State.Plans.First(x => x.Code == code).PlanCode);
             if (change != null && ((string)change["kind"] == "upgrade" || (string)change["kind"] == "downgrade")) answer["planChange"] = change;
             return Json(answer);
