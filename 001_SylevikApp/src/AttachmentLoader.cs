@@ -112,6 +112,7 @@ namespace Sylevik.App
             {
                 // The disk cache is tried first; the network is used only on a miss.
                 byte[] data = ReadDisk(id);
+                bool fetched = false;
                 if (data == null)
                 {
                     string token = _token == null ? null : _token();
@@ -123,9 +124,14 @@ namespace Sylevik.App
                         return;
                     }
                     data = _chat.FetchAttachment(token, id);
-                    WriteDisk(id, data);
+                    fetched = true;
                 }
                 Image image = Decode(data);
+                if (fetched)
+                {
+                    // Fetched bytes reach the disk cache only after they decode.
+                    WriteDisk(id, data);
+                }
                 lock (_lock)
                 {
                     // Dispose may have run while this worker was decoding. The image would then
