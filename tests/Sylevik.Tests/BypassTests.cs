@@ -89,6 +89,12 @@ namespace Sylevik.Tests
             var data = BypassStateEvent.Data(rules, list.ListVersion);
             Assert.Equal("4", data[BypassStateEvent.KeyEntries]);
             Assert.Equal("2", data[BypassStateEvent.KeyUserSites]);
+
+            // The store asks for a rebuild when the composed rules change, a change in apps alone too.
+            var store = new Sylevik.App.Bypass.BypassListStore((Sylevik.App.Bypass.BypassListApi)null, false);
+            Assert.True(store.Apply(ServerBody, "e1"));
+            Assert.False(store.Apply(ServerBody, "e1"));
+            Assert.True(store.Apply(ServerBody.Replace("Steam.exe", "Game.exe"), "e2"));
         }
 
         [Fact]

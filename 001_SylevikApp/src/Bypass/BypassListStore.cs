@@ -335,7 +335,7 @@ namespace Sylevik.App.Bypass
 
         /// <summary>Takes a body from the server: parses it, publishes the new list in one
         /// step and keeps a copy. true — the composition changed: there was no list before,
-        /// or the sites or keep entries differ — the caller should rebuild the engine.</summary>
+        /// or the sites, keep entries or apps differ — the caller should rebuild the engine.</summary>
         public bool Apply(string body, string etag)
         {
             BypassList parsed = BypassList.Parse(body);
@@ -352,9 +352,10 @@ namespace Sylevik.App.Bypass
             bool spread;
             lock (_sync)
             {
-                // Only Sites and Keep are compared, ordinally and in order. A reordered list
-                // counts as changed. A change only in apps, version or TTL returns false.
-                spread = _list == null || !SameSites(_list.Sites, parsed.Sites) || !SameSites(_list.Keep, parsed.Keep);
+                // Sites, Keep and Apps are compared, ordinally and in order. A reordered list
+                // counts as changed. A change only in version or TTL returns false.
+                spread = _list == null || !SameSites(_list.Sites, parsed.Sites) || !SameSites(_list.Keep, parsed.Keep)
+                    || !SameSites(_list.Apps, parsed.Apps);
                 _list = parsed;
                 _etag = etag;
                 _fetchedAtMs = now;
