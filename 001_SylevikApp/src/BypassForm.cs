@@ -727,14 +727,14 @@ namespace Sylevik.App
                 _categoryScroll.SetContentHeight(contentHeight + listTop * 2);
                 y += viewHeight;
 
-                if (_keepLabel.Visible)
+                if (_keepLabel.Text.Length > 0)
                 {
                     _serverLineBottom.Bounds = new Rectangle(1, y, cardWidth - 2, 1);
                     y += 1 + S(12);
                 }
             }
 
-            if (_keepLabel.Visible)
+            if (_keepLabel.Text.Length > 0)
             {
                 Int32 keepHeight = Measure(_keepLabel.Text, _keepLabel.Font, inner);
                 _keepLabel.Bounds = new Rectangle(pad, y, inner, keepHeight);
