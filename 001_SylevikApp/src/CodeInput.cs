@@ -42,6 +42,7 @@ namespace Sylevik.App
 
         private readonly TextBox[] _boxes = new TextBox[Digits];
         private readonly CodeCell[] _cells = new CodeCell[Digits];
+        private bool _pasting;
 
         public CodeInput()
         {
@@ -206,13 +207,18 @@ namespace Sylevik.App
             // Non-digits are skipped and digits past the sixth box are dropped. "12-34 56" pasted
             // into box 0 fills all six.
             int index = start;
-            foreach (char c in text)
+            _pasting = true;
+            try
             {
-                if (!char.IsDigit(c)) continue;
-                if (index >= Digits) break;
-                _boxes[index].Text = c.ToString();
-                index++;
+                foreach (char c in text)
+                {
+                    if (!char.IsDigit(c)) continue;
+                    if (index >= Digits) break;
+                    _boxes[index].Text = c.ToString();
+                    index++;
+                }
             }
+            finally { _pasting = false; }
             // Focus goes to the box after the last digit pasted, or to the last box when the row
             // is full.
             _boxes[Math.Min(index, Digits - 1)].Focus();
@@ -222,6 +228,7 @@ namespace Sylevik.App
         // One digit per box, and focus moves on into the next.
         private void OnDigitChanged(object sender, EventArgs e)
         {
+            if (_pasting) return;
             int index = IndexOf(sender);
             if (index < 0) return;
 
