@@ -319,7 +319,7 @@ namespace Sylevik.App {
             int idealHeight = S(44) + y + Padding.Vertical;
             // The height never goes above MaxWindowHeight. Taller content scrolls inside _scroll
             // instead of growing the window.
-            ClientSize = new Size(S(WindowWidth), Math.Min(MaxWindowHeight, idealHeight));
+            ClientSize = new Size(S(WindowWidth), Math.Min(S(MaxWindowHeight), idealHeight));
         }
 
         // После создания дескриптора S() масштабирует по DPI — раскладка пересчитывается.
