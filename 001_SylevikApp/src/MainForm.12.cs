@@ -986,7 +986,7 @@ namespace Sylevik.App
                                     stop, poolCount));
                             }
                         }
-                        if (!_connectionOperations.PublishIfCurrent(epoch, delegate { _failover.Remember(null); }))
+                        if (!_connectionOperations.PublishIfCurrent(epoch, delegate { if (stop != "budget") { _failover.Remember(null); } }))
                         {
                             return;
                         }
