@@ -127,7 +127,7 @@ namespace Sylevik.App
             }
             int gap = textBottom - (_grid.StatusTop - give + grow) - stackHeight;
             // Negative room gives no drop. Integer division truncates.
-            return Math.Max(0, gap * HeroDialTop / PromoQueueCap);
+            return Math.Max(0, gap / 2);
         }
 
         private bool ServiceStripFitsAtRest(bool band, int give, int grow) {
