@@ -641,7 +641,7 @@ namespace Sylevik.App
                 + " in=" + delaySec.ToString(CultureInfo.InvariantCulture) + "s because=" + because);
             SetState(ConnectionState.Connecting, PersistStatusText);
             SetStatusHint(hint);
-            ScheduleReconnectTick(delaySec * StartupRestoreNoticeMs);
+            ScheduleReconnectTick(delaySec * 1000);
         }
         private void ScheduleReconnectTick(int delayMs)
         {
