@@ -452,7 +452,7 @@ namespace Sylevik.App
                       && (_promoMenu == null || !_promoMenu.Visible);
             if (go)
             {
-                int interval = seconds * StartupRestoreNoticeMs;
+                int interval = seconds * 1000;
                 // The timer is restarted only when it is stopped or its interval changed, so
                 // repeated calls don't reset the countdown.
                 if (!_promoRotate.Enabled || _promoRotate.Interval != interval)
