@@ -446,7 +446,7 @@ namespace Sylevik.App
             int wanted = S(44) + y + Padding.Vertical;
             // The height is capped at 672. Taller content scrolls inside _scroll, whose content
             // height was set to y just above.
-            ClientSize = new Size(S(FormWidth), Math.Min(MaxWindowHeight, wanted));
+            ClientSize = new Size(S(FormWidth), Math.Min(S(MaxWindowHeight), wanted));
         }
 
         /// <summary>Раскладывает содержимое карточки с QR и возвращает её высоту.</summary>
