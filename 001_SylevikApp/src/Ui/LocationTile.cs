@@ -189,7 +189,8 @@ namespace Sylevik.App.Ui {
                 - (hasSubtitle ? Scale(2, h) + subHeight : 0)) / 2;
             // The title box is only as wide as the text, so the pill starts right after the last
             // glyph rather than at the far edge.
-            int measured = Math.Min(titleMax, Measure(Text, title));
+            int measured = Math.Min(Math.Max(0, titleMax - (string.IsNullOrEmpty(Pill) ? 0 :
+                PillWidth(h) + Scale(PillGap, h))), Measure(Text, title));
             TextRenderer.DrawText(g, Text ?? string.Empty, title,
                 new Rectangle(x, titleTop, Math.Max(0, measured), titleHeight),
                 Selected || LinkStyle ? Brand.Accent : Brand.Text,
