@@ -316,13 +316,13 @@ namespace Sylevik.App.Ui
             return RightReserve();
         }
 
-        /// <summary>Width reserved for the corner buttons and badge; 16dp when the close
-        /// button is hidden.</summary>
+        /// <summary>Width reserved for the corner buttons and badge; 16dp when neither
+        /// button is shown.</summary>
         private int RightReserve()
         {
             // With close shown: 8 + 32 + 34 for minimize + 8 = 82, and 48 without minimize. A
             // badge adds its width plus 8, so a 60px badge makes 150.
-            int width = _showClose
+            int width = _showClose || _showMinimize
                 ? SideMargin + ButtonWidth + (_showMinimize ? ButtonWidth + ButtonGap : 0) + 8
                 : SectionPad;
             return _badgeText == null ? width : width + BadgeBounds().Width + BadgeGap;
@@ -350,7 +350,7 @@ namespace Sylevik.App.Ui
             Size pill = Brand.PillSize(_badgeText, Brand.FontSmallBold, BadgeHeight, BadgePad, false);
             int width = System.Math.Min(pill.Width, (int)System.Math.Round(BadgeMaxWidth * UnitScale));
             int reserve = 0;
-            if (_showClose) reserve += ButtonWidth;
+            if (_showClose || _showMinimize) reserve += ButtonWidth;
             if (_showMinimize) reserve += ButtonWidth + ButtonGap;
             int right = Width - SideMargin - reserve;
             return new Rectangle(right - BadgeGap - width, (Height - BadgeHeight) / 2, width, BadgeHeight);
