@@ -836,16 +836,17 @@ namespace Sylevik.Core
                     stream.Flush(true);
                 }
                 // Replace when the target exists, else commit with File.Move.
+                bool replacing = System.IO.File.Exists(target);
                 try
                 {
-                    if (System.IO.File.Exists(target))
+                    if (replacing)
                         System.IO.File.Replace(temp, target, null, true);
                     else
                         System.IO.File.Move(temp, target);
                 }
                 catch (System.IO.IOException)
                 {
-                    if (!System.IO.File.Exists(target)) throw;
+                    if (replacing || !System.IO.File.Exists(target)) throw;
                     // Another writer committed the state first.
                 }
             }
