@@ -98,6 +98,8 @@ namespace Sylevik.Core
             {
                 if (requested == ConnectionMode.FullTunnel)
                 {
+                    // A tunnel left by a previous full-tunnel activation is torn down first.
+                    if (_tunnelUp) TearDownTunnel(warnings);
                     string failure = TryActivateTunnel(serverHost, rules, warnings);
                     if (failure == null)
                     {
