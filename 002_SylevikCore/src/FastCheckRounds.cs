@@ -252,6 +252,11 @@ namespace Sylevik.Core
                 }
 
                 FastCheckRound round = EnsureRound(epoch, stale);
+                if (stale != null && stale())
+                {
+                    return;
+                }
+
                 IList<VlessLink> links = known == null ? null : known();
                 if (links != null && links.Count > 0)
                 {
@@ -332,7 +337,7 @@ namespace Sylevik.Core
 
             lock (_sync)
             {
-                if (fresh || _listEpoch != epoch || _list == null)
+                if (fresh || _listEpoch < epoch || (_listEpoch == epoch && _list == null))
                 {
                     _listEpoch = epoch;
                     _list = new List<VlessLink>(links);
