@@ -644,17 +644,20 @@ namespace Sylevik.Core
             }
             catch (WebException we)
             {
-                // Order matters. A rate-limit reply is recognised first, then a 5xx reply, and
-                // only then the generic status mapping.
-                ProbeOutcome rateLimited = RateLimitedReply(we, ownedTarget, Environment.TickCount - started);
-                if (rateLimited != null)
+                using (we.Response)
                 {
-                    return rateLimited;
+                    // Order matters. A rate-limit reply is recognised first, then a 5xx reply, and
+                    // only then the generic status mapping.
+                    ProbeOutcome rateLimited = RateLimitedReply(we, ownedTarget, Environment.TickCount - started);
+                    if (rateLimited != null)
+                    {
+                        return rateLimited;
+                    }
+                    // Proxy is always set explicitly in CreateProbeRequest, so non-null here means the
+                    // request went through the local proxy.
+                    return Reply5xx(we, request.Proxy != null, ownedTarget, Environment.TickCount - started)
+                        ?? ProbeOutcome.Failure(ClassifyWebException(we), Environment.TickCount - started);
                 }
-                // Proxy is always set explicitly in CreateProbeRequest, so non-null here means the
-                // request went through the local proxy.
-                return Reply5xx(we, request.Proxy != null, ownedTarget, Environment.TickCount - started)
-                    ?? ProbeOutcome.Failure(ClassifyWebException(we), Environment.TickCount - started);
             }
             catch (Exception)
             {
