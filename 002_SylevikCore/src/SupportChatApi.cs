@@ -819,16 +819,13 @@ namespace Sylevik.Core
         private HttpResult Execute(string method, string pathAndQuery, string jsonBody, string bearerToken)
         {
             HttpWebRequest request = CreateRequest(method, pathAndQuery, bearerToken, _timeoutMs);
+            byte[] bytes = null;
             if (jsonBody != null)
             {
                 request.ContentType = "application/json";
                 // ContentLength counts UTF-8 bytes, not characters; "ё" is one char but two bytes.
-                byte[] bytes = Encoding.UTF8.GetBytes(jsonBody);
+                bytes = Encoding.UTF8.GetBytes(jsonBody);
                 request.ContentLength = bytes.Length;
-                using (Stream stream = request.GetRequestStream())
-                {
-                    stream.Write(bytes, 0, bytes.Length);
-                }
             }
             else if (method != "GET")
             {
@@ -837,6 +834,13 @@ namespace Sylevik.Core
 
             try
             {
+                if (bytes != null)
+                {
+                    using (Stream stream = request.GetRequestStream())
+                    {
+                        stream.Write(bytes, 0, bytes.Length);
+                    }
+                }
                 using (HttpWebResponse response = ApiHttp.GetResponse(request))
                 {
                     return new HttpResult { StatusCode = (int)response.StatusCode, Body = ReadBody(response) };

@@ -195,10 +195,12 @@ namespace Sylevik.Tests
         [Fact]
         public void FileKeepsItsNameAndSupportClosedIsReported()
         {
+            string deadUrl;
             using (var server = new ListenerServer(seen => seen.PathAndQuery == "/app/v1/chat/attachments"
                 ? ListenerServer.Json(200, "{\"id\":\"att_f\",\"kind\":\"file\",\"name\":\"Отчёт.pdf\",\"mime\":\"application/pdf\",\"bytes\":9}")
                 : ListenerServer.Json(403, "{\"code\":\"support_disabled\",\"detail\":\"closed\",\"context\":{\"title\":\"Профилактика\",\"rev\":7}}")))
             {
+                deadUrl = server.BaseUrl;
                 var chat = new SupportChatApi(server.BaseUrl, "hw1", "legacy/1.4.132", 5000);
                 using (var pdf = new MemoryStream(Encoding.ASCII.GetBytes("%PDF-1.7\n")))
                     Assert.Equal("Отчёт.pdf", chat.UploadFile("tok", "Отчёт.pdf", pdf, pdf.Length).Name);
@@ -210,6 +212,10 @@ namespace Sylevik.Tests
                 Assert.True(chat.LastGate.Blocked);
                 Assert.Equal("Профилактика", chat.LastGate.Title);
             }
+
+            // With the server gone, sending a message is a network error, not a raw WebException.
+            var down = new SupportChatApi(deadUrl, "hw1", "legacy/1.4.132", 3000);
+            Assert.Equal("network_error", Assert.Throws<ApiException>(() => down.SendMessage("tok", "есть кто?")).Code);
         }
 }
 }
