@@ -292,7 +292,7 @@ namespace Sylevik.App
             G2.SetContentHeight(_scroll, final);
             int wanted = S(44) + final + Padding.Vertical;
             // The height is capped at 672. Any overflow scrolls inside _scroll.
-            ClientSize = new Size(S(FormWidth), Math.Min(MaxWindowHeight, wanted));
+            ClientSize = new Size(S(FormWidth), Math.Min(S(MaxWindowHeight), wanted));
         }
 
         protected override void OnLoad(EventArgs e)

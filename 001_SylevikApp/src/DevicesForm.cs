@@ -412,7 +412,7 @@ namespace Sylevik.App
             // The height adds the 44 px title bar and the 1 px padding on each side; for example,
             // content 300 gives 44 + 300 + 2 = 346, capped at MaxWindowHeight.
             int targetHeight = S(44) + contentHeight + Padding.Vertical;
-            ClientSize = new Size(S(WindowWidth), Math.Min(MaxWindowHeight, targetHeight));
+            ClientSize = new Size(S(WindowWidth), Math.Min(S(MaxWindowHeight), targetHeight));
         }
 
         protected override void OnLoad(EventArgs e)

@@ -196,7 +196,7 @@ namespace Sylevik.App
             int want = S(44) + y + Padding.Vertical;
             // At factor 1, content ending at y = 500 asks for 44 + 500 + 2 = 546. Beyond 672 the
             // window stops growing and the body scrolls.
-            ClientSize = new Size(S(WindowWidth), Math.Min(MaxWindowHeight, want));
+            ClientSize = new Size(S(WindowWidth), Math.Min(S(MaxWindowHeight), want));
         }
 
         // ---- lifecycle ----------------------------------------------------

@@ -1155,7 +1155,7 @@ namespace Sylevik.App
             // The window grows with the page plus S(44) above it and the form padding, capped at
             // MaxWindowHeight. Taller content scrolls inside _scroll.
             var wanted = S(44) + pageHeight + Padding.Vertical;
-            ClientSize = new Size(S(WindowWidth), Math.Min(MaxWindowHeight, wanted));
+            ClientSize = new Size(S(WindowWidth), Math.Min(S(MaxWindowHeight), wanted));
         }
 
         private int LayoutPicker(int left, int y, int inner)

@@ -185,7 +185,7 @@ namespace Sylevik.App {
             // Height is 44 for the title bar plus content plus border padding. It is clamped
             // between the minimum and maximum, and taller content scrolls inside _scroll.
             int wanted = S(44) + y + Padding.Vertical;
-            ClientSize = new Size(S(FormWidth), Math.Max(S(MinWindowHeight), Math.Min(MaxWindowHeight, wanted)));
+            ClientSize = new Size(S(FormWidth), Math.Max(S(MinWindowHeight), Math.Min(S(MaxWindowHeight), wanted)));
         }
 
         private int PlaceCaption(Label caption, int x, int y, int width) {

@@ -900,7 +900,7 @@ namespace Sylevik.App
             // change.
             if (requestSize)
             {
-                ClientSize = new Size(S(WindowWidth), Math.Min(MaxWindowHeight, wanted));
+                ClientSize = new Size(S(WindowWidth), Math.Min(S(MaxWindowHeight), wanted));
             }
             // A layout change can move the billing row, so an open popover is scrolled back to it
             // and re-anchored.

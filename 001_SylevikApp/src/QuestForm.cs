@@ -2782,7 +2782,7 @@ public sealed class QuestForm : Form
         // For example, at 96 DPI, 500 of content gives 546, under the 672 cap; beyond the cap the
         // column scrolls.
         var windowHeight = S(44) + content + Padding.Vertical;
-        ClientSize = new Size(S(WindowWidth), Math.Min(MaxWindowHeight, windowHeight));
+        ClientSize = new Size(S(WindowWidth), Math.Min(S(MaxWindowHeight), windowHeight));
     }
 
     /// <summary>

@@ -579,7 +579,7 @@ namespace Sylevik.App
             // contentHeight of 700 gives 746, which is capped at 672, and the scroll host takes
             // the rest.
             int desired = S(44) + contentHeight + Padding.Vertical;
-            ClientSize = new Size(S(WindowWidth), Math.Min(MaxWindowHeight, desired));
+            ClientSize = new Size(S(WindowWidth), Math.Min(S(MaxWindowHeight), desired));
         }
 
         /// <summary>

@@ -859,7 +859,7 @@ namespace Sylevik.App
             // At 96 DPI, content 500 gives 546. Taller content is capped at MaxWindowHeight and
             // scrolls.
             int wanted = S(44) + contentHeight + Padding.Vertical;
-            ClientSize = new Size(S(WindowWidth), Math.Min(MaxWindowHeight, wanted));
+            ClientSize = new Size(S(WindowWidth), Math.Min(S(MaxWindowHeight), wanted));
         }
 
         protected override void OnLoad(EventArgs e)

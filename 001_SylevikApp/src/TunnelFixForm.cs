@@ -526,7 +526,7 @@ namespace Sylevik.App
                 // MaxWindowHeight. For example, content of 500 plus 32 plus 24 gives 556, which is
                 // under the cap.
                 int height = ShellContent.Height + S(32) + S(24);
-                ClientSize = new Size(wanted, Math.Min(MaxWindowHeight, height));
+                ClientSize = new Size(wanted, Math.Min(S(MaxWindowHeight), height));
             }
         }
 
