@@ -422,7 +422,7 @@ namespace Sylevik.App
                 return DescribePromptDeclinedHold(source, manual);
             AppLog.Write("tun_session_block skip reason=DriverInstallFailed"
                 + " code=" + (block.Codes ?? "none")
-                + " age_s=" + (block.AgeMs(now) / StartupRestoreNoticeMs).ToString(CultureInfo.InvariantCulture)
+                + " age_s=" + (block.AgeMs(now) / 1000).ToString(CultureInfo.InvariantCulture)
                 + " source=" + (source ?? "unknown") + " count=" + block.Count.ToString(CultureInfo.InvariantCulture));
             return block.Describe();
         }

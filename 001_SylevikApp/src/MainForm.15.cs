@@ -51,7 +51,7 @@ namespace Sylevik.App
                 return;
             }
 
-            AppLog.Write("tun_idle_stop idle_s=" + (idle / StartupRestoreNoticeMs).ToString(CultureInfo.InvariantCulture));
+            AppLog.Write("tun_idle_stop idle_s=" + (idle / 1000).ToString(CultureInfo.InvariantCulture));
             ObserveCleanup(QueueCleanup(delegate
             {
                 // The cleanup runs later from the queue, so every condition is read again there. A

@@ -99,7 +99,7 @@ namespace Sylevik.App
             // checked.
             ReconnectBackoff.TryDelayBefore(_reconnectAttempt, out firstDelaySec);
             SetState(ConnectionState.Connecting, RestoreStatusText);
-            ScheduleReconnectTick(firstDelaySec * StartupRestoreNoticeMs);
+            ScheduleReconnectTick(firstDelaySec * 1000);
         }
 
         private void OnReconnectTimer()
@@ -134,7 +134,7 @@ namespace Sylevik.App
                     return;
                 }
                 _reconnectAttempt++;
-                ScheduleReconnectTick(waitSec * StartupRestoreNoticeMs);
+                ScheduleReconnectTick(waitSec * 1000);
                 return;
             }
             // The total of 6 appears only in this log text; the real limit comes from
@@ -229,7 +229,7 @@ namespace Sylevik.App
             _reconnectAttempt++;
             AppLog.Write("auto_reconnect_retry_in " + delaySec + "s attempt=" + _reconnectAttempt);
             SetState(ConnectionState.Connecting, RestoreStatusText);
-            ScheduleReconnectTick(delaySec * StartupRestoreNoticeMs);
+            ScheduleReconnectTick(delaySec * 1000);
         }
 
         private void CancelAutoReconnect()
