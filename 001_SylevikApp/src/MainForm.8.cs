@@ -186,15 +186,15 @@ namespace Sylevik.App
             }
             AccountState account = _account;
             if (ShowTrafficOutInsteadOfConnect(account)) return;
-            bool unconfirmed = account != null && account != _restoredAccountSnapshot;
-            bool authKnown = IsSignedOutBarrierUp();
+            bool confirmed = account != null && account != _restoredAccountSnapshot;
+            bool signedOut = IsSignedOutBarrierUp();
             bool hasSubUrl = !string.IsNullOrEmpty(SafeManualSubUrl());
             string accountStatus = account == null ? null : account.Status;
             DialClickAction dialAction = DialClickPolicy.Decide(
-                ToUiState(_state), accountStatus, authKnown, hasSubUrl, unconfirmed);
+                ToUiState(_state), accountStatus, signedOut, hasSubUrl, confirmed);
             // This only logs; the action was already chosen above.
             if (DialClickPolicy.SnapshotUnconfirmed(
-                ToUiState(_state), accountStatus, authKnown, hasSubUrl, unconfirmed))
+                ToUiState(_state), accountStatus, signedOut, hasSubUrl, confirmed))
                 AppLog.Write("dial_click decision=connect reason=snapshot_unconfirmed");
             switch (dialAction)
             {
