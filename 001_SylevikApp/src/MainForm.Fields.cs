@@ -14,7 +14,8 @@ using Sylevik.Core;
 namespace Sylevik.App
 {
     // The part of MainForm that declares its state: fields, constants, the tray state of a
-    // connect attempt, and the few members that the connect flow of MainForm.12.cs calls.
+    // connect attempt, and the few members that the connect flow of
+    // MainForm.Connect.Worker.cs calls.
     public sealed partial class MainForm : Form, IMessageFilter, ITrayHost
     {
         // ---- texts ----
@@ -602,8 +603,8 @@ namespace Sylevik.App
         private bool _windowShown;
         private bool _windowsShutdownClosing;
 
-        // The tray's view of a connect attempt. MainForm.12.cs publishes each step through it;
-        // Connected and Failed are the two end states that SetStatus takes.
+        // The tray's view of a connect attempt. MainForm.Connect.Worker.cs publishes each step
+        // through it; Connected and Failed are the two end states that SetStatus takes.
         private sealed class TrayState
         {
             internal static readonly TrayState Connected = new TrayState(null);
