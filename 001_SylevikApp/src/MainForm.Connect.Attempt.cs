@@ -652,7 +652,6 @@ namespace Sylevik.App
             public void SubstituteLocation() { failure.node.pass.attempt.form.SubstituteLocationOrFail(
                 failure.node.pass.attempt.epoch, failure.choiceWire, failure.locReason, fallbackSource, failure.failText, failure.failCardLine); }
         }
-        sealed partial class UpdateDownload { public MainForm form; public UpdateManifest manifest;
-            public void ClearUpdateDownloading() { form.SetUpdateDownloading(null); } }
+        sealed partial class UpdateDownload { public MainForm form; public UpdateManifest manifest; }
     }
 }

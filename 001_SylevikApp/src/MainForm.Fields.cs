@@ -686,11 +686,9 @@ namespace Sylevik.App
             }
         }
 
-        private sealed partial class bg
+        private sealed partial class UpdateDownload
         {
-            internal MainForm aon;
-            internal UpdateManifest manifest;
-            internal MethodInvoker aoo;
+            internal MethodInvoker afterInstall;
         }
 
         private int ProcessAliveSeconds()

@@ -7,7 +7,7 @@ namespace Sylevik.App
 {
     partial class MainForm
     {
-        private sealed partial class bg
+        private sealed partial class UpdateDownload
         {
             /// <summary>
             /// Runs on a worker thread. It passes an empty snapshot and true, where SnapshotInstall
@@ -17,36 +17,36 @@ namespace Sylevik.App
             {
                 try
                 {
-                    aon.DownloadAndRunUpdate(manifest, default(SilentAttemptSnapshot), true);
+                    form.DownloadAndRunUpdate(manifest, default(SilentAttemptSnapshot), true);
                 }
                 finally
                 {
-                    aon._installGuard.End(manifest.Version);
+                    form._installGuard.End(manifest.Version);
                     // Флаг «загружается» снимается в любом исходе установки.
-                    aon.OnUi(new MethodInvoker(ClearDownloading));
+                    form.OnUi(new MethodInvoker(ClearDownloading));
                 }
             }
             internal void ClearDownloading()
             {
-                aon.SetUpdateDownloading(null);
+                form.SetUpdateDownloading(null);
             }
         }
         private sealed class SnapshotInstall
         {
             public MainForm.SilentAttemptSnapshot preAttempt;
-            public MainForm.bg update;
+            public MainForm.UpdateDownload update;
             internal void Run(object state)
             {
                 try
                 {
-                    update.aon.DownloadAndRunUpdate(update.manifest, preAttempt, false);
+                    update.form.DownloadAndRunUpdate(update.manifest, preAttempt, false);
                 }
                 finally
                 {
                     // This sits in finally so that a failed or thrown download still releases the
                     // install guard for this version. The UI follow-up runs after it either way.
-                    update.aon._installGuard.End(update.manifest.Version);
-                    update.aon.OnUi(new MethodInvoker(update.aoo));
+                    update.form._installGuard.End(update.manifest.Version);
+                    update.form.OnUi(new MethodInvoker(update.afterInstall));
                 }
             }
         }

@@ -509,8 +509,8 @@ namespace Sylevik.App {
                 handedOff = true;
                 _installGuard.MarkWorking();
                 SetUpdateDownloading(mandatoryManifest.Version);
-                bg update = new bg { aon = this, manifest = mandatoryManifest };
-                update.aoo = update.ClearDownloading;
+                UpdateDownload update = new UpdateDownload { form = this, manifest = mandatoryManifest };
+                update.afterInstall = update.ClearDownloading;
                 ThreadPool.QueueUserWorkItem(new SnapshotInstall { preAttempt = preAttempt, update = update }.Run);
                 return;
             }
@@ -557,7 +557,7 @@ namespace Sylevik.App {
             handedOff = true;
             _installGuard.MarkWorking();
             SetUpdateDownloading(manifest.Version);
-            ThreadPool.QueueUserWorkItem(new bg { aon = this, manifest = manifest }.RunInstall);
+            ThreadPool.QueueUserWorkItem(new UpdateDownload { form = this, manifest = manifest }.RunInstall);
         }
 
         internal static string UpdateQuestionText(string version, bool mandatory, string notes, bool connected) {
