@@ -686,11 +686,6 @@ namespace Sylevik.App
             }
         }
 
-        private sealed partial class UpdateDownload
-        {
-            internal MethodInvoker afterInstall;
-        }
-
         private int ProcessAliveSeconds()
         {
             return (int)Math.Max(0, (DateTime.UtcNow - _startedAt).TotalSeconds);

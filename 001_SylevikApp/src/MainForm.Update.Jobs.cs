@@ -46,7 +46,7 @@ namespace Sylevik.App
                     // This sits in finally so that a failed or thrown download still releases the
                     // install guard for this version. The UI follow-up runs after it either way.
                     update.form._installGuard.End(update.manifest.Version);
-                    update.form.OnUi(new MethodInvoker(update.afterInstall));
+                    update.form.OnUi(new MethodInvoker(update.ClearDownloading));
                 }
             }
         }

@@ -510,7 +510,6 @@ namespace Sylevik.App {
                 _installGuard.MarkWorking();
                 SetUpdateDownloading(mandatoryManifest.Version);
                 UpdateDownload update = new UpdateDownload { form = this, manifest = mandatoryManifest };
-                update.afterInstall = update.ClearDownloading;
                 ThreadPool.QueueUserWorkItem(new SnapshotInstall { preAttempt = preAttempt, update = update }.Run);
                 return;
             }
