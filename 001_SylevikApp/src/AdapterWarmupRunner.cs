@@ -164,7 +164,7 @@ namespace Sylevik.App
 
                 // Recorded before Stop. If the stop overruns the limit, the watchdog's Record
                 // returns this same code instead of overwriting it.
-                int code_ = Record(r, waitElapsed, exitCode, code);
+                int recordedCode = Record(r, waitElapsed, exitCode, code);
 
                 int stopStarted = Environment.TickCount;
                 tp.Stop(3000, 5000);
@@ -172,7 +172,7 @@ namespace Sylevik.App
                     + (Environment.TickCount - stopStarted).ToString(CultureInfo.InvariantCulture)
                     + " process=" + (tp.IsRunning ? "alive" : "dead"));
 
-                return code_;
+                return recordedCode;
             }
         }
 

@@ -804,14 +804,14 @@ namespace Sylevik.App
             {
                 return;
             }
-            Size text2 = TextRenderer.MeasureText(g, text, Ui.Brand.FontBodySemibold,
+            Size textSize = TextRenderer.MeasureText(g, text, Ui.Brand.FontBodySemibold,
                 new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
-            float left = r.X + (r.Width - text2.Width) / 2f;
+            float left = r.X + (r.Width - textSize.Width) / 2f;
             // The underline sits 1.5 px above the bottom of the text centred in the box.
-            float baseline = r.Y + (r.Height + text2.Height) / 2f - 1.5f;
+            float baseline = r.Y + (r.Height + textSize.Height) / 2f - 1.5f;
             using (Pen pen = new Pen(color, 1f))
             {
-                g.DrawLine(pen, left, baseline, left + text2.Width, baseline);
+                g.DrawLine(pen, left, baseline, left + textSize.Width, baseline);
             }
         }
 

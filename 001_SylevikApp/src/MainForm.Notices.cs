@@ -640,10 +640,10 @@ namespace Sylevik.App
             InitBroadcasts();
             // The sealed state is read before Adopt changes it. The "visible again" line is logged
             // only when a sealed store was adopted.
-            var sealed_ = Broadcasts.Store.Sealed;
+            var wasSealed = Broadcasts.Store.Sealed;
             if (!Broadcasts.Store.Adopt(owner)) return;
             PersistBroadcasts();
-            if (sealed_) AppLog.Write("broadcast: хранилище после границы аккаунта — снова видно ("
+            if (wasSealed) AppLog.Write("broadcast: хранилище после границы аккаунта — снова видно ("
                 + Broadcasts.Store.Count.ToString(CultureInfo.InvariantCulture) + ")");
             RefreshBroadcastViews();
             MaybePromptBroadcast();

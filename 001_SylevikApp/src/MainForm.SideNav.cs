@@ -505,10 +505,10 @@ namespace Sylevik.App
         {
             var physical = WindowFit.WorkArea(this);
             if (!_demo || !PreviewArea.HasValue) return physical;
-            var short_ = Dpi.Factor(PreviewDpi);   // the preview's DPI factor
+            var previewFactor = Dpi.Factor(PreviewDpi);   // the preview's DPI factor
             // The preview size at this window's DPI, capped by the real work area.
-            var widePhys = (int)(PreviewArea.Value.Width / short_ * Dpi.Factor(this));
-            var tallPhys = (int)(PreviewArea.Value.Height / short_ * Dpi.Factor(this));
+            var widePhys = (int)(PreviewArea.Value.Width / previewFactor * Dpi.Factor(this));
+            var tallPhys = (int)(PreviewArea.Value.Height / previewFactor * Dpi.Factor(this));
             return new Rectangle(physical.Location, new Size(Math.Min(widePhys, physical.Width), Math.Min(tallPhys, physical.Height)));
         }
 
