@@ -41,7 +41,7 @@ namespace Sylevik.App
         /// Set by Build before any Flow call, because Flow sizes the external glyph of an inline
         /// run from it.
         /// </summary>
-        private float _k = 1f;
+        private float _scale = 1f;
         // the box-with-arrow glyph drawn after a link that leaves the application
         private const int ExternalGlyph = 12;
         internal const int MaxDesignHeight = 320;
@@ -96,7 +96,7 @@ namespace Sylevik.App
             // would be drawn twice.
             _pieces.Clear(); _hits.Clear(); _callouts.Clear(); _dividers.Clear(); _markers.Clear(); _chevrons.Clear();
             _externals.Clear();
-            _k = k;
+            _scale = k;
             int y = 0;
             Func<int, int> s = v => (int)Math.Round(v * k);
             for (int i = 0; i < _blocks.Count; i++)
@@ -249,8 +249,8 @@ namespace Sylevik.App
                 if (hit >= 0 && span.Link.External)
                 {
                     // the run's own glyph, on the line the run ends on, to the right of its label
-                    int side = (int)Math.Round(ExternalGlyph * _k);
-                    int gap = (int)Math.Round(2 * _k);
+                    int side = (int)Math.Round(ExternalGlyph * _scale);
+                    int gap = (int)Math.Round(2 * _scale);
                     // If the glyph does not fit after the run, it moves to the start of the next
                     // line.
                     if (x + gap + side > width && x > 0) { x = 0; y += lineHeight; }

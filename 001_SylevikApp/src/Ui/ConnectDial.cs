@@ -18,7 +18,7 @@ namespace Sylevik.App.Ui
         // The visual is authored at 216 px; stroke widths and offsets scale from it.
         internal const float DesignSide = 216f;
         /// <summary>
-        /// These values are in 216 px design units and are multiplied by _k when drawn.
+        /// These values are in 216 px design units and are multiplied by _scale when drawn.
         /// </summary>
         private const float ShapeUnits = 6.5f;
         private const float TrackUnits = 5f;
@@ -42,7 +42,7 @@ namespace Sylevik.App.Ui
         private RectangleF _ringRect;         // ring stroke rect in control space
         private float _ring;                  // stroke width in px, scaled with the control
         private Rectangle _ringBounds;        // invalidation rect for one tick
-        private float _k = 1f;                // scale factor from the 216 design to this size
+        private float _scale = 1f;                // scale factor from the 216 design to this size
 
         public ConnectDial()
         {
@@ -167,7 +167,7 @@ namespace Sylevik.App.Ui
             // For example, a 168 px dial gives k = 0.778, a ring stroke of 5.06, a ring radius of
             // 84 - 5.44 = 78.56 and a core radius of 78.56 - 10.11 = 68.44.
             float k = side / DesignSide;
-            _k = k;
+            _scale = k;
             // RingWidth is read only here, so a new value shows after the next cache drop.
             _ring = RingWidth > 0 ? RingWidth : Math.Max(2.5f, ShapeUnits * k);
             float ringRadius = (side / 2f) - (EdgeUnits * k);
@@ -247,7 +247,7 @@ namespace Sylevik.App.Ui
             else
                 trackColor = Brand.Track;
             // The track has its own width, never below 2 px, independent of RingWidth.
-            using (Pen track = new Pen(trackColor, Math.Max(2f, TrackUnits * _k)))
+            using (Pen track = new Pen(trackColor, Math.Max(2f, TrackUnits * _scale)))
             {
                 g.DrawEllipse(track, ringRect);
             }
@@ -354,7 +354,7 @@ namespace Sylevik.App.Ui
             using (SolidBrush shadow = new SolidBrush(Color.FromArgb(15, 0, 0, 0)))
             {
                 // The shadow sits 3 design units below the core.
-                g.FillEllipse(shadow, circle.X, circle.Y + (3f * _k), circle.Width, circle.Height);
+                g.FillEllipse(shadow, circle.X, circle.Y + (3f * _scale), circle.Width, circle.Height);
             }
             using (LinearGradientBrush fill = new LinearGradientBrush(grad, from, to, 45f))
             {
@@ -383,8 +383,8 @@ namespace Sylevik.App.Ui
         {
             // The arc gap spans 240 to 300 degrees, centred at the top. The bar runs from 31 to 10
             // units above centre and crosses that gap.
-            float iconRadius = 23f * _k;
-            float stroke = Math.Max(2f, 3.4f * _k);
+            float iconRadius = 23f * _scale;
+            float stroke = Math.Max(2f, 3.4f * _scale);
             Color glyph = IsBrandCore ? Brand.OnGradient : Color.White;
             // Slightly dimmed while disconnecting.
             using (Pen pen = new Pen(_state == UiConnectionState.Disconnecting ? Color.FromArgb(220, glyph) : glyph, stroke))
@@ -393,7 +393,7 @@ namespace Sylevik.App.Ui
                 pen.EndCap = LineCap.Round;
                 g.DrawArc(pen, new RectangleF(cx - iconRadius, cy - iconRadius,
                     iconRadius * 2f, iconRadius * 2f), -60f, 300f);
-                g.DrawLine(pen, cx, cy - (31f * _k), cx, cy - (10f * _k));
+                g.DrawLine(pen, cx, cy - (31f * _scale), cx, cy - (10f * _scale));
             }
         }
 
