@@ -8,7 +8,7 @@ namespace Sylevik.App.Ui
     internal sealed class StepNumber : Control
     {
         // The marker is 22px.
-        internal const int Size22 = 22;
+        internal const int Diameter = 22;
 
         private int _number = 1;
 
@@ -18,7 +18,7 @@ namespace Sylevik.App.Ui
                      | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             SetStyle(ControlStyles.Selectable, false);
             BackColor = Brand.Surface;
-            Size = new Size(Size22, Size22);
+            Size = new Size(Diameter, Diameter);
         }
 
         public int Number

@@ -23,7 +23,7 @@ namespace Sylevik.App.Ui
         /// These sizes are unscaled and get multiplied by the factor k from Dpi.Factor before use.
         /// </summary>
         internal const int PadH = 16;
-        internal const int Height40 = 40;
+        internal const int DesignHeight = 40;
         internal const int BottomGap = 24;
 
         private const int WsExLayered = 0x00080000;
@@ -136,7 +136,7 @@ namespace Sylevik.App.Ui
             float k = Dpi.Factor(Dpi.SystemDpi);
             int actionWidth;
             int width = NaturalWidth(text, action, k, out actionWidth);
-            int height = (int)Math.Round(Height40 * k);
+            int height = (int)Math.Round(DesignHeight * k);
             Rectangle actionRect = actionWidth > 0
                 ? new Rectangle(width - (int)Math.Round(PadH * k) - actionWidth, 0, actionWidth, height)
                 : Rectangle.Empty;
@@ -149,7 +149,7 @@ namespace Sylevik.App.Ui
             Func<int, int> px = v => (int)Math.Round(v * k);
             int actionWidth;
             int width = NaturalWidth(_text, _action, k, out actionWidth);
-            int height = px(Height40);
+            int height = px(DesignHeight);
             Rectangle ownerRect = owner.RectangleToScreen(owner.ClientRectangle);
             int margin = px(32);
             // Leave 32 scaled px of owner margin, but never go below 120 scaled px. Example at k =
