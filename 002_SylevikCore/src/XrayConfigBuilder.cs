@@ -18,11 +18,11 @@ namespace Sylevik.Core
         public const int HttpPort = 10809;
 
         // Fixed indentation levels for the hand-built JSON
-        private const string I8 = "        ";
-        private const string I10 = "          ";
-        private const string I12 = "            ";
-        private const string I14 = "              ";
-        private const string I16 = "                ";
+        private const string Indent8 = "        ";
+        private const string Indent10 = "          ";
+        private const string Indent12 = "            ";
+        private const string Indent14 = "              ";
+        private const string Indent16 = "                ";
 
         // Resolver and its tag used when IP range exceptions are active outside full mode
         public const string RangesDnsPrimary = "tcp://1.1.1.1:53";
@@ -342,12 +342,12 @@ namespace Sylevik.Core
             List<string> fields = new List<string>();
 
             // network and security
-            fields.Add(Field(I8, "network", Json.Quote(link.NetworkType)));
+            fields.Add(Field(Indent8, "network", Json.Quote(link.NetworkType)));
             // "none" writes no security field. Any other value is written as is, even if no
             // settings object below matches it.
             if (!string.Equals(link.Security, "none", StringComparison.Ordinal))
             {
-                fields.Add(Field(I8, "security", Json.Quote(link.Security)));
+                fields.Add(Field(Indent8, "security", Json.Quote(link.Security)));
             }
 
             // TLS or REALITY settings
@@ -374,12 +374,12 @@ namespace Sylevik.Core
             if (string.Equals(link.Security, "reality", StringComparison.Ordinal))
             {
                 List<string> r = new List<string>();
-                r.Add(Field(I10, "serverName", Json.Quote(XrayTransport.WireName(link))));
-                r.Add(Field(I10, "fingerprint", Json.Quote(link.Fingerprint)));
-                r.Add(Field(I10, "publicKey", Json.Quote(link.PublicKey)));
-                r.Add(Field(I10, "shortId", Json.Quote(link.ShortId)));
-                r.Add(Field(I10, "spiderX", Json.Quote(link.SpiderX)));
-                return Obj(I8, "realitySettings", r);
+                r.Add(Field(Indent10, "serverName", Json.Quote(XrayTransport.WireName(link))));
+                r.Add(Field(Indent10, "fingerprint", Json.Quote(link.Fingerprint)));
+                r.Add(Field(Indent10, "publicKey", Json.Quote(link.PublicKey)));
+                r.Add(Field(Indent10, "shortId", Json.Quote(link.ShortId)));
+                r.Add(Field(Indent10, "spiderX", Json.Quote(link.SpiderX)));
+                return Obj(Indent8, "realitySettings", r);
             }
 
             if (string.Equals(link.Security, "tls", StringComparison.Ordinal))
@@ -389,19 +389,19 @@ namespace Sylevik.Core
                 // An empty wire name writes no serverName.
                 if (name.Length > 0)
                 {
-                    t.Add(Field(I10, "serverName", Json.Quote(name)));
+                    t.Add(Field(Indent10, "serverName", Json.Quote(name)));
                 }
                 if (link.Alpn.Count > 0)
                 {
-                    t.Add(Field(I10, "alpn", Arr(I10, link.Alpn)));
+                    t.Add(Field(Indent10, "alpn", Arr(Indent10, link.Alpn)));
                 }
                 if (!string.IsNullOrEmpty(link.Fingerprint))
                 {
-                    t.Add(Field(I10, "fingerprint", Json.Quote(link.Fingerprint)));
+                    t.Add(Field(Indent10, "fingerprint", Json.Quote(link.Fingerprint)));
                 }
                 // allowInsecure is always written, so the false value is explicit too.
-                t.Add(Field(I10, "allowInsecure", link.AllowInsecure ? "true" : "false"));
-                return Obj(I8, "tlsSettings", t);
+                t.Add(Field(Indent10, "allowInsecure", link.AllowInsecure ? "true" : "false"));
+                return Obj(Indent8, "tlsSettings", t);
             }
 
             return null;
@@ -435,21 +435,21 @@ namespace Sylevik.Core
         private static string BuildGrpcSettings(VlessLink link, bool pinned)
         {
             List<string> g = new List<string>();
-            g.Add(Field(I10, "serviceName", Json.Quote(link.ServiceName)));
+            g.Add(Field(Indent10, "serviceName", Json.Quote(link.ServiceName)));
 
             // When a pinned address is dialed, the link's host stays the gRPC authority.
             if (pinned)
             {
                 // The dialed address is the pinned one, so the link's host has to be carried
                 // separately as the gRPC authority.
-                g.Add(Field(I10, "authority", Json.Quote(link.Host)));
+                g.Add(Field(Indent10, "authority", Json.Quote(link.Host)));
             }
 
             // Multi mode only when the link asks for it.
             bool multi = string.Equals(link.Mode, "multi", StringComparison.OrdinalIgnoreCase);
-            g.Add(Field(I10, "multiMode", multi ? "true" : "false"));
+            g.Add(Field(Indent10, "multiMode", multi ? "true" : "false"));
 
-            return Obj(I8, "grpcSettings", g);
+            return Obj(Indent8, "grpcSettings", g);
         }
 
         private static string BuildWsSettings(VlessLink link)
@@ -457,21 +457,21 @@ namespace Sylevik.Core
             List<string> ws = new List<string>();
             if (!string.IsNullOrEmpty(link.Path))
             {
-                ws.Add(Field(I10, "path", Json.Quote(link.Path)));
+                ws.Add(Field(Indent10, "path", Json.Quote(link.Path)));
             }
 
             string host = XrayTransport.HttpHost(link);
             if (host.Length > 0)
             {
-                ws.Add(Obj(I10, "headers", new List<string>
+                ws.Add(Obj(Indent10, "headers", new List<string>
                 {
-                    Field(I12, "Host", Json.Quote(host))
+                    Field(Indent12, "Host", Json.Quote(host))
                 }));
             }
 
             // With neither a path nor a host there is nothing to write, so no empty wsSettings
             // object appears.
-            return ws.Count == 0 ? null : Obj(I8, "wsSettings", ws);
+            return ws.Count == 0 ? null : Obj(Indent8, "wsSettings", ws);
         }
 
         private static string BuildHttpSettings(VlessLink link)
@@ -480,14 +480,14 @@ namespace Sylevik.Core
             IList<string> hosts = XrayTransport.HttpHosts(link);
             if (hosts.Count > 0)
             {
-                http.Add(Field(I10, "host", Arr(I10, hosts)));
+                http.Add(Field(Indent10, "host", Arr(Indent10, hosts)));
             }
             if (!string.IsNullOrEmpty(link.Path))
             {
-                http.Add(Field(I10, "path", Json.Quote(link.Path)));
+                http.Add(Field(Indent10, "path", Json.Quote(link.Path)));
             }
 
-            return http.Count == 0 ? null : Obj(I8, "httpSettings", http);
+            return http.Count == 0 ? null : Obj(Indent8, "httpSettings", http);
         }
 
         private static string BuildTcpSettings(VlessLink link)
@@ -503,28 +503,28 @@ namespace Sylevik.Core
             {
                 // The path goes into a one-element array because the request header takes a list
                 // of paths.
-                request.Add(Field(I14, "path", Arr(I14, new List<string> { link.Path })));
+                request.Add(Field(Indent14, "path", Arr(Indent14, new List<string> { link.Path })));
             }
             IList<string> hosts = XrayTransport.HttpHosts(link);
             if (hosts.Count > 0)
             {
-                request.Add(Obj(I14, "headers", new List<string>
+                request.Add(Obj(Indent14, "headers", new List<string>
                 {
-                    Field(I16, "Host", Arr(I16, hosts))
+                    Field(Indent16, "Host", Arr(Indent16, hosts))
                 }));
             }
 
             // The type is always written; request is added only when it has a path or hosts, so no
             // empty object appears.
             List<string> header = new List<string>();
-            header.Add(Field(I12, "type", Json.Quote("http")));
+            header.Add(Field(Indent12, "type", Json.Quote("http")));
             if (request.Count > 0)
             {
-                header.Add(Obj(I12, "request", request));
+                header.Add(Obj(Indent12, "request", request));
             }
 
             // The result nests as tcpSettings > header > type and request.
-            return Obj(I8, "tcpSettings", new List<string> { Obj(I10, "header", header) });
+            return Obj(Indent8, "tcpSettings", new List<string> { Obj(Indent10, "header", header) });
         }
 
         private static string BuildKcpSettings(VlessLink link)
@@ -532,15 +532,15 @@ namespace Sylevik.Core
             List<string> kcp = new List<string>();
             if (!string.IsNullOrEmpty(link.Seed))
             {
-                kcp.Add(Field(I10, "seed", Json.Quote(link.Seed)));
+                kcp.Add(Field(Indent10, "seed", Json.Quote(link.Seed)));
             }
             string header = XrayTransport.HeaderType(link);
             if (header.Length > 0)
             {
-                kcp.Add(Obj(I10, "header", new List<string> { Field(I12, "type", Json.Quote(header)) }));
+                kcp.Add(Obj(Indent10, "header", new List<string> { Field(Indent12, "type", Json.Quote(header)) }));
             }
 
-            return kcp.Count == 0 ? null : Obj(I8, "kcpSettings", kcp);
+            return kcp.Count == 0 ? null : Obj(Indent8, "kcpSettings", kcp);
         }
 
         private static string BuildQuicSettings(VlessLink link)
@@ -550,19 +550,19 @@ namespace Sylevik.Core
             string security = (link.QuicSecurity ?? string.Empty).Trim();
             if (security.Length > 0)
             {
-                quic.Add(Field(I10, "security", Json.Quote(security)));
+                quic.Add(Field(Indent10, "security", Json.Quote(security)));
             }
             if (!string.IsNullOrEmpty(link.QuicKey))
             {
-                quic.Add(Field(I10, "key", Json.Quote(link.QuicKey)));
+                quic.Add(Field(Indent10, "key", Json.Quote(link.QuicKey)));
             }
             string header = XrayTransport.HeaderType(link);
             if (header.Length > 0)
             {
-                quic.Add(Obj(I10, "header", new List<string> { Field(I12, "type", Json.Quote(header)) }));
+                quic.Add(Obj(Indent10, "header", new List<string> { Field(Indent12, "type", Json.Quote(header)) }));
             }
 
-            return quic.Count == 0 ? null : Obj(I8, "quicSettings", quic);
+            return quic.Count == 0 ? null : Obj(Indent8, "quicSettings", quic);
         }
 
         // JSON helpers
@@ -586,7 +586,7 @@ namespace Sylevik.Core
         }
 
         /// <summary>
-        /// Each value is quoted and indented two spaces past indent. With I10 and ["h2"] the result
+        /// Each value is quoted and indented two spaces past indent. With Indent10 and ["h2"] the result
         /// is "[\n" + 12 spaces + "\"h2\"\n" + 10 spaces + "]".
         /// </summary>
         private static string Arr(string indent, IList<string> values)
@@ -668,8 +668,8 @@ namespace Sylevik.Core
                 sb.Append("        \"type\": \"field\",\n");
                 sb.Append("        \"outboundTag\": \"proxy\",\n");
                 sb.Append("        \"domain\": [\n");
-                sb.Append(I10).Append(Json.Quote("full:probe.service-check.example")).Append(",\n");
-                sb.Append(I10).Append(Json.Quote("full:cp.cloudflare.com")).Append("\n");
+                sb.Append(Indent10).Append(Json.Quote("full:probe.service-check.example")).Append(",\n");
+                sb.Append(Indent10).Append(Json.Quote("full:cp.cloudflare.com")).Append("\n");
                 sb.Append("        ]\n");
                 // Each rule adds a trailing comma only if some later rule will be written. Adding
                 // or moving a rule means updating every one of these expressions.
@@ -823,7 +823,7 @@ namespace Sylevik.Core
             {
                 // Each site is written with the domain: prefix, after BypassRules.CoreDomain
                 // converts it to the core's form.
-                sb.Append(I10).Append(Json.Quote("domain:" + BypassRules.CoreDomain(domains[i])));
+                sb.Append(Indent10).Append(Json.Quote("domain:" + BypassRules.CoreDomain(domains[i])));
                 sb.Append(i == domains.Count - 1 ? "\n" : ",\n");
             }
             sb.Append("        ]\n");
