@@ -352,11 +352,11 @@ namespace Sylevik.App
             } else {
                 string detailTitle = string.Format(CultureInfo.InvariantCulture, notice.Dropped ? LocationDroppedTitleFormat : LocationFallbackTitleFormat, name);
                 string info = notice.Dropped ? LocationDroppedHint : LocationFallbackHint;
-                string info2 = notice.Dropped ? LocationDroppedHintSecond : LocationFallbackHintSecond;
-                _locNoticeFullText = detailTitle + " " + info + " " + info2;
+                string secondInfo = notice.Dropped ? LocationDroppedHintSecond : LocationFallbackHintSecond;
+                _locNoticeFullText = detailTitle + " " + info + " " + secondInfo;
                 hn = new HomeNotice {
                     Kind = HomeNoticeKind.Location, Glyph = LineIcons.Glyph.MapPin, Tone = GlyphTone.Brand,
-                    Title = detailTitle, DialogTitle = HomeNoticeTexts.BalancedTitle(detailTitle, notice.Dropped ? "больше" : "сейчас"), Body = info + " " + info2
+                    Title = detailTitle, DialogTitle = HomeNoticeTexts.BalancedTitle(detailTitle, notice.Dropped ? "больше" : "сейчас"), Body = info + " " + secondInfo
                 };
             }
             _locNoticeCandidate = hn;

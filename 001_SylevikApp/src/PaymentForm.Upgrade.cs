@@ -235,9 +235,9 @@ namespace Sylevik.App
             }
             int left = S(ColumnLeft);
             int width = S(ColumnW);
-            string left1 = TopupLeftLine(_account);
+            string leftLine = TopupLeftLine(_account);
             _topupHeading.Set(TopupTitle, null, false,
-                left1.Length > 0 ? new string[] { left1 } : new string[0], null);
+                leftLine.Length > 0 ? new string[] { leftLine } : new string[0], null);
             EnsureTopupCards(_topups.Count);
             for (int i = 0; i < _topups.Count; i++)
             {

@@ -256,13 +256,13 @@ namespace Sylevik.App
             // with a catalog rank.
             if (currentRank > 0 && targetRank > 0) return;
             // Нет рангов из оферов — берём ранги каталога показа, если они есть у обоих.
-            int current2 = PlanScreenPolicy.FamilyRank(current, _showcase);
-            int target2 = PlanScreenPolicy.FamilyRank(target, _showcase);
+            int catalogCurrentRank = PlanScreenPolicy.FamilyRank(current, _showcase);
+            int catalogTargetRank = PlanScreenPolicy.FamilyRank(target, _showcase);
             // If the catalog lacks either rank, the offer ranks stay as they are, zeros included.
-            if (current2 > 0 && target2 > 0)
+            if (catalogCurrentRank > 0 && catalogTargetRank > 0)
             {
-                currentRank = current2;
-                targetRank = target2;
+                currentRank = catalogCurrentRank;
+                targetRank = catalogTargetRank;
             }
         }
 

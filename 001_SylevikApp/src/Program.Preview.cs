@@ -63,21 +63,21 @@ namespace Sylevik.App
                     tail = tail.Substring(0, at);
                 }
                 int x = tail.IndexOf('x');
-                int width2, height2;
+                int parsedWidth, parsedHeight;
                 // x <= 0 rejects a missing or leading 'x'. Lower-casing earlier also accepts 'X'.
                 if (x <= 0
-                    || !int.TryParse(tail.Substring(0, x), NumberStyles.None, CultureInfo.InvariantCulture, out width2)
-                    || !int.TryParse(tail.Substring(x + 1), NumberStyles.None, CultureInfo.InvariantCulture, out height2))
+                    || !int.TryParse(tail.Substring(0, x), NumberStyles.None, CultureInfo.InvariantCulture, out parsedWidth)
+                    || !int.TryParse(tail.Substring(x + 1), NumberStyles.None, CultureInfo.InvariantCulture, out parsedHeight))
                 {
                     return null;
                 }
-                if (width2 < 640 || width2 > 3840 || height2 < 480 || height2 > 2160
+                if (parsedWidth < 640 || parsedWidth > 3840 || parsedHeight < 480 || parsedHeight > 2160
                     || (parsedDpi != 96 && parsedDpi != 120 && parsedDpi != 144
                         && parsedDpi != 168 && parsedDpi != 192))
                 {
                     return null;
                 }
-                parsed = new System.Drawing.Size(width2, height2);
+                parsed = new System.Drawing.Size(parsedWidth, parsedHeight);
                 dpi = parsedDpi;
                 return parsed;
             }

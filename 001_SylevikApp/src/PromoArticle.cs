@@ -131,15 +131,15 @@ namespace Sylevik.App
                                 Brand.FontBodySemibold, Brand.FontBodySemibold, Brand.Text, 0, y, width);
                             y += s(ItemGap);
                         }
-                        for (int k2 = 0; k2 < b.Items.Count; k2++)
+                        for (int item = 0; item < b.Items.Count; item++)
                         {
-                            if (k2 > 0) y += s(ItemGap);
+                            if (item > 0) y += s(ItemGap);
                             // Ordered items are numbered from 1 with invariant digits; other lists
                             // use a bullet.
-                            string mark = b.Kind == PromoBlockKind.Steps ? (k2 + 1).ToString(CultureInfo.InvariantCulture) + "." : "•";
+                            string mark = b.Kind == PromoBlockKind.Steps ? (item + 1).ToString(CultureInfo.InvariantCulture) + "." : "•";
                             // the marker sits on the item's first line, in the indent before its text
                             _markers.Add(new KeyValuePair<Rectangle, string>(new Rectangle(0, y, s(Indent), Brand.FontBody.Height), mark));
-                            y = Flow(g, b.Items[k2], Brand.FontBody, _bold, Brand.Text, s(Indent), y, width - s(Indent));
+                            y = Flow(g, b.Items[item], Brand.FontBody, _bold, Brand.Text, s(Indent), y, width - s(Indent));
                         }
                         break;
                     }

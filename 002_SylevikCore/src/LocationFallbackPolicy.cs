@@ -135,12 +135,12 @@ namespace Sylevik.Core
             string first = "Серверы «" + choiceName + "» сейчас не отвечают,";
             List<string> tokens = WrapTokens(NoticeText(choiceName, servedName).Substring(first.Length).TrimStart(' '));
             string second = string.Empty;
-            int first2 = 0;
+            int next = 0;
             // The second line is filled greedily. Its first token is always taken, even if wider
             // than width. With a null measure every token lands here and the third line is empty.
-            for (; first2 < tokens.Count; first2++)
+            for (; next < tokens.Count; next++)
             {
-                string candidate = second.Length == 0 ? tokens[first2] : second + " " + tokens[first2];
+                string candidate = second.Length == 0 ? tokens[next] : second + " " + tokens[next];
                 if (second.Length > 0 && measure != null && measure(candidate) > width)
                 {
                     break;
@@ -149,7 +149,7 @@ namespace Sylevik.Core
             }
             // The third line gets all remaining tokens without measuring them, so it can exceed
             // width.
-            string third = string.Join(" ", tokens.GetRange(first2, tokens.Count - first2).ToArray());
+            string third = string.Join(" ", tokens.GetRange(next, tokens.Count - next).ToArray());
             return new string[] { first, second, third };
         }
 

@@ -152,7 +152,7 @@ namespace Sylevik.App.Ui {
             // The campaign's own line wins unless it repeats the header or the title.
             if (ownLine.Length > 0 && !seen.Contains(Norm(ownLine))) { return ownLine; }
             // The code is lowercased once; each line is lowercased too, so the match ignores case.
-            string code2 = string.IsNullOrEmpty(code) ? null : code.ToLowerInvariant();
+            string lowerCode = string.IsNullOrEmpty(code) ? null : code.ToLowerInvariant();
             // CRLF and a lone CR are both turned into LF, so every line ending splits the same
             // way.
             string flat = QuestRich.Strip(intro ?? string.Empty).Replace("\r\n", "\n").Replace('\r', '\n');
@@ -163,7 +163,7 @@ namespace Sylevik.App.Ui {
                 if (line.Length == 0 || line.EndsWith(":", StringComparison.Ordinal)
                     || NumberedItem(line) || line.IndexOf("http://", StringComparison.OrdinalIgnoreCase) >= 0
                     || line.IndexOf("https://", StringComparison.OrdinalIgnoreCase) >= 0) { continue; }
-                if (code2 != null && line.ToLowerInvariant().Contains(code2)) { continue; }
+                if (lowerCode != null && line.ToLowerInvariant().Contains(lowerCode)) { continue; }
                 // Nothing is added to seen in the loop, so lines are compared only with the header
                 // and the title.
                 if (seen.Contains(Norm(line))) { continue; }

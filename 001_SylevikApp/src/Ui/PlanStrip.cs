@@ -460,8 +460,8 @@ namespace Sylevik.App.Ui
             int width = Math.Max(0, right - x);
             // The label, value and bar block is at most CellContent tall and is centered
             // vertically in the cell.
-            int h2 = Math.Min(s(CellContent), cell.Height);
-            int top = cell.Y + Math.Max(0, (cell.Height - h2) / 2);
+            int blockHeight = Math.Min(s(CellContent), cell.Height);
+            int top = cell.Y + Math.Max(0, (cell.Height - blockHeight) / 2);
             int valueTop = top + s(LabelHeight + LabelGap);
             int textBottom = top + s(ValueHeight + LabelGap + LabelHeight);
             p.Label = new Rectangle(x, top, width, s(LabelHeight));
@@ -469,7 +469,7 @@ namespace Sylevik.App.Ui
             if (spec.Bar)
             {
                 int barTop = top + s(LabelHeight + LabelGap + ValueHeight + BarGap);
-                int barBottom = Math.Min(top + h2, cell.Bottom);
+                int barBottom = Math.Min(top + blockHeight, cell.Bottom);
                 // At design scale the bar starts 41 px into a 44 px block, leaving it 3 px tall.
                 // When the cell is shorter, the height is held at 1 so the bar rectangle is never
                 // empty.
