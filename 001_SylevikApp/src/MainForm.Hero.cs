@@ -155,7 +155,7 @@ namespace Sylevik.App
                 Brand.Bg);
             _heroCard.Controls.Add(_countersLabel);
 
-            // C7a: строка «куда вернёмся» — под заголовком ворот
+            // Строка «куда вернёмся» — под заголовком ворот
             _gateLine = MakeLabel("Подключение вернётся сразу после оплаты",
                 new Rectangle(12, _grid.TextTop, HeroTextWidth, 22), Brand.FontBodyLarge,
                 Brand.TextMuted, ContentAlignment.MiddleCenter, Brand.Bg);
@@ -173,7 +173,7 @@ namespace Sylevik.App
             };
             _gateButton.Click += (a, b) => OnGateButtonClick();
             _heroCard.Controls.Add(_gateButton);
-            // Phase 13: вход для покупавшего без почтовой сессии
+            // Вход для покупавшего без почтовой сессии
             _gateSignIn = new FlatButton
             {
                 Kind = FlatButtonKind.Link,
@@ -231,10 +231,10 @@ namespace Sylevik.App
 
             // This runs after every child control has been added, so all of them are present when
             // the scale is applied.
-            Dpi.ApplyDesignScale(this); // фаза 11: TextRenderer-метки (RTM > 96 DPI)
+            Dpi.ApplyDesignScale(this); // TextRenderer-метки (RTM > 96 DPI)
         }
 
-        // ---------- Фаза 11: дизайн-единицы ----------
+        // ---------- Дизайн-единицы ----------
         private int S(int value)
         {
             // Before the window handle exists there is no DPI to read, so design units pass
@@ -312,7 +312,7 @@ namespace Sylevik.App
             ShowServiceStrip(stripShown, stripTop);
         }
 
-        /// <summary>Фаза 25A: режим сервис-плиток по доступной высоте — полный формат
+        /// <summary>Режим сервис-плиток по доступной высоте — полный формат
         /// или никакого, если места меньше минимума.</summary>
         internal static Nullable<ServiceStrip.StripMode> StripModeForRoom(int room)
         {
@@ -323,7 +323,7 @@ namespace Sylevik.App
             return ServiceStrip.StripMode.Full;
         }
 
-        // ---------- Фаза 13: шапка — счётчик дней, переключатель, уведомления ----------
+        // ---------- Шапка — счётчик дней, переключатель, уведомления ----------
         private void LayoutHeaderRow()
         {
             if (_modeSwitch == null || _bellButton == null || _termPill == null || _heroCard == null)
@@ -501,7 +501,7 @@ namespace Sylevik.App
             _retryButton.Visible = !locAuto;
             _locAutoButton.Visible = locAuto;
             primaryButton.Kind = FlatButtonKind.Primary;
-            // Фаза 25A: ширина кнопок — по измеренному тексту плюс поля, не меньше RetryButtonWidth.
+            // Ширина кнопок — по измеренному тексту плюс поля, не меньше RetryButtonWidth.
             int primaryWidth = Math.Max(S(RetryButtonWidth),
                 MeasureButtonPx(primaryButton) + S(16) * 2);
             int cancelWidth = MeasureButtonPx(_errorCancelLink) + S(12) * 2;
@@ -600,7 +600,7 @@ namespace Sylevik.App
             return Dpi.ToLayout(this, width);
         }
 
-        /// <summary>Высота параграфа в дизайн-единицах на текущем DPI (фаза 11).</summary>
+        /// <summary>Высота параграфа в дизайн-единицах на текущем DPI.</summary>
         private int MeasureDesignHeight(string text, Font font, int designWidth, int maxLines)
         {
             float factor = Dpi.Factor(this);
@@ -632,7 +632,7 @@ namespace Sylevik.App
             int gateWidth = Math.Min(BaseTextRegion, cw);
             _gateButton.SetBounds(S((cw - gateWidth) / 2), S(gateY), S(gateWidth), S(44));
             _gateButton.Visible = true;
-            // Вход для покупавшего без почтовой сессии (Phase 13): под CTA
+            // Вход для покупавшего без почтовой сессии: под CTA
             gateY += 56;
             bool offerSignIn = GateOffersSignIn();
             if (offerSignIn)
@@ -658,7 +658,7 @@ namespace Sylevik.App
         }
 
         /// <summary>Предлагать ли на воротах ссылку входа: нет почтовой сессии и
-        /// барьер выхода не поднят (Phase 13).</summary>
+        /// барьер выхода не поднят.</summary>
         private bool GateOffersSignIn()
         {
             // Sign-in is offered only with no email session and no sign-out barrier up.
@@ -706,7 +706,7 @@ namespace Sylevik.App
             Disconnect(true);
         }
 
-        /// <summary>«Очистить ключ» в плитке — фаза 12 S6: ручная очистка ключа,
+        /// <summary>«Очистить ключ» в плитке: ручная очистка ключа,
         /// затем принудительное отключение.</summary>
         private void OnErrorClearKeyClick()
         {
