@@ -141,8 +141,8 @@ namespace Sylevik.App
         private PayFooter _payFooter;
         private Label _receiptLabel;
         // What the person reads in place of a box and a button: the offer to add a receipt address
-        // is a link first (INV-10 "secondary = link"), and the box appears only when they ask for
-        // it — not by default, and not in place of the link (owner 2026-07-20, change #8).
+        // is a link first ("secondary = link"), and the box appears only when they ask for
+        // it — not by default, and not in place of the link.
         internal const string ReceiptEmailLinkText = "Указать почту для чека";
         internal const string ReceiptEmailHintText = "Можно и после оплаты";
         private BufferedPanel _receiptBox;
@@ -155,8 +155,7 @@ namespace Sylevik.App
         private bool _receiptLinkShown;
         // Whether the box itself is open — false until the person asks for it via the link above.
         // Hidden by default: the address link and the box used to be on screen at the same time,
-        // which put two receipt-email controls on a screen that should carry one decision
-        // (owner 2026-07-20, change #8).
+        // which put two receipt-email controls on a screen that should carry one decision.
         private bool _receiptOpen;
         /// <summary>
         /// The source attached by the one-argument `TrackFunnel` overload.
@@ -224,7 +223,7 @@ namespace Sylevik.App
         // the page moves on, so the box holding it is the one thing not yet checked.
         private string _emailSuggestion;
         // Whether the server's verdict for the current address has landed. Every check is
-        // IO-bound per INC-51 and can take the better part of a second, so the page needs to know
+        // IO-bound and can take the better part of a second, so the page needs to know
         // whether it is still thinking before it acts on a reply.
         private bool _emailSettled;
         // Set when the last email-first attempt came back under the current server, where the
@@ -576,7 +575,7 @@ namespace Sylevik.App
         // WIDE CLICK REGRESSION GUARD — While the paywall is open everything else is shut, so
         // this is the only way out of it besides the close X and Esc. The host raises Connect,
         // Phone or Settings the moment the person asks, rather than after the page (and its
-        // TopMost registration, R1) has happened to return.
+        // TopMost registration) has happened to return.
         internal event EventHandler<SectionRequest> SectionRequested;
 
         public IList<string> CountryNames { get; set; }
@@ -672,7 +671,7 @@ namespace Sylevik.App
             });
         }
 
-        // Shown AND not expired (INV-10). Kept as a shorthand because most callers decide
+        // Shown AND not expired. Kept as a shorthand because most callers decide
         // surface only; the two numbers are `OfferPricePolicy.TryDiscount` (offer_price_server,
         // offer_discount_server).
         private bool ShowcaseOfferLive()
@@ -750,10 +749,10 @@ namespace Sylevik.App
             }
         }
 
-        // Called from the custom-scheme launch thread — hop to the UI, rearm the foreground rule
-        // (INC-52), and look once: a return page gets a single unconditional answer fetch, a page
+        // Called from the custom-scheme launch thread — hop to the UI, rearm the foreground rule,
+        // and look once: a return page gets a single unconditional answer fetch, a page
         // still waiting on the browser goes back to its own schedule. Paid state is set only by a
-        // server `paid` (INV-01-era webhook → poll → sylevik:// return → payment_later here).
+        // server `paid` (webhook → poll → sylevik:// return → payment_later here).
         public void OnPaymentReturn()
         {
             OnUi(delegate
