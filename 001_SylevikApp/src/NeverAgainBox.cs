@@ -7,9 +7,9 @@ using Sylevik.App.Ui;
 
 namespace Sylevik.App
 {
-    // §1.D: "do not show again" option on the restart prompt. 16 px design
+    // "Do not show again" option on the restart prompt. 16 px design
     // square, radius 4, tick is two line segments inside the square — no
-    // glyph fonts, mirroring mockup `.cb-box`/`.cb-tick` (03 _other.html:26,35).
+    // glyph fonts, mirroring mockup `.cb-box`/`.cb-tick`.
     internal sealed class NeverAgainBox : Control
     {
         private const int DesignHeight = 24;
@@ -28,7 +28,7 @@ namespace Sylevik.App
             SetStyle(ControlStyles.Selectable, false);
             Cursor = Cursors.Hand;
             BackColor = Brand.Bg;
-            // §1.D: "Больше не показывать" in --t-body-sm --text-muted.
+            // "Больше не показывать" in --t-body-sm --text-muted.
             Text = "Больше не показывать";
             AccessibleRole = AccessibleRole.CheckButton;
             AccessibleName = Text;
@@ -122,13 +122,13 @@ namespace Sylevik.App
         }
     }
 
-    // DESIGN 18.5 — the Telegram-proxy first-launch path dialog (04 _other.html:323-357).
+    // The Telegram-proxy first-launch path dialog.
     // "Понятно" is the single close action. The whole deliverable is the path
     // + its crumbs.
     internal sealed class TelegramProxyPathDialog : DialogShell
     {
         internal const string Title = "Telegram не грузит? Выключите в нём прокси";
-        // 18.6 (a): the title is the balanced two-line pair of 04 _other.html:324.
+        // The title as a balanced two-line pair.
         internal const string BalancedTitle = "Telegram не грузит?\nВыключите в нём прокси";
         internal const string Lead = "Откройте в Telegram:";
         internal const string Path =
@@ -147,7 +147,7 @@ namespace Sylevik.App
             ShellTone = GlyphTone.Brand;
             ShellTitle = BalancedTitle;
             // Informational dialog: no × / footer-exit — closed through
-            // "Понятно" (18.6 (b) scoped exit).
+            // "Понятно" (scoped exit).
             Closable = false;
 
             _body = new PathBody(BodyWidth, Dpi.Factor(this)) { Location = Point.Empty };

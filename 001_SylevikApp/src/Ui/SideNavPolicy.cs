@@ -25,7 +25,7 @@ namespace Sylevik.App.Ui
         // Gap between the label and an inline plan chip.
         internal const int ChipPadH = 8, ChipGap = 8;
 
-        // §1.14: the brand mark is a primary bar, 3 px deep and 16 px tall.
+        // The brand mark is a primary bar, 3 px deep and 16 px tall.
         internal const int MarkWidth = 3, MarkHeight = 16, PillRadius = 10;
         internal const int AvatarSize = 26;
         // Promo inset: the rail's left pad plus its nav-item pad, so the .promo pill
