@@ -193,7 +193,7 @@ namespace Sylevik.App
             };
             _heroCard.Controls.Add(_serviceStrip);
 
-            // LINX-01: плашка плана. Клик по действию — CTA, по факту — действие этого факта.
+            // Плашка плана. Клик по действию — CTA, по факту — действие этого факта.
             _planStrip = new PlanStrip
             {
                 GridLayout = _grid.TileGrid,
