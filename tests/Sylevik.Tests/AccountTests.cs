@@ -240,7 +240,7 @@ namespace Sylevik.Tests
             Assert.Equal(expected, AuthApi.CheckEmail(email));
         }
 
-        // H2: the account's VPN devices are listed, one is unlinked by its id, then all.
+        // The account's VPN devices are listed, one is unlinked by its id, then all.
         [Fact]
         public void VpnDevicesAreListedAndUnlinked()
         {

@@ -204,7 +204,7 @@ namespace Sylevik.Tests
             }
         }
 
-        // F5: the saved card is read from /billing, auto-renew is switched and the card detached.
+        // The saved card is read from /billing, auto-renew is switched and the card detached.
         [Fact]
         public void SavedCardIsShownAndAutoRenewAndDetachGoToTheServer()
         {
@@ -234,7 +234,7 @@ namespace Sylevik.Tests
             }
         }
 
-        // F6: the history comes in pages; the next page is asked for with the escaped cursor.
+        // The history comes in pages; the next page is asked for with the escaped cursor.
         [Fact]
         public void PaymentHistoryIsPagedByItsCursor()
         {
@@ -257,7 +257,7 @@ namespace Sylevik.Tests
             }
         }
 
-        // F1: paying for a plan creates a payment whose page is opened, and its status is polled.
+        // Paying for a plan creates a payment whose page is opened, and its status is polled.
         [Fact]
         public void PayingCreatesAPaymentWhosePageOpensAndWhoseStatusIsPolled()
         {
@@ -280,7 +280,7 @@ namespace Sylevik.Tests
             }
         }
 
-        // F2: the top-up screen lists the server's traffic packages and buys the chosen one.
+        // The top-up screen lists the server's traffic packages and buys the chosen one.
         [Fact]
         public void TopupPackagesComeFromTheServerAndTheChosenOneIsBought()
         {
@@ -308,7 +308,7 @@ namespace Sylevik.Tests
             }
         }
 
-        // F3: the plan door asks the server what a change costs; its downgrade overrides the local
+        // The plan door asks the server what a change costs; its downgrade overrides the local
         // guess and fills the confirm text.
         [Fact]
         public void PlanChangeDoorTakesTheServersDowngradeForTheConfirmText()

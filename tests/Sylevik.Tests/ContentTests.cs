@@ -111,7 +111,7 @@ namespace Sylevik.Tests
             Assert.Equal(new[] { ContentMarks.HiddenKey("d:14#1") }, kept);
         }
 
-        // I5: the legal pages show the server's document when the content has one, else the
+        // The legal pages show the server's document when the content has one, else the
         // built-in text.
         [Fact]
         public void LegalPageShowsTheServersDocumentElseTheBuiltInText()

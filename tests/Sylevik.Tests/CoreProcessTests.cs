@@ -43,7 +43,7 @@ namespace Sylevik.Tests
             }
         }
 
-        // B2: a disconnect stops the running core; its exit is the program's own stop, not a crash.
+        // A disconnect stops the running core; its exit is the program's own stop, not a crash.
         [Fact]
         public void ADisconnectStopsTheCoreAndItsExitIsPlanned()
         {

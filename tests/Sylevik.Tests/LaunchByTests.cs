@@ -25,7 +25,7 @@ namespace Sylevik.Tests
             Assert.Equal(expected, LaunchByPolicy.Compute(guard, autostart, fresh, relaunch));
         }
 
-        // A3: the first sylevik:// argument decides; only "paid"/"pay" (any case, cut at / ? #)
+        // The first sylevik:// argument decides; only "paid"/"pay" (any case, cut at / ? #)
         // is the return from the payment page, any other link just shows the window.
         [Fact]
         public void LinkArgumentIsReadAsItsCommand()

@@ -143,7 +143,7 @@ namespace Sylevik.Tests
             Assert.Equal(TextFormatFlags.TextBoxControl, longWord & TextFormatFlags.TextBoxControl);
         }
 
-        // H1: the iPhone page of "add a device" shows a QR code of the account page and, without
+        // The iPhone page of "add a device" shows a QR code of the account page and, without
         // an e-mail on the account, asks for one in the profile first.
         [Fact]
         public void IphonePageShowsTheAccountPageQrAndAsksForTheEmailFirst()
