@@ -20,8 +20,8 @@ namespace Sylevik.App
             int due = EvidenceIntervalMs - idle;
             // The remaining wait until the idle threshold, floored so the timer always gets a
             // positive interval. Example: idle 5000 ms past EvidenceIntervalMs gives a due of
-            // -5000, so the interval becomes StartupRestoreNoticeMs.
-            _tunIdleTimer.Interval = due > StartupRestoreNoticeMs ? due : StartupRestoreNoticeMs;
+            // -5000, so the interval becomes 1000 ms.
+            _tunIdleTimer.Interval = due > 1000 ? due : 1000;
             _tunIdleTimer.Start();
         }
 
@@ -46,7 +46,7 @@ namespace Sylevik.App
             if (_state == ConnectionState.Connecting || _state == ConnectionState.Connected || !TunIdlePolicy.ShouldStopIdle(idle))
             {
                 int due = EvidenceIntervalMs - idle;
-                _tunIdleTimer.Interval = due > StartupRestoreNoticeMs ? due : StartupRestoreNoticeMs;
+                _tunIdleTimer.Interval = due > 1000 ? due : 1000;
                 _tunIdleTimer.Start();
                 return;
             }

@@ -60,7 +60,7 @@ namespace Sylevik.App
 
         private void BuildTimers()
         {
-            _uiTimer = new Timer { Interval = StartupRestoreNoticeMs };
+            _uiTimer = new Timer { Interval = 1000 };
             _uiTimer.Tick += delegate { UpdateCounters(); };
             _uiTimer.Tick += delegate { CoreLogTick(); };
             _refreshTimer = new Timer { Interval = 43200000 };

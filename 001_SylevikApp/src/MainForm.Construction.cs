@@ -174,10 +174,10 @@ namespace Sylevik.App
                     return -1;
                 task = _uplinkRead;
             }
-            // The wait is capped at StartupRestoreNoticeMs, and -1 means no reading in time. A
+            // The wait is capped at 1000 ms, and -1 means no reading in time. A
             // timed-out read keeps running on its own thread, and the next caller with the same
             // index waits on that same task instead of starting another.
-            try { return task.Wait(StartupRestoreNoticeMs) ? task.Result : -1; }
+            try { return task.Wait(1000) ? task.Result : -1; }
             catch (Exception) { return -1; }
         }
 
