@@ -75,9 +75,9 @@ namespace Sylevik.App
                 QueueUpdateCheck(UpdateCheckSchedule.SourceFor(_updateFirstCheckDone), false);
             };
             _contentTimer = new Timer { Interval = 12000 };
-            // The first content refresh comes 12 s after start; later ones follow the endpoint
-            // probe interval.
-            _contentTimer.Tick += delegate { _contentTimer.Interval = EndpointProbeTickMs; _contentStore.RefreshAsync(CachedToken(), false); };
+            // The first content refresh comes 12 s after start; later ones come every
+            // 5 minutes.
+            _contentTimer.Tick += delegate { _contentTimer.Interval = 300000; _contentStore.RefreshAsync(CachedToken(), false); };
             _bypassTimer = new Timer { Interval = 60000 };
             _bypassTimer.Tick += delegate { _bypassListStore.RefreshAsync(false); };
             _bypassTimer.Tick += delegate { _ipRangesStore.Tick(); };

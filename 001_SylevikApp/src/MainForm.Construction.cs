@@ -382,9 +382,9 @@ namespace Sylevik.App
                 return;
             _updateStartupRetries++;
             // While an uplink nudge is armed, its shorter interval is left in place rather than
-            // pushed back to the probe step.
+            // pushed back to the 5-minute retry step.
             if (!_updateUplinkNudgeArmed)
-                _updateTimer.Interval = EndpointProbeTickMs;
+                _updateTimer.Interval = 300000;
             if (UpdateCheckSchedule.ShouldLogRetry(_updateStartupRetries))
                 AppLog.Write("update_check: стартовая проверка не дошла, повтор "
                     + _updateStartupRetries + "/6 через 5 минут");

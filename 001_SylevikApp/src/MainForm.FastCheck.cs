@@ -503,7 +503,7 @@ namespace Sylevik.App
 			// attached only once.
 			if (_nodeAddressTimer == null) {
 				_nodeAddressTimer = new System.Windows.Forms.Timer();
-				_nodeAddressTimer.Interval = EndpointProbeTickMs;
+				_nodeAddressTimer.Interval = NodeAddressDrift.RecheckIntervalMs;
 				_nodeAddressTimer.Tick += (a, b) => RecheckNodeAddress("timer");
 			}
 			_nodeAddressTimer.Start();
