@@ -206,7 +206,7 @@ namespace Sylevik.App
             // Without a device id no request is made. That case and any exception both yield the
             // Net verdict.
             if (!HasDeviceId) return ManualKeyVerdict.Net;
-            try { return ManualKeyPolicy.Judge(new SubscriptionClient(_deviceId, AppSettings.AppTag, ProxyGuardIntervalMs).Fetch(key)); }
+            try { return ManualKeyPolicy.Judge(new SubscriptionClient(_deviceId, AppSettings.AppTag, 10000).Fetch(key)); }
             catch (Exception) { return ManualKeyVerdict.Net; }
         }
 

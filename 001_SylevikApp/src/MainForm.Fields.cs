@@ -107,8 +107,10 @@ namespace Sylevik.App
         private const int QuestMenuTitleMaxChars = 24;
         // Also the regular update-check pace, which Settings describes as "every few hours".
         private const int QuestRefreshIntervalMs = 3 * 60 * 60 * 1000;
+        private const int RouteToolTimeoutMs = 10000;
         private const int StartupRestoreNoticeMs = 1000;
         private const int SubRevWaitForFetchMs = 8000;
+        private const int TeardownTransitionMs = 10000;
         private const int BaseAir = 45;
         private const int BaseDialSize = 200;
         private const int BaseSurfaceHeight = 594;

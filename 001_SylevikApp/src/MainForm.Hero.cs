@@ -87,7 +87,7 @@ namespace Sylevik.App
             _modeLabel.Click += (a, b) => OnModeLineClick();
             _modeLabel.Visible = false;
             _heroCard.Controls.Add(_modeLabel);
-            _modeLineTip = new ToolTip { InitialDelay = StageMinWidth, AutoPopDelay = ProxyGuardIntervalMs, ReshowDelay = 200 };
+            _modeLineTip = new ToolTip { InitialDelay = StageMinWidth, AutoPopDelay = 10000, ReshowDelay = 200 };
 
             _extNotice = new HeroNotice
             {

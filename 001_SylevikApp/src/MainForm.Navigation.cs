@@ -945,7 +945,7 @@ namespace Sylevik.App
                 return;
             }
             _promoStore = new PromoStore(null);
-            _promoApi = new PromoApi("https://service.example", _deviceId, AppSettings.AppTag, "1.4.132", ProxyGuardIntervalMs);
+            _promoApi = new PromoApi("https://service.example", _deviceId, AppSettings.AppTag, "1.4.132", 10000);
             _promoTick = new Timer { Interval = 5000 };
             // The first fetch runs 5 s after start, and after that every 60 s.
             _promoTick.Tick += delegate { _promoTick.Interval = 60000; OnPromoTick(); };

@@ -102,7 +102,7 @@ namespace Sylevik.App
             {
                 if (!_routes.HasPendingSnapshot) { return; }
                 AppLog.Write("route_backup found, restoring network settings");
-                RestoreResult result = _routes.RestoreFromBackupIfAny(ProxyGuardIntervalMs, 20000);
+                RestoreResult result = _routes.RestoreFromBackupIfAny(RouteToolTimeoutMs, 20000);
                 // Warnings are logged whether or not the restore succeeded.
                 foreach (string w in _routes.Warnings)
                 {

@@ -251,7 +251,7 @@ namespace Sylevik.App
             // still be running.
             bool ok;
             // The timer is created only when the hint may need to change. A null resource is legal
-            // in using. The period is Infinite, so it fires once after ProxyGuardIntervalMs, and
+            // in using. The period is Infinite, so it fires once after 10000 ms, and
             // disposing it ends the hint once the wait returns.
             using (AdapterWaitHintPolicy.NeedsSwitch(firstTime)
                 ? new System.Threading.Timer(delegate
@@ -264,7 +264,7 @@ namespace Sylevik.App
                         == AdapterWaitHint.LongWait)
                         OnCurrentUi(epoch, () => SetStatusHint(
                             "Windows создаёт сетевое подключение — иногда это занимает до минуты"));
-                }, null, ProxyGuardIntervalMs, System.Threading.Timeout.Infinite)
+                }, null, 10000, System.Threading.Timeout.Infinite)
                 : null)
             {
                 // The adapter commit goes through RunConnectOperation, so it lands only while this
@@ -635,7 +635,7 @@ namespace Sylevik.App
             try
             {
                 int phase = Environment.TickCount;
-                detach = _routes.Detach(ProxyGuardIntervalMs);
+                detach = _routes.Detach(RouteToolTimeoutMs);
                 foreach (var w in detach.Warnings)
                     AppLog.Write("route_restore_warning " + w);
                 if (!detach.Restore.Success)
@@ -683,7 +683,7 @@ namespace Sylevik.App
                     return;
                 }
                 _tunState = TunSessionState.None;
-                NetworkTransition.Mark(ProxyGuardIntervalMs);
+                NetworkTransition.Mark(TeardownTransitionMs);
                 return;
             }
             if (_tun.IsRunning)
@@ -698,7 +698,7 @@ namespace Sylevik.App
             }
             else
                 _tunState = TunSessionState.None;
-            NetworkTransition.Mark(ProxyGuardIntervalMs);
+            NetworkTransition.Mark(TeardownTransitionMs);
         }
 
         /// <summary>Stop the tunnel. The fast path removes routes and
@@ -743,9 +743,9 @@ namespace Sylevik.App
             {
                 int phase = Environment.TickCount;
                 // The fast path gives the restore the shorter NetworkDebounceMs budget instead of
-                // ProxyGuardIntervalMs.
+                // RouteToolTimeoutMs.
                 var restore = _routes.RestoreFromBackupIfAny(
-                    fast ? NetworkDebounceMs : ProxyGuardIntervalMs);
+                    fast ? NetworkDebounceMs : RouteToolTimeoutMs);
                 foreach (var w in _routes.Warnings)
                     AppLog.Write("route_restore_warning " + w);
                 if (!restore.Success)
@@ -766,7 +766,7 @@ namespace Sylevik.App
             }
             AppLog.Write("rollback_phase phase=complete source=session elapsed_ms="
                 + (Environment.TickCount - total).ToString(CultureInfo.InvariantCulture));
-            NetworkTransition.Mark(ProxyGuardIntervalMs);
+            NetworkTransition.Mark(TeardownTransitionMs);
             // The process counts as stopped only if no stage failed and it is no longer running
             // afterwards.
             result.ProcessStopped = result.ProcessStopped && !_tun.IsRunning;
