@@ -742,10 +742,10 @@ namespace Sylevik.App
             try
             {
                 int phase = Environment.TickCount;
-                // The fast path gives the restore the shorter NetworkDebounceMs budget instead of
+                // The fast path gives the restore the shorter 2000 ms budget instead of
                 // RouteToolTimeoutMs.
                 var restore = _routes.RestoreFromBackupIfAny(
-                    fast ? NetworkDebounceMs : RouteToolTimeoutMs);
+                    fast ? 2000 : RouteToolTimeoutMs);
                 foreach (var w in _routes.Warnings)
                     AppLog.Write("route_restore_warning " + w);
                 if (!restore.Success)
