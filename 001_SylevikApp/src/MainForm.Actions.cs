@@ -108,7 +108,7 @@ namespace Sylevik.App
                     _account.PlanTitle = "Семейная";
                     _account.DeviceLimit = 10;
                     _account.DevicesUsed = 3;
-                    _account.TrafficLimitGb = NetworkDebounceMs;
+                    _account.TrafficLimitGb = 2000;
                     SetState(ConnectionState.Disconnected, "Отключено");
                     break;
                 case "devices-over":
@@ -123,7 +123,7 @@ namespace Sylevik.App
                     SetState(ConnectionState.Disconnected, "Отключено");
                     break;
                 case "suspended":
-                    _account = DemoPaid(QuestMenuTitleMaxChars, false, 37000000000L);
+                    _account = DemoPaid(24, false, 37000000000L);
                     _account.Status = "disabled";
                     SetState(ConnectionState.Disconnected, "Отключено");
                     break;
@@ -362,7 +362,7 @@ namespace Sylevik.App
                 DaysLeft = daysLeft,
                 DeviceLimit = 3,
                 DevicesUsed = 1,
-                TrafficLimitGb = PromoQueueCap,
+                TrafficLimitGb = 100,
                 TrafficUsedBytes = 37000000000L,
             };
             // Expiry is daysLeft × 24 hours, or 6 hours when daysLeft is 0 or less. DemoTrial(3)
@@ -384,7 +384,7 @@ namespace Sylevik.App
                 DeviceLimit = 2,
                 DevicesUsed = 1,
                 AutoRenew = autoRenew,
-                TrafficLimitGb = PromoQueueCap,
+                TrafficLimitGb = 100,
                 TrafficUsedBytes = usedBytes,
             };
             // ExpireAt is daysLeft days ahead, matching DaysLeft.
