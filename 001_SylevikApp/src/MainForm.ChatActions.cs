@@ -24,8 +24,8 @@ namespace Sylevik.App
                     AppLog.Write("manual_logs_request id=" + request.Id);
                     // Flush before reading so the lines just written, including this request id,
                     // are on disk and fall inside the tail.
-                    AppLog.Flush(PromoShownAfterMs);
-                    global::System.Collections.Generic.List<string> tail = LogTail.ReadLastLines(AppPaths.AppLogPath, HeaderSwitchWidth);
+                    AppLog.Flush(2000);
+                    global::System.Collections.Generic.List<string> tail = LogTail.ReadLastLines(AppPaths.AppLogPath, 300);
                     // Null means the file could not be read. The user then gets a failure with a
                     // retry hint, and no empty upload is sent.
                     if (tail == null)
