@@ -218,7 +218,7 @@ public sealed partial class MainForm : Form, IMessageFilter, ITrayHost
         if (removal == null) return;
         try
         {
-            removal.RemoveBeforeExit(PromoShownAfterMs);
+            removal.RemoveBeforeExit(2000);
         }
         catch (Exception ex)
         {
