@@ -127,7 +127,7 @@ namespace Sylevik.App
                 default:
                     // Retry-After is clamped to 30..3600 seconds. For example, 5 becomes 30 and
                     // 7200 becomes 3600.
-                    int wait = Math.Max(30, Math.Min(3600, answer.RetryAfterS.GetValueOrDefault(HeaderSwitchWidth)));
+                    int wait = Math.Max(30, Math.Min(3600, answer.RetryAfterS.GetValueOrDefault(300)));
                     _promoRetryAtUtc = now.AddSeconds(wait);
                     LogPromoFailure("сервер не ответил (" + answer.Reason + ") — показываю, что было");
                     break;
