@@ -37,7 +37,7 @@ namespace Sylevik.App
             };
             _bellButton.Click += (a, b) => OpenNotices();
             _heroCard.Controls.Add(_bellButton);
-            _bellTip = new ToolTip { InitialDelay = StageMinWidth, AutoPopDelay = 8000, ReshowDelay = 200 };
+            _bellTip = new ToolTip { InitialDelay = 500, AutoPopDelay = 8000, ReshowDelay = 200 };
             _bellTip.SetToolTip(_bellButton, "Уведомления");
             _homeTip = new DarkToolTip();
 
@@ -87,7 +87,7 @@ namespace Sylevik.App
             _modeLabel.Click += (a, b) => OnModeLineClick();
             _modeLabel.Visible = false;
             _heroCard.Controls.Add(_modeLabel);
-            _modeLineTip = new ToolTip { InitialDelay = StageMinWidth, AutoPopDelay = 10000, ReshowDelay = 200 };
+            _modeLineTip = new ToolTip { InitialDelay = 500, AutoPopDelay = 10000, ReshowDelay = 200 };
 
             _extNotice = new HeroNotice
             {
