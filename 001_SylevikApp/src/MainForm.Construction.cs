@@ -254,7 +254,7 @@ namespace Sylevik.App
 
         private int HeroTextWidth
         {
-            get { return _grid.StageWidth - ErrorLinkHeight; }
+            get { return _grid.StageWidth - 24; }
         }
 
         /// <summary>

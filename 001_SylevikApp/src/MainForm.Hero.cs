@@ -468,10 +468,10 @@ namespace Sylevik.App
                 return;
             int cw = _grid.StageWidth;
             // узкий режим: полоса с отступом 16
-            int side = cw >= 560 ? ErrorLinkHeight : 16;
+            int side = cw >= 560 ? 24 : 16;
             int innerWidth = cw - side * 2;
-            int innerY = ErrorLinkHeight;
-            // innerY starts at ErrorLinkHeight as top padding, and the key line, when shown, adds
+            int innerY = 24;
+            // innerY starts at 24 as top padding, and the key line, when shown, adds
             // its own height before the headline.
             innerY += LayoutLocationErrorLine(innerY, side, innerWidth);   // строка ключа, если битый
             string headline = ErrorTileHeadline();

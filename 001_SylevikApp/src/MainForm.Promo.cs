@@ -437,7 +437,7 @@ namespace Sylevik.App
         internal static bool PromoAreaFits(int sideDesignWidth, int tileDesignHeight, int dialSize)
         {
             // Compared as long so that multiplying the sizes cannot overflow int.
-            return (long)(sideDesignWidth - 1 - ErrorLinkHeight) * tileDesignHeight < (long)dialSize * dialSize;
+            return (long)(sideDesignWidth - 1 - 24) * tileDesignHeight < (long)dialSize * dialSize;
         }
 
         private void ArmPromoTimers()
