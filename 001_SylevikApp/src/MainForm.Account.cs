@@ -17,9 +17,9 @@ namespace Sylevik.App
             // Under the default unchecked int arithmetic, the TickCount difference stays correct
             // across the counter's wraparound while the real gap is under about 24.8 days.
             int idle = Environment.TickCount - _tunDetachedTick;
-            int due = EvidenceIntervalMs - idle;
+            int due = TunIdlePolicy.IdleStopMs - idle;
             // The remaining wait until the idle threshold, floored so the timer always gets a
-            // positive interval. Example: idle 5000 ms past EvidenceIntervalMs gives a due of
+            // positive interval. Example: idle 5000 ms past TunIdlePolicy.IdleStopMs gives a due of
             // -5000, so the interval becomes 1000 ms.
             _tunIdleTimer.Interval = due > 1000 ? due : 1000;
             _tunIdleTimer.Start();
@@ -45,7 +45,7 @@ namespace Sylevik.App
             // tunnel is kept.
             if (_state == ConnectionState.Connecting || _state == ConnectionState.Connected || !TunIdlePolicy.ShouldStopIdle(idle))
             {
-                int due = EvidenceIntervalMs - idle;
+                int due = TunIdlePolicy.IdleStopMs - idle;
                 _tunIdleTimer.Interval = due > 1000 ? due : 1000;
                 _tunIdleTimer.Start();
                 return;

@@ -95,7 +95,7 @@ namespace Sylevik.App
             _networkDebounceTimer.Tick += delegate { OnNetworkSettled(); };
             _noInternetRetryTimer = new Timer { Interval = 30000 };
             _noInternetRetryTimer.Tick += delegate { OnNoInternetRetryTimer(); };
-            _tunIdleTimer = new Timer { Interval = EvidenceIntervalMs };
+            _tunIdleTimer = new Timer { Interval = TunIdlePolicy.IdleStopMs };
             _tunIdleTimer.Tick += delegate { OnTunIdleTimer(); };
             _browserExtTimer = new Timer { Interval = 20000 };
             _browserExtTimer.Tick += delegate { BrowserExtRecheckTick(); };

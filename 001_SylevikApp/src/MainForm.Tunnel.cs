@@ -334,7 +334,7 @@ namespace Sylevik.App
                 Suspect = _tunSuspect,
                 ResumedSinceDetach = _tunResumedSinceDetach,
                 IdleMs = Environment.TickCount - _tunDetachedTick,
-                IdleTimeoutMs = EvidenceIntervalMs,
+                IdleTimeoutMs = TunIdlePolicy.IdleStopMs,
                 ProcessSocksPort = _tun.RunningSocksPort,
                 WantedSocksPort = _sessionPorts.Socks,
                 ProcessDirectSignature = _tun.RunningDirectSignature,
