@@ -202,10 +202,10 @@ namespace Sylevik.App
                 int? handoffCode = null;
                 try
                 {
-                    // The wait is bounded by EvidenceIntervalMs. On timeout or a wait error,
+                    // The wait is bounded by 5 minutes. On timeout or a wait error,
                     // handoffCode stays null and the installer is treated as possibly still
                     // running.
-                    if (handoffProcess.WaitForExit(EvidenceIntervalMs))
+                    if (handoffProcess.WaitForExit(300000))
                         handoffCode = handoffProcess.ExitCode;
                 }
                 catch (Exception waitEx)
