@@ -97,7 +97,7 @@ namespace Sylevik.App
         private const int CoreRunTailScanChars = 16384;
         private const int ChatActionWatchdogMs = 60000;
         private const int EndpointProbeTickMs = 300000;
-        private const int EvidenceIntervalMs = TunIdlePolicy.IdleStopMs;
+        private const int EvidenceIntervalMs = 5 * 60 * 1000;
         private const int FastCheckSleepSliceMs = 200;
         private const int InstallerReportRetryMs = 30000;
         private const int NetworkDebounceMs = 2000;
