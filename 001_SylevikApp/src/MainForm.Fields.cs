@@ -108,6 +108,7 @@ namespace Sylevik.App
         // Also the regular update-check pace, which Settings describes as "every few hours".
         private const int QuestRefreshIntervalMs = 3 * 60 * 60 * 1000;
         private const int RouteToolTimeoutMs = 10000;
+        private const int SleepSliceMs = 200;
         private const int StartupRestoreNoticeMs = 1000;
         private const int SubRevWaitForFetchMs = 8000;
         private const int TeardownTransitionMs = 10000;

@@ -809,7 +809,7 @@ namespace Sylevik.App
                 // Subtracting tick counts in int stays correct across wraparound. For example,
                 // started = int.MaxValue - 100 and a later reading of int.MinValue + 100 give 201.
                 if (Environment.TickCount - started >= timeoutMs) return false;
-                Thread.Sleep(FastCheckSleepSliceMs);
+                Thread.Sleep(SleepSliceMs);
             }
             return true;
         }

@@ -134,7 +134,7 @@ namespace Sylevik.App
                 // Shutdown, teardown or a disposed window ends the wait, so the pool thread does
                 // not keep polling a closing window.
                 if (_shutdownStarted || _teardownActive || IsDisposed) return false;
-                Thread.Sleep(FastCheckSleepSliceMs);
+                Thread.Sleep(SleepSliceMs);
             }
             // This is a final read after the timeout, so a connect that lands in the last slice
             // still counts.

@@ -552,12 +552,12 @@ namespace Sylevik.App
         {
             if (!RunConnectOperation(epoch, () => { if (_core.IsRunning) StopCore(); })) return false;
             // The pause is sliced so staleness is checked between sleeps. It ends after
-            // ceil(pauseMs / FastCheckSleepSliceMs) sleeps and may overshoot by less than one
+            // ceil(pauseMs / SleepSliceMs) sleeps and may overshoot by less than one
             // slice.
-            for (int elapsed = 0; elapsed < pauseMs; elapsed += FastCheckSleepSliceMs)
+            for (int elapsed = 0; elapsed < pauseMs; elapsed += SleepSliceMs)
             {
                 if (IsStale(epoch)) return false;
-                Thread.Sleep(FastCheckSleepSliceMs);
+                Thread.Sleep(SleepSliceMs);
             }
             if (IsStale(epoch)) return false;
             if (!_connectionOperations.PublishIfCurrent(epoch,
