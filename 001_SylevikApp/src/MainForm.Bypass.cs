@@ -70,7 +70,7 @@ namespace Sylevik.App
             {
                 // The first update check fires 5 s after start, then the timer switches to the
                 // regular interval. The source tells a first check from a repeat one.
-                _updateTimer.Interval = QuestRefreshIntervalMs;
+                _updateTimer.Interval = 3 * 60 * 60 * 1000;
                 _updateUplinkNudgeArmed = false;
                 QueueUpdateCheck(UpdateCheckSchedule.SourceFor(_updateFirstCheckDone), false);
             };

@@ -105,7 +105,6 @@ namespace Sylevik.App
         private const int PromoShownAfterMs = 2000;
         private const int ProxyGuardIntervalMs = 10000;
         private const int QuestMenuTitleMaxChars = 24;
-        // Also the regular update-check pace, which Settings describes as "every few hours".
         private const int QuestRefreshIntervalMs = 3 * 60 * 60 * 1000;
         private const int RouteToolTimeoutMs = 10000;
         private const int SleepSliceMs = 200;
