@@ -552,7 +552,7 @@ namespace Sylevik.App
             }
             AppLog.Write("tun_tail env " + EnvironmentReport.DescribeAdapterFacts());
             string tail = null;
-            int cap = AppLogTailCap;
+            int cap = SetupApiTailCap;
             // If the tun log read fails, the SetupAPI part is skipped too, because this returns
             // before it.
             try { tail = TunProcess.ReadLogTail(TunLogPath, 16384); }

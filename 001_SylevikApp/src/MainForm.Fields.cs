@@ -92,7 +92,7 @@ namespace Sylevik.App
         private const string TunStopReasonVerifyFailed = "verify-failed";
 
         // ---- times and sizes ----
-        private const int AppLogTailCap = 4096;
+        private const int SetupApiTailCap = 4096;
         private const int CoreCircleMaxChars = 4096;
         private const int CoreRunTailScanChars = 16384;
         private const int ChatActionWatchdogMs = 60000;
