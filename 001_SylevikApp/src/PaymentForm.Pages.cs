@@ -17,7 +17,7 @@ namespace Sylevik.App
             _heading =
                 new KassaHeading
                 {
-                    Bounds = new Rectangle(margin, top, content, EmailLinkHeight),
+                    Bounds = new Rectangle(margin, top, content, TitleHeight),
                 };
             _pickPage.Controls.Add(_heading);
 
@@ -381,7 +381,7 @@ namespace Sylevik.App
             _gateTitle =
                 Caption(
                     DoneTitleText,
-                    new Rectangle(0, 0, WaitColumn, EmailLinkHeight),
+                    new Rectangle(0, 0, WaitColumn, TitleHeight),
                     Brand.FontHeadlineSmall,
                     Brand.Text,
                     Brand.Bg,
@@ -570,7 +570,7 @@ namespace Sylevik.App
             _waitTitle =
                 Caption(
                     string.Empty,
-                    new Rectangle(left, 16, WaitColumn, EmailLinkHeight),
+                    new Rectangle(left, 16, WaitColumn, TitleHeight),
                     Brand.FontHeadlineSmall,
                     Brand.Text,
                     Brand.Bg,
@@ -728,7 +728,7 @@ namespace Sylevik.App
             _doneTitle =
                 Caption(
                     DoneTitleText,
-                    new Rectangle(left, 16, WaitColumn, EmailLinkHeight),
+                    new Rectangle(left, 16, WaitColumn, TitleHeight),
                     Brand.FontHeadlineSmall,
                     Brand.Text,
                     Brand.Bg,

@@ -20,7 +20,7 @@ namespace Sylevik.App
             int width = ColumnW;
             // Every control here is created at a placeholder top of 16. LayoutUpgrade sets the
             // real positions once packages and texts are known.
-            _topupHeading = new KassaHeading { Bounds = new Rectangle(left, 16, width, EmailLinkHeight) };
+            _topupHeading = new KassaHeading { Bounds = new Rectangle(left, 16, width, TitleHeight) };
             _upgradePage.Controls.Add(_topupHeading);
             _topupMessage = Caption(string.Empty, new Rectangle(left, 16, width, 20), Brand.FontBody, Brand.TextMuted, Brand.Bg, ContentAlignment.TopCenter);
             _upgradePage.Controls.Add(_topupMessage);

@@ -240,6 +240,7 @@ namespace Sylevik.App
         internal bool SignInRequired;
         internal const int EmailBodyWidth = 336;
         private const int EmailLinkHeight = 28;
+        private const int TitleHeight = 28;
         private const int WaitColumn = 420;
         private const int WaitRing = 52;
         private const int DoneMark = 56;
