@@ -217,12 +217,12 @@ namespace Sylevik.App
         /// <summary>
         /// Height of the top-up page in design units, before scaling. The cards part is 20 for the
         /// message when there are no packages, one 122-high row when the cards sit side by side, or
-        /// stacked rows of DoneMark with 8 between them. Three side-by-side cards give 414; no
+        /// stacked rows of TermCard.RowDesignHeight with 8 between them. Three side-by-side cards give 414; no
         /// packages give 312.
         /// </summary>
         internal static int UpgradePageHeight(int topupRows, bool rows)
         {
-            int cards = topupRows <= 0 ? 20 : rows ? topupRows * DoneMark + (topupRows - 1) * 8 : 122;
+            int cards = topupRows <= 0 ? 20 : rows ? topupRows * TermCard.RowDesignHeight + (topupRows - 1) * 8 : 122;
             return 112 + cards + 24 + 44 + 12 + 16 + 16 + 16 + 12 + 16 + 24;
         }
 
@@ -308,8 +308,8 @@ namespace Sylevik.App
                             y += S(8);
                         }
                         _topupCards[i].RowMode = true;
-                        _topupCards[i].SetBounds(left, y, width, S(DoneMark));
-                        y += S(DoneMark);
+                        _topupCards[i].SetBounds(left, y, width, S(TermCard.RowDesignHeight));
+                        y += S(TermCard.RowDesignHeight);
                     }
                 }
                 y += S(24);
