@@ -222,7 +222,7 @@ namespace Sylevik.App
         /// </summary>
         internal static int UpgradePageHeight(int topupRows, bool rows)
         {
-            int cards = topupRows <= 0 ? 20 : rows ? topupRows * TermCard.RowDesignHeight + (topupRows - 1) * 8 : 122;
+            int cards = topupRows <= 0 ? 20 : rows ? topupRows * TermCard.RowDesignHeight + (topupRows - 1) * 8 : TermCard.DesignHeight;
             return 112 + cards + 24 + 44 + 12 + 16 + 16 + 16 + 12 + 16 + 24;
         }
 
@@ -295,9 +295,9 @@ namespace Sylevik.App
                     {
                         int x = left + i * (each + gap);
                         _topupCards[i].RowMode = false;
-                        _topupCards[i].SetBounds(x, y, i == count - 1 ? left + width - x : each, S(122));
+                        _topupCards[i].SetBounds(x, y, i == count - 1 ? left + width - x : each, S(TermCard.DesignHeight));
                     }
-                    y += S(122);
+                    y += S(TermCard.DesignHeight);
                 }
                 else
                 {
