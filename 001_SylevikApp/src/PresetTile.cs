@@ -26,9 +26,7 @@ namespace Sylevik.App
                      | System.Windows.Forms.ControlStyles.OptimizedDoubleBuffer, true);
             SetStyle(System.Windows.Forms.ControlStyles.Selectable, false);
             Cursor = System.Windows.Forms.Cursors.Hand;
-            // The object cast forces a reference null test and bypasses any == overload on
-            // BypassPreset.
-            Text = (object)preset == null ? string.Empty : preset.Title;
+            Text = preset == null ? string.Empty : preset.Title;
             // Set once here. A later change to Text does not update it.
             AccessibleName = Text;
         }

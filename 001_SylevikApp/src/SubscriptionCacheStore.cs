@@ -137,9 +137,7 @@ namespace Sylevik.App
         public static bool KeyFor(string requested, ServedLocation served, string choiceNow, out string key)
         {
             string want = ServerLocations.NormalizeCode(requested);
-            // The object cast tests for a null reference without going through any == overload on
-            // ServedLocation.
-            bool anonymous = (object)served != null && served.Fallback == "unknown";
+            bool anonymous = served != null && served.Fallback == "unknown";
             // When the server answered with fallback "unknown", the snapshot is stored with no
             // location key.
             key = anonymous ? null : want;
