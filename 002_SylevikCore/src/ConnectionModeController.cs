@@ -60,8 +60,7 @@ namespace Sylevik.Core
             if (string.IsNullOrEmpty(tunLogPath)) throw new ArgumentNullException("tunLogPath");
             _tunExePath = tunExePath;
             _tunLogPath = tunLogPath;
-            // The cast picks the SystemProxy constructor that takes a string.
-            _proxy = systemProxy ?? new SystemProxy((string)null);
+            _proxy = systemProxy ?? new SystemProxy(null);
             _routes = routes ?? new NetworkRoutes(null);
             _bypassSnapshotPath = bypassSnapshotPath ??
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

@@ -181,7 +181,7 @@ namespace Sylevik.Core {
         /// changed.
         public static bool KillOrphans() {
             // Passes no expected executable path to the sweep.
-            return StopOwnedOrphans((string)null).Changed;
+            return StopOwnedOrphans(null).Changed;
         }
 
         public static OwnedProcessStopResult StopOwnedOrphans(
