@@ -140,7 +140,7 @@ namespace Sylevik.App
             // demo that starts there selects one first. The payment screens depend on
             // it too, so the amount is taken only once the selection is settled.
             BillingPlan chosen = SelectedPlan();
-            _payingAmount = chosen == null ? (string)null : FormatRub(EffectiveRub(chosen));
+            _payingAmount = chosen == null ? null : FormatRub(EffectiveRub(chosen));
             if (which == "family") { SelectFamily("family"); return; }
             if (which == "email") { GoTo(Stage.Email); return; }
             if (which == "receipt-link" || which == "receipt-open")

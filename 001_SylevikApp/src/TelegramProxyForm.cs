@@ -94,7 +94,7 @@ namespace Sylevik.App
         }
 
         /// <summary>What the button says, or null while there is no document.</summary>
-        internal string AddButtonLabel { get { return _button == null || !_page.HasDoc ? (string)null : _button.Text; } }
+        internal string AddButtonLabel { get { return _button == null || !_page.HasDoc ? null : _button.Text; } }
 
         /// <summary>The info line, empty once there is nothing to report.</summary>
         internal string StatusText { get { return _statusText; } }

@@ -417,7 +417,7 @@ namespace Sylevik.App.Ui
             host.Controls.Add(SectionTitle("Всплывашка и подсказка", 24, 780, 500));
             int x = 24;
             // One sample without an action and one with an action, so both toast layouts appear.
-            foreach (string[] sample in new[] { new[] { "Скопировано", (string)null }, new[] { "Удалено", "Отменить" } })
+            foreach (string[] sample in new[] { new[] { "Скопировано", null }, new[] { "Удалено", "Отменить" } })
             {
                 Bitmap plate = Toast.Sample(sample[0], sample[1]);
                 // A null bitmap is skipped and x does not advance, leaving no gap.
