@@ -110,8 +110,8 @@ namespace Sylevik.App
             string detail = null;
             AdapterWarmupOutcome preflight = AdapterWarmup.Preflight(
                 mutexFree, tunPresent, wintunPresent,
-                envOk ? env.DriverInstalled : (bool?)null,
-                env != null ? env.IsWindows7 : (bool?)null,
+                envOk ? env.DriverInstalled : null,
+                env != null ? env.IsWindows7 : null,
                 gate, ref detail);
 
             AppLog.Write(

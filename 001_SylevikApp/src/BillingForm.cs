@@ -126,7 +126,7 @@ namespace Sylevik.App
                 if (AppSettings.AccountSignedOut) return null;
                 AccountState state = AccountCache.Restore(
                     AppSettings.AccountSnapshot, DateTime.UtcNow);
-                return state == null ? (bool?)null : state.AutoRenew;
+                return state == null ? null : state.AutoRenew;
             }
             catch (Exception ex)
             {

@@ -788,7 +788,7 @@ public sealed partial class MainForm : Form, IMessageFilter, ITrayHost
             account == null ? null : account.AccountId,
             me == null ? null : me.Status,
             ParseUtc(me == null ? null : me.ExpireAt),
-            account == null ? (bool?)null : account.HasEmail,
+            account == null ? null : account.HasEmail,
             known,
             successScreen);
         if (!ReferenceEquals(before, updated))

@@ -260,7 +260,7 @@ namespace Sylevik.App
             }
 
             // Read after all preview adjustments, so the toggle matches the final sample account.
-            form._autoRenew = form._account == null ? (bool?)null : form._account.AutoRenew;
+            form._autoRenew = form._account == null ? null : form._account.AutoRenew;
             bool noEmail = name == "noemail" || name == "noemail-paid"
                            || name == "none" || name == "none-paid";
             form._email = noEmail ? null : "ivan@example.com";
