@@ -31,8 +31,7 @@ namespace Sylevik.Core
                 if (!string.Equals(uri.Host, active, StringComparison.OrdinalIgnoreCase))
                     uri = new UriBuilder(uri) { Host = active }.Uri;
             }
-            var request = (HttpWebRequest)WebRequest.Create(uri);
-            return request;
+            return (HttpWebRequest)WebRequest.Create(uri);
         }
 
         /// <summary>
