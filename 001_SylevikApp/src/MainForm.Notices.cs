@@ -495,8 +495,7 @@ namespace Sylevik.App
 
         private HomeNotice ServiceNoticeCandidate()
         {
-            var p = _planModel;
-            return HomeNoticeFactory.Service(_stripNotice, p?.Kind, DateTime.UtcNow);
+            return HomeNoticeFactory.Service(_stripNotice, _planModel?.Kind, DateTime.UtcNow);
         }
 
         private void TrackSubNotice(string kind, bool shown, string reason, int daysLeft)
