@@ -63,7 +63,7 @@ namespace Sylevik.App
             _uiTimer = new Timer { Interval = 1000 };
             _uiTimer.Tick += delegate { UpdateCounters(); };
             _uiTimer.Tick += delegate { CoreLogTick(); };
-            _refreshTimer = new Timer { Interval = 43200000 };
+            _refreshTimer = new Timer { Interval = SessionRefreshPolicy.RegularIntervalMs };
             _refreshTimer.Tick += delegate { BeginSessionRefresh(); };
             _updateTimer = new Timer { Interval = 5000 };
             _updateTimer.Tick += delegate

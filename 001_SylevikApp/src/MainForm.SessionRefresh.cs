@@ -233,11 +233,10 @@ namespace Sylevik.App
             {
                 // Stopping before setting the interval restarts the countdown from now.
                 _refreshTimer.Stop();
-                // Intervals are in milliseconds: 900000 is 15 minutes for a retry, 43200000 is 12
-                // hours otherwise.
+                // 15 minutes for a retry, 12 hours otherwise.
                 _refreshTimer.Interval = action == SessionRefreshAction.RetrySoon
-                    ? 900000
-                    : 43200000;
+                    ? SessionRefreshPolicy.RetryIntervalMs
+                    : SessionRefreshPolicy.RegularIntervalMs;
                 _refreshTimer.Start();
             }
 
