@@ -93,7 +93,7 @@ namespace Sylevik.App
             _reconnectTimer.Tick += delegate { OnReconnectTimer(); };
             _networkDebounceTimer = new Timer { Interval = NetworkDebounceMs };
             _networkDebounceTimer.Tick += delegate { OnNetworkSettled(); };
-            _noInternetRetryTimer = new Timer { Interval = 30000 };
+            _noInternetRetryTimer = new Timer { Interval = ConnectVerifier.NoInternetRetryIntervalMs };
             _noInternetRetryTimer.Tick += delegate { OnNoInternetRetryTimer(); };
             _tunIdleTimer = new Timer { Interval = TunIdlePolicy.IdleStopMs };
             _tunIdleTimer.Tick += delegate { OnTunIdleTimer(); };
