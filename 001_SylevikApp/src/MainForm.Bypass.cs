@@ -442,7 +442,7 @@ namespace Sylevik.App
                 WaitForFirstIpRanges(source, started); // next step of the once-only wait
                 return;
             }
-            bool gotList = _bypassListStore.WaitForFirstList(3000);
+            bool gotList = _bypassListStore.WaitForFirstList(BypassListStore.FirstListWaitMs);
             int ms = Environment.TickCount - started;
             // A false result while the list is still pending means the 3000 ms ran out; a false
             // result with nothing pending means the fetch ended without a list.
@@ -458,7 +458,7 @@ namespace Sylevik.App
             // This is what is left of the shared budget. For example, a bypass wait of 2400 ms
             // leaves 600 ms here, and one of 3100 ms leaves -100, which is clamped to 0. The int
             // subtraction is unchecked, so the elapsed time stays right across a TickCount wrap.
-            int remaining = 3000 - (Environment.TickCount - started);
+            int remaining = BypassListStore.FirstListWaitMs - (Environment.TickCount - started);
             bool gotList = _ipRangesStore.WaitForFirstList(remaining < 0 ? 0 : remaining);
             int ms = Environment.TickCount - started;
             string result = gotList ? "list" : (_ipRangesStore.FirstListPending ? "timeout" : "failed");
