@@ -728,7 +728,7 @@ namespace Sylevik.App
 			if (replaced != null) {
 				replaced.Dispose();
 			}
-			confirm.Change(70000, Timeout.Infinite);
+			confirm.Change(NodeAddressDrift.ConfirmDelayMs, Timeout.Infinite);
 		}
 
 		private bool CheckNewNodeAddress(
@@ -841,7 +841,7 @@ namespace Sylevik.App
 			if (replaced != null) {
 				replaced.Dispose();
 			}
-			watch.Change(0, 5000);
+			watch.Change(0, NodeAddressDrift.QuietSampleMs);
 			return true;
 		}
 
