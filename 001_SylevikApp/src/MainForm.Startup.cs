@@ -355,7 +355,7 @@ namespace Sylevik.App
                 // Armed only after the apply is queued, so a slow message pump
                 // does not look like a hang. A torn-down form drops the apply,
                 // so the watch is not armed then.
-                if (!IsDisposed && !Disposing) { stall.Watch(10000); }
+                if (!IsDisposed && !Disposing) { stall.Watch(UiStallWatch.DefaultCapMs); }
             });
         }
 
