@@ -15,7 +15,7 @@ namespace Sylevik.App
         {
             // The antivirus inspection is capped at 6000 ms and may yield null. A null snapshot is
             // read as neither Av360 nor Mse.
-            ForeignSoftware.Snapshot av = ForeignSoftware.Capped(delegate { return ForeignSoftware.InspectAv(ForeignSoftware.LookReason.CoreMissing); }, 6000, null);
+            ForeignSoftware.Snapshot av = ForeignSoftware.Capped(delegate { return ForeignSoftware.InspectAv(ForeignSoftware.LookReason.CoreMissing); }, ForeignSoftware.SnapshotCapMs, null);
             bool quarantine = (av != null && av.Av360);
             TunnelDiagnosis card = CoreFailureDiagnosis.DescribeFilesMissing(quarantine, av != null && av.Mse);
             // Inspection runs on the calling thread, and only the UI part is posted. Both the hint
@@ -41,7 +41,7 @@ namespace Sylevik.App
                 FailCoreFileMissing(epoch);
                 return true;
             }
-            ForeignSoftware.Snapshot av = ForeignSoftware.Capped(delegate { return ForeignSoftware.InspectAv(ForeignSoftware.LookReason.CoreBlocked); }, 6000, null);
+            ForeignSoftware.Snapshot av = ForeignSoftware.Capped(delegate { return ForeignSoftware.InspectAv(ForeignSoftware.LookReason.CoreBlocked); }, ForeignSoftware.SnapshotCapMs, null);
             // The line is logged even when the inspection returned null.
             AppLog.Write(CoreStartBlock.LogLine(hit.OsCode, ForeignSoftware.BlockAvValue(av)));
             bool quarantine = (av != null && av.Av360);
@@ -59,7 +59,7 @@ namespace Sylevik.App
 
         private static TunnelDiagnosis DescribeTunSpawnBlocked(CoreStartBlockHit hit)
         {
-            ForeignSoftware.Snapshot av = ForeignSoftware.Capped(delegate { return ForeignSoftware.InspectAv(ForeignSoftware.LookReason.CoreBlocked); }, 6000, null);
+            ForeignSoftware.Snapshot av = ForeignSoftware.Capped(delegate { return ForeignSoftware.InspectAv(ForeignSoftware.LookReason.CoreBlocked); }, ForeignSoftware.SnapshotCapMs, null);
             AppLog.Write(CoreStartBlock.LogLine(hit.OsCode, ForeignSoftware.BlockAvValue(av)));
             return av != null && av.Av360
                 ? CoreFailureDiagnosis.DescribeAntivirus360Blocked()
@@ -260,7 +260,7 @@ namespace Sylevik.App
             // immediately.
             Interlocked.Exchange(ref _lastPrecheckTicks, nowUtc.Ticks);
             string stageTag;
-            CallSubscriptionAccess(epoch, "preconnect", token, 3000, out access, out stageTag);
+            CallSubscriptionAccess(epoch, "preconnect", token, TrialApi.SubscriptionAccessPreconnectTimeoutMs, out access, out stageTag);
             return SubscriptionAccessPolicy.PreconnectCard(access, out preconnectAllowed);
         }
 

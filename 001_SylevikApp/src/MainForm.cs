@@ -395,7 +395,7 @@ namespace Sylevik.App
             ThreadPool.QueueUserWorkItem(delegate
             {
                 CrashSurroundings around = ForeignSoftware.Capped(
-                    delegate { return LookAroundCrash(reason); }, 6000, new CrashSurroundings());
+                    delegate { return LookAroundCrash(reason); }, ForeignSoftware.SnapshotCapMs, new CrashSurroundings());
                 OnCurrentUi(epoch, delegate { onUi(around); });
             });
         }
