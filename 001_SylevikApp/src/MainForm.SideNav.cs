@@ -125,7 +125,7 @@ namespace Sylevik.App
             // The ticks are subtracted before comparing, and in the default unchecked context the
             // int difference wraps along with Environment.TickCount. The 60 s limit therefore
             // holds even across the rollover to negative values.
-            while (Environment.TickCount - start < 60000)
+            while (Environment.TickCount - start < TelegramProxyLink.ConnectWaitMs)
             {
                 if (_state == ConnectionState.Connected) return true;
                 // Disconnected or Error means the connect this add started has ended without success, so
