@@ -45,7 +45,7 @@ namespace Sylevik.App
         /// </summary>
         void ShowProxyRestoredStatus() { if (_state == ConnectionState.Disconnected) SetState(ConnectionState.Disconnected, "Отключено. Старые настройки прокси сняты — интернет работает"); }
         static readonly object UplinkReadGate = new object();
-        internal static readonly int DefaultStageWidth = StageWidthFor(960);
+        internal static readonly int DefaultStageWidth = StageWidthFor(DefaultClientWidth);
         static readonly Font[] HeadlineFonts = new[] { Ui.Brand.FontStatus, Ui.Brand.FontWordmark, Ui.Brand.FontTitle, Ui.Brand.FontBody };
         static readonly System.Globalization.CultureInfo RussianCulture = System.Globalization.CultureInfo.GetCultureInfo("ru-RU");
         static readonly object EvidenceSync = new object();

@@ -426,7 +426,7 @@ namespace Sylevik.App
             float f = Dpi.Factor(this);
             // Height is measured in design units. For example, 1080 px at factor 1.5 is 720, which
             // is not compact. A non-positive factor falls back to raw pixels.
-            return (f <= 0 ? ClientSize.Height : (int)(ClientSize.Height / f)) < 720;
+            return (f <= 0 ? ClientSize.Height : (int)(ClientSize.Height / f)) < SidebarPromo.FullFromWindowHeight;
         }
 
         private bool PromoAreaFits(int tileDesignHeight)
