@@ -429,7 +429,7 @@ namespace Sylevik.App
                         {
                         }
                     }
-                }, null, 45000, Timeout.Infinite);
+                }, null, EnvironmentReport.LateCollectDelayMs, Timeout.Infinite);
             }
             catch (Exception)
             {
