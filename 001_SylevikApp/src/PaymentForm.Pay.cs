@@ -843,7 +843,7 @@ namespace Sylevik.App
             _serverUnseen = false;
             _openTraceSent = false;
             // Ten minutes of waiting, then the screen gives up.
-            _pollDeadlineUtc = DateTime.UtcNow.AddMilliseconds(600000);
+            _pollDeadlineUtc = DateTime.UtcNow.AddMilliseconds(PollTimeoutMs);
             if (_pollTimer == null)
             {
                 // The timer and its Tick handler are created once and reused for every payment, so
