@@ -387,7 +387,7 @@ namespace Sylevik.App
             if (_paywallView == null || !IsHandleCreated) return 0;
             SyncPaywall();
             if (_paywallView.IsEmpty) return 0;
-            int width = Math.Min(columnWidth, S(480));
+            int width = Math.Min(columnWidth, S(PaywallTextWidth));
             int height = _paywallView.Measure(width);
             if (height <= 0) return 0;
             _paywallView.SetBounds(0, 0, width, height);
