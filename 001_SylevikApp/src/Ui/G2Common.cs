@@ -88,7 +88,7 @@ namespace Sylevik.App.Ui
                 y += G2.S(_owner, 8);
                 // The lead gets a balanced width and is centered as a block, so its lines stay
                 // even.
-                int lw = G2.BalancedWidth(_owner, Lead, Brand.FontBody, Math.Min(width, G2.S(_owner, 504)));
+                int lw = G2.BalancedWidth(_owner, Lead, Brand.FontBody, Math.Min(width, G2.S(_owner, G2.LeadMax)));
                 int lh = G2.TextHeight(_owner, Lead, Brand.FontBody, lw);
                 _lead = new Rectangle((width - lw) / 2, y, lw, lh);
                 y += lh;
@@ -260,7 +260,7 @@ namespace Sylevik.App.Ui
             _texts.Clear();
             int count = _items.Count;
             int badge = G2.S(_owner, 22);
-            bool narrow = width < G2.S(_owner, 468);
+            bool narrow = width < G2.S(_owner, G2.StepsRowMin);
             int y = 0;
 
             // Row mode on a narrow width falls back to the list layout. The stacked, centered
@@ -600,8 +600,8 @@ namespace Sylevik.App.Ui
     internal static class G2
     {
         /// <summary>
-        /// G2Heading and G2Steps use the same numbers as literals (52, 16, 8, 504, 468), not these
-        /// constants, so change both places together.
+        /// G2Heading uses the same numbers as literals (52, 16, 8), not these constants, so change
+        /// both places together.
         /// </summary>
         internal const int Mark = 52;
         internal const int MarkGap = 16;
