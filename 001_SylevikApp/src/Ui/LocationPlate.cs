@@ -165,7 +165,7 @@ namespace Sylevik.App.Ui {
             } else if (!string.IsNullOrEmpty(_flag)) {
                 LocationFlags.Draw(g, flagRect, _flag, Brand.Mix(Brand.Border, Brand.TextFaint, 0.35), Brand.TextMuted);
             } else {
-                int glyph = K(14);    // молния цвета Accent, как у кнопки локации
+                int glyph = K(BoltSize);    // молния цвета Accent, как у кнопки локации
                 LineIcons.Draw(g, LineIcons.Glyph.Zap,
                     new RectangleF(x + (flagSize - glyph) / 2f, (h - glyph) / 2f, glyph, glyph), Brand.Accent);
             }
