@@ -278,8 +278,8 @@ namespace Sylevik.App.Ui
             // The dot and the chip never appear together, and a disabled row shows neither mark.
             if (_newDot && chip.IsEmpty && Enabled)
             {
-                int dotSize = _owner.Scale(8);
-                int dotGap = _owner.Scale(8);
+                int dotSize = _owner.Scale(NewDotSize);
+                int dotGap = _owner.Scale(NewDotGap);
                 int labelWidth = TextRenderer.MeasureText(g, Text ?? string.Empty, labelFont,
                     new Size(int.MaxValue, int.MaxValue),
                     TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine
