@@ -92,7 +92,7 @@ namespace Sylevik.Core
 				int index = 0;
 				foreach (LocationNode node in location.Nodes)
 				{
-					if (index++ >= 3)
+					if (index++ >= NodesPerCountry)
 					{
 						break;
 					}
@@ -256,7 +256,7 @@ namespace Sylevik.Core
 				return owners;
 			}
 			HashSet<int> tried = new HashSet<int>();
-			for (int index = cards.Next(tried); index >= 0 && owners.Count < 2; index = cards.Next(tried))
+			for (int index = cards.Next(tried); index >= 0 && owners.Count < OpinionSources; index = cards.Next(tried))
 			{
 				tried.Add(index);
 				owners.Add(cards.Sources[index]);
@@ -309,7 +309,7 @@ namespace Sylevik.Core
 							Interlocked.CompareExchange(ref failure, ex, null);
 						}
 					}
-				}, 1048576)
+				}, WorkerStackBytes)
 				{
 					IsBackground = true,
 					Name = "loc-ping"
@@ -406,7 +406,7 @@ namespace Sylevik.Core
 				{
 					// A connect under 2 ms (FloorMs) is taken as answered locally by something on
 					// the path, not by the server, so the whole path counts as Intercepted.
-					if (ms.Value < 2)
+					if (ms.Value < FloorMs)
 					{
 						error = PingError.Intercepted;
 						return null;
