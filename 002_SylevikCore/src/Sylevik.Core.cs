@@ -607,7 +607,7 @@ namespace Sylevik.Core
 
 		private static string FetchLive(DohProvider provider, IPAddress source, string name)
 		{
-			return Fetch(provider, source, name, 2000);
+			return Fetch(provider, source, name, RequestTimeoutMs);
 		}
 
 		/// <summary>
@@ -632,7 +632,7 @@ namespace Sylevik.Core
 			{
 				foreach (IPAddress source in sources)
 				{
-					if (owners.Count >= 2)
+					if (owners.Count >= MaxSources)
 					{
 						break;
 					}
@@ -652,7 +652,7 @@ namespace Sylevik.Core
 				foreach (DohProvider provider in Providers)
 				{
 					// This cap is reached exactly by 2 sources × 2 providers = 4 requests.
-					if (requests++ >= 4)
+					if (requests++ >= MaxRequests)
 					{
 						return null;
 					}
@@ -687,7 +687,7 @@ namespace Sylevik.Core
 				return null;
 			}
 			string name = host.Trim().TrimEnd('.').ToLowerInvariant();
-			if (name.Length == 0 || name.Length > 253)
+			if (name.Length == 0 || name.Length > MaxNameLength)
 			{
 				return null;
 			}
@@ -847,7 +847,7 @@ namespace Sylevik.Core
 				{
 					// NumberStyles.None rejects signs and spaces. A length above 64 KiB finishes
 					// with no body.
-					if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var size) || size > 65536)
+					if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var size) || size > MaxResponseBytes)
 					{
 						return true;
 					}
@@ -919,7 +919,7 @@ namespace Sylevik.Core
 				}
 				sizeLine = sizeLine.Trim();
 				// Eight hex digits such as FFFFFFFF parse as -1, which the size < 0 check rejects.
-				if (sizeLine.Length == 0 || sizeLine.Length > 8 || !int.TryParse(sizeLine, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var size) || size < 0 || size > 65536)
+				if (sizeLine.Length == 0 || sizeLine.Length > 8 || !int.TryParse(sizeLine, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var size) || size < 0 || size > MaxResponseBytes)
 				{
 					return true;
 				}
@@ -938,7 +938,7 @@ namespace Sylevik.Core
 					return true;
 				}
 				output.Write(data, cursor, size);
-				if (output.Length > 65536)
+				if (output.Length > MaxResponseBytes)
 				{
 					return true;
 				}
@@ -1015,7 +1015,7 @@ namespace Sylevik.Core
 							if (n > 0)
 							{
 								received.Write(chunk, 0, n);
-								if (received.Length > 65536)
+								if (received.Length > MaxResponseBytes)
 								{
 									return null;
 								}
