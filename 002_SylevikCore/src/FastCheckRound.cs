@@ -116,7 +116,7 @@ namespace Sylevik.Core
 		/// </summary>
 		public static bool Reusable(FastCheckRound round, int seq)
 		{
-			return round != null && !round.Cancelled && round.HasSource && (round.Seq == seq || round.AgeMs <= 30000);
+			return round != null && !round.Cancelled && round.HasSource && (round.Seq == seq || round.AgeMs <= FastCheck.ReuseMs);
 		}
 
 		public void Cancel()
@@ -150,7 +150,7 @@ namespace Sylevik.Core
 		/// Shared by every round in the process: at most 8 probes at once overall and 2 per
 		/// address.
 		/// </summary>
-		private static readonly SemaphoreSlim ProcessProbes = new SemaphoreSlim(8, 8);
+		private static readonly SemaphoreSlim ProcessProbes = new SemaphoreSlim(FastCheck.MaxParallel, FastCheck.MaxParallel);
 		private static readonly object AddressGatesSync = new object();
 		private static readonly System.Collections.Generic.Dictionary<string, AddressGate> AddressGates = new System.Collections.Generic.Dictionary<string, AddressGate>(System.StringComparer.Ordinal);
 
@@ -288,7 +288,7 @@ namespace Sylevik.Core
 				var current = roundOf == null ? null : roundOf();
 				int budget = EntryBackoff.Since(startedTick, now());
 				int nodeSpan = current == null ? 0 : current.SinceStartOf(startNode);
-				bool exhausted = current == null || !current.HasSource || budget >= 3500 || nodeSpan >= 3500;
+				bool exhausted = current == null || !current.HasSource || budget >= FastCheck.DecideCapMs || nodeSpan >= FastCheck.DecideCapMs;
 				StartDecision decision = FailoverPolicy.DecideStart(profiles, startKey, avoidKeys, markOf, pauseMsOf, null, exhausted);
 				if (!decision.Wait)
 				{
@@ -298,8 +298,8 @@ namespace Sylevik.Core
 				{
 					return new FastCheckStart(null, waitedMs, current, true);
 				}
-				int backoffCeiling = 3500 - budget;
-				int nodeCeiling = 3500 - nodeSpan;
+				int backoffCeiling = FastCheck.DecideCapMs - budget;
+				int nodeCeiling = FastCheck.DecideCapMs - nodeSpan;
 				// Each slice is clipped to both remaining budgets and is never below 1 ms.
 				// Example: sliceMs 500, budget 3300, nodeSpan 1000 give min(500, 200, 2500) = 200.
 				int slice = System.Math.Max(1, System.Math.Min(sliceMs, System.Math.Min(backoffCeiling, nodeCeiling)));
@@ -348,7 +348,7 @@ namespace Sylevik.Core
 						// The first node gets its own thread outside the queue, but only when no
 						// dedicated thread is running and fewer than 8 threads exist. Otherwise it
 						// goes to the front of the queue.
-						if (_dedicated == 0 && _workers + _dedicated < 8)
+						if (_dedicated == 0 && _workers + _dedicated < FastCheck.MaxParallel)
 						{
 							_dedicated = 1;
 							dedicated = promoted;
@@ -380,7 +380,7 @@ namespace Sylevik.Core
 				}
 				// Workers plus dedicated never exceed 8. Example: 1 dedicated, 3 workers and 10
 				// queued give spawn = min(10, 4) = 4.
-				var cap = System.Math.Max(0, 8 - _workers - _dedicated);
+				var cap = System.Math.Max(0, FastCheck.MaxParallel - _workers - _dedicated);
 				spawn = System.Math.Min(_queue.Count, cap);
 				// Counted under the lock before the threads start, so concurrent Ensure calls
 				// cannot overshoot the cap. WorkerLoop decrements the count when it exits.
@@ -426,7 +426,7 @@ namespace Sylevik.Core
 				// The dedicated slot is freed first. If queued work remains, this thread carries
 				// on as an ordinary worker and is counted as one.
 				_dedicated = 0;
-				again = !_cancelled && _queue.Count > 0 && _workers < 8;
+				again = !_cancelled && _queue.Count > 0 && _workers < FastCheck.MaxParallel;
 				if (again)
 				{
 					_workers++;
@@ -886,7 +886,7 @@ namespace Sylevik.Core
 				// The summary is capped at 256 characters and stops at the first entry that would
 				// not fit. Example: text of 250 characters plus a separator and an 8-character
 				// entry gives 259, so it stops there.
-				if (text.Length + sep + wire.Length > 256)
+				if (text.Length + sep + wire.Length > FastCheck.SummaryMaxChars)
 				{
 					break;
 				}
@@ -921,7 +921,7 @@ namespace Sylevik.Core
 			{
 				var task = Dns.BeginGetHostAddresses(host.Trim(), null, null);
 				// The lookup is abandoned after 3 s and reported as Timeout.
-				if (!task.AsyncWaitHandle.WaitOne(3000))
+				if (!task.AsyncWaitHandle.WaitOne(FastCheck.DnsCapMs))
 				{
 					word = ReachStep.Timeout;
 					return list;
