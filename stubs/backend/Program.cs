@@ -500,7 +500,7 @@ public sealed class Api
 
     private static readonly Lazy<string> BuiltVersion = new Lazy<string>(() =>
     {
-        string exe = Path.Combine(AppContext.BaseDirectory, "../../../../../001_SylevikApp/bin/Debug/net48/Sylevik.exe");
+        string exe = Path.Combine(AppContext.BaseDirectory, "../../../../../Sylevik.App/bin/Debug/net48/Sylevik.exe");
         if (!File.Exists(exe)) return null;
         using var pe = new PEReader(File.OpenRead(exe));
         var md = pe.GetMetadataReader();
