@@ -14,7 +14,7 @@ namespace Sylevik.App
         internal const string PillLastDay = "Последний день";
 
         /// <summary>
-        /// An unknown kind counts as trial-or-new. N1, T1–T3 and X2 are the kinds that qualify.
+        /// An unknown kind counts as trial-or-new. N0, T1–T3 and X2 are the kinds that qualify.
         /// </summary>
         internal static bool TrialOrNew(PlanStripKind? kind)
         {
